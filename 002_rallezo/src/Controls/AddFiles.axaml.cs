@@ -1,0 +1,16 @@
+/*
+ * Code-behind that only loads the panel's markup-defined icon and hint.
+ */
+using Avalonia.Controls;
+using Optris.Icons.Avalonia;
+
+namespace rallezo.Controls;
+
+public partial class AddFiles : UserControl
+{
+    public AddFiles()
+    {
+        // Without this call the panel shows nothing.
+        InitializeComponent();
+    }
+}

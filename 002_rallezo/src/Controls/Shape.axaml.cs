@@ -1,0 +1,11 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using ReactiveUI;
+
+namespace rallezo.Controls
+{
+    public abstract class Shape : UserControl, ISelectableElement
+    {
+    }
+}

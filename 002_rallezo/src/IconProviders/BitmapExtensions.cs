@@ -1,0 +1,12 @@
+using Avalonia.Media.Imaging;
+using System;
+
+namespace rallezo.IconProviders;
+public class BitmapExtensions : Bitmap
+{
+	/// <summary>
+	/// Opens the asset stream at construction, so a missing asset fails here.
+	/// </summary>
+	public BitmapExtensions(Uri uri)
+		: base(Avalonia.Platform.AssetLoader.Open(uri)) { }
+}

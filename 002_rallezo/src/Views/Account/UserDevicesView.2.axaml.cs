@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace rallezo.Views.Account;
+
+public partial class UserDevicesView : UserControl
+{
+    public UserDevicesView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,42 @@
+/*
+ * Code-behind for a ReactiveUI dialog window that loads its markup and can be closed through
+ * ICloseable, which forwards to the window's own Close.
+ */
+using System.Reactive.Disposables;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Logging;
+using rallezo.Interfaces;
+using rallezo.ViewModels;
+using ReactiveUI.Avalonia;
+using ReactiveUI;
+using FluentAvalonia.UI.Windowing;
+
+namespace rallezo.Views;
+
+public partial class DialogWindow : ReactiveWindow<DialogWindowViewModel>, ICloseable
+{
+  public DialogWindow()
+  {
+    InitializeComponent();
+
+    this.WhenActivated(d => {});
+
+    this.WhenActivated(disposable =>
+    {
+      this.Activated += (_, _) => 
+      {
+        this.Close();
+      };
+    });
+  }
+
+  /// <summary>
+  /// Explicit, so callers holding only an ICloseable can close the dialog.
+  /// </summary>
+  void ICloseable.Close()
+  {
+    this.Close();
+  }
+}

@@ -1,0 +1,27 @@
+/*
+ * Loads the panel's markup and supplies the focus-loss handler that all its number boxes share,
+ * which puts zero into any box left empty.
+ */
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using ReactiveUI.Avalonia;
+using rallezo.Domain.Entities.Canvas;
+
+namespace rallezo.Views.Editor.Properties;
+
+public partial class PositionAndSizeView : ReactiveUserControl<RectangularCanvasObject>
+{
+    public PositionAndSizeView()
+    {
+        InitializeComponent();
+    }
+    
+    private void NumericUpDown_LostFocus(object? sender, RoutedEventArgs e)
+    {
+        // Boxes that still hold a number keep it unchanged.
+        if(sender is NumericUpDown { Value:null } numericUpDown)
+        {
+            numericUpDown.Value = 0;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+using rallezo.ViewModels.FileNaming;
+
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views.FileNaming;
+
+public partial class FileNamingView : ReactiveUserControl<FileNamingViewModel>
+{
+}

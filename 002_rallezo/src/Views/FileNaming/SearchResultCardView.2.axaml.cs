@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace rallezo.Views.FileNaming;
+
+public partial class SearchResultCardView : UserControl
+{
+    public SearchResultCardView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using ReactiveUI.Avalonia;
+using rallezo.ViewModels.Home;
+
+namespace rallezo.Views.Home;
+
+public partial class StartupLoadingView : ReactiveUserControl<StartupLoadingViewModel>
+{
+    public StartupLoadingView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+using ReactiveUI.Avalonia;
+using rallezo.ViewModels.Navigation;
+
+namespace rallezo.Views.Navigation;
+
+public partial class MainNavigationHostView : ReactiveUserControl<MainNavigationHostViewModel>
+{
+    public MainNavigationHostView()
+    {
+        InitializeComponent();
+    }
+}

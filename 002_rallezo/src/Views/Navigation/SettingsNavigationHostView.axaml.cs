@@ -1,0 +1,29 @@
+/*
+ * Code-behind for a ReactiveUI control typed to the settings host view model; construction loads
+ * the paired markup that shows the current page.
+ */
+using System.Diagnostics.CodeAnalysis;
+using Avalonia.Markup.Xaml;
+
+using rallezo.ViewModels.Navigation;
+
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views.Navigation;
+
+public class SettingsNavigationHostView : ReactiveUserControl<SettingsNavigationHostViewModel>
+{
+    public SettingsNavigationHostView()
+    {
+        this.InitializeComponent();
+    }
+
+    [ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

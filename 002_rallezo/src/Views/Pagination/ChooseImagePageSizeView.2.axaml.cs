@@ -1,0 +1,11 @@
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views.Pagination;
+
+public partial class ChooseImagePageSizeView : ReactiveUserControl<ViewModels.Pagination.ChooseImagePageSizeViewModel>
+{
+    public ChooseImagePageSizeView()
+    {
+        InitializeComponent();
+    }
+}

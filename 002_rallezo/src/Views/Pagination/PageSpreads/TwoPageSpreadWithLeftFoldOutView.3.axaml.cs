@@ -1,0 +1,15 @@
+/*
+ * Empty code-behind for the left fold-out spread view; its base class supplies all behavior.
+ */
+using ReactiveUI.Avalonia;
+using rallezo.ViewModels.Pagination.PageSpreads;
+
+namespace rallezo.Views.Pagination.PageSpreads;
+
+/// <summary>
+/// The ReactiveUserControl base gives this view a ViewModel property typed as
+/// TwoPageSpreadWithLeftFoldOut.
+/// </summary>
+public class TwoPageSpreadWithLeftFoldOutView : ReactiveUserControl<TwoPageSpreadWithLeftFoldOut>
+{
+}

@@ -1,0 +1,11 @@
+/*
+ * Empty user control; its markup only declares item templates for number formats and tickable
+ * options.
+ */
+using Avalonia.Controls;
+
+namespace rallezo.Views.Printing;
+
+public class CopyNumbersEditorView : UserControl
+{
+}

@@ -1,0 +1,11 @@
+/*
+ * Declares a ReactiveUI user control whose ViewModel property is typed PrintingViewModel.
+ */
+using rallezo.ViewModels;
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views;
+
+public class PrintingView : ReactiveUserControl<PrintingViewModel>
+{
+}

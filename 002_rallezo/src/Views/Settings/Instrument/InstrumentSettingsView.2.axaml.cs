@@ -1,0 +1,12 @@
+using ReactiveUI.Avalonia;
+using rallezo.ViewModels.Settings.Instrument;
+
+namespace rallezo.Views.Settings.Instrument;
+
+public partial class InstrumentSettingsView : ReactiveUserControl<InstrumentSettingsViewModel>
+{
+	public InstrumentSettingsView()
+	{
+		this.InitializeComponent();
+	}
+}

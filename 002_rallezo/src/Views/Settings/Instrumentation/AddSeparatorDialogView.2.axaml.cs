@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using rallezo.Lang;
+using rallezo.ViewModels.Settings.Instrumentation;
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views.Settings.Instrumentation;
+
+public partial class AddSeparatorDialogView : ReactiveUserControl<AddSeparatorDialogViewModel>
+{
+    public AddSeparatorDialogView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,27 @@
+/*
+ * Loads the page's XAML markup when constructed, and types its view model as
+ * QuickInstrumentationSettingsEditViewModel through ReactiveUserControl.
+ */
+namespace rallezo.Views.Settings.Instrumentation;
+
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using ReactiveUI.Avalonia;
+using rallezo.ViewModels.Settings.Instrumentation;
+
+public class QuickInstrumentationSettingsEditView : ReactiveUserControl<QuickInstrumentationSettingsEditViewModel>
+{
+    public QuickInstrumentationSettingsEditView()
+    {
+        InitializeComponent();
+    }
+
+    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+    public void InitializeComponent(bool loadXaml = true)
+    {
+        if (loadXaml)
+        {
+            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+/*
+ * Code-behind for one print configuration row: it only loads its XAML and forces left-to-right
+ * flow on each culture change. Its commands bind through the parent PrinterSettingsView's view
+ * model, so the activation block holds nothing.
+ */
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using rallezo.Lang;
+using rallezo.ViewModels.Settings.Printer;
+using rallezo.Views.Settings.Printer.Abstractions;
+using ReactiveUI;
+using ReactiveUI.Avalonia;
+using System;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using Avalonia.Interactivity;
+using Avalonia;
+
+namespace rallezo.Views.Settings.Printer;
+
+/// <summary>
+/// Interaction logic for PrintTypeView.axaml
+/// </summary>
+public partial class PrintTypeView : ReactiveUserControl<PrintTypeViewModel>
+{
+	public PrintTypeView()
+	{
+		this.InitializeComponent();
+
+		TranslationSourceService.Instance.WhenAnyValue(s => s.CurrentCultureInfo).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
+
+		this.WhenActivated(disposables =>
+		{
+		});
+	}
+}

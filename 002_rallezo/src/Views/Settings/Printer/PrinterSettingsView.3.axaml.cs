@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+using rallezo.ViewModels.Settings.Printer;
+using ReactiveUI.Avalonia;
+
+namespace rallezo.Views.Settings.Printer;
+
+public partial class PrinterSettingsView : ReactiveUserControl<PrinterSettingsViewModel>
+{
+}

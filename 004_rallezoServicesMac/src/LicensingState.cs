@@ -1,0 +1,7 @@
+/*
+ * Immutable record of a device's licence: an optional device id, a token string, and an optional
+ * UTC expiry.
+ */
+using System;
+
+public sealed record LicensingState(Guid? DeviceId, string LicenseJwt, DateTime? LicenseExpiresUtc);

@@ -1,0 +1,8 @@
+/*
+ * Text element for part instruments, using only shared text formatting.
+ */
+namespace rallezo.Services.Editor.Models;
+
+public class PartInstrumentsCanvasObjectModel : TextFormattingCanvasObjectModel
+{
+}

@@ -1,0 +1,6 @@
+/*
+ * Record holding one pattern string.
+ */
+namespace rallezo.Services.InstrumentationParsing.Segments;
+
+public sealed record CompoundPattern(string Pattern);

@@ -1,0 +1,33 @@
+using rallezo.Services.InstrumentsAndSections.Models;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Threading.Tasks;
+
+namespace rallezo.Services.InstrumentsAndSections
+{
+    /// <summary>
+    /// Contract for reading and saving orchestra sections, grouped by instrument family.
+    /// </summary>
+    public interface ISectionsService
+	{
+        IEnumerable<FamilyModel> GetFamilies();
+        IEnumerable<SectionModel> GetSections();
+        /// <summary>
+        /// Returns null when no section has the given id.
+        /// </summary>
+        Task<SectionModel?> GetSection(Guid sectionId);
+        IEnumerable<SectionModel> GetSectionsByFamilyId(Guid familyId);
+        IEnumerable<SectionModel> GetSectionsByFamilyName(string familyName);
+        Task SaveSections(ObservableCollection<SectionModel> sectionModels);
+        /// <summary>
+        /// Position of the section within the whole orchestra, used for ordering and numbering.
+        /// </summary>
+        int GetSectionWithinOrchestraIndex(Guid sectionId);
+        /// <summary>
+        /// Null when no section matches the instrument name.
+        /// </summary>
+        Task<(Guid sectionId, string instrumentAbbreviation)?> GetSectionIdAndInstrumentAbbreviationByInstrumentNameAsync(string instrumentName);
+        Task<IEnumerable<string>> GetSectionAbbreviationsBySectionId(Guid sectionId);
+    }
+}

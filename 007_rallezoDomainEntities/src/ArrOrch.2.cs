@@ -1,0 +1,9 @@
+namespace rallezo.Domain.Entities;
+
+public enum ArrOrch 
+{
+    Complete,
+    NoArr, 
+    NoOrch, 
+    NoArrOrch
+}

@@ -1,0 +1,6 @@
+/*
+ * Two-member choice where None, the zero value, is the default.
+ */
+namespace rallezo.Domain.Entities;
+
+public enum Arranger { None, Arranger }

@@ -1,0 +1,6 @@
+namespace rallezo.Domain.Entities.Canvas;
+
+public class PartInstrumentsCanvasObject : TextFormattingCanvasObject
+{
+
+}

@@ -1,0 +1,8 @@
+using rallezo.Domain.Entities;
+
+namespace rallezo.Domain.Entities.Canvas;
+
+public class TextCanvasObject : TextFormattingCanvasObject
+{
+    public string Text { get; set; } = "";
+}

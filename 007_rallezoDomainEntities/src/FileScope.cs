@@ -1,0 +1,7 @@
+namespace rallezo.Domain.Entities;
+
+public enum FileScope
+{
+    SingleFile,
+    MultipleFiles
+}

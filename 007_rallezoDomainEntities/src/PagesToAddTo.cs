@@ -1,0 +1,15 @@
+namespace rallezo.Domain.Entities;
+
+/// <summary>
+/// Used with one-based page numbers in IsVisibleOnPage; FirstPage is the default for canvas
+/// objects.
+/// </summary>
+public enum PagesToAddTo
+{
+    FirstPage,
+    LastPage,
+    OddPages,
+    EvenPages,
+    AllPages,
+    CurrentPage
+}

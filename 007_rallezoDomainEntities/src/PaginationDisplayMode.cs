@@ -1,0 +1,8 @@
+namespace rallezo.Domain.Entities;
+
+public enum PaginationDisplayMode
+{
+    Single,
+    Booklet,
+    Accordion
+}
