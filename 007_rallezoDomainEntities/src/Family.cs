@@ -25,7 +25,7 @@ public class Family
 	/// </summary>
 	[Obsolete]
 	[StringLength(50)]
-	public string? Name { get; set; }
+	public string Name { get; set; } = null!;
 
 	/// <summary>The family's name in each culture.</summary>
 	[InverseProperty(nameof(FamilyName.Family))]

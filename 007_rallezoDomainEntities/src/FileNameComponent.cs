@@ -22,14 +22,14 @@ public class FileNameComponent
 	public Guid Id { get; set; }
 
 	/// <summary>
-	/// Holds the bare token without brackets, at most 50 characters, and may be null.
+	/// Holds the bare token without brackets, at most 50 characters.
 	/// </summary>
 	[StringLength(50)]
-	public string? Token { get; set; }
+	public string Token { get; set; } = null!;
 
 	/// <summary>The component's display name.</summary>
 	[StringLength(50)]
-	public string? DisplayText { get; set; }
+	public string DisplayText { get; set; } = null!;
 
 	public int DisplayIndex { get; set; }
 

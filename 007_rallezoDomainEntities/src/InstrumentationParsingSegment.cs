@@ -1,6 +1,6 @@
 /*
  * One step of a parsing scheme, placed by Order within its scheme and described by a Kind string
- * plus optional locator, options, targets and doubling style text.
+ * plus locator and targets text and optional options and doubling style text.
  */
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
@@ -24,11 +24,11 @@ public class InstrumentationParsingSegment
     [StringLength(50)]
     public string Kind { get; set; } = null!;
 
-    public string? Locator { get; set; } = null;
+    public string Locator { get; set; } = null!;
 
     public string? Options { get; set; } //comma-separated list
 
-    public string? Targets { get; set; } = null;
+    public string Targets { get; set; } = null!;
     
     [StringLength(50)]
     public string? DoublingStyle { get; set; }

@@ -1,5 +1,18 @@
 namespace rallezo.Domain.Entities;
 
+public enum PageLocation
+{
+    TopLeft,          // Relative left, relative top
+    TopCenter,        // Center X, relative top
+    TopRight,         // Relative right, relative top
+    RightCenter,      // Relative right, center Y
+    BottomRight,      // Relative right, relative bottom
+    BottomCenter,     // Center X, relative bottom
+    BottomLeft,       // Relative left, relative bottom
+    LeftCenter,       // Relative left, center Y
+    Center            // Center X, center Y
+}
+
 /// <summary>
 /// Extension methods for <see cref="PageLocation"/> providing predicates, transformations, and translation keys.
 /// </summary>

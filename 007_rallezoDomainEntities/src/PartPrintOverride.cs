@@ -55,5 +55,5 @@ public class PartPrintOverride
 
     public string? DeskNumberPrefix { get; set; }
 
-    public CopyNumberingSettings CopyNumbering { get; set; }
+    public CopyNumberingSettings? CopyNumbering { get; set; }
 }

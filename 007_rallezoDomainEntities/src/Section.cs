@@ -40,7 +40,7 @@ public class Section
 
     [StringLength(50)]
     [Obsolete]
-    public string? LegacyName { get; set; } = null;
+    public string LegacyName { get; set; } = null!;
 
     /// <summary>
     /// The nullable key makes the naming group optional; a section without one keeps a null

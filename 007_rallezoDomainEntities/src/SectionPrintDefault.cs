@@ -17,7 +17,7 @@ public class SectionPrintDefault
 
     [StringLength(50)]
     [Obsolete]
-    public string? Name { get; set; } = null;
+    public string Name { get; set; } = null!;
 
     [Column("SectionID"), StringLength(50)]
     public Guid SectionId { get; set; }
@@ -45,7 +45,7 @@ public class SectionPrintDefault
 
     public string? DeskNumberPrefix { get; set; }
 
-    public CopyNumberingSettings CopyNumbering { get; set; }
+    public CopyNumberingSettings? CopyNumbering { get; set; }
 
     // overrides
     public ICollection<PartPrintOverride> PartOverrides { get; set; } = new HashSet<PartPrintOverride>();

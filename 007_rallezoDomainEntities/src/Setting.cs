@@ -1,5 +1,5 @@
 /*
- * One settings row keyed by Name, with an optional type tag and an optional text payload.
+ * One settings row keyed by Name, with a type tag and a text payload.
  */
 using System.ComponentModel.DataAnnotations;
 
@@ -9,6 +9,6 @@ public class Setting
 {
     [Key][StringLength(50)] public string Name { get; set; } = null!;
     [StringLength(20)]
-    public string? Type { get; set; }
-    public string? Data { get; set; }
+    public string Type { get; set; } = null!;
+    public string Data { get; set; } = null!;
 }

@@ -138,24 +138,24 @@ namespace rallezo.Domain.Migrations
                 },
                 constraints: table => table.PrimaryKey("PK_Ensembles", x => x.ID));
 
-            // One row per part override. Most settings columns are nullable, and only InstrumentID
-            // and CoverComparedToInside must be set.
+            // One row per part override under a section print default. The override settings are
+            // nullable, so a NULL leaves that value to the section default.
             migrationBuilder.CreateTable(
                 name: "PartPrintOverrides",
                 columns: table => new
                 {
                     ID = table.Column<Guid>(type: "TEXT", nullable: false),
-                    InstrumentID = table.Column<Guid>(type: "TEXT", nullable: false),
-                    CoverComparedToInside = table.Column<int>(type: "INTEGER", nullable: false),
-                    PaperID = table.Column<int>(type: "INTEGER", nullable: true),
-                    NPerPhysicalPage = table.Column<int>(type: "INTEGER", nullable: true),
-                    SectionPrintDefaultID = table.Column<Guid>(type: "TEXT", nullable: true),
-                    CopyNumbering = table.Column<Guid>(type: "TEXT", nullable: true),
-                    MaxPhysicalPages = table.Column<int>(type: "INTEGER", nullable: true),
-                    CombineSiblingSections = table.Column<int>(type: "INTEGER", nullable: true),
-                    OmitCoverFolding = table.Column<bool>(type: "INTEGER", nullable: true),
-                    CanvasFormat = table.Column<string>(type: "TEXT", nullable: true),
-                    OutputFilenameTemplate = table.Column<string>(type: "TEXT", nullable: true)
+                    InstrumentID = table.Column<Guid>(type: "TEXT", nullable: true),
+                    PaperID = table.Column<Guid>(type: "TEXT", nullable: true),
+                    SectionPrintDefaultID = table.Column<Guid>(type: "TEXT", nullable: false),
+                    CopyNumbering = table.Column<string>(type: "TEXT", nullable: true),
+                    Designation = table.Column<int>(type: "INTEGER", nullable: true),
+                    DeskNumberPrefix = table.Column<string>(type: "TEXT", nullable: true),
+                    DisplayIndex = table.Column<int>(type: "INTEGER", nullable: false),
+                    NumCopies = table.Column<int>(type: "INTEGER", nullable: true),
+                    PartNumber = table.Column<int>(type: "INTEGER", nullable: true),
+                    PrintPartNumbers = table.Column<bool>(type: "INTEGER", nullable: true),
+                    PrintType = table.Column<int>(type: "INTEGER", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -178,8 +178,7 @@ namespace rallezo.Domain.Migrations
                         principalTable: "Papers",
                         principalColumn: "ID",
                         onDelete: ReferentialAction.SetNull);
-                    // Deleting a section print default deletes every override that refers to it;
-                    // an override whose SectionPrintDefaultID is NULL is unaffected.
+                    // Deleting a section print default deletes every override that refers to it.
                     table.ForeignKey(
                         name: "FK_PartPrintOverrides_SectionPrintDefaults_SectionPrintDefaultID",
                         column: x => x.SectionPrintDefaultID,
@@ -189,8 +188,8 @@ namespace rallezo.Domain.Migrations
                 });
 
             // The join table is created before Instruments.SectionID is dropped, so the existing
-            // links can still be read and copied into it. It declares no key and no foreign keys
-            // in this step.
+            // links can still be read and copied into it. A link goes with its section or its
+            // instrument.
             migrationBuilder.CreateTable(
                 name: "SectionInstruments",
                 columns: table => new
@@ -198,6 +197,22 @@ namespace rallezo.Domain.Migrations
                     SectionID = table.Column<Guid>(type: "TEXT", nullable: false),
                     InstrumentID = table.Column<Guid>(type: "TEXT", nullable: false),
                     IsBuiltIn = table.Column<bool>(type: "INTEGER", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_SectionInstruments", x => new { x.SectionID, x.InstrumentID });
+                    table.ForeignKey(
+                        name: "FK_SectionInstruments_Instruments_InstrumentID",
+                        column: x => x.InstrumentID,
+                        principalTable: "Instruments",
+                        principalColumn: "ID",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_SectionInstruments_Sections_SectionID",
+                        column: x => x.SectionID,
+                        principalTable: "Sections",
+                        principalColumn: "ID",
+                        onDelete: ReferentialAction.Cascade);
                 });
 
             // Each instrument with a section yields one link row, marked not built-in. For
@@ -244,25 +259,25 @@ namespace rallezo.Domain.Migrations
                 {
                     ID = table.Column<Guid>(type: "TEXT", nullable: false),
                     EnsembleID = table.Column<Guid>(type: "TEXT", nullable: false),
-                    FilenameTemplate = table.Column<string>(type: "TEXT", nullable: false),
-                    UpdateScores = table.Column<bool>(type: "INTEGER", nullable: false),
-                    OnlySectionsWithInstruments = table.Column<int>(type: "INTEGER", nullable: false),
-                    OnlySectionsWithPrefix = table.Column<int>(type: "INTEGER", nullable: false),
-                    PrefixWithNumber = table.Column<int>(type: "INTEGER", nullable: false),
-                    SetMin = table.Column<int>(type: "INTEGER", nullable: false),
-                    SetMax = table.Column<int>(type: "INTEGER", nullable: false),
-                    SetSpecification = table.Column<string>(type: "TEXT", nullable: false),
-                    PrefixObjectName = table.Column<string>(type: "TEXT", nullable: false),
-                    IncludeInstruments = table.Column<bool>(type: "INTEGER", nullable: false),
-                    ObjectNameFonttype = table.Column<string>(type: "TEXT", nullable: false),
-                    ObjectNameSize = table.Column<int>(type: "INTEGER", nullable: false),
-                    ObjectNameColor = table.Column<string>(type: "TEXT", nullable: false),
-                    IncludeInstrumentAbbrev = table.Column<bool>(type: "INTEGER", nullable: false),
-                    RemovePageNumberingFromObjectName = table.Column<bool>(type: "INTEGER", nullable: false),
-                    NumberPadding = table.Column<int>(type: "INTEGER", nullable: false),
-                    UseSectionAbbrev = table.Column<bool>(type: "INTEGER", nullable: false),
-                    CaseConversion = table.Column<int>(type: "INTEGER", nullable: false),
-                    Separator = table.Column<string>(type: "TEXT", nullable: false)
+                    CombinedPartNameStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    CombinedPartsSkipNumbers = table.Column<bool>(type: "INTEGER", nullable: false),
+                    DoublingText = table.Column<string>(type: "TEXT", nullable: false),
+                    FileNameStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    FileNameTemplate = table.Column<string>(type: "TEXT", nullable: false),
+                    FileNameTemplateNeedsReview = table.Column<bool>(type: "INTEGER", nullable: false),
+                    InstrumentAndNumberSeparator = table.Column<string>(type: "TEXT", nullable: false),
+                    NameSubNumberSeparator = table.Column<string>(type: "TEXT", nullable: false),
+                    NameSubNumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    OverdubAbbreviation = table.Column<string>(type: "TEXT", nullable: false),
+                    PlayerWithinOrchestraNumberStartNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    PlayerWithinOrchestraNumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    PlayerWithinSectionNumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    SectionNumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    SubNumberInPartName = table.Column<bool>(type: "INTEGER", nullable: false),
+                    SubNumberOverdubs = table.Column<bool>(type: "INTEGER", nullable: false),
+                    SubNumberSeparator = table.Column<string>(type: "TEXT", nullable: false),
+                    SubNumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
+                    UseRomanPartNumbers = table.Column<bool>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -285,15 +300,15 @@ namespace rallezo.Domain.Migrations
                 {
                     ID = table.Column<Guid>(type: "TEXT", nullable: false),
                     EnsembleID = table.Column<Guid>(type: "TEXT", nullable: false),
-                    SampleKey = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
-                    ResultShape = table.Column<bool>(type: "INTEGER", nullable: false),
-                    Base = table.Column<bool>(type: "INTEGER", nullable: false),
+                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    IsBuiltIn = table.Column<bool>(type: "INTEGER", nullable: false),
                     IsDefault = table.Column<bool>(type: "INTEGER", nullable: false),
-                    MarkerConstant = table.Column<string>(type: "TEXT", nullable: false),
-                    MarkerVariable = table.Column<string>(type: "TEXT", nullable: false),
-                    MarkerNoSplit = table.Column<string>(type: "TEXT", nullable: false),
-                    MarkerSplitToken = table.Column<string>(type: "TEXT", nullable: false),
-                    MarkerError = table.Column<string>(type: "TEXT", nullable: false)
+                    PrimarySeparators = table.Column<string>(type: "TEXT", nullable: false),
+                    SecondarySeparators = table.Column<string>(type: "TEXT", nullable: false),
+                    TertiarySeparators = table.Column<string>(type: "TEXT", nullable: false),
+                    LeftBrackets = table.Column<string>(type: "TEXT", nullable: false),
+                    RightBrackets = table.Column<string>(type: "TEXT", nullable: false),
+                    UsesSeparatorSettings = table.Column<bool>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -308,24 +323,23 @@ namespace rallezo.Domain.Migrations
                         onDelete: ReferentialAction.Cascade);
                 });
 
-            // Culture allows up to 100 characters here, while EnsembleNames allows only two. The
-            // sub-number and sub-sub-number styles and separators are nullable, whereas the
-            // top-level number settings are required.
+            // The sub-number styles and separators are nullable, whereas the name, prefix, suffix
+            // and number style are required.
             migrationBuilder.CreateTable(
                 name: "SectionNamingGroups",
                 columns: table => new
                 {
                     ID = table.Column<Guid>(type: "TEXT", nullable: false),
                     EnsembleID = table.Column<Guid>(type: "TEXT", nullable: false),
-                    Culture = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    Name = table.Column<string>(type: "TEXT", maxLength: 100, nullable: false),
+                    Prefix = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
+                    Suffix = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
                     NumberStyle = table.Column<int>(type: "INTEGER", nullable: false),
-                    NumberPrefix = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
-                    NumberSuffix = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
-                    FirstNumber = table.Column<int>(type: "INTEGER", nullable: false),
+                    DisplayIndex = table.Column<int>(type: "INTEGER", nullable: false),
                     SubNumberStyle = table.Column<int>(type: "INTEGER", nullable: true),
                     SubNumberSeparator = table.Column<string>(type: "TEXT", maxLength: 10, nullable: true),
-                    SubSubNumberStyle = table.Column<int>(type: "INTEGER", nullable: true),
-                    SubSubNumberSeparator = table.Column<string>(type: "TEXT", maxLength: 10, nullable: true)
+                    NameSubNumberStyle = table.Column<int>(type: "INTEGER", nullable: true),
+                    NameSubNumberSeparator = table.Column<string>(type: "TEXT", maxLength: 10, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -351,10 +365,10 @@ namespace rallezo.Domain.Migrations
                     SchemeID = table.Column<Guid>(type: "TEXT", nullable: false),
                     Order = table.Column<int>(type: "INTEGER", nullable: false),
                     Kind = table.Column<string>(type: "TEXT", maxLength: 50, nullable: false),
-                    Name = table.Column<string>(type: "TEXT", nullable: false),
-                    DefaultValue = table.Column<string>(type: "TEXT", nullable: false),
-                    Mapping = table.Column<string>(type: "TEXT", nullable: true),
-                    ResultProperty = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true)
+                    Locator = table.Column<string>(type: "TEXT", nullable: false),
+                    Options = table.Column<string>(type: "TEXT", nullable: true),
+                    Targets = table.Column<string>(type: "TEXT", nullable: false),
+                    DoublingStyle = table.Column<string>(type: "TEXT", maxLength: 50, nullable: true)
                 },
                 constraints: table =>
                 {
@@ -405,8 +419,8 @@ namespace rallezo.Domain.Migrations
             migrationBuilder.CreateIndex("IX_PartPrintOverrides_InstrumentID", "PartPrintOverrides", "InstrumentID");
             migrationBuilder.CreateIndex("IX_PartPrintOverrides_PaperID", "PartPrintOverrides", "PaperID");
             migrationBuilder.CreateIndex("IX_PartPrintOverrides_SectionPrintDefaultID", "PartPrintOverrides", "SectionPrintDefaultID");
-            // SectionInstruments gets an index on InstrumentID only; nothing here makes a
-            // (SectionID, InstrumentID) pair unique.
+            // The (SectionID, InstrumentID) key already covers lookups by section, so only
+            // InstrumentID gets its own index.
             migrationBuilder.CreateIndex("IX_SectionInstruments_InstrumentID", "SectionInstruments", "InstrumentID");
             migrationBuilder.CreateIndex("IX_SectionNamingGroups_EnsembleID", "SectionNamingGroups", "EnsembleID");
 

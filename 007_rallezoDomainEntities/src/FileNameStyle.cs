@@ -1,0 +1,7 @@
+namespace rallezo.Domain.Entities;
+
+/// <summary>How the letters of a generated file name are written.</summary>
+public enum FileNameStyle
+{
+    FileNameAsEntered
+}

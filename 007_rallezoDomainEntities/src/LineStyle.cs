@@ -1,0 +1,8 @@
+namespace rallezo.Domain.Entities;
+
+public enum LineStyle
+{
+    Solid,
+    Dashed,
+    Dotted
+}

@@ -1,0 +1,7 @@
+namespace rallezo.Domain.Entities;
+
+/// <summary>How a page number or foldout subnumber is written.</summary>
+public enum PageNumberStyle
+{
+    PageNumberLowerAlpha
+}

@@ -1,0 +1,6 @@
+namespace rallezo.Domain.Entities;
+
+public enum SectionKind
+{
+    Instrument
+}

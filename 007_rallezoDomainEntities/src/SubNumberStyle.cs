@@ -1,0 +1,7 @@
+namespace rallezo.Domain.Entities;
+
+/// <summary>How a subnumber is written after its number.</summary>
+public enum SubNumberStyle
+{
+    SubNumberLetters
+}
