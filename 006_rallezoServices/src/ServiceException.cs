@@ -12,6 +12,11 @@ public class ServiceException : Exception
 {
     public ErrorResult ErrorResult { get; }
 
+    /// <summary>
+    /// How serious the failure is; an error unless the thrower says otherwise.
+    /// </summary>
+    public ErrorLevel Level { get; init; } = ErrorLevel.Error;
+
     public ServiceException(string errorKey, params string[] errorParameters) : base(errorKey)
     {
         ErrorResult = new ErrorResult(errorKey, errorParameters);

@@ -3,4 +3,4 @@
  */
 namespace rallezo.Domain.Entities;
 
-public enum Arranger { None, Arranger }
+public enum Arranger { None, Arranger, No = None, Yes = Arranger }

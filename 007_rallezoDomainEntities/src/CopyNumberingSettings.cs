@@ -75,4 +75,14 @@ public enum CopyTotal
 {
 	CopyTotalAsExtra,
 	CopyTotalWithNext,
+
+	// What the copy-label planner counts a label's total over: the copies played, the highest
+	// part number of the set, the last part number of the section, the copies of the same part,
+	// the labels of the same kind in the section, or all labels of the same kind.
+	Played,
+	NumberOnly,
+	PartNumberOnly,
+	Part,
+	ByType,
+	Overall,
 }

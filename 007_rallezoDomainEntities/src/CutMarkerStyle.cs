@@ -7,5 +7,8 @@ public enum CutMarkerStyle
     Open,
     Leftwards,
     Rightwards,
-    Tee
+    Tee,
+    // Drawn as a plain bar with flat serifs.
+    Both,
+    CornerMarkers
 }

@@ -3,5 +3,7 @@ namespace rallezo.Domain.Entities;
 public enum Orchestrator
 {
     None,
-    Orchestrator
+    Orchestrator,
+    No = None,
+    Yes = Orchestrator
 }

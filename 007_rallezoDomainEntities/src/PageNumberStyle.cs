@@ -3,5 +3,10 @@ namespace rallezo.Domain.Entities;
 /// <summary>How a page number or foldout subnumber is written.</summary>
 public enum PageNumberStyle
 {
-    PageNumberLowerAlpha
+    PageNumberLowerAlpha,
+    Decimal,
+    Decimal02,
+    LowerRoman,
+    UpperRoman,
+    UpperAlpha
 }

@@ -11,5 +11,7 @@ public enum PagesToAddTo
     OddPages,
     EvenPages,
     AllPages,
-    CurrentPage
+    CurrentPage,
+    // Added to no page by this rule, such as the desk and part numbers that printing places.
+    None
 }

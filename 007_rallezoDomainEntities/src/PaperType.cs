@@ -8,6 +8,7 @@ namespace rallezo.Domain.Entities
         Plain,              // 普通紙
         Gloss,              // 光沢紙
         HeavyWeight,        // 厚手紙
-        HeavyWeightGloss    // 厚手光沢紙
+        HeavyWeightGloss,   // 厚手光沢紙
+        Custom
     }
 }

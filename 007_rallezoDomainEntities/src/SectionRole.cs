@@ -9,5 +9,6 @@ public enum SectionRole
 {
     None = 0,
     Score = 1,
-    Soloist = 2
+    Soloist = 2,
+    Extra = 3
 }

@@ -3,5 +3,9 @@ namespace rallezo.Domain.Entities;
 /// <summary>How a subnumber is written after its number.</summary>
 public enum SubNumberStyle
 {
-    SubNumberLetters
+    SubNumberLetters,
+    Numeral,
+    UppercaseLetter,
+    RomanNumeral,
+    UppercaseRomanNumeral
 }

@@ -47,4 +47,101 @@ public static class PageRangeHelper
 
 		return false;
 	}
+
+	/// <summary>
+	/// The range text for zero-based page indices: indices 0, 1, 2 and 4 give "1-3,5". Indices are
+	/// sorted and repeats dropped.
+	/// </summary>
+	public static string GetPageRangeFromPageIndices(IEnumerable<int> pageIndices) =>
+		GetPageRangeStringFromPageNumbers(pageIndices.Select(index => index + 1));
+
+	/// <summary>
+	/// The range text for one-based page numbers: 1, 2, 3 and 5 give "1-3,5".
+	/// </summary>
+	public static string GetPageRangeStringFromPageNumbers(IEnumerable<int> pageNumbers)
+	{
+		var items = new List<string>();
+		int? from = null, to = null;
+		foreach (var number in pageNumbers.Distinct().Order())
+		{
+			if (to == number - 1)
+			{
+				to = number;
+				continue;
+			}
+
+			if (from is not null)
+			{
+				items.Add(from == to ? $"{from}" : $"{from}-{to}");
+			}
+
+			from = to = number;
+		}
+
+		if (from is not null)
+		{
+			items.Add(from == to ? $"{from}" : $"{from}-{to}");
+		}
+
+		return string.Join(",", items);
+	}
+
+	/// <summary>
+	/// The one-based page numbers the range text names, in ascending order without repeats, read as
+	/// <see cref="IsPageNumberInPageRange"/> reads it. With <paramref name="numPages"/> above 0,
+	/// numbers past the last page are dropped and an open span runs to the last page; with 0 the
+	/// page count is unknown, so an open span names only its given end. Empty text names no page,
+	/// or every page when <paramref name="allPagesWhenEmpty"/> is set.
+	/// </summary>
+	public static IEnumerable<int> GetPageNumbersFromPageRangeString(string? pageRange, int numPages = 0, bool allPagesWhenEmpty = false)
+	{
+		if (string.IsNullOrWhiteSpace(pageRange))
+		{
+			return allPagesWhenEmpty && numPages > 0 ? Enumerable.Range(1, numPages) : [];
+		}
+
+		var numbers = new SortedSet<int>();
+		foreach (var item in pageRange.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		{
+			var dash = item.IndexOf('-');
+			if (dash < 0)
+			{
+				if (int.TryParse(item, out var single))
+				{
+					numbers.Add(single);
+				}
+
+				continue;
+			}
+
+			var fromText = item[..dash].Trim();
+			var toText = item[(dash + 1)..].Trim();
+			int from = 1, to = numPages;
+			if ((fromText.Length > 0 && !int.TryParse(fromText, out from)) ||
+				(toText.Length > 0 && !int.TryParse(toText, out to)))
+			{
+				continue;
+			}
+
+			if (toText.Length == 0 && numPages <= 0)
+			{
+				to = from;
+			}
+
+			var last = numPages > 0 ? Math.Min(Math.Max(from, to), numPages) : Math.Max(from, to);
+			for (var number = Math.Max(Math.Min(from, to), 1); number <= last; number++)
+			{
+				numbers.Add(number);
+			}
+		}
+
+		return numbers.Where(number => number >= 1 && (numPages <= 0 || number <= numPages)).ToList();
+	}
+
+	/// <summary>
+	/// The zero-based page indices the range text names; see
+	/// <see cref="GetPageNumbersFromPageRangeString"/>.
+	/// </summary>
+	public static IEnumerable<int> GetPageIndicesFromPageRangeString(string? pageRange, int numPages = 0, bool allPagesWhenEmpty = false) =>
+		GetPageNumbersFromPageRangeString(pageRange, numPages, allPagesWhenEmpty).Select(number => number - 1).ToList();
 }

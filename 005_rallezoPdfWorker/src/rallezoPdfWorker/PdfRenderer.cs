@@ -11,7 +11,6 @@ using Tiff2Pdf;
 using SkiaSharp;
 using static System.Net.Mime.MediaTypeNames;
 using System.Numerics;
-using rallezo.Shared.Models;
 
 namespace rallezoPdfWorker;
 
@@ -24,15 +23,19 @@ public static class PDFRenderer
     /// Returns the page as PNG bytes at page size times scale, e.g. a 612 x 792 page at scale 2
     /// gives 1224 x 1584 pixels.
     /// </summary>
-    public static async Task<byte[]> RenderPdfPageAsync(string filePath, int pageIndex, double scale, bool renderAnnotations)
+    public static async Task<byte[]> RenderPdfPageAsync(string filePath, int pageIndex, double scale, bool renderAnnotations, string? password = null, IReadOnlyCollection<string>? hiddenObjectTags = null)
     {
         var renderFlags = PdfRenderFlags.LcdText;
 
         var flattenFlags = FlatFlags.Normal;
 
-        using var document = new PdfDocument(filePath);
+        using var document = new PdfDocument(filePath, password);
 
         using var page = document.GetPage(pageIndex);
+
+        // The app's objects the caller hides are taken out by their tag before anything is drawn.
+        if (hiddenObjectTags != null)
+            page.RemoveTaggedObjects(hiddenObjectTags.ToHashSet());
 
         if (renderAnnotations)
         {
@@ -74,9 +77,9 @@ public static class PDFRenderer
     /// Returns a response with Skip set when no skew is found; otherwise a one-page PDF holding the
     /// straightened image.
     /// </summary>
-    public static async Task<DeskewPageResponse?> DeskewPdfPageAsync(string filePath, int pageIndex, double scale = 5)
+    public static async Task<DeskewPageResponse?> DeskewPdfPageAsync(string filePath, int pageIndex, double scale = 5, string? password = null)
     {
-        using var document = new PdfDocument(filePath);
+        using var document = new PdfDocument(filePath, password);
         using var page = document.GetPage(pageIndex);
 
         var encoding = page.GetMainImageEncoding();
@@ -89,8 +92,7 @@ public static class PDFRenderer
         // An angle of exactly zero means nothing to rotate, so the page is left as it is.
         if (deskewAngle == 0)
         {
-            var response = new DeskewPageResponse();
-            response.PdfPageData = null!;
+            var response = new DeskewPageResponse { PdfPageData = null! };
             response.Skip = true;
 
             return response;
@@ -111,9 +113,9 @@ public static class PDFRenderer
             pdfBytes = CreateNewPdfFromImage(deskewedBitmapStream, (int)Math.Round(page.Width), (int)Math.Round(page.Height));
         }
 
-        var deskewPageResponse = new DeskewPageResponse();
-        deskewPageResponse.PdfPageData = pdfBytes;
+        var deskewPageResponse = new DeskewPageResponse { PdfPageData = pdfBytes };
         deskewPageResponse.Skip = false;
+        deskewPageResponse.Angle = deskewAngle;
 
         return deskewPageResponse;
     }

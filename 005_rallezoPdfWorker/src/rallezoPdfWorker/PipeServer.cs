@@ -4,7 +4,7 @@ using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
-using rallezo.Shared.Serializer;
+using rallezo.Shared;
 using rallezo.Shared.Requests;
 using rallezo.Shared.Responses;
 using Sentry;
@@ -12,7 +12,7 @@ using Sentry;
 namespace rallezoPdfWorker;
 
 /// <summary>
-/// Serves one client at a time, one request per connection, over a named pipe.
+/// Serves one client at a time over a named pipe.
 /// </summary>
 public static class PipeServer
 {
@@ -26,6 +26,36 @@ public static class PipeServer
         options.DefaultTags.Add("process", "rallezoPdfWorker.exe");
         options.Release = ApplicationVersion.GetMsixPackageVersion().ToString();
     };
+
+    /// <summary>
+    /// Answers one request.
+    /// </summary>
+    private static async Task<PDFResponse> HandleAsync(PDFRequest request)
+    {
+        Console.WriteLine("Received request: " + request.Command);
+
+        switch (request)
+        {
+            case RenderPageRequest renderRequest:
+
+                byte[] imageData = await PDFRenderer.RenderPdfPageAsync(renderRequest.FilePath, renderRequest.PageIndex, renderRequest.Scale, renderRequest.RenderAnnotations, renderRequest.Password, renderRequest.HiddenObjectTags);
+
+                var response = new RenderPageResponse { ImageData = imageData };
+
+                Console.WriteLine("Response ready.");
+
+                return response;
+            case DeskewPageRequest deskewPageRequest:
+
+                var deskewResponse = await PDFRenderer.DeskewPdfPageAsync(deskewPageRequest.FilePath, deskewPageRequest.PageIndex, password: deskewPageRequest.Password);
+
+                Console.WriteLine("Response ready.");
+
+                return deskewResponse!;
+            default:
+                throw new NotImplementedException("Handling for this PDF command has not yet been implemented.");
+        }
+    }
 
     public static async Task RunServer(string pipeName)
     {
@@ -43,74 +73,19 @@ public static class PipeServer
                 await pipeServer.WaitForConnectionAsync();
                 Console.WriteLine("Client connected.");
 
-                // leaveOpen is true so closing the reader and writer does not dispose the pipe
-                // before Disconnect.
-                var reader = new StreamReader(pipeServer, Encoding.UTF8, true, -1, true);
-                var writer = new StreamWriter(pipeServer, Encoding.UTF8, -1, true);
-
+                // The connection is served until the client hangs up; a request that fails is answered with an
+                // ErrorResponse and reported.
                 try
                 {
-                    // The request is one JSON line; a closed connection with no line counts as an
-                    // error.
-                    string jsonRequest = await reader.ReadLineAsync() ?? throw new Exception("Request is null");
-
-                    Console.WriteLine("Received request: " + jsonRequest);
-                                         
-                    var request = PDFRequestSerializer.Deserialize(jsonRequest);
-
-                    switch (request)
+                    await WorkerConnection.ServeAsync(pipeServer, HandleAsync, ex =>
                     {
-                        case RenderPageRequest renderRequest:
+                        SentrySdk.CaptureException(ex);
 
-                            byte[] imageData = await PDFRenderer.RenderPdfPageAsync(renderRequest.FilePath, renderRequest.PageIndex, renderRequest.Scale, renderRequest.RenderAnnotations);
-
-                            var response = new RenderPageResponse();
-                            response.ImageData = imageData;
-
-                            string jsonResponse = PDFResponseSerializer.Serialize(response);
-
-                            await writer.WriteLineAsync(jsonResponse);
-                            await writer.FlushAsync();
-
-                            Console.WriteLine("Sent response.");
-
-                            break;
-                        case DeskewPageRequest deskewPageRequest:
-
-                            var deskewResponse = await PDFRenderer.DeskewPdfPageAsync(deskewPageRequest.FilePath, deskewPageRequest.PageIndex);
-
-                            jsonResponse = PDFResponseSerializer.Serialize(deskewResponse);
-
-                            await writer.WriteLineAsync(jsonResponse);
-                            await writer.FlushAsync();
-
-                            Console.WriteLine("Sent response.");
-
-                            break;
-                        default:
-                            throw new NotImplementedException("Handling for this PDF command has not yet been implemented.");
-                    }
+                        Console.WriteLine("Error processing request: " + ex.Message);
+                    });
                 }
-                catch (Exception ex)
-                {
-                    SentrySdk.CaptureException(ex);
-
-                    Console.WriteLine("Error processing request: " + ex.Message);
-
-                    var response = new ErrorResponse();
-                    response.ErrorMessage = "Error processing request: " + ex.Message;
-
-                    string jsonResponse = PDFResponseSerializer.Serialize(response);
-
-                    await writer.WriteLineAsync(jsonResponse);
-                    await writer.FlushAsync();
-                }               
                 finally
                 {
-                    // Writer is closed first so any buffered reply is flushed before the client is
-                    // disconnected.
-                    writer.Close();
-                    reader.Close();
                     pipeServer.Disconnect();
                 }
             }

@@ -9,14 +9,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using rallezo.Domain;
-using rallezo.Domain.Abstractions;
 using rallezo.Domain.Entities.Canvas;
-using rallezo.Domain.Entities.CutRecords;
-using rallezo.Domain.Entities.Cuts;
-using rallezo.Domain.Entities.Material;
-using rallezo.Domain.Entities.Parts;
-using rallezo.Domain.Entities.Templates;
-using rallezo.Domain.Misc.Instruments;
 using rallezo.Services.Editor.Models;
 using System;
 using System.Collections.Generic;

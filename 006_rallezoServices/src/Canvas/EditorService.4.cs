@@ -317,7 +317,7 @@ namespace rallezo.Services.Canvas
                 Id = DefaultCanvasObjectSettings.ImageCanvasObjectId,
                 PositionAnchor = PageLocation.TopLeft,
                 PagesToAddTo = PagesToAddTo.AllPages,
-                FileScope = FileScope.All,
+                FileScope = FileScope.MultipleFiles,
                 RelativeXMm = 10d,
                 RelativeYMm = 10d,
                 WidthMm = 40d,
@@ -341,7 +341,7 @@ namespace rallezo.Services.Canvas
                 IsInUse = true,
                 CanAddRemoveObjects = false,
                 IsEditable = true,
-                Type = PageType.RepeatingPage
+                Type = PageType.ExistingPage
             };
 
             return canvasTemplate;
@@ -375,7 +375,7 @@ namespace rallezo.Services.Canvas
                 Id = DefaultCanvasObjectSettings.RectangleCanvasObjectId,
                 PositionAnchor = PageLocation.TopLeft,
                 PagesToAddTo = PagesToAddTo.AllPages,
-                FileScope = FileScope.All,
+                FileScope = FileScope.MultipleFiles,
                 RelativeXMm = 10d,
                 RelativeYMm = 10d,
                 WidthMm = 40d,
@@ -398,7 +398,7 @@ namespace rallezo.Services.Canvas
                 IsInUse = true,
                 CanAddRemoveObjects = false,
                 IsEditable = true,
-                Type = PageType.RepeatingPage
+                Type = PageType.ExistingPage
             };
 
             return canvasTemplate;

@@ -11,19 +11,11 @@ using Microsoft.EntityFrameworkCore;
 using rallezo.Domain;
 using rallezo.Domain.Entities;
 using rallezo.Domain.Entities.Canvas;
-using rallezo.Domain.Entities.Orders.Works;
-using rallezo.Domain.Entities.Files;
-using rallezo.Domain.Entities.Users;
-using rallezo.Services.Utils;
 using System.Security.Claims;
 using UnitsNet;
 using System.Collections.Concurrent;
-using rallezo.Services.FileOperations;
 using static rallezo.Services.Settings.DefaultCanvasObjectSettings;
 using rallezo.Services.Settings;
-using rallezo.Services.Settings.Assembly;
-using rallezo.Domain.Entities.Orders;
-using rallezo.Domain.Entities.ProductComponents;
 using System.Threading.Tasks;
 
 namespace rallezo.Services.Canvas;
@@ -42,8 +34,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.TextCanvasObjectId,
             PositionAnchor = PageLocation.TopLeft,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.AllFiles,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 40,
@@ -72,7 +64,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.UserPage
+            Type = PageType.ExistingPage
         };
     }
 
@@ -106,7 +98,7 @@ public partial class EditorService : IEditorService
 
     /// <summary>
     /// Differs from the text default: it is anchored bottom-left, italic and centred, uses
-    /// PagesToAddTo.None and FileScope.ThisFileOnly, and sets no text of its own.
+    /// PagesToAddTo.None and FileScope.SingleFile, and sets no text of its own.
     /// </summary>
     CanvasTemplate GetFactoryDefaultPartInstrumentsCanvasTemplate()
     {
@@ -115,7 +107,7 @@ public partial class EditorService : IEditorService
             Id = DefaultCanvasObjectSettings.PartInstrumentsCanvasObjectId,
             PositionAnchor = PageLocation.BottomLeft,
             PagesToAddTo = PagesToAddTo.None,
-            FileScope = FileScope.ThisFileOnly,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 0,
             RelativeYMm = 2,
             WidthMm = 60,
@@ -141,7 +133,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.UserPage
+            Type = PageType.ExistingPage
         };
     }
 
@@ -178,9 +170,9 @@ public partial class EditorService : IEditorService
         var partsObject = new PartNumbersCanvasObject()
         {
             Id = objectId,
-            PositionAnchor = PageLocation.MiddleLeft,
+            PositionAnchor = PageLocation.LeftCenter,
             PagesToAddTo = PagesToAddTo.None,
-            FileScope = FileScope.ThisFileOnly,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 40,
@@ -191,10 +183,10 @@ public partial class EditorService : IEditorService
             IsBold = true,
             IsItalic = false,
             TextAlignment = TextAlignment.Right,
-            TotalStyle = TotalStyle.SpecificPageSingleFmodullo,
+            TotalStyle = TotalStyle.TotalOnAll,
             IsDeskNumber = isDeskNumber,
             IsButtonDefault = true,
-            FractionBarDisplayType = FractionBarDisplayType.FractionBarOnly
+            FractionBarDisplayType = FractionBarDisplayType.Always
 
         };
 
@@ -210,7 +202,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.UserPage
+            Type = PageType.ExistingPage
         };
     }
 
@@ -245,8 +237,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.WorkDetailsCanvasObjectId,
             PositionAnchor = PageLocation.TopLeft,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.AllFiles,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 40,
@@ -272,7 +264,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.UserPage
+            Type = PageType.ExistingPage
         };
     }
 
@@ -307,9 +299,9 @@ public partial class EditorService : IEditorService
         var textObject = new TextCanvasObject()
         {
             Id = DefaultCanvasObjectSettings.BlankPageForTurnCanvasObjectId,
-            PositionAnchor = PageLocation.MiddleCentre,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.AllFiles,
+            PositionAnchor = PageLocation.Center,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 60,
@@ -337,7 +329,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = true,
             IsEditable = true,
-            Type = PageType.SystemPage,
+            Type = PageType.NewPage,
             TemplateTypeId=DefaultCanvasTemplateTypeSettings.BlankPageId
         };
     }

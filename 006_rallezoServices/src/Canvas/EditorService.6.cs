@@ -28,8 +28,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.TacetSheetComposerId,
             PositionAnchor = PageLocation.TopRight,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 10,
             RelativeYMm = 25,
             WidthMm = 100,
@@ -47,9 +47,9 @@ public partial class EditorService : IEditorService
         var title = new WorkDetailsCanvasObject
         {
             Id = DefaultCanvasObjectSettings.TacetSheetTitleId,
-            PositionAnchor = PageLocation.Top,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PositionAnchor = PageLocation.TopCenter,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 15,
             WidthMm = 80,
@@ -70,8 +70,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.TacetSheetPartInstrumentsId,
             PositionAnchor = PageLocation.TopLeft,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 60,
@@ -91,8 +91,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.TacetSheetTacetId,
             PositionAnchor = PageLocation.BottomRight,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 40,
@@ -119,7 +119,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = true,
             IsEditable = true,
-            Type = PageType.Score,
+            Type = PageType.NewPage,
             TemplateTypeId = DefaultCanvasTemplateTypeSettings.TacetSheetId
         };
         return template;
@@ -156,9 +156,9 @@ public partial class EditorService : IEditorService
         var composer = new WorkDetailsCanvasObject
         {
             Id = DefaultCanvasObjectSettings.FrontCoverComposerId,
-            PositionAnchor = PageLocation.Top,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PositionAnchor = PageLocation.TopCenter,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 30,
             WidthMm = 100,
@@ -176,9 +176,9 @@ public partial class EditorService : IEditorService
         var title = new WorkDetailsCanvasObject
         {
             Id = DefaultCanvasObjectSettings.FrontCoverTitleId,
-            PositionAnchor = PageLocation.Top,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PositionAnchor = PageLocation.TopCenter,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 50,
             WidthMm = 80,
@@ -199,8 +199,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.FrontCoverEditionId,
             PositionAnchor = PageLocation.Center,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 20,
             WidthMm = 80,
@@ -219,8 +219,8 @@ public partial class EditorService : IEditorService
         {
             Id = DefaultCanvasObjectSettings.FrontCoverPartInstrumentsId,
             PositionAnchor = PageLocation.TopLeft,
-            PagesToAddTo = PagesToAddTo.All,
-            FileScope = FileScope.Section,
+            PagesToAddTo = PagesToAddTo.AllPages,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 10,
             RelativeYMm = 20,
             WidthMm = 60,
@@ -244,7 +244,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = true,
             IsEditable = true,
-            Type = PageType.Score,
+            Type = PageType.NewPage,
             TemplateTypeId = DefaultCanvasTemplateTypeSettings.FrontCoverId
         };
         return template;

@@ -17,7 +17,7 @@ public partial class EditorService : IEditorService
 {
     #region Get
 
-    public async Task<CanvasTemplateModel?> GetCanvasTemplate(Guid id)
+    public async Task<CanvasTemplateModel?> GetCanvasTemplateAsync(Guid id)
     {
         // The context is created per call and disposed when the method returns, so the query must
         // be fully awaited before that happens.
@@ -51,7 +51,7 @@ public partial class EditorService : IEditorService
         return template;
     }
 
-    public async Task<IEnumerable<CanvasTemplateTypeModel>> GetTemplateTypes()
+    public async Task<IEnumerable<CanvasTemplateTypeModel>> GetCanvasTemplateTypesAsync()
     {
         await using var context = _contextFactory.CreateDbContext();
 
@@ -69,11 +69,11 @@ public partial class EditorService : IEditorService
 
     #endregion Get
 
-    public async Task<IEnumerable<CanvasTemplateModel>> GetCanvasTemplates(
-        IEnumerable<Guid>? ids,
-        PageType? pageType,
-        bool? isMandatory,
-        bool? isInUse)
+    public async Task<IEnumerable<CanvasTemplateModel>> GetCanvasTemplatesAsync(
+        IEnumerable<Guid>? ids = null,
+        PageType? pageType = null,
+        bool? isMandatory = null,
+        bool? isInUse = null)
     {
         await using var context = _contextFactory.CreateDbContext();
 

@@ -59,7 +59,7 @@ public partial class EditorService : IEditorService
             Id = isCircle ? DefaultCanvasObjectSettings.CircleCanvasObjectId : DefaultCanvasObjectSettings.OvalCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = isCircle ? 20 : 30,
@@ -84,7 +84,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
 
         return canvasTemplate;
@@ -123,15 +123,15 @@ public partial class EditorService : IEditorService
             Id = isArrow ? DefaultCanvasObjectSettings.ArrowCanvasObjectId : DefaultCanvasObjectSettings.LineCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 50,
             HeightMm = 0,
             StartCorner = PageLocation.Center,
             LineStyle = LineStyle.Solid,
-            StartArrowHead = ArrowHead.None,
-            EndArrowHead = isArrow ? ArrowHead.Normal : ArrowHead.None,
+            StartArrowHead = ArrowHead.ArrowHeadNone,
+            EndArrowHead = isArrow ? ArrowHead.ArrowHeadTriangle : ArrowHead.ArrowHeadNone,
             IsButtonDefault = true,
             FillHexColor = "#00FFFFFF",
             StrokeHexColor = "#FF000000",
@@ -150,7 +150,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
 
         return canvasTemplate;
@@ -187,7 +187,7 @@ public partial class EditorService : IEditorService
             Id = DefaultCanvasObjectSettings.FreeformCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 30,
@@ -224,7 +224,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
     }
 
@@ -261,14 +261,14 @@ public partial class EditorService : IEditorService
                 : DefaultCanvasObjectSettings.FreeformLineCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 10,
             RelativeYMm = 10,
             WidthMm = 50,
             HeightMm = 10,
             LineStyle = LineStyle.Solid,
-            StartArrowHead = ArrowHead.None,
-            EndArrowHead = isArrow ? ArrowHead.Normal : ArrowHead.None,
+            StartArrowHead = ArrowHead.ArrowHeadNone,
+            EndArrowHead = isArrow ? ArrowHead.ArrowHeadTriangle : ArrowHead.ArrowHeadNone,
             IsButtonDefault = true,
             FillHexColor = "#00FFFFFF",
             StrokeHexColor = "#FF000000",
@@ -297,7 +297,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
     }
 
@@ -336,7 +336,7 @@ public partial class EditorService : IEditorService
             Id = DefaultCanvasObjectSettings.CutCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 0,
@@ -352,7 +352,7 @@ public partial class EditorService : IEditorService
             CutMarkerStyle = CutMarkerStyle.Both,
             MarkerHeightMm = 12,
             MarkerLineWidth = 3,
-            CutLinkStyle = CutLinkStyle.Off,
+            CutLinkStyle = CutLinkStyle.None,
             ArrowHeadsPerPage = 2,
             CornerMarginMm = 15,
             StartPageIndex = 0,
@@ -379,7 +379,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
     }
 
@@ -412,7 +412,7 @@ public partial class EditorService : IEditorService
             Id = DefaultCanvasObjectSettings.ExcerptCanvasObjectId,
             PositionAnchor = PageLocation.Center,
             PagesToAddTo = PagesToAddTo.AllPages,
-            FileScope = FileScope.Local,
+            FileScope = FileScope.SingleFile,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 0,
@@ -447,7 +447,7 @@ public partial class EditorService : IEditorService
             IsInUse = true,
             CanAddRemoveObjects = false,
             IsEditable = true,
-            Type = PageType.Positional
+            Type = PageType.ExistingPage
         };
     }
 

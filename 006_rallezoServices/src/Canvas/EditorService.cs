@@ -75,8 +75,7 @@ public partial class EditorService : IEditorService
         }
 
         // Copies the shared placement fields (position and size in millimetres, pages, anchor,
-        // scope), then the text colour, markdown and every linked item id. Of the linked models,
-        // only the two excerpts are filled in below.
+        // scope), then the text and its formatting.
         TextCanvasObjectModel textCanvasObjectModel = new()
         {
             Id = textCanvasObject.Id,
@@ -89,38 +88,14 @@ public partial class EditorService : IEditorService
             PositionAnchor = textCanvasObject.PositionAnchor,
             FileScope = textCanvasObject.FileScope,
 
-            HexColor = textCanvasObject.HexColor,
-            MarkDownText = textCanvasObject.MarkDownText,
-            FileSpecificExcerptCanvasObjectId = textCanvasObject.FileSpecificExcerptCanvasObjectId,
-            ProjectSpecificExcerptCanvasObjectId = textCanvasObject.ProjectSpecificExcerptCanvasObjectId,
-            CheckBoxesCanvasObjectId = textCanvasObject.CheckBoxesCanvasObjectId,
-            RadioButtonsCanvasObjectId = textCanvasObject.RadioButtonsCanvasObjectId,
-            PartTablesCanvasObjectId = textCanvasObject.PartTablesCanvasObjectId,
-            WorkEffortTablesCanvasObjectId = textCanvasObject.WorkEffortTablesCanvasObjectId,
-            EmployeesCanvasObjectId = textCanvasObject.EmployeesCanvasObjectId,
-            UserInfoField = textCanvasObject.UserInfoField,
-            PartInstrumentsCanvasObjectId = textCanvasObject.PartInstrumentsCanvasObjectId,
-            PartNumbersCanvasObjectId = textCanvasObject.PartNumbersCanvasObjectId,
-            WorkDetailsCanvasObjectId = textCanvasObject.WorkDetailsCanvasObjectId,
-            FileSpecificSummaryCanvasObjectId = textCanvasObject.FileSpecificSummaryCanvasObjectId,
-            FileManagementSummaryCanvasObjectId = textCanvasObject.FileManagementSummaryCanvasObjectId
+            Font = textCanvasObject.Font,
+            FontSize = textCanvasObject.FontSize,
+            HexColor = textCanvasObject.FontHexColor,
+            IsBold = textCanvasObject.IsBold,
+            IsItalic = textCanvasObject.IsItalic,
+            TextAlignment = textCanvasObject.TextAlignment,
+            Text = textCanvasObject.Text
         };
-
-        // Load the sub-model canvas objects
-        if (textCanvasObjectModel.FileSpecificExcerptCanvasObjectId != Guid.Empty)
-        {
-            // The nested call opens its own context through the factory while this method's
-            // context is still open. It sets the model property to null when the excerpt row no
-            // longer exists.
-            textCanvasObjectModel.FileSpecificExcerptCanvasObjectModel = await GetExcerptCanvasObjectModelByIdAsync(textCanvasObjectModel.FileSpecificExcerptCanvasObjectId.Value);
-        }
-
-        // The project-specific excerpt is looked up the same way, in a second separate query that
-        // starts after the first one finishes.
-        if (textCanvasObjectModel.ProjectSpecificExcerptCanvasObjectId != Guid.Empty)
-        {
-            textCanvasObjectModel.ProjectSpecificExcerptCanvasObjectModel = await GetExcerptCanvasObjectModelByIdAsync(textCanvasObjectModel.ProjectSpecificExcerptCanvasObjectId.Value);
-        }
 
         return textCanvasObjectModel;
     }
@@ -129,8 +104,8 @@ public partial class EditorService : IEditorService
     {
         await using var context = _contextFactory.CreateDbContext();
 
-        // Reads the row with tracking. Only the shared placement fields are copied into the model
-        // below; no table-specific columns are read from this entity.
+        // Reads the row with tracking. The shared placement fields and the text formatting are
+        // copied into the model below.
         var targetCanvasObject = await context.PartInstrumentsCanvasObjects.FirstOrDefaultAsync(tco => tco.Id == id);
 
         // If the text canvas object is null then its a fake template
@@ -150,22 +125,14 @@ public partial class EditorService : IEditorService
             PagesToAddTo = targetCanvasObject.PagesToAddTo,
             PositionAnchor = targetCanvasObject.PositionAnchor,
             FileScope = targetCanvasObject.FileScope,
+
+            Font = targetCanvasObject.Font,
+            FontSize = targetCanvasObject.FontSize,
+            HexColor = targetCanvasObject.FontHexColor,
+            IsBold = targetCanvasObject.IsBold,
+            IsItalic = targetCanvasObject.IsItalic,
+            TextAlignment = targetCanvasObject.TextAlignment,
         };
-
-        // Load the sub-model canvas objects
-        if (targetCanvasObjectModel.FileSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            // GetTextCanvasObjectModelByIdAsync may itself load up to two excerpts, so one call
-            // here can open several contexts in sequence before this method returns.
-            targetCanvasObjectModel.FileSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(targetCanvasObjectModel.FileSpecificTextItemCanvasObjectId.Value);
-        }
-
-        if (targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            // Runs after the file-specific lookup has finished, so the nested queries never
-            // overlap.
-            targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectId.Value);
-        }
 
         return targetCanvasObjectModel;
     }
@@ -175,7 +142,7 @@ public partial class EditorService : IEditorService
         await using var context = _contextFactory.CreateDbContext();
 
         // Follows the same steps as the part-instruments loader, against the
-        // PartNumbersCanvasObjects table.
+        // PartNumbersCanvasObjects table, adding the part-number settings.
         var targetCanvasObject = await context.PartNumbersCanvasObjects.FirstOrDefaultAsync(tco => tco.Id == id);
 
         // If the text canvas object is null then its a fake template
@@ -195,20 +162,17 @@ public partial class EditorService : IEditorService
             PagesToAddTo = targetCanvasObject.PagesToAddTo,
             PositionAnchor = targetCanvasObject.PositionAnchor,
             FileScope = targetCanvasObject.FileScope,
+
+            Font = targetCanvasObject.Font,
+            FontSize = targetCanvasObject.FontSize,
+            HexColor = targetCanvasObject.FontHexColor,
+            IsBold = targetCanvasObject.IsBold,
+            IsItalic = targetCanvasObject.IsItalic,
+            TextAlignment = targetCanvasObject.TextAlignment,
+            TotalStyle = targetCanvasObject.TotalStyle,
+            IsDeskNumber = targetCanvasObject.IsDeskNumber,
+            FractionBarDisplayType = targetCanvasObject.FractionBarDisplayType
         };
-
-        // Load the sub-model canvas objects
-        if (targetCanvasObjectModel.FileSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            // The linked text item, and any excerpts it links, are loaded through their own
-            // contexts, one after another.
-            targetCanvasObjectModel.FileSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(targetCanvasObjectModel.FileSpecificTextItemCanvasObjectId.Value);
-        }
-
-        if (targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(targetCanvasObjectModel.ProjectSpecificTextItemCanvasObjectId.Value);
-        }
 
         return targetCanvasObjectModel;
     }
@@ -218,7 +182,7 @@ public partial class EditorService : IEditorService
         await using var context = _contextFactory.CreateDbContext();
 
         // Follows the same steps as the part-instruments loader, against the
-        // WorkDetailsCanvasObjects table.
+        // WorkDetailsCanvasObjects table, adding the text template.
         var canvasObject = await context.WorkDetailsCanvasObjects.FirstOrDefaultAsync(tco => tco.Id == id);
 
         if (canvasObject == null)
@@ -237,20 +201,15 @@ public partial class EditorService : IEditorService
             PagesToAddTo = canvasObject.PagesToAddTo,
             PositionAnchor = canvasObject.PositionAnchor,
             FileScope = canvasObject.FileScope,
+
+            Font = canvasObject.Font,
+            FontSize = canvasObject.FontSize,
+            HexColor = canvasObject.FontHexColor,
+            IsBold = canvasObject.IsBold,
+            IsItalic = canvasObject.IsItalic,
+            TextAlignment = canvasObject.TextAlignment,
+            TextTemplate = canvasObject.TextTemplate
         };
-
-        // Load the sub-model canvas objects
-        if (canvasObjectModel.FileSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            // The linked text item, and any excerpts it links, are loaded through their own
-            // contexts, one after another.
-            canvasObjectModel.FileSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(canvasObjectModel.FileSpecificTextItemCanvasObjectId.Value);
-        }
-
-        if (canvasObjectModel.ProjectSpecificTextItemCanvasObjectId != Guid.Empty)
-        {
-            canvasObjectModel.ProjectSpecificTextItemCanvasObjectModel = await GetTextCanvasObjectModelByIdAsync(canvasObjectModel.ProjectSpecificTextItemCanvasObjectId.Value);
-        }
 
         return canvasObjectModel;
     }
@@ -574,4 +533,14 @@ public partial class EditorService : IEditorService
             await context.SaveChangesAsync();
         }
     }
+}
+
+/// <summary>
+/// Default <see cref="IAppAssetProvider"/> backed by Avalonia's AssetLoader,
+/// using the app's custom URI scheme for resources embedded under the app package.
+/// </summary>
+public sealed class AvaloniaAppAssetProvider : IAppAssetProvider
+{
+    public Stream Open(string relativePath) =>
+        Avalonia.Platform.AssetLoader.Open(new Uri("avares://rallezo/" + relativePath.TrimStart('/')));
 }

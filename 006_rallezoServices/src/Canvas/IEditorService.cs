@@ -3,7 +3,6 @@ using rallezo.Domain.Entities;
 using rallezo.Services.Editor;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.InstrumentsAndSections;
-using rallezo.Shared.DataStructures.Dimensions;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

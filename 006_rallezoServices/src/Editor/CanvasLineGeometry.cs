@@ -236,8 +236,8 @@ public static class CanvasLineGeometry
 
         // Only the Arrow kind pulls its end in; the other heads leave the stroke running to the
         // tip. At a width of 2 the arrow is 12 long and the inset is 9.6.
-        var startInset = startArrowHead == ArrowHead.Arrow ? ArrowHeadLength(strokeWidth) * 0.8 : 0;
-        var endInset = endArrowHead == ArrowHead.Arrow ? ArrowHeadLength(strokeWidth) * 0.8 : 0;
+        var startInset = startArrowHead == ArrowHead.ArrowHeadTriangle ? ArrowHeadLength(strokeWidth) * 0.8 : 0;
+        var endInset = endArrowHead == ArrowHead.ArrowHeadTriangle ? ArrowHeadLength(strokeWidth) * 0.8 : 0;
 
         // On a line too short for both insets, they are scaled down so the ends do not cross.
         if (startInset + endInset > length)
@@ -279,7 +279,7 @@ public static class CanvasLineGeometry
 
         switch (arrowHead)
         {
-            case ArrowHead.Arrow:
+            case ArrowHead.ArrowHeadTriangle:
                 // A filled triangle made of the tip and two base corners, one on either side of
                 // back.
                 return new LineHeadShape(
@@ -289,9 +289,9 @@ public static class CanvasLineGeometry
                         new LinePoint((back.X + (perpendicularX * width)), (back.Y + (perpendicularY * width))),
                         new LinePoint((back.X - (perpendicularX * width)), (back.Y - (perpendicularY * width)))
                     },
-                    Filled: true);
+                    IsFilled: true);
 
-            case ArrowHead.Perpendicular:
+            case ArrowHead.ArrowHeadOpen:
                 // An open V, drawn from one base corner through the tip to the other, and not
                 // filled.
                 return new LineHeadShape(
@@ -301,9 +301,9 @@ public static class CanvasLineGeometry
                         tip,
                         new LinePoint((back.X - (perpendicularX * width)), (back.Y - (perpendicularY * width)))
                     },
-                    Filled: false);
+                    IsFilled: false);
 
-            case ArrowHead.BarbedTail:
+            case ArrowHead.ArrowHeadBar:
                 // A two-point segment straight across the tip itself, as wide as an arrow's base.
                 return new LineHeadShape(
                     new[]
@@ -311,9 +311,9 @@ public static class CanvasLineGeometry
                         new LinePoint((tip.X + (perpendicularX * width)), (tip.Y + (perpendicularY * width))),
                         new LinePoint((tip.X - (perpendicularX * width)), (tip.Y - (perpendicularY * width)))
                     },
-                    Filled: false);
+                    IsFilled: false);
 
-            case ArrowHead.Dot:
+            case ArrowHead.ArrowHeadDot:
                 // A dot is a filled circle centred on the tip, drawn as a polygon.
                 var radius = length * 0.3;
                 // At a width of 2 the radius is 3.6. DotSides points are spaced evenly around the
@@ -327,7 +327,7 @@ public static class CanvasLineGeometry
                     points[index] = new LinePoint(tip.X + (radius * Math.Cos(angle)), tip.Y + (radius * Math.Sin(angle)));
                 }
 
-                return new LineHeadShape(points, Filled: true);
+                return new LineHeadShape(points, IsFilled: true);
 
             default:
                 // Any other head kind, including none, draws nothing and also leaves its end

@@ -43,8 +43,8 @@ public static class CanvasVisibility
 
         // File names are compared with string equality, which is exact and case-sensitive. A scope
         // other than AllFiles or ThisFile never matches.
-        var fileMatches = fileScope == FileScope.AllFiles
-            || (fileScope == FileScope.ThisFile && specifiedFullFileName == fullFileName);
+        var fileMatches = fileScope == FileScope.MultipleFiles
+            || (fileScope == FileScope.SingleFile && specifiedFullFileName == fullFileName);
 
         // A null page range is passed on as an empty string, so IsVisibleOnPage always receives
         // text.

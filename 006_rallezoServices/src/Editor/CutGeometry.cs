@@ -128,9 +128,9 @@ public static class CutGeometry
                 case CutLinkStyle.Straight:
                     // Only the end page gets an arrow head, so earlier pages run off their corner
                     // without one.
-                    var head = pageIndex == endPage ? ArrowHead.Solid : ArrowHead.None;
+                    var head = pageIndex == endPage ? ArrowHead.ArrowHeadTriangle : ArrowHead.ArrowHeadNone;
                     var direct = CanvasLineGeometry.GetDrawing(piece.Value.From, piece.Value.To,
-                        style.LinkLineWidth, LineStyle.Solid, ArrowHead.None, head);
+                        style.LinkLineWidth, LineStyle.Solid, ArrowHead.ArrowHeadNone, head);
                     // The stroke is dropped when CanvasLineGeometry returns coinciding ends, but
                     // any heads it returned are still added.
                     if (direct.Start != direct.End)
@@ -161,10 +161,10 @@ public static class CutGeometry
             // both.
             if (pageIndex == startPage)
                 strokes.AddRange(GetMarker(start, isStart: true, style.MarkerStyle, style.MarkerHeight)
-                    .Select(points => new CutStroke(points, style.MarkerLineWidth, Marker: true)));
+                    .Select(points => new CutStroke(points, style.MarkerLineWidth, IsMarker: true)));
             if (pageIndex == endPage)
                 strokes.AddRange(GetMarker(end, isStart: false, style.MarkerStyle, style.MarkerHeight)
-                    .Select(points => new CutStroke(points, style.MarkerLineWidth, Marker: true)));
+                    .Select(points => new CutStroke(points, style.MarkerLineWidth, IsMarker: true)));
         }
 
         // A stored outline for this page offset overrides the computed one. When HasBackground is
@@ -428,7 +428,7 @@ public static class CutGeometry
             double dirOnY = (sectionTo.Y - sectionFrom.Y) / length;
             double along1 = along - runs[row - 1];
             var tip = new LinePoint(sectionFrom.X + dirOnX * along1, sectionFrom.Y + dirOnY * along1);
-            var head = CanvasLineGeometry.GetHead(tip, dirOnX, dirOnY, strokeWidth, ArrowHead.Solid);
+            var head = CanvasLineGeometry.GetHead(tip, dirOnX, dirOnY, strokeWidth, ArrowHead.ArrowHeadTriangle);
             if (head != null) heads.Add(head);
         }
         return heads;

@@ -65,7 +65,7 @@ public static class CutLabels
 	{
 		// Infinite width means the text is never wrapped to fit. The layout is disposed once its
 		// size has been read.
-		using var layout = TextBoxLayout.Create(text, typeface, fontSize, TextAlignment.Center, double.PositiveInfinity);
+		using var layout = TextBoxLayout.Create(text, typeface, fontSize, Avalonia.Media.TextAlignment.Center, double.PositiveInfinity);
 		return (layout.WidthIncludingTrailingWhitespace, layout.Height);
 	}
 

@@ -74,7 +74,7 @@ public static class FreeformCurve
 	}
 
 	/// Every outline in turn, each smoothed as a closed path of its own.
-	public static IReadOnlyList<IReadOnlyList<LinePoint>> SmoothRings(IReadOnlyList<IReadOnlyList<LinePoint>> rings)
+	public static IReadOnlyList<IReadOnlyList<LinePoint>> SmoothRings(this IReadOnlyList<IReadOnlyList<LinePoint>> rings)
 		=> rings.Select(ring => Smooth(ring, true)).ToList();
 
 	/// One smoothed span per segment of the path, each a curve through the segment's

@@ -48,7 +48,7 @@ public static class FreeformGeometry
     /// by 80 box becomes (100, 20).
     /// </summary>
     public static IReadOnlyList<IReadOnlyList<LinePoint>> ToBox(
-        IReadOnlyList<IReadOnlyList<LinePoint>> outline, double width, double height) =>
+        this IReadOnlyList<IReadOnlyList<LinePoint>> outline, double width, double height) =>
         outline.Select(ring => (IReadOnlyList<LinePoint>)ring
             .Select(point => new LinePoint(point.X * width, point.Y * height)).ToList()).ToList();
 

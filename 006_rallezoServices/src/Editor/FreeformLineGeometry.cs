@@ -40,7 +40,7 @@ public static class FreeformLineGeometry
     };
 
     /// <summary>Gets bounds-space path points in canvas pixels, for editing a selected unit.</summary>
-    public static IReadOnlyList<LinePoint> ToBox(IReadOnlyList<LinePoint> path, double width, double height)
+    public static IReadOnlyList<LinePoint> ToBox(this IReadOnlyList<LinePoint> path, double width, double height)
     {
         // Each stored coordinate is multiplied by the box size, so a stored (0.5, 0.25) in a 200
         // by 80 box comes out at (100, 20); the result is a new list.
@@ -57,8 +57,8 @@ public static class FreeformLineGeometry
         var page = FreeformGeometry.FromPage([points]);
         // Only the first path of the freeform result is used, since a single list went in; when
         // none comes back the path is empty, but the box values are still passed on.
-        var path = page.Paths is [var onlyPath, ..] ? onlyPath : Array.Empty<LinePoint>();
-        return (page.X, page.Y, page.Width, page.Height, path);
+        var path = page.Rings is [var onlyPath, ..] ? onlyPath : Array.Empty<LinePoint>();
+        return (page.Left, page.Top, page.Width, page.Height, path);
     }
 
     /// <summary>
@@ -245,7 +245,7 @@ public static class FreeformLineGeometry
     /// line style, and the heads at each end, turned along the direction the line leaves that end.
     /// </summary>
     public static FreeformLineDrawing GetDrawing(
-        IReadOnlyList<LinePoint> path, double strokeWidth,
+        this IReadOnlyList<LinePoint> path, double strokeWidth,
         rallezo.Domain.Entities.LineStyle lineStyle,
         rallezo.Domain.Entities.ArrowHead startArrowHead,
         rallezo.Domain.Entities.ArrowHead endArrowHead)
@@ -288,10 +288,10 @@ public static class FreeformLineGeometry
         var length = Enumerable.Range(0, points.Count - 1).Sum(i => Distance(points[i], points[i + 1]));
         // Only the Line head shortens the stroke, by 0.8 of the head length; other heads leave the
         // stroke at full length.
-        var startCut = startArrowHead == rallezo.Domain.Entities.ArrowHead.Line
+        var startCut = startArrowHead == rallezo.Domain.Entities.ArrowHead.ArrowHeadTriangle
             ? CanvasLineGeometry.ArrowHeadLength(strokeWidth) * 0.8
             : 0;
-        var endCut = endArrowHead == rallezo.Domain.Entities.ArrowHead.Line
+        var endCut = endArrowHead == rallezo.Domain.Entities.ArrowHead.ArrowHeadTriangle
             ? CanvasLineGeometry.ArrowHeadLength(strokeWidth) * 0.8
             : 0;
         if (startCut + endCut > length)

@@ -92,7 +92,7 @@ public static class RulerTicks
     /// </summary>
     public static (double Minor, double Major) GetSteps(LengthUnit unit, double scale)
     {
-        var steps = unit == LengthUnit.Inch ? InchSteps : MetricSteps;
+        var steps = unit == LengthUnit.inch ? InchSteps : MetricSteps;
         // At scale 1 in inches, one inch is 72 screen pixels: 0.0625 gives 4.5 pixels, too close,
         // so minor is 0.125 at 9. For majors, 0.25 is under the 0.5 floor, 0.5 gives 36 pixels and
         // 1 gives 72, so major is 1, with eight minors and a middle mark at each half inch.
@@ -101,8 +101,8 @@ public static class RulerTicks
             step => step * screenPixelsPerBase >= MinimumMinorSpacing, steps[^1]);
         var closestNumbers = unit switch
         {
-            LengthUnit.Centimeter => 10d,
-            LengthUnit.Inch => 0.5,
+            LengthUnit.cm => 10d,
+            LengthUnit.inch => 0.5,
             _ => 0,
         };
         var major = steps
@@ -119,7 +119,7 @@ public static class RulerTicks
     }
 
     /// <summary>How many page-model units one step of the unit's scale is: an inch, or a millimetre for the metric units.</summary>
-    private static double BasePixels(LengthUnit unit) => unit == LengthUnit.Inch
+    private static double BasePixels(LengthUnit unit) => unit == LengthUnit.inch
         ? PageUnitsPerInch
         : 2.834645669291339;
 
@@ -129,7 +129,7 @@ public static class RulerTicks
     private static string Format(LengthUnit unit, double baseValue, CultureInfo? culture)
     {
         // Centimetre figures come from millimetre steps, so a step of 20 is written as 2.
-        var value = unit == LengthUnit.Centimeter ? baseValue / 10 : baseValue;
+        var value = unit == LengthUnit.cm ? baseValue / 10 : baseValue;
         return value.ToString("0.##", culture ?? CultureInfo.CurrentCulture);
     }
 }

@@ -137,7 +137,7 @@ public class ExportService : IExportService
     private static async Task<bool> ReplacesAsync(IFile file, ExportExistingFile ifExists, Func<string, Task<bool>> replace) =>
         ifExists switch
         {
-            ExportExistingFile.ExportExistingReplace => true,
+            ExportExistingFile.ExportExistingOverwrite => true,
             ExportExistingFile.ExportExistingSkip => false,
             _ => await replace(file.FileNameExtension),
         };

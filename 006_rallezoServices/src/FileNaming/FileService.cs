@@ -341,7 +341,7 @@ namespace rallezo.Services.FileNaming
 
             // A null result means no section could be identified from the recorded id, the
             // metadata names or the file name.
-            var sectionDetails = await GetSectionPrintSettingsFromFileNameAsync(fileMetadata, match);
+            var sectionDetails = await GetSectionPrintSettingsFromFileNameAsync(fileMetadata, match.Match);
             if(sectionDetails is not null)
             {
                 file.SectionDetails = sectionDetails;

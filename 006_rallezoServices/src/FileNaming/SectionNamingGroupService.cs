@@ -37,10 +37,10 @@ public sealed class SectionNamingGroupService
 		// assign.
 		if (sections.Length == 0)
 			throw new InvalidOperationException("Sections must be seeded before naming groups are initialised.");
-		var strings = new SectionNamingGroup { Id = BuiltInSectionNamingGroups.StringsId, EnsembleId = orchestraId, Name = "Strings", DisplayIndex = 1, Prefix = "", Suffix = "", NumberStyle = FileNameNumberStyle.Arabic };
+		var strings = new SectionNamingGroup { Id = BuiltInSectionNamingGroups.StringsId, EnsembleId = orchestraId, Name = "Strings", DisplayIndex = 1, Prefix = "", Suffix = "", NumberStyle = FileNameNumberStyle.NumberWithZeroPadding };
 		// Other parts has DisplayIndex 0, below Strings at 1, so it loads first and is what
 		// DefaultGroupIdAsync returns for the orchestra.
-		var others = new SectionNamingGroup { Id = BuiltInSectionNamingGroups.OtherPartsId, EnsembleId = orchestraId, Name = "Other parts", DisplayIndex = 0, Prefix = "", Suffix = "", NumberStyle = FileNameNumberStyle.Arabic };
+		var others = new SectionNamingGroup { Id = BuiltInSectionNamingGroups.OtherPartsId, EnsembleId = orchestraId, Name = "Other parts", DisplayIndex = 0, Prefix = "", Suffix = "", NumberStyle = FileNameNumberStyle.NumberWithZeroPadding };
 		context.SectionNamingGroups.AddRange(strings, others);
 		var stringSections = new HashSet<Guid> { Sections.ViolinSectionId, Sections.ViolaSectionId, Sections.CelloSectionId, Sections.BassSectionId };
 		foreach (var section in sections)

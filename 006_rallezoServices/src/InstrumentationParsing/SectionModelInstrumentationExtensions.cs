@@ -59,7 +59,7 @@ public static class SectionModelInstrumentationExtensions
         // plain display numbers count as labels below.
         var parsed =
             before
-                .Select(p => p.Designation != PartDesignationWord.None ? p with { DisplayNumber = null } : p)
+                .Select(p => p.Designation != PartDesignation.None ? p with { DisplayNumber = null } : p)
                 .ToArray();
         var players = allocation.Players!;
         // Index of the last player with a custom name or display number among the first

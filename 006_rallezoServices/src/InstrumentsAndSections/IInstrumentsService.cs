@@ -1,8 +1,8 @@
 /*
  * Contract for instruments, instrument names and abbreviations. Instruments can be loaded for one
- * section or for all, and names and abbreviations are saved one at a time or per instrument. An
- * abbreviation or instrument name can be mapped back to a section id, which may be null. The
- * service also builds lookups from abbreviation to name and from name to abbreviation.
+ * section or for all, and names and abbreviations are saved one at a time or per instrument. It
+ * gives the sections each instrument belongs to, and builds lookups from abbreviation to name and
+ * from name to abbreviation.
  */
 using rallezo.Services.InstrumentsAndSections.Models;
 using System;
@@ -21,11 +21,8 @@ public interface IInstrumentsService
     Task SaveInstrumentNameAsync(InstrumentNameModel instrumentNameModel);
     Task<IEnumerable<InstrumentModel>> LoadInstrumentsAsync(Guid? sectionId = null);
     Task SaveInstrumentsAsync(IEnumerable<InstrumentModel> instrumentModels);
-    /// <summary>
-    /// Synchronous, unlike the loading and saving members around it.
-    /// </summary>
-    int GetMaxInstrumentDisplayIndex();
-    Task<Guid?> GetSectionIdByAbbreviationOrInstrumentName(string abbreviationOrInstrumentName);
-    Task<Dictionary<string, string>> GetInstrumentNameByAbbreviations();
-    Task<Dictionary<string, string>> GetAbbreviationByInstrumentNames();
+    /// <summary>The sections each instrument is a member of, by instrument id.</summary>
+    Task<ILookup<Guid, Guid>> GetSectionIdsByInstrumentIdAsync();
+    Task<Dictionary<string, string>> GetInstrumentNameByAbbreviations(Guid? sectionId = null, Guid? ensembleId = null);
+    Task<Dictionary<string, string>> GetAbbreviationByInstrumentNames(Guid? sectionId = null, Guid? ensembleId = null);
 }

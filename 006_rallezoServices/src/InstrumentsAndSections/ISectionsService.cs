@@ -12,7 +12,11 @@ namespace rallezo.Services.InstrumentsAndSections
     public interface ISectionsService
 	{
         IEnumerable<FamilyModel> GetFamilies();
-        IEnumerable<SectionModel> GetSections();
+        /// <summary>
+        /// The sections of one ensemble, or of every ensemble for null, in display order; disabled
+        /// sections only when asked for.
+        /// </summary>
+        IEnumerable<SectionModel> GetSections(Guid? ensembleId = null, bool includeDisabled = false);
         /// <summary>
         /// Returns null when no section has the given id.
         /// </summary>
@@ -20,14 +24,11 @@ namespace rallezo.Services.InstrumentsAndSections
         IEnumerable<SectionModel> GetSectionsByFamilyId(Guid familyId);
         IEnumerable<SectionModel> GetSectionsByFamilyName(string familyName);
         Task SaveSections(ObservableCollection<SectionModel> sectionModels);
+        Task DeleteSectionAsync(Guid sectionId);
         /// <summary>
         /// Position of the section within the whole orchestra, used for ordering and numbering.
         /// </summary>
         int GetSectionWithinOrchestraIndex(Guid sectionId);
-        /// <summary>
-        /// Null when no section matches the instrument name.
-        /// </summary>
-        Task<(Guid sectionId, string instrumentAbbreviation)?> GetSectionIdAndInstrumentAbbreviationByInstrumentNameAsync(string instrumentName);
         Task<IEnumerable<string>> GetSectionAbbreviationsBySectionId(Guid sectionId);
     }
 }

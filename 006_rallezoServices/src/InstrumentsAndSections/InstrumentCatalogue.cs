@@ -70,7 +70,7 @@ public sealed partial class InstrumentCatalogue
                     i,
                     i.GetName(culture).Name,
                     abbreviation.Text,
-                    string.Concat(i.Texts.Select(t => t.Name + "\n" + t.Abbreviation)));
+                    string.Concat(i.Names.Select(n => n.Name + "\n").Concat(i.Abbreviations.Select(a => a.Name + "\n"))));
             })
             .OrderBy(c => c.Stage)
             .ThenBy(c => c.Name, StringComparer.Create(culture, true));
@@ -123,6 +123,20 @@ public sealed partial class InstrumentCatalogue
             ?? new string(instrument.GetName(culture).Name.Where(
                 c => !Marks.Contains(c)).ToArray());
         return InstrumentRef.Abbreviation(abbreviation, instrument.Id);
+    }
+
+    /// <summary>
+    /// An instrument of the section itself, of another of the ensemble's sections, or of neither.
+    /// </summary>
+    private InstrumentChoiceStage Classify(
+        InstrumentModel instrument, SectionModel section, IReadOnlyCollection<Guid> ensembleSectionIds)
+    {
+        IEnumerable<Guid> sectionIds = _sectionIdsByInstrumentId[instrument.Id];
+        if (sectionIds.Contains(section.Id))
+            return InstrumentChoiceStage.ThisSection;
+        return sectionIds.Any(ensembleSectionIds.Contains)
+            ? InstrumentChoiceStage.ThisEnsemble
+            : InstrumentChoiceStage.Elsewhere;
     }
 
     /// <summary>

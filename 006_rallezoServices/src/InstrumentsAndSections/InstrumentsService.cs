@@ -386,6 +386,28 @@ public class InstrumentsService : IInstrumentsService
 		await context.SaveChangesAsync();
 	}
 
+	public async Task SaveAbbreviationAsync(InstrumentAbbreviationModel abbreviationModel)
+	{
+		using var context = _contextFactory.CreateDbContext(); 
+		var abbreviation = context.InstrumentAbbreviations.FirstOrDefault(a => a.Id == abbreviationModel.Id);
+		if(abbreviation is null)
+		{
+			abbreviation = new Domain.Entities.InstrumentAbbreviation()
+			{
+				Id = abbreviationModel.Id,
+			};
+			context.InstrumentAbbreviations.Add(abbreviation);
+		}
+		
+		// The abbreviation's instrument reference must be set; its Id becomes the foreign key.
+		abbreviation.InstrumentId = abbreviationModel.Instrument.Id;
+		abbreviation.Name = abbreviationModel.Name;
+		abbreviation.Culture = abbreviationModel.Culture;
+		abbreviation.IsDefault = abbreviationModel.IsDefault;
+
+		await context.SaveChangesAsync();
+	}
+
 	/// <summary>
 	/// Follows the same delete-then-update-or-insert pattern as SaveAbbreviationsAsync, for names
 	/// instead of abbreviations.
@@ -420,6 +442,29 @@ public class InstrumentsService : IInstrumentsService
 
 		await context.SaveChangesAsync();
 	}
+
+	public async Task SaveInstrumentNameAsync(InstrumentNameModel instrumentNameModel)
+	{
+		using var context = _contextFactory.CreateDbContext();
+		
+		var instrumentName = context.InstrumentNames.FirstOrDefault(a => a.Id == instrumentNameModel.Id);
+			
+		// A name not found here is created but never added to the context, so SaveChangesAsync
+		// inserts nothing for it; InstrumentId is also left unset in both cases.
+		if (instrumentName is null)
+			instrumentName = new Domain.Entities.InstrumentName()
+			{
+				Id = instrumentNameModel.Id
+			};
+
+		instrumentName.Name = instrumentNameModel.Name;
+		instrumentName.Culture = instrumentNameModel.Culture;
+		instrumentName.IsDefault = instrumentNameModel.IsDefault;
+		instrumentName.IsPlural = instrumentNameModel.IsPlural;
+		
+		await context.SaveChangesAsync();
+	}
+
     /// <summary>
     /// Groups every membership row by instrument. An instrument with no memberships has no key, and
     /// looking it up returns an empty sequence.

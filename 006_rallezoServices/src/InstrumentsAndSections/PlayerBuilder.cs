@@ -89,7 +89,7 @@ public sealed class PlayerBuilder : IPlayerBuilder
     {
         // The loop reads parts[i] for every i below NumberOfPlayersInSection, so this list must
         // hold at least that many specs.
-        IReadOnlyList<PlayerSpec> parts = section.Players.WithUnlisted(section.NumberOfPlayersInSection);
+        IReadOnlyList<PlayerSpec> parts = PlayerNumbering.WithUnlisted(section.Players, section.NumberOfPlayersInSection);
 
         var players = new List<PlayerModel>();
         int orchestraPartCounter = firstOrchestraNumber;

@@ -15,6 +15,7 @@ using rallezo.Domain;
 using rallezo.Domain.Entities;
 using rallezo.Services.InstrumentsAndSections.Models;
 using rallezo.Services.Settings;
+using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
@@ -43,9 +44,9 @@ public class SectionsService : ISectionsService
         {
             var section = await context.Sections
                 .Include(s => s.Ensemble)
-                .ThenInclude(e => e.Name)
-                .Include(s => s.SectionAbbreviations)
-                .Include(s => s.SectionNames)
+                .ThenInclude(e => e!.Names)
+                .Include(s => s.Abbreviations)
+                .Include(s => s.Names)
                 .FirstAsync(s => s.Id == sectionId);
             // The description says select the lowest ID name, but there's only
             // one name at a time right now, so here we are.
@@ -61,32 +62,96 @@ public class SectionsService : ISectionsService
             };
             // Copies every stored name and keeps each row's Id, so a later save can match the
             // model back to its row.
-            foreach (var defaultName in section.SectionNames)
+            foreach (var defaultName in section.Names)
             {
-                sectionModel.Names.Add(new SectionNameModel()
-                {
-                    Name = defaultName.Name,
-                    Culture = defaultName.Culture,
-                    IsPlural = defaultName.IsPlural,
-                    IsDefault = defaultName.IsDefault,
-                    IsBuiltIn = defaultName.IsBuiltIn,
-                    Id = defaultName.Id,
-                });
+                sectionModel.Names.Add(new SectionNameModel(
+                    defaultName.Id, defaultName.Name, defaultName.Culture,
+                    defaultName.IsDefault, defaultName.IsPlural, defaultName.IsBuiltIn));
             }
-            foreach (var abbreviation in section.SectionAbbreviations)
+            foreach (var abbreviation in section.Abbreviations)
             {
-                sectionModel.Abbreviations.Add(new SectionAbbreviationModel()
-                {
-                    Culture = abbreviation.Culture,
-                    Name = abbreviation.Name,
-                    IsBuiltIn = abbreviation.IsBuiltIn,
-                    IsDefault = abbreviation.IsDefault,
-                    Id = abbreviation.Id,
-                });
+                sectionModel.Abbreviations.Add(new SectionAbbreviationModel(
+                    abbreviation.Id, abbreviation.Name, abbreviation.Culture,
+                    abbreviation.IsDefault, abbreviation.IsBuiltIn));
             }
             return sectionModel;
         }
     }
+    public IEnumerable<FamilyModel> GetFamilies()
+    {
+        using var context = _contextFactory.CreateDbContext();
+        return context.Families.AsNoTracking()
+            .Include(f => f.Names)
+            .OrderBy(f => f.DisplayIndex)
+            .AsEnumerable()
+            .Select(ToModel)
+            .ToList();
+    }
+
+    /// <summary>
+    /// Each section comes with its family, names and abbreviations, like <see cref="GetSection"/>.
+    /// </summary>
+    public IEnumerable<SectionModel> GetSections(Guid? ensembleId = null, bool includeDisabled = false)
+    {
+        using var context = _contextFactory.CreateDbContext();
+        return context.Sections.AsNoTracking()
+            .Include(s => s.Names)
+            .Include(s => s.Abbreviations)
+            .Include(s => s.Family)
+            .ThenInclude(f => f!.Names)
+            .Where(s => (ensembleId == null || s.EnsembleId == ensembleId) && (includeDisabled || s.IsEnabled))
+            .OrderBy(s => s.SectionDisplayIndex)
+            .AsEnumerable()
+            .Select(section =>
+            {
+                var model = new SectionModel
+                {
+                    Id = section.Id,
+                    EnsembleId = section.EnsembleId,
+                    Role = section.Role,
+                    IsEnabled = section.IsEnabled,
+                    IsBuiltIn = section.IsBuiltIn,
+                    SectionDisplayIndex = section.SectionDisplayIndex,
+                    SectionWithinOrchestraIndex = section.SectionWithinOrchestraIndex,
+                    Family = section.Family is null ? new FamilyModel { Id = section.FamilyId } : ToModel(section.Family),
+                };
+                foreach (var name in section.Names)
+                    model.Names.Add(new SectionNameModel(name.Id, name.Name, name.Culture, name.IsDefault, name.IsPlural, name.IsBuiltIn));
+                foreach (var abbreviation in section.Abbreviations)
+                    model.Abbreviations.Add(new SectionAbbreviationModel(abbreviation.Id, abbreviation.Name, abbreviation.Culture, abbreviation.IsDefault, abbreviation.IsBuiltIn));
+                return model;
+            })
+            .ToList();
+    }
+
+    public IEnumerable<SectionModel> GetSectionsByFamilyId(Guid familyId) =>
+        GetSections(null, true).Where(s => s.Family.Id == familyId).ToList();
+
+    public IEnumerable<SectionModel> GetSectionsByFamilyName(string familyName)
+    {
+        using (var context = _contextFactory.CreateDbContext())
+        {
+            var family = context.Families.FirstOrDefault(f => f.Name == familyName);
+            if (family == null)
+            {
+                // An unknown family name is reported by key with the name attached, not as an
+                // empty list.
+                throw new ArgumentServiceException("InvalidFamilyName", familyName);
+            }
+
+            var familyId = family.Id;
+
+            return GetSectionsByFamilyId(familyId);
+        }
+    }
+
+    private static FamilyModel ToModel(Family family) => new()
+    {
+        Id = family.Id,
+        Names = new ObservableCollection<FamilyNameModel>(family.Names.Select(n =>
+            new FamilyNameModel(n.Id, n.Name, n.Culture, n.IsDefault, n.IsPlural))),
+    };
+
     /// <summary>
     /// Rows are loaded tracked, so changes made to them here and in PopulateSection are written by
     /// later saves. A model whose Id matches no row is treated as new. An empty collection writes
@@ -293,7 +358,7 @@ public class SectionsService : ISectionsService
             SectionId = section.Id,
             PaperId = paperId,
             DefaultNumCopies = 1,
-            DefaultPrintType = PrintType.Full,
+            DefaultPrintType = PrintType.Booklet,
             DefaultPrintPartNumbers = false,
         });
     }

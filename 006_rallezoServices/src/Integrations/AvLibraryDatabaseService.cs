@@ -3,7 +3,7 @@
  * results. SearchLibrary reads the API key, id and base URL from settings to build a GET query,
  * fetches it over one static HttpClient with a 30-second timeout, and passes the text to
  * ReadResultsAsync. That method deserialises the text into the Rootobject, Data, Work and
- * Instrumentation classes. It then builds one LibraryInstrumentationMapper per call from settings
+ * AvInstrumentation classes. It then builds one LibraryInstrumentationMapper per call from settings
  * and the context's ensemble, and turns each work's instrument lines and authorship into a
  * SearchResultModel. ReadResultsAsync is public, so it can also be given JSON text directly.
  */
@@ -160,8 +160,8 @@ namespace rallezo.Services.Integrations
                 var instrumentation = mapper.Map(
                     (w.Instrumentation ?? [])
                         .Select(i => new LibraryEntry(
-                            Instrument: i.Name,
-                            Count: i.Number,
+                            Name: i.Name,
+                            Number: i.Number,
                             Detail: i.Detail
                         )));
                 // Id is formatted from the int, so a work with no id in the JSON gives "0"; the
@@ -175,6 +175,14 @@ namespace rallezo.Services.Integrations
                     FoundWorkModel = new FoundWorkModel(GetWorkModel(w), instrumentation)
                 };
             })];
+        }
+
+        /// <summary>
+        /// Search results already carry their work, so a single work is never fetched.
+        /// </summary>
+        public Task<FoundWorkModel> GetWork(string Id, LibrarySearchContext context)
+        {
+            throw new NotSupportedException("Fetching a single work is not supported.");
         }
 
         /// <summary>
@@ -218,7 +226,7 @@ namespace rallezo.Services.Integrations
     [Serializable]
     public class Work : ReactiveUI.ReactiveObject
     {
-        public Instrumentation[] Instrumentation
+        public AvInstrumentation[] Instrumentation
         {
             get; set;
         }
@@ -250,7 +258,7 @@ namespace rallezo.Services.Integrations
     /// null; Number is nullable, so a missing count stays null instead of 0.
     /// </summary>
     [Serializable]
-    public class Instrumentation
+    public class AvInstrumentation
     {
         public string Name { get; set; } = string.Empty;
         public int? Number

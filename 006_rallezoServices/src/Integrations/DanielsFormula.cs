@@ -141,13 +141,13 @@ public static partial class DanielsFormula
             // The detail repeats the name once per player: ("vn_solo", 2) becomes Solo, 2,
             // "vn.vn".
             entries.Add(new LibraryEntry("Solo", count, string.Join(".", Enumerable.Repeat(name, count)),
-                SectionRole.Solo));
+                SectionRole.Soloist));
         }
 
         // A choral or sung piece also gets a vocal score.
         if (IsVocal(additionalInfo))
         {
-            entries.Add(new LibraryEntry(null, 1, "Vocal Score", SectionRole.Part, false, true));
+            entries.Add(new LibraryEntry(null, 1, "Vocal Score", SectionRole.Score, false, true));
         }
 
         return entries;

@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using rallezo.Domain.Entities;
 using rallezo.Infrastructure.Extensions;
@@ -41,7 +42,7 @@ namespace rallezo.Services.Integrations
             _instrumentParsingService.Initialise();
         }
         
-        public async Task<IEnumerable<SearchResultModel>> SearchLibrary(string composer, string title)
+        public async Task<IEnumerable<SearchResultModel>> SearchLibrary(string composer, string title, LibrarySearchContext context, CancellationToken cancellationToken = default)
         {
             var searchResults = await FetchSearchResultsAsync(composer, title);
             // A null deserialisation result becomes an empty sequence rather than null, so callers
@@ -90,7 +91,7 @@ namespace rallezo.Services.Integrations
             return works;
         }
         
-        public async Task<FoundWorkModel> GetWork(string id)
+        public async Task<FoundWorkModel> GetWork(string id, LibrarySearchContext context)
         {
             var work = await FetchWorkDetail(id);
             // Normalises the formula before parsing: double spaces collapse to one, em dashes
@@ -118,8 +119,8 @@ namespace rallezo.Services.Integrations
                 
                 OrchestratorLastName = orchestratorName,
                 
-                HasArranger = hasArranger ? Arranger.HasArranger : Arranger.NoArranger,
-                HasOrchestrator = hasOrchestrator ? Orchestrator.HasOrchestrator : Orchestrator.NoOrchestrator,
+                HasArranger = hasArranger ? Arranger.Yes : Arranger.No,
+                HasOrchestrator = hasOrchestrator ? Orchestrator.Yes : Orchestrator.No,
             };
 
             return new FoundWorkModel(workModel, sections);

@@ -84,7 +84,7 @@ public sealed partial class LibraryInstrumentationMapper
     {
         // Sections, instruments and memberships are all read here, so Map and everything it calls
         // do no loading of their own.
-        var sections = sectionsService.GetSections(ensembleId, showTabs: false).ToArray();
+        var sections = sectionsService.GetSections(ensembleId, includeDisabled: false).ToArray();
         var instruments = (await instrumentsService.LoadInstrumentsAsync()).ToArray();
         var sectionIdsByInstrumentId = await instrumentsService.GetSectionIdsByInstrumentIdAsync();
 

@@ -120,7 +120,7 @@ public class ZinfoniaLibraryDatabaseService(ISettingsService settingsService, IS
         }
         // A mapper is built on each call for the context's ensemble, with the slash doubling style
         // and an empty array as its last argument.
-        LibraryInstrumentationMapper mapper = await LibraryInstrumentationMapper.CreateAsync(sectionsService, instrumentsService, context.EnsembleId, new DanielsSlashDoublingStyle(),Array.Empty<string>());
+        LibraryInstrumentationMapper mapper = await LibraryInstrumentationMapper.CreateAsync(sectionsService, instrumentsService, context.EnsembleId, new DanielsSlashDoublingStyle(),Array.Empty<string>(), false);
         var instrumentsAndSections = await instrumentsService.LoadInstrumentsAsync();
 
         // The UIC part list is decoded against the loaded instruments and sections, then mapped to

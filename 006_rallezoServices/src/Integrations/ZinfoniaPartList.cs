@@ -3,11 +3,11 @@
  * line's codes through UicBits into players, and Instrument resolves each code against the library
  * instruments keyed by UIC. Codes are folded through DesignatedUics and EquivalentUics before
  * lookup, and unresolved codes fall back to a cleaned name. Vocal lines keep only resolved players
- * and get the Voice role, while other lines whose first code lies in the solo domain get the
- * Soloists role. Named and the two regexes clean names the same way for entry names and for
- * unknown instruments.
+ * and get the Soloist role, as do other lines whose first code lies in the solo domain. Named and
+ * the two regexes clean names the same way for entry names and for unknown instruments.
  */
 using rallezo.Domain.Entities;
+using rallezo.Infrastructure.Collections;
 using rallezo.Services.InstrumentationParsing.Model;
 using rallezo.Services.InstrumentsAndSections.Models;
 using System.Text.RegularExpressions;
@@ -51,17 +51,17 @@ public static partial class ZinfoniaPartList
                 if (further.Length != 0)
                 {
                     entries.Add(new Models.LibraryEntry(
-                        Named(line.Name), null, null, SectionRole.Voice, false, true, further));
+                        Named(line.Name), null, null, SectionRole.Soloist, false, true, further));
                 }
 
                 continue;
             }
             // Non-vocal lines are kept even when nothing resolved; domain is that of the first
-            // physical code, and 0 for a line with none, so such a line never gets the Soloists
+            // physical code, and 0 for a line with none, so such a line never gets the Soloist
             // role.
             entries.Add(new Models.LibraryEntry(
                 Named(line.Name), null, null,
-                domain == SoloDomain ? SectionRole.Soloists : null, false, false, specs));
+                domain == SoloDomain ? SectionRole.Soloist : null, false, false, specs));
         }
 
         return entries;
@@ -156,11 +156,11 @@ public static partial class ZinfoniaPartList
         List<PlayerSpec> specs = played.Select(
                 (instrumentsPlayed, i) =>
                 {
-                    // The first instrument takes the player's designation, and PickAlternative is
+                    // The first instrument takes the player's designation, and CombinedWithPrevious is
                     // false only for the line's first player.
                     List<InstrumentRef> combo = [instrumentsPlayed[0] with { Designation = designations[i] }];
                     combo.AddRange(instrumentsPlayed.Skip(1));
-                    return new PlayerSpec(new EquatableList<InstrumentRef>(combo), PickAlternative: i > 0);
+                    return new PlayerSpec(new EquatableList<InstrumentRef>(combo), CombinedWithPrevious: i > 0);
                 })
             .ToList();
 

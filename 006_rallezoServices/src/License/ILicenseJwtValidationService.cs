@@ -12,5 +12,5 @@ public interface ILicenseJwtValidationService
     /// </summary>
     Task EnsureJwksCachedAsync();
     Task<bool> ValidateOfflineAsync(string jwt);
-    Task<bool> ValidateOnlineAsync(string jwt);
+    Task<OnlineLicenseCheck> ValidateOnlineAsync(string jwt);
 }

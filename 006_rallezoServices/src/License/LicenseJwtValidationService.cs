@@ -14,8 +14,8 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
 using rallezo.Services.License.Models;
-using ILicenseJwksApi = rallezo.Api.ILicenseJwksApi;
-using IDeviceIdStore = rallezo.Services.IDeviceIdStore;
+using ILicenseJwksApi = rallezo.Services.License.ILicenseJwksApi;
+using IDeviceIdStore = rallezo.Services.License.IDeviceIdStore;
 using JWTHandler = System.IdentityModel.Tokens.Jwt.JwtSecurityTokenHandler;
 
 namespace rallezo.Services.License;
@@ -80,8 +80,8 @@ public sealed class LicenseJwtValidationService(
         if (refreshedKeys is null)
         {
             // When the fetch fails, the result is Invalid only if stored keys already rejected the
-            // token. No stored keys, or an unmatched key, gives Unavailable.
-            return shownInvalid ? OnlineLicenseCheck.Invalid : OnlineLicenseCheck.Unavailable;
+            // token. No stored keys, or an unmatched key, gives Undetermined.
+            return shownInvalid ? OnlineLicenseCheck.Invalid : OnlineLicenseCheck.Undetermined;
         }
 
         var refreshedPrincipal = TryValidate(jwt, refreshedKeys);

@@ -9,7 +9,6 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using rallezo.Api;
 using rallezo.Services.Extensions;
 using rallezo.Services.Helpers;
 using rallezo.Services.License.Models;

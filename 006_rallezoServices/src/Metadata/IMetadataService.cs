@@ -16,8 +16,16 @@ namespace rallezo.Services.Metadata
         /// The boolean result reports whether the write succeeded.
         /// </summary>
         bool WriteMetadataProperty<T>(IFile file, string key, T value);
+        /// <summary>
+        /// Writes the property into the copy of the file at <paramref name="path"/>, such as a
+        /// temporary file about to replace it.
+        /// </summary>
+        bool WriteMetadataPropertyInto<T>(IFile file, string path, string key, T value);
         void DeleteMetadataProperty(IFile file, string key);
         FileMetadataModel ReadMetadataProperties(IFile file);
-        void WriteMetadataProperties(FileMetadataModel metadataModel, IFile file);
+        /// <summary>
+        /// The boolean result reports whether the write succeeded.
+        /// </summary>
+        bool WriteMetadataProperties(FileMetadataModel metadataModel, IFile file);
     }
 }

@@ -114,7 +114,13 @@ public class MetadataService: IMetadataService
     /// Returns false instead of throwing when the file cannot be opened, written or saved; the
     /// error is only logged.
     /// </summary>
-    public bool WriteMetadataProperty<T>(IFile file, string key, T value)
+    public bool WriteMetadataProperty<T>(IFile file, string key, T value) =>
+        WriteMetadataPropertyInto(file, file.FullFileName, key, value);
+
+    /// <summary>
+    /// Like WriteMetadataProperty, but opens and saves the PDF at <paramref name="path"/>.
+    /// </summary>
+    public bool WriteMetadataPropertyInto<T>(IFile file, string path, string key, T value)
     {
         if (file is not PDFFileModel)
         {
@@ -123,16 +129,17 @@ public class MetadataService: IMetadataService
         }
         try
         {
-            var document = PdfReader.Open(file.FullFileName);
+            var document = PdfReader.Open(path);
             WriteMetadataProperty<T>(document, key, value);
             // The document is saved over the same path it was opened from.
-            document.Save(file.FullFileName);
+            document.Save(path);
             document.Close();
             return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, $"Failed to save changes to the metadata {key} of type {typeof(T).FullName} to the file");
+            DetailsNotSavedOperation.Add(file, ex);
             return false;
         }
     }
@@ -254,7 +261,7 @@ public class MetadataService: IMetadataService
     /// Unlike the other public methods there is no PDF-type check here; failures to open or save
     /// are logged and not rethrown.
     /// </summary>
-    public void WriteMetadataProperties(FileMetadataModel metadataModel, IFile file)
+    public bool WriteMetadataProperties(FileMetadataModel metadataModel, IFile file)
     {
         // Fields that are null on the model keep whatever value the file already holds, because
         // the single-property writer skips nulls.
@@ -297,10 +304,13 @@ public class MetadataService: IMetadataService
 
             document.Save(file.FullFileName);
             document.Close();
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to save changes to the metadata to the file");
+            DetailsNotSavedOperation.Add(file, ex);
+            return false;
         }
     }
 }

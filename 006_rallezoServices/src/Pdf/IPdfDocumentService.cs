@@ -24,6 +24,12 @@ namespace rallezo.Services.Pdf
         void AddPageToDocumentFromImage(PdfDocument document, Stream imageStream, Domain.Entities.ImagePageSize imagePageSize, int newPageIndex = 1, bool isTiff = false);
         void AddPageToDocumentFromImage(PdfDocument document, Stream imageStream, double pageWidth, double pageHeight, int newPageIndex, bool isTiff = false);
         void DuplicatePage(IFile fileModel, int pageIndex);
+        void DuplicatePages(IFile fileModel, IEnumerable<int> pageIndices);
+        /// <summary>
+        /// Moves the pages so they end up in the given order: the old index of each page, by its
+        /// new position.
+        /// </summary>
+        void ReorderPages(IFile fileModel, int[] newPageIndices);
         void DeletePages(IFile fileModel, IEnumerable<int> pageIndices);
         /// <summary>
         /// Moves the given pages so they land at targetPageIndex.
@@ -39,6 +45,10 @@ namespace rallezo.Services.Pdf
         /// Width and height use the same units as the rest of this service.
         /// </summary>
         PDFFileModel CreateNewFileWithBlankPage(string path, double width, double height);
+        /// <summary>
+        /// Saves the file without its password and restrictions.
+        /// </summary>
+        void RemoveProtection(IFile file);
         /// <summary>
         /// Creates a tacet sheet for each listed part in folderPath and reports progress through
         /// the shared report.

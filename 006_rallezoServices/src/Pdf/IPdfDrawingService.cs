@@ -4,12 +4,12 @@ using rallezo.Services.Pdf.Models;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Progress.Models;
 using PdfiumLight;
-using Size = rallezo.Services.Models.Size;
+using Size = rallezo.Services.Pdf.Size;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using static rallezo.Services.Pdf.EmbeddedFontService;
+using Drawn = rallezo.Services.Editor.SavedObjects.SavedCanvasObjects.Drawn;
 
 namespace rallezo.Services.Pdf
 {
@@ -27,7 +27,12 @@ namespace rallezo.Services.Pdf
         /// </summary>
         Size GetPageSize(PDFFileModel file, int zeroBasedPageNumber);
         Size GetPageSize(PdfDocument document, int zeroBasedPageNumber);
-        Task DrawCanvasObjectsToFiles(IList<FileModel> files, IEnumerable<CanvasObjectModel> canvasObjects, IProgress<ProgressReportModel> progress);
+        /// <summary>
+        /// Draws the objects into the selected PDFs, leaving out the saved objects being replaced;
+        /// returns, and fills <paramref name="drawn"/> with, what each file got.
+        /// </summary>
+        Task<IReadOnlyDictionary<IFile, Drawn>> DrawCanvasObjectsToFiles(IList<FileModel> files, IEnumerable<CanvasObjectModel> canvasObjects, IProgress<ProgressReportModel> progress,
+            IReadOnlyDictionary<IFile, IReadOnlySet<Guid>>? replacedObjectIds = null, Dictionary<IFile, Drawn>? drawn = null);
         Task<IEnumerable<PageTextCanvasObjectModel>> GetPageTextCanvasObjectsForPrinting(StagedPDFFileModel file);
         /// <summary>
         /// Renders one page with its text overlays drawn on, ready to print.
@@ -45,5 +50,13 @@ namespace rallezo.Services.Pdf
         Task<string> CreatePrintJobPdfAsync(StagedPDFFileModel stagedFile, IReadOnlyList<int> oneBasedPagesInOrder, string outputPath);
         PageTextCanvasObjectModel GetPageTextCanvasObjectModel(TextFormattingCanvasObjectModel tfcom, string text, int pageNumber, double pageWidth, double pageHeight);
         PageImageCanvasObjectModel GetPageImageCanvasObjectModel(ImageCanvasObjectModel picom, int pageNumber, double pageWidth, double pageHeight);
+        /// <summary>
+        /// Whether a copy label is too wide for the desk-number box.
+        /// </summary>
+        Task<bool> CopyLabelOverflowsAsync(string label);
+        /// <summary>
+        /// A PNG of the copy label where it lands on the file's first printed page.
+        /// </summary>
+        Task<byte[]?> RenderCopyLabelPreviewAsync(PDFFileModel file, string label, int maxWidth, int maxHeight);
     }
 }

@@ -11,5 +11,10 @@ namespace rallezo.Services.Pdf
 	{
 		//Queue a PDF request to be run
 		Task<PDFResponse> QueueRequestAsync(PDFRequest request);
+
+		//Raised once when no worker is left and none can be started
+		event EventHandler? GaveUp;
+
+		bool HasGivenUp { get; }
 	}
 }

@@ -332,9 +332,9 @@ namespace rallezo.Services.Pdf
             // Resize the page&image to either page size if required
             double width = pageWidth;
             double height = pageHeight;
-            // Only ImagePageSize.PageSize changes the page size; any other value makes the page
+            // Only ImagePageSize.FitToPage changes the page size; any other value makes the page
             // exactly the image's point size.
-            bool resizeImageRequired = imagePageSize == ImagePageSize.PageSize;
+            bool resizeImageRequired = imagePageSize == ImagePageSize.FitToPage;
             if (resizeImageRequired)
             {
                 // Get the page width and height of the preceding page of the document
@@ -858,13 +858,14 @@ namespace rallezo.Services.Pdf
 
                 // Each part starts as an empty new document, is filled from the still-open source,
                 // and is closed before its store is written.
+                IReadOnlySet<Guid> tagged;
                 using (var document = new PdfDocument(newFilePath, null, create: true))
                 {
                     // As a new pdf document, insert the currently iterative page range into the file
                     document.InsertPagesFromPdf(pdfDocument, pageRange, 0);
 
                     // Read the tags of the pages that landed in this part
-                    IReadOnlySet<Guid> tagged = SavedCanvasObjects.ReadTags(document).Keys.ToHashSet();
+                    tagged = SavedCanvasObjects.ReadTags(document).Keys.ToHashSet();
 
                     // Save the document as a new file
                     SaveAsNewFile(document, newFilePath);
@@ -934,7 +935,7 @@ namespace rallezo.Services.Pdf
         /// <returns>List of PdfiumLight PageRange strings.</returns>
         public static List<string> GetPageRangeStrings(IEnumerable<int> startPageIndices, int totalPages) =>
             SplitRanges.For(startPageIndices, totalPages)
-                .Select(r => r.From == r.To ? $"{r.From}" : $"{r.From}-{r.To}")
+                .Select(r => r.First == r.Last ? $"{r.First}" : $"{r.First}-{r.Last}")
                 .ToList();
 
         #region AvaloniaNotificationStuff
@@ -1082,6 +1083,15 @@ namespace rallezo.Services.Pdf
             // The full per-page array is returned, including None entries, so ResetFoldOuts can
             // set every model.
             return pageTypes;
+        }
+
+        /// <summary>
+        /// Whether the PDF at <paramref name="path"/> has fold-outs stored in its metadata.
+        /// </summary>
+        private static bool HasFoldOutsSaved(string path, string? password)
+        {
+            using var document = new PdfDocument(path, password);
+            return !string.IsNullOrEmpty(document.GetMetaText("rallezo:foldouts"));
         }
 
         #endregion

@@ -189,14 +189,14 @@ public class PdfDrawingService : IPdfDrawingService
 
         // Files are matched by full path, so a file-scoped object reaches only the file whose path
         // equals SpecifiedFullFileName exactly.
-        if (canvasObjectModel.FileScope == FileScope.Specified && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
+        if (canvasObjectModel.FileScope == FileScope.SingleFile && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
         {
             return result;
         }
 
         switch (canvasObjectModel.PagesToAddTo)
         {
-            case PagesToAddTo.First:
+            case PagesToAddTo.FirstPage:
             {
                 // GetPageSize reopens and parses the file for each page it is asked about; sizes
                 // are not cached.
@@ -207,7 +207,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageTextCanvasObject);
                 break;
             }
-            case PagesToAddTo.Last:
+            case PagesToAddTo.LastPage:
             {
                 // Last uses NumPages - 1 as the zero-based index, e.g. index 4 of a 5-page file.
                 var pageSize = GetPageSize(file, file.NumPages - 1);
@@ -217,7 +217,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageTextCanvasObject);
                 break;
             }
-            case PagesToAddTo.All:
+            case PagesToAddTo.AllPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -229,7 +229,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Even:
+            case PagesToAddTo.EvenPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -244,7 +244,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Odd:
+            case PagesToAddTo.OddPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -259,7 +259,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Specified:
+            case PagesToAddTo.CurrentPage:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -290,7 +290,7 @@ public class PdfDrawingService : IPdfDrawingService
     {
         var result = new List<PageTextCanvasObjectModel>();
 
-        if (canvasObjectModel.FileScope == FileScope.Specified && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
+        if (canvasObjectModel.FileScope == FileScope.SingleFile && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
         {
             return result;
         }
@@ -334,14 +334,14 @@ public class PdfDrawingService : IPdfDrawingService
     {
         var result = new List<PageImageCanvasObjectModel>();
 
-        if (canvasObjectModel.FileScope == FileScope.Specified && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
+        if (canvasObjectModel.FileScope == FileScope.SingleFile && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
         {
             return result;
         }
 
         switch (canvasObjectModel.PagesToAddTo)
         {
-            case PagesToAddTo.First:
+            case PagesToAddTo.FirstPage:
             {
                 var pageSize = GetPageSize(file, 0);
 
@@ -350,7 +350,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageImageCanvasObject);
                 break;
             }
-            case PagesToAddTo.Last:
+            case PagesToAddTo.LastPage:
             {
                 var pageSize = GetPageSize(file, file.NumPages - 1);
 
@@ -359,7 +359,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageImageCanvasObject);
                 break;
             }
-            case PagesToAddTo.All:
+            case PagesToAddTo.AllPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -371,7 +371,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Even:
+            case PagesToAddTo.EvenPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -385,7 +385,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Odd:
+            case PagesToAddTo.OddPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -399,7 +399,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Specified:
+            case PagesToAddTo.CurrentPage:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -425,7 +425,7 @@ public class PdfDrawingService : IPdfDrawingService
     private IEnumerable<PageCanvasObjectModel> GetPageCutCanvasObjectModelsForFile(PDFFileModel file,
         MarkedRangeCanvasObjectModel cut)
     {
-        if (cut.FileScope == FileScope.Specified && cut.SpecifiedFullFileName != file.FullFileName)
+        if (cut.FileScope == FileScope.SingleFile && cut.SpecifiedFullFileName != file.FullFileName)
         {
             yield break;
         }
@@ -496,7 +496,7 @@ public class PdfDrawingService : IPdfDrawingService
 
         // A label font that is not loaded falls back to the first loaded font instead of failing.
         var font = _fontService.Fonts.FirstOrDefault(f => f.Name == cut.LabelFont) ?? _fontService.Fonts.First();
-        return new TypefaceModel(font, cut.LabelIsBold.FromBooleans(cut.LabelIsItalic)).TypeFace;
+        return new TypefaceModel(font, FontStyleExtensions.FromBooleans(cut.LabelIsBold, cut.LabelIsItalic)).TypeFace;
     }
 
     /// The label placed beside its marker, or none when it has no text, no
@@ -555,14 +555,14 @@ public class PdfDrawingService : IPdfDrawingService
     {
         var result = new List<PageShapeCanvasObjectModel>();
 
-        if (canvasObjectModel.FileScope == FileScope.Specified && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
+        if (canvasObjectModel.FileScope == FileScope.SingleFile && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
         {
             return result;
         }
 
         switch (canvasObjectModel.PagesToAddTo)
         {
-            case PagesToAddTo.First:
+            case PagesToAddTo.FirstPage:
             {
                 var pageSize = GetPageSize(file, 0);
 
@@ -571,7 +571,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageShapeCanvasObject);
                 break;
             }
-            case PagesToAddTo.Last:
+            case PagesToAddTo.LastPage:
             {
                 var pageSize = GetPageSize(file, file.NumPages - 1);
 
@@ -580,7 +580,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageShapeCanvasObject);
                 break;
             }
-            case PagesToAddTo.All:
+            case PagesToAddTo.AllPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -592,7 +592,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Even:
+            case PagesToAddTo.EvenPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -606,7 +606,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Odd:
+            case PagesToAddTo.OddPages:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -620,7 +620,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Specified:
+            case PagesToAddTo.CurrentPage:
             {
                 for (var i = 0; i < file.NumPages; i++)
                 {
@@ -647,7 +647,7 @@ public class PdfDrawingService : IPdfDrawingService
     {
         var result = new List<PageTextCanvasObjectModel>();
 
-        if (canvasObjectModel.FileScope == FileScope.Specified && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
+        if (canvasObjectModel.FileScope == FileScope.SingleFile && canvasObjectModel.SpecifiedFullFileName != file.FullFileName)
         {
             return result;
         }
@@ -661,7 +661,7 @@ public class PdfDrawingService : IPdfDrawingService
 
         switch (canvasObjectModel.PagesToAddTo)
         {
-            case PagesToAddTo.First:
+            case PagesToAddTo.FirstPage:
             {
                 // First and Last need at least one printable non-foldout page, because First and
                 // Last throw on an empty list. RenderCopyLabelPreviewAsync checks for that case
@@ -675,7 +675,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageTextCanvasObject);
                 break;
             }
-            case PagesToAddTo.Last:
+            case PagesToAddTo.LastPage:
             {
                 var pageIndex = pageIndices.Last();
 
@@ -686,7 +686,7 @@ public class PdfDrawingService : IPdfDrawingService
                 result.Add(pageTextCanvasObject);
                 break;
             }
-            case PagesToAddTo.All:
+            case PagesToAddTo.AllPages:
             {
                 for (var i = 0; i < pageIndices.Count; i++)
                 {
@@ -700,7 +700,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Even:
+            case PagesToAddTo.EvenPages:
             {
                 for (var i = 0; i < pageIndices.Count; i++)
                 {
@@ -719,7 +719,7 @@ public class PdfDrawingService : IPdfDrawingService
                 }
                 break;
             }
-            case PagesToAddTo.Odd:
+            case PagesToAddTo.OddPages:
             {
                 for (var i = 0; i < pageIndices.Count; i++)
                 {
@@ -770,7 +770,7 @@ public class PdfDrawingService : IPdfDrawingService
         }
 
         // The bold and italic flags combine into one FontStyle for the typeface.
-        var fontStyle = tfcom.IsBold.FromBooleans(tfcom.IsItalic);
+        var fontStyle = FontStyleExtensions.FromBooleans(tfcom.IsBold, tfcom.IsItalic);
         var textTypeface = new TypefaceModel(font, fontStyle);
 
         // Lines the box will actually take, counted by the same layout the
@@ -1778,7 +1778,7 @@ public class PdfDrawingService : IPdfDrawingService
             return false;
         }
 
-        var typeface = new TypefaceModel(family, template.IsBold.FromBooleans(template.IsItalic)).TypeFace;
+        var typeface = new TypefaceModel(family, FontStyleExtensions.FromBooleans(template.IsBold, template.IsItalic)).TypeFace;
 
         return TextBoxLayout.Overflows(label, typeface, template.FontSize, template.TextAlignment.ToAvalonia(),
             template.WidthPdfUnits, template.HeightPdfUnits);

@@ -313,9 +313,9 @@ public class TestPdfService : ITestPdfService
         // Unlisted enum values fall back to their enum name rather than throwing.
         return printType switch
         {
-            PrintType.SingleSide => "Single sided",
-            PrintType.DoubleSideLongEdge => "Double sided long edge",
-            PrintType.DoubleSideShortEdge => "Double sided short edge",
+            PrintType.SingleSided => "Single sided",
+            PrintType.DoubleSidedLongEdge => "Double sided long edge",
+            PrintType.DoubleSidedShortEdge => "Double sided short edge",
             PrintType.Booklet => "Booklet",
             PrintType.TwoUp => "Two-up",
             _ => printType.ToString()

@@ -47,7 +47,7 @@ public static class CopyLabelPlanner
         var collisions = drafts
             .Where(d => d.IsPart)
             .GroupBy(d => (Label: d.File.Numbering.Prefix + d.Text,
-                Section: d.File.Numbering.Number == CopyPartNumberSource.OwnNumber ? d.File.SectionId : null))
+                Section: d.File.Numbering.Number == CopyPartNumberSource.CopyPartNumberInSection ? d.File.SectionId : null))
             .Where(g => g.Count() > 1)
             .Select(g => g.Key.Label)
             .Distinct()
@@ -67,13 +67,13 @@ public static class CopyLabelPlanner
         var sectionShifts = new Dictionary<int, int>();
         var ordered = files
             .Select((file, index) => (File: file, index, Own: OwnNumber(file)))
-            .Where(p => p.File.Numbering.Style == CopyNumberStyle.Single && p.Own is not null)
+            .Where(p => p.File.Numbering.Style == CopyNumberStyle.CopyNumberPart && p.Own is not null)
             .OrderBy(p => p.Own!.Value.Section).ThenBy(p => p.Own!.Value.Sub).ThenBy(p => p.index);
         foreach (var (file, i, own) in ordered)
         {
             var (section, sub) = own!.Value;
             var numbering = file.Numbering;
-            var key = numbering.Number == CopyPartNumberSource.OwnNumber ? (true, file.SectionId) : (false, (Guid?)null);
+            var key = numbering.Number == CopyPartNumberSource.CopyPartNumberInSection ? (true, file.SectionId) : (false, (Guid?)null);
             var highest = shifts.GetValueOrDefault(key);
             var firstCopy = file.FirstLabel ?? section + highest;
             // A fixed FirstLabel also resets the running shift, so later files in the same key
@@ -100,7 +100,7 @@ public static class CopyLabelPlanner
                 var ownSub = file.FirstSubLabel;
                 // Without a sub start, 1 when the first copy is printed, else 0, which lets Label
                 // number copies as plain numbers.
-                first = ownSub > 0 ? ownSub : numbering.FirstCopy == CopyFirstCopy.Printed ? 1 : 0;
+                first = ownSub > 0 ? ownSub : numbering.FirstCopy == CopyFirstCopy.CopyFirstCopyNumbered ? 1 : 0;
             }
             starts[i] = new CopyLabelStart(firstCopy, first);
             var players = Players(file);
@@ -111,7 +111,7 @@ public static class CopyLabelPlanner
             {
                 sectionShifts[section] = sectionShifts.GetValueOrDefault(section) + extra;
             }
-            else if (first == 0 && numbering.ExtraCopies == CopyExtraCopies.Added)
+            else if (first == 0 && numbering.ExtraCopies == CopyExtraCopies.CopyExtraAdditions)
             {
                 highest += extra;
             }
@@ -130,8 +130,8 @@ public static class CopyLabelPlanner
     /// one.
     /// </summary>
     private static int Players(CopyLabelFile file) =>
-        file.Numbering.CombinedParts == CopyCombinedParts.Multiply
-                || file.Numbering.ExtraCopies == CopyExtraCopies.Added
+        file.Numbering.CombinedParts == CopyCombinedParts.CopyCombinedEachPlayer
+                || file.Numbering.ExtraCopies == CopyExtraCopies.CopyExtraAdditions
             ? Math.Max(1, file.CombinedCount)
             : 1;
 
@@ -140,7 +140,7 @@ public static class CopyLabelPlanner
     /// sub clamped at 0; null when the number is missing.
     /// </summary>
     private static (int Section, int Sub)? OwnNumber(CopyLabelFile file) =>
-        file.Numbering.Number == CopyPartNumberSource.OwnNumber
+        file.Numbering.Number == CopyPartNumberSource.CopyPartNumberInSection
             ? file.SectionNumber is { } section
                 ? (section, 0)
                 : null
@@ -149,7 +149,7 @@ public static class CopyLabelPlanner
     private static Draft Label(CopyLabelFile file, int fileIndex, int copy, CopyLabelStart? labelStart)
     {
         var numbering = file.Numbering;
-        if (numbering.Style == CopyNumberStyle.Consecutive || labelStart is null)
+        if (numbering.Style == CopyNumberStyle.CopyNumberDesk || labelStart is null)
         {
             return new Draft(file, fileIndex, copy, copy.ToString(), copy, false);
         }
@@ -172,7 +172,7 @@ public static class CopyLabelPlanner
         var players = Players(file);
         // Beyond the players, copies reuse the last player's number with a suffix: start 5,
         // players 2, copy 4 gives 6 plus suffix 2.
-        return copy <= players || numbering.ExtraCopies == CopyExtraCopies.Added
+        return copy <= players || numbering.ExtraCopies == CopyExtraCopies.CopyExtraAdditions
             ? new Draft(file, fileIndex, copy, At(copy).ToString(), At(copy), true)
             : new Draft(file, fileIndex, copy, At(players) + numbering.Suffix.Format(copy - players), At(players), true);
     }
@@ -186,7 +186,7 @@ public static class CopyLabelPlanner
         var numbering = draft.File.Numbering;
         var shown = numbering.Prefix + draft.Text;
         // Non-part drafts of a single-style file always count by Played.
-        var total = draft.IsPart || numbering.Style == CopyNumberStyle.Consecutive
+        var total = draft.IsPart || numbering.Style == CopyNumberStyle.CopyNumberDesk
             ? numbering.EffectiveTotal
             : CopyTotal.Played;
         var (number, count) = Count(draft, total, run);
@@ -202,7 +202,7 @@ public static class CopyLabelPlanner
 
     private static (int Number, int? Count) Count(Draft draft, CopyTotal total, Run run)
     {
-        var inSection = draft.File.Numbering.Number == CopyPartNumberSource.OwnNumber;
+        var inSection = draft.File.Numbering.Number == CopyPartNumberSource.CopyPartNumberInSection;
         bool SameSection(Draft d) => Equals(d.File.SectionId, draft.File.SectionId);
         // Returns the number the label is counted at and the total, or null when there is none to
         // show.
@@ -272,7 +272,7 @@ public static class CopyLabelPlanner
     /// Single-style numbering always starts at 1, otherwise at the file's first desk number.
     /// </summary>
     public static int FirstCopyPrinted(this rallezo.Services.FileNaming.Models.FileModel file) =>
-        file.CopyNumbering?.Style == CopyNumberStyle.Single
+        file.CopyNumbering?.Style == CopyNumberStyle.CopyNumberPart
             ? 1
             : file.FirstDeskNumber;
 

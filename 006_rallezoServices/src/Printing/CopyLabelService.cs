@@ -11,7 +11,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using rallezo.Domain.Entities;
 using rallezo.Services.Canvas;
-using rallezo.Services.Core;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
@@ -88,7 +87,7 @@ public sealed class CopyLabelService : ICopyLabelService
         var template = await _editorService
             .GetPartNumbersCanvasObjectModelByIdAsync(DefaultCanvasObjectSettings.DeskNumbersCanvasObjectId);
 
-        return template?.TotalStyle ?? TotalStyle.OfTotal;
+        return template?.TotalStyle ?? TotalStyle.TotalOnAll;
     }
 
     private static CopyLabelSet SetOf(IEnumerable<FileModel> files)
@@ -123,10 +122,10 @@ public sealed class CopyLabelService : ICopyLabelService
 
         var template = await _editorService
             .GetPartNumbersCanvasObjectModelByIdAsync(DefaultCanvasObjectSettings.DeskNumbersCanvasObjectId);
-        var totalStyle = template?.TotalStyle ?? TotalStyle.OfTotal;
+        var totalStyle = template?.TotalStyle ?? TotalStyle.TotalOnAll;
         // Without a template, the total style is OfTotal and the fraction bar is shown per
         // section.
-        var fractionBar = template?.FractionBarDisplayType ?? FractionBarDisplayType.PerSection;
+        var fractionBar = template?.FractionBarDisplayType ?? FractionBarDisplayType.WhenTotal;
 
         var subNumbers = new Dictionary<Guid, SubNumberFormat>();
         // Ensembles are collected across all runs and their profiles are awaited one after
@@ -152,8 +151,8 @@ public sealed class CopyLabelService : ICopyLabelService
         // A file without its own settings gets continuous numbering from its parts, every copy
         // numbered, letter suffixes with no separator, and no spares.
         var numbering = file.CopyNumbering ?? new CopyNumberingSettings(
-                CopyNumberStyle.Continuous, CopyPartNumberSource.FromParts, CopyFirstCopy.FirstPartNumber,
-                CopyCombinedParts.MultipleParts, CopyExtraCopies.NumberEveryCopy, SubNumberStyle.Letter,
+                CopyNumberStyle.CopyNumberDesk, CopyPartNumberSource.CopyPartNumberInEnsemble, CopyFirstCopy.CopyFirstCopyPlain,
+                CopyCombinedParts.CopyCombinedEachPlayer, CopyExtraCopies.CopyExtraAdditions, SubNumberStyle.SubNumberLetters,
                 string.Empty, null, 0, null);
 
         var copyNumbering = new CopyNumbering(
@@ -186,8 +185,8 @@ public sealed class CopyLabelService : ICopyLabelService
     internal static bool PartNumberingMustFollowTheLineNumber(FileModel f) => f is
     {
         AddNumbering: true,
-        CopyNumbering.Style: CopyNumberStyle.Prefix,
-        CopyNumbering.Number: CopyPartNumberSource.FromNumbersTab,
+        CopyNumbering.Style: CopyNumberStyle.CopyNumberPart,
+        CopyNumbering.Number: CopyPartNumberSource.CopyPartNumberInSection,
     };
 
     /// <summary>

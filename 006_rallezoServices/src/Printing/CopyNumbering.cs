@@ -14,16 +14,16 @@ namespace rallezo.Services.Printing;
 /// Where per-copy part labels come from. Platform-neutral and pure.
 /// </summary>
 public sealed record CopyNumbering(
-    CopyNumberStyle            Style         = CopyNumberStyle.Part,
+    CopyNumberStyle            Style         = CopyNumberStyle.CopyNumberPart,
     CopyPartNumberSource       Number        = default,
-    CopyFirstCopy              FirstCopy     = CopyFirstCopy.Part1,
-    CopyCombinedParts          CombinedParts = CopyCombinedParts.ExtractingParts,
-    CopyExtraCopies            ExtraCopies   = CopyExtraCopies.First,
+    CopyFirstCopy              FirstCopy     = CopyFirstCopy.CopyFirstCopyPlain,
+    CopyCombinedParts          CombinedParts = CopyCombinedParts.CopyCombinedEachPlayer,
+    CopyExtraCopies            ExtraCopies   = CopyExtraCopies.CopyExtraSuffix,
     SubNumberFormat?           CopySuffix    = null,
     string                     Prefix        = "",
     CopyTotal?                 Total         = null,
-    TotalStyle                 ShowTotalOn   = TotalStyle.FirstCopyOnly,
-    FractionBarDisplayType     FractionBar   = FractionBarDisplayType.Never,
+    TotalStyle                 ShowTotalOn   = TotalStyle.TotalOnFirst,
+    FractionBarDisplayType     FractionBar   = FractionBarDisplayType.WhenTotal,
     int                        SpareCopies   = 0,
     string                     SpareLabel    = "Spare")
 {
@@ -33,12 +33,12 @@ public sealed record CopyNumbering(
     /// <summary>
     /// Spare pages to append: only for plain part labels, and never fewer than none.
     /// </summary>
-    public int Spares => Style == CopyNumberStyle.Part ? Math.Max(0, SpareCopies) : 0;
+    public int Spares => Style == CopyNumberStyle.CopyNumberPart ? Math.Max(0, SpareCopies) : 0;
     /// <summary>
     /// The total actually written: the stored choice made good against what the
     /// style and source offer (see <see cref="CopyTotals"/>).
     /// </summary>
-    public CopyTotal EffectiveTotal => (Total ?? (Style == CopyNumberStyle.Part ? CopyTotal.OfPart : default))
+    public CopyTotal EffectiveTotal => (Total ?? (Style == CopyNumberStyle.CopyNumberPart ? CopyTotal.Part : default))
         .OfferedFor(Style, Number);
 }
 
@@ -53,17 +53,17 @@ public static class CopyTotals
     /// These shared arrays are returned by Offered itself, so every caller receives the same
     /// instance typed as a read-only list.
     /// </summary>
-    private static readonly CopyTotal[] Desks     = [CopyTotal.OfSet, CopyTotal.OfSection, CopyTotal.OfPart];
-    private static readonly CopyTotal[] InEnsemble = [CopyTotal.OfSet, CopyTotal.OfSection];
-    private static readonly CopyTotal[] InSection  = [CopyTotal.OfSection];
+    private static readonly CopyTotal[] Desks     = [CopyTotal.Played, CopyTotal.ByType, CopyTotal.Part];
+    private static readonly CopyTotal[] InEnsemble = [CopyTotal.Played, CopyTotal.ByType];
+    private static readonly CopyTotal[] InSection  = [CopyTotal.ByType];
 
     /// <summary>
     /// The style is checked before the source, so the Part style always offers all three totals,
     /// whatever the number source is.
     /// </summary>
     public static IReadOnlyList<CopyTotal> Offered(CopyNumberStyle style, CopyPartNumberSource number)
-        => style == CopyNumberStyle.Part ? Desks
-         : number == CopyPartNumberSource.SectionFirstVoice ? InSection
+        => style == CopyNumberStyle.CopyNumberPart ? Desks
+         : number == CopyPartNumberSource.CopyPartNumberInSection ? InSection
          : InEnsemble;
 
     /// <summary>
@@ -74,7 +74,7 @@ public static class CopyTotals
     public static CopyTotal OfferedFor(this CopyTotal total, CopyNumberStyle style, CopyPartNumberSource number)
         => Offered(style, number).Contains(total)
             ? total
-            : style == CopyNumberStyle.Part ? CopyTotal.OfPart : CopyTotal.OfSet;
+            : style == CopyNumberStyle.CopyNumberPart ? CopyTotal.Part : CopyTotal.Played;
 }
 
 /// <summary>

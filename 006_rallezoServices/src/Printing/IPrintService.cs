@@ -27,6 +27,10 @@ namespace rallezo.Services.Printing
         Task<IEnumerable<SectionPrintModel>> LoadSectionPrintSettingsAsync();
         Task SaveSectionPrintSettingsAsync(IEnumerable<SectionPrintModel> sectionPrintModels);
         Task<IEnumerable<SectionPrintModel>> GetSectionPrintSettingsBySectionIdAsync(Guid sectionId);
+        /// <summary>
+        /// The section's settings with its per-part overrides applied for the given parts.
+        /// </summary>
+        Task<SectionPrintModel?> GetPartPrintSettingsAsync(Guid sectionId, IReadOnlyList<PrintablePart> parts);
         Task<IEnumerable<PrintTypeModel>> LoadPrintConfigurationsAsync();
         Task SavePrintConfigurationsAsync(IEnumerable<PrintTypeModel> printTypeModels);
         Task<IEnumerable<string?>> GetInstalledPrinters();

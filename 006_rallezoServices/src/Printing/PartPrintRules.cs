@@ -79,7 +79,7 @@ public static class PartPrintRules {
 
 		if (candidate.InstrumentId is { } instrumentId) {
 
-			Guid[] ids = part.InstrumentIds;
+			IReadOnlyList<Guid> ids = part.InstrumentIds;
 
 			// Only the first matching entry in the part's instrument list counts.
 			int instrumentIndex = ids.ToList().FindIndex(id =>

@@ -266,9 +266,9 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
     public async Task<IEnumerable<SectionPrintModel>> LoadSectionPrintSettingsAsync()
     {
         await using var context = _contextFactory.CreateDbContext();
-        // Only copies, paper, print type and numbering are mapped here. Desk prefix, copy
-        // numbering and overrides keep the model's defaults.
-        return await context.SectionPrintDefaults
+        // Everything the defaults screen shows and saves back is mapped, so a save keeps the desk
+        // prefix, copy numbering and overrides.
+        var sections = await context.SectionPrintDefaults
             .Select(s => new SectionPrintModel
             {
                 Id = s.Id,
@@ -285,9 +285,20 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
                     IsCustom = s.Paper.IsCustom
                 },
                 SelectedPrintType = s.DefaultPrintType,
-                AddNumbering = s.DefaultPrintPartNumbers
+                AddNumbering = s.DefaultPrintPartNumbers,
+                DeskNumberPrefix = s.DeskNumberPrefix,
+                CopyNumbering = s.CopyNumbering,
+                PartOverrides = s.PartOverrides
+                    .OrderBy(o => o.DisplayIndex)
+                    .Select(ToModel)
+                    .ToList()
             })
             .ToArrayAsync();
+
+        foreach (var section in sections)
+            section.OwnInstrumentId = await SectionOwnInstrument.FindAsync(context, section.SectionId);
+
+        return sections;
     }
 
     public async Task SaveSectionPrintSettingsAsync(IEnumerable<SectionPrintModel> sectionPrintModels)
@@ -389,7 +400,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
                 DeskNumberPrefix = s.DeskNumberPrefix,
                 AddNumbering = s.DefaultPrintPartNumbers,
                 CopyNumbering = s.CopyNumbering,
-                PartOverrides = s.DesignationOverrides
+                PartOverrides = s.PartOverrides
                     .OrderBy(o => o.DisplayIndex)
                     .Select(ToModel)
                     .ToList()
@@ -606,7 +617,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
         var selectedFiles = files.Where(f => f.IsSelected).ToList();
         if (selectedFiles.Count == 0)
         {
-            var error = new PrintValidationErrorResult(isDetailed: false, "NoFilesSelectedToPrint");
+            var error = new PrintValidationErrorResult(isConfigurationError: false, "NoFilesSelectedToPrint");
             return ServiceResult<EmptyResult>.Error(error);
         }
 
@@ -633,7 +644,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
             if (!hasUseableMainConfiguration)
             {
                 var printTypeTranslationKey = requiredMainPrintType.ToTranslationKey();
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnPaper", printTypeTranslationKey, file.PrintedPageSize.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnPaper", printTypeTranslationKey, file.PrintedPageSize.Name));
             }
 
             await ValidateDependentConfigurationsAsync(file, printConfigurations, singlePrinterMode: true, result);
@@ -648,32 +659,32 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
         // values.
         if (file.SelectedPrintType == null)
         {
-            return new PrintValidationErrorResult(isDetailed: false, "NoPrintTypeSelectedForFile", file.FileName);
+            return new PrintValidationErrorResult(isConfigurationError: false, "NoPrintTypeSelectedForFile", file.FileName);
         }
 
         if (file.PrintedPageSize == null)
         {
-            return new PrintValidationErrorResult(isDetailed: false, "NoPageSizeSelectedForFile", file.FileName);
+            return new PrintValidationErrorResult(isConfigurationError: false, "NoPageSizeSelectedForFile", file.FileName);
         }
 
         // Booklet, Book and Simple layouts reject any foldout pages.
-        if ((file.SelectedPrintType == PrintType.Booklet || file.SelectedPrintType == PrintType.Book || file.SelectedPrintType == PrintType.Simple) && file.FoldoutPages.Count > 0)
+        if ((file.SelectedPrintType == PrintType.Booklet || file.SelectedPrintType == PrintType.Booklet || file.SelectedPrintType == PrintType.SingleSided) && file.FoldoutPages.Count > 0)
         {
-            return new PrintValidationErrorResult(isDetailed: false, "FoldoutsCannotPrintWithFormat", file.SelectedPrintType.ToTranslationKey());
+            return new PrintValidationErrorResult(isConfigurationError: false, "FoldoutsCannotPrintWithFormat", file.SelectedPrintType.ToTranslationKey());
         }
 
         // Every foldout page must also be a page to print: with pages 1 to 4 selected, a foldout
         // on page 6 fails.
         if (file.FoldoutPages.Except(file.PagesToPrint).Any())
         {
-            return new PrintValidationErrorResult(isDetailed: false, "FoldoutPagesMustBeInRange", file.FileName);
+            return new PrintValidationErrorResult(isConfigurationError: false, "FoldoutPagesMustBeInRange", file.FileName);
         }
 
         // The foldouts derived from the file are checked against its total page count.
         var foldouts = FoldoutLayout.GetFoldouts(file);
         if (!FoldoutLayout.IsValid(foldouts, file.NumPages))
         {
-            return new PrintValidationErrorResult(isDetailed: false, "InvalidFoldoutLayout", file.FileName);
+            return new PrintValidationErrorResult(isConfigurationError: false, "InvalidFoldoutLayout", file.FileName);
         }
 
         return null;
@@ -683,7 +694,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
     {
         // A booklet is printed with the Book configuration on the same paper, so Booklet maps to
         // Book and every other type maps to itself.
-        return selectedPrintType == PrintType.Booklet ? PrintType.Book : selectedPrintType;
+        return selectedPrintType == PrintType.Booklet ? PrintType.Booklet : selectedPrintType;
     }
 
     private bool HasUseablePrintConfiguration(IEnumerable<PrintTypeModel> printConfigurations, PrintType requiredPrintType, Guid paperId, bool singlePrinterMode)
@@ -709,35 +720,35 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
             var halfSizePaper = await GetHalfSizePaper(file.PrintedPageSize.Id);
             if (halfSizePaper == null)
             {
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnHalfSizePaperRequiredAccordion", PrintType.Simple.ToTranslationKey(), file.PrintedPageSize.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnHalfSizePaperRequiredAccordion", PrintType.SingleSided.ToTranslationKey(), file.PrintedPageSize.Name));
             }
-            else if (!HasUseablePrintConfiguration(printConfigurations, PrintType.Simple, halfSizePaper.Id, singlePrinterMode))
+            else if (!HasUseablePrintConfiguration(printConfigurations, PrintType.SingleSided, halfSizePaper.Id, singlePrinterMode))
             {
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnPaperRequiredAccordion", PrintType.Simple.ToTranslationKey(), halfSizePaper.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnPaperRequiredAccordion", PrintType.SingleSided.ToTranslationKey(), halfSizePaper.Name));
             }
         }
 
         // Two-up booklets need the half-size Simple configuration only when the file has foldouts.
-        if (file.SelectedPrintType == PrintType.TwoUpBooklet && file.FoldoutPages.Count > 0)
+        if (file.SelectedPrintType == PrintType.Booklet && file.FoldoutPages.Count > 0)
         {
             var halfSizePaper = await GetHalfSizePaper(file.PrintedPageSize.Id);
             if (halfSizePaper == null)
             {
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnHalfSizePaperRequiredFoldouts", PrintType.Simple.ToTranslationKey(), file.PrintedPageSize.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnHalfSizePaperRequiredFoldouts", PrintType.SingleSided.ToTranslationKey(), file.PrintedPageSize.Name));
             }
-            else if (!HasUseablePrintConfiguration(printConfigurations, PrintType.Simple, halfSizePaper.Id, singlePrinterMode))
+            else if (!HasUseablePrintConfiguration(printConfigurations, PrintType.SingleSided, halfSizePaper.Id, singlePrinterMode))
             {
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnPaperRequiredFoldouts", PrintType.Simple.ToTranslationKey(), halfSizePaper.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnPaperRequiredFoldouts", PrintType.SingleSided.ToTranslationKey(), halfSizePaper.Name));
             }
         }
 
         // Two-up-per-page layouts with foldouts need Simple on the same paper, not on a half-size
         // one.
-        if ((file.SelectedPrintType == PrintType.TwoUpPerPageLandscape || file.SelectedPrintType == PrintType.TwoUpPerPagePortrait) && file.FoldoutPages.Count > 0)
+        if ((file.SelectedPrintType == PrintType.TwoUp || file.SelectedPrintType == PrintType.TwoUp) && file.FoldoutPages.Count > 0)
         {
-            if (!HasUseablePrintConfiguration(printConfigurations, PrintType.Simple, file.PrintedPageSize.Id, singlePrinterMode))
+            if (!HasUseablePrintConfiguration(printConfigurations, PrintType.SingleSided, file.PrintedPageSize.Id, singlePrinterMode))
             {
-                result.AddError(new PrintValidationErrorResult(isDetailed: true, "PrintTypeOnPaperRequiredFoldouts", PrintType.Simple.ToTranslationKey(), file.PrintedPageSize.Name));
+                result.AddError(new PrintValidationErrorResult(isConfigurationError: true, "PrintTypeOnPaperRequiredFoldouts", PrintType.SingleSided.ToTranslationKey(), file.PrintedPageSize.Name));
             }
         }
     }
@@ -769,6 +780,23 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
     /// result allows for no settings.
     /// </summary>
     public abstract Task<PrintSettingsModel?> GetSinglePrinterModeSettings(IPaper paperModel, PrintType printType);
+
+    /// <summary>
+    /// The printers installed on this machine, and its default printer.
+    /// </summary>
+    public abstract Task<IEnumerable<string?>> GetInstalledPrinters();
+
+    public abstract Task<string?> GetDefaultPrinter();
+
+    /// <summary>
+    /// Shows the platform's print settings for the configuration and keeps what the user chooses.
+    /// </summary>
+    public abstract Task OpenPrintSettingsAsync(PrintTypeModel printTypeModel);
+
+    /// <summary>
+    /// Whether the configuration's stored printer settings still fit its printer.
+    /// </summary>
+    public abstract bool IsPrintSettingValid(PrintTypeModel printTypeModel);
 
     /// <summary>
     /// Writes print-setting metadata into every selected file.

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using rallezo.Services.InstrumentationParsing.Model;
-using rallezo.Shared.Utilities;
 
 namespace rallezo.Services.Printing;
 

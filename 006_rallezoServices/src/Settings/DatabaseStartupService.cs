@@ -99,11 +99,11 @@ public sealed class DatabaseStartupService
             return null;
 
         // GetFullPath makes a relative data source absolute against the current directory, so
-        // copies that name the same file derive the same lock path; onWaiting lets the wait show
+        // copies that name the same file derive the same lock path; waiting lets the wait show
         // up in the log.
         return await DatabaseStartupLock.AcquireAsync(
             DatabaseStartupLock.PathFor(Path.GetFullPath(databasePath)),
-            onWaiting: () => _logger.LogInformation(
+            waiting: () => _logger.LogInformation(
                 "Another copy of RALLEZO is bringing the database up to date: waiting for it."),
             cancellationToken: cancellationToken);
     }

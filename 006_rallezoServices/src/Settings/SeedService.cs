@@ -194,35 +194,35 @@ public class SeedService
             var sections = await context.Sections.ToArrayAsync();
             // Looked up once and shared by every default below. The query sees the papers stored
             // by EnsureBuiltInPapersAsync, which always calls SaveChanges before returning.
-            Guid a3Id = context.Papers.Where(p => p.PaperKind == PaperKind.A3Portrait).Select(p => p.Id).FirstOrDefault();
+            Guid a3Id = context.Papers.Where(p => p.PaperKind == PaperKind.A3).Select(p => p.Id).FirstOrDefault();
             // Name is the key that ImportSectionPrintDefaultDisplayNamesFromXmlAsync matches
             // against each NameId in the XML, so renaming one of these strings cuts that row off
             // from its localised names.
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Flute", SectionId = Sections.FluteSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Oboe", SectionId = Sections.OboeSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Clarinet", SectionId = Sections.ClarinetSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Saxophone", SectionId = Sections.SaxophoneSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Bassoon", SectionId = Sections.BassoonSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Horn", SectionId = Sections.HornSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Trumpet", SectionId = Sections.TrumpetSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Trombone", SectionId = Sections.TromboneSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Tuba", SectionId = Sections.TubaSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Timpani", SectionId = Sections.TimpaniSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Percussion", SectionId = Sections.PercussionSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Guitar", SectionId = Sections.GuitarSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Harp", SectionId = Sections.HarpSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Keyboard", SectionId = Sections.KeyboardSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
-            // Score is the only default whose print type is Score; every other row prints parts.
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Score", SectionId = Sections.ScoreSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Score, DefaultPrintPartNumbers = false });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Soloist", SectionId = Sections.SoloistSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Flute", SectionId = Sections.FluteSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Oboe", SectionId = Sections.OboeSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Clarinet", SectionId = Sections.ClarinetSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Saxophone", SectionId = Sections.SaxophoneSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Bassoon", SectionId = Sections.BassoonSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Horn", SectionId = Sections.HornSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Trumpet", SectionId = Sections.TrumpetSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Trombone", SectionId = Sections.TromboneSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Tuba", SectionId = Sections.TubaSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Timpani", SectionId = Sections.TimpaniSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Percussion", SectionId = Sections.PercussionSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Guitar", SectionId = Sections.GuitarSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Harp", SectionId = Sections.HarpSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Keyboard", SectionId = Sections.KeyboardSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
+            // Score is the only default printed single-sided; every other row prints as a booklet.
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Score", SectionId = Sections.ScoreSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.SingleSided, DefaultPrintPartNumbers = false });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Soloist", SectionId = Sections.SoloistSectionId, PaperId = a3Id, DefaultNumCopies = 1, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = false });
             // Violin 1 and Violin 2 share ViolinSectionId and differ only in name and copy count.
             // The string defaults count down from 8 copies for Violin 1 to 4 for Bass, and only
             // these five rows print part numbers.
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Violin 1", SectionId = Sections.ViolinSectionId, PaperId = a3Id, DefaultNumCopies = 8, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = true });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Violin 2", SectionId = Sections.ViolinSectionId, PaperId = a3Id, DefaultNumCopies = 7, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = true });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Viola", SectionId = Sections.ViolaSectionId, PaperId = a3Id, DefaultNumCopies = 6, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = true });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Cello", SectionId = Sections.CelloSectionId, PaperId = a3Id, DefaultNumCopies = 5, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = true });
-            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Bass", SectionId = Sections.BassSectionId, PaperId = a3Id, DefaultNumCopies = 4, DefaultPrintType = PrintType.Parts, DefaultPrintPartNumbers = true });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Violin 1", SectionId = Sections.ViolinSectionId, PaperId = a3Id, DefaultNumCopies = 8, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = true });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Violin 2", SectionId = Sections.ViolinSectionId, PaperId = a3Id, DefaultNumCopies = 7, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = true });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Viola", SectionId = Sections.ViolaSectionId, PaperId = a3Id, DefaultNumCopies = 6, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = true });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Cello", SectionId = Sections.CelloSectionId, PaperId = a3Id, DefaultNumCopies = 5, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = true });
+            context.SectionPrintDefaults.Add(new SectionPrintDefault { Id = Guid.NewGuid(), Name = "Bass", SectionId = Sections.BassSectionId, PaperId = a3Id, DefaultNumCopies = 4, DefaultPrintType = PrintType.Booklet, DefaultPrintPartNumbers = true });
             // Saved before the display-name import, which loads the defaults from the database by
             // section.
             await context.SaveChangesAsync();
@@ -257,7 +257,7 @@ public class SeedService
                 // English is the starting interface language and is also the first entry in
                 // _supportedCultures.
                 await _settingsService.CreateSettingIfNotInDatabaseAsync("LocalisationSettings.Language","en");
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("LocalisationSettings.LengthUnit", LengthUnit.Millimeters);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("LocalisationSettings.LengthUnit", LengthUnit.mm);
 
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextSettings.FontColor", "#000000");
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextSettings.Font", "Arial");
@@ -267,9 +267,9 @@ public class SeedService
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextSettings.IsBold", true);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextSettings.IsItalic", false);
 
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.PagesToAddTo", PagesToAddTo.All);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.PagesToAddTo", PagesToAddTo.AllPages);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.Location", PageLocation.BottomRight);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.TotalStyle", TotalStyle.Numbers);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.TotalStyle", TotalStyle.NumberOnly);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.LeftMarginMillimeters", 20.0);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.TopMarginMillimeters", 20.0);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DefaultTextPlacementSettings.RightMarginMillimeters", 20.0);
@@ -281,9 +281,9 @@ public class SeedService
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberTextSettings.IsBold", true);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberTextSettings.IsItalic", false);
 
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.PagesToAddTo", PagesToAddTo.All);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.PagesToAddTo", PagesToAddTo.AllPages);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.Location", PageLocation.BottomRight);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.TotalStyle", TotalStyle.Numbers);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.TotalStyle", TotalStyle.NumberOnly);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.LeftMarginMillimeters", 20.0);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.TopMarginMillimeters", 20.0);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("DeskNumberPlacementSettings.RightMarginMillimeters", 20.0);
@@ -326,12 +326,12 @@ public class SeedService
         await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.DefaultSearchProvider", defaultSearchProvider);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.SearchLayout", searchLayout);
 
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("PaginationSettings.DefaultDisplayMode", PaginationDisplayMode.Original);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("PaginationSettings.DefaultImagePageSize", ImagePageSize.A3);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("PaginationSettings.DefaultDisplayMode", PaginationDisplayMode.Single);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("PaginationSettings.DefaultImagePageSize", ImagePageSize.FitToPage);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("PaginationSettings.DisplayTwoPagePartsAsTwoUp", true);
 
         await _settingsService.CreateSettingIfNotInDatabaseAsync("GeneralSettings.RenderPdfAnotations", true);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("GeneralSettings.ProtectedPdfs", ProtectedPdfDefault.ProtectedPdfAsk);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("GeneralSettings.ProtectedPdfs", ProtectedPdfDefault.Ask);
 
 
 
@@ -627,40 +627,40 @@ public class SeedService
         // File settings
 
         await _settingsService.MigrateOrCreateSettingAsync(
-            oldKey: "FileSettings.SectionNumberPadZeros",
-            newKey: "FileSettings.SectionNumberStyle",
-            valueMappings: new Dictionary<bool, FileNameNumberStyle>
+            oldName: "FileSettings.SectionNumberPadZeros",
+            newName: "FileSettings.SectionNumberStyle",
+            valueMapper: new Dictionary<bool, FileNameNumberStyle>
             {
-                { false, FileNameNumberStyle.Sequential },
-                { true, FileNameNumberStyle.PadZeros }
+                { false, FileNameNumberStyle.Number },
+                { true, FileNameNumberStyle.NumberWithZeroPadding }
             },
-            defaultValue: FileNameNumberStyle.PadZeros
+            newDefaultValue: FileNameNumberStyle.NumberWithZeroPadding
         );
 
         // Each migration maps the old boolean padding setting to the new style setting, false to
-        // Sequential and true to PadZeros, and uses defaultValue when there is nothing to map.
-        // Section and player-within-orchestra numbers default to padding; player-within-section
-        // numbers default to Sequential.
+        // Number and true to NumberWithZeroPadding, and uses newDefaultValue when there is nothing
+        // to map. Section and player-within-orchestra numbers default to padding;
+        // player-within-section numbers default to Number.
         await _settingsService.MigrateOrCreateSettingAsync(
-            oldKey: "FileSettings.PlayerWithinOrchestraNumberPadZeros",
-            newKey: "FileSettings.PlayerWithinOrchestraNumberStyle",
-            valueMappings: new Dictionary<bool, FileNameNumberStyle>
+            oldName: "FileSettings.PlayerWithinOrchestraNumberPadZeros",
+            newName: "FileSettings.PlayerWithinOrchestraNumberStyle",
+            valueMapper: new Dictionary<bool, FileNameNumberStyle>
             {
-                { false, FileNameNumberStyle.Sequential },
-                { true, FileNameNumberStyle.PadZeros }
+                { false, FileNameNumberStyle.Number },
+                { true, FileNameNumberStyle.NumberWithZeroPadding }
             },
-            defaultValue: FileNameNumberStyle.PadZeros
+            newDefaultValue: FileNameNumberStyle.NumberWithZeroPadding
         );
 
         await _settingsService.MigrateOrCreateSettingAsync(
-            oldKey: "FileSettings.PlayerWithinSectionNumberPadZeros",
-            newKey: "FileSettings.PlayerWithinSectionNumberStyle",
-            valueMappings: new Dictionary<bool, FileNameNumberStyle>
+            oldName: "FileSettings.PlayerWithinSectionNumberPadZeros",
+            newName: "FileSettings.PlayerWithinSectionNumberStyle",
+            valueMapper: new Dictionary<bool, FileNameNumberStyle>
             {
-                { false, FileNameNumberStyle.Sequential },
-                { true, FileNameNumberStyle.PadZeros }
+                { false, FileNameNumberStyle.Number },
+                { true, FileNameNumberStyle.NumberWithZeroPadding }
             },
-            defaultValue: FileNameNumberStyle.Sequential
+            newDefaultValue: FileNameNumberStyle.Number
         );
         
 
@@ -672,13 +672,13 @@ public class SeedService
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.PlayerWithinOrchestraNumberStartNumber", 1);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.UseRomanPartNumbers", false);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.OverdubAbbreviation", "OD");
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.SubNumberStyle", SubNumberStyle.Numbers);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.SubNumberStyle", SubNumberStyle.Numeral);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.SubNumberSeparator", "");
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.SubNumberOverdubs", false);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.SubNumberInPartName", false);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.CombinedPartNameStyle", CombinedPartNameStyle.ListAll);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.CombinedPartNameStyle", CombinedPartNameStyle.CombinedPartPlural);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.CombinedPartsSkipNumbers", false);
-        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.NameSubNumberStyle", SubNumberStyle.Numbers);
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.NameSubNumberStyle", SubNumberStyle.Numeral);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("FileSettings.NameSubNumberSeparator", "");
 
     }
@@ -1288,7 +1288,7 @@ public class SeedService
     /// <summary>
     /// Reconciles the stored papers with BuiltInPapers.All. A stored paper that matches a
     /// definition by id or by BuiltInKey is marked built-in; a definition with no match is added as
-    /// a new paper with PaperType Bond.
+    /// a new paper with PaperType Plain.
     /// </summary>
     private static async Task EnsureBuiltInPapersAsync(
         ApplicationDbContext context,
@@ -1321,7 +1321,7 @@ public class SeedService
                 PaperKind = definition.PaperKind,
                 WidthMm = definition.WidthMm,
                 HeightMm = definition.HeightMm,
-                PaperType = PaperType.Bond,
+                PaperType = PaperType.Plain,
                 IsCustom = false,
 
                 Single = definition.Single,

@@ -188,8 +188,8 @@ public sealed class SettingsPackageMigrator : ISettingsPackageMigrator
             fileNaming.OrchText?.Token,
             fileNaming.OrchText?.DisplayText);
 
-        // Missing values get defaults: Numeric for section and player-within-orchestra numbering,
-        // None within sections, a start number of 1, empty text and no Roman numerals. Explicit
+        // Missing values get defaults: Number for section, player-within-orchestra and
+        // within-section numbering, a start number of 1, empty text and no Roman numerals. Explicit
         // sub-number settings win. Otherwise, if the legacy suffix was in use, its separator is
         // adopted and overdubs are set to true; if not, both stay null.
         var profile = new FileNamingProfileDto
@@ -197,10 +197,10 @@ public sealed class SettingsPackageMigrator : ISettingsPackageMigrator
             EnsembleId = BuiltInEnsembles.SymphonyOrchestraId,
             FileNameTemplate = template.Template,
             FileNameTemplateNeedsReview = template.NeedsReview,
-            SectionNumberStyle = fileNaming.SectionNumberStyle ?? FileNameNumberStyle.Numeric,
+            SectionNumberStyle = fileNaming.SectionNumberStyle ?? FileNameNumberStyle.Number,
             PlayerWithinOrchestraNumberStyle =
-                fileNaming.PlayerWithinOrchestraNumberStyle ?? FileNameNumberStyle.Numeric,
-            PlayerWithinSectionNumberStyle = fileNaming.PlayerWithinSectionNumberStyle ?? FileNameNumberStyle.None,
+                fileNaming.PlayerWithinOrchestraNumberStyle ?? FileNameNumberStyle.Number,
+            PlayerWithinSectionNumberStyle = fileNaming.PlayerWithinSectionNumberStyle ?? FileNameNumberStyle.Number,
             PlayerWithinOrchestraNumberStartNumber = fileNaming.PlayerWithinOrchestraNumberStartNumber ?? 1,
             DoublingText = fileNaming.DoublingText ?? "",
             InstrumentAndNumberSeparator = fileNaming.InstrumentAndNumberSeparator ?? "",

@@ -54,6 +54,18 @@ public static partial class CjkFontFallbacks
     /// </summary>
     private static uint Tag(string tag) => (uint)tag[0] << 24 | (uint)tag[1] << 16 | (uint)tag[2] << 8 | tag[3];
 
+    /// <summary>
+    /// Whether the family's regular face has outlines a PDF can embed, so that text set in it can
+    /// be saved; bitmap-only faces have none.
+    /// </summary>
+    public static bool CanBeSaved(string family)
+    {
+        using var typeface = SKFontManager.Default.MatchFamily(family);
+        return typeface is not null
+            && typeface.TryGetTableTags(out var tags)
+            && tags.Any(tag => SavableOutlines.Contains(tag));
+    }
+
     public static bool IsInstalled(string family)
     {
         if (OperatingSystem.IsWindows())

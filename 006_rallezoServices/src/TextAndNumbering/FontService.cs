@@ -17,6 +17,7 @@ using Microsoft.Extensions.Logging;
 using rallezo.Domain.Entities;
 using rallezo.Services.TextAndNumbering.Models;
 using SkiaSharp;
+using FontStyle = rallezo.Domain.Entities.FontStyle;
 
 namespace rallezo.Services.TextAndNumbering;
 
@@ -34,6 +35,9 @@ public sealed class FontService : IFontService
     // Cache: FamilyName+Style -> TTF/OTF bytes (best-effort; only populated for fonts SkiaSharp can open)
     private readonly ConcurrentDictionary<(string family, FontStyle style), byte[]> _fontDataCache =
         new ConcurrentDictionary<(string family, FontStyle style), byte[]>();
+
+    private readonly ConcurrentDictionary<(string family, FontStyle style), FontFile> _fontFileCache = new();
+    private readonly ConcurrentDictionary<(string family, int weight, bool italic), FontFile?> _fallbackFileCache = new();
 
     public FontService(ILogger<FontService> logger)
     {
@@ -81,6 +85,61 @@ public sealed class FontService : IFontService
         });
     }
 
+    /// <summary>
+    /// The file of one of the listed families' faces, with the face's place in it. Throws
+    /// InvalidOperationException when the face can't be resolved exactly.
+    /// </summary>
+    public FontFile GetFontFile(TypefaceModel typeface)
+    {
+        if (typeface == null) throw new ArgumentNullException(nameof(typeface));
+
+        var familyName = typeface.FontFamilyModel?.Name
+            ?? throw new ArgumentException("TypefaceModel has no FontFamilyModel.");
+
+        return _fontFileCache.GetOrAdd((familyName, typeface.FontStyle), k =>
+        {
+            if (!TryResolveTypeface(k.family, k.style, out var tf))
+                throw new InvalidOperationException($"Unable to resolve font file for '{k.family}' ({k.style}).");
+
+            using (tf)
+            {
+                return ReadFontFile(tf)
+                    ?? throw new InvalidOperationException($"Unable to read font file for '{k.family}' ({k.style}).");
+            }
+        });
+    }
+
+    /// <summary>
+    /// The file of an installed face by family, weight and slant, such as a fallback face a text
+    /// was laid out with; null when the system has no such family.
+    /// </summary>
+    public FontFile? TryGetFontFile(string family, int weight, bool italic) =>
+        _fallbackFileCache.GetOrAdd((family, weight, italic), k =>
+        {
+            using var tf = SKFontManager.Default.MatchFamily(k.family,
+                new SKFontStyle(k.weight, (int)SKFontStyleWidth.Normal, k.italic ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright));
+            // The manager may answer with a default family; only the family asked for will do.
+            if (tf == null || !string.Equals(tf.FamilyName, k.family, StringComparison.OrdinalIgnoreCase))
+                return null;
+
+            return ReadFontFile(tf);
+        });
+
+    /// <summary>The whole font file a face is in, with the face's index in it, or null.</summary>
+    private static FontFile? ReadFontFile(SKTypeface tf)
+    {
+        using var stream = tf.OpenStream(out var faceIndex);
+        if (stream == null) return null;
+
+        using var ms = new MemoryStream();
+        var buffer = new byte[16 * 1024];
+        int read;
+        while ((read = stream.Read(buffer, buffer.Length)) > 0)
+            ms.Write(buffer, 0, read);
+
+        return ms.Length > 0 ? new FontFile(ms.ToArray(), faceIndex) : null;
+    }
+
     private IEnumerable<FontFamilyModel> LoadFonts()
     {
         // Enumerate system fonts from Avalonia
@@ -122,7 +181,7 @@ public sealed class FontService : IFontService
 
                 TryAddStyleIfDistinct(model, family.Name, FontStyle.Bold, seen);
                 TryAddStyleIfDistinct(model, family.Name, FontStyle.Italic, seen);
-                TryAddStyleIfDistinct(model, family.Name, FontStyle.BoldItalic, seen);
+                TryAddStyleIfDistinct(model, family.Name, FontStyle.Bold_Italic, seen);
 
                 yield return model;
             }
@@ -150,7 +209,7 @@ public sealed class FontService : IFontService
 
     private static string StyleToken(FontStyle style) => style switch
     {
-        FontStyle.BoldItalic => "BoldItalic",
+        FontStyle.Bold_Italic => "BoldItalic",
         _ => style.ToString(),
     };
 
@@ -322,7 +381,7 @@ public sealed class FontService : IFontService
     {
         FontStyle.Bold => (SKFontStyleWeight.Bold, SKFontStyleSlant.Upright),
         FontStyle.Italic => (SKFontStyleWeight.Normal, SKFontStyleSlant.Italic),
-        FontStyle.BoldItalic => (SKFontStyleWeight.Bold, SKFontStyleSlant.Italic),
+        FontStyle.Bold_Italic => (SKFontStyleWeight.Bold, SKFontStyleSlant.Italic),
         _ => (SKFontStyleWeight.Normal, SKFontStyleSlant.Upright),
     };
 }

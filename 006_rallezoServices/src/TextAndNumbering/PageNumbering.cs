@@ -31,7 +31,7 @@ public static class PageNumbering
         _ when value <= 0 => value.ToString(),
         PageNumberStyle.LowerRoman => value <= 3999 ? Roman.ToRoman(value).ToLowerInvariant() : value.ToString(),
         PageNumberStyle.UpperRoman => value <= 3999 ? Roman.ToRoman(value) : value.ToString(),
-        PageNumberStyle.LowerAlpha => ToAlpha(value, 'a'),
+        PageNumberStyle.PageNumberLowerAlpha => ToAlpha(value, 'a'),
         PageNumberStyle.UpperAlpha => ToAlpha(value, 'A'),
         _ => value.ToString(),
     };

@@ -49,5 +49,5 @@ public class CutCanvasObjectModel : MarkedRangeCanvasObjectModel
     /// stroke has positive width. A StrokeWidth of 0 gives false for any link style.
     /// </summary>
     [JsonIgnore]
-    public override bool HasLineBetween => LinkStyle != CutLinkStyle.NoLine && StrokeWidth > 0;
+    public override bool HasLineBetween => LinkStyle != CutLinkStyle.None && StrokeWidth > 0;
 }

@@ -83,7 +83,7 @@ public static class SavedCanvasObjectsRecovery
 				// Ids still appear in idsByFile.
 				var whole = group.First().Model;
 
-				whole.FileScope = FileScope.AllFiles;
+				whole.FileScope = FileScope.MultipleFiles;
 				objects.Add(WithIdOfItsOwn(whole, used));
 				continue;
 			}
@@ -127,9 +127,9 @@ public static class SavedCanvasObjectsRecovery
 
 			// Whether it was meant for the foldouts is remembered, and the copy itself is put on this
 			// file only.
-			var foldoutsOnly = copy.FileScope == FileScope.AllFiles;
+			var foldoutsOnly = copy.FileScope == FileScope.MultipleFiles;
 
-			copy.FileScope = FileScope.ThisFile;
+			copy.FileScope = FileScope.SingleFile;
 
 			copy.SpecifiedFullFileName = file.FullFileName;
 
@@ -170,7 +170,7 @@ public static class SavedCanvasObjectsRecovery
 
 			if (!put)
 			{
-				copy.PagesToAddTo = PagesToAddTo.SpecifiedPageRange;
+				copy.PagesToAddTo = PagesToAddTo.CurrentPage;
 				copy.SpecifiedPageRange = PageRangeHelper.GetPageRangeFromPageIndices(pages);
 			}
 
@@ -251,7 +251,7 @@ public static class SavedCanvasObjectsRecovery
 		// a line fail, since 2 is not 3.
 		cut.StartPageIndex = min;
 		cut.EndPageIndex = max;
-		cut.PagesToAddTo = PagesToAddTo.SpecifiedPageRange;
+		cut.PagesToAddTo = PagesToAddTo.CurrentPage;
 		// The range always spans every page from min to max, even when only its ends were tagged.
 		cut.SpecifiedPageRange = PageRangeHelper.GetPageRangeFromPageIndices(Enumerable.Range(min, max - min + 1));
 

@@ -234,7 +234,7 @@ public static partial class BrassBand
         PartDesignation designation = PartDesignation.None,
         int? displayNumber = null) =>
         new([InstrumentRef.SectionDefault(number)], DisplayNumber: displayNumber,
-            PartDesignation: designation);
+            Designation: designation);
 
     /// <summary>
     /// A player sounding one named instrument of the section, referenced by abbreviation.

@@ -90,7 +90,7 @@ public sealed class BrassBandSeed(IDbContextFactory<ApplicationDbContext> contex
                 EnsembleId = EnsembleId,
                 Name = "Band",
                 DisplayIndex = 0,
-                NumberStyle = FileNameNumberStyle.PerNamingGroup
+                NumberStyle = FileNameNumberStyle.Number
             });
 
         // Every band section is placed in this one naming group, whether the group was just added
@@ -102,7 +102,7 @@ public sealed class BrassBandSeed(IDbContextFactory<ApplicationDbContext> contex
         foreach (var (definition, index) in SectionDefinitions.Select((d, i) => (d, i)))
         {
             // Example: the definition at index 2 gets SectionDisplayIndex 2 and, unless it is
-            // percussion, SectionWithinOrchestraIndex 3. Percussion always gets 0 in the second
+            // the score, SectionWithinOrchestraIndex 3. The score always gets 0 in the second
             // ordering.
             var section = new Section
             {
@@ -112,10 +112,10 @@ public sealed class BrassBandSeed(IDbContextFactory<ApplicationDbContext> contex
                 EnsembleId = EnsembleId,
                 Role = definition.Role,
 
-                // The percussion takes the top position; the other sections follow in their
+                // The score takes the top position; the other sections follow in their
                 // own order.
                 SectionDisplayIndex = index,
-                SectionWithinOrchestraIndex = definition.Role == SectionRole.Percussion ? 0 : index + 1,
+                SectionWithinOrchestraIndex = definition.Role == SectionRole.Score ? 0 : index + 1,
                 SectionNamingGroupId = namingGroupId,
                 IsBuiltIn = true
             };
@@ -182,7 +182,7 @@ public sealed class BrassBandSeed(IDbContextFactory<ApplicationDbContext> contex
                 SectionId = definition.Id,
                 PaperId = paperId,
                 DefaultNumCopies = 1,
-                DefaultPrintType = PrintType.WholeAndParts,
+                DefaultPrintType = PrintType.Booklet,
                 DefaultPrintPartNumbers = false,
                 CopyNumbering = CopyNumberingSettings.PartNumbers
             });

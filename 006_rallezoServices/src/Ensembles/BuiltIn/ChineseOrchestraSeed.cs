@@ -139,7 +139,7 @@ public sealed class ChineseOrchestraSeed : DataMigration
             EnsembleId = ChineseOrchestra.EnsembleId,
             Name = "Orchestra",
             DisplayIndex = 0,
-            NumberStyle = FileNameNumberStyle.Combined
+            NumberStyle = FileNameNumberStyle.Number
         });
 
         // Read before SeedInstrumentsFromXmlAsync runs, so only instruments already in the
@@ -163,8 +163,8 @@ public sealed class ChineseOrchestraSeed : DataMigration
         {
             var definition = definitions[i];
             // SectionDisplayIndex follows the order of SectionDefinitions.
-            // SectionWithinOrchestraIndex is 0 for every strings-role section and the position
-            // plus 1 for the others, so a non-strings definition at i = 3 gets 4.
+            // SectionWithinOrchestraIndex is 0 for the score section and the position plus 1 for
+            // the others, so another definition at i = 3 gets 4.
             var section = new Section
             {
                 Id = definition.Id,
@@ -173,7 +173,7 @@ public sealed class ChineseOrchestraSeed : DataMigration
                 EnsembleId = ChineseOrchestra.EnsembleId,
                 Role = definition.Role,
                 SectionDisplayIndex = i,
-                SectionWithinOrchestraIndex = definition.Role == SectionRole.Strings ? 0 : i + 1,
+                SectionWithinOrchestraIndex = definition.Role == SectionRole.Score ? 0 : i + 1,
                 SectionNamingGroupId = ChineseOrchestra.NamingGroupId,
                 IsBuiltIn = true
             };
@@ -213,7 +213,7 @@ public sealed class ChineseOrchestraSeed : DataMigration
                 SectionId = definition.Id,
                 PaperId = paperId,
                 DefaultNumCopies = 1,
-                DefaultPrintType = PrintType.PartWithCover,
+                DefaultPrintType = PrintType.Booklet,
                 DefaultPrintPartNumbers = false
             });
         }
@@ -265,7 +265,7 @@ public sealed class ChineseOrchestraSeed : DataMigration
 
         profile.FileNameTemplate = "<PlayerWithinOrchestraNumber> <PartInstruments>_<Title>";
         profile.FileNameTemplateNeedsReview = false;
-        profile.CombinedPartNameStyle = CombinedPartNameStyle.SeparateWithOr;
+        profile.CombinedPartNameStyle = CombinedPartNameStyle.CombinedPartComma;
 
         context.FileNamingProfiles.Add(profile);
         await context.SaveChangesAsync(cancellationToken);

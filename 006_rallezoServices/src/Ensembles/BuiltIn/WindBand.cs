@@ -333,7 +333,7 @@ public static class WindBand
     /// UnisonParts stays null.
     /// </summary>
     private static SectionAllocation WithPlayers(Guid sectionId, params PlayerSpec[] players)
-        => new SectionAllocation(sectionId, players.Length, players, UnisonParts: null);
+        => new SectionAllocation(sectionId, players.Length, players, SubNumberRange: null);
 
     /// <summary>
     /// A player holding a single InstrumentRef from InstrumentRef.SectionDefault(number), with no
@@ -353,7 +353,7 @@ public static class WindBand
     /// Only a count: Players is null, so unlike WithPlayers no per-player instrument is given.
     /// </summary>
     private static SectionAllocation Players(Guid sectionId, int count)
-        => new SectionAllocation(sectionId, count, Players: null, UnisonParts: null);
+        => new SectionAllocation(sectionId, count, Players: null, SubNumberRange: null);
 
     /// <summary>
     /// Uses the BrassBand record type, so both ensembles share one section-text shape. The
@@ -370,12 +370,12 @@ public static class WindBand
     private static Guid SectionId(int key) => new($"9c5e2a40-3b7d-4e1f-8a62-0d4c7b9e2f{key:x2}");
 
     /// <summary>
-    /// Sections declared without a role are plain <see cref="SectionRole.Section"/> sections.
+    /// Sections declared without a role are plain <see cref="SectionRole.None"/> sections.
     /// </summary>
     private static SectionDefinition Section(
         Guid id, Guid familyId, Guid[] instrumentIds,
         Guid? fromOrchestra, params BrassBand.SectionText[] texts)
-        => Section(id, familyId, instrumentIds, fromOrchestra, SectionRole.Section, texts);
+        => Section(id, familyId, instrumentIds, fromOrchestra, SectionRole.None, texts);
 
     /// <summary>
     /// Both overloads end here, so every definition gets a PrintDefaultId computed from its own id.

@@ -52,7 +52,7 @@ public sealed class WindBandSeed : DataMigration
 		await context.SaveChangesAsync(cancellationToken);
 
 		await ExtraSectionSeed.AddSectionAsync(
-			context, WindBand.EnsembleId, WindBand.ExtraSectionId, existingInstruments: false, cancellationToken);
+			context, WindBand.EnsembleId, WindBand.ExtraSectionId, beforeStrings: false, cancellationToken);
 
 		await AddFileNamingProfileAsync(context, cancellationToken);
 	}
@@ -89,7 +89,7 @@ public sealed class WindBandSeed : DataMigration
 			EnsembleId = WindBand.EnsembleId,
 			Name = "Band",
 			DisplayIndex = 0,
-			NumberStyle = FileNameNumberStyle.AlwaysInNewFolders,
+			NumberStyle = FileNameNumberStyle.Number,
 		});
 
 		var knownInstruments = await context.Instruments
@@ -128,7 +128,7 @@ public sealed class WindBandSeed : DataMigration
 				EnsembleId = WindBand.EnsembleId,
 				Role = section.Role,
 				SectionDisplayIndex = Array.IndexOf(WindBand.SectionDefinitions, section),
-				SectionWithinOrchestraIndex = section.Role == SectionRole.Instrument
+				SectionWithinOrchestraIndex = section.Role == SectionRole.Score
 					? 0
 					: Array.IndexOf(WindBand.SectionDefinitions, section) + 1,
 				SectionNamingGroupId = WindBand.NamingGroupId,
@@ -196,7 +196,7 @@ public sealed class WindBandSeed : DataMigration
 				SectionId = section.Id,
 				PaperId = notice,
 				DefaultNumCopies = 1,
-				DefaultPrintType = PrintType.Parts,
+				DefaultPrintType = PrintType.Booklet,
 				DefaultPrintPartNumbers = false,
 			});
 		}

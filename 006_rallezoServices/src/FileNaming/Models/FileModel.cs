@@ -22,7 +22,6 @@ using rallezo.Infrastructure.Helpers;
 using ReactiveUI;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.InstrumentsAndSections.Models;
-using rallezo.Services.Utilities;
 using rallezo.Services.Printing.Models;
 using System.IO;
 using rallezo.Services.Printing;
@@ -87,7 +86,7 @@ namespace rallezo.Services.FileNaming.Models
 
             // Property to track when Override Numbering should be enabled.
             _overrideNumberingEnabled = this.WhenAnyValue(x => x.AddNumbering, x => x.OverrideNumbering)
-                .Select(x => x.Item1 && x.Item2)
+                .Select(x => x.Property1 && x.Property2)
                 .ToProperty(this, x => x.OverrideNumberingEnabled);
 
             // Emits true only for the three print types that allow fold-outs, and false for every
@@ -95,7 +94,7 @@ namespace rallezo.Services.FileNaming.Models
             // a subscriber sees the state straight away. The SelectedPrintType setter clears
             // fold-outs for the complementary three types but rebuilds them for null.
             FoldOutPagesEnabledObservable = this.WhenAnyValue(x => x.SelectedPrintType)
-                .Select(x => x is PrintType.LayFlat or PrintType.LayFlatMixedDraw or PrintType.TwinPage);
+                .Select(x => x is PrintType.DoubleSidedShortEdge or PrintType.Accordion or PrintType.TwoUp);
 
             // AutoRefresh re-emits the change set when any page's FoldOutPageType changes, not
             // just on add or remove, so toggling a fold-out on one page rebuilds
@@ -212,6 +211,13 @@ namespace rallezo.Services.FileNaming.Models
             PageModels.Add(new PageModel());
         }
 
+        /// <summary>
+        /// One page to render per page number, in the order given, each marked with the copy it
+        /// belongs to.
+        /// </summary>
+        public virtual Queue<RenderablePageModel> GetPagesToRender(List<int> pageNumbers, int copyNumber) =>
+            new(pageNumbers.Select(pageNumber => new RenderablePageModel(pageNumber, copyNumber, NumCopies)));
+
         public Guid Id => _id;
         
         /// <summary>
@@ -324,11 +330,11 @@ namespace rallezo.Services.FileNaming.Models
             {
                 // Runs the fold-out logic after storing the value, even when the value did not
                 // change. Clearing only empties the string, and each page keeps its
-                // FoldOutPageType. Switching back to LayFlat, LayFlatMixedDraw, TwinPage or null
+                // FoldOutPageType. Switching back to DoubleSidedShortEdge, Accordion, TwoUp or null
                 // therefore rebuilds the same list from the pages.
                 this.RaiseAndSetIfChanged(ref _selectedPrintType, value);
                 // Reset the fold out pages if not applicable.
-                if (value is PrintType.Standard or PrintType.Booklet or PrintType.Duplex)
+                if (value is PrintType.SingleSided or PrintType.Booklet or PrintType.DoubleSidedLongEdge)
                 {
                     FoldoutPagesString = string.Empty;
                 }

@@ -113,14 +113,14 @@ public sealed class FileNameGenerationSettings
             when player.PlayerWithinSectionGroupNumber.Length > 0:
                 return player.PlayerWithinSectionGroupNumber;
             case (false, false, true):
-                // Maps the section style to a player property: Ordinal picks the zero-padded
+                // Maps the section style to a player property: NumberWithZeroPadding picks the zero-padded
                 // number, the two letter styles pick the letter forms, and any other style returns
                 // the plain number.
                 return PlayerWithinSectionNumberStyle switch
                 {
-                   FileNameNumberStyle.Ordinal => player.PlayerWithinSectionNumberWith0Padding,
-                   FileNameNumberStyle.LettersPerSection => player.PlayerWithinSectionNumberLetters,
-                   FileNameNumberStyle.LettersPerSectionWithZContinuing
+                   FileNameNumberStyle.NumberWithZeroPadding => player.PlayerWithinSectionNumberWith0Padding,
+                   FileNameNumberStyle.Letters => player.PlayerWithinSectionNumberLetters,
+                   FileNameNumberStyle.LettersWithZContinuing
                        => player.PlayerWithinSectionNumberLettersWithZContinuing,
                    _ => player.PlayerWithinSectionNumber,
                 };
@@ -129,10 +129,10 @@ public sealed class FileNameGenerationSettings
                 // templates that use several of the fields or none.
                 return PlayerWithinOrchestraNumberStyle switch
                 {
-                    FileNameNumberStyle.Ordinal => player.PlayerWithinOrchestraNumberWith0Padding,
-                    FileNameNumberStyle.LettersPerSection
+                    FileNameNumberStyle.NumberWithZeroPadding => player.PlayerWithinOrchestraNumberWith0Padding,
+                    FileNameNumberStyle.Letters
                         => player.PlayerWithinOrchestraNumberLetters,
-                    FileNameNumberStyle.LettersPerSectionWithZContinuing
+                    FileNameNumberStyle.LettersWithZContinuing
                         => player.PlayerWithinOrchestraNumberLettersWithZContinuing,
                     _ => player.PlayerWithinOrchestraNumber
                 };

@@ -42,8 +42,8 @@ public sealed class SectionGroupNumberingConfiguration
             // with-copy and replaces only style and separator, with a missing separator becoming
             // an empty string; groups without a style take the default unchanged.
             SubNumberFormat groupSubNumbers = group.SubNumberStyle is { } subNumberStyle
-                ? subNumbers.Value with { Style = subNumberStyle, Separator = group.SubNumberSeparator ?? "" }
-                : subNumbers.Value;
+                ? subNumbers with { Style = subNumberStyle, Separator = group.SubNumberSeparator ?? "" }
+                : subNumbers;
 
             // Add throws ArgumentException on a repeated group id, so a settings list with two
             // groups sharing an id cannot be loaded.

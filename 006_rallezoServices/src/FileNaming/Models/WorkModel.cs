@@ -139,6 +139,26 @@ namespace rallezo.Services.FileNaming.Models
             set { this.RaiseAndSetIfChanged(ref _edition, value); }
         }
 
+        private string _orchLabel = "orch.";
+        private string _arrLabel = "arr.";
+        /// <summary>
+        /// Gets or Sets the Orchestrator label prefix e.g. "orch."
+        /// </summary>
+        public string OrchLabel
+        {
+            get => _orchLabel;
+            set => this.RaiseAndSetIfChanged(ref _orchLabel, value);
+        }
+
+        /// <summary>
+        /// Gets or Sets the Arranger label prefix e.g. "arr."
+        /// </summary>
+        public string ArrLabel
+        {
+            get => _arrLabel;
+            set => this.RaiseAndSetIfChanged(ref _arrLabel, value);
+        }
+
         private string _instrumentation = "";
         public string Instrumentation
         {

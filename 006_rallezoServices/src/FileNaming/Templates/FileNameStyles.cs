@@ -21,12 +21,12 @@ public static class FileNameStyles
     /// words are then capitalised and concatenated (humpcase) or joined with
     /// underscores (snakecase) or hyphens (hypencase). Hyphens inside a word
     /// are kept — <c>String-Arrangement</c> keeps its hyphen under every style.
-    /// Returns the value unchanged for <see cref="FileNameStyle.Unspecified"/>
+    /// Returns the value unchanged for <see cref="FileNameStyle.FileNameAsEntered"/>
     /// or when <paramref name="value"/> is empty.
     /// </summary>
     public static string Apply(string value, FileNameStyle style)
     {
-        if (style == FileNameStyle.Unspecified || string.IsNullOrEmpty(value))
+        if (style == FileNameStyle.FileNameAsEntered || string.IsNullOrEmpty(value))
         {
             return value;
         }

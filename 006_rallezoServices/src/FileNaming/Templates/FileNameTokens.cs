@@ -167,9 +167,9 @@ public static class FileNameTokens
     private static string? SectionNumber(SectionModel? section, FileNameNumberStyle style) =>
         section is null ? null : style switch
         {
-            FileNameNumberStyle.Arabic => section.SectionWithinOrchestraNumberWith0Padding,
-            FileNameNumberStyle.LettersWithoutZ => section.SectionWithinOrchestraNumberLetters,
-            FileNameNumberStyle.LettersContinuingToZ => section.SectionWithinOrchestraNumberLettersWithZContinuing,
+            FileNameNumberStyle.NumberWithZeroPadding => section.SectionWithinOrchestraNumberWith0Padding,
+            FileNameNumberStyle.Letters => section.SectionWithinOrchestraNumberLetters,
+            FileNameNumberStyle.LettersWithZContinuing => section.SectionWithinOrchestraNumberLettersWithZContinuing,
             _ => section.SectionWithinOrchestraNumber
         };
 
@@ -180,9 +180,9 @@ public static class FileNameTokens
     private static string? PlayerWithinOrchestraNumber(PlayerModel player, FileNameNumberStyle style) =>
         style switch
         {
-            FileNameNumberStyle.Arabic => player.PlayerWithinOrchestraNumberWith0Padding,
-            FileNameNumberStyle.LettersWithoutZ => player.PlayerWithinOrchestraNumberLetters,
-            FileNameNumberStyle.LettersContinuingToZ => player.PlayerWithinOrchestraNumberLettersWithZContinuing,
+            FileNameNumberStyle.NumberWithZeroPadding => player.PlayerWithinOrchestraNumberWith0Padding,
+            FileNameNumberStyle.Letters => player.PlayerWithinOrchestraNumberLetters,
+            FileNameNumberStyle.LettersWithZContinuing => player.PlayerWithinOrchestraNumberLettersWithZContinuing,
             _ => player.PlayerWithinOrchestraNumber
         };
 
@@ -193,9 +193,9 @@ public static class FileNameTokens
     private static string? PlayerWithinSectionNumber(PlayerModel player, FileNameNumberStyle style) =>
         style switch
         {
-            FileNameNumberStyle.Arabic => player.PlayerWithinSectionNumberWith0Padding,
-            FileNameNumberStyle.LettersWithoutZ => player.PlayerWithinSectionNumberLetters,
-            FileNameNumberStyle.LettersContinuingToZ => player.PlayerWithinSectionNumberLettersWithZContinuing,
+            FileNameNumberStyle.NumberWithZeroPadding => player.PlayerWithinSectionNumberWith0Padding,
+            FileNameNumberStyle.Letters => player.PlayerWithinSectionNumberLetters,
+            FileNameNumberStyle.LettersWithZContinuing => player.PlayerWithinSectionNumberLettersWithZContinuing,
             _ => player.PlayerWithinSectionNumber
         };
 }

@@ -21,15 +21,15 @@ public static class LegacyFileNameTemplate
 
   /// <summary>
   /// Pairs each legacy removal mode with the has-arranger and has-orchestrator flags whose
-  /// expansion must equal it. Arr strips the arranger parts, so it goes with no arranger and an
+  /// expansion must equal it. NoArr strips the arranger parts, so it goes with no arranger and an
   /// orchestrator present.
   /// </summary>
   private static readonly (ArrOrch occurrence, bool arranger, bool orchestrator)[] Cases =
   [
-    (ArrOrch.BothArrAndOrch, true, true),
-    (ArrOrch.Arr, false, true),
-    (ArrOrch.Orch, true, false),
-    (ArrOrch.None, false, false),
+    (ArrOrch.Complete, true, true),
+    (ArrOrch.NoArr, false, true),
+    (ArrOrch.NoOrch, true, false),
+    (ArrOrch.NoArrOrch, false, false),
   ];
   /// <summary>
   /// These placeholders are matched as exact text, both inside the flat name and against whole
@@ -41,12 +41,12 @@ public static class LegacyFileNameTemplate
   private const string OrchestratorLastName = "<OrchestratorLastName>";
 
   /// <summary>
-  /// BothArrAndOrch keeps the name as it is, even when it is null. Every other mode needs all three
+  /// Complete keeps the name as it is, even when it is null. Every other mode needs all three
   /// strings and gives null if any is missing.
   /// </summary>
   public static string? Build(string? flat, ArrOrch type, string? arrToken, string? orchToken)
   {
-    if (type == ArrOrch.BothArrAndOrch)
+    if (type == ArrOrch.Complete)
     {
       return flat;
     }
@@ -58,12 +58,12 @@ public static class LegacyFileNameTemplate
 
     List<string> items = type switch
     {
-      ArrOrch.Arr => [arrToken, ArrangerFirstName, ArrangerLastName],
-      ArrOrch.Orch => [orchToken, OrchestratorFirstName, OrchestratorLastName],
+      ArrOrch.NoArr => [arrToken, ArrangerFirstName, ArrangerLastName],
+      ArrOrch.NoOrch => [orchToken, OrchestratorFirstName, OrchestratorLastName],
       _ => [arrToken, orchToken, ArrangerFirstName, ArrangerLastName, OrchestratorFirstName, OrchestratorLastName],
     };
 
-    // Example: "Title_Arr._<ArrangerLastName>_Score" in Arr mode loses "Arr._<ArrangerLastName>",
+    // Example: "Title_Arr._<ArrangerLastName>_Score" in NoArr mode loses "Arr._<ArrangerLastName>",
     // becoming "Title__Score" and then "Title_Score".
     return RemoveDoublePunctuation(RemoveSpan(flat, items));
   }

@@ -39,7 +39,7 @@ public static class WorkDetailsTemplate
 
   /// <summary>Renders a template for a full work model; the has flags are the work's own labels.</summary>
   public static string Render(string template, WorkModel work) =>
-      Render(template, work, work.HasArranger == Arranger.ArrStar, work.HasOrchestrator == Orchestrator.OrchStar);
+      Render(template, work, work.HasArranger == Arranger.Yes, work.HasOrchestrator == Orchestrator.Yes);
 
   /// <summary>
   /// Renders a template against the string properties of a work model. The has flags

@@ -173,6 +173,10 @@ public sealed partial class InstrumentationParsingEngine : IInstrumentationParsi
         return string.Join(context.Scheme.PrimarySeparator, parts.Select(p => p.Text));
     }
 
+    private string? FormatSegment(
+        ParsingSegmentDefinition segment, IReadOnlyDictionary<Guid, SectionAllocation> allocations, InstrumentationParsingContext context) =>
+        KindOf(segment).Format(segment, allocations, context);
+
     private IReadOnlyList<SectionAllocation> ParseGroup(
         string text, ParsingSegmentDefinition segment, InstrumentationParsingContext context)
     {

@@ -24,7 +24,7 @@ public sealed class PartDesignationWords
     {
         _words = words
             .Where(w => w.Designation != PartDesignation.None && !string.IsNullOrWhiteSpace(w.Text))
-            .Select(w => (w.Text.Trim(), w.Designation))
+            .Select(w => (Text: w.Text.Trim(), w.Designation))
             .DistinctBy(w => w.Text.ToLowerInvariant())
             .OrderByDescending(w => w.Text.Length)
             .ToArray();

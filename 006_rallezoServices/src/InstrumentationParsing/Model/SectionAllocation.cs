@@ -10,5 +10,5 @@ namespace rallezo.Services.InstrumentationParsing.Model;
 public sealed record SectionAllocation(
 	Guid SectionId,
 	int PlayerCount,
-	IReadOnlyList<PlayerSpec> Players,
+	IReadOnlyList<PlayerSpec>? Players = null,
 	[property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] int? SubNumberRange = null);

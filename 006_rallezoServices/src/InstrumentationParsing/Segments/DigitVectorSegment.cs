@@ -79,7 +79,7 @@ public sealed class DigitVectorSegment : ISegmentKind
     public IReadOnlyList<SectionAllocation> ParseMissing(
         ParsingSegmentDefinition segment, InstrumentationParsingContext context)
         => segment.Targets
-            .Select(t => new SectionAllocation(t, 0, Array.Empty<PlayerSpec>(), PlayerRange: null))
+            .Select(t => new SectionAllocation(t, 0, Array.Empty<PlayerSpec>(), SubNumberRange: null))
             .ToArray();
 
     public string Format(

@@ -55,7 +55,7 @@ public sealed class InstrumentListSegment : ISegmentKind
             return counted;
 
         // Named: leading lead words, then the list itself.
-        var words = context.Tokenizer.Split(text, separators, respectBrackets: false).Select(p => p.Text).ToList();
+        var words = context.Tokenizer.Split(text, separators, lenientSpacing: false).Select(p => p.Text).ToList();
 
         // Only an unbroken run of leading pieces is counted, compared trimmed and ignoring case;
         // the first non-lead piece stops the count, so a lead word later in the list is read as an
@@ -80,7 +80,7 @@ public sealed class InstrumentListSegment : ISegmentKind
         // words has no body.
         var bodyCount = leadCount > 0 && leadCount == words.Count
             ? 0
-            : context.Tokenizer.Split(doubling, separators, respectBrackets: false)
+            : context.Tokenizer.Split(doubling, separators, lenientSpacing: false)
                      .Where(piece => piece.Text.Trim() != "_")
                      .Sum(piece => piece.Text.Split('&').Length);
 

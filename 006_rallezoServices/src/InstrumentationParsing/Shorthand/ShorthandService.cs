@@ -15,7 +15,6 @@ using rallezo.Services.InstrumentationParsing.BuiltInSchemes;
 using rallezo.Services.InstrumentationParsing.Engine;
 using rallezo.Services.InstrumentationParsing.Model;
 using rallezo.Services.InstrumentationParsing.Persistence;
-using rallezo.Services.InstrumentationParsing.StateOfTheArt;
 using rallezo.Services.InstrumentsAndSections;
 
 namespace rallezo.Services.InstrumentationParsing.Shorthand;
@@ -76,6 +75,49 @@ public sealed class ShorthandService : IShorthandService
 
 		// Neither a catalogue key nor a default scheme gives no key, no name and empty lists.
 		return new EnsembleShorthand(null, null, canChoose, false, Array.Empty<ShorthandSlot>(), Array.Empty<Guid>());
+	}
+
+	public async Task<IReadOnlyList<ShorthandMatch>> SuggestMatchesAsync(string catalogueKey, Guid ensembleId)
+	{
+		var slots = Find(catalogueKey).Slots;
+		await using var context = await _contextFactory.CreateDbContextAsync();
+		var sections = await context.Sections.AsNoTracking()
+			.Where(s => s.EnsembleId == ensembleId && s.IsEnabled)
+			.OrderBy(s => s.SectionDisplayIndex)
+			.Select(s => new { s.Id, Names = s.Names.Select(n => n.Name), Abbreviations = s.Abbreviations.Select(a => a.Name) })
+			.ToListAsync();
+		var sourceIds = slots.Select(slot => slot.SourceSectionId).Distinct().ToArray();
+		var sources = await context.Sections.AsNoTracking()
+			.Where(s => sourceIds.Contains(s.Id))
+			.Select(s => new { s.Id, Names = s.Names.Select(n => n.Name), Abbreviations = s.Abbreviations.Select(a => a.Name) })
+			.ToDictionaryAsync(s => s.Id);
+
+		// A section fills a slot for sure when it is the slot's own section, and as a guess when
+		// it shares a name or abbreviation with it; each section fills one slot at most.
+		var used = new HashSet<Guid>();
+		var matches = new List<ShorthandMatch>();
+		foreach (var slot in slots)
+		{
+			var match = new ShorthandMatch(Guid.Empty, false);
+			if (sections.Any(s => s.Id == slot.SourceSectionId) && used.Add(slot.SourceSectionId))
+			{
+				match = new ShorthandMatch(slot.SourceSectionId, false);
+			}
+			else if (sources.TryGetValue(slot.SourceSectionId, out var source))
+			{
+				var words = Words(source.Names.Concat(source.Abbreviations));
+				var guess = sections.FirstOrDefault(s => !used.Contains(s.Id) && s.Id != slot.SourceSectionId
+					&& Words(s.Names.Concat(s.Abbreviations)).Overlaps(words));
+				if (guess is not null && used.Add(guess.Id))
+				{
+					match = new ShorthandMatch(guess.Id, true);
+				}
+			}
+
+			matches.Add(match);
+		}
+
+		return matches;
 	}
 
 	public async Task SetAsync(Guid ensembleId, string? catalogueKey, IReadOnlyList<Guid> matches)

@@ -12,10 +12,10 @@ namespace rallezo.Services.InstrumentsAndSections.Models;
 /// part — how the numbers of the parts are joined in its name.
 /// </summary>
 public sealed record CombinedPartFormat(
-    CombinedPartNameStyle Style = CombinedPartNameStyle.Count,
+    CombinedPartNameStyle Style = CombinedPartNameStyle.CombinedPartPlural,
     bool SkipNumbers = false)
 {
-    public static CombinedPartFormat Default { get; } = new(CombinedPartNameStyle.Count, false);
+    public static CombinedPartFormat Default { get; } = new(CombinedPartNameStyle.CombinedPartPlural, false);
 
     /// <summary>
     /// The display name of a combined part from its constituent part
@@ -44,17 +44,17 @@ public sealed record CombinedPartFormat(
         string[] numbers = [.. parts.Select(part =>
             part.StartsWith(prefix, StringComparison.Ordinal)
                 ? part[prefix.Length..] : null)];
-        // With the Count style, the parts "Violin 1", "Violin 2" and "Violin 3", sectionText
+        // With the CombinedPartPlural style, the parts "Violin 1", "Violin 2" and "Violin 3", sectionText
         // "Violin", pluralText "Violins" and separator " " give "Violins 1, 2 & 3".
         if (numbers.All(number => IsNumber(number, separator)))
             return Style switch
             {
-                CombinedPartNameStyle.Ordinal => prefix + string.Join(".", numbers),
-                CombinedPartNameStyle.Range => prefix + string.Join("+", numbers),
-                CombinedPartNameStyle.Summed => prefix + string.Join(", ", numbers),
+                CombinedPartNameStyle.CombinedPartDot => prefix + string.Join(".", numbers),
+                CombinedPartNameStyle.CombinedPartPlus => prefix + string.Join("+", numbers),
+                CombinedPartNameStyle.CombinedPartComma => prefix + string.Join(", ", numbers),
                 _ => pluralText + separator + List(numbers),
             };
-        return Style == CombinedPartNameStyle.Summed
+        return Style == CombinedPartNameStyle.CombinedPartComma
             ? string.Join(", ", parts)
             : List(parts);
     }

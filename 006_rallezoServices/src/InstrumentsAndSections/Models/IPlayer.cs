@@ -1,3 +1,4 @@
+using rallezo.Services.InstrumentationParsing.Model;
 using rallezo.Services.Printing.Models;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,7 +16,7 @@ namespace rallezo.Services.InstrumentsAndSections.Models
         /// Builds both part strings in one call, so the abbreviations and instrument names stay in
         /// step.
         /// </summary>
-        void SetPartAbbreviationsAndInstruments(string partAbbreviations, IEnumerable<InstrumentAbbreviationModel> abbreviations, string doublingText, string instrumentAndNumberSeparator, bool useRomanNumbers, string overdubAbbreviation, CultureInfo culture);
+        void SetPartAbbreviationsAndInstruments(PlayerSpec part, IEnumerable<InstrumentAbbreviationModel> abbreviations, string doublingText, string instrumentAndNumberSeparator, bool useRomanNumbers, string overdubAbbreviation, CultureInfo culture, PartDesignationPatterns? designationPatterns = null, SubNumberFormat? nameSubNumbers = null, int mainNameSubNumber = 0);
         int PlayerWithinOrchestraIndex { get; set; }
         /// <summary>
         /// Display forms of the indices, which may be Roman numerals or padded depending on

@@ -96,7 +96,7 @@ namespace rallezo.Services.InstrumentsAndSections.Models
         /// </summary>
         public string PlayerWithinOrchestraNumber => $"{_playerWithinOrchestraIndex}{_subNumberText}";
 
-        public string PlayerWithinOrchestraNumberWith0Padding => $"{FileNameNumberStyle.ZeroPadding.ToNumberString(_playerWithinOrchestraIndex)}{_subNumberText}";
+        public string PlayerWithinOrchestraNumberWith0Padding => $"{FileNameNumberStyle.NumberWithZeroPadding.ToNumberString(_playerWithinOrchestraIndex)}{_subNumberText}";
 
         public string PlayerWithinOrchestraNumberLetters => $"{FileNameNumberStyle.Letters.ToNumberString(_playerWithinOrchestraIndex)}{_subNumberText}";
 
@@ -129,7 +129,7 @@ namespace rallezo.Services.InstrumentsAndSections.Models
         }
         public string PlayerWithinSectionNumber => $"{PlayerWithinSectionNumberIndex}{_subNumberText}";
 
-        public string PlayerWithinSectionNumberWith0Padding => $"{FileNameNumberStyle.ZeroPadding.ToNumberString(PlayerWithinSectionNumberIndex)}{_subNumberText}";
+        public string PlayerWithinSectionNumberWith0Padding => $"{FileNameNumberStyle.NumberWithZeroPadding.ToNumberString(PlayerWithinSectionNumberIndex)}{_subNumberText}";
 
         public string PlayerWithinSectionNumberLetters => $"{FileNameNumberStyle.Letters.ToNumberString(PlayerWithinSectionNumberIndex)}{_subNumberText}";
 
@@ -324,9 +324,9 @@ namespace rallezo.Services.InstrumentsAndSections.Models
                     var wordDesignation = DesignationOf(part, i);
                     if (wordDesignation != PartDesignation.None)
                         texts[i] = _designationPatterns.Format(wordDesignation, texts[i], true, culture);
-                    // In a melodic section, every text except one designated Solo gets a "Solo"
+                    // In the soloist section, every text except one designated Solo gets a "Solo"
                     // prefix joined by the separator.
-                    if (Section.Role == SectionRole.Melodic && wordDesignation != PartDesignation.Solo)
+                    if (Section.Role == SectionRole.Soloist && wordDesignation != PartDesignation.Solo)
                         texts[i] = "Solo" + instrumentAndNumberSeparator + texts[i];
                 }
 
@@ -415,7 +415,7 @@ namespace rallezo.Services.InstrumentsAndSections.Models
                     var wordDesignation = DesignationOf(part, i);
                     if (wordDesignation != PartDesignation.None)
                         texts[i] = _designationPatterns.Format(wordDesignation, texts[i], false, culture);
-                    if (Section.Role == SectionRole.Melodic && wordDesignation != PartDesignation.Solo)
+                    if (Section.Role == SectionRole.Soloist && wordDesignation != PartDesignation.Solo)
                         texts[i] = "Solo" + instrumentAndNumberSeparator + texts[i];
                 }
 

@@ -13,6 +13,7 @@ using rallezo.Domain.Entities;
 using rallezo.Services.InstrumentationParsing;
 using rallezo.Services.InstrumentationParsing.Doubling;
 using rallezo.Services.InstrumentationParsing.Model;
+using ReactiveUI;
 
 namespace rallezo.Services.InstrumentsAndSections.Models;
 
@@ -28,8 +29,8 @@ public class SectionModel : ReactiveObject, ISection
     /// Only Part sections can be disabled, and a Part section can be deleted only if it is not
     /// built in.
     /// </summary>
-    public bool CanDelete => Role == SectionRole.Part && !IsBuiltIn;
-    public bool CanDisable => Role == SectionRole.Part;
+    public bool CanDelete => Role == SectionRole.None && !IsBuiltIn;
+    public bool CanDisable => Role == SectionRole.None;
 
     public bool IsEnabled { get => _isEnabled; set => this.RaiseAndSetIfChanged(ref _isEnabled, value); }
 
@@ -270,9 +271,9 @@ public class SectionModel : ReactiveObject, ISection
     /// The four string forms render the same index, differing only in style.
     /// </summary>
     public string SectionWithinOrchestraNumber => _sectionWithinOrchestraIndex.ToString();
-    public string SectionWithinOrchestraNumberWith0Padding => FileNameNumberStyle.PadWith0s.ToNumberString(_sectionWithinOrchestraIndex);
+    public string SectionWithinOrchestraNumberWith0Padding => FileNameNumberStyle.NumberWithZeroPadding.ToNumberString(_sectionWithinOrchestraIndex);
     public string SectionWithinOrchestraNumberLetters => FileNameNumberStyle.Letters.ToNumberString(_sectionWithinOrchestraIndex);
-    public string SectionWithinOrchestraNumberLettersWithZContinuing => FileNameNumberStyle.LettersZContinuing.ToNumberString(_sectionWithinOrchestraIndex);
+    public string SectionWithinOrchestraNumberLettersWithZContinuing => FileNameNumberStyle.LettersWithZContinuing.ToNumberString(_sectionWithinOrchestraIndex);
     protected FamilyModel _family;
 
     public FamilyModel Family { get => _family; set => this.RaiseAndSetIfChanged(ref _family, value); }
@@ -314,7 +315,7 @@ public class SectionModel : ReactiveObject, ISection
     }
 
 
-    protected SectionRole _role = SectionRole.Part;
+    protected SectionRole _role = SectionRole.None;
     /// <summary>
     /// CanDelete and CanDisable are read from Role on demand and raise no notification of their own
     /// when Role changes.

@@ -5,6 +5,7 @@
  * and raises a notification.
  */
 using System.Linq.Expressions;
+using ReactiveUI;
 
 namespace rallezo.Services.InstrumentsAndSections.Models;
 

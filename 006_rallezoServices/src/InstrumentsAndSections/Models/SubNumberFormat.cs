@@ -13,7 +13,7 @@ namespace rallezo.Services.InstrumentsAndSections.Models;
 /// was written — the number written is the number read — but forcing a style draws the sub
 /// number a consistent way across the project.
 /// </summary>
-public sealed record SubNumberFormat(SubNumberStyle Style = SubNumberStyle.Default, string Separator = "", bool Overdubs = false, bool InPartName = false)
+public sealed record SubNumberFormat(SubNumberStyle Style = SubNumberStyle.SubNumberLetters, string Separator = "", bool Overdubs = false, bool InPartName = false)
 {
     public static SubNumberFormat Default { get; } = new();
 

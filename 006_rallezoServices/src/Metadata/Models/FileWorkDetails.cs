@@ -62,8 +62,8 @@ public sealed record FileWorkDetails(string Title, string ComposerFirstName, str
 		Season = Season,
 		Series = Series,
 		// Derived (not user-editable): set when a first or last name is present.
-		HasArranger = IsNamed(ArrangerFirstName, ArrangerLastName) ? Arranger.True : Arranger.False,
-		HasOrchestrator = IsNamed(OrchestratorFirstName, OrchestratorLastName) ? Orchestrator.True : Orchestrator.False
+		HasArranger = IsNamed(ArrangerFirstName, ArrangerLastName) ? Arranger.Arranger : Arranger.None,
+		HasOrchestrator = IsNamed(OrchestratorFirstName, OrchestratorLastName) ? Orchestrator.Orchestrator : Orchestrator.None
 	};
 
 	/// <summary>

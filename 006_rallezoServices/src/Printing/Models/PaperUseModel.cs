@@ -134,9 +134,9 @@ public class PaperUseModel : PaperModel
         get
         {
             return new Dictionary<string, PrintType> {
-            { SingleName, PrintType.Single },
-            { DoubleLongName, PrintType.DoubleLong },
-            { DoubleShortName, PrintType.DoubleShort },
+            { SingleName, PrintType.SingleSided },
+            { DoubleLongName, PrintType.DoubleSidedLongEdge },
+            { DoubleShortName, PrintType.DoubleSidedShortEdge },
             { BookletName, PrintType.Booklet },
             { TwoUpName, PrintType.TwoUp }
         };

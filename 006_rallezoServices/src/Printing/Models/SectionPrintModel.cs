@@ -21,6 +21,8 @@ public class SectionPrintModel : SectionModel
     private int _numCopies = 0;
     private PrintType _selectedPrintType = default;
     private bool _addNumbering = false;
+    private CopyNumberingSettings? _copyNumbering;
+    private IReadOnlyList<PartPrintOverrideModel> _partOverrides = [];
 
     public SectionPrintModel()
     {
@@ -80,5 +82,28 @@ public class SectionPrintModel : SectionModel
     {
         get => _deskNumberPrefix;
         set => this.RaiseAndSetIfChanged(ref _deskNumberPrefix, value);
+    }
+
+    /// <summary>
+    /// How the section's copies are numbered; null keeps the defaults.
+    /// </summary>
+    public CopyNumberingSettings? CopyNumbering
+    {
+        get => _copyNumbering;
+        set => this.RaiseAndSetIfChanged(ref _copyNumbering, value);
+    }
+
+    /// <summary>
+    /// The section's own instrument, the one named like the section, if it has one.
+    /// </summary>
+    public Guid? OwnInstrumentId { get; set; }
+
+    /// <summary>
+    /// The per-part rules that change the section's values, in display order.
+    /// </summary>
+    public IReadOnlyList<PartPrintOverrideModel> PartOverrides
+    {
+        get => _partOverrides;
+        set => this.RaiseAndSetIfChanged(ref _partOverrides, value);
     }
 }

@@ -248,21 +248,21 @@ public class MultiplePrinterPrintController : IPrintController
 
         switch (file.SelectedPrintType)
         {
-            case PrintType.Single:
+            case PrintType.SingleSided:
                 {
                     await _singleSidedPrintRouter.RoutePagesToPrintQueuesAsync(stagedFile, printTypeModelOverride);
                 }
 
                 break;
 
-            case PrintType.DoubleLong:
+            case PrintType.DoubleSidedLongEdge:
                 {
                     await _doubleSidedLongEdgePrintRouter.RoutePagesToPrintQueuesAsync(stagedFile, printTypeModelOverride);
                 }
 
                 break;
 
-            case PrintType.DoubleShort:
+            case PrintType.DoubleSidedShortEdge:
                 {
                     await _doubleSidedShortEdgePrintRouter.RoutePagesToPrintQueuesAsync(stagedFile, printTypeModelOverride);
                 }

@@ -39,7 +39,7 @@ internal sealed class ImportedSectionIds
         // Only template sections take part in remapping — a stage placement on
         // the other computer is not that computer's section id.
         var sections = package.Contents.InstrumentLibrary?.Sections
-                           .Where(s => s.Role is not SectionRole.StagePlacement)
+                           .Where(s => s.Role is not SectionRole.None)
                            .ToList()
                        ?? [];
 
@@ -50,7 +50,7 @@ internal sealed class ImportedSectionIds
         // Loads all candidates in one query and does the matching in memory. Only id, ensemble and
         // role are fetched.
         var local = await context.Sections.AsNoTracking()
-            .Where(s => ensembleIds.Contains(s.EnsembleId) && s.Role != SectionRole.StagePlacement)
+            .Where(s => ensembleIds.Contains(s.EnsembleId) && s.Role != SectionRole.None)
             .Select(s => new { s.Id, s.EnsembleId, s.Role })
             .ToListAsync(cancellationToken);
 

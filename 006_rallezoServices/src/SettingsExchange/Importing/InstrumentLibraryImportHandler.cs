@@ -339,7 +339,7 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
             // IsEnabled is taken over only for orchestral sections.
             localSection.SectionWithinOrchestraIndex = importedSection.SectionWithinOrchestraIndex;
             localSection.SectionDisplayIndex = importedSection.SectionDisplayIndex;
-            if (localSection.Role == SectionRole.Orchestral)
+            if (localSection.Role == SectionRole.None)
             {
                 localSection.IsEnabled = importedSection.IsEnabled;
             }
@@ -347,7 +347,7 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
             // An existing non-orchestral section keeps its own family, kind, legacy name, names
             // and abbreviations. Only orchestral sections and sections created in this run receive
             // them from the package, and the Added state identifies the latter.
-            if (localSection.Role != SectionRole.Orchestral && context.DbContext.Entry(localSection).State != EntityState.Added)
+            if (localSection.Role != SectionRole.None && context.DbContext.Entry(localSection).State != EntityState.Added)
             {
                 continue;
             }
@@ -819,7 +819,7 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
             || localSection.FamilyId != importedSection.FamilyId
             || localSection.SectionWithinOrchestraIndex != importedSection.SectionWithinOrchestraIndex
             || localSection.SectionDisplayIndex != importedSection.SectionDisplayIndex
-            || localSection.Role == SectionRole.Orchestral && localSection.IsEnabled != importedSection.IsEnabled)
+            || localSection.Role == SectionRole.None && localSection.IsEnabled != importedSection.IsEnabled)
             return true;
         return ImportedNamesDiffer(localSection.Names, importedSection.Names)
             || ImportedAbbreviationsDiffer(localSection.Abbreviations, importedSection.Abbreviations);
@@ -1078,7 +1078,7 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
             changes.Add(new SettingsImportFieldChange { LabelKey = "DisplayOrder", OldValue = local.SectionDisplayIndex.ToString(CultureInfo.InvariantCulture), NewValue = placedAt.DisplayIndex.ToString(CultureInfo.InvariantCulture), IsPreformatted = true });
         }
 
-        if (local.Role == SectionRole.Orchestral && local.IsEnabled != imported.IsEnabled)
+        if (local.Role == SectionRole.None && local.IsEnabled != imported.IsEnabled)
         {
             changes.Add(new SettingsImportFieldChange { LabelKey = "SectionEnabled", OldValue = local.IsEnabled ? "Yes" : "No", NewValue = imported.IsEnabled ? "Yes" : "No", TranslateValues = true });
         }

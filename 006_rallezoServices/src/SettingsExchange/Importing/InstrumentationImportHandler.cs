@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using rallezo.Domain.Entities;
-using rallezo.Services.Localizations;
 using rallezo.Services.SettingsExchange.Models;
 using Microsoft.EntityFrameworkCore;
 
@@ -136,7 +135,7 @@ public sealed class InstrumentationImportHandler : ISettingsImportHandler
             items.Add(new SettingsImportPlanItem
             {
                 Domain = Domain,
-                Action = fieldChanges.Count > 0 ? SettingsImportAction.Update : SettingsImportAction.NoChange,
+                Action = fieldChanges.Count > 0 ? SettingsImportAction.Update : SettingsImportAction.Unchanged,
                 DescriptionKey = fieldChanges.Count > 0
                     ? "SettingsImportPlanQuickInstrumentationWillChange"
                     : "SettingsImportPlanQuickInstrumentationUnchanged",
@@ -283,7 +282,7 @@ public sealed class InstrumentationImportHandler : ISettingsImportHandler
         items.Add(new SettingsImportPlanItem
         {
             Domain = Domain,
-            Action = unchanged ? SettingsImportAction.NoChange : SettingsImportAction.Update,
+            Action = unchanged ? SettingsImportAction.Unchanged : SettingsImportAction.Update,
             DescriptionKey = unchanged
                 ? "SettingsImportSettingUnchanged"
                 : "SettingsImportSettingChangedTo",

@@ -13,7 +13,6 @@ using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using rallezo.Domain.Entities;
 using rallezo.Domain.Entities.Canvas;
-using rallezo.Domain.Interfaces;
 using rallezo.Services.Editor;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.Settings;

@@ -31,7 +31,7 @@ public sealed class PaginationImportHandler : ISettingsImportHandler
 
         if (imported is null)
         {
-            // An absent pagination section yields an empty plan rather than Keep rows, so nothing
+            // An absent pagination section yields an empty plan rather than Unchanged rows, so nothing
             // is listed for this domain.
             return new SettingsImportDomainPlan { Domain = Domain, Items = Array.Empty<SettingsImportPlanItem>() };
         }
@@ -51,7 +51,7 @@ public sealed class PaginationImportHandler : ISettingsImportHandler
             imported.RenderPdfAnnotations, value => value ? "Yes" : "No");
 
         // A row is added even when imageChanges is empty, so each group is always reported, as
-        // Keep when nothing differs.
+        // Unchanged when nothing differs.
         AddGroupPlanItem(items, "Image", imageChanges);
 
         var paginationChanges = new List<SettingsImportFieldChange>();
@@ -92,8 +92,8 @@ public sealed class PaginationImportHandler : ISettingsImportHandler
     }
 
     /// <summary>
-    /// Builds one plan item per group: WillReplace with the "will change" description when any
-    /// field differs, otherwise Keep with the "unchanged" one, and groupNameKey is always the only
+    /// Builds one plan item per group: Update with the "will change" description when any
+    /// field differs, otherwise Unchanged with the "unchanged" one, and groupNameKey is always the only
     /// description parameter.
     /// </summary>
     private void AddGroupPlanItem(ICollection<SettingsImportPlanItem> items, string groupNameKey, IReadOnlyList<SettingsImportFieldChange> changes)
@@ -106,7 +106,7 @@ public sealed class PaginationImportHandler : ISettingsImportHandler
         items.Add(new SettingsImportPlanItem
         {
             Domain = Domain,
-            Action = hasChanges ? SettingsImportAction.WillReplace : SettingsImportAction.Keep,
+            Action = hasChanges ? SettingsImportAction.Update : SettingsImportAction.Unchanged,
             DescriptionKey = descriptionKey,
             DescriptionParameters = [groupNameKey],
             FieldChanges = changes
@@ -193,7 +193,7 @@ public sealed class PaginationImportHandler : ISettingsImportHandler
     /// </summary>
     private static string GetDisplayModeTranslationKey(PaginationDisplayMode mode) => mode switch
     {
-        PaginationDisplayMode.ThumbnailsView => "ThumbnailsView",
+        PaginationDisplayMode.Single => "ThumbnailsView",
         PaginationDisplayMode.Booklet => "BookletView",
         PaginationDisplayMode.Accordion => "Accordion",
         _ => mode.ToString()

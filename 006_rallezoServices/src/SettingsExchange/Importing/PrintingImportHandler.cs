@@ -365,7 +365,7 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
 
     /// <summary>
     /// Adds at most one item. It is Create when the package wants a horn 1 override and the local
-    /// horn default has none, and Remove when it wants none and one exists. Example:
+    /// horn default has none, and Delete when it wants none and one exists. Example:
     /// PrintBumperHorn true and no override on the horn default for which BumperHorn.IsHorn1 holds
     /// gives Create.
     /// </summary>
@@ -397,7 +397,7 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
         // Names the item after the imported default of the horn section, falling back to the local
         // default's name when the package has none.
         string paperName = imported.SectionDefaults.FirstOrDefault(item => sectionIds.Resolve(item.SectionId) == horns.SectionId)?.Name ?? horns.Name;
-        AddPlanItem(items, desired.Value ? SettingsImportAction.Create : SettingsImportAction.Remove,
+        AddPlanItem(items, desired.Value ? SettingsImportAction.Create : SettingsImportAction.Delete,
             desired.Value ? "SettingsImportPlanBumperWillBeAdded" : "SettingsImportPlanBumperWillBeRemoved", paperName);
     }
 
@@ -774,14 +774,14 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
     }
 
     /// <summary>
-    /// Yields print types in a fixed order from the paper's flags. TwoUpWithBooklet is never
+    /// Yields print types in a fixed order from the paper's flags. Accordion is never
     /// yielded, so it never gets a missing-configuration warning.
     /// </summary>
     private static IEnumerable<PrintType> GetEnabledPrintTypes(PaperUseDto paper)
     {
-        if (paper.Single) yield return PrintType.Simple;
-        if (paper.DoubleLong) yield return PrintType.TwoSidedLongEdge;
-        if (paper.DoubleShort) yield return PrintType.TwoSidedShortEdge;
+        if (paper.Single) yield return PrintType.SingleSided;
+        if (paper.DoubleLong) yield return PrintType.DoubleSidedLongEdge;
+        if (paper.DoubleShort) yield return PrintType.DoubleSidedShortEdge;
         if (paper.Booklet) yield return PrintType.Booklet;
         if (paper.TwoUp) yield return PrintType.TwoUp;
     }
@@ -842,7 +842,7 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
 
     /// <summary>
     /// A configuration is in use when its paper is in the package and the flag for its print type
-    /// is set. TwoUpWithBooklet follows the TwoUp flag, and unknown print types are never in use.
+    /// is set. Accordion follows the TwoUp flag, and unknown print types are never in use.
     /// </summary>
     private static bool IsPrintConfigurationInUse(PrintConfigurationDto configuration, IReadOnlyDictionary<Guid, PaperUseDto> paperById)
     {
@@ -853,12 +853,12 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
 
         return configuration.PrintType switch
         {
-            PrintType.Simple => paper.Single,
-            PrintType.TwoSidedLongEdge => paper.DoubleLong,
-            PrintType.TwoSidedShortEdge => paper.DoubleShort,
+            PrintType.SingleSided => paper.Single,
+            PrintType.DoubleSidedLongEdge => paper.DoubleLong,
+            PrintType.DoubleSidedShortEdge => paper.DoubleShort,
             PrintType.Booklet => paper.Booklet,
             PrintType.TwoUp => paper.TwoUp,
-            PrintType.TwoUpWithBooklet => paper.TwoUp,
+            PrintType.Accordion => paper.TwoUp,
             _ => false
         };
     }

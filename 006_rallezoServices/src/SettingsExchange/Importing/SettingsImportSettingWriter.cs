@@ -3,6 +3,8 @@
  * a new one when none exists, and otherwise overwrites the type name and serialized data of the
  * existing row.
  */
+using System.Globalization;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using rallezo.Domain;
 using rallezo.Domain.Entities;
@@ -34,4 +36,16 @@ internal static partial class SettingsImportSettingWriter
             setting.Data = Serialize(value);
         }
     }
+
+    /// <summary>
+    /// Writes the value in the form SettingsService reads back: an enum as its integer, a string
+    /// as it is, a bool as True or False, and anything else as JSON.
+    /// </summary>
+    private static string Serialize<T>(T value) => value switch
+    {
+        Enum enumValue => Convert.ToInt32(enumValue, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
+        string text => text,
+        bool flag => flag.ToString(),
+        _ => JsonSerializer.Serialize(value)
+    };
 }

@@ -67,6 +67,6 @@ public class FontFamilyModel : ReactiveObject
         set { _fontStyles = value; }
     }
 
-    public bool HasBoldStyle => _fontStyles.Keys.Any(f => f == FontStyle.Bold || f == FontStyle.BoldItalic);
-    public bool HasItalicStyle => _fontStyles.Keys.Any(f => f == FontStyle.Italic || f == FontStyle.BoldItalic);
+    public bool HasBoldStyle => _fontStyles.Keys.Any(f => f == FontStyle.Bold || f == FontStyle.Bold_Italic);
+    public bool HasItalicStyle => _fontStyles.Keys.Any(f => f == FontStyle.Italic || f == FontStyle.Bold_Italic);
 }

@@ -73,13 +73,13 @@ public class TypefaceModel
             case rallezo.Domain.Entities.FontStyle.Italic:
                 return AvaloniaFontStyle.Italic;
 
-            case rallezo.Domain.Entities.FontStyle.BoldItalic:
+            case rallezo.Domain.Entities.FontStyle.Bold_Italic:
                 return AvaloniaFontStyle.Italic;
 
             case rallezo.Domain.Entities.FontStyle.Bold:
                 return AvaloniaFontStyle.Normal;
 
-            case rallezo.Domain.Entities.FontStyle.Normal:
+            case rallezo.Domain.Entities.FontStyle.Regular:
                 return AvaloniaFontStyle.Normal;
 
             // Any style value not listed falls back to Normal, both here and in the weight
@@ -100,13 +100,13 @@ public class TypefaceModel
             case rallezo.Domain.Entities.FontStyle.Italic:
                 return AvaloniaFontWeight.Normal;
 
-            case rallezo.Domain.Entities.FontStyle.BoldItalic:
+            case rallezo.Domain.Entities.FontStyle.Bold_Italic:
                 return AvaloniaFontWeight.Bold;
 
             case rallezo.Domain.Entities.FontStyle.Bold:
                 return AvaloniaFontWeight.Bold;
 
-            case rallezo.Domain.Entities.FontStyle.Normal:
+            case rallezo.Domain.Entities.FontStyle.Regular:
                 return AvaloniaFontWeight.Normal;
 
             default:
