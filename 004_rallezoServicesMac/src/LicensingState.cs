@@ -4,4 +4,6 @@
  */
 using System;
 
+namespace rallezo.Services.Mac.Licensing;
+
 public sealed record LicensingState(Guid? DeviceId, string LicenseJwt, DateTime? LicenseExpiresUtc);

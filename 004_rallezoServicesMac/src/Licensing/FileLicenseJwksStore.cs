@@ -59,7 +59,7 @@ namespace rallezo.Services.Mac.Licensing
                 _filePath);
         }
 
-        public async Task<(string jwksJson, DateTime fetchedUtc)?> TryLoadAsync()
+        public async Task<(string JwksJson, DateTime FetchedUtc)?> TryLoadAsync()
         {
             if (!System.IO.File.Exists(_filePath))
             {

@@ -33,7 +33,7 @@ namespace rallezo.Services.Mac.Licensing
             await _stateStore.SaveAsync(updated);
         }
 
-        public async Task<(string jwt, DateTime expiresUtc)?> TryLoadAsync()
+        public async Task<(string Jwt, DateTime ExpiresUtc)?> TryLoadAsync()
         {
             Licensing.LicensingState state = await _stateStore.GetAsync();
 

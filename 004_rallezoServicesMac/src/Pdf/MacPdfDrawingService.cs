@@ -148,10 +148,10 @@ namespace rallezo.Services.Mac.Pdf
                 // CompensateStandardTwoUp; any other combination draws at the calculator's rect
                 // unchanged.
                 bool shouldApplyCompensation =
-                    printSettings.ImpositionMode == ImpositionMode.Off
+                    printSettings.ImpositionMode == ImpositionMode.DriverManaged
                     &&
                     printSettings.PrintableAreaCompensationMode ==
-                        PrintableAreaCompensationMode.CompensateStandardTwoUp;
+                        PrintableAreaCompensationMode.Compensate;
 
                 // The helper gets the sheet bounds, the printable rect reported for the printer
                 // and the side of the logical page, and returns the rect to draw at.

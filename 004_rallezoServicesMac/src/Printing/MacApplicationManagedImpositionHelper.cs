@@ -72,7 +72,7 @@ public static class MacApplicationManagedImpositionHelper
         {
             PrintScaleMode.FitToPage => fitScale,
             PrintScaleMode.ActualSize => 1f,
-            PrintScaleMode.ShrinkOversized => Math.Min(1f, fitScale),
+            PrintScaleMode.ShrinkOversizedPages => Math.Min(1f, fitScale),
             _ => fitScale
         };
 

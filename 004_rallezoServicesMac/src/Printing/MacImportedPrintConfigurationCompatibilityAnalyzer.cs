@@ -58,8 +58,8 @@ public sealed class MacImportedPrintConfigurationCompatibilityAnalyzer
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
                 Status = configuration.WindowsDriverSettings is null
-                    ? ImportedPrintConfigurationCompatibilityStatus.MissingMacDriverSettings
-                    : ImportedPrintConfigurationCompatibilityStatus.IncompatiblePlatform,
+                    ? ImportedPrintConfigurationCompatibilityStatus.CurrentPlatformPayloadMissing
+                    : ImportedPrintConfigurationCompatibilityStatus.OtherPlatformPayloadOnly,
                 PrinterName = configuration.WindowsDriverSettings?.PrinterName
             };
         }
@@ -75,7 +75,7 @@ public sealed class MacImportedPrintConfigurationCompatibilityAnalyzer
                 ImportedPaperId = configuration.PaperId,
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
-                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotFound,
+                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotInstalled,
                 PrinterName = printerName
             };
         }
@@ -96,7 +96,7 @@ public sealed class MacImportedPrintConfigurationCompatibilityAnalyzer
             TargetPlatform = Platform,
             Status = isUsable
                 ? ImportedPrintConfigurationCompatibilityStatus.Compatible
-                : ImportedPrintConfigurationCompatibilityStatus.DriverRejected,
+                : ImportedPrintConfigurationCompatibilityStatus.PayloadInvalid,
             PrinterName = printerName
         };
     }

@@ -30,7 +30,7 @@ public static class MacPrintGeometryHelper
     public static SKRect GetPrintableRect(MacPageGeometryModel pageGeometry, PrintableAreaMode printableAreaMode, StagedPDFFileModel file)
     {
         // Driver geometry is taken as given, with its edges measured from the paper origin.
-        if (printableAreaMode == PrintableAreaMode.ActualNonPrintableArea)
+        if (printableAreaMode == PrintableAreaMode.DriverReported)
         {
             return new SKRect(
                 (float)pageGeometry.PrintableLeftPoints,
@@ -53,7 +53,7 @@ public static class MacPrintGeometryHelper
     }
     public static SKRect GetPaperRect(MacPageGeometryModel pageGeometry, PrintableAreaMode printableAreaMode, StagedPDFFileModel file)
     {
-        if (printableAreaMode == PrintableAreaMode.ActualNonPrintableArea)
+        if (printableAreaMode == PrintableAreaMode.DriverReported)
         {
             return SKRect.Create(
                 0f,

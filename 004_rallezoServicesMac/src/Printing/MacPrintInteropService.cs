@@ -287,19 +287,19 @@ public sealed class MacPrintInteropService : IMacPrintInteropService
             bool isLandscape = printInfo.Orientation == NSPrintingOrientation.Landscape;
 
             return new MacPageGeometryModel(
-                paperWidthPoints: paperSize.Width,
-                paperHeightPoints: paperSize.Height,
-                printableLeftPoints: imageableBounds.Left,
-                printableRightPoints: imageableBounds.Right,
-                printableTopPoints: imageableBounds.Top,
-                printableBottomPoints: imageableBounds.Bottom,
-                printableWidthPoints: imageableBounds.Width,
-                printableHeightPoints: imageableBounds.Height,
-                leftMarginPoints: printInfo.LeftMargin,
-                rightMarginPoints: printInfo.RightMargin,
-                topMarginPoints: printInfo.TopMargin,
-                bottomMarginPoints: printInfo.BottomMargin,
-                isLandscape: isLandscape
+                PaperWidthPoints: paperSize.Width,
+                PaperHeightPoints: paperSize.Height,
+                PrintableLeftPoints: imageableBounds.Left,
+                PrintableRightPoints: imageableBounds.Right,
+                PrintableTopPoints: imageableBounds.Top,
+                PrintableBottomPoints: imageableBounds.Bottom,
+                PrintableWidthPoints: imageableBounds.Width,
+                PrintableHeightPoints: imageableBounds.Height,
+                LeftMarginPoints: printInfo.LeftMargin,
+                RightMarginPoints: printInfo.RightMargin,
+                TopMarginPoints: printInfo.TopMargin,
+                BottomMarginPoints: printInfo.BottomMargin,
+                IsLandscape: isLandscape
             );
         });
     }

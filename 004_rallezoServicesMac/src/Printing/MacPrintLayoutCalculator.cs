@@ -53,7 +53,7 @@ public static class MacPrintLayoutCalculator
         // EnableTwoUpShrinkCompensation is set. For every other type the paper scale works out to
         // 1.
         bool isTwoUpRaw =
-            (printType == PrintType.TwoUpFPLCoverOnly || printType == PrintType.TwoUpFullPrint)
+            (printType == PrintType.TwoUp || printType == PrintType.TwoUp)
                 ? printSettings.EnableTwoUpShrinkCompensation
                 : false;
 
@@ -73,7 +73,7 @@ public static class MacPrintLayoutCalculator
         {
             PrintScaleMode.FitToPage => fitScale,
             PrintScaleMode.ActualSize => paperScale,
-            PrintScaleMode.ShrinkOversized => Math.Min(paperScale, fitScale),
+            PrintScaleMode.ShrinkOversizedPages => Math.Min(paperScale, fitScale),
             _ => paperScale
         };
 

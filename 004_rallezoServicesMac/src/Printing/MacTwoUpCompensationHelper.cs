@@ -17,7 +17,7 @@ namespace rallezo.Services.Mac.Printing
     {
         public static SKRect ApplyIfNeeded( SKRect destRect, SKRect pageRect, SKRect printableRect, PrintType printType, bool isLeftLogicalPage )
         {
-            bool shouldApply = printType == PrintType.TwoUpRightEdgeBindingDuplex || printType == PrintType.MacManualBookletDuplex;
+            bool shouldApply = printType == PrintType.TwoUp || printType == PrintType.Booklet;
 
             if ( !shouldApply )
             {

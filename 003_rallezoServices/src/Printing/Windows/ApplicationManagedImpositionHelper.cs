@@ -71,7 +71,7 @@ public static class ApplicationManagedImpositionHelper
         {
             Domain.Entities.PrintScaleMode.FitToPage => fitScale,
             Domain.Entities.PrintScaleMode.ActualSize => 1f,
-            Domain.Entities.PrintScaleMode.ShrinkOnly => System.Math.Min(1f, fitScale),
+            Domain.Entities.PrintScaleMode.ShrinkOversizedPages => System.Math.Min(1f, fitScale),
             _ => fitScale
         };
 

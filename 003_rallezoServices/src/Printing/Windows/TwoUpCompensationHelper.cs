@@ -17,8 +17,8 @@ public static class TwoUpCompensationHelper
         bool isLeftLogicalPage)
     {
         // Other print types pass through unchanged.
-        if (printType != PrintType.TwoPageOneSheet &&
-            printType != PrintType.TwoPageOneSheetFlipLeftRight)
+        if (printType != PrintType.TwoUp &&
+            printType != PrintType.Booklet)
         {
             return destRect;
         }

@@ -12,7 +12,7 @@ namespace rallezo.Services.Printing.Windows;
 public static class WindowsPrintGeometryHelper
 {
     public static RectangleF GetCenteredSafeRect(
-        PrintPageEventArgs e,
+        this PrintPageEventArgs e,
         PrintableAreaMode printableAreaMode,
         StagedPDFFileModel file)
     {
@@ -32,7 +32,7 @@ public static class WindowsPrintGeometryHelper
         PrintableAreaMode printableAreaMode,
         StagedPDFFileModel file)
     {
-        if (printableAreaMode == PrintableAreaMode.UsePrinterReported)
+        if (printableAreaMode == PrintableAreaMode.DriverReported)
         {
             return e.PageSettings.PrintableArea;
         }
@@ -55,7 +55,7 @@ public static class WindowsPrintGeometryHelper
         return new RectangleF(left, top, right, bottom);
     }
 
-    public static RectangleF GetPrintableRect(PrintPageEventArgs e)
+    public static RectangleF GetPrintableRect(this PrintPageEventArgs e)
     {
         return new RectangleF(0, 0, e.PageSettings.PrintableArea.Width, e.PageSettings.PrintableArea.Height);
     }

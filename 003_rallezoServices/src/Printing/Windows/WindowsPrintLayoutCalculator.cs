@@ -46,8 +46,8 @@ public static class WindowsPrintLayoutCalculator
         var scaleY = contentBox.Height / sourcePageHi.Height;
         var fitScale = System.Math.Min(scaleX, scaleY);
 
-        var usesTwoUp = printType == PrintType.TwoPageOneSheet ||
-                        printType == PrintType.TwoPageOneSheetFlipLeftRight;
+        var usesTwoUp = printType == PrintType.TwoUp ||
+                        printType == PrintType.Booklet;
 
         var useTwoUpCompensation = usesTwoUp && enableTwoUpShrinkCompensation;
 
@@ -67,12 +67,12 @@ public static class WindowsPrintLayoutCalculator
         var machineCompensationScale = System.Math.Min(machineScaleX, machineScaleY);
 
         // ActualSize and unknown modes use the machine compensation, which is 1 when compensation
-        // is off. ShrinkOnly caps that at the fit scale.
+        // is off. ShrinkOversizedPages caps that at the fit scale.
         var scale = options.ScaleMode switch
         {
             PrintScaleMode.FitToPage => fitScale,
             PrintScaleMode.ActualSize => machineCompensationScale,
-            PrintScaleMode.ShrinkOnly => System.Math.Min(machineCompensationScale, fitScale),
+            PrintScaleMode.ShrinkOversizedPages => System.Math.Min(machineCompensationScale, fitScale),
             _ => machineCompensationScale
         };
 

@@ -18,5 +18,8 @@ namespace rallezo.Services.Windows.CrossPlatform
                 return false;
             }
         }
+
+        // Windows has no setting for this: a double-click on a title bar maximises or restores.
+        public TitleBarDoubleClickAction GetTitleBarDoubleClickAction() => TitleBarDoubleClickAction.Maximise;
     }
 }

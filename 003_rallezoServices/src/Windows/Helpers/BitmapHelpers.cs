@@ -3,13 +3,13 @@ using System.Drawing;
 
 namespace rallezo.Services.Windows.Helpers
 {
-    public class BitmapHelpers
+    public static class BitmapHelpers
     {
         /// <summary>
         /// Copies rows straight across, so the source must already be 32-bit premultiplied BGRA,
         /// matching Format32bppPArgb; no conversion is done.
         /// </summary>
-        public static unsafe Bitmap SkBitmapToGdiBitmap(SKBitmap skBitmap)
+        public static unsafe Bitmap SkBitmapToGdiBitmap(this SKBitmap skBitmap)
         {
             Bitmap gdiBitmap = new Bitmap(
                 skBitmap.Width,

@@ -41,8 +41,8 @@ public sealed class WindowsImportedPrintConfigurationCompatibilityAnalyzer(
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
                 Status = configuration.MacDriverSettings is not null
-                    ? ImportedPrintConfigurationCompatibilityStatus.IncompatiblePlatform
-                    : ImportedPrintConfigurationCompatibilityStatus.MissingDriverSettings,
+                    ? ImportedPrintConfigurationCompatibilityStatus.OtherPlatformPayloadOnly
+                    : ImportedPrintConfigurationCompatibilityStatus.CurrentPlatformPayloadMissing,
                 PrinterName = configuration.MacDriverSettings?.PrinterName
             };
         }
@@ -54,7 +54,7 @@ public sealed class WindowsImportedPrintConfigurationCompatibilityAnalyzer(
                 ImportedPaperId = configuration.PaperId,
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
-                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotFound,
+                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotInstalled,
                 PrinterName = windowsSettings.PrinterName,
                 StoredDriverVersion = windowsSettings.DriverVersion
             };
@@ -71,7 +71,7 @@ public sealed class WindowsImportedPrintConfigurationCompatibilityAnalyzer(
                 ImportedPaperId = configuration.PaperId,
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
-                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotFound,
+                Status = ImportedPrintConfigurationCompatibilityStatus.PrinterNotInstalled,
                 PrinterName = windowsSettings.PrinterName,
                 StoredDriverVersion = windowsSettings.DriverVersion
             };
@@ -86,7 +86,7 @@ public sealed class WindowsImportedPrintConfigurationCompatibilityAnalyzer(
                 ImportedPaperId = configuration.PaperId,
                 PrintType = configuration.PrintType,
                 TargetPlatform = Platform,
-                Status = ImportedPrintConfigurationCompatibilityStatus.DriverChanged,
+                Status = ImportedPrintConfigurationCompatibilityStatus.DriverVersionMismatch,
                 PrinterName = windowsSettings.PrinterName,
                 StoredDriverVersion = windowsSettings.DriverVersion,
                 CurrentDriverVersion = currentDriverVersion
@@ -109,8 +109,8 @@ public sealed class WindowsImportedPrintConfigurationCompatibilityAnalyzer(
             PrintType = configuration.PrintType,
             TargetPlatform = Platform,
             Status = isDevModeTruePositive
-                ? ImportedPrintConfigurationCompatibilityStatus.ReadyToRestore
-                : ImportedPrintConfigurationCompatibilityStatus.DriverSettingsInvalid,
+                ? ImportedPrintConfigurationCompatibilityStatus.Compatible
+                : ImportedPrintConfigurationCompatibilityStatus.PayloadInvalid,
             PrinterName = windowsSettings.PrinterName,
             StoredDriverVersion = windowsSettings.DriverVersion,
             CurrentDriverVersion = currentDriverVersion

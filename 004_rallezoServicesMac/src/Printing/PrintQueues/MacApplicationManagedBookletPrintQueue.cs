@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 
 namespace rallezo.Services.Mac.Printing.PrintQueues;
 
-public class MacApplicationManagedBookletPrintQueue( ISettingsService settingsService, IMacPrintService printService, IMacPrintInteropService printInteropService, IMacPdfDrawingService pdfService, ILoggerFactory loggerFactory ) : MacApplicationManagedSheetPrintQueueBase( settingsService, printService, printInteropService, pdfService, PrintType.MacManualBookletDuplex, loggerFactory ), IApplicationManagedBookletPrintQueue
+public class MacApplicationManagedBookletPrintQueue( ISettingsService settingsService, IMacPrintService printService, IMacPrintInteropService printInteropService, IMacPdfDrawingService pdfService, ILoggerFactory loggerFactory ) : MacApplicationManagedSheetPrintQueueBase( settingsService, printService, printInteropService, pdfService, PrintType.Booklet, loggerFactory ), IApplicationManagedBookletPrintQueue
 {
     /// <summary>
     /// Job-scoped state set in OnBeginJob and cleared in OnEndJob. Null entries stand for blank

@@ -20,7 +20,7 @@ public class MacApplicationManagedTwoUpPrintQueue : MacApplicationManagedSheetPr
 {
     public MacApplicationManagedTwoUpPrintQueue(
         ISettingsService settingsService, IMacPrintService printService, IMacPrintInteropService printInteropService, IMacPdfDrawingService pdfService, ILoggerFactory loggerFactory
-    ) : base( settingsService, printService, printInteropService, pdfService, PrintType.TwoUpRightEdgeBindingDuplex, loggerFactory )
+    ) : base( settingsService, printService, printInteropService, pdfService, PrintType.TwoUp, loggerFactory )
     {
     }
 

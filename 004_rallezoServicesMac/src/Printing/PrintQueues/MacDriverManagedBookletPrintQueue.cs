@@ -31,7 +31,7 @@ public class MacDriverManagedBookletPrintQueue : MacBasePrintQueue,
             printService,
             printInteropService,
             pdfService,
-            PrintType.DriverManagedBooklet,
+            PrintType.Booklet,
             loggerFactory)
     { }
 

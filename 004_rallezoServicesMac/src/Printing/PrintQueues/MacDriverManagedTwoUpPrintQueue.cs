@@ -31,7 +31,7 @@ public class MacDriverManagedTwoUpPrintQueue : MacBasePrintQueue,
             printService,
             printInteropService,
             pdfService,
-            PrintType.DriverManagedTwoUp,
+            PrintType.TwoUp,
             loggerFactory)
     { }
     

@@ -27,7 +27,7 @@ public class ApplicationManagedTwoUpPrintQueue : ApplicationManagedSheetPrintQue
 		IWindowsPrintService printService,
 		IPdfDrawingService pdfService,
 		ILoggerFactory loggerFactory)
-		: base(settingsService, printService, pdfService, DomainPrintType.TwoUpPrinterManaged, loggerFactory) {
+		: base(settingsService, printService, pdfService, DomainPrintType.TwoUp, loggerFactory) {
 	}
 
 	protected override SheetRenderPlan GetSheetRenderPlan(

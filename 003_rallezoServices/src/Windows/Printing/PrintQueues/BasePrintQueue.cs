@@ -11,13 +11,11 @@ using rallezo.Services.Pdf.Models;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Printing.PrintQueues;
 using rallezo.Services.Printing.Windows;
-using rallezo.Services.Printing.Windows.Services;
 using rallezo.Services.Progress.Models;
 using rallezo.Services.Settings;
 using rallezo.Services.Windows.Extensions;
 using rallezo.Services.Windows.Helpers;
 using rallezo.Services.Windows.Printing.Models;
-using rallezo.Services.Windows.Printing.Models.Print;
 using ReactiveUI;
 using PdfiumLight;
 
@@ -225,7 +223,7 @@ public class BasePrintQueue : ReactiveObject, IPrintQueue
             // Parity is read before _pageIndexBeingPrinted is incremented, so the first page in a
             // job has index 0.
             var isLeftPage = IsLeftPage();
-            if (printSettings.PrintableAreaCompensationMode == PrintableAreaCompensationMode.CompensateTwoUp)
+            if (printSettings.PrintableAreaCompensationMode == PrintableAreaCompensationMode.Compensate)
             {
                 destRect = TwoUpCompensationHelper.ApplyIfNeeded(destRect, e, PrintType, isLeftPage);
             }
@@ -330,12 +328,12 @@ public class BasePrintQueue : ReactiveObject, IPrintQueue
         PrintType printType,
         PrintTypeModel? printTypeModelOverride)
     {
-        var scaleMode = PrintScaleMode.DoNothing;
+        var scaleMode = PrintScaleMode.ActualSize;
         var alignment = PrintAlignment.Center;
         var enableTwoUpShrinkCompensation = true;
-        var impositionMode = ImpositionMode.EveryPage2Up;
-        var printableAreaCompensationMode = PrintableAreaCompensationMode.NoCompensation;
-        var printableAreaMode = PrintableAreaMode.Both;
+        var impositionMode = ImpositionMode.DriverManaged;
+        var printableAreaCompensationMode = PrintableAreaCompensationMode.None;
+        var printableAreaMode = PrintableAreaMode.DriverReported;
 
         if (printTypeModelOverride == null)
         {

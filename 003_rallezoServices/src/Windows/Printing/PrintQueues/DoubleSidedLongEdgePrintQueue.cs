@@ -3,9 +3,7 @@ using rallezo.Domain.Entities;
 using rallezo.Services.Pdf;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Printing.PrintQueues;
-using rallezo.Services.Printing.Windows.Services;
 using rallezo.Services.Settings;
-using rallezo.Services.Windows.Printing.Models.Print;
 
 namespace rallezo.Services.Windows.Printing.PrintQueues;
 
@@ -20,7 +18,7 @@ public class DoubleSidedLongEdgePrintQueue : BasePrintQueue, IDoubleSidedLongEdg
         IWindowsPrintService printService,
         IPdfDrawingService pdfService,
         ILoggerFactory loggerFactory) :
-        base(settingsService, printService, pdfService, PrintType.DoubleSidedLongEdged, loggerFactory)
+        base(settingsService, printService, pdfService, PrintType.DoubleSidedLongEdge, loggerFactory)
     {
     }
 }

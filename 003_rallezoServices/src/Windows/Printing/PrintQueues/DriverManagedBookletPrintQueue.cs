@@ -3,9 +3,7 @@ using rallezo.Domain.Entities;
 using rallezo.Services.Pdf;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Printing.PrintQueues;
-using rallezo.Services.Printing.Windows.Services;
 using rallezo.Services.Settings;
-using rallezo.Services.Windows.Printing.Models.Print;
 
 namespace rallezo.Services.Windows.Printing.PrintQueues;
 
@@ -16,7 +14,7 @@ namespace rallezo.Services.Windows.Printing.PrintQueues;
 public class DriverManagedBookletPrintQueue : BasePrintQueue, IDriverManagedBookletPrintQueue
 {
     public DriverManagedBookletPrintQueue(ISettingsService settingsService, IWindowsPrintService printService, IPdfDrawingService pdfService, ILoggerFactory loggerFactory) : 
-        base(settingsService, printService, pdfService, PrintType.DriverManagedBooklet, loggerFactory)
+        base(settingsService, printService, pdfService, PrintType.Booklet, loggerFactory)
     {
     }
 

@@ -3,9 +3,7 @@ using rallezo.Domain.Entities;
 using rallezo.Services.Pdf;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Printing.PrintQueues;
-using rallezo.Services.Printing.Windows.Services;
 using rallezo.Services.Settings;
-using rallezo.Services.Windows.Printing.Models.Print;
 
 namespace rallezo.Services.Windows.Printing.PrintQueues;
 
@@ -16,7 +14,7 @@ namespace rallezo.Services.Windows.Printing.PrintQueues;
 public class DriverManagedTwoUpPrintQueue : BasePrintQueue, IDriverManagedTwoUpPrintQueue
 {
     public DriverManagedTwoUpPrintQueue(ISettingsService settingsService, IWindowsPrintService printService, IPdfDrawingService pdfService, ILoggerFactory loggerFactory) : 
-        base(settingsService, printService, pdfService, PrintType.DriverManaged2Up, loggerFactory)
+        base(settingsService, printService, pdfService, PrintType.TwoUp, loggerFactory)
     {
     }
 

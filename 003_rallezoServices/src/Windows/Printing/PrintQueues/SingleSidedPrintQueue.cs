@@ -3,15 +3,13 @@ using rallezo.Domain.Entities;
 using rallezo.Services.Pdf;
 using rallezo.Services.Printing.Models;
 using rallezo.Services.Printing.PrintQueues;
-using rallezo.Services.Printing.Windows.Services;
 using rallezo.Services.Settings;
-using rallezo.Services.Windows.Printing.Models.Print;
 
 namespace rallezo.Services.Windows.Printing.PrintQueues;
 
 /// <summary>
 /// Plain one-sided printing. Every page counts as a left page through the base default, and the
-/// layout uses PrintType.Normal.
+/// layout uses PrintType.SingleSided.
 /// </summary>
 public class SingleSidedPrintQueue : BasePrintQueue, ISingleSidedPrintQueue
 {
@@ -20,7 +18,7 @@ public class SingleSidedPrintQueue : BasePrintQueue, ISingleSidedPrintQueue
         IWindowsPrintService printService,
         IPdfDrawingService pdfService,
         ILoggerFactory loggerFactory) :
-        base(settingsService, printService, pdfService, PrintType.Normal, loggerFactory)
+        base(settingsService, printService, pdfService, PrintType.SingleSided, loggerFactory)
     {
     }
 }
