@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
+using rallezo.Context.History;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.TextAndNumbering.Models;
@@ -25,6 +26,7 @@ public interface ICanvasContext
     /// </summary>
     ObservableCollection<ICanvasObject> CanvasObjects { get; }
     ICanvasObject? SelectedCanvasObject { get; set; }
+    bool CanDeleteCanvasObjects { get; set; }
 
     /// <summary>
     /// Ids of non deletable objects that were hidden by the user on particular files and
@@ -68,6 +70,20 @@ public interface ICanvasContext
     /// Passing true clears all objects even while deletion is turned off.
     /// </summary>
     void DeleteCanvasObjects(bool deleteWhenNotPermitted = false);
+    void DeleteCanvasObjects(List<ICanvasObject> canvasObjectsToDelete);
+
+    CanvasContextMemento CreateMemento();
+    /// <summary>
+    /// Restoring needs the canvas size, fonts, page number and page count, because objects are
+    /// rebuilt against them.
+    /// </summary>
+    void ApplyMemento(
+        CanvasContextMemento memento,
+        double canvasWidth,
+        double canvasHeight,
+        IEnumerable<FontFamilyModel> fonts,
+        int pageNumber,
+        int numPages);
 }
 
 public interface ICanvasContextApplier

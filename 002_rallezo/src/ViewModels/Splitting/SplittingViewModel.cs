@@ -310,6 +310,23 @@ public partial class SplittingViewModel : ContainsFilesTabViewModelBase, IContai
 
         public ICommand SplitFilesCommand { get; }
 
+        private async Task SplitFiles(IProgress<ProgressReportModel> progress)
+        {
+            if (!await CheckHasSelectedFiles())
+            {
+                return;
+            }
+
+            var newFileNames = new List<string>();
+            var splitFiles = new List<IFile>();
+            // Errors are handled inside ExecuteFunctionWithErrorHandling, so the names collected
+            // before a failure are still sent on.
+            await ExecuteFunctionWithErrorHandling(() => SplitFilesImpl(newFileNames, splitFiles, progress));
+            FilesContext.Files.Clear();
+            // The naming tab takes the new files under the "AddSplitFiles" contract.
+            MessageBus.Current.SendMessage(newFileNames, "AddSplitFiles");
+        }
+
         /// <summary>
         /// Appends to the caller's lists: the output file names of every split and each source file
         /// processed.
