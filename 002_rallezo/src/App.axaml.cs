@@ -123,6 +123,13 @@ public class App : Application
         return appInstance.Container?.GetService<T>();
     }
 
+    /// <summary>
+    /// Whether the current UI language is written right to left; false before the container is
+    /// set.
+    /// </summary>
+    public static bool IsLanguageRightToLeft() =>
+        TryGetService<TranslationSource>()?.CurrentCulture.TextInfo.IsRightToLeft == true;
+
     public static object GetService(Type type)
     {
         ArgumentNullException.ThrowIfNull(type);

@@ -85,4 +85,7 @@ public enum CopyTotal
 	Part,
 	ByType,
 	Overall,
+
+	// No total on the labels.
+	Off,
 }

@@ -80,7 +80,7 @@ public class CanvasObjectMoveBehavior : Behavior<Control>
             // Note: Assume that the object is controlled by Canvas.
             AssociatedObject.FindAncestorOfType<Canvas>() is not { } canvas ||
             AssociatedObject.FindAncestorOfType<EditorView>() is not { } editorView ||
-            editorView.DataContext is not EditorViewModel { SelectionMode: rallezo.Domain.Entities.SelectionMode.Selection } viewModel ||
+            editorView.DataContext is not EditorViewModel { SelectionMode: rallezo.Domain.Entities.SelectionMode.ObjectSelect } viewModel ||
             !e.Properties.IsLeftButtonPressed)
         {
             return;

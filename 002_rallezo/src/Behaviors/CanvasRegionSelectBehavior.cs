@@ -29,6 +29,74 @@ namespace rallezo.Behaviors;
 public partial class CanvasRegionSelectBehavior : Behavior<Control>
 {
     /// <summary>
+    /// Canvas, view and view model are cached on each accepted press; move, release and ApplyBounds
+    /// read these rather than the event sender.
+    /// </summary>
+    private Canvas? _canvas;
+    private EditorView? _editorView;
+    private EditorViewModel? _editorViewModel;
+    /// <summary>
+    /// Press position that stays fixed as the anchor corner while a new region is dragged out.
+    /// </summary>
+    private Point _start;
+    private Point _startOnScreen;
+    private Point _previous;
+
+    private enum InteractionMode
+    {
+        None,
+        Pending,
+        Selecting,
+        Resizing,
+        Lassoing,
+        Moving,
+        DraggingPoint
+    }
+
+    private enum ResizeHandle
+    {
+        None,
+        TopLeft,
+        TopRight,
+        BottomRight,
+        BottomLeft
+    }
+
+    /// <summary>
+    /// What a press on a lasso region did: missed it, was used up as a click, or started a drag.
+    /// </summary>
+    private enum LassoPress
+    {
+        Outside,
+        OnIt,
+        Drag
+    }
+
+    /// <summary>
+    /// Set by a press, read by every move and reset to None on release.
+    /// </summary>
+    private InteractionMode _mode = InteractionMode.None;
+    private ResizeHandle _activeHandle = ResizeHandle.None;
+    /// <summary>
+    /// Region bounds as they were at the press; each resize move recomputes from these, so the
+    /// edges opposite the dragged corner stay exactly where they were.
+    /// </summary>
+    private double _startLeft;
+    private double _startTop;
+    private double _startWidth;
+    private double _startHeight;
+    private IInputElement? _capturedTo;
+    private double _grabDX, _grabDY;
+    private bool _spaceHeld = false;
+    private (int Ring, int Index)? _draggedPoint;
+    private Vector _draggedPointOffset;
+    private EditorViewModel.RegionState? _replacedRegion;
+    private Cursor? _moveCursor;
+    private Cursor? _crossCursor;
+
+    private Dictionary<string, ResizeHandle> _handleTypeLookup;
+
+    /// <summary>
     /// Canvas points of the lasso being drawn, starting at the press point; cleared when a new
     /// lasso begins and again after release.
     /// </summary>
@@ -78,7 +146,7 @@ public partial class CanvasRegionSelectBehavior : Behavior<Control>
 
     /// <summary>
     /// Resize handles are checked first, so a press on a corner handle resizes even when it lies
-    /// inside a lasso; every other press acts only in NewArea selection mode.
+    /// inside a lasso; every other press acts only in RegionSelect selection mode.
     /// </summary>
     private void Canvas_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
@@ -143,7 +211,7 @@ public partial class CanvasRegionSelectBehavior : Behavior<Control>
             return;
         }
 
-        if (editorViewModel.SelectionMode != rallezo.Domain.Entities.SelectionMode.NewArea) return;
+        if (editorViewModel.SelectionMode != rallezo.Domain.Entities.SelectionMode.RegionSelect) return;
 
         if (editorViewModel.IsLassoRegion)
         {

@@ -95,7 +95,7 @@ public abstract class ContextDragBehaviorBase : StyledElementBehavior<Control>
     /// The accepted press event, which is also handed to DoDragDropAsync and to both callbacks, and
     /// whose key modifiers pick the drag effect; null means no press is armed.
     /// </summary>
-    private PointerEventArgs? _triggerEvent;
+    private PointerPressedEventArgs? _triggerEvent;
 
     /// <summary>
     /// True from a press until the first move past the threshold, so one press can start only one
@@ -120,7 +120,7 @@ public abstract class ContextDragBehaviorBase : StyledElementBehavior<Control>
     /// <summary>
     /// Dispatches the operating system's drag and drop loop using the pointer state this behavior captured on press.
     /// </summary>
-    private async Task DoDragDrop(PointerEventArgs triggerEvent, object? value)
+    private async Task DoDragDrop(PointerPressedEventArgs triggerEvent, object? value)
     {
         var data = new DataTransfer();
 

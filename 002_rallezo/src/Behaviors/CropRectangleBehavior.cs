@@ -24,6 +24,31 @@ namespace rallezo.Behaviors;
 public partial class CropRectangleBehavior : Behavior<Control>
 {
     /// <summary>
+    /// Smallest width and height a resize leaves the box, unless it started smaller.
+    /// </summary>
+    private const double MinimumSize = 20;
+
+    private Canvas? _canvas;
+
+    private CroppingViewModel? _croppingViewModel;
+
+    /// <summary>
+    /// Handle picked on the last press that hit one; move handling does nothing while it is null.
+    /// </summary>
+    private SelectionHandleType? _handleType;
+
+    /// <summary>
+    /// Canvas position of the press, and the box as it was then; each move resizes from these.
+    /// </summary>
+    private Point _pressedAt;
+    private (double X, double Y, double Width, double Height) _start;
+
+    /// <summary>
+    /// The pointer that started the drag; events from other pointers are ignored.
+    /// </summary>
+    private IPointer? _pointer;
+
+    /// <summary>
     /// Subscribes in the tunnel phase so the behavior sees a press before the border's children do;
     /// presses that are already handled are ignored.
     /// </summary>

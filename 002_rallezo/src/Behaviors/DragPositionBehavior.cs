@@ -219,7 +219,7 @@ namespace rallezo.Behaviors
                     }
                     else if (Math.Abs(_previous.Y - AssociatedObject.Bounds.Bottom - _transformModifierY * _yScale) < 10)
                     {
-                        _dragSurface = DragSurface.BotLeft;
+                        _dragSurface = DragSurface.BottomLeft;
                     }
                     else
                     {
@@ -234,7 +234,7 @@ namespace rallezo.Behaviors
                     }
                     else if (Math.Abs(_previous.Y - AssociatedObject.Bounds.Bottom - _transformModifierY * _yScale) < 10)
                     {
-                        _dragSurface = DragSurface.BotRight;
+                        _dragSurface = DragSurface.BottomRight;
                     }
                     else
                     {
@@ -247,7 +247,7 @@ namespace rallezo.Behaviors
                 }
                 else if (Math.Abs(_previous.Y - AssociatedObject.Bounds.Bottom - _transformModifierY * _yScale) < 10)
                 {
-                    _dragSurface = DragSurface.Bot;
+                    _dragSurface = DragSurface.Bottom;
                 }
 
                 // Moves can only change the offset once a TranslateTransform exists, so one is
@@ -324,7 +324,7 @@ namespace rallezo.Behaviors
                                 }
                                 break;
 
-                            case DragSurface.Bot:
+                            case DragSurface.Bottom:
                                 if (_parent.Height > AssociatedObject.Bounds.Bottom + _transformModifierY * _yScale + point.Y - _previous.Y)
                                 {
                                     AssociatedObject.Height += point.Y - _previous.Y;
@@ -387,7 +387,7 @@ namespace rallezo.Behaviors
                                 }
                                 break;
 
-                            case DragSurface.BotRight:
+                            case DragSurface.BottomRight:
                                 if (_parent.Width > AssociatedObject.Bounds.Right + _transformModifierX * _xScale + point.X - _previous.X)
                                 {
                                     AssociatedObject.Width += point.X - _previous.X;
@@ -407,7 +407,7 @@ namespace rallezo.Behaviors
                                 }
                                 break;
 
-                            case DragSurface.BotLeft:
+                            case DragSurface.BottomLeft:
                                 if (_parent.Height > AssociatedObject.Bounds.Bottom + _transformModifierY * _yScale + point.Y - _previous.Y)
                                 {
                                     AssociatedObject.Height += point.Y - _previous.Y;

@@ -5,17 +5,21 @@
  * execute mode, which loads pages off the UI thread, inserts each file after the previous one
  * starting below the item under the pointer, and records everything as one history step. Services
  * come from the constructor or, when null, from App.GetService at the moment they are needed.
- * Exceptions in the async void handlers are routed to RefuseAsync.
+ * Exceptions in the async void handlers are routed to RefuseAsync. As a drag handler it also lets
+ * rows of the list be dragged within it: moved, copied or swapped with the row they are dropped on.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using Avalonia.Xaml.Interactions.DragAndDrop;
 using rallezo.Infrastructure.Sorting;
 using rallezo.Interactions;
 using rallezo.Lang;
+using rallezo.Services;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Helpers;
@@ -27,9 +31,34 @@ namespace rallezo.Behaviors
     /// <summary>
     /// U is the type the drop target's data context must have; any other target context is refused.
     /// </summary>
-    public class FilesDropHandler<U> : IDropHandler
+    public class FilesDropHandler<U> : IDropHandler, IDragHandler
     where U : IContainsFiles
     {
+        private bool _enableDrag;
+        private Point? _start;
+        private int _draggedIndex;
+        private int _targetIndex;
+        private ListBox? _listBox;
+        private ListBoxItem? _draggedContainer;
+
+        private ScrollViewer? _scrollViewer;
+        private double? _initialOffsetY;
+        private double? _offsetY;
+        private double? _maxOffsetY;
+
+        public void BeforeDragDrop(object sender, PointerEventArgs e, object? context)
+        {
+            if (sender is not Control control)
+                return;
+
+            Started(control, e);
+        }
+
+        public void AfterDragDrop(object sender, PointerEventArgs e, object? context)
+        {
+            Released();
+        }
+
         /// <summary>
         /// Leaves all three services null, so each is resolved through App.GetService when first
         /// used.
@@ -232,6 +261,60 @@ namespace rallezo.Behaviors
                 return true;
             }
 
+            // For an internal drag, the dragged model must still be in the list, and Started must have
+            // found its container.
+            if (sourceContext is not T sourceModel)
+                return false;
+
+            int sourceIndex = vm.FilesContext.Files.IndexOf(sourceModel);
+            if (sourceIndex < 0)
+                return false;
+
+            if (_draggedContainer is null)
+                return false;
+
+            // Set during validation as well as execution, so that Released knows an internal drag took
+            // place and resets the drag state.
+            _enableDrag = true;
+            if (e.DragEffects == DragDropEffects.Copy)
+            {
+                // _targetIndex comes from Moved and stays -1 until the pointer has passed another row.
+                // In that case no copy is made.
+                if (bExecute & (_targetIndex >= 0))
+                {
+                    IPdfInitialisationService pdfInitialisationService = (_pdfInitialisationService ?? App.GetService<IPdfInitialisationService>())!;
+                    var clone = new FileModel(sourceModel.FullFileName + "_copy");
+
+                    await Task.Run(() => pdfInitialisationService.InitialisePages(clone));
+                    // The copy is placed directly after the target row.
+                    InsertItem(vm.FilesContext.Files, clone, _targetIndex + 1);
+                }
+                return true;
+            }
+            else if (e.DragEffects == DragDropEffects.Move)
+            {
+                if (bExecute & (_targetIndex >= 0))
+                {
+                    MoveItem(vm.FilesContext.Files, sourceIndex, _targetIndex);
+                }
+                else if (bExecute)
+                {
+                    // With no target row, the item is moved onto its own index, so it stays put and
+                    // Released selects it.
+                    _targetIndex = sourceIndex;
+                    MoveItem(vm.FilesContext.Files, sourceIndex, _targetIndex);
+                }
+                return true;
+            }
+            else if (e.DragEffects == DragDropEffects.Link)
+            {
+                if (bExecute & (_targetIndex >= 0))
+                {
+                    SwapItem(vm.FilesContext.Files, sourceIndex, _targetIndex);
+                }
+                return true;
+            }
+
             return false;
         }
         protected void InsertItem<T>(IList<T> items, T item, int index)
@@ -321,6 +404,7 @@ namespace rallezo.Behaviors
                 e.Handled = true;
             }
 
+            Moved(sourceContext, e);
             AutoScroll(sender, e);
         }
         catch (Exception ex)
@@ -445,6 +529,231 @@ namespace rallezo.Behaviors
         public void Cancel(object sender, RoutedEventArgs e)
         {
 
+        }
+
+        /// <summary>
+        /// Records the list, the press point and the pressed container when a drag begins. Only the
+        /// first call captures a container, until Released clears it.
+        /// </summary>
+        private void Started(Control control, PointerEventArgs e)
+        {
+            var listBox = control.FindAncestorOfType<ListBox>();
+            if (listBox is null)
+            {
+                return;
+            }
+
+            _listBox = listBox;
+            _start = e.GetPosition(listBox);
+
+            if (_draggedContainer is null)
+            {
+                if (_start is Point start)
+                {
+                    var visual = listBox.GetVisualAt(start);
+                    _draggedContainer = visual?.FindAncestorOfType<ListBoxItem>();
+                    if (_draggedContainer is not null)
+                    {
+                        _draggedContainer.Classes.Add("dragging");
+                    }
+
+                    AddTransforms(listBox);
+                }
+            }
+
+            if (_scrollViewer is null)
+            {
+                // The scroll viewer is looked up by its template part name. Its offset is recorded so
+                // that Moved can make up for any scrolling during the drag.
+                _scrollViewer = listBox.GetVisualDescendants()
+                            .OfType<ScrollViewer>()
+                            .FirstOrDefault(sv => sv.Name == "PART_VerticalScrollViewer");
+                if (_scrollViewer is not null)
+                {
+                    _initialOffsetY = _scrollViewer.Offset.Y;
+                    _offsetY = _initialOffsetY;
+                    _maxOffsetY = _scrollViewer.ScrollBarMaximum.Y;
+                }
+            }
+        }
+
+        private void Released()
+        {
+            if (_enableDrag)
+            {
+                RemoveTransforms(_listBox);
+
+                if (_listBox is not null)
+                {
+                    // Selects the row where the item landed. A value of -1 clears the selection.
+                    _listBox.SelectedIndex = _targetIndex;
+                }
+
+                if (_draggedContainer is not null)
+                {
+                    _draggedContainer.Classes.Remove("dragging");
+                }
+
+                // Resets all drag state so the next drag starts fresh.
+                _draggedIndex = -1;
+                _targetIndex = -1;
+                _enableDrag = false;
+                _listBox = null;
+                _draggedContainer = null;
+                _offsetY = null;
+                _initialOffsetY = null;
+                _scrollViewer = null;
+                _start = null;
+            }
+        }
+
+        private void AddTransforms(ItemsControl? itemsControl)
+        {
+            if (itemsControl is null)
+            {
+                return;
+            }
+
+            for (var i = 0; i < itemsControl.ItemCount; i++)
+            {
+                var container = itemsControl.ContainerFromIndex(i);
+                if (container is not null)
+                {
+                    // Each realised container gets its own transform, so that Moved can shift rows
+                    // without relayout. Containers without one are skipped in Moved.
+                    container.RenderTransform = new TranslateTransform();
+                }
+            }
+        }
+
+        private void RemoveTransforms(ItemsControl? itemsControl)
+        {
+            if (itemsControl is null)
+            {
+                return;
+            }
+
+            for (var i = 0; i < itemsControl.ItemCount; i++)
+            {
+                var container = itemsControl.ContainerFromIndex(i);
+                if (container is not null)
+                {
+                    container.RenderTransform = null;
+                }
+            }
+
+            if (_draggedContainer is not null)
+            {
+                _draggedContainer.RenderTransform = null;
+            }
+        }
+
+        private void Moved(object? sender, DragEventArgs e)
+        {
+            if (_listBox?.Items is null || _draggedContainer?.RenderTransform is null || !_enableDrag ||
+                !_offsetY.HasValue || !_initialOffsetY.HasValue || !_start.HasValue)
+            {
+                return;
+            }
+            var point = e.GetPosition(_listBox);
+            // Scrolling moves the content under the pointer, so the scrolled distance is added back.
+            // For example, pressed at Y 100, pointer now at 180, scrolled 40 down: the shift is 180 -
+            // 100 + 40 = 120.
+            var scrollOffset = _offsetY.Value - _initialOffsetY.Value;
+            var offsetY = point.Y - _start.Value.Y + scrollOffset;
+            ((TranslateTransform)_draggedContainer.RenderTransform).Y = offsetY;
+
+            _draggedIndex = _listBox.IndexFromContainer(_draggedContainer);
+            _targetIndex = -1;
+
+            var draggedBounds = _draggedContainer.Bounds;
+
+            var draggedStart = draggedBounds.Y;
+            var draggedCenter = draggedBounds.Y + offsetY;
+            var draggedEnd = draggedBounds.Y + offsetY + draggedBounds.Height;
+
+            for (var i = 0; i < _listBox.Items.Count; i++)
+            {
+                // The dragged row itself and any containers that got no transform in AddTransforms are
+                // ignored.
+                if (_listBox.ContainerFromIndex(i) is not { } container
+                    || container.RenderTransform is null
+                    || container == _draggedContainer)
+                {
+                    continue;
+                }
+
+                var bounds = container.Bounds;
+                var start = bounds.Y;
+                var center = bounds.Y + bounds.Height / 2;
+                var index = _listBox.IndexFromContainer(container);
+                // A row below the dragged one slides up by the dragged row's height once the dragged
+                // row's bottom edge reaches that row's centre. Among such rows, the highest index
+                // becomes the target.
+                if (start > draggedStart && draggedEnd >= center)
+                {
+                    ((TranslateTransform)container.RenderTransform).Y = -draggedBounds.Height;
+
+                    _targetIndex = _targetIndex == -1
+                        ? index
+                        : index > _targetIndex
+                            ? index
+                            : _targetIndex;
+
+                    continue;
+                }
+
+                // A row above the dragged one slides down once the dragged row's shifted top reaches
+                // that row's centre. Among such rows, the lowest index becomes the target.
+                if (start < draggedStart && draggedCenter <= center)
+                {
+                    ((TranslateTransform)container.RenderTransform).Y = draggedBounds.Height;
+
+                    _targetIndex = _targetIndex == -1
+                        ? index
+                        : index < _targetIndex
+                            ? index
+                            : _targetIndex;
+
+                    continue;
+                }
+
+                ((TranslateTransform)container.RenderTransform).Y = 0;
+            }
+        }
+
+        protected void MoveItem<T>(IList<T> items, int sourceIndex, int targetIndex)
+        {
+            if (sourceIndex < targetIndex)
+            {
+                // Removing the item first shifts later items up by one, so inserting at targetIndex
+                // afterwards leaves the item at targetIndex. For example, moving index 1 to 3 in
+                // A,B,C,D,E gives A,C,D,B,E.
+                var sourceItem = items[sourceIndex];
+                items.RemoveAt(sourceIndex);
+                items.Insert(targetIndex, sourceItem);
+            }
+            else
+            {
+                var removeIndex = sourceIndex + 1;
+                if (items.Count + 1 > removeIndex)
+                {
+                    var sourceItem = items[sourceIndex];
+                    items.RemoveAt(removeIndex - 1);
+                    items.Insert(targetIndex, sourceItem);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Exchanges two items in place. The rest of the list keeps its order and length.
+        /// </summary>
+        protected void SwapItem<T>(IList<T> items, int sourceIndex, int targetIndex)
+        {
+            var sourceItem = items[sourceIndex];
+            var targetItem = items[targetIndex];
+            items[targetIndex] = sourceItem;
+            items[sourceIndex] = targetItem;
         }
 
         private readonly IFileService? _fileService;

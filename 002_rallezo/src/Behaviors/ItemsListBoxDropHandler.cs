@@ -387,4 +387,17 @@ public class ItemsListBoxDropHandler : IDropHandler
     public void Cancel(object? sender, RoutedEventArgs e)
     {
     }
+
+    /// <summary>
+    /// The synchronous interface members always refuse; the async overloads do the real work.
+    /// </summary>
+    bool IDropHandler.Validate(object? sender, DragEventArgs e, object? sourceContext, object? targetContext, object? state)
+    {
+      return false;
+    }
+
+    bool IDropHandler.Execute(object? sender, DragEventArgs e, object? sourceContext, object? targetContext, object? state)
+    {
+      return false;
+    }
 }

@@ -97,6 +97,8 @@ public sealed partial class ReorderableChipsDrag
     /// </summary>
     private int _slides;
 
+    private readonly ItemsControl _chips;
+
     public ReorderableChipsDrag(ItemsControl chips)
     {
         _chips = chips;
@@ -122,7 +124,7 @@ public sealed partial class ReorderableChipsDrag
     /// The row the chips lie in, so that they can be slid around in its own
     /// coordinates.
     /// </summary>
-    private Visual Panel => _chips.ItemsPanelRoot ?? _chips;
+    private Visual Panel => (Visual?)_chips.ItemsPanelRoot ?? _chips;
 
     private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {

@@ -42,6 +42,8 @@ namespace rallezo.Behaviors;
 /// </summary>
 public sealed partial class ReorderableListDrag
 {
+    private readonly ListBox _list;
+
     public ReorderableListDrag(ListBox list)
     {
         _list = list;
@@ -317,6 +319,9 @@ public sealed partial class ReorderableListDrag
             Select(files, focused);
         }
     }
+
+    /// <summary>Indices of the selected rows, in list order.</summary>
+    private List<int> SelectedIndices() => [.. _list.Selection.SelectedIndexes.Order()];
 
     /// <summary>The key the model uses for <paramref name="item"/>; the item itself otherwise.</summary>
     private object FileOf(object? item) =>
@@ -643,8 +648,12 @@ public sealed partial class ReorderableListDrag
         control.RenderTransform = Translate(offset);
     }
 
-    private static ITransform Translate(Vector offset) =>
-        TransformOperations.CreateBuilder(1).AppendTranslate(offset.X, offset.Y).Build();
+    private static ITransform Translate(Vector offset)
+    {
+        var builder = TransformOperations.CreateBuilder(1);
+        builder.AppendTranslate(offset.X, offset.Y);
+        return builder.Build();
+    }
 
     #endregion
 

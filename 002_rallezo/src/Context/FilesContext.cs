@@ -86,11 +86,10 @@ namespace rallezo.Context
 
             // Switch drops the previous file's NumPages subscription whenever the selection
             // changes. With no file selected, the page count is 0.
-            IObservable<int> count = this.WhenAnyValue(x => x.SelectedFile)
+            IObservable<int> count = Observable.Switch(this.WhenAnyValue(x => x.SelectedFile)
                 .Select(f => f != null
                     ? f.WhenAnyValue(m => m.NumPages)
-                    : Observable.Return(0))
-                .Switch();
+                    : Observable.Return(0)));
 
             // Next is possible while the page count exceeds the 1-based PageNumber. For example,
             // with 3 pages, PageNumber 2 gives 3 > 2, which is true, and PageNumber 3 gives false.
@@ -101,7 +100,7 @@ namespace rallezo.Context
             // Previous needs a selected file and a PageNumber above 1, so it is never possible on
             // the first page.
             this.CanMovePreviousObservable = this.WhenAnyValue(x => x.SelectedFile, x => x.PageNumber)
-                .Select(x => x.Item1 != null && x.Item2 > 1);
+                .Select(x => x.Property1 != null && x.Property2 > 1);
         }
 
         public ICanvasContext CanvasContext => _canvasContext;

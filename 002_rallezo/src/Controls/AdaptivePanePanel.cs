@@ -31,6 +31,26 @@ public partial class AdaptivePanePanel : Panel
     /// </summary>
     private readonly BehaviorSubject<bool> _canTogglePane = new(false);
 
+    private enum LayoutMode
+    {
+        Wide,
+        Intermediate,
+        Narrow,
+        Compact
+    }
+
+    /// <summary>
+    /// The mode the last layout pass chose; the sizing helpers read it.
+    /// </summary>
+    private LayoutMode _layoutMode = LayoutMode.Wide;
+
+    private readonly AdaptivePaneSplitter _splitter;
+
+    /// <summary>
+    /// Shows the next pane while not all of them fit; disabled in Wide mode.
+    /// </summary>
+    public ReactiveCommand<Unit, Unit> TogglePaneCommand { get; }
+
     public AdaptivePanePanel()
     {
         ClipToBounds = true;

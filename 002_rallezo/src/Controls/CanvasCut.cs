@@ -22,6 +22,10 @@ namespace rallezo.Controls;
 public partial class CanvasCut : Control
 {
     private static readonly IBrush HandleFill = Brushes.White;
+    /// <summary>
+    /// Radius of a curve handle's circle, and half the side of a label handle's square.
+    /// </summary>
+    private const double CurveHandleRadius = 3.5;
     private static readonly ImmutablePen HandlePen = new(Brushes.Black.ToImmutable(), 1);
     private static readonly ImmutablePen _selectedPen = new(Brushes.Teal.ToImmutable(), 1);
     private static readonly IBrush _selectedHandleFill = Brushes.Teal;
@@ -479,11 +483,11 @@ public partial class CanvasCut : Control
         // through to the move check.
         Cursor = backgroundHandle switch
         {
-            { } i => CanvasLine.AlongCursor(Point.Zero,
+            { } i => CanvasLine.AlongCursor(default(Point),
                 CanvasFreeform.Across(
                     ToPoint(backgroundHandles[(i - 1 + backgroundHandles.Count) % backgroundHandles.Count]),
                     ToPoint(backgroundHandles[(i + 1) % backgroundHandles.Count]))),
-            _ when handle is { } h && Across(h) is { } a => CanvasLine.AlongCursor(Point.Zero, a),
+            _ when handle is { } h && Across(h) is { } a => CanvasLine.AlongCursor(default(Point), a),
             _ when hasMarker => _moveCursor ??= new Cursor(StandardCursorType.SizeAll),
             _ => null,
         };

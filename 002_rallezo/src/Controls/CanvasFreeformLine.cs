@@ -55,8 +55,8 @@ public class CanvasFreeformLine : Control
         StrokeThicknessProperty = AvaloniaProperty.Register<CanvasFreeformLine, double>(nameof(StrokeThickness), 1.0);
         StrokeColorProperty = AvaloniaProperty.Register<CanvasFreeformLine, Avalonia.Media.Color>(nameof(StrokeColor), Colors.Black);
         LineStyleProperty = AvaloniaProperty.Register<CanvasFreeformLine, LineStyle>(nameof(LineStyle), LineStyle.Solid);
-        StartArrowHeadProperty = AvaloniaProperty.Register<CanvasFreeformLine, ArrowHead>(nameof(StartArrowHead), ArrowHead.None);
-        EndArrowHeadProperty = AvaloniaProperty.Register<CanvasFreeformLine, ArrowHead>(nameof(EndArrowHead), ArrowHead.None);
+        StartArrowHeadProperty = AvaloniaProperty.Register<CanvasFreeformLine, ArrowHead>(nameof(StartArrowHead), ArrowHead.ArrowHeadNone);
+        EndArrowHeadProperty = AvaloniaProperty.Register<CanvasFreeformLine, ArrowHead>(nameof(EndArrowHead), ArrowHead.ArrowHeadNone);
         IsEditingPointsProperty = AvaloniaProperty.Register<CanvasFreeformLine, bool>(nameof(IsEditingPoints), false);
         SelectedPointProperty = AvaloniaProperty.Register<CanvasFreeformLine, int?>(nameof(SelectedPoint), null);
 
@@ -189,7 +189,7 @@ public class CanvasFreeformLine : Control
         context.DrawGeometry(
             null,
             new Pen(Brushes.Transparent, 2 * pen, null, PenLineCap.Round, PenLineJoin.Round),
-            Geometry(FreeformCurve.Smooth(points))
+            Geometry(FreeformCurve.Smooth(points, false))
         );
 
         // This guard keeps Draw from dividing dash lengths by a thickness of zero.

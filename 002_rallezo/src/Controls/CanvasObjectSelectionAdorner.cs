@@ -69,7 +69,7 @@ public class CanvasObjectSelectionAdorner : Control
             // ObserveOn keeps InvalidateVisual on the UI thread when the object changes elsewhere.
             _canvasPropertySubscription = rectangleObject
                 .WhenAnyValue(x => x.X, x => x.Y, x => x.Width, x => x.Height, x => x.PositionAnchor, x => x.IsVisible, x => x.IsSelected)
-                .ObserveOn(RxApp.MainThreadScheduler)
+                .ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(_ => InvalidateVisual());
         }
 
@@ -245,12 +245,12 @@ public class CanvasObjectSelectionAdorner : Control
     {
         return anchorType switch
         {
-            // Left, TopLeft, BottomLeft
-            PageLocation.Left or PageLocation.TopLeft or PageLocation.BottomLeft => leftX,
+            // LeftCenter, TopLeft, BottomLeft
+            PageLocation.LeftCenter or PageLocation.TopLeft or PageLocation.BottomLeft => leftX,
             // Center, TopCenter, BottomCenter
             PageLocation.Center or PageLocation.TopCenter or PageLocation.BottomCenter => centerX,
-            // Right, TopRight, BottomRight
-            PageLocation.Right or PageLocation.TopRight or PageLocation.BottomRight => rightX,
+            // RightCenter, TopRight, BottomRight
+            PageLocation.RightCenter or PageLocation.TopRight or PageLocation.BottomRight => rightX,
             _ => 0
         };
     }
@@ -264,8 +264,8 @@ public class CanvasObjectSelectionAdorner : Control
         {
             // TopLeft, TopCenter, TopRight
             PageLocation.TopLeft or PageLocation.TopCenter or PageLocation.TopRight => topY,
-            // Left, Center, Right
-            PageLocation.Left or PageLocation.Center or PageLocation.Right => centerY,
+            // LeftCenter, Center, RightCenter
+            PageLocation.LeftCenter or PageLocation.Center or PageLocation.RightCenter => centerY,
             // BottomLeft, BottomCenter, BottomRight
             PageLocation.BottomLeft or PageLocation.BottomCenter or PageLocation.BottomRight => bottomY,
             _ => 0

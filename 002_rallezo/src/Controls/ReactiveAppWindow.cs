@@ -10,9 +10,9 @@ namespace rallezo.Controls;
 
 /// <summary>
 /// Window base that also implements IViewFor, so ReactiveUI activation and WhenActivated work on a
-/// FluentAvalonia AppWindow.
+/// FluentAvalonia FAAppWindow.
 /// </summary>
-public class ReactiveAppWindow<TModel> : AppWindow, IViewFor<TModel>
+public class ReactiveAppWindow<TModel> : FAAppWindow, IViewFor<TModel>
   where TModel : class
 {
 
@@ -38,18 +38,12 @@ public class ReactiveAppWindow<TModel> : AppWindow, IViewFor<TModel>
   {
     base.OnInitialized();
 
-    //set default icon
-    if (Icon is null)
-    {
-      // Used only when no icon was set, so the window falls back to the executable's own icon.
-      string localPath = Environment.ProcessPath!;
-
-      Icon = Avalonia.Controls.WindowIcon.ExtractIconFromExecutable(localPath);
-    }
+    // A window given no icon keeps none: Avalonia 12 cannot read the icon out of the executable,
+    // so the system shows its own icon for the application.
 
     // Empty activation block still subscribes the window to activation, which ReactiveUI views
     // need before WhenActivated handlers elsewhere run.
-    this.WhenActivated(d => { });
+    this.WhenActivated((Action<IDisposable> d) => { });
   }
 
   protected override void OnClosing(WindowClosingEventArgs e)

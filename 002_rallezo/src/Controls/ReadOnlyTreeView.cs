@@ -17,7 +17,7 @@ public sealed class ReadOnlyTreeView : TreeView
     {
     }
 
-    protected override void OnGotFocus(GotFocusEventArgs e)
+    protected override void OnGotFocus(FocusChangedEventArgs e)
     {
 
     }

@@ -23,6 +23,22 @@ namespace rallezo.Controls
 {
     public partial class ZoomControl : TemplatedControl
     {
+        private Button _zoomInButton;
+        private Button _zoomOutButton;
+        private Slider _zoomSlider;
+        private Button _zoomLevelButton;
+        private bool _updatingSlider;
+
+        /// <summary>
+        /// Smallest zoom the control allows; the largest is 8.0.
+        /// </summary>
+        public const double MinimumZoom = 0.2;
+
+        /// <summary>
+        /// Distance either side of the slider's middle that snaps to exactly 100%.
+        /// </summary>
+        private const double SnapDistance = 0.02;
+
         /// <summary>
         /// Coercion clamps every value, including values from a two-way binding, to between
         /// MinimumZoom and 8.0.

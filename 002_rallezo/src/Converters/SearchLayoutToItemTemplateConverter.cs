@@ -19,14 +19,14 @@ namespace rallezo.Converters
 
         public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         {
-            // Only Result maps to the list template. Results, any other layout and non-layout
-            // values all use the card template.
+            // Only List maps to the list template. Card, any other layout and non-layout values
+            // all use the card template.
             if (value is rallezo.Services.Integrations.SearchLayout mode)
             {
                 return mode switch
                 {
-                    Services.Integrations.SearchLayout.Result => ListTemplate,
-                    Services.Integrations.SearchLayout.Results => CardTemplate,
+                    Services.Integrations.SearchLayout.List => ListTemplate,
+                    Services.Integrations.SearchLayout.Card => CardTemplate,
                     _ => CardTemplate
                 };
             }

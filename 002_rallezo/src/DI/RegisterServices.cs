@@ -233,9 +233,8 @@ public static class RegisterServices
 
         services.AddLogging(logging => logging.AddSentry(options =>
         {
-            // With InitializeSdk false, the provider does not start the Sentry SDK itself; it only
-            // forwards entries to an SDK that is already initialised.
-            options.InitializeSdk = false;
+            // The provider does not start the Sentry SDK itself; it only forwards entries to the
+            // SDK that Program has already initialised.
             // A filter that returns true drops the entry, and this one looks only at the category,
             // ignoring level, event id and exception. IsEfDatabaseLog matches an ordinal prefix,
             // so Microsoft.EntityFrameworkCore.Database.Command is dropped and
@@ -354,13 +353,13 @@ public static class RegisterServices
         {
             // Each enum value maps to its concrete class, and any value outside the four named
             // cases gets NoLibraryDatabaseService, the same as None. For example,
-            // LibraryDatabaseType.Av yields a new AvLibraryDatabaseService. The four concrete
+            // LibraryDatabaseType.ArtsVision yields a new AvLibraryDatabaseService. The four concrete
             // classes must stay registered below, or GetRequiredService throws
             // InvalidOperationException when that type is asked for.
             return libraryDatabaseType switch
             {
-                LibraryDatabaseType.FourDigits => provider.GetRequiredService<ZinfoniaLibraryDatabaseService>(),
-                LibraryDatabaseType.Av => provider.GetRequiredService<AvLibraryDatabaseService>(),
+                LibraryDatabaseType.Zinfonia => provider.GetRequiredService<ZinfoniaLibraryDatabaseService>(),
+                LibraryDatabaseType.ArtsVision => provider.GetRequiredService<AvLibraryDatabaseService>(),
                 LibraryDatabaseType.Daniels => provider.GetRequiredService<DanielsLibraryDatabaseService>(),
                 LibraryDatabaseType.None => provider.GetRequiredService<NoLibraryDatabaseService>(),
                 _ => provider.GetRequiredService<NoLibraryDatabaseService>() // Default

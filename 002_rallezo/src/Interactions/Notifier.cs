@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using FluentAvalonia.UI.Controls;
 using rallezo.Lang;
+using rallezo.Services;
 using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Helpers;

@@ -9,6 +9,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
+using rallezo.Services;
 using rallezo.Services.Results;
 using rallezo.Services.Settings;
 using Microsoft.Extensions.Logging;

@@ -18,6 +18,7 @@ using rallezo.Services;
 using rallezo.Services.Diagnostics;
 using rallezo.Services.Results;
 using ReactiveUI;
+using ReactiveUI.Primitives.Concurrency;
 
 namespace rallezo.Utilities;
 
@@ -53,8 +54,8 @@ public sealed class GlobalErrorHandler
     private readonly TranslationSource _translationSource;
     private readonly ILogger<GlobalErrorHandler> _logger;
     /// <summary>
-    /// For each error, Next decides whether it is only logged (None), told as several problems with
-    /// a restart hint (AskForBugReport), or told as itself.
+    /// For each error, Next decides whether it is only logged (LogOnly), told as several problems with
+    /// a restart hint (ShowRestart), or told as itself.
     /// </summary>
     private readonly ErrorFloodGate _gate;
     /// <summary>
@@ -146,7 +147,7 @@ public sealed class GlobalErrorHandler
         try
         {
             ErrorShowing showing = _gate.Next(inner);
-            if (showing == ErrorShowing.None)
+            if (showing == ErrorShowing.LogOnly)
             {
                 // the error is only logged.
             }
@@ -155,7 +156,7 @@ public sealed class GlobalErrorHandler
                 // errors that keep coming suggest a restart; otherwise the error itself is told.
                 Func<Task> tell = showing switch
                 {
-                    ErrorShowing.AskForBugReport => () =>
+                    ErrorShowing.ShowRestart => () =>
                         Notifier.NotifyGenericErrors(_translationSource, new ErrorResult("SeveralProblemsRestart")),
                     _ => inner is ServiceException service
                         ? () => Notifier.NotifyGenericErrors(_translationSource, service)
@@ -218,8 +219,8 @@ public sealed class GlobalErrorHandler
             Debugger.Break();
         }
 
-        RxSchedulers.MainThreadScheduler.Schedule(() => throw new ReactiveUI.UnhandledErrorException(
-            UnhandledReactiveUIError, exception));
+        RxSchedulers.MainThreadScheduler.Schedule(exception, e => throw new ReactiveUI.UnhandledErrorException(
+            UnhandledReactiveUIError, e));
     }
 
     private void OnUnhandledException(object? sender, DispatcherUnhandledExceptionEventArgs e)

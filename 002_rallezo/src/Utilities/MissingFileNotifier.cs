@@ -15,6 +15,7 @@ using rallezo.Services;
 using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Helpers;
+using rallezo.Services.History;
 using FileModel = rallezo.Services.FileNaming.Models.FileModel;
 
 namespace rallezo.Utilities;

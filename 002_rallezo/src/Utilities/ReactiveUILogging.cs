@@ -5,7 +5,6 @@
 using ReactiveUI;
 
 using Splat;
-using Splat.Logging;
 
 namespace rallezo.Utilities;
 

@@ -33,10 +33,10 @@ public static class RegionCapture
     /// <param name="visualToRender">
     /// The control to be drawn.
     /// </param>
-    /// <param name="outline">
+    /// <param name="pageOutline">
     /// When given, the control is clipped to these rings while it renders.
     /// </param>
-    public static Bitmap CaptureRegion(TopLevel? topLevel, Control visualToRender, Rect selectedRegionRectangle, IReadOnlyList<IReadOnlyList<LinePoint>>? outline = null)
+    public static Bitmap CaptureRegion(TopLevel? topLevel, Control visualToRender, Rect selectedRegionRectangle, IReadOnlyList<IReadOnlyList<LinePoint>>? pageOutline = null)
     {
         // For example, a width of 10.05 units gives 10.05 × 6.25 = 62.8125, which rounds to 63
         // pixels, and 63 / 6.25 = 10.08 units. The bitmap below is then 63 pixels wide.
@@ -53,8 +53,8 @@ public static class RegionCapture
 
         try
         {
-            if (outline is not null && outline.Count > 0)
-                visualToRender.Clip = OutlineGeometry(outline);
+            if (pageOutline is not null && pageOutline.Count > 0)
+                visualToRender.Clip = OutlineGeometry(pageOutline);
 
             // Shifted out of the way by the selection's corner.
             visualToRender.RenderTransform = new TranslateTransform(-rectangle.Left, -rectangle.Top);

@@ -39,8 +39,8 @@ public sealed class RulerPreferences : ReactiveObject
             translationSource.WhenAnyValue(t => t.CurrentCulture),
             (unit, _) => translationSource[unit switch
             {
-                LengthUnit.Centimeters => "CentimetersAbbreviation",
-                LengthUnit.Inches => "InchesAbbreviation",
+                LengthUnit.cm => "CentimetersAbbreviation",
+                LengthUnit.inch => "InchesAbbreviation",
                 _ => "MillimetersAbbreviation",
             }]);
     }
@@ -49,7 +49,7 @@ public sealed class RulerPreferences : ReactiveObject
     private readonly ILogger<RulerPreferences> _logger;
 
     private bool _showRulers = true;
-    private LengthUnit _unit = LengthUnit.Millimeters;
+    private LengthUnit _unit = LengthUnit.mm;
 
     /// <summary> What a press on the unit's label does - the units in order, back to the first after the last. </summary>
     public ICommand NextUnitCommand { get; }
@@ -95,9 +95,9 @@ public sealed class RulerPreferences : ReactiveObject
     /// </summary>
     public void NextUnit() => Unit = Unit switch
     {
-        LengthUnit.Millimeters => LengthUnit.Centimeters,
-        LengthUnit.Centimeters => LengthUnit.Inches,
-        _ => LengthUnit.Millimeters,
+        LengthUnit.mm => LengthUnit.cm,
+        LengthUnit.cm => LengthUnit.inch,
+        _ => LengthUnit.mm,
     };
 
     public async Task InitialiseAsync()
@@ -106,7 +106,7 @@ public sealed class RulerPreferences : ReactiveObject
         // Setting the field instead of the property keeps the loaded value from being saved back.
         this.RaiseAndSetIfChanged(ref _showRulers, showRulers, nameof(ShowRulers));
 
-        var unit = await ReadAsync("AppearanceSettings.RulerUnit", LengthUnit.Millimeters);
+        var unit = await ReadAsync("AppearanceSettings.RulerUnit", LengthUnit.mm);
         this.RaiseAndSetIfChanged(ref _unit, unit, nameof(Unit));
     }
 

@@ -1,6 +1,6 @@
 /*
  * Holds the chosen AppTheme as a notifying property and maps it onto
- * Application.RequestedThemeVariant. InitialiseAsync applies the stored theme, or FollowSystem
+ * Application.RequestedThemeVariant. InitialiseAsync applies the stored theme, or FollowWindows
  * when none is stored or reading fails. SetAsync applies the theme first, so the UI switches
  * before the save through SettingSaves finishes.
  */
@@ -49,7 +49,7 @@ public sealed class ThemeSwitcher : ReactiveObject
             if (await _settingsService.HasSettingAsync("AppearanceSettings.Theme") is true)
             {
                 Apply(await _settingsService.ReadSettingAsync<AppTheme>("AppearanceSettings.Theme"));
-                // Returning here skips the FollowSystem fallback below.
+                // Returning here skips the FollowWindows fallback below.
                 return;
             }
         }
@@ -58,7 +58,7 @@ public sealed class ThemeSwitcher : ReactiveObject
             _logger.LogError(exception, "Could not read the theme - following Windows.");
         }
 
-        Apply(AppTheme.FollowSystem);
+        Apply(AppTheme.FollowWindows);
     }
 
     public async Task SetAsync(AppTheme theme)
@@ -77,10 +77,10 @@ public sealed class ThemeSwitcher : ReactiveObject
             return;
 
         // ThemeVariant.Default leaves the choice to the platform. Any value other than
-        // FollowSystem or Dark gives Light.
+        // FollowWindows or Dark gives Light.
         application.RequestedThemeVariant = theme switch
         {
-            AppTheme.FollowSystem => ThemeVariant.Default,
+            AppTheme.FollowWindows => ThemeVariant.Default,
             AppTheme.Dark => ThemeVariant.Dark,
             _ => ThemeVariant.Light,
         };

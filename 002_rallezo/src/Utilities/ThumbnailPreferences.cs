@@ -35,6 +35,11 @@ public sealed partial class ThumbnailPreferences : ReactiveObject
 
     private readonly ILogger<ThumbnailPreferences> _logger;
 
+    /// <summary>
+    /// The window last passed to FollowWindow, whose height caps the preview.
+    /// </summary>
+    private Window? _window;
+
     public ThumbnailSize PreviewSize { get; private set; } = ThumbnailSize.Medium;
 
     public PreviewDelay PreviewDelay { get; private set; } = PreviewDelay.Normal;

@@ -33,7 +33,6 @@ using rallezo.Services.Helpers;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
 using rallezo.Utilities;
-using rallezo.ViewModels.Base;
 using ReactiveUI;
 using FileNotFoundException = System.IO.FileNotFoundException;
 

@@ -10,17 +10,11 @@
 using Microsoft.Extensions.Logging;
 using rallezo.Context;
 using rallezo.Context.History;
-using rallezo.Domain.Database.Repositories.Lists;
-using rallezo.Domain.Database.Repositories.Settings;
-using rallezo.Domain.Database.Repositories.Statements;
 using rallezo.Interactions;
 using rallezo.Lang;
-using rallezo.Services.EmbeddedResources;
 using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
-using rallezo.Services.FileNaming.Models.Statements;
 using rallezo.Services.Helpers;
-using rallezo.Services.MacOS;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
 using rallezo.Services.Pdf.Models;
@@ -46,7 +40,6 @@ using DynamicData;
 using Path = System.IO.Path;
 using rallezo.Services.Editor.SavedObjects;
 using static rallezo.Services.Editor.SavedObjects.SavedCanvasObjects;
-using rallezo.Services.Helpers.Invokers;
 using rallezo.Utilities;
 
 namespace rallezo.ViewModels;

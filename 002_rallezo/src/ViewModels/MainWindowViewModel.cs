@@ -44,7 +44,7 @@ using rallezo.ViewModels.Home;
 using rallezo.ViewModels.Navigation;
 using rallezo.Views.Dialogs;
 using ReactiveUI;
-using Paths = rallezo.Services.Paths;
+using Paths = rallezo.Paths;
 
 namespace rallezo.ViewModels;
 

@@ -21,6 +21,7 @@ using rallezo.Services.User;
 using rallezo.ViewModels.Dialogs;
 using rallezo.ViewModels.Purchasing;
 using ReactiveUI;
+using ReactiveUI.Primitives.Concurrency;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -169,7 +170,7 @@ namespace rallezo.ViewModels
                 // stage is used as a translation key.
                 var progress = new Progress<ProgressReportModel>(u =>
                 {
-                    Scheduler.Schedule(RxSchedulers.MainThreadScheduler, () =>
+                    SequencerExtensions.Schedule(RxSchedulers.MainThreadScheduler, () =>
                     {
                         if (!string.IsNullOrWhiteSpace(u.CurrentStage))
                         {
@@ -210,7 +211,7 @@ namespace rallezo.ViewModels
                             // A cancelled checkout ends silently, with no dialog and no retry.
                             case CheckoutReturnStatus.Cancelled:
                                 break;
-                            case CheckoutReturnStatus.Abandoned:
+                            case CheckoutReturnStatus.Timeout:
                                 var dialogParams = new ContentDialogParamsModel<string>(_translationSource, _translationSource["Error"], _translationSource["PurchaseNotComplete"], true, false, FAContentDialogButton.Primary, _translationSource["TryAgain"], null, _translationSource["Close"]);
                                 var res = await Interactions.Interactions.ShowContentDialog.Handle(dialogParams);
                                 // Try Again calls PurchasePlan again, so the product lookup and
@@ -219,7 +220,7 @@ namespace rallezo.ViewModels
                                 if (res == FAContentDialogResult.Primary)
                                     await PurchasePlan(productId);
                                 break;
-                            case CheckoutReturnStatus.FailedCheckout:
+                            case CheckoutReturnStatus.Error:
                             // Any status without its own case gets the same retry dialog as a
                             // failed checkout.
                             default:

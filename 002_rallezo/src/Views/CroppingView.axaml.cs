@@ -18,6 +18,8 @@ using rallezo.Controls;
 using rallezo.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
+using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Disposables;
 
 namespace rallezo.Views;
 
@@ -29,7 +31,7 @@ public partial class CroppingView : ReactiveUserControl<CroppingViewModel>
 
         Zoom.FitRequested += Fit;
 
-        this.WhenActivated((CompositeDisposable disposable) =>
+        this.WhenActivated((MultipleDisposable disposable) =>
         {
             // Any change to one of the four properties emits a new rect. ObserveOn moves the ruler
             // update onto the UI thread, and DisposeWith ends the subscription when the view
@@ -63,8 +65,8 @@ public partial class CroppingView : ReactiveUserControl<CroppingViewModel>
             ZoomBorder.SetMatrix(
                 ZoomControl.FitMatrix(
                     fit,
-                    viewportSize: ScrollViewer.Bounds.Size,
-                    imageSize: new Size(
+                    viewSize: ScrollViewer.Bounds.Size,
+                    pageSize: new Size(
                         width: viewModel.ImageWidth,
                         height: viewModel.ImageHeight)),
                 false);

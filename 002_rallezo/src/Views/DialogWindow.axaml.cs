@@ -2,12 +2,14 @@
  * Code-behind for a ReactiveUI dialog window that loads its markup and can be closed through
  * ICloseable, which forwards to the window's own Close.
  */
+using System;
 using System.Reactive.Disposables;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Logging;
 using rallezo.Interfaces;
+using ICloseable = rallezo.Interfaces.ICloseable;
 using rallezo.ViewModels;
 using ReactiveUI.Avalonia;
 using ReactiveUI;
@@ -21,9 +23,9 @@ public partial class DialogWindow : ReactiveWindow<DialogWindowViewModel>, IClos
   {
     InitializeComponent();
 
-    this.WhenActivated(d => {});
+    this.WhenActivated((Action<IDisposable> d) => {});
 
-    this.WhenActivated(disposable =>
+    this.WhenActivated((Action<IDisposable> disposable) =>
     {
       this.Activated += (_, _) => 
       {

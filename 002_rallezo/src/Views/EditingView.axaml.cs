@@ -286,12 +286,12 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         
         var editor = ViewModel.EditorViewModel;
         
-        if (editor.SelectionMode == SelectionMode.Object && editor.CanvasContext.SelectedCanvasObject is not null)
+        if (editor.SelectionMode == SelectionMode.ObjectSelect && editor.CanvasContext.SelectedCanvasObject is not null)
         {
             await editor.CopyObjectAsync(ClipboardMethod.Copy);
             e.Handled = true;
         }
-        else if (editor.SelectionMode == SelectionMode.Region && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
+        else if (editor.SelectionMode == SelectionMode.RegionSelect && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
         {
             var panel = EditorView.ImageObjectsHost;
             var rect = new Rect(editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight);
@@ -340,13 +340,13 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         
         var editor = ViewModel.EditorViewModel;
 
-        if (editor.SelectionMode == SelectionMode.Object
+        if (editor.SelectionMode == SelectionMode.ObjectSelect
             && editor.CanvasContext.SelectedCanvasObject is not null)
         {
             await editor.CutObjectAsync();
             e.Handled = true;
         }
-        else if (editor.SelectionMode == SelectionMode.Region && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
+        else if (editor.SelectionMode == SelectionMode.RegionSelect && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
         {
             var panel = EditorView.ImageObjectsHost;
             var rect = new Rect(editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight);
@@ -429,7 +429,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         if (ViewModel?.FilesContext.SelectedFile is null) return;
         var editor = ViewModel.EditorViewModel;
         
-        if (editor.SelectionMode == SelectionMode.Region && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
+        if (editor.SelectionMode == SelectionMode.RegionSelect && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
         {
             await editor.DeleteRegionAsync(
                 pageNumber: ViewModel.FilesContext.PageNumber,

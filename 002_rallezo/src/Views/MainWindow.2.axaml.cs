@@ -15,8 +15,6 @@ using Avalonia.Threading;
 using FluentAvalonia.UI.Controls;
 using NLog;
 using rallezo.Behaviors;
-using rallezo.Common.Avalonia;
-using rallezo.Common.Avalonia.Extensions;
 using rallezo.Controls;
 using rallezo.Interactions;
 using rallezo.ViewModels;

@@ -39,7 +39,6 @@ using rallezo.Services.CrossPlatform;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Dialogs;
 using rallezo.Views.Dialogs;
-using rallezo.Views.Pages;
 using ReactiveUI;
 
 namespace rallezo.Views;
@@ -201,6 +200,16 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 		}
 	}
 
+	/// <summary>
+	/// The picker options come straight from the view model, and the platform storage provider's
+	/// result is passed back unchanged.
+	/// </summary>
+	private Task<IReadOnlyList<IStorageFile>> ShowFilePickerAsync(FilePickerOpenOptions options) =>
+		StorageProvider.OpenFilePickerAsync(options);
+
+	private Task<IReadOnlyList<IStorageFolder>> ShowFolderPickerAsync(FolderPickerOpenOptions options) =>
+		StorageProvider.OpenFolderPickerAsync(options);
+
 	private async Task DoShowFolderPickerAsync(IInteractionContext<FolderPickerOpenOptions, IReadOnlyList<IStorageFolder>> interaction)
 	{
 		// Does not take _messageTurn, so the folder picker is not queued behind other dialogs.
@@ -219,6 +228,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			Content = interaction.Input.Content,
 			PrimaryButtonText = interaction.Input.PrimaryButtonText,
 			SecondaryButtonText = interaction.Input.SecondaryButtonText,
+			CloseButtonText = interaction.Input.CloseButtonText,
 			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
 			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
 			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
@@ -229,7 +239,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 		{
 			await _messageTurn.WaitAsync();
 			// The result is the button that closed the dialog, or null if ShowAsync threw.
-			result = await dialog.ShowAsync(interaction.Input.DialogHost);
+			result = await dialog.ShowAsync(this);
 		}
 		finally
 		{
@@ -255,11 +265,12 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 				Content = interaction.Input.Content,
 				PrimaryButtonText = interaction.Input.PrimaryButtonText,
 				SecondaryButtonText = interaction.Input.SecondaryButtonText,
+				CloseButtonText = interaction.Input.CloseButtonText,
 				IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
 				IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
 				FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
 			};
-			_ = await dialog.ShowAsync(interaction.Input.DialogHost);
+			_ = await dialog.ShowAsync(this);
 
 			// Read only after ShowAsync completes, whichever button closed the dialog. If showing
 			// fails, the output stays null.
@@ -282,6 +293,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			Content = interaction.Input.Content,
 			PrimaryButtonText = interaction.Input.PrimaryButtonText,
 			SecondaryButtonText = interaction.Input.SecondaryButtonText,
+			CloseButtonText = interaction.Input.CloseButtonText,
 			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
 			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
 			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
@@ -290,7 +302,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 		FAContentDialogResult? result = null;
 		try
 		{
-			result = await dialog.ShowAsync(interaction.Input.DialogHost);
+			result = await dialog.ShowAsync(this);
 		}
 		finally
 		{
@@ -309,6 +321,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			Content = interaction.Input.Content,
 			PrimaryButtonText = interaction.Input.PrimaryButtonText,
 			SecondaryButtonText = interaction.Input.SecondaryButtonText,
+			CloseButtonText = interaction.Input.CloseButtonText,
 			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
 			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
 			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
@@ -317,7 +330,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 		FAContentDialogResult? result = null;
 		try
 		{
-			result = await dialog.ShowAsync(interaction.Input.DialogHost);
+			result = await dialog.ShowAsync(this);
 		}
 		finally
 		{
@@ -337,6 +350,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			Content = dialogView,
 			PrimaryButtonText = interaction.Input.PrimaryButtonText,
 			SecondaryButtonText = interaction.Input.SecondaryButtonText,
+			CloseButtonText = interaction.Input.CloseButtonText,
 			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
 			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
 			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
@@ -346,7 +360,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 		try
 		{
 			await _messageTurn.WaitAsync();
-			result = await dialog.ShowAsync(interaction.Input.DialogHost);
+			result = await dialog.ShowAsync(this);
 		}
 		finally
 		{
@@ -357,52 +371,122 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 
 	private async Task DoShowLoadingDialogAsync(IInteractionContext<LoadingDialogParamsModel, FAContentDialogResult?> interaction)
 	{
-		// A new LoadingDialogView is created per request, and the input's title and button
-		// settings are applied around it.
-		var dialogView = new LoadingDialogView();
+		var green = this.TryFindResource("SystemFillColorSuccessBrush", ActualThemeVariant, out var green1) ? (SolidColorBrush)green1! : new SolidColorBrush(Colors.Black);
+		var red = this.TryFindResource("SystemFillColorCriticalBrush", ActualThemeVariant, out var red1) ? (SolidColorBrush)red1! : new SolidColorBrush(Colors.Black);
+		var gray = this.TryFindResource("SystemFillColorNeutralBrush", ActualThemeVariant, out var gray1) ? (SolidColorBrush)gray1! : new SolidColorBrush(Colors.Black);
 
+		var titleVm = new ContentDialogTitleViewModel { Title = interaction.Input.LoadingTitle, Icon = "", IconColor = gray, ShowIcon = false };
+		var titleView = new ContentDialogTitleView { DataContext = titleVm };
+
+		var dialogViewVm = interaction.Input.Content;
+		var dialogContentView = new LoadingDialogContentView { DataContext = dialogViewVm };
+
+		// Only the close button is offered. The primary and secondary buttons are unlabelled
+		// and disabled, so the result can only come from Close or from Hide.
 		var dialog = new FAContentDialog
 		{
-			Title = interaction.Input.Title,
-			Content = dialogView,
-			PrimaryButtonText = interaction.Input.PrimaryButtonText,
-			SecondaryButtonText = interaction.Input.SecondaryButtonText,
-			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
-			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
-			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
+			Title = titleView,
+			Content = dialogContentView,
+			PrimaryButtonText = null,
+			SecondaryButtonText = null,
+			CloseButtonText = interaction.Input.CloseButtonText,
+			IsPrimaryButtonEnabled = false,
+			IsSecondaryButtonEnabled = false,
+			DefaultButton = FAContentDialogButton.Close,
+			FullSizeDesired = false
 		};
 
-		FAContentDialogResult? result = null;
-		try
+
+		// Not awaited, so the dialog is already on screen while RunAction runs. The task is
+		// awaited later to get the final result.
+		var operationTask = dialog.ShowAsync(this);
+
+		// Any outcome other than Success falls through to the error branch below.
+		var result = await dialogViewVm.RunAction();
+
+
+		// For example, a Success result with AutoCloseOnSuccess true hides the dialog at once.
+		// Success with the flag false leaves the dialog open with a green check header.
+		if(result == LoadingResult.Success && interaction.Input.AutoCloseOnSuccess)
 		{
-			await _messageTurn.WaitAsync();
-			result = await dialog.ShowAsync(interaction.Input.DialogHost);
+			dialog.Hide();
+
+			// Awaited after Hide so the output reports how the dialog actually closed.
+			var resultDialog = await operationTask;
+
+			interaction.SetOutput(resultDialog);
+
+			return;
 		}
-		finally
+		else if(result == LoadingResult.Success)
 		{
-			_messageTurn.Release();
-			interaction.SetOutput(result);
+
+			// The header changes on the same title view model the open dialog's title view
+			// uses, so the dialog is not rebuilt. The user then closes it with the close
+			// button.
+			titleVm.Title = interaction.Input.SuccessTitle;
+			titleVm.Icon = "mdi-check-circle";
+			titleVm.IconColor = green;
+			titleVm.ShowIcon = true;
+
 		}
+		else
+		{
+			titleVm.Title = interaction.Input.ErrorTitle;
+			titleVm.Icon = "mdi-alert-circle";
+			titleVm.IconColor = red;
+			titleVm.ShowIcon = true;
+		}
+
+		// Waits for the user to close the result dialog. Its outcome becomes the interaction
+		// output.
+		var dialogResult = await operationTask;
+		interaction.SetOutput(dialogResult);
 	}
 
 	private async Task DoShowCheckoutProgressDialogAsync(IInteractionContext<CheckoutProgressDialogParamsModel, FAContentDialogResult?> interaction)
 	{
-		// Uses LoadingDialogView for checkout progress as well. This handler does not take
-		// _messageTurn.
-		var dialogView = new LoadingDialogView();
+		var green = this.TryFindResource("SystemFillColorSuccessBrush", ActualThemeVariant, out var green1) ? (SolidColorBrush)green1! : new SolidColorBrush(Colors.Black);
+		var red = this.TryFindResource("SystemFillColorCriticalBrush", ActualThemeVariant, out var red1) ? (SolidColorBrush)red1! : new SolidColorBrush(Colors.Black);
+		var gray = this.TryFindResource("SystemFillColorNeutralBrush", ActualThemeVariant, out var gray1) ? (SolidColorBrush)gray1! : new SolidColorBrush(Colors.Black);
 
+
+		var modelOptions = interaction.Input;
+
+		// The header has a title and no icon. The icon colour is set only to fill the
+		// property.
+		var titleVm = new ContentDialogTitleViewModel { Title = interaction.Input.Title, Icon = "", IconColor = gray, ShowIcon = false };
+		var titleView = new ContentDialogTitleView { DataContext = titleVm };
+
+		var dialogContentView = new CheckoutProgressDialogView { DataContext = modelOptions.DialogViewModel };
+
+		// Cancel is the primary button and there is no close button, so Cancel is the only way
+		// the user can dismiss the dialog.
 		var dialog = new FAContentDialog
 		{
-			Title = interaction.Input.Title,
-			Content = dialogView,
-			PrimaryButtonText = interaction.Input.PrimaryButtonText,
-			SecondaryButtonText = interaction.Input.SecondaryButtonText,
-			IsPrimaryButtonEnabled = interaction.Input.IsPrimaryButtonEnabled,
-			IsSecondaryButtonEnabled = interaction.Input.IsSecondaryButtonEnabled,
-			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight
+			Title = titleView,
+			Content = dialogContentView,
+			PrimaryButtonText = modelOptions.TranslationSource["Cancel"],
+			CloseButtonText = null,
+			DefaultButton = FAContentDialogButton.Primary
 		};
 
-		var result = await dialog.ShowAsync(interaction.Input.DialogHost);
+		// The continuation runs whether the task completes, faults or is cancelled. It may run
+		// on a pool thread, so Hide is posted to the UI thread. If the task has already
+		// finished, the Hide can run before the dialog is shown.
+		modelOptions.OperationTask.ContinueWith(_ =>
+		{
+			Dispatcher.UIThread.Post(() => dialog.Hide());
+		});
+
+		var result = await dialog.ShowAsync(this);
+		// Primary here means the user pressed Cancel while the operation was still running. That
+		// cancels the shared token source, and the caller still receives Primary as the
+		// result.
+		if(result is FAContentDialogResult.Primary)
+		{
+			modelOptions.CancellationTokenSource.Cancel();
+		}
 
 		interaction.SetOutput(result);
 	}
@@ -511,17 +595,17 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 
 		var crossPlatformService = _serviceProvider.GetService(typeof(ICrossPlatformService)) as ICrossPlatformService;
 		// Zoom is the fallback when no ICrossPlatformService is registered.
-		var action = crossPlatformService?.GetTitleBarDoubleClickAction() ?? TitleBarDoubleClickAction.Zoom;
+		var action = crossPlatformService?.GetTitleBarDoubleClickAction() ?? TitleBarDoubleClickAction.Maximise;
 
 		switch (action)
 		{
-			case TitleBarDoubleClickAction.Zoom:
+			case TitleBarDoubleClickAction.Maximise:
 				// Zoom toggles: a maximized window returns to normal, and any other state becomes
 				// maximized. Action values other than these two cases do nothing.
 				WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
 				break;
 
-			case TitleBarDoubleClickAction.Minimize:
+			case TitleBarDoubleClickAction.Minimise:
 				WindowState = WindowState.Minimized;
 				break;
 		}
@@ -557,7 +641,7 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			// gesture.
 			e.Handled = true;
 
-			var command = isRedoGesture
+			ICommand command = isRedoGesture
 				? ViewModel.MainNavigation.UndoRedo.RedoCommand
 				: ViewModel.MainNavigation.UndoRedo.UndoCommand;
 

@@ -29,7 +29,7 @@ public partial class PrintingView : ReactiveUserControl<PrintingViewModel>
 {
     public PrintingView()
     {
-        this.WhenActivated(disposables => { });
+        this.WhenActivated((Action<IDisposable> disposables) => { });
         InitializeComponent();
 
         // Window-wide keyboard shortcuts (Cmd on macOS, Ctrl elsewhere)

@@ -8,19 +8,10 @@ using rallezo.ViewModels;
 
 namespace rallezo.Views;
 
-public class PurchasingView : ReactiveUserControl<PurchasingViewModel>
+public partial class PurchasingView : ReactiveUserControl<PurchasingViewModel>
 {
     public PurchasingView()
     {
         InitializeComponent();
-    }
-    
-    /// <summary>
-    /// Passing false skips loading, leaving the control without content.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
     }
 }

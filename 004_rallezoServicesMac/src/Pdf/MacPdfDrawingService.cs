@@ -144,8 +144,8 @@ namespace rallezo.Services.Mac.Pdf
                         ? pageIndex % 2 != 0
                         : pageIndex % 2 == 0;
 
-                // Compensation is considered only when imposition is off and the mode is
-                // CompensateStandardTwoUp; any other combination draws at the calculator's rect
+                // Compensation is considered only when imposition is driver-managed and the mode is
+                // Compensate; any other combination draws at the calculator's rect
                 // unchanged.
                 bool shouldApplyCompensation =
                     printSettings.ImpositionMode == ImpositionMode.DriverManaged

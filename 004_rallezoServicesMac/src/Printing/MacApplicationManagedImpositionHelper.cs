@@ -66,7 +66,7 @@ public static class MacApplicationManagedImpositionHelper
             contentBox.Width / sourceWidthPoints,
             contentBox.Height / sourceHeightPoints);
 
-        // ShrinkOversized never enlarges a page, because it caps the scale at 1. ActualSize draws
+        // ShrinkOversizedPages never enlarges a page, because it caps the scale at 1. ActualSize draws
         // at 1:1 whatever the cell size, so the result can extend past the content box.
         float scale = options.ScaleMode switch
         {

@@ -67,7 +67,7 @@ public sealed class MacImportedPrintConfigurationCompatibilityAnalyzer
         string printerName = macSettings.PrinterName;
 
         // The printer is looked up before the archive is examined, so an uninstalled printer
-        // reports PrinterNotFound and not DriverRejected.
+        // reports PrinterNotInstalled and not PayloadInvalid.
         if (!_printInteropService.PrinterExists(printerName))
         {
             return new ImportedPrintConfigurationAssessment

@@ -1,6 +1,6 @@
 /*
  * Works out the paper rectangle, printable rectangle and a centered safe rectangle in points for a
- * page. In ActualNonPrintableArea mode the driver-reported geometry is used and the file is
+ * page. In DriverReported mode the driver-reported geometry is used and the file is
  * ignored. In any other mode the paper size comes from the staged file's printed page size, and
  * the printable area is estimated by a fixed inset on every side. GetCenteredSafeRect combines the
  * two, so that content placed in the result sits symmetrically on the sheet.

@@ -2,7 +2,7 @@
  * Computes where a source page is drawn on a sheet, in points. Inset applies per-side margins to a
  * rectangle. CalculateDestinationRect shrinks the printable area by the settings' margins, picks a
  * scale from the scale mode, and places the scaled page by alignment. For two-up print types with
- * shrink compensation enabled, the scale that ActualSize and ShrinkOversized use comes from the
+ * shrink compensation enabled, the scale that ActualSize and ShrinkOversizedPages use comes from the
  * sheet's proportions instead of being 1.
  */
 using System;
@@ -49,11 +49,11 @@ public static class MacPrintLayoutCalculator
             contentBox.Width / sourceWidthPoints,
             contentBox.Height / sourceHeightPoints);
 
-        // Compensation applies only to the two two-up print types, and only when
+        // Compensation applies only to the two-up print type, and only when
         // EnableTwoUpShrinkCompensation is set. For every other type the paper scale works out to
         // 1.
         bool isTwoUpRaw =
-            (printType == PrintType.TwoUp || printType == PrintType.TwoUp)
+            printType == PrintType.TwoUp
                 ? printSettings.EnableTwoUpShrinkCompensation
                 : false;
 

@@ -1,6 +1,6 @@
 /*
- * Adjusts the rectangle one logical page is drawn into for the two imposed manual-duplex print
- * types; every other type gets the rectangle back unchanged. It scales the rectangle about its own
+ * Adjusts the rectangle one logical page is drawn into for the two-up and booklet print types;
+ * every other type gets the rectangle back unchanged. It scales the rectangle about its own
  * centre by how much the full page exceeds the printable area. It then moves the rectangle outward
  * by the wider side margin.
  */

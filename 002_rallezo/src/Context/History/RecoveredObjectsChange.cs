@@ -43,9 +43,9 @@ public sealed class RecoveredObjectsChange : IHistoryChange
         // null before value, which SwapAsync turns into a removal. Example: before {A:{1}} and
         // after {A:{1,2}, B:{3}} give {A:{1}, B:null}.
         Dictionary<IFile, IReadOnlySet<Guid>> changed = before.Keys
-            .Union(after.Keys, ReferenceEqualityComparer.Instance)
+            .Union<IFile>(after.Keys, ReferenceEqualityComparer.Instance)
             .Where(file => !SameIds(before.GetValueOrDefault(file), after.GetValueOrDefault(file)))
-            .ToDictionary(file => file, file => before.GetValueOrDefault(file), ReferenceEqualityComparer.Instance);
+            .ToDictionary<IFile, IFile, IReadOnlySet<Guid>>(file => file, file => before.GetValueOrDefault(file), ReferenceEqualityComparer.Instance);
 
         return changed.Count > 0 ? new RecoveredObjectsChange(changed) : null;
     }

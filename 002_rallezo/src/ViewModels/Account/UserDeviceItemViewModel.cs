@@ -53,7 +53,7 @@ public sealed partial class UserDeviceItemViewModel : ReactiveObject, IDisposabl
 
         // Rebuild the tags whenever the UI language changes, so deactivated
         // stays in sync with the active culture without needing a retranslate.
-        _cultureSubscription = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        _cultureSubscription = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Subscribe(_ =>
             {
                 // Clearing first keeps the deactivated tag from piling up when the language
@@ -80,6 +80,8 @@ public sealed partial class UserDeviceItemViewModel : ReactiveObject, IDisposabl
     public DateTime FirstSeenUtc { get; }
     public DateTime LastSeenUtc { get; }
     public DateTime? RevokedUtc { get; }
+
+    public bool IsRevoked => RevokedUtc.HasValue;
 
     /// <summary>
     /// A blank or whitespace-only name falls back to the device id's Guid text.

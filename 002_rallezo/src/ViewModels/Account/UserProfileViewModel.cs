@@ -10,18 +10,15 @@ using DynamicData.Kernel;
 using rallezo.Domain.Entities;
 using rallezo.Interactions;
 using rallezo.Lang;
-using rallezo.Services.Application;
 using rallezo.Services.User;
 using rallezo.Services.User.Models;
-using rallezo.Studios;
 using rallezo.Utilities;
-using rallezo.ViewModels.Base;
-using rallezo.ViewModels.Base.Models;
 using ReactiveUI;
 using ReactiveUI.Validation.Abstractions;
 using ReactiveUI.Validation.Extensions;
 using System;
 using System.Reactive;
+using System.Reactive.Linq;
 
 namespace rallezo.ViewModels.Account
 {

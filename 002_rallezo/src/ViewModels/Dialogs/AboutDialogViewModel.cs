@@ -58,7 +58,7 @@ public class AboutDialogViewModel : ViewModelBase
         // Copied is set only after the View's handler completes; an error from the handler skips
         // the Do step and leaves Copied unchanged.
         CopyDetailsCommand = ReactiveCommand.CreateFromObservable(() =>
-            CopyText.Handle(DetailsText).Do(_ => Copied = true));
+            CopyText.WhenHandled(DetailsText).Do(_ => Copied = true));
         OpenSupportCommand = ReactiveCommand.Create(() => LinkHelper.TryOpenLink($"mailto:{SupportEmail}"));
         OpenWebsiteCommand = ReactiveCommand.Create(() => LinkHelper.TryOpenLink(Website));
     }
@@ -105,7 +105,7 @@ public class AboutDialogViewModel : ViewModelBase
             new(Label: text("AboutVersion"),
                 Value: $"{ApplicationVersionHelper.GetShortVersionNumber(_facts.Version)} ({_facts.Version.ToString(4)})"),
             new(Label: text("AboutInstalledWith"),
-                Value: _facts.Installer == InstallerType.Store
+                Value: _facts.Installer == AboutInstaller.MicrosoftStore
                     ? "Microsoft Store"
                     : text("AboutDirectDownload")),
             new(Label: text("AboutSystem"),

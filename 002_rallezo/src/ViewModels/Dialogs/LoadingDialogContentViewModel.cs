@@ -7,7 +7,6 @@ using System;
 using System.Threading.Tasks;
 using rallezo.Interactions;
 using rallezo.Lang;
-using rallezo.Services.Errors;
 using rallezo.Services.Results;
 using ReactiveUI;
 

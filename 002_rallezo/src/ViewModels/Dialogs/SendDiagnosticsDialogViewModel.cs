@@ -40,8 +40,8 @@ public class SendDiagnosticsDialogViewModel : ViewModelBase
         // Duplicates the three validation checks so the button state does not depend on the
         // validation context; changing a rule means changing both places.
         CanSave = this.WhenAnyValue(vm => vm.FirstName, vm => vm.LastName, vm => vm.Email)
-            .Select(x => !string.IsNullOrWhiteSpace(x.Item1) && !string.IsNullOrWhiteSpace(x.Item2) &&
-                         !string.IsNullOrWhiteSpace(x.Item3));
+            .Select(x => !string.IsNullOrWhiteSpace(x.Property1) && !string.IsNullOrWhiteSpace(x.Property2) &&
+                         !string.IsNullOrWhiteSpace(x.Property3));
     }
 
     private string _firstName = "";

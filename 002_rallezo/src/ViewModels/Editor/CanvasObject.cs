@@ -41,7 +41,7 @@ public abstract class CanvasObject : ReactiveObject, ICanvasObject
     /// <summary>
     /// In MilliMeters. Field for <see cref="LengthUnit"/>.
     /// </summary>
-    private LengthUnit _lengthUnit = LengthUnit.MilliMeters;
+    private LengthUnit _lengthUnit = LengthUnit.mm;
 
     /// <summary>
     /// In MilliMeters. The length unit for this object.
@@ -274,13 +274,13 @@ public abstract class CanvasObject : ReactiveObject, ICanvasObject
 
         MillimetersVisible =
             this.WhenAnyValue(vm => vm.LengthUnit)
-                .Select(lu => lu == LengthUnit.MilliMeters);
+                .Select(lu => lu == LengthUnit.mm);
         CentimetersVisible =
             this.WhenAnyValue(vm => vm.LengthUnit)
-                .Select(lu => lu == LengthUnit.Centimeters);
+                .Select(lu => lu == LengthUnit.cm);
         InchesVisible =
             this.WhenAnyValue(vm => vm.LengthUnit)
-                .Select(lu => lu == LengthUnit.Inches);
+                .Select(lu => lu == LengthUnit.inch);
     }
 
     /// <summary>

@@ -22,13 +22,9 @@ using DynamicData;
 using Microsoft.Extensions.DependencyInjection;
 using rallezo.Domain.Entities;
 using rallezo.Services.Editor;
-using rallezo.Services.Editor.ObjectsContext;
 using rallezo.Services.Editor.SavedObjects;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
-using rallezo.Services.HiddenObjects;
-using rallezo.Services.PdfManipulation;
-using rallezo.Services.ProjectManagement;
 using rallezo.Services.Settings;
 using rallezo.Utilities;
 using rallezo.ViewModels.Pages;
@@ -76,12 +72,12 @@ namespace rallezo.ViewModels.Editor
         {
             // True only in Region mode with the lasso flag off. Setting it to false changes
             // nothing; ChooseRegionTool then only raises the two properties again.
-            get => SelectionMode == SelectionMode.Region && !_isLassoSelect;
+            get => SelectionMode == SelectionMode.RegionSelect && !_isLassoSelect;
             set => ChooseRegionTool(value, lasso: false);
         }
         public bool IsLassoRegionSelectMode
         {
-            get => SelectionMode == SelectionMode.Region && _isLassoSelect;
+            get => SelectionMode == SelectionMode.RegionSelect && _isLassoSelect;
             set => ChooseRegionTool(value, lasso: true);
         }
         /// <summary>
@@ -91,14 +87,14 @@ namespace rallezo.ViewModels.Editor
         private void ChooseRegionTool(bool chosen, bool lasso)
         {
             //  Choosing the tool someone is already using does nothing, and choosing one makes the other pass.
-            if (chosen && (SelectionMode != SelectionMode.Region || _isLassoSelect != lasso))
+            if (chosen && (SelectionMode != SelectionMode.RegionSelect || _isLassoSelect != lasso))
             {
                 // The old selection is cleared before the flag flips, so a rectangle drawn earlier
                 // does not carry over as the box of a lasso selection, and point editing is turned
                 // off with it.
                 ClearRegion();
                 _isLassoSelect = lasso;
-                SelectionMode = SelectionMode.Region;
+                SelectionMode = SelectionMode.RegionSelect;
             }
             // Raised on every call, even when nothing changed, so two-way bound toggle buttons
             // read the real mode back after being unticked.

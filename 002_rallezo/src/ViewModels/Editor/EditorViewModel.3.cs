@@ -239,8 +239,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             return;
         }
 
-        if (SelectionMode != SelectionMode.None)
-            SelectionMode = SelectionMode.None;
+        if (SelectionMode != SelectionMode.ObjectSelect)
+            SelectionMode = SelectionMode.ObjectSelect;
         IsDrawingFreeform = false;
 
         // Placing must be set before _movingCut and MovingEnd, because its setter clears
@@ -267,8 +267,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             return Task.CompletedTask;
         }
 
-        if (SelectionMode != SelectionMode.None)
-            SelectionMode = SelectionMode.None;
+        if (SelectionMode != SelectionMode.ObjectSelect)
+            SelectionMode = SelectionMode.ObjectSelect;
         IsDrawingFreeform = false;
 
         SelectCanvasObject(null);
@@ -577,8 +577,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         }
 
         // The selection tool is switched off while drawing.
-        if (SelectionMode != SelectionMode.None)
-            SelectionMode = SelectionMode.None;
+        if (SelectionMode != SelectionMode.ObjectSelect)
+            SelectionMode = SelectionMode.ObjectSelect;
 
         // The two left-button tools would otherwise fight over the same gesture.
         CancelPlacing();

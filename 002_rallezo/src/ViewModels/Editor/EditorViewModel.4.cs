@@ -26,7 +26,6 @@ using rallezo.Context.History;
 using rallezo.Domain.Entities;
 using rallezo.Infrastructure.Extensions;
 using rallezo.Infrastructure.Helpers;
-using rallezo.Infrastructure.ViewModels;
 using rallezo.Lang;
 using rallezo.Services.Editor;
 using rallezo.Services.Editor.Models;
@@ -95,13 +94,13 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     public void AddCanvasObject(ICanvasObject canvasObject)
     {
         CanvasContext.AddCanvasObject(canvasObject);
-        SelectionMode = SelectionMode.None;
+        SelectionMode = SelectionMode.ObjectSelect;
     }
 
     public void AddCanvasObjects(IEnumerable<ICanvasObject> canvasObjects)
     {
         CanvasContext.AddCanvasObjects(canvasObjects);
-        SelectionMode = SelectionMode.None;
+        SelectionMode = SelectionMode.ObjectSelect;
     }
 
     /// <summary>
@@ -322,7 +321,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             pageNumber,
             numPages);
 
-        SelectionMode = SelectionMode.None;
+        SelectionMode = SelectionMode.ObjectSelect;
 
         HistoryContext.PushHistory(HistoryDescription.AddObjects);
         AddCanvasObject(canvasObject);

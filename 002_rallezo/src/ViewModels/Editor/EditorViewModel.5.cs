@@ -34,7 +34,6 @@ using System.Runtime.Versioning;
 using System.Threading.Tasks;
 using System.IO;
 using System.Text.Json;
-using Unit = System.Reactive.Unit;
 using PdfiumLight;
 
 namespace rallezo.ViewModels.Editor;
@@ -498,7 +497,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 	{
         // Nudging works only in full selection mode and never moves a marked range. The false
         // result tells the caller that nothing moved.
-        if (!CanEditNow || SelectionMode != SelectionMode.All || CanvasContext.SelectedCanvasObject is not { } canvasObject || canvasObject is MarkedRangeCanvasObject)
+        if (!CanEditNow || SelectionMode != SelectionMode.ObjectSelect || CanvasContext.SelectedCanvasObject is not { } canvasObject || canvasObject is MarkedRangeCanvasObject)
             return false;
         // The move is bracketed by the begin and end transform calls, so it is handled as one
         // transform, like a drag.
@@ -524,7 +523,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             : index + (backwards ? -1 : 1);
         if (next < 0 || next >= visibleObjects.Count)
             return false;
-        SelectionMode = SelectionMode.All;
+        SelectionMode = SelectionMode.ObjectSelect;
         SelectCanvasObject(visibleObjects[next]);
         return true;
 	}

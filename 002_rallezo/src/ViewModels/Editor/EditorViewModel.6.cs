@@ -20,39 +20,17 @@ using rallezo.Context.Canvas;
 using rallezo.Context.History;
 using rallezo.ViewModels.Editor.CanvasObjects;
 using rallezo.ViewModels.Pages;
-using rallezo.Services.Contracts;
 using rallezo.Services.Editor;
-using rallezo.Services.Editor.Contracts;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.Editor.SavedObjects;
-using rallezo.Services.Editor.SavedObjects.SavedCanvasObjects;
-using rallezo.Services.Editor.ImageConversion;
+using static rallezo.Services.Editor.SavedObjects.SavedCanvasObjects;
 using SkiaSharp;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Utilities;
 using rallezo.Services.Export;
-using rallezo.Services.Tips;
-using rallezo.ViewModels.StatusBar;
 using Path = System.IO.Path;
 using rallezo.Domain.Entities;
-using rallezo.Domain.Utilities;
-using rallezo.Services.CanvasUtils;
-using rallezo.Services.Editor.SavedObjects.SavedCanvasObjectTransfer;
-using rallezo.Services.Hosting;
-using rallezo.Services.Text;
-using rallezo.ViewModels.Editor.CanvasObjects.Transformers;
-using rallezo.ViewModels.Editor.List;
-using rallezo.ViewModels.Editor.SwitchList;
 using Avalonia.Media;
-using rallezo.ViewModels.Editor.AddPage;
-using rallezo.ViewModels.Editor.FontFamilies;
-using rallezo.ViewModels.Editor.Layers;
-using rallezo.ViewModels.Editor.RegionInfo;
-using rallezo.ViewModels.Editor.TransformList;
-using rallezo.ViewModels.Editor.Transformation;
-using rallezo.ViewModels.Editor.Transformation.CropOrientationModels;
-using rallezo.Services.Editor.Models.CanvasAttributes;
-using rallezo.Services.Editor.Models.CanvasAttributes.Fonts;
 using ReactiveUI;
 using System;
 using System.Linq;
@@ -400,7 +378,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     /// </summary>
     public async Task<bool> DuplicateSelectedObjectAsync()
     {
-        if (SelectionMode != SelectionMode.Selecting
+        if (SelectionMode != SelectionMode.ObjectSelect
             || CanvasContext.SelectedCanvasObject is not { } original
             || _filesContext.SelectedFile is not { } file)
         {

@@ -19,8 +19,6 @@ using rallezo.Services.Editor;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Utilities;
-using rallezo.ViewModels.Common;
-using rallezo.ViewModels.common.Extensions;
 using rallezo.ViewModels.Editor.CanvasObjects;
 using rallezo.ViewModels.Pages;
 using ReactiveUI;
@@ -35,7 +33,7 @@ namespace rallezo.ViewModels.Editor
             // different mode with ShowFrames false and ShowPageRanges true still yields true.
             _framesSelectionVisible = this
                 .WhenAnyValue(x => x.SelectionMode, x => x.ShowFrames, x => x.ShowPageRanges)
-                .Select(x => x.Item1 == SelectionMode.Select || x.Item2 || x.Item3)
+                .Select(x => x.Item1 == SelectionMode.ObjectSelect || x.Item2 || x.Item3)
                 .ToUiProperty(this, x => x.FramesSelectionVisible);
 
             this.WhenActivated(disposables =>

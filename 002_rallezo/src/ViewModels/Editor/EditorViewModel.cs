@@ -8,9 +8,27 @@
  * files. The add, undo and redo commands stay disabled while no files are loaded or history is
  * restoring.
  */
-using rallezo.Services.Editor.EditorUtils.MarkerAdorners;
-using rallezo.Services.FileNaming.Models;
+using System.Collections.Immutable;
 using System.Collections.Specialized;
+using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using DynamicData;
+using rallezo.Context;
+using rallezo.Context.Canvas;
+using rallezo.Context.History;
+using rallezo.Domain.Entities;
+using rallezo.Lang;
+using rallezo.Services.Editor;
+using rallezo.Services.FileNaming;
+using rallezo.Services.FileNaming.Models;
+using rallezo.Services.Pdf;
+using rallezo.Services.TextAndNumbering;
+using rallezo.Utilities;
+using rallezo.ViewModels.Editor.CanvasObjects;
+using rallezo.ViewModels.Pages;
+using ReactiveUI;
 
 namespace rallezo.ViewModels.Editor;
 
@@ -184,14 +202,14 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         {
             var (selectionMode, width, height) = x;
 
-            return selectionMode != SelectionMode.Object && width > 0 && height > 0;
+            return selectionMode != SelectionMode.ObjectSelect && width > 0 && height > 0;
         }).ToProperty(this, x => x.IsRegionSelectionAdornerVisible);
 
         _isRegionSelectMode = this
             .WhenAnyValue(vm => vm.SelectionMode)
             .Select(x =>
             {
-                return x == SelectionMode.Region;
+                return x == SelectionMode.RegionSelect;
             })
             .ToProperty(this, x => x.IsRegionSelectMode, initialValue: false);
 
@@ -203,7 +221,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             {
                 var (selectionMode, isDrawingFreeform, isPlacingObject) = x;
 
-                return selectionMode != SelectionMode.Object || isDrawingFreeform || isPlacingObject;
+                return selectionMode != SelectionMode.ObjectSelect || isDrawingFreeform || isPlacingObject;
             });
 
         // Follows the current page's Loaded or Loading flag, switching to each new page and
@@ -450,11 +468,11 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             this.RaisePropertyChanged(nameof(IsLassoRegionSelectMode));
             this.RaisePropertyChanged(nameof(IsObjectSelectMode));
 
-            if (value != SelectionMode.Region)
+            if (value != SelectionMode.RegionSelect)
             {
                 ClearRegion();
             }
-            if (value != SelectionMode.Object)
+            if (value != SelectionMode.ObjectSelect)
             {
                 SelectCanvasObject(null);
             }
@@ -464,12 +482,12 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     {
         // Object select mode holds only while no freeform drawing and no placing is active, so
         // starting either tool clears this flag without changing SelectionMode.
-        get => SelectionMode == SelectionMode.Object && !IsDrawingFreeform && Placing == PlacingTool.None;
+        get => SelectionMode == SelectionMode.ObjectSelect && !IsDrawingFreeform && Placing == PlacingTool.None;
         // Setting false changes nothing and only re-raises the property, so the bound control
         // reverts to the computed value.
         set
         {
-            if (value) SelectionMode = SelectionMode.Object;
+            if (value) SelectionMode = SelectionMode.ObjectSelect;
             this.RaisePropertyChanged(nameof(IsObjectSelectMode));
         }
     }

@@ -19,7 +19,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Linq;
 using ReactiveUI;
-using Splat.Logging;
 using UnitsNet;
 using UnitsNet.Units;
 
@@ -52,17 +51,15 @@ public class RectangleSelectingCanvasObject : CanvasObject
     {
         _translationSource = translationSource;
         // Recomputes the label whenever the anchor or the translation culture changes; only the
-        // anchor (Item1) picks the key, and the culture serves purely as a re-evaluation trigger.
+        // anchor picks the key, and the culture serves purely as a re-evaluation trigger.
         RelativeXLabelObservable = this
-            .WhenAnyValue(
-                co => co.PositionAnchor,
-                co => co._translationSource.CurrentCulture)
-            .Select(pa => _translationSource[pa.Item1.RelativeXLabelTranslationKey()]);
+            .WhenAnyValue(co => co.PositionAnchor)
+            .CombineLatest(translationSource.WhenAnyValue(ts => ts.CurrentCulture),
+                (anchor, _) => _translationSource[anchor.RelativeXLabelTranslationKey()]);
         RelativeYLabelObservable = this
-            .WhenAnyValue(
-                co => co.PositionAnchor,
-                co => co._translationSource.CurrentCulture)
-            .Select(pa => _translationSource[pa.Item1.RelativeYLabelTranslationKey()]);
+            .WhenAnyValue(co => co.PositionAnchor)
+            .CombineLatest(translationSource.WhenAnyValue(ts => ts.CurrentCulture),
+                (anchor, _) => _translationSource[anchor.RelativeYLabelTranslationKey()]);
     }
 
     public override double X
@@ -93,66 +90,66 @@ public class RectangleSelectingCanvasObject : CanvasObject
         // = 1 stores one inch, after which RelativeX reads 72 because a desktop-publishing point
         // is 1/72 inch.
         get => _relativeX.Inches.Round();
-        set => SetLength(ref _relativeX, value, LengthUnit.Inch, RelativeXProperties);
+        set => SetLength(ref _relativeX, value, UnitsNet.Units.LengthUnit.Inch, RelativeXProperties);
     }
     public double RelativeXCentimeters
     {
         get => _relativeX.Centimeters.Round();
-        set => SetLength(ref _relativeX, value, LengthUnit.Centimeter, RelativeXProperties);
+        set => SetLength(ref _relativeX, value, UnitsNet.Units.LengthUnit.Centimeter, RelativeXProperties);
     }
     public double RelativeXMillimeters
     {
         get => _relativeX.Millimeters.Round();
-        set => SetLength(ref _relativeX, value, LengthUnit.Millimeter, RelativeXProperties);
+        set => SetLength(ref _relativeX, value, UnitsNet.Units.LengthUnit.Millimeter, RelativeXProperties);
     }
     public double RelativeX
     {
         get => _relativeX.DtpPoints.Round();
-        set => SetLength(ref _relativeX, value, LengthUnit.DtpPoint, RelativeXProperties);
+        set => SetLength(ref _relativeX, value, UnitsNet.Units.LengthUnit.DtpPoint, RelativeXProperties);
     }
 
     public double RelativeYInches
     {
         get => _relativeY.Inches.Round();
-        set => SetLength(ref _relativeY, value, LengthUnit.Inch, RelativeYProperties);
+        set => SetLength(ref _relativeY, value, UnitsNet.Units.LengthUnit.Inch, RelativeYProperties);
     }
     public double RelativeYCentimeters
     {
         get => _relativeY.Centimeters.Round();
-        set => SetLength(ref _relativeY, value, LengthUnit.Centimeter, RelativeYProperties);
+        set => SetLength(ref _relativeY, value, UnitsNet.Units.LengthUnit.Centimeter, RelativeYProperties);
     }
     public double RelativeYMillimeters
     {
         get => _relativeY.Millimeters.Round();
-        set => SetLength(ref _relativeY, value, LengthUnit.Millimeter, RelativeYProperties);
+        set => SetLength(ref _relativeY, value, UnitsNet.Units.LengthUnit.Millimeter, RelativeYProperties);
     }
     public double RelativeY
     {
         get => _relativeY.DtpPoints.Round();
-        set => SetLength(ref _relativeY, value, LengthUnit.DtpPoint, RelativeYProperties);
+        set => SetLength(ref _relativeY, value, UnitsNet.Units.LengthUnit.DtpPoint, RelativeYProperties);
     }
 
     public double WidthInches
     {
         get => _width.Inches.Round();
-        set => SetWidth(value, LengthUnit.Inch);
+        set => SetWidth(value, UnitsNet.Units.LengthUnit.Inch);
     }
     public double WidthCentimeters
     {
         get => _width.Centimeters.Round();
-        set => SetWidth(value, LengthUnit.Centimeter);
+        set => SetWidth(value, UnitsNet.Units.LengthUnit.Centimeter);
     }
     public double WidthMillimeters
     {
         get => _width.Millimeters.Round();
-        set => SetWidth(value, LengthUnit.Millimeter);
+        set => SetWidth(value, UnitsNet.Units.LengthUnit.Millimeter);
     }
     public double Width
     {
         get => _width.DtpPoints.Round();
-        set => SetWidth(value, LengthUnit.DtpPoint);
+        set => SetWidth(value, UnitsNet.Units.LengthUnit.DtpPoint);
     }
-    private void SetWidth(double value, LengthUnit unit, [System.Runtime.CompilerServices.CallerMemberName] string name = "")
+    private void SetWidth(double value, UnitsNet.Units.LengthUnit unit, [System.Runtime.CompilerServices.CallerMemberName] string name = "")
     {
         // Holds the absolute X, not a relative value; once the width really changes, reassigning
         // it recomputes RelativeX against the new width so the left edge stays where it was on the
@@ -167,24 +164,24 @@ public class RectangleSelectingCanvasObject : CanvasObject
     public double HeightInches
     {
         get => _height.Inches.Round();
-        set => SetHeight(value, LengthUnit.Inch);
+        set => SetHeight(value, UnitsNet.Units.LengthUnit.Inch);
     }
     public double HeightCentimeters
     {
         get => _height.Centimeters.Round();
-        set => SetHeight(value, LengthUnit.Centimeter);
+        set => SetHeight(value, UnitsNet.Units.LengthUnit.Centimeter);
     }
     public double HeightMillimeters
     {
         get => _height.Millimeters.Round();
-        set => SetHeight(value, LengthUnit.Millimeter);
+        set => SetHeight(value, UnitsNet.Units.LengthUnit.Millimeter);
     }
     public double Height
     {
         get => _height.DtpPoints.Round();
-        set => SetHeight(value, LengthUnit.DtpPoint);
+        set => SetHeight(value, UnitsNet.Units.LengthUnit.DtpPoint);
     }
-    private void SetHeight(double value, LengthUnit unit, [System.Runtime.CompilerServices.CallerMemberName] string name = "")
+    private void SetHeight(double value, UnitsNet.Units.LengthUnit unit, [System.Runtime.CompilerServices.CallerMemberName] string name = "")
     {
         // Same as SetWidth on the vertical axis: the top edge is pinned by recomputing RelativeY
         // after a real height change.

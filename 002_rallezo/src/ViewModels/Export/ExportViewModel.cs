@@ -15,6 +15,7 @@ using Microsoft.Extensions.Logging;
 using rallezo.Context;
 using rallezo.Interactions;
 using rallezo.Lang;
+using rallezo.Services;
 using rallezo.Services.Export;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Progress.Models;
@@ -191,7 +192,7 @@ public class ExportViewModel : ContainsFilesTabViewModelBase, IContainsFiles
                 vm => vm.UsePassword,
                 vm => vm.Password,
                 vm => vm.ConfirmPassword)
-            .Select(p => PasswordsAgree(p.Item1, p.Item2, p.Item3));
+            .Select(p => PasswordsAgree(p.Property1, p.Property2, p.Property3));
         // This differs from PasswordsAgree because it stays false until something is typed in the
         // confirmation box. That avoids an error before the user has confirmed. Example:
         // UsePassword true, Password "ab", ConfirmPassword "" gives no error, yet export stays
@@ -202,7 +203,7 @@ public class ExportViewModel : ContainsFilesTabViewModelBase, IContainsFiles
                 vm => vm.UsePassword,
                 vm => vm.Password,
                 vm => vm.ConfirmPassword)
-            .Select(p => p.Item1 && p.Item3.Length > 0 && p.Item2 != p.Item3)
+            .Select(p => p.Property1 && p.Property3.Length > 0 && p.Property2 != p.Property3)
             .ToProperty(this, vm => vm.ShowPasswordMismatch, initialValue: false);
 
         // We determine whether we can proceed to export.

@@ -68,15 +68,15 @@ public class DatabaseSearchViewModel : ViewModelBase
                 // Every edit cancels the running search; when both fields are filled a new search
                 // will follow, so busy state and message are kept to avoid a flicker between
                 // searches.
-                CancelSearch(!string.IsNullOrWhiteSpace(x.Item1) & !string.IsNullOrWhiteSpace(x.Item2));
+                CancelSearch(!string.IsNullOrWhiteSpace(x.Property1) & !string.IsNullOrWhiteSpace(x.Property2));
             });
 
         // search after a short delay once both fields are filled in
         searchUpdates
-            .Where(x => !string.IsNullOrWhiteSpace(x.Item1) & !string.IsNullOrWhiteSpace(x.Item2))
+            .Where(x => !string.IsNullOrWhiteSpace(x.Property1) & !string.IsNullOrWhiteSpace(x.Property2))
             .Throttle(TimeSpan.FromMilliseconds(400))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Subscribe(DoSearch);
+            .Subscribe(x => DoSearch((x.Property1, x.Property2)));
 
         // Follows Count on the collection through its change notifications, so clearing or
         // AddRange updates the empty-state binding.
@@ -84,7 +84,7 @@ public class DatabaseSearchViewModel : ViewModelBase
 
         // The command can execute only while a result is selected; the selected result is passed
         // in as the parameter.
-        ApplySearchResultCommand = ReactiveCommand.CreateFromTask(ApplySearchResult,
+        ApplySearchResultCommand = ReactiveCommand.CreateFromTask<SearchResultModel, FoundWorkModel?>(ApplySearchResult,
             this.WhenAnyValue(x => x.SelectedSearchResult).Select(r => r != null));
 
         CancelSearchResultCommand = ReactiveCommand.Create(CancelSearchResult);

@@ -36,6 +36,7 @@ using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming;
 using rallezo.Services.Helpers;
 using rallezo.Services.InstrumentationParsing.Doubling;
+using rallezo.Services.Integrations;
 using rallezo.Services.Integrations.Models;
 using rallezo.Services.Ensembles;
 using rallezo.Services.FileNaming.Models;
@@ -278,7 +279,7 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
             }));
         // Enabled only while CanRenameFiles is true. Renaming uses the shared Progress instance so
         // the bar follows it.
-        RenameFilesCommand = ReactiveCommand.CreateFromTask(x => RenameFilesAsync(Progress), this.WhenAnyValue(x => x.CanRenameFiles));
+        RenameFilesCommand = ReactiveCommand.CreateFromTask(x => RenameFilesAsync(Progress), this.WhenAnyValueUnsafe(x => x.CanRenameFiles));
         ClearWorkCommand = ReactiveCommand.CreateFromTask(() =>
             _form.StepAsync(HistoryDescription.EditWorkDetails, ClearWork));
         ClearFilesCommand = ReactiveCommand.CreateFromTask(() =>
@@ -334,14 +335,14 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
             .Filter(this.WhenAnyValue(
                     x => x.SelectedFilters,
                     x => x.SelectedFilters.Count)
-                .Select(items => FamilyFilter.Predicate(items.Item1.ToArray())),
+                .Select(items => FamilyFilter.Predicate(items.Property1.ToArray())),
                 ListFilterPolicy.CalculateDiff)
             .Sort(
                 this.WhenAnyValue(x => x.FileSortOrder).Select(x =>
                 {
                     // AlphaNumeric sorts players by name. Every other FileOrder value uses score
                     // order.
-                    if (x == FileOrder.AlphaNumeric) return new PlayerModelAlphaNumericComparer() as IComparer<PlayerModel>;
+                    if (x == FileOrder.Alphabetical) return new PlayerModelAlphaNumericComparer() as IComparer<PlayerModel>;
                     return new PlayerModelScoreOrderComparer();
                 }),
                 SortOptions.None,
@@ -371,18 +372,17 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
         // after each build, which would otherwise trigger another build. Switch follows whichever
         // WorkViewModel is current.
         var fileNameInvalidation = Observable.Merge(
-                this.WhenAnyValue(vm => vm.WorkViewModel)
+                Observable.Switch(this.WhenAnyValue(vm => vm.WorkViewModel)
                     .Where(w => w is not null)
                     .Select(w =>
                         w.Changed.Where(e =>
                                 e.PropertyName != nameof(Instrumentation) &&
                                 e.PropertyName != nameof(WorkViewModel.EnableValidation))
-                            .Select(_ => Unit.Default))
-                    .Switch(),
+                            .Select(_ => Unit.Default))),
                 playerRebuildCompleted)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Do(_ => InvalidateFileNames())
-            .Throttle(TimeSpan.FromMilliseconds(150), RxSchedulers.MainThreadScheduler)
+            .Throttle(TimeSpan.FromMilliseconds(150)).ObserveOn(RxSchedulers.MainThreadScheduler)
             .StartWith(Unit.Default);
 
         // BuildNewFileNamesAsync catches and reports its own build errors, and discards its result

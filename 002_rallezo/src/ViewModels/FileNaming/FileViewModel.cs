@@ -63,7 +63,7 @@ public class FileViewModel : ReactiveObject
         // Rendering runs on the thread pool, and ConfigureAwait(false) keeps the continuation off
         // the UI thread. The stream is disposed once the Bitmap constructor has returned.
         await using Stream? bitmapStream =
-            await Task.Run(() => _renderingService.GetRenderedPage(FileModel)).ConfigureAwait(false);
+            await Task.Run(() => _renderingService.GetRenderedPage(FileModel, 0)).ConfigureAwait(false);
         // A null stream leaves Thumbnail null rather than raising an error.
         if(bitmapStream is null)
         {

@@ -70,7 +70,7 @@ public class PlayerRowViewModel : ReactiveObject, IMovableItems
             this.WhenAnyValue(x => x.CanDecrementLetter));
         StartRenameCommand = ReactiveCommand.Create(StartRename);
         ApplyRenameCommand = ReactiveCommand.Create(ApplyRename);
-        CancelRenameCommand = ReactiveCommand.Create(() => IsRenaming = false);
+        CancelRenameCommand = ReactiveCommand.Create(() => { IsRenaming = false; });
         // Closes the editor first, then passes null so the owner drops the custom name.
         ClearCustomNameCommand = ReactiveCommand.Create(() =>
         {

@@ -361,11 +361,11 @@ namespace rallezo.ViewModels.FileNaming
 
                 var numbering = new PlayerRowNumbering(fileNumber,
                     CanIncrementFileNumber: SectionPlayerEditing.CanIncrementFileNumber(_section, i) && !overdubSubNumbers,
-                    CanResetFileNumber: SectionPlayerEditing.CanDecrementFileNumber(_section, i) && !overdubSubNumbers,
-                    CanCombine: SectionPlayerEditing.CanCombineWithPrevious(_section, i),
-                    SubNumber: model is { SubNumberValue: > 0 } ? subNumbers.Format(model.SubNumberValue) : "",
-                    HasLetter: SectionPlayerEditing.HasLetter(_section, i) && !overdubSubNumbers,
-                    CanResetLetter: SectionPlayerEditing.CanDecrementLetter(_section, i) && !overdubSubNumbers);
+                    CanDecrementFileNumber: SectionPlayerEditing.CanDecrementFileNumber(_section, i) && !overdubSubNumbers,
+                    CanCombineWithPrevious: SectionPlayerEditing.CanCombineWithPrevious(_section, i),
+                    Letter: model is { SubNumberValue: > 0 } ? subNumbers.Format(model.SubNumberValue) : "",
+                    CanIncrementLetter: SectionPlayerEditing.HasLetter(_section, i) && !overdubSubNumbers,
+                    CanDecrementLetter: SectionPlayerEditing.CanDecrementLetter(_section, i) && !overdubSubNumbers);
 
                 Rows[i].Update(player, playerInstruments, info, numbering);
                 // Set on every pass, because inserting or removing a player moves which row is

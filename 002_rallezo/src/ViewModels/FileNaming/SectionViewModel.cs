@@ -22,11 +22,11 @@ namespace rallezo.ViewModels.FileNaming
 
             // WhenAnyValue sends the current culture at once, so Name has a value from
             // construction and updates on every later change of language.
-            _name = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+            _name = _translationSource.WhenAnyValue(ts => ts.CurrentCulture)
                 .Select(c => sectionModel.GetName(c).Name)
                 .ToProperty(this, vm => vm.Name);
 
-            _abbreviation = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+            _abbreviation = _translationSource.WhenAnyValue(ts => ts.CurrentCulture)
                 .Select(c => sectionModel.GetAbbreviation(c).Name)
                 .ToProperty(this, vm => vm.Abbreviation);
         }

@@ -84,14 +84,14 @@ public class WorkViewModel : ViewModelBase
         this.ValidationRule(
             vm => vm.Title,
             this.WhenAnyValue(x => x.Title, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "Title", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "Title", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
         this.ValidationRule(
             vm => vm.Edition,
             this.WhenAnyValue(x => x.Edition, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "Edition", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "Edition", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
@@ -100,14 +100,14 @@ public class WorkViewModel : ViewModelBase
         this.ValidationRule(
             vm => vm.ComposerLastName,
             this.WhenAnyValue(x => x.ComposerLastName, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "ComposerLastName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "ComposerLastName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
         this.ValidationRule(
             vm => vm.ComposerFirstName,
             this.WhenAnyValue(x => x.ComposerFirstName, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "ComposerFirstName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "ComposerFirstName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
@@ -116,14 +116,14 @@ public class WorkViewModel : ViewModelBase
         this.ValidationRule(
             vm => vm.ArrangerLastName,
             this.WhenAnyValue(x => x.ArrangerLastName, x => x.EnableValidation, vm => vm.HasArranger)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "ArrangerLastName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "ArrangerLastName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
         this.ValidationRule(
             vm => vm.ArrangerFirstName,
             this.WhenAnyValue(x => x.ArrangerFirstName, x => x.EnableValidation, vm => vm.HasArranger)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "ArrangerFirstName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "ArrangerFirstName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
@@ -132,14 +132,14 @@ public class WorkViewModel : ViewModelBase
         this.ValidationRule(
             vm => vm.OrchestratorLastName,
             this.WhenAnyValue(x => x.OrchestratorLastName, x => x.EnableValidation, vm => vm.HasOrchestrator)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "OrchestratorLastName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "OrchestratorLastName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
         this.ValidationRule(
             vm => vm.OrchestratorFirstName,
             this.WhenAnyValue(x => x.OrchestratorFirstName, x => x.EnableValidation, vm => vm.HasOrchestrator)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "OrchestratorFirstName", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "OrchestratorFirstName", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
@@ -147,21 +147,21 @@ public class WorkViewModel : ViewModelBase
         this.ValidationRule(
             vm => vm.WorkNumber,
             this.WhenAnyValue(x => x.WorkNumber, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "WorkNumber", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "WorkNumber", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
 
         this.ValidationRule(
             vm => vm.Season,
             this.WhenAnyValue(x => x.Season, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "Season", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "Season", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
         this.ValidationRule(
             vm => vm.Series,
             this.WhenAnyValue(x => x.Series, x => x.EnableValidation)
-                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Item1, "Series", HasArranger, HasOrchestrator, _fileService, r.Item2).ToObservable()),
+                .SelectMany(r => ComponentRequired.IsValidWhenComponentRequiredAsync(r.Property1, "Series", HasArranger, HasOrchestrator, _fileService, r.Property2).ToObservable()),
             valid => valid,
             valid => _translationSource["Required"]);
         
@@ -427,7 +427,7 @@ public class WorkViewModel : ViewModelBase
         }
         
         //set hasArranger to true:
-        _hasArranger = Arranger.WithArranger;
+        _hasArranger = Arranger.Arranger;
         this.RaisePropertyChanged(nameof(HasArranger));
     }
     
@@ -461,7 +461,7 @@ public class WorkViewModel : ViewModelBase
         }
         
         //set hasOrchestrator to true:
-        _hasOrchestrator = Orchestrator.WithOrchestrator;
+        _hasOrchestrator = Orchestrator.Orchestrator;
         this.RaisePropertyChanged(nameof(HasOrchestrator));
         
     }
@@ -507,15 +507,15 @@ public class WorkViewModel : ViewModelBase
         // The both-roles case must be checked first, otherwise one of the single-role branches
         // below would match and drop the other name. Example: "Bach, Johann arr. Smith orch.
         // Jones". The separators are ordinary spaces.
-        if(HasArranger == Arranger.WithArranger && HasOrchestrator == Orchestrator.WithOrchestrator)
+        if(HasArranger == Arranger.Arranger && HasOrchestrator == Orchestrator.Orchestrator)
         {
             return $"{ComposerFullNameReverse} arr. {ArrangerFullNameReverse} orch. {OrchestratorFullNameReverse}";
         }
-        else if(HasArranger == Arranger.WithArranger)
+        else if(HasArranger == Arranger.Arranger)
         {
             return ComposerFullNameReverse + " arr. " + ArrangerFullNameReverse;    
         }
-        else if(HasOrchestrator == Orchestrator.WithOrchestrator)
+        else if(HasOrchestrator == Orchestrator.Orchestrator)
         {
             return ComposerFullNameReverse  + " orch. " + OrchestratorFullNameReverse;    
         }

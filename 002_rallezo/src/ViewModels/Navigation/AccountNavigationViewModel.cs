@@ -59,8 +59,8 @@ public sealed class AccountNavigationViewModel : NavigationViewModelBase, INavig
                     // A null header gives an empty title. Otherwise the header fills the
                     // translated AccountTitle format, so a culture switch reformats both the
                     // header and the surrounding text.
-                    Title = change.Item1 == null
-                        ? "" : _translationSource.GetString("AccountTitle", change.Item1);
+                    Title = change.Property1 == null
+                        ? "" : _translationSource.GetString("AccountTitle", change.Property1);
                 });
         }
     }

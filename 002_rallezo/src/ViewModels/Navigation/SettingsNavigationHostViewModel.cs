@@ -297,7 +297,7 @@ public class SettingsNavigationHostViewModel : NavigationHostViewModelBase
             // If NewSectionPlace returns null, the method returns before subscribing or opening,
             // so no editor page is shown.
             if (placement is not { } place) return;
-            editSectionViewModel.Create(place.Page, place.Row, place.Column);
+            editSectionViewModel.Create(place.EnsembleId, place.DisplayIndex, place.OrchestraIndex);
         }
 
         Observable.Merge(

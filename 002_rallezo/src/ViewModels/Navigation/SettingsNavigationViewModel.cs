@@ -12,9 +12,9 @@ using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
-using rallezo.Enums;
 using rallezo.Interactions;
 using rallezo.Lang;
+using rallezo.Services;
 using rallezo.ViewModels.Settings;
 using rallezo.ViewModels.Settings.Ensemble;
 using rallezo.ViewModels.Settings.File;
@@ -152,7 +152,7 @@ public class SettingsNavigationViewModel : NavigationViewModelBase
                     // Fires on a header change or a change of the tab translation source's
                     // culture; a null header gives an empty title, otherwise the header is
                     // formatted into the "SettingsTitle" text.
-                    Title = change.Item1 == null ? "" : _translationSource.GetString("SettingsTitle", change.Item1);
+                    Title = change.Property1 == null ? "" : _translationSource.GetString("SettingsTitle", change.Property1);
                 });
         }
     }

@@ -10,5 +10,5 @@ public sealed record StartupRouteContext(
     StartupRoute Route,
     string? AccessToken,
     UserModel? User,
-    RouteReason Reason,
-    ErrorResult? Error);
+    RouteReason Reason = RouteReason.None,
+    ErrorResult? Error = null);

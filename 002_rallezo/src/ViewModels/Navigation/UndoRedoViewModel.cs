@@ -7,9 +7,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using ReactiveUI;
 using rallezo.Context.History;
-using rallezo.Context.Showing;
 using rallezo.Lang;
-using rallezo.Services.Windows;
 using rallezo.ViewModels.Editor;
 
 namespace rallezo.ViewModels.Navigation;

@@ -87,7 +87,7 @@ public class PageViewModel : ReactiveObject, IDisposable
         // detail.
         LoadImageCommand.ThrownExceptions.Subscribe(async void (ex) =>
         {
-            if (await missingFileNotifier.HandleAsync(FileModel, ex, isSender: false))
+            if (await missingFileNotifier.HandleAsync(FileModel, ex))
                 return;
 
             _logger.LogError(ex, "An error occurred while loading a page.");
@@ -137,7 +137,7 @@ public class PageViewModel : ReactiveObject, IDisposable
             // ConfigureAwait(false) keeps the bitmap construction off the UI thread too, and await
             // using disposes the stream only after the Bitmap has read it.
             await using var stream = await Task.Run(
-                    () => _renderingService.GetRenderedPage(FileModel, PageIndex, request.Scale, cache: true, hiddenObjectIds: request.HiddenObjectIds))
+                    () => _renderingService.GetRenderedPage(FileModel, PageIndex, request.Scale, hiddenObjectIds: request.HiddenObjectIds))
                 .ConfigureAwait(false);
             // A null stream yields a null result, which leaves Image null rather than raising an
             // error.

@@ -257,6 +257,31 @@ public sealed partial class PageThumbnails : IDisposable
         }
     }
 
+    /// <summary>
+    /// Disposes every model that is not among <paramref name="shown"/>: those replaced by a newer
+    /// version of their page, and those of pages the document no longer has. With nothing shown,
+    /// all of them go.
+    /// </summary>
+    public void Release(IEnumerable<PageThumbnailViewModelWithOverlays> shown)
+    {
+        var kept = new HashSet<PageThumbnailViewModelWithOverlays>(shown, ReferenceEqualityComparer.Instance);
+        var released = new List<PageThumbnailViewModelWithOverlays>();
+        lock (_gate)
+        {
+            released.AddRange(_replaced.Where(thumbnail => !kept.Contains(thumbnail)));
+            _replaced.RemoveAll(thumbnail => !kept.Contains(thumbnail));
+            foreach (var (page, known) in _byPage.Where(entry => !kept.Contains(entry.Value.ViewModel)).ToList())
+            {
+                _byPage.Remove(page);
+                released.Add(known.ViewModel);
+            }
+        }
+
+        // Disposed outside the lock, like every other call into the models.
+        foreach (var thumbnail in released)
+            thumbnail.Dispose();
+    }
+
     public void Dispose()
     {
         // Once set, the next BuildSome pass stops and clears the building flag instead of

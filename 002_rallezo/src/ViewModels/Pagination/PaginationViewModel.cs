@@ -22,17 +22,15 @@ using rallezo.Context.History;
 using rallezo.Domain.Entities;
 using rallezo.Infrastructure.Helpers;
 using rallezo.Interactions;
+using rallezo.Services;
 using rallezo.Lang;
-using rallezo.Messages;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
-using rallezo.Services.Projects;
 using rallezo.Services.Canvas;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Settings;
-using rallezo.Services.Utilities;
 using rallezo.Utilities;
 using FilePickerTypes = rallezo.Utilities.FilePickerTypes;
 using ReactiveUI;
@@ -45,6 +43,7 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Disposables;
 using System.Reactive.Disposables.Fluent;
+using ReactiveUI.Primitives.Concurrency;
 using System.Reactive.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -120,8 +119,10 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
 
         // Runs on each activation; everything added to disposables is torn down on deactivation,
         // so these subscriptions only live while the tab is shown.
-        this.WhenActivated(disposables =>
+        this.WhenActivated((Action<IDisposable> deactivation) =>
         {
+            var disposables = new CompositeDisposable();
+            deactivation(disposables);
             _isShown = true;
             // Resets _isShown on deactivation, so InitialiseAsync does not post a rebuild for a
             // hidden tab.
@@ -153,15 +154,14 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         });
 
         // Commands stay disabled while any page is still rendering.
-        var isRendering = this.WhenAnyValue(vm => vm.PagesViewModel)
+        var isRendering = Observable.Switch(this.WhenAnyValue(vm => vm.PagesViewModel)
             .Where(vm => vm is not null)
             .Select(vm => vm!.Pages)
             .Select(pages => pages
                 .ToObservableChangeSet()
                 .AutoRefresh(page => page.ShowsLoading)
                 .ToCollection()
-                .Select(list => list.Any(page => page.ShowsLoading)))
-            .Switch()
+                .Select(list => list.Any(page => page.ShowsLoading))))
             .StartWith(false)
             .DistinctUntilChanged();
 
@@ -203,7 +203,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         // Current selection of pages. A null PagesViewModel yields an empty list so dependent
         // commands are disabled. AutoRefresh on IsSelected and FoldOutPageType re-filters when
         // either changes, and results are delivered on the main thread.
-        var selectedPages = this.WhenAnyValue(vm => vm.PagesViewModel)
+        var selectedPages = Observable.Switch(this.WhenAnyValue(vm => vm.PagesViewModel)
             .Select(vm => vm switch
             {
                 null => Observable.Return<IReadOnlyCollection<PageThumbnailViewModelWithOverlays>>(Array.Empty<PageThumbnailViewModelWithOverlays>()),
@@ -212,8 +212,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
                     .AutoRefresh(p => p.PageModel.FoldOutPageType)
                     .ToCollection()
                     .Select(pages => pages.Where(p => p.PageModel.IsSelected).ToList())
-            })
-            .Switch()
+            }))
             .ObserveOn(RxSchedulers.MainThreadScheduler);
 
         // Enabled only when commands are enabled and at least one page is selected.
@@ -230,7 +229,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         // Summary text for the current pages. AutoRefresh on PageIndex recomputes it after
         // reordering; selected indices are turned into 1-based numbers. Example: 12 pages with
         // indices 0 and 4 selected calls PagesSummaryText(12, [1, 5]).
-        _pagesSummary = this.WhenAnyValue(vm => vm.PagesViewModel)
+        _pagesSummary = Observable.Switch(this.WhenAnyValue(vm => vm.PagesViewModel)
             .Select(vm => vm switch
             {
                 null => Observable.Return(string.Empty),
@@ -240,8 +239,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
                     .ToCollection()
                     .Select(pages => PagesSummaryText(pages.Count,
                         pages.Where(p => p.PageModel.IsSelected).Select(p => p.PageIndex + 1).ToList()))
-            })
-            .Switch()
+            }))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .ToProperty(this, x => x.PagesSummary);
         // Enabled only while a selected page carries a foldout; DeletePagesCommand needs a
@@ -500,7 +498,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             FileTypeFilter = [FilePickerTypes.Images]
         };
 
-        var getPickerResult = Interactions.ShowFilePicker.Handle(filePickerOpenOptions);
+        var getPickerResult = Interactions.Interactions.ShowFilePicker.Handle(filePickerOpenOptions);
         var result = await getPickerResult;
         // A null or empty picker result means the user cancelled, and nothing further happens.
         var files = result?.ToList();
@@ -511,15 +509,17 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             // The dialog opens with the default image page size from settings already chosen.
             chooseImagePageSizeViewModel.PageSize = await _settingsService.ReadSettingAsync<ImagePageSize>("PaginationSettings.DefaultImagePageSize");
             
-            var contentDialogParamsModel = ContentDialogParamsModel<ChooseImagePageSizeViewModel>.Create
+            var contentDialogParamsModel = new ContentDialogParamsModel<ChooseImagePageSizeViewModel>
             (
                 _translationSource,
-                "ChoosePageSize",
-                chooseImagePageSizeViewModel
+                _translationSource["ChoosePageSize"],
+                chooseImagePageSizeViewModel,
+                primaryButtonText: _translationSource["OK"],
+                closeButtonText: _translationSource["Cancel"]
              );
 
             var choosePageSizeGetDialogResult =
-                Interactions.ShowChooseImagePageSizeDialog.Handle(contentDialogParamsModel);
+                Interactions.Interactions.ShowChooseImagePageSizeDialog.Handle(contentDialogParamsModel);
             var pageSize = await choosePageSizeGetDialogResult;
             // A null page size means the dialog was dismissed.
             if (pageSize == null) return;
@@ -569,7 +569,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             FileTypeFilter = [FilePickerFileTypes.Pdf]
         };
 
-        var getSourcePickerResult = Interactions.ShowFilePicker.Handle(filePickerOpenOptions);
+        var getSourcePickerResult = Interactions.Interactions.ShowFilePicker.Handle(filePickerOpenOptions);
         var sourcePickerResult = await getSourcePickerResult;
         var sourceFiles = sourcePickerResult?.ToList();
 
@@ -585,16 +585,14 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             var contentDialogParamsModel = new ContentDialogParamsModel<ChoosePdfPagesViewModel>
             (
                 _translationSource,
-                "ChoosePages",
+                _translationSource["ChoosePages"],
                 viewModel,
-                InnerDialogListViewOptions: new()
-                {
-                    SelectionMode = ListBoxSelectionMode.Multiple
-                }
+                primaryButtonText: _translationSource["OK"],
+                closeButtonText: _translationSource["Cancel"]
             );
 
             var getPagesDialogResult =
-                Interactions.ShowChoosePdfPagesDialog.Handle(contentDialogParamsModel);
+                Interactions.Interactions.ShowChoosePdfPagesDialog.Handle(contentDialogParamsModel);
             // Indices come from the dialog's multi-selection; a null result ends without change.
             var pageIndices = (await getPagesDialogResult)?.ToList();
             if (pageIndices != null)
@@ -691,14 +689,16 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         // directly.
         if (viewModel.HasMissingProperties)
         {
-            var contentDialogParamsModel = ContentDialogParamsModel<MissingWorkDetailsViewModel>.Create
+            var contentDialogParamsModel = new ContentDialogParamsModel<MissingWorkDetailsViewModel>
             (
                 _translationSource,
-                "MissingWorkDetails",
-                viewModel
+                _translationSource["MissingWorkDetails"],
+                viewModel,
+                primaryButtonText: _translationSource["OK"],
+                closeButtonText: _translationSource["Cancel"]
             );
         
-            var getDetailsDialogResult = Interactions.ShowMissingWorkDetailsDialog.Handle(contentDialogParamsModel);
+            var getDetailsDialogResult = Interactions.Interactions.ShowMissingWorkDetailsDialog.Handle(contentDialogParamsModel);
             var workDetails = await getDetailsDialogResult;
             if (workDetails is null) return;
             // A null dialog result cancels the insert. Otherwise the returned details replace the
@@ -826,7 +826,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
     {
         if (FilesContext.SelectedFile is null || PagesViewModel is null)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAFile"]));
             return;
         }
@@ -836,7 +836,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         var pageIndicesToDelete = PagesViewModel.Pages.Where(p => p.PageModel.IsSelected).Select(p => p.PageIndex);
         if (!pageIndicesToDelete.Any())
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAPageToDelete"]));
             return;
         }
@@ -845,7 +845,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         // nothing is deleted.
         if (pageIndicesToDelete.Count() >= FilesContext.SelectedFile.NumPages)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["CannotDeleteAllPages"]));
             return;
         }
@@ -863,7 +863,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         );
         
 
-        var getDialogResult = Interactions.ShowContentDialog.Handle(contentDialogParamsModel);
+        var getDialogResult = Interactions.Interactions.ShowContentDialog.Handle(contentDialogParamsModel);
         var result = await getDialogResult;
 
         // Only the primary (Delete) button proceeds; Cancel or dismissal leaves the file
@@ -907,7 +907,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
     {
         if (FilesContext.SelectedFile is null || PagesViewModel is null)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAFile"]));
             return;
         }
@@ -918,7 +918,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
 
         if (FilesContext.SelectedFile.NumPages <= 1)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["CannotDeleteAllPages"]));
             return;
         }
@@ -933,7 +933,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             _translationSource["Cancel"]
         );
 
-        var result = await Interactions.ShowContentDialog.Handle(contentDialogParamsModel);
+        var result = await Interactions.Interactions.ShowContentDialog.Handle(contentDialogParamsModel);
         if (result == FAContentDialogResult.Primary && await PrepareProtectedFileAsync(FilesContext.SelectedFile))
             await ExecuteStepWithErrorHandling(HistoryDescription.DeletePages(pageNumbersString),
                 () => DeletePagesImpl(new[] { pageIndex }, pageNumbersString));
@@ -961,7 +961,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         // error dialog.
         if (FilesContext.SelectedFile is null || PagesViewModel is null)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAFile"]));
             return;
         }
@@ -970,7 +970,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             .ToList();
         if (!pageIndicesToMove.Any())
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAPageToMove"]));
             return;
         }
@@ -987,7 +987,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
     {
         if (FilesContext.SelectedFile is null || PagesViewModel is null)
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAFile"]));
             return;
         }
@@ -996,7 +996,7 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
             .ToList();
         if (!pageIndicesToMove.Any())
         {
-            await Interactions.ShowContentDialog.Handle(
+            await Interactions.Interactions.ShowContentDialog.Handle(
                 ContentDialogParamsModel<string>.Error(_translationSource, _translationSource["PleaseSelectAPageToMove"]));
             return;
         }
@@ -1051,9 +1051,8 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
 
     public override async Task InitialiseAsync()
     {
-        // Only standard page templates, excluding delegated ones, are loaded into the menu.
-        var templates = await _editorService.GetCanvasTemplatesAsync(null,
-            PageType.Page, includeDelegatedTemplates: false, standardTemplatesOnly: true);
+        // Only page templates (those that make a new page) are loaded into the menu.
+        var templates = await _editorService.GetCanvasTemplatesAsync(null, PageType.NewPage);
         
         Templates.Clear();
         Templates.AddRange(templates.Select(t => new CanvasTemplateMenuViewModel { Id = t.Id, DisplayName = t.DisplayName }));

@@ -13,7 +13,6 @@ namespace rallezo.ViewModels.Printing;
 
 using System.Collections.Generic;
 using System.Linq;
-using System.Reactive;
 using System.Reactive.Linq;
 using Avalonia.Media.Imaging;
 using rallezo.Domain.Entities;
@@ -154,12 +153,12 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
             // total and any other style gets none. The Total setter goes through Set again, so the
             // examples and options are refreshed a second time.
             if (changed && !_loading)
-                Total = value == CopyNumberStyle.Straight ? CopyTotal.Set : CopyTotal.Off;
+                Total = value == CopyNumberStyle.CopyNumberDesk ? CopyTotal.Played : CopyTotal.Off;
         }
     }
 
     /// <summary>Whether part numbering is chosen.</summary>
-    public bool IsPart => Style == CopyNumberStyle.Part;
+    public bool IsPart => Style == CopyNumberStyle.CopyNumberPart;
 
     /// <summary>Where a part's number comes from. Part only.</summary>
     public CopyPartNumberSource Number
@@ -178,7 +177,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     }
 
     /// <summary>With the section's number, the parts are already numbered — the copies choice is fixed. Part only.</summary>
-    public bool HasOwnSubNumber => IsPart && Number == CopyPartNumberSource.Section && PartHasOwnSubNumber;
+    public bool HasOwnSubNumber => IsPart && Number == CopyPartNumberSource.CopyPartNumberInSection && PartHasOwnSubNumber;
 
     /// <summary>
     /// Whether this editor's section carries its own sub-number.
@@ -192,7 +191,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     public CopyFirstCopy FirstCopy { get => _firstCopy; set => Set(ref _firstCopy, value, nameof(FirstCopy), CopiesChanged); }
 
     /// <summary>The player options apply only to part numbering whose first copy is not lettered.</summary>
-    public bool PlayerOptionsEnabled => IsPart && FirstCopy == CopyFirstCopy.None;
+    public bool PlayerOptionsEnabled => IsPart && FirstCopy == CopyFirstCopy.CopyFirstCopyPlain;
 
     /// <summary>How combined parts are numbered: a number for each player, or one number. Part only.</summary>
     public CopyCombinedParts CombinedParts { get => _combinedParts; set => Set(ref _combinedParts, value, nameof(CombinedParts), nameof(CombinedEachPlayer), nameof(CombinedOneNumber)); }
@@ -200,11 +199,11 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     /// Radio-button pair: a setter ignores false, so unchecking one button changes nothing and the
     /// other button's true carries the new value; the same holds for the three Copies flags.
     /// </summary>
-    public bool CombinedEachPlayer { get => CombinedParts == CopyCombinedParts.EachPlayer; set { if (value) CombinedParts = CopyCombinedParts.EachPlayer; } }
-    public bool CombinedOneNumber { get => CombinedParts == CopyCombinedParts.OneNumber; set { if (value) CombinedParts = CopyCombinedParts.OneNumber; } }
+    public bool CombinedEachPlayer { get => CombinedParts == CopyCombinedParts.CopyCombinedEachPlayer; set { if (value) CombinedParts = CopyCombinedParts.CopyCombinedEachPlayer; } }
+    public bool CombinedOneNumber { get => CombinedParts == CopyCombinedParts.CopyCombinedJoint; set { if (value) CombinedParts = CopyCombinedParts.CopyCombinedJoint; } }
 
     /// <summary>Whether the choice for combined parts is shown.</summary>
-    public bool ShowsCombinedParts => PlayerOptionsEnabled && HasCombinedParts && !HasOwnSubNumber && ExtraCopies == CopyExtraCopies.None;
+    public bool ShowsCombinedParts => PlayerOptionsEnabled && HasCombinedParts && !HasOwnSubNumber && ExtraCopies == CopyExtraCopies.CopyExtraSuffix;
 
     /// <summary>Whether this editor offers a choice for combined parts at all.</summary>
     protected virtual bool HasCombinedParts => true;
@@ -217,13 +216,13 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     {
         // A lettered first copy wins: with FirstCopy First the choice reads LettersFromFirst,
         // whatever ExtraCopies holds.
-        get => FirstCopy == CopyFirstCopy.First ? CopiesChoice.LettersFromFirst
-             : ExtraCopies == CopyExtraCopies.Next ? CopiesChoice.NumberThenNext
+        get => FirstCopy == CopyFirstCopy.CopyFirstCopyNumbered ? CopiesChoice.LettersFromFirst
+             : ExtraCopies == CopyExtraCopies.CopyExtraAdditions ? CopiesChoice.NumberThenNext
              : CopiesChoice.NumberThenLetters;
         // Choosing LettersFromFirst leaves ExtraCopies as it was, and only the other two choices
         // set it. For example, going from NumberThenNext to LettersFromFirst keeps ExtraCopies
         // Next, and going on to NumberThenLetters sets both FirstCopy and ExtraCopies to None.
-        set { FirstCopy = value == CopiesChoice.LettersFromFirst ? CopyFirstCopy.First : CopyFirstCopy.None; if (value != CopiesChoice.LettersFromFirst) ExtraCopies = value == CopiesChoice.NumberThenNext ? CopyExtraCopies.Next : CopyExtraCopies.None; }
+        set { FirstCopy = value == CopiesChoice.LettersFromFirst ? CopyFirstCopy.CopyFirstCopyNumbered : CopyFirstCopy.CopyFirstCopyPlain; if (value != CopiesChoice.LettersFromFirst) ExtraCopies = value == CopiesChoice.NumberThenNext ? CopyExtraCopies.CopyExtraAdditions : CopyExtraCopies.CopyExtraSuffix; }
     }
     public bool CopiesNumberThenLetters { get => Copies == CopiesChoice.NumberThenLetters; set { if (value) Copies = CopiesChoice.NumberThenLetters; } }
     public bool CopiesNumberThenNext { get => Copies == CopiesChoice.NumberThenNext; set { if (value) Copies = CopiesChoice.NumberThenNext; } }
@@ -245,21 +244,21 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
         // One base Part numbering with the current source, combined-parts choice and suffix
         // format, but with no lettered first copy and no extra copies; each example below changes
         // only the choice it shows.
-        var part = new CopyNumbering(CopyNumberStyle.Part, Number, CopyFirstCopy.None, CombinedParts, CopyExtraCopies.None, new SubNumberFormat(SuffixStyle, SuffixSeparator), "");
+        var part = new CopyNumbering(CopyNumberStyle.CopyNumberPart, Number, CopyFirstCopy.CopyFirstCopyPlain, CombinedParts, CopyExtraCopies.CopyExtraSuffix, new SubNumberFormat(SuffixStyle, SuffixSeparator), "");
 
         // For the two number-first examples, a copy file whose SubNumber is 0 gets FirstSubLabel
         // 0; a file with a non-zero SubNumber, or a null file, passes through unchanged.
         var copyText = copyFile is null || copyFile.SubNumber != 0 ? copyFile : copyFile with { FirstSubLabel = 0 };
         NumberThenLettersExample = FormatExample(copyText, part);
-        NumberThenNextExample = FormatExample(copyText, part with { ExtraCopies = CopyExtraCopies.Next });
+        NumberThenNextExample = FormatExample(copyText, part with { ExtraCopies = CopyExtraCopies.CopyExtraAdditions });
         // Built only while HasOwnSubNumber holds and null otherwise, just as every example is null
         // when its file from ExampleParts is null.
         OwnSubNumberExample = HasOwnSubNumber ? FormatExample(copyFile, part) : null;
-        LettersFromFirstExample = FormatExample(copyFile, part with { FirstCopy = CopyFirstCopy.First });
+        LettersFromFirstExample = FormatExample(copyFile, part with { FirstCopy = CopyFirstCopy.CopyFirstCopyNumbered });
         // The combined-parts examples use the player's file and keep the current ExtraCopies, so
         // they show the chosen extra-copies setting together with each player or one number.
-        EachPlayerExample = FormatExample(partFile, part with { CombinedParts = CopyCombinedParts.EachPlayer, ExtraCopies = ExtraCopies });
-        OneNumberExample = FormatExample(partFile, part with { CombinedParts = CopyCombinedParts.OneNumber, ExtraCopies = ExtraCopies });
+        EachPlayerExample = FormatExample(partFile, part with { CombinedParts = CopyCombinedParts.CopyCombinedEachPlayer, ExtraCopies = ExtraCopies });
+        OneNumberExample = FormatExample(partFile, part with { CombinedParts = CopyCombinedParts.CopyCombinedJoint, ExtraCopies = ExtraCopies });
     }
 
     /// <summary>
@@ -281,7 +280,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     {
         // The Straight numbering here only fills the slot, because FormatExample replaces each
         // file's Numbering with the choice being shown.
-        var numbering = new CopyNumbering(CopyNumberStyle.Straight, CopyPartNumberSource.Section, CopyFirstCopy.None, CopyCombinedParts.EachPlayer, CopyExtraCopies.None, null, "");
+        var numbering = new CopyNumbering(CopyNumberStyle.CopyNumberDesk, CopyPartNumberSource.CopyPartNumberInSection, CopyFirstCopy.CopyFirstCopyPlain, CopyCombinedParts.CopyCombinedEachPlayer, CopyExtraCopies.CopyExtraSuffix, null, "");
         return (new CopyLabelFile("example", numbering, null, 10, 1, 0, null, null, 1, null, 1, 2, null, null, null, 0),
                 new CopyLabelFile("example", numbering, null, 1, 1, 0, null, null, 2, null, 1, 2, null, null, null, 0));
     }
@@ -372,7 +371,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     /// Whether the total number field is shown: only with file fields and a total, and only for
     /// one file or the set's total.
     /// </summary>
-    public bool HasTotalNumber => HasFileFields && HasTotal && (IsOneFile || Total == CopyTotal.Set);
+    public bool HasTotalNumber => HasFileFields && HasTotal && (IsOneFile || Total == CopyTotal.Played);
 
     // The one-file fields --------------------------------------------------------
 
@@ -483,7 +482,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
     {
         // Without saved settings this means Straight style, no lettered first copy, no suffix, no
         // spare copies and no stored total, which the Total step below turns into the set's total.
-        var copyNumbering = settings ?? new CopyNumberingSettings(CopyNumberStyle.Straight, default, CopyFirstCopy.None, default, default, SubNumberStyle.None, "", null, 0, null);
+        var copyNumbering = settings ?? new CopyNumberingSettings(CopyNumberStyle.CopyNumberDesk, default, CopyFirstCopy.CopyFirstCopyPlain, default, default, SubNumberStyle.SubNumberLetters, "", null, 0, null);
         Prefix = prefix ?? "";
 
         // Style and Number are assigned before Total because both setters can rewrite Total.
@@ -497,7 +496,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
         // Total is assigned last so the stored value wins. A null stored total means Set for
         // Straight and Off otherwise, and the result then passes through CopyTotals.OfferedFor for
         // the stored style and source.
-        Total = CopyTotals.OfferedFor(copyNumbering.Total ?? (copyNumbering.Style == CopyNumberStyle.Straight ? CopyTotal.Set : CopyTotal.Off), copyNumbering.Style, copyNumbering.Number);
+        Total = CopyTotals.OfferedFor(copyNumbering.Total ?? (copyNumbering.Style == CopyNumberStyle.CopyNumberDesk ? CopyTotal.Played : CopyTotal.Off), copyNumbering.Style, copyNumbering.Number);
         // ToSettings turns this back into an int: null or a negative value gives 0 and a fraction
         // is cut off, so 2.7 is stored as 2.
         SpareCopies = copyNumbering.SpareCopies;
@@ -510,7 +509,7 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
         // This has to follow LoadSettings, because the TotalNumber step reads Total.
         StartFrom = file.FirstDeskNumber;
         // The set's total is the file's last desk number; otherwise its own override.
-        TotalNumber = Total == CopyTotal.Set ? file.LastDeskNumber : file.TotalOverride;
+        TotalNumber = Total == CopyTotal.Played ? file.LastDeskNumber : file.TotalOverride;
     }
 
     /// <summary>Writes the numbering and the file's own fields back to the file.</summary>
@@ -522,12 +521,12 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
         // A null StartFrom stores 1, and a fractional value is cut to a whole number.
         file.FirstDeskNumber = (int)(StartFrom ?? 1);
         // The first sub-label is kept only for a section's number on a file with its own sub-number.
-        if (FirstCopy == CopyFirstCopy.None && !(Number == CopyPartNumberSource.Section && file.SubNumber is > 0))
+        if (FirstCopy == CopyFirstCopy.CopyFirstCopyPlain && !(Number == CopyPartNumberSource.CopyPartNumberInSection && file.SubNumber is > 0))
             file.FirstSubLabel = null;
         // With the set's total, a TotalNumber of 0 or null falls back to the file's NumCopies, so
         // a NumCopies of 12 stores 12. When the total is not the set's and the editor does not
         // edit one file, the file's totals are left untouched.
-        if (Total == CopyTotal.Set)
+        if (Total == CopyTotal.Played)
         {
             // The set's total: the given number, else the file's number of copies.
             file.LastDeskNumber = TotalNumber is > 0 ? (int)TotalNumber.Value : file.NumCopies;

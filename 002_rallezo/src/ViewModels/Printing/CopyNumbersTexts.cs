@@ -27,14 +27,24 @@ namespace rallezo.ViewModels.Printing
                 // translation key.
                 return total switch
                 {
-                    CopyTotal.Section when sectionName != null => translations.GetStringWithLiteralArguments("CopyTotalSectionNamed", new[] { sectionName }),
-                    CopyTotal.LastNumber when sectionName != null => translations.GetStringWithLiteralArguments("CopyTotalSectionLastNumberNamed", new[] { sectionName }),
+                    CopyTotal.ByType when sectionName != null => translations.GetStringWithLiteralArguments("CopyTotalSectionNamed", new[] { sectionName }),
+                    CopyTotal.PartNumberOnly when sectionName != null => translations.GetStringWithLiteralArguments("CopyTotalSectionLastNumberNamed", new[] { sectionName }),
                     _ => translations[total.ToString()],
                 };
             },
             count => translations.GetStringWithLiteralArguments("CopyTotalResult", new[] { count.ToString() }),
             (copy, of) => translations.GetStringWithLiteralArguments("CopyLabelPreviewCopy", new[] { copy.ToString(), of.ToString() })
         );
+
+        /// <summary>
+        /// One line for a stored numbering: its style, with the desk-number prefix when there is
+        /// one. No stored numbering reads as the default style.
+        /// </summary>
+        public static string Summary(TranslationSource translations, CopyNumberingSettings? numbering, string? prefix)
+        {
+            var style = translations[(numbering ?? new CopyNumberingSettings()).Style.ToString()];
+            return string.IsNullOrWhiteSpace(prefix) ? style : $"{style} ({prefix.Trim()})";
+        }
 
         /// <summary>
         /// The same three builders without translation: the enum name, "of 12" for a count of 12,

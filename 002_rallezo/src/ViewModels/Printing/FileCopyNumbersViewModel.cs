@@ -13,6 +13,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Disposables;
+using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
@@ -116,12 +117,11 @@ public sealed class FileCopyNumbersViewModel : CopyNumbersEditorViewModel, IDisp
             // Throttle waits for 200 ms of quiet, so a burst of steps renders once. Switch drops a
             // render that a newer one has superseded. ObserveOn brings the result back to the UI
             // thread before the Bitmap is created and assigned.
-            _file.WhenAnyValue(f => f.CopyLabelTexts)
+            Observable.Switch(_file.WhenAnyValue(f => f.CopyLabelTexts)
                 .Select(_ => Unit.Default)
                 .Merge(_previewStepped)
                 .Throttle(TimeSpan.FromMilliseconds(200))
-                .Select(_ => Observable.FromAsync(() => RenderPreviewAsync(pdfFile)))
-                .Switch()
+                .Select(_ => Observable.FromAsync(() => RenderPreviewAsync(pdfFile))))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(rendered =>
                 {
@@ -247,7 +247,7 @@ public sealed class FileCopyNumbersViewModel : CopyNumbersEditorViewModel, IDisp
     /// Builds one sample CopyLabelFile from this file's numbering fields under a fixed "Spare"
     /// numbering and returns it as both the first and the next example.
     /// </summary>
-    protected override (CopyLabelFile? First, CopyLabelFile? Next) ExampleParts()
+    protected override (CopyLabelFile? Copy, CopyLabelFile? PartNumbering) ExampleParts()
     {
         // A pair needs somewhere to start.
         if (_file.CopyLabelsStart == null &&
@@ -267,7 +267,7 @@ public sealed class FileCopyNumbersViewModel : CopyNumbersEditorViewModel, IDisp
             null,
             "",
             null,
-            TotalStyle.Fraction,
+            TotalStyle.TotalOnAll,
             default(FractionBarDisplayType),
             0,
             "Spare");
@@ -390,7 +390,7 @@ public sealed class FileCopyNumbersViewModel : CopyNumbersEditorViewModel, IDisp
             _loadedTotal = Total;
             Loading(() =>
             {
-                var fallback = Total == CopyTotal.Full ? _file.LastDeskNumber : _file.TotalOverride;
+                var fallback = Total == CopyTotal.Played ? _file.LastDeskNumber : _file.TotalOverride;
                 TotalNumber = fallback is { } number ? number : null;
             });
         }
@@ -410,7 +410,7 @@ public sealed class FileCopyNumbersViewModel : CopyNumbersEditorViewModel, IDisp
         {
             LoadSettings(defaults?.Prefix, defaults?.CopyNumbering);
             StartFrom = 1;
-            TotalNumber = Total == CopyTotal.Full ? _file.NumCopies : null;
+            TotalNumber = Total == CopyTotal.Played ? _file.NumCopies : null;
         });
         _loadedTotal = Total;
         WriteTo(_file);

@@ -56,7 +56,7 @@ namespace rallezo.ViewModels.Purchasing
 
             // WhenAnyValue emits the current culture as soon as it is subscribed, so each pipeline
             // below produces text right away and again after every culture change.
-            var cultureChanged = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture);
+            var cultureChanged = _translationSource.WhenAnyValue(t => t.CurrentCulture);
 
             // A price is shown as the localized "Free" when IsFree holds; otherwise the price and
             // the billing unit's enum name are formatted into the "SubscriptionPrice" string.

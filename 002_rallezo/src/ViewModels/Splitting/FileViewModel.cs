@@ -8,7 +8,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Reactive.Disposables;
 using rallezo.Infrastructure.Extensions;
-using rallezo.Infrastructure.Print;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Pdf;
 using DynamicData.Binding;
@@ -19,9 +18,6 @@ using System.Collections.Generic;
 using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using Microsoft.Extensions.Logging;
-using rallezo.Services.PageSetup;
-using rallezo.Log;
-using rallezo.ViewModels.Utilities;
 using DynamicData;
 
 namespace rallezo.ViewModels.Splitting;

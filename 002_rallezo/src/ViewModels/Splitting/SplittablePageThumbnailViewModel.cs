@@ -4,7 +4,6 @@
  */
 using Microsoft.Extensions.Logging;
 using rallezo.Lang;
-using rallezo.Log;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Pdf;
 using rallezo.Utilities;

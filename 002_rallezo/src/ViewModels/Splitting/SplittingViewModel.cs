@@ -162,12 +162,11 @@ public partial class SplittingViewModel : ContainsFilesTabViewModelBase, IContai
 
             // Switch drops the subscription to the previous file's Parts, so only the currently
             // shown file updates this header.
-            _selectedFileSplitResult = this.WhenAnyValue(x => x.SelectedFileViewModel)
+            _selectedFileSplitResult = Observable.Switch(this.WhenAnyValue(x => x.SelectedFileViewModel)
                 .Select(file => file is null
                     ? Observable.Return(string.Empty)
                     : file.WhenAnyValue(f => f.Parts)
-                        .Select(parts => $"{FilesCountText(parts.Count, true)}: {_translationSource["SplitPages"]} {SplitRanges.Describe(parts)}"))
-                .Switch()
+                        .Select(parts => $"{FilesCountText(parts.Count, true)}: {_translationSource["SplitPages"]} {SplitRanges.Describe(parts)}")))
                 .ToProperty(this, x => x.SelectedFileSplitResult)
                 .DisposeWith(_disposables);
             

@@ -26,17 +26,14 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Velopack.Locators;
 using Avalonia.Threading;
 using DynamicData;
 using DynamicData.Binding;
 using Microsoft.Extensions.Logging;
-using rallezo.ApplicationContext;
 using rallezo.Context;
 using rallezo.Context.History;
 using rallezo.Interactions;
 using rallezo.Lang;
-using rallezo.Models.WorkDetails.Abstract;
 using rallezo.Domain;
 using rallezo.Services.Ensembles;
 using rallezo.Services.FileNaming;
@@ -52,9 +49,7 @@ using rallezo.Services.QuickInstrumentations;
 using rallezo.Services.QuickInstrumentations.Models;
 using rallezo.Services.Settings;
 using rallezo.ViewModels.FileNaming;
-using rallezo.ViewModels.Files;
 using rallezo.ViewModels.Settings.Instrumentation;
-using rallezo.ViewModels.Settings.Sections;
 using rallezo.Utilities;
 using ReactiveUI;
 
@@ -220,7 +215,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
                 x => x.SelectedFilters,
                 x => x.SelectedFilters.Count
             )
-            .Select(items => FamilyFilter.Predicate(items.Item1.ToArray()));
+            .Select(items => FamilyFilter.Predicate(items.Property1.ToArray()));
         // When files are added or removed, the preview is invalidated at once so generation is
         // blocked immediately. Players are then rebuilt after 100 ms of quiet, so adding a batch
         // of files causes one rebuild.
@@ -230,7 +225,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
             {
                 if (IsInitialised) InvalidateFileNamePreview();
             })
-            .Throttle(TimeSpan.FromMilliseconds(100), RxSchedulers.MainThreadScheduler)
+            .Throttle(TimeSpan.FromMilliseconds(100)).ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(async _ => await ExecuteUiFunctionWithErrorHandling(async () =>
             {
                 if (!IsInitialised) return;
@@ -239,7 +234,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         // Follows whichever file is first in the list and re-emits it each time its WorkDetails
         // changes. Switch drops the watch on the previous first file, and DistinctUntilChanged
         // stops other file additions from re-copying the work.
-        _sourceWorkSubscription = FilesContext.Files
+        _sourceWorkSubscription = Observable.Switch(FilesContext.Files
             .ToObservableChangeSet()
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Select(_ => FilesContext.Files.FirstOrDefault())
@@ -250,8 +245,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
                         .WhenAnyValue(@file => @file.WorkDetails)
                         .Select(_ => (IFile)firstFile)
                     : Observable.Return<IFile?>(null)
-            )
-            .Switch()
+            ))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(firstFile =>
             {
@@ -271,11 +265,11 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
                     s,
                     _translationSource,
                     new SectionPlayersContext(
-                        playerBuildSettingsProvider: () => _playerBuildSettings,
-                        instrumentCatalogueProvider: () => _instrumentCatalogue,
-                        otherSectionIdsProvider: () => Sections.Select(section => section.Id).ToArray(),
-                        reBuild: section => UpdateInstrumentationStringCommand.Execute(section).Subscribe(),
-                        fileNumbersOf: FileNumbersOf
+                        PlayerBuildSettings: () => _playerBuildSettings,
+                        Catalogue: () => _instrumentCatalogue,
+                        EnsembleSectionIds: () => Sections.Select(section => section.Id).ToArray(),
+                        PlayersChanged: section => UpdateInstrumentationStringCommand.Execute(section).Subscribe(),
+                        FileNumbers: FileNumbersOf
                     )
                 )
             )
@@ -304,13 +298,13 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         Observable.Merge(
                 _workViewModel
                     .Changed
-                    .Where(change => change.PropertyName != nameof(WorkViewModel.Instrumentation)
+                    .Where(change => change.PropertyName != nameof(Instrumentation)
                                      && change.PropertyName != nameof(WorkViewModel.EnableValidation))
                     .Select(_ => Unit.Default),
                 filteredPlayersChanged)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Do(_ => InvalidateFileNamePreview())
-            .Throttle(TimeSpan.FromMilliseconds(150), RxSchedulers.MainThreadScheduler)
+            .Throttle(TimeSpan.FromMilliseconds(150)).ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(async _ => await ExecuteUiFunctionWithErrorHandling(BuildNewFileNamesAsync));
         // TacetFiles is a live subset of NewFiles containing only entries flagged as tacet. A null
         // flag counts as not tacet.

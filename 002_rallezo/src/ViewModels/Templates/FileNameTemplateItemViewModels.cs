@@ -10,6 +10,7 @@
 using System.Collections.Generic;
 using System.Reactive;
 using System.Windows.Input;
+using FluentAvalonia.UI.Controls;
 using rallezo.Controls;
 using rallezo.Lang;
 using rallezo.Services.FileNaming.Templates;
@@ -42,7 +43,7 @@ public sealed class FileNameTemplateItemViewModel : ReactiveObject
         // gets an empty label, which makes HasLabel false.
         Label = item.Kind switch
         {
-            FileNameTemplateItemKind.Field => FileNameTokens.IsKnown(item.Key)
+            FileNameTemplateItemKind.Token => FileNameTokens.IsKnown(item.Key)
                 ? translationSource[item.Key]
                 : $"<{item.Key}>", // an unknown token stays visible, marked as unknown
             FileNameTemplateItemKind.GroupStart => ConditionLabel(translationSource, item.ConditionText),
@@ -99,7 +100,7 @@ public sealed class FileNameTemplateItemViewModel : ReactiveObject
     /// </summary>
     public string AccessibleName => Item.Kind switch
     {
-        FileNameTemplateItemKind.Field => _translationSource.GetStringWithLiteralArguments(
+        FileNameTemplateItemKind.Token => _translationSource.GetStringWithLiteralArguments(
             "FileNameChipField", Label),
         FileNameTemplateItemKind.Text => Item.IsLineBreak
             ? _translationSource["TemplateLineBreak"]
@@ -114,7 +115,7 @@ public sealed class FileNameTemplateItemViewModel : ReactiveObject
     public bool StartedByTyping { get; set; }
 
     /// <summary>Whether the chip is a component field -- the markers have no value of their own.</summary>
-    public bool IsField => Item.Kind == FileNameTemplateItemKind.Field;
+    public bool IsField => Item.Kind == FileNameTemplateItemKind.Token;
 
     public bool IsText => Item.Kind == FileNameTemplateItemKind.Text;
 
@@ -281,7 +282,7 @@ public sealed record FileNameInsertOptionViewModel(string Header, string Value, 
 /// A naming-scheme problem to show the user, with its severity.
 /// </summary>
 public sealed record FileNameTemplateProblemViewModel(
-    string Message, InfoBarSeverity Severity = InfoBarSeverity.Error);
+    string Message, FAInfoBarSeverity Severity = FAInfoBarSeverity.Error);
 
 /// <summary>
 /// One token of the naming-scheme editor's insert menu, with the command that inserts it.

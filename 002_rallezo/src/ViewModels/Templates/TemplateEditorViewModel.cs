@@ -8,6 +8,7 @@
  * the domain. Clipboard copy and paste go through Interactions that the view must handle.
  */
 using System.Collections.ObjectModel;
+using FluentAvalonia.UI.Controls;
 using rallezo.Controls;
 using rallezo.Lang;
 using ReactiveUI;
@@ -386,7 +387,7 @@ public sealed class TemplateEditorViewModel : ReactiveObject
 				// argument, so the message names the offending token, condition or group.
 				return _translationSource.GetStringWithLiteralArguments(key, d.Text);
 			})
-			.Select(message => new FileNameTemplateProblemViewModel(message, InfoBarSeverity.Warning));
+			.Select(message => new FileNameTemplateProblemViewModel(message, FAInfoBarSeverity.Warning));
 	}
 }
 

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Reactive;
-using System.Reactive.Disposables.Fluent;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input.Platform;
@@ -15,6 +14,8 @@ using rallezo.Lang;
 using rallezo.ViewModels.Dialogs;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
+using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Disposables;
 using Cursor = Avalonia.Input.Cursor;
 
 namespace rallezo.Views.Dialogs;
@@ -27,7 +28,7 @@ public partial class AboutDialogView : ReactiveUserControl<AboutDialogViewModel>
         
         // The registration is disposed on deactivation, so activating the view again never stacks
         // duplicate handlers.
-        this.WhenActivated(disposables =>
+        this.WhenActivated((MultipleDisposable disposables) =>
         {
             var cv  = ViewModel;
             if (cv is null) return;

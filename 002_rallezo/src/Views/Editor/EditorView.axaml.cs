@@ -33,6 +33,8 @@ using rallezo.ViewModels.Editor.CanvasObjects;
 using PanAndZoom;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
+using ReactiveUI.Primitives;
+using ReactiveUI.Primitives.Disposables;
 using SelectionMode = rallezo.Domain.Entities.SelectionMode;
 
 namespace rallezo.Views.Editor;
@@ -43,11 +45,11 @@ public partial class EditorView : ReactiveUserControl<EditorViewModel>
     {
         InitializeComponent();
 
-        this.WhenActivated(d =>
+        this.WhenActivated((MultipleDisposable d) =>
         {
             // Tying the handler to the activation disposable means copy requests reach the
             // clipboard only while this view is active.
-            d(Interactions.Interactions.CopyCanvasObjectModel.RegisterHandler(CopyCanvasObjectModelAsync));
+            Interactions.Interactions.CopyCanvasObjectModel.RegisterHandler(CopyCanvasObjectModelAsync).DisposeWith(d);
 
             // The rulers mark the extent of a selected rectangle-selecting object, except a
             // MarkedRangeCanvasObject, and follow its position, size and visibility live. Any
@@ -55,14 +57,13 @@ public partial class EditorView : ReactiveUserControl<EditorViewModel>
             // the previous object's stream, so an old selection's later moves never update the
             // mark. For example, a visible object at (10, 20) sized 100×50 gives Rect(10, 20, 100,
             // 50).
-            this.WhenAnyValue(v => v.ViewModel!.CanvasContext.SelectedCanvasObject)
+            Observable.Switch(this.WhenAnyValue(v => v.ViewModel!.CanvasContext.SelectedCanvasObject)
                 .Select(selected => selected is RectangleSelectingCanvasObject rectangle and not MarkedRangeCanvasObject
                     ? rectangle.WhenAnyValue(o => o.X, o => o.Y, o => o.Width, o => o.Height, o => o.IsVisible,
                         (x, y, width, height, visible) => visible
                             ? (Rect?)new Rect(x, y, width, height)
                             : null)
-                    : Observable.Return((Rect?)null))
-                .Switch()
+                    : Observable.Return((Rect?)null)))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(extent => Rulers.Mark = extent)
                 .DisposeWith(d);
@@ -227,7 +228,7 @@ public partial class EditorView : ReactiveUserControl<EditorViewModel>
 
                     // Outside Selection mode, Delete leaves the object alone.
                     case Key.Back or Key.Delete
-                        when !shift && vm.SelectionMode == SelectionMode.Selection && vm.CanvasContext.SelectedCanvasObject != null:
+                        when !shift && vm.SelectionMode == SelectionMode.ObjectSelect && vm.CanvasContext.SelectedCanvasObject != null:
                         vm.DeleteSelectedCanvasObject();
                         e.Handled = true;
                         break;

@@ -41,11 +41,10 @@ public partial class PlacingOverlay : UserControl
 
         // Switch drops the subscription to the previous view model when DataContext changes, and a
         // context that is not an EditorViewModel yields an empty list, which hides the outline.
-        this.GetObservable(DataContextProperty)
+        Observable.Switch(this.GetObservable(DataContextProperty)
             .Select(context => context is EditorViewModel vm
                 ? vm.WhenAnyValue((EditorViewModel e) => e.PendingCutMarker)
-                : Observable.Return<IReadOnlyList<IReadOnlyList<LinePoint>>>(Array.Empty<IReadOnlyList<LinePoint>>()))
-            .Switch()
+                : Observable.Return<IReadOnlyList<IReadOnlyList<LinePoint>>>(Array.Empty<IReadOnlyList<LinePoint>>())))
             .Subscribe(ShowPendingCut);
     }
 
@@ -94,14 +93,14 @@ public partial class PlacingOverlay : UserControl
         var current = e.GetPosition(PlacingCanvas);
         switch (vm.Placing)
         {
-            case PlacingTool.Rectangle or PlacingTool.RoundedRectangle or PlacingTool.Ellipse or PlacingTool.Circle:
+            case PlacingTool.Rectangle or PlacingTool.Oval or PlacingTool.Circle:
                 // With a press at (50,40) and the pointer at (20,60), width is 30 and height 20, a
                 // Circle makes both 30, and the shape's left is 50-30=20 and its top is 40.
                 var width = Math.Abs(current.X - start.X);
                 var height = Math.Abs(current.Y - start.Y);
                 if (vm.Placing == PlacingTool.Circle) width = height = Math.Max(width, height);
                 
-                var shape = vm.Placing is PlacingTool.Rectangle or PlacingTool.RoundedRectangle ? (Shape)DraggedBox : DraggedOval;
+                var shape = vm.Placing is PlacingTool.Rectangle ? (Shape)DraggedBox : DraggedOval;
                 shape.Width = width;
                 shape.Height = height;
                 Canvas.SetLeft(shape, current.X < start.X ? start.X - width : start.X);

@@ -6,7 +6,7 @@ using Avalonia.Markup.Xaml;
 
 namespace rallezo.Views.FileNaming;
 
-public class SectionPlayersView : UserControl
+public partial class SectionPlayersView : UserControl
 {
     public SectionPlayersView()
     {

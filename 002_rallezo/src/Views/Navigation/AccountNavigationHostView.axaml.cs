@@ -1,5 +1,5 @@
 /*
- * Code-behind for a control whose markup displays the view model's CurrentViewModel.
+ * Code-behind for a control whose markup displays the view model's ContentViewModel.
  */
 using ReactiveUI.Avalonia;
 using rallezo.ViewModels.Navigation;

@@ -9,7 +9,7 @@ namespace rallezo.Views.Navigation
     {
         public MainNavigationHostView()
         {
-            // Builds the markup's KeptViewsHost, bound to CurrentViewModel.
+            // Builds the markup's KeptViewsHost, bound to ContentViewModel.
             InitializeComponent();
         }
     }

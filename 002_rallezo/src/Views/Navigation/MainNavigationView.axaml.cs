@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using rallezo.Controls;
 using rallezo.Converters;
-using rallezo.Data;
 using FluentAvalonia.UI.Controls;
 using FluentAvalonia.UI.Controls.Primitives;
 using rallezo.ViewModels;

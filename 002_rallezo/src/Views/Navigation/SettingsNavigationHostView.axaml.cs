@@ -11,19 +11,10 @@ using ReactiveUI.Avalonia;
 
 namespace rallezo.Views.Navigation;
 
-public class SettingsNavigationHostView : ReactiveUserControl<SettingsNavigationHostViewModel>
+public partial class SettingsNavigationHostView : ReactiveUserControl<SettingsNavigationHostViewModel>
 {
     public SettingsNavigationHostView()
     {
         this.InitializeComponent();
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

@@ -35,7 +35,7 @@ public partial class BookletPagesView : ReactiveUserControl<BookletPagesViewMode
             PagesScrollViewer,
             PagesItemControl,
             LeadingButtons,
-            () => ViewModel?.Pages ?? System.Array.Empty<PageThumbnailViewModel>());
+            () => (IReadOnlyList<PageThumbnailViewModel>?)ViewModel?.Pages ?? System.Array.Empty<PageThumbnailViewModel>());
         PlaceholdersFirst.Follow(this);
     }
 }

@@ -17,6 +17,19 @@ namespace rallezo.Views.Pagination;
 
 public partial class PageActionsBar : UserControl
 {
+    /// <summary>
+    /// Host width under which the bar switches to its compact buttons: about the width the five
+    /// full-size buttons need.
+    /// </summary>
+    private const double CompactBelow = 160;
+
+    private Control? _host;
+    private bool _hovered;
+    private bool _attached;
+    private bool _suppressed;
+    private IDisposable? _focusWatch;
+    private IDisposable? _builtWatch;
+
     public PageActionsBar()
     {
         InitializeComponent(true);
@@ -134,7 +147,7 @@ public partial class PageActionsBar : UserControl
 
         _builtWatch?.Dispose();
         // The whole bar stays disabled until the page reports that it is built.
-        _builtWatch = Page?.WhenAnyValue(p => p.IsBuilt)
+        _builtWatch = Page?.WhenAnyValueUnsafe(p => p.IsBuilt)
             .Subscribe(built => IsEnabled = built);
     }
 

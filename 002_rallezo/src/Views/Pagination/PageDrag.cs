@@ -20,6 +20,7 @@ using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
@@ -27,6 +28,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using rallezo.Behaviors;
 using rallezo.Controls;
+using Page = rallezo.Controls.Page;
 using rallezo.Services.Pdf;
 using rallezo.ViewModels.Pagination;
 
@@ -40,6 +42,42 @@ namespace rallezo.Views.Pagination;
 /// </summary>
 public abstract partial class PageDrag
 {
+    protected PageDrag(
+        Control view,
+        ScrollViewer scrollViewer,
+        Control items,
+        Control? leadingButtons,
+        Func<IReadOnlyList<PageThumbnailViewModel>> pages
+    )
+    {
+        _view = view;
+        _scrollViewer = scrollViewer;
+        // Without leading buttons a detached stand-in takes their opacity changes.
+        _leadingButtons = leadingButtons ?? new Panel();
+        _pages = pages;
+        // Tunnel with handledEventsToo, so the press is seen before a page's own handling can
+        // mark it handled.
+        items.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed,
+            RoutingStrategies.Tunnel, handledEventsToo: true);
+        items.AddHandler(InputElement.PointerMovedEvent, OnPointerMoved,
+            RoutingStrategies.Bubble, handledEventsToo: true);
+        items.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased,
+            RoutingStrategies.Bubble, handledEventsToo: true);
+        view.AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>The panel that lays out the pages; drag positions are in its coordinates.</summary>
+    protected abstract Panel ItemsPanel { get; }
+
+    /// <summary>The pages view; its data context gives the pages and its ancestor the pagination.</summary>
+    private readonly Control _view;
+    /// <summary>The insert buttons before the first page, faded out while pages float.</summary>
+    private readonly Control _leadingButtons;
+    /// <summary>Each control raised by Float, with the z-index ReleaseAll puts back.</summary>
+    private readonly Dictionary<Control, int> _raised = new();
+    /// <summary>The page dropped on, whose preview stays paused until the pointer leaves it.</summary>
+    private Page? _pausedPage;
+
     /// <summary>
     /// A press is a drag once the pointer has moved this far; until then it is a click or
     /// a selection gesture and nothing moves.
@@ -447,7 +485,8 @@ public abstract partial class PageDrag
     /// </summary>
     private void Float(Page page, Point at, int depth)
     {
-        if (ItemOf(page) is { } item)
+        var item = ItemOf(page);
+        if (item is not null)
         {
             // The item is cleared of motion so only the page inside it moves.
             item.Transitions = null;
@@ -513,8 +552,12 @@ public abstract partial class PageDrag
     /// <summary>
     /// A single translate operation, the form that the transition in Slide interpolates.
     /// </summary>
-    private static ITransform Translate(Vector offset) =>
-        TransformOperations.CreateBuilder(1).AppendTranslate(offset.X, offset.Y).Build();
+    private static ITransform Translate(Vector offset)
+    {
+        var builder = TransformOperations.CreateBuilder(1);
+        builder.AppendTranslate(offset.X, offset.Y);
+        return builder.Build();
+    }
 
     /// <summary>
     /// Keeps the preview of the page under the pointer paused after a drop while the

@@ -82,7 +82,7 @@ namespace rallezo.Views.Pagination
                 // neither display-mode case.
                 case Key.D1 or Key.NumPad1 when !shift:
                 {
-                    vm.CurrentDisplayMode = PaginationDisplayMode.Thumbnails;
+                    vm.CurrentDisplayMode = PaginationDisplayMode.Single;
                     e.Handled = true;
                     return;
                 }

@@ -13,12 +13,14 @@ namespace rallezo.Views.Pagination;
 
 public partial class SinglePagesView : ReactiveUserControl<SinglePagesViewModel>
 {
+    private readonly ThumbnailPageDrag _drag;
+
     public SinglePagesView()
     {
         InitializeComponent();
         // The lambda reads ViewModel on every call, so a view model set later is seen; with none,
         // it gives an empty list.
-        _drag = new ThumbnailPageDrag(this, PagesScrollViewer, PagesItemControl, LeadingButtons, () => ViewModel?.Pages ?? []);
+        _drag = new ThumbnailPageDrag(this, PagesScrollViewer, PagesItemControl, LeadingButtons, () => (IReadOnlyList<PageThumbnailViewModel>?)ViewModel?.Pages ?? []);
         PlaceholdersFirst.Follow(this);
     }
 }

@@ -10,6 +10,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using rallezo.Controls;
+using Page = rallezo.Controls.Page;
 using rallezo.ViewModels.Pagination;
 
 namespace rallezo.Views.Pagination;

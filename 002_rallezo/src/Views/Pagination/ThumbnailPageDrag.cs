@@ -12,6 +12,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using rallezo.Controls;
+using Page = rallezo.Controls.Page;
 using rallezo.ViewModels.Pagination;
 
 namespace rallezo.Views.Pagination;

@@ -16,10 +16,10 @@ public partial class CopyNumbersEditorView : UserControl
     }
 
     private void OnDeskChecked(object sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        Choose(sender, CopyNumberStyle.Desk);
+        Choose(sender, CopyNumberStyle.CopyNumberDesk);
 
     private void OnPartChecked(object sender, Avalonia.Interactivity.RoutedEventArgs e) =>
-        Choose(sender, CopyNumberStyle.Part);
+        Choose(sender, CopyNumberStyle.CopyNumberPart);
 
     private void Choose(object sender, CopyNumberStyle style)
     {

@@ -24,7 +24,7 @@ namespace rallezo.Views.Splitting
             InitializeComponent();
             // The activation block is empty, so nothing is subscribed or disposed when the view
             // activates.
-            this.WhenActivated(disposables =>
+            this.WhenActivated((Action<IDisposable> disposables) =>
             {
             });
         }

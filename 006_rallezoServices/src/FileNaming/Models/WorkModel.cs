@@ -452,10 +452,10 @@ namespace rallezo.Services.Extensions
         };
 
         /// <summary>
-        /// The reverse mapping is a plain static method rather than an extension; it also falls
-        /// back to Left for any other Avalonia value, so such values do not survive a round trip.
+        /// The reverse mapping falls back to Left for any other Avalonia value, so such values do
+        /// not survive a round trip.
         /// </summary>
-        public static Domain.Entities.TextAlignment FromAvalonia(TextAlignment alignment) => alignment switch
+        public static Domain.Entities.TextAlignment FromAvalonia(this TextAlignment alignment) => alignment switch
         {
             TextAlignment.Left => Domain.Entities.TextAlignment.Left,
             TextAlignment.Center => Domain.Entities.TextAlignment.Center,

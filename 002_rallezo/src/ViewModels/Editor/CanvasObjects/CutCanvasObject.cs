@@ -191,7 +191,7 @@ public class CutCanvasObject : MarkedRangeCanvasObject
 
     public bool HasAdjustedBackground => Backgrounds.Count > 0;
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ResetBackgroundCommand { get; }
+    public ReactiveCommand<Unit, Unit> ResetBackgroundCommand { get; }
 
     /// <summary>
     ///     The background outline corners drawn while editing; empty when
@@ -216,7 +216,7 @@ public class CutCanvasObject : MarkedRangeCanvasObject
         set => this.RaiseAndSetIfChanged(ref _selectedBackgroundPoint, value);
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ResetCurveCommand { get; }
+    public ReactiveCommand<Unit, Unit> ResetCurveCommand { get; }
 
     /// <summary>
     ///     The control corners of the bezier curve the cut follows, drawn
@@ -609,7 +609,7 @@ public class CutCanvasObject : MarkedRangeCanvasObject
         }
 
         // Straight links, and wavy lines with fewer than two points, get no curve handles.
-        if (LinkStyle != CutLinkStyle.Curved || PageDrawing.WavyLine is not { Count: > 1 } wavyLine)
+        if (LinkStyle != CutLinkStyle.Wavy || PageDrawing.WavyLine is not { Count: > 1 } wavyLine)
         {
             CurveHandles = [];
             return;

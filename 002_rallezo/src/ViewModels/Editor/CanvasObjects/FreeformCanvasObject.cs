@@ -28,13 +28,13 @@ namespace rallezo.ViewModels.Editor.CanvasObjects;
 public class FreeformCanvasObject : ShapeCanvasObject, IPointEditingCanvasObject
 {
     /// <summary>
-    /// Names of the point-editing properties, taken through the interface so the same strings match
+    /// Names of the point-editing properties, so the same strings match
     /// in both freeform classes.
     /// </summary>
     public static readonly IReadOnlySet<string> EditingProperties = new HashSet<string>
     {
         nameof(IPointEditingCanvasObject.IsEditingPoints),
-        nameof(IPointEditingCanvasObject.SelectedPoint),
+        nameof(SelectedPoint),
         nameof(IPointEditingCanvasObject.ShowsBoxHandles),
     };
 

@@ -30,13 +30,13 @@ namespace rallezo.ViewModels.Editor.CanvasObjects;
 public class FreeformLineCanvasObject : ShapeCanvasObject, IPointEditingCanvasObject
 {
     /// <summary>
-    /// Names of the point-editing properties, taken through the interface so the strings match
+    /// Names of the point-editing properties, so the strings match
     /// those of the filled freeform shape.
     /// </summary>
     public static readonly IReadOnlySet<string> EditingProperties = new HashSet<string>
     {
         nameof(IPointEditingCanvasObject.IsEditingPoints),
-        nameof(IPointEditingCanvasObject.SelectedPoint),
+        nameof(SelectedPoint),
         nameof(IPointEditingCanvasObject.ShowsBoxHandles),
     };
 
@@ -59,7 +59,7 @@ public class FreeformLineCanvasObject : ShapeCanvasObject, IPointEditingCanvasOb
     }
 
     /// <summary>
-    /// ArrowHead.None at an end removes the hit area around that end in IsClickInsideBounds. Any
+    /// ArrowHead.ArrowHeadNone at an end removes the hit area around that end in IsClickInsideBounds. Any
     /// other value adds it.
     /// </summary>
     private rallezo.Domain.Entities.ArrowHead _startArrowHead;
@@ -341,8 +341,8 @@ public class FreeformLineCanvasObject : ShapeCanvasObject, IPointEditingCanvasOb
         // && binds tighter than ||, so each head is tested only against its own end: the start
         // head with path[0], the end head with the last point. Both ends are the raw points, not
         // smoothed ones.
-        return StartArrowHead != rallezo.Domain.Entities.ArrowHead.None && IsWithin(path[0], point, head) ||
-               EndArrowHead != rallezo.Domain.Entities.ArrowHead.None && IsWithin(path[^1], point, head);
+        return StartArrowHead != rallezo.Domain.Entities.ArrowHead.ArrowHeadNone && IsWithin(path[0], point, head) ||
+               EndArrowHead != rallezo.Domain.Entities.ArrowHead.ArrowHeadNone && IsWithin(path[^1], point, head);
     }
 
     /// <summary>

@@ -18,6 +18,11 @@ public interface IPointEditingCanvasObject : ICanvasObject
     bool HasSelectedPoint { get; }
 
     /// <summary>
+    /// Whether the box handles show instead of the point handles.
+    /// </summary>
+    bool ShowsBoxHandles { get; }
+
+    /// <summary>
     /// Picks a point at the canvas click, or returns null.
     /// </summary>
     LinePoint? PickPointAt(double clickX, double clickY);

@@ -66,8 +66,8 @@ public class ImageCanvasObject(ISettingsService settingsService, IEditorService 
         PositionAnchor = imageCanvasObjectModel.PositionAnchor;
         // Objects in a page template are pinned to the selected page and the current file,
         // whatever the defaults say.
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.SelectedPage : imageCanvasObjectModel.PagesToAddTo;
-        FileScope = isInPageTemplate ? FileScope.CurrentFileOnly : imageCanvasObjectModel.FileScope;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : imageCanvasObjectModel.PagesToAddTo;
+        FileScope = isInPageTemplate ? FileScope.SingleFile : imageCanvasObjectModel.FileScope;
         // The page range is one-based text, so a pageIndex of 0 becomes "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

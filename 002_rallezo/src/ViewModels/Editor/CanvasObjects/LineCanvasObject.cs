@@ -178,8 +178,8 @@ public class LineCanvasObject : ShapeCanvasObject
         var headReach = CanvasLineGeometry.ArrowHeadLength(StrokeWidth) / 2 + 4;
 
         // Each end that carries a head also accepts clicks within half the head length plus 4 of
-        // that end; ends with ArrowHead.None add nothing.
-        return (StartArrowHead != ArrowHead.None && IsWithin(StartPoint, clickX, clickY, headReach)) || (EndArrowHead != ArrowHead.None && IsWithin(EndPoint, clickX, clickY, headReach));
+        // that end; ends with ArrowHead.ArrowHeadNone add nothing.
+        return (StartArrowHead != ArrowHead.ArrowHeadNone && IsWithin(StartPoint, clickX, clickY, headReach)) || (EndArrowHead != ArrowHead.ArrowHeadNone && IsWithin(EndPoint, clickX, clickY, headReach));
     }
 
     /// <summary>

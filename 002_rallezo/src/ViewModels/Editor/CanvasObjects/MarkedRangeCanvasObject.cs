@@ -18,6 +18,9 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Avalonia.Media;
 using rallezo.Domain.Entities;
+using rallezo.Lang;
+using rallezo.Services.Canvas;
+using rallezo.Services.Settings;
 using rallezo.Services.Editor;
 using rallezo.Services.Editor.Models;
 using rallezo.Services.TextAndNumbering;
@@ -28,7 +31,8 @@ using ReactiveUI;
 namespace rallezo.ViewModels.Editor.CanvasObjects;
 
 public abstract class MarkedRangeCanvasObject(
-    CanvasObjectViewModel canvasObjectViewModel) : RectangleSelectingCanvasObject(canvasObjectViewModel)
+    ISettingsService settingsService, IEditorService editorService, TranslationSource translationSource)
+    : RectangleSelectingCanvasObject(settingsService, editorService, translationSource)
 {
     /// <summary>Names of the view-state properties reported by <see cref="IsPageContextProperty" />.</summary>
     public static readonly IReadOnlySet<string> PageContextProperties = new HashSet<string>
@@ -93,7 +97,7 @@ public abstract class MarkedRangeCanvasObject(
     private IReadOnlyList<LineEnd> _labelHandleEnds = [];
     private LineEnd? _movingEnd;
     private int _currentPageIndex;
-    private CutPageDrawing _pageDrawing = CutPageDrawing.Empty;
+    private CutPageDrawing _pageDrawing = CutPageDrawing.Nothing;
     private IReadOnlyList<CutPageLabel> _pageLabels = [];
     private IReadOnlyList<LinePoint> _markerHandles = [];
 
@@ -342,7 +346,7 @@ public abstract class MarkedRangeCanvasObject(
 
     /// <summary>The style the drawing is computed with.</summary>
     public virtual CutStyle Style => new(MarkerStyle, CutGeometry.ToPoints(MarkerHeightMillimeters),
-        MarkerLineWidth, CutLinkStyle.Smart, 0d, 0, 0d, null, false, null);
+        MarkerLineWidth, CutLinkStyle.None, 0d, 0, 0d, null, false, null);
 
     /// <summary>
     /// Builds the label typeface from the family plus the bold and italic flags; Redraw and
@@ -379,8 +383,8 @@ public abstract class MarkedRangeCanvasObject(
 
         Id = Guid.NewGuid();
         PositionAnchor = PageLocation.TopLeft;
-        PagesToAddTo = PagesToAddTo.SpecifiedRange;
-        FileScope = FileScope.SpecifiedFile;
+        PagesToAddTo = PagesToAddTo.CurrentPage;
+        FileScope = FileScope.SingleFile;
         // Page ranges are one-based text, so page index 2 gives "3". SetEnds below rewrites this
         // through PageRange from the same index, with the same result.
         SpecifiedPageRange = (pageIndex + 1).ToString();
@@ -718,9 +722,9 @@ public abstract class MarkedRangeCanvasObject(
         model.RelativeXPdfUnits = RelativeX;
         model.RelativeYPdfUnits = RelativeY;
         model.PositionAnchor = PositionAnchor;
-        model.PagesToAddTo = PagesToAddTo.SpecifiedRange;
+        model.PagesToAddTo = PagesToAddTo.CurrentPage;
         model.SpecifiedPageRange = PageRange(StartPageIndex, EndPageIndex);
-        model.FileScope = FileScope.SpecifiedFile;
+        model.FileScope = FileScope.SingleFile;
         model.SpecifiedFullFileName = SpecifiedFullFileName;
         model.IsSelectable = IsSelectable;
         model.MarkerStyle = MarkerStyle;

@@ -27,6 +27,7 @@ using rallezo.Services.TextAndNumbering.Models;
 using rallezo.Utilities;
 using rallezo.Utilities.Extensions;
 using ReactiveUI;
+using TextAlignment = Avalonia.Media.TextAlignment;
 
 namespace rallezo.ViewModels.Editor.CanvasObjects;
 
@@ -92,7 +93,7 @@ public class PageNumbersCanvasObject : TextCanvasObject
     private bool _skipLastPage;
     private bool _mirrorOnEvenPages;
     private bool _useFoldoutSubNumbering = true;
-    private PageNumberStyle _foldoutSubNumberStyle = PageNumberStyle.Arabic;
+    private PageNumberStyle _foldoutSubNumberStyle = PageNumberStyle.Decimal;
     private string _foldoutSubNumberSeparator = string.Empty;
     /// <summary>
     /// Set only by SetPageContext. When it is false, UpdateText hides the label whatever the scope
@@ -331,7 +332,7 @@ public class PageNumbersCanvasObject : TextCanvasObject
         // With FileScope set to CurrentFile, the label shows only when SpecifiedFullFileName
         // equals the current file. An unticked file hides it in every scope.
         var fileApplies = _isFileTicked
-            && (FileScope == FileScope.AllFilesInList || SpecifiedFullFileName == CurrentFullFileName);
+            && (FileScope == FileScope.MultipleFiles || SpecifiedFullFileName == CurrentFullFileName);
         var pageApplies = PagesToAddToExtensions.IsVisibleOnPage(
             PagesToAddTo,
             SpecifiedPageRange,
@@ -347,14 +348,14 @@ public class PageNumbersCanvasObject : TextCanvasObject
     public bool HasFileSpecificSections =>
         Sections.Any(IsCurrentFileSection);
 
-    public bool AppliesToMultipleFiles => FileScope == FileScope.AllFilesInList;
+    public bool AppliesToMultipleFiles => FileScope == FileScope.MultipleFiles;
 
     /// <summary>
     /// Offered only when a shared sequence exists, this file has no sections of its own yet, and a
     /// file is known.
     /// </summary>
     public bool CanCustomiseForFile =>
-        FileScope == FileScope.AllFilesInList &&
+        FileScope == FileScope.MultipleFiles &&
         !HasFileSpecificSections &&
         !string.IsNullOrEmpty(CurrentFullFileName);
 
@@ -552,7 +553,7 @@ public class PageNumbersCanvasObject : TextCanvasObject
         // Default-sequence sections follow page edits only when the object is scoped to this one
         // file. Otherwise they apply to every file and are left alone.
         var defaultSequenceBelongsToFile =
-            FileScope == FileScope.CurrentFile && SpecifiedFullFileName == fullFileName;
+            FileScope == FileScope.SingleFile && SpecifiedFullFileName == fullFileName;
         return Sections
             .Where(s => s.FullFileName == fullFileName ||
                         (string.IsNullOrEmpty(s.FullFileName) && defaultSequenceBelongsToFile))
@@ -648,7 +649,7 @@ public class PageNumbersCanvasObject : TextCanvasObject
         Width = defaultCanvasObjectModel.WidthPdfUnits;
         HeightMillimeters = 10;
 
-        PositionAnchor = PageLocation.BottomRightCorner;
+        PositionAnchor = PageLocation.BottomRight;
         RelativeXMillimeters = 5;
         RelativeYMillimeters = 5;
 
@@ -656,8 +657,8 @@ public class PageNumbersCanvasObject : TextCanvasObject
 
         // A template label goes on template pages of the given file only. Any other label goes on
         // all pages of all files.
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.PageTemplate : PagesToAddTo.AllPages;
-        FileScope = isInPageTemplate ? FileScope.CurrentFile : FileScope.AllFilesInList;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : PagesToAddTo.AllPages;
+        FileScope = isInPageTemplate ? FileScope.SingleFile : FileScope.MultipleFiles;
         // pageIndex is zero-based, so index 0 gives the range "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

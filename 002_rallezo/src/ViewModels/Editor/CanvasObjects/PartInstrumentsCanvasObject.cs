@@ -58,8 +58,8 @@ public class PartInstrumentsCanvasObject : TextCanvasObject
         PositionAnchor = defaultCanvasObjectModel.PositionAnchor;
         // Inside a page template the object is always tied to a specified page and applies to all
         // files, whatever the default says.
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.SpecifiedPage : defaultCanvasObjectModel.PagesToAddTo;
-        FileScope = isInPageTemplate ? FileScope.AllFiles : defaultCanvasObjectModel.FileScope;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : defaultCanvasObjectModel.PagesToAddTo;
+        FileScope = isInPageTemplate ? FileScope.MultipleFiles : defaultCanvasObjectModel.FileScope;
         // pageIndex is zero-based while the range is one-based, so index 0 is stored as "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

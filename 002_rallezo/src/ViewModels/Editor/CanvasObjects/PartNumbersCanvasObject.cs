@@ -93,8 +93,8 @@ public class PartNumbersCanvasObject : TextCanvasObject
     /// </summary>
     private static CopyLabelFile PreviewLabel(DeskNumberPreview preview, TotalStyle showTotalOn, FractionBarDisplayType fractionBar)
     {
-        CopyNumbering deskNumber = new(CopyNumberStyle.Number, CopyPartNumberSource.Position, CopyFirstCopy.None, CopyCombinedParts.None, CopyExtraCopies.None, null, "Desk ", copyTotal: CopyTotal.Running, showTotalOn: showTotalOn, fractionBarDisplayType: fractionBar);
-        CopyNumbering partNumber = new(CopyNumberStyle.NumberOfNumbers, CopyPartNumberSource.Position, CopyFirstCopy.None, CopyCombinedParts.None, CopyExtraCopies.None, null, "", showTotalOn: showTotalOn, fractionBarDisplayType: fractionBar);
+        CopyNumbering deskNumber = new(CopyNumberStyle.CopyNumberDesk, CopyPartNumberSource.CopyPartNumberInEnsemble, CopyFirstCopy.CopyFirstCopyPlain, CopyCombinedParts.CopyCombinedEachPlayer, CopyExtraCopies.CopyExtraAdditions, null, "Desk ", Total: CopyTotal.Played, ShowTotalOn: showTotalOn, FractionBar: fractionBar);
+        CopyNumbering partNumber = new(CopyNumberStyle.CopyNumberPart, CopyPartNumberSource.CopyPartNumberInEnsemble, CopyFirstCopy.CopyFirstCopyPlain, CopyCombinedParts.CopyCombinedEachPlayer, CopyExtraCopies.CopyExtraAdditions, null, "", ShowTotalOn: showTotalOn, FractionBar: fractionBar);
 
         // Each preview kind maps to one fixed sample; any unlisted value, including the default
         // enum value, falls back to the desk-number sample. The part-copy case uses a
@@ -135,8 +135,8 @@ public class PartNumbersCanvasObject : TextCanvasObject
         IsItalic = defaultCanvasObjectModel.IsItalic;
         TextAlignment = defaultCanvasObjectModel.TextAlignment.ToAvalonia();
         PositionAnchor = defaultCanvasObjectModel.PositionAnchor;
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.SpecifiedPage : defaultCanvasObjectModel.PagesToAddTo;
-        FileScope = isInPageTemplate ? FileScope.AllFiles : defaultCanvasObjectModel.FileScope;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : defaultCanvasObjectModel.PagesToAddTo;
+        FileScope = isInPageTemplate ? FileScope.MultipleFiles : defaultCanvasObjectModel.FileScope;
         // Converts the zero-based pageIndex to a one-based page number, so index 2 becomes "3".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

@@ -68,8 +68,8 @@ public abstract class ShapeCanvasObject : RectangleSelectingCanvasObject
         }
 
         PositionAnchor = defaultCanvasObjectModel.PositionAnchor;
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.SpecifiedPage : defaultCanvasObjectModel.PagesToAddTo;
-        FileScope = isInPageTemplate ? FileScope.AllFiles : defaultCanvasObjectModel.FileScope;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : defaultCanvasObjectModel.PagesToAddTo;
+        FileScope = isInPageTemplate ? FileScope.MultipleFiles : defaultCanvasObjectModel.FileScope;
         // pageIndex is zero-based, so page index 0 is stored as the range "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

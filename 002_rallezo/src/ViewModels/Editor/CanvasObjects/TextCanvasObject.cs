@@ -24,6 +24,8 @@ using rallezo.Utilities.Extensions;
 using rallezo.Lang;
 using ReactiveUI;
 using ReactiveUI.SourceGenerators;
+using FontStyle = Avalonia.Media.FontStyle;
+using TextAlignment = Avalonia.Media.TextAlignment;
 
 namespace rallezo.ViewModels.Editor.CanvasObjects;
 
@@ -197,10 +199,10 @@ public partial class TextCanvasObject : RectangleSelectingCanvasObject
         // Inside a page template the box is always limited to this page and this file, ignoring
         // the saved scope.
         PagesToAddTo = isInPageTemplate
-            ? PagesToAddTo.ThisPageOnly
+            ? PagesToAddTo.CurrentPage
             : defaultCanvasObjectModel!.PagesToAddTo;
         FileScope = isInPageTemplate
-            ? FileScope.ThisFileOnly
+            ? FileScope.SingleFile
             : defaultCanvasObjectModel!.FileScope;
         // The page range is 1-based text, so a pageIndex of 0 is stored as "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();

@@ -27,7 +27,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using System.Threading.Tasks;
-using Unit = System.Reactive.Unit;
 
 namespace rallezo.ViewModels.Editor.CanvasObjects;
 
@@ -245,7 +244,7 @@ public class WorkDetailsCanvasObject : TextCanvasObject
             .Where(d => d.Problem == FileNameTemplateProblem.UnclosedGroup)
             .Select(d => new FileNameTemplateProblemViewModel(
                 _translationSource.GetStringWithLiteralArguments("FileNameTemplateUnclosedGroup", d.Text),
-                Controls.InfoBarSeverity.Warning))
+                FluentAvalonia.UI.Controls.FAInfoBarSeverity.Warning))
             .ToArray();
 
     public override async Task InitialiseAsync(IEnumerable<FontFamilyModel> fonts, double canvasWidth, double canvasHeight, int pageIndex, string fullFileName, bool isInPageTemplate = false)
@@ -281,8 +280,8 @@ public class WorkDetailsCanvasObject : TextCanvasObject
         PositionAnchor = defaultCanvasObjectModel.PositionAnchor;
         // Objects in a page template always use InPageTemplate and all files in all versions,
         // whatever the defaults say.
-        PagesToAddTo = isInPageTemplate ? PagesToAddTo.InPageTemplate : defaultCanvasObjectModel.PagesToAddTo;
-        FileScope = isInPageTemplate ? FileScope.AllFilesAllVersions : defaultCanvasObjectModel.FileScope;
+        PagesToAddTo = isInPageTemplate ? PagesToAddTo.CurrentPage : defaultCanvasObjectModel.PagesToAddTo;
+        FileScope = isInPageTemplate ? FileScope.MultipleFiles : defaultCanvasObjectModel.FileScope;
         // The page index is zero-based and the range one-based, e.g. index 0 gives "1".
         SpecifiedPageRange = (pageIndex + 1).ToString();
         SpecifiedFullFileName = fullFileName;

@@ -70,11 +70,11 @@ public partial class EnsembleSettingsEditViewModel : rallezo.ViewModels.Navigati
 
     // True when the UI language is not English, which is when a second name field for that
     // language is shown beside the English one.
-    DisplayCurrentCulture = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
+    DisplayCurrentCulture = _translationSource.WhenAnyValue(t => t.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
 
     // WhenAnyValue emits the current culture straight away and then on each change, so the keys
     // last chosen by Create or Edit are translated again in the new language.
-    _titles = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Subscribe(_ => ShowTitles());
+    _titles = _translationSource.WhenAnyValue(t => t.CurrentCulture).Subscribe(_ => ShowTitles());
   }
 
   void ShowTitles()
@@ -155,7 +155,7 @@ public partial class EnsembleSettingsEditViewModel : rallezo.ViewModels.Navigati
       _logger.LogError(ex, "Could not load the shorthand of ensemble {EnsembleId}.", id);
       // After a failure the editor is loaded again with no id, not as new and with no pending
       // change, in place of the ensemble that failed.
-      await Shorthand.LoadAsync(null, isNew: false, pending: null);
+      await Shorthand.LoadAsync(null, isUnsaved: false, pending: null);
     }
   }
 

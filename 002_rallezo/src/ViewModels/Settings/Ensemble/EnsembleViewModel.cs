@@ -120,7 +120,7 @@ public class EnsembleViewModel : ReactiveObject, IDisposable
         this.RaiseAndSetIfChanged(ref _isDefault, isDefault);
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> DeleteCommand { get; }
+    public ReactiveCommand<Unit, Unit> DeleteCommand { get; }
 
     /// <summary>
     /// Rebuilds the details with the current names, keeping Id, IsBuiltIn and DisplayIndex from

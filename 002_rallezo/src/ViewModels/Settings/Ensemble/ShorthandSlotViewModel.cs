@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using rallezo.Services.InstrumentationParsing;
 using rallezo.Services.InstrumentationParsing.BuiltInSchemes;
 using ReactiveUI;
 using ReactiveUI.Validation.Helpers;

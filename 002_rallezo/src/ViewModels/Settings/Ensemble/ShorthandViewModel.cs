@@ -18,6 +18,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using rallezo.Lang;
+using rallezo.Services.InstrumentationParsing;
 using rallezo.Services.InstrumentationParsing.BuiltInSchemes;
 using rallezo.Services.InstrumentationParsing.Engine;
 using rallezo.Services.InstrumentationParsing.Shorthand;
@@ -256,7 +257,7 @@ public sealed class ShorthandViewModel : ReactiveObject, IDisposable
         var culture = _translationSource.CurrentCulture;
         // Only Ensemble-role sections can take a slot, in display order; NotUsed heads the list,
         // so it is the first option of every slot.
-        var sections = _sectionsService.GetSections(_ensembleId).Where(s => s.Role == Domain.Entities.SectionRole.Ensemble).OrderBy(s => s.SectionDisplayIndex).ToList();
+        var sections = _sectionsService.GetSections(_ensembleId).Where(s => s.Role == Domain.Entities.SectionRole.None).OrderBy(s => s.SectionDisplayIndex).ToList();
         var choices = new List<ShorthandSectionChoice> { NotUsed };
         choices.AddRange(sections.Select(s => new ShorthandSectionChoice(s.Id, s.GetName(culture).Name)));
         SectionChoices = choices;
@@ -549,13 +550,13 @@ public sealed class ShorthandViewModel : ReactiveObject, IDisposable
     private string Where(ShorthandSlot slot)
     {
         // Indexes are zero-based, so one is added for display: GroupIndex 0 with Position 2 reads
-        // as group 1, place 3. Pattern and Subset slots not located by riser number fall to the
-        // last arm.
+        // as group 1, place 3. Count and digit vectors not located by position fall to the last
+        // arm.
         return slot.Kind switch
         {
-            SegmentKind.Pattern or SegmentKind.Subset when slot.Locator == LocatorKind.RiserNumber => _translationSource.GetStringWithLiteralArguments("ShorthandSlotGroupNumber", (slot.GroupIndex + 1).ToString(), (slot.Position + 1).ToString()),
-            SegmentKind.Strings => _translationSource.GetStringWithLiteralArguments("ShorthandSlotStrings", (slot.Position + 1).ToString()),
-            SegmentKind.Combined => _translationSource.GetStringWithLiteralArguments("ShorthandSlotCombined", (slot.Position + 1).ToString()),
+            SegmentKind.CountVector or SegmentKind.DigitVector when slot.Locator == LocatorKind.Positional => _translationSource.GetStringWithLiteralArguments("ShorthandSlotGroupNumber", (slot.GroupIndex + 1).ToString(), (slot.Position + 1).ToString()),
+            SegmentKind.StringsVector => _translationSource.GetStringWithLiteralArguments("ShorthandSlotStrings", (slot.Position + 1).ToString()),
+            SegmentKind.CompoundPattern => _translationSource.GetStringWithLiteralArguments("ShorthandSlotCombined", (slot.Position + 1).ToString()),
             _ => slot.Locator == LocatorKind.Keyword ? _translationSource["ShorthandSlotKeyword"] : _translationSource.GetStringWithLiteralArguments("ShorthandSlotGroup", (slot.GroupIndex + 1).ToString())
         };
     }

@@ -176,7 +176,7 @@ public sealed class EditSectionNamingGroupDialogViewModel : ReactiveObject, IDis
             // When the inherit option is chosen, the group has no style of its own to preview.
             if (SelectedSubNumberStyle.Value is not { } style)
                 return "";
-            var format = new SubNumberFormat(style, SubNumberSeparator, alwaysIncludeFirst: false, usePlaceholders: false);
+            var format = new SubNumberFormat(style, SubNumberSeparator, false, false);
             // Sub-numbers 1 and 2 are placed on main number 2, between the number and the suffix,
             // exactly as Format joins them.
             return $"{Format(2, format.Format(1))}, {Format(2, format.Format(2))}";
@@ -213,7 +213,7 @@ public sealed class EditSectionNamingGroupDialogViewModel : ReactiveObject, IDis
         {
             if (SelectedNameSubNumberStyle.Value is not { } style)
                 return "";
-            var format = new SubNumberFormat(style, NameSubNumberSeparator, alwaysIncludeFirst: false, usePlaceholders: false);
+            var format = new SubNumberFormat(style, NameSubNumberSeparator, false, false);
             // This preview shows the sub-number after a fixed sample part name instead of using
             // the file pattern.
             return $"Cornet 2{format.Format(1)}, Cornet 2{format.Format(2)}";

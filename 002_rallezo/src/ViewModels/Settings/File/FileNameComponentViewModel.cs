@@ -19,7 +19,7 @@ public class FileNameComponentViewModel : ReactiveObject, ICloneable
         // The token is shown without its surrounding angle brackets and used as the translation
         // key, e.g. "<Title>" looks up "Title"; the label is refreshed whenever the culture
         // changes.
-        _displayText = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture )
+        _displayText = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => _translationSource.GetString(FileNameComponentModel.Token.Trim('<', '>')))
             .ToProperty(this, vm => vm.DisplayText);
     }

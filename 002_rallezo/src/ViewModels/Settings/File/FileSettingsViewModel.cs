@@ -420,7 +420,7 @@ namespace rallezo.ViewModels.Settings.File
                 problems.Add(new FileNameTemplateProblemViewModel(
                     _translationSource.GetStringWithLiteralArguments(
                         invalid.Length > 1 ? "InvalidCharacters" : "InvalidCharacter", string.Join(", ", invalid)),
-                    InfoBarSeverity.Error));
+                    FluentAvalonia.UI.Controls.FAInfoBarSeverity.Error));
             // Other ensembles' drafts are never shown, yet can make a profile refuse to save.
             foreach (var name in _drafts.Values
                          .Where(d => d.Profile.EnsembleId != _profile?.EnsembleId
@@ -430,7 +430,7 @@ namespace rallezo.ViewModels.Settings.File
                          .OfType<string>().ToArray())
                 problems.Add(new FileNameTemplateProblemViewModel(
                     _translationSource.GetStringWithLiteralArguments("FileNameOtherEnsembleInvalidCharacters", name),
-                    InfoBarSeverity.Error));
+                    FluentAvalonia.UI.Controls.FAInfoBarSeverity.Error));
             // The same problems are both shown in the editor and stored in FileNameProblems for
             // the validation rule.
             Editor.SetExtraProblems(problems);
@@ -835,14 +835,14 @@ namespace rallezo.ViewModels.Settings.File
         }
 
         /// <summary>
-        /// Considers only Part sections, lowest display index first, and needs an exact match with
+        /// Considers only sections without a role, lowest display index first, and needs an exact match with
         /// the constant. The lookup runs once for each candidate until one matches.
         /// </summary>
         public static SectionModel? ClarinetSection(
             IEnumerable<SectionModel> ensembleSections,
             Func<Guid, IEnumerable<string>> abbreviations) =>
             ensembleSections
-                .Where(s => s.Role == SectionRole.Part)
+                .Where(s => s.Role == SectionRole.None)
                 .OrderBy(s => s.SectionDisplayIndex)
                 .FirstOrDefault(s => abbreviations(s.Id).Contains(BassClarinetAbbreviation));
 
@@ -853,7 +853,7 @@ namespace rallezo.ViewModels.Settings.File
         public static SectionModel? ExampleSection(
             IEnumerable<SectionModel> ensembleSections, Func<Guid, bool> hasInstruments) =>
             ensembleSections
-                .Where(s => s.Role == SectionRole.Part)
+                .Where(s => s.Role == SectionRole.None)
                 .OrderBy(s => s.SectionDisplayIndex)
                 .FirstOrDefault(s => hasInstruments(s.Id));
 

@@ -11,7 +11,6 @@ using System.Reactive;
 using rallezo.Lang;
 using rallezo.Services.InstrumentsAndSections;
 using rallezo.Services.InstrumentsAndSections.Models;
-using rallezo.ViewModels.Core;
 using ReactiveUI;
 
 namespace rallezo.ViewModels.Settings.File;

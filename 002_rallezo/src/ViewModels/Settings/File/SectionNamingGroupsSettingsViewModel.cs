@@ -240,8 +240,8 @@ public sealed class SectionNamingGroupsSettingsViewModel : ReactiveObject, IDisp
             // applied or cancelled.
             using var dialog = new EditSectionNamingGroupDialogViewModel(group, _translations);
             var result = await Interactions.Interactions.ShowEditSectionNamingGroupDialog.Handle(new ContentDialogParamsModel<EditSectionNamingGroupDialogViewModel>(
-                _translations, _translations["AddSectionNamingGroup"], dialog, isSecondaryButtonVisible: false,
-                primaryButtonContent: _translations["SectionNamingGroupApply"], secondaryButtonContent: _translations["Cancel"]));
+                _translations, _translations["AddSectionNamingGroup"], dialog,
+                primaryButtonText: _translations["SectionNamingGroupApply"], closeButtonText: _translations["Cancel"]));
             // A null result means the dialog was cancelled, and nothing changes.
             if (result is null) return;
             Groups.Add(new SectionNamingGroupEditorViewModel(result, _translations));
@@ -262,8 +262,8 @@ public sealed class SectionNamingGroupsSettingsViewModel : ReactiveObject, IDisp
             // GetPendingConfiguration would produce.
             using var dialog = new EditSectionNamingGroupDialogViewModel(group.ToData(Groups.IndexOf(group)), _translations);
             var result = await Interactions.Interactions.ShowEditSectionNamingGroupDialog.Handle(new ContentDialogParamsModel<EditSectionNamingGroupDialogViewModel>(
-                _translations, _translations["EditSectionNamingGroup"], dialog, isSecondaryButtonVisible: false,
-                primaryButtonContent: _translations["SectionNamingGroupApply"], secondaryButtonContent: _translations["Cancel"]));
+                _translations, _translations["EditSectionNamingGroup"], dialog,
+                primaryButtonText: _translations["SectionNamingGroupApply"], closeButtonText: _translations["Cancel"]));
             if (result is null) return;
             group.Apply(result);
             RefreshSummaries();
@@ -279,8 +279,8 @@ public sealed class SectionNamingGroupsSettingsViewModel : ReactiveObject, IDisp
         {
             using var dialog = new AssignSectionNamingGroupsDialogViewModel(Assignments, Groups, _translations);
             var result = await Interactions.Interactions.ShowAssignSectionNamingGroupsDialog.Handle(new ContentDialogParamsModel<AssignSectionNamingGroupsDialogViewModel>(
-                _translations, _translations["AssignSectionNamingGroups"], dialog, isSecondaryButtonVisible: false,
-                primaryButtonContent: _translations["SectionNamingGroupApply"], secondaryButtonContent: _translations["Cancel"]));
+                _translations, _translations["AssignSectionNamingGroups"], dialog,
+                primaryButtonText: _translations["SectionNamingGroupApply"], closeButtonText: _translations["Cancel"]));
             if (result is null) return;
             var sectionIds = Assignments.Select(a => a.SectionId).ToHashSet();
             var groupIds = Groups.Select(g => g.Id).ToHashSet();
@@ -319,8 +319,8 @@ public sealed class SectionNamingGroupsSettingsViewModel : ReactiveObject, IDisp
         {
             var result = await Interactions.Interactions.ShowContentDialog.Handle(new ContentDialogParamsModel<string>(
                 _translations, _translations["DeleteSectionNamingGroup"], _translations.GetStringWithLiteralArguments("SectionNamingGroupDeleteConfirmation", [group.Name]),
-                isSecondaryButtonVisible: false, primaryButtonContent: _translations["DeleteSectionNamingGroup"],
-                secondaryButtonContent: _translations["Cancel"]));
+                primaryButtonText: _translations["DeleteSectionNamingGroup"],
+                closeButtonText: _translations["Cancel"]));
 
             // Any answer other than the primary button, including closing the dialog, cancels the
             // deletion.

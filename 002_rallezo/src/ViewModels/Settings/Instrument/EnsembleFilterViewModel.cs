@@ -26,7 +26,7 @@ public class EnsembleFilterViewModel : ReactiveUI.ReactiveObject, IDisposable
     {
         Ensemble = ensemble;
         // The null branch stands for the unfiltered entry.
-        _name = (ensemble?.WhenAnyValue(e => e.Name) ?? translationSource.WhenAnyValue(t => t.CurrentCulture).Select(_ => translationSource["AllInstruments"]))
+        _name = (ensemble is not null ? ensemble.WhenAnyValue(e => e.Name) : translationSource.WhenAnyValue(t => t.CurrentCulture).Select(_ => translationSource["AllInstruments"]))
             .ToProperty(this, f => f.Name);
     }
     

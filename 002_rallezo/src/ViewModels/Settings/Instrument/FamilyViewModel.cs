@@ -24,7 +24,7 @@ public class FamilyViewModel : ReactiveUI.ReactiveObject, IDisposable
         _translationSource = translationSource;
         FamilyModel = familyModel;
         // WhenAnyValue emits the current culture at once, so Name has a value from construction.
-        _name = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        _name = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => familyModel.GetPluralName(c).Name)
             .ToProperty(this, vm => vm.Name);
     }

@@ -83,22 +83,22 @@ public class InstrumentSettingsEditViewModel : NavigationViewModelBase
         // flag.
         RemoveEnglishNameCommand = ReactiveCommand.Create<Guid>(RemoveEnglishName,
 
-            this.WhenAnyValue(vm => vm.Names, vm => vm.Names.Count).Select(items => items.Item1.Count(n => n.Culture == "en") > 1));
+            this.WhenAnyValue(vm => vm.Names, vm => vm.Names.Count).Select(items => items.Property1.Count(n => n.Culture == "en") > 1));
 
         // This uses the same rule as for English names, counted in the interface language's
         // two-letter code. It re-evaluates when Culture changes, for example from "de" to "fr".
         RemoveCurrentCultureNameCommand = ReactiveCommand.Create<Guid>(RemoveCurrentCultureName,
             this.WhenAnyValue(vm => vm.Names, vm => vm.Names.Count, vm => vm.Culture)
-                .Select(items => items.Item1.Count(n => n.Culture == items.Item3.TwoLetterISOLanguageName) > 1));
+                .Select(items => items.Property1.Count(n => n.Culture == items.Property3.TwoLetterISOLanguageName) > 1));
 
         AddAbbreviationCommand = ReactiveCommand.Create<string>(AddAbbreviation);
 
         RemoveEnglishAbbreviationCommand = ReactiveCommand.Create<Guid>(RemoveEnglishAbbreviation,
-            this.WhenAnyValue(vm => vm.Abbreviations, vm => vm.Abbreviations.Count).Select(items => items.Item1.Count(n => n.Culture == "en") > 1));
+            this.WhenAnyValue(vm => vm.Abbreviations, vm => vm.Abbreviations.Count).Select(items => items.Property1.Count(n => n.Culture == "en") > 1));
 
         RemoveCurrentCultureAbbreviationCommand = ReactiveCommand.Create<Guid>(RemoveCurrentCultureAbbreviation,
             this.WhenAnyValue(vm => vm.Abbreviations, vm => vm.Abbreviations.Count, vm => vm.Culture)
-                .Select(items => items.Item1.Count(n => n.Culture == items.Item3.TwoLetterISOLanguageName) > 1));
+                .Select(items => items.Property1.Count(n => n.Culture == items.Property3.TwoLetterISOLanguageName) > 1));
 
         // OK is enabled only while every validation rule registered below holds.
         OKCommand = ReactiveCommand.Create(OK, this.IsValid());
@@ -125,7 +125,7 @@ public class InstrumentSettingsEditViewModel : NavigationViewModelBase
 
         // Emits true when the interface language is not English, so the second language column is
         // shown.
-        DisplayCurrentCulture = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
+        DisplayCurrentCulture = _translationSource.WhenAnyValue(t => t.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
 
 
         // Each FamilyModel is wrapped in a FamilyViewModel. DisposeMany disposes the wrappers that
@@ -248,7 +248,7 @@ public class InstrumentSettingsEditViewModel : NavigationViewModelBase
     /// Raises change notification so that the command guards and the culture-filtered views react
     /// when the language changes.
     /// </summary>
-    private CultureInfo Culture
+    internal CultureInfo Culture
     {
         get => _culture;
         set => this.RaiseAndSetIfChanged(ref _culture, value);

@@ -155,7 +155,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
         this.RaisePropertyChanged(nameof(AbbreviationSortIcon));
     }
 
-    public ReactiveCommand<InstrumentSortColumn, System.Reactive.Unit> SortCommand { get; }
+    public ReactiveCommand<InstrumentSortColumn, Unit> SortCommand { get; }
 
     private void SortBy(InstrumentSortColumn column)
     {
@@ -167,7 +167,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
         SortColumn = column;
     }
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ClearFiltersCommand { get; }
+    public ReactiveCommand<Unit, Unit> ClearFiltersCommand { get; }
 
     private void ClearFilters()
     {
@@ -211,7 +211,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
         await _instrumentsService.SaveInstrumentsAsync(Instruments);
     }
 
-    public ReactiveCommand<InstrumentModel, System.Reactive.Unit> RemoveInstrumentCommand { get; set; }
+    public ReactiveCommand<InstrumentModel, Unit> RemoveInstrumentCommand { get; set; }
 
     /// <summary>
     /// The pipeline drops the row and disposes its view model, and the family filters are rebuilt.
@@ -365,7 +365,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
                         : SectionLabel.Of(s.GetName(culture).Name + " (" + e.Name + ")", s.IsEnabled,
                             _translationSource),
                     s.Id,
-                    isNone: false))));
+                    IsNone: false))));
 
         // The rebuilt entries are new objects, so the old selection is found again by SectionId
         // and IsNone, which also matches the kept "none" entry. The fallback is "all".
@@ -480,7 +480,8 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
             vm => vm.SelectedFilter,
             vm => vm.SelectedSectionFilter,
             vm => vm.SelectedFamilyFilter,
-            vm => vm.SearchText);
+            vm => vm.SearchText,
+            (ensemble, section, family, search) => (ensemble, section, family, search));
         // Each sort change builds a new comparer for that column, direction and culture. The
         // selected ensemble is included because the Ensembles and Sections keys come from
         // MembershipsToShow.
@@ -492,7 +493,8 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
             vm => vm.SortColumn,
             vm => vm.SortDescending,
             vm => vm.SelectedFilter,
-            vm => vm._translationSource.CurrentCulture);
+            vm => vm._translationSource.CurrentCulture,
+            (column, descending, ensemble, culture) => (column, descending, ensemble, culture));
 
         // AutoRefresh re-filters and re-sorts a single instrument when one of these properties
         // raises a change. Transform creates one row per matching instrument, and DisposeMany

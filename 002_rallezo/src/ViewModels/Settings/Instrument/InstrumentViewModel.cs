@@ -27,7 +27,7 @@ public class InstrumentViewModel : ReactiveObject, IDisposable
 
         // WhenAnyValue emits the current value on subscription, so every CombineLatest below gets
         // its first value at once, without waiting for a change.
-        var cultureChanged = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture);
+        var cultureChanged = _translationSource.WhenAnyValue(t => t.CurrentCulture);
 
         _name = cultureChanged
             .CombineLatest(instrumentModel.WhenAnyValue(i => i.Names),

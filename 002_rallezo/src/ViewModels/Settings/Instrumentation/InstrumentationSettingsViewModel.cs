@@ -102,23 +102,23 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
 
         // English names already have their own column, so the current-culture column is hidden
         // when the culture is English.
-        IsCurrentCultureVisible = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        IsCurrentCultureVisible = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => c.TwoLetterISOLanguageName != "en");
 
-        EnglishColumnName = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        EnglishColumnName = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => _translationSource["Name"] + " (en)");
 
-        CurrentCultureColumnName = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        CurrentCultureColumnName = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => _translationSource["Name"] + " (" +
                          _translationSource.CurrentCulture.TwoLetterISOLanguageName + ")");
 
         // Width 0 hides the column; for example, culture "de" gives 150 and "en" gives 0.
-        CurrentCultureColumnWidth = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        CurrentCultureColumnWidth = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => c.TwoLetterISOLanguageName == "en" ? 0 : 150);
 
         // WhenAnyValue emits the current culture at once, so this runs once here while the list is
         // still empty. The subscription is kept so that Dispose can end it.
-        _summariesFollowing = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        _summariesFollowing = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Subscribe(_ => RefreshSummaries());
     }
     
@@ -256,10 +256,10 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
             await _settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.DoublingSymbols");
         DoublingSymbols = doublingSymbols.ToObservableCollection();
 
-        // A null ensembleId asks for the presets of all ensembles. Translatable display names are
-        // kept as stored, and part designation words follow the current culture.
+        // A null ensembleId asks for the presets of all ensembles, in use or not, and part
+        // designation words follow the current culture.
         var quickInstrumentations = await _quickInstrumentationService.GetQuickInstrumentationsAsync(
-            resetDisplayNamesOfTranslatableQuickInstrumentations: false,
+            inUseOnly: false,
             ensembleId: null,
             PartDesignationWordsFactory.Create(_translationSource.CurrentCulture));
         DisposeQuickInstrumentations();
@@ -370,7 +370,7 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
     /// </summary>
     public void ReorderItems(int[] newIndices)
     {
-        foreach (var (oldIndex, newIndex) in newIndices.SinglePageMoves())
+        foreach (var (oldIndex, newIndex) in PageMoves.SinglePageMoves(newIndices))
         {
             QuickInstrumentations.Move(oldIndex, newIndex);
         }

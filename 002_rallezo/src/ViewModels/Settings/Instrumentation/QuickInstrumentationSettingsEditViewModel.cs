@@ -66,10 +66,10 @@ public class QuickInstrumentationSettingsEditViewModel : NavigationViewModelBase
         OKCommand = ReactiveCommand.Create(OK, canOK);
         CancelCommand = ReactiveCommand.Create(() => { });
         // True for any non-English interface, which is when the local-name field is relevant.
-        DisplayCurrentCulture = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
+        DisplayCurrentCulture = _translationSource.WhenAnyValue(t => t.CurrentCulture).Select(c => c.TwoLetterISOLanguageName != "en");
         // Runs ShowTitles at subscription and again on each culture change. It is kept so Dispose
         // can end it.
-        _titles = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Subscribe(_ => ShowTitles());
+        _titles = _translationSource.WhenAnyValue(t => t.CurrentCulture).Subscribe(_ => ShowTitles());
     }
 
     public TranslationSource TranslationSource => _translationSource;

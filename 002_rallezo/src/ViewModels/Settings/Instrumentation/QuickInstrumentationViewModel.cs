@@ -48,7 +48,7 @@ public class QuickInstrumentationViewModel : ReactiveUI.Validation.Helpers.React
         _translationSource = translationSource;
         // Fires at subscription and on each culture change. The getters look up the culture
         // themselves, so only change notices are needed.
-        _relabelling = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Subscribe(c =>
+        _relabelling = _translationSource.WhenAnyValue(t => t.CurrentCulture).Subscribe(c =>
         {
             this.RaisePropertyChanged(nameof(CurrentCultureDisplayName));
             this.RaisePropertyChanged(nameof(CurrentCultureDisplayNameWithEnglishFallback));

@@ -116,12 +116,11 @@ namespace rallezo.ViewModels.Settings.Integrations
       // new one. StartWith gives a result before any item changes. For example, with HasAv on and
       // an empty list the rule is invalid, and adding one separator makes it valid.
       this.ValidationRule(vm => vm.AvDetailSeparators,
-          this.WhenAnyValue(vm => vm.HasAv, vm => vm.AvDetailSeparators,
+          Observable.Switch(this.WhenAnyValue(vm => vm.HasAv, vm => vm.AvDetailSeparators,
               (bool on, ObservableCollection<string> separators) => (on, separators))
             .Select(x => x.separators.ToObservableChangeSet()
               .Select(_ => !x.on || x.separators.Count > 0)
-              .StartWith(!x.on || x.separators.Count > 0))
-            .Switch(),
+              .StartWith(!x.on || x.separators.Count > 0))),
           (bool valid) => valid,
           (bool _) => translationSource["DetailSeparatorRequired"]);
 
@@ -163,7 +162,7 @@ namespace rallezo.ViewModels.Settings.Integrations
     private void Required(Expression<Func<ApisSettingsViewModel, string>> box, IObservable<bool> on, string message)
     {
       this.ValidationRule(box,
-          on.CombineLatest(this.WhenAnyValue(box), (bool isOn, string text) => !isOn || !string.IsNullOrWhiteSpace(text)),
+          on.CombineLatest(this.WhenAnyValueUnsafe(box), (bool isOn, string text) => !isOn || !string.IsNullOrWhiteSpace(text)),
           (bool valid) => valid,
           (bool _) => _translationSource[message]);
     }
@@ -256,12 +255,10 @@ namespace rallezo.ViewModels.Settings.Integrations
         translationSource: _translationSource,
         title: _translationSource["AddSeparator"],
         content: vm,
-        developmentAllowed: true,
         defaultButton: FAContentDialogButton.Primary,
         primaryButtonText: _translationSource["Save"],
         secondaryButtonText: null,
         closeButtonText: _translationSource["Cancel"],
-        isClosedOnBlur: false,
         dialogType: DialogType.None);
 
       // Waits for whatever handler is registered on the interaction to return the entered text.

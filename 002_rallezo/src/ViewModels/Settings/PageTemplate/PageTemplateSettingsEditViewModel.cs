@@ -25,7 +25,6 @@ using rallezo.ViewModels.Editor;
 using rallezo.ViewModels.Navigation;
 using Path = System.IO.Path;
 using ReactiveUI;
-using Unit = System.Reactive.Unit;
 using rallezo.Services.FileNaming;
 
 namespace rallezo.ViewModels.Settings.PageTemplate;
@@ -104,12 +103,12 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
         CanMoveNextObservable = this.WhenAnyValue(
                 selected => selected.FilesContext.SelectedFile,
                 page => page.FilesContext.PageNumber)
-            .Select(x => x.Item1 is not null && x.Item1.NumPages > x.Item2);
+            .Select(x => x.Property1 is not null && x.Property1.NumPages > x.Property2);
 
         CanMovePreviousObservable = this.WhenAnyValue(
                 selected => selected.FilesContext.SelectedFile,
                 page => page.FilesContext.PageNumber)
-            .Select(x => x.Item1 is not null && x.Item2 > 1);
+            .Select(x => x.Property1 is not null && x.Property2 > 1);
 
         // Reset is offered only for mandatory templates, because it looks up a factory layout by
         // this template's Id.
@@ -154,7 +153,7 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
         IsInUse = true;
         CanAddRemoveObjects = true;
         IsEditable = true;
-        Type = PageType.ScorePage;
+        Type = PageType.NewPage;
         
         await InitialiseTemplateTypes();
 
@@ -164,9 +163,9 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
         
         await _editorViewModel.InitialiseAsync();
 
-        // Type was set to ScorePage above, so a new template always gets the blank sample page
+        // Type was set to NewPage above, so a new template always gets the blank sample page
         // here.
-        if (Type == PageType.PartPage)
+        if (Type == PageType.ExistingPage)
         {
             await LoadDemoFiles();
         }
@@ -207,7 +206,7 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
         // CanAddRemoveObjects flag.
         _editorViewModel.CanvasContext.CanDeleteCanvasObjects = template.CanAddRemoveObjects;
         
-        if (Type == PageType.PartPage)
+        if (Type == PageType.ExistingPage)
         {
             await LoadDemoFiles();
         }
@@ -228,7 +227,7 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
                     _editorViewModel.CanvasHeight,
                     FilesContext.PageNumber,
                     FilesContext.SelectedFile?.NumPages ?? 0,
-                    Type == PageType.ScorePage,
+                    Type == PageType.NewPage,
                     FilesContext.SelectedFile?.FullFileName));
         _editorViewModel.AddCanvasObjects(canvasObjects);
     }
@@ -605,7 +604,7 @@ public class PageTemplateSettingsEditViewModel : NavigationViewModelBase, IConta
                     _editorViewModel.CanvasHeight,
                     FilesContext.PageNumber,
                     FilesContext.SelectedFile?.NumPages ?? 0,
-                    Type == PageType.ScorePage,
+                    Type == PageType.NewPage,
                     FilesContext.SelectedFile?.FullFileName
                 ));
         

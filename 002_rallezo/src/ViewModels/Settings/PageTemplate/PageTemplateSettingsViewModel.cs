@@ -38,7 +38,7 @@ public class PageTemplateSettingsViewModel : SettingsTabViewModelBase
         // Bind assigns the backing field directly, so each view exists from construction and
         // raises no property change.
         CanvasTemplates.ToObservableChangeSet()
-            .Filter(ct => ct.Type == PageType.Cover && ct.IsMandatory)
+            .Filter(ct => ct.Type == PageType.ExistingPage && ct.IsMandatory)
             .Bind(out _defaultCanvasTemplates)
             .DisposeMany()
             .Subscribe();
@@ -46,7 +46,7 @@ public class PageTemplateSettingsViewModel : SettingsTabViewModelBase
         // Unlike the default view, this filter ignores IsMandatory, so mandatory pages appear here
         // too.
         CanvasTemplates.ToObservableChangeSet()
-            .Filter(ct => ct.Type == PageType.Page)
+            .Filter(ct => ct.Type == PageType.NewPage)
             .Bind(out _pageCanvasTemplates)
             .DisposeMany()
             .Subscribe();

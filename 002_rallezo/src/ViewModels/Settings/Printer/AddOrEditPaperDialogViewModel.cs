@@ -13,6 +13,7 @@ using rallezo.Infrastructure.Conversion;
 using rallezo.Services.Printing.Models;
 using ReactiveUI;
 using UnitsNet;
+using LengthUnit = UnitsNet.Units.LengthUnit;
 
 namespace rallezo.ViewModels.Settings.Printer;
 
@@ -37,7 +38,7 @@ public class AddOrEditPaperDialogViewModel : ViewModelBase
         // needs a non-blank name and rounded millimetre sizes above zero.
         CanSave = this
             .WhenAnyValue(x => x.Name, x => x.WidthMillimeters, x => x.HeightMillimeters)
-            .Select(x => !string.IsNullOrWhiteSpace(x.Item1) && x.Item2 > 0 && x.Item3 > 0);
+            .Select(x => !string.IsNullOrWhiteSpace(x.Property1) && x.Property2 > 0 && x.Property3 > 0);
 
         // Exactly one of the three flags is true for millimetre, centimetre or inch; any other
         // unit hides all three.
@@ -62,7 +63,7 @@ public class AddOrEditPaperDialogViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Built anew on every read. PaperKind and PaperType are always None and IsCustom is always
+    /// Built anew on every read. PaperKind and PaperType are always Custom and IsCustom is always
     /// true, so an edited paper also saves as custom. Without Edit, each read yields a different
     /// Id.
     /// </summary>
@@ -72,8 +73,8 @@ public class AddOrEditPaperDialogViewModel : ViewModelBase
         Name = Name,
         WidthMillimeters = WidthMillimeters,
         HeightMillimeters = HeightMillimeters,
-        PaperKind = PaperKind.None,
-        PaperType = PaperType.None,
+        PaperKind = PaperKind.Custom,
+        PaperType = PaperType.Custom,
         Single = _initPaper?.Single ?? false,
         DoubleLong = _initPaper?.DoubleLong ?? false,
         DoubleShort = _initPaper?.DoubleShort ?? false,

@@ -48,7 +48,7 @@ public sealed class PaperPrintConfigurationGroupViewModel : ReactiveObject, IDis
         _translationSource = translationSource;
 
         // Sorts by the fixed print-type rank rather than by insertion order. For example, items
-        // added as Roll and then A4 display as A4 (0) and then Roll (4).
+        // added as TwoUp and then SingleSided display as SingleSided (0) and then TwoUp (4).
         _configurationsSource.Connect()
             .Sort(SortExpressionComparer<PrintTypeViewModel>.Ascending(x => GetPrintTypeSortOrder(x.PrintType)))
             .Bind(out _configurations)
@@ -220,14 +220,14 @@ public sealed class PaperPrintConfigurationGroupViewModel : ReactiveObject, IDis
 
     private static int GetPrintTypeSortOrder(PrintType printType)
     {
-        // Unknown print types rank 999 and sort after Roll.
+        // Unknown print types rank 999 and sort after TwoUp.
         return printType switch
         {
-            PrintType.A4 => 0,
-            PrintType.A5 => 1,
-            PrintType.A6 => 2,
-            PrintType.Sticker => 3,
-            PrintType.Roll => 4,
+            PrintType.SingleSided => 0,
+            PrintType.DoubleSidedLongEdge => 1,
+            PrintType.DoubleSidedShortEdge => 2,
+            PrintType.Booklet => 3,
+            PrintType.TwoUp => 4,
             _ => 999
         };
     }

@@ -94,21 +94,21 @@ public class PartPrintOverrideViewModel : ReactiveValidationObject
                 // These properties either read inherited values directly or compare against them,
                 // as IsBumper does with the section's NumCopies, so they must be re-announced
                 // whenever the section's values change.
-                RaisePropertyChanged(nameof(CopyNumbersSummary));
-                RaisePropertyChanged(nameof(Copies));
-                RaisePropertyChanged(nameof(IsBumper));
-                RaisePropertyChanged(nameof(Paper));
-                RaisePropertyChanged(nameof(PrintType));
-                RaisePropertyChanged(nameof(PrintPartNumbers));
-                RaisePropertyChanged(nameof(DeskNumberPrefix));
+                this.RaisePropertyChanged(nameof(CopyNumbersSummary));
+                this.RaisePropertyChanged(nameof(Copies));
+                this.RaisePropertyChanged(nameof(IsBumper));
+                this.RaisePropertyChanged(nameof(Paper));
+                this.RaisePropertyChanged(nameof(PrintType));
+                this.RaisePropertyChanged(nameof(PrintPartNumbers));
+                this.RaisePropertyChanged(nameof(DeskNumberPrefix));
             })
             .DisposeWith(_following);
 
         // The summaries render in the language in use.
-        _translationSource.WhenAnyValue(t => t.CurrentCulture).Subscribe(_ => RaisePropertyChanged(nameof(AppliesToText))).DisposeWith(
+        _translationSource.WhenAnyValue(t => t.CurrentCulture).Subscribe(_ => this.RaisePropertyChanged(nameof(AppliesToText))).DisposeWith(
             _following);
         // and the label of this override, which echoes the section's name.
-        section.WhenAnyValue(s => s.Name).Subscribe(_ => RaisePropertyChanged(nameof(AppliesToText))).DisposeWith(_following);
+        section.WhenAnyValue(s => s.Name).Subscribe(_ => this.RaisePropertyChanged(nameof(AppliesToText))).DisposeWith(_following);
 
         // Removal is left to the section, which owns the list of overrides.
         RemoveCommand = ReactiveCommand.Create(() => Section.Remove(this));
@@ -234,7 +234,7 @@ public class PartPrintOverrideViewModel : ReactiveValidationObject
         string player = PartNumber is { } p ? $"{instrument} {p}" : instrument;
         return Designation == PartDesignation.None
             ? player
-            : _designations.Format(Designation, player, culture: _translationSource.CurrentCulture);
+            : _designations.Format(Designation, player, abbreviated: false, culture: _translationSource.CurrentCulture);
     }
 
     /// <summary>
@@ -297,8 +297,8 @@ public class PartPrintOverrideViewModel : ReactiveValidationObject
     private void CriteriaChanged()
     {
         // IsBumper reads Target through IsForBumperPart, so any criteria change can flip it.
-        RaisePropertyChanged(nameof(AppliesToText));
-        RaisePropertyChanged(nameof(IsBumper));
+        this.RaisePropertyChanged(nameof(AppliesToText));
+        this.RaisePropertyChanged(nameof(IsBumper));
         Section.CriteriaChanged();
     }
 
@@ -472,10 +472,10 @@ public class PartPrintOverrideViewModel : ReactiveValidationObject
     /// </summary>
     private void RaiseChanged(params string[] names)
     {
-        foreach (string name in names) RaisePropertyChanged(name);
+        foreach (string name in names) this.RaisePropertyChanged(name);
         // IsBumper compares the override's copies with the section's, so any change to copies must
         // re-announce it.
-        if (names.Contains(nameof(Copies))) RaisePropertyChanged(nameof(IsBumper));
+        if (names.Contains(nameof(Copies))) this.RaisePropertyChanged(nameof(IsBumper));
     }
 
     /// <summary>

@@ -108,21 +108,21 @@ public class PrintTypeViewModel : ReactiveValidationObject
         this.IsTwoUpOrBooklet = this
             .WhenAnyValue(vm => vm.PrintType)
             .Select(pt => pt.IsTwoPagesPerSheet());
-        // True only for a two-pages-per-sheet type with Normal imposition; any other imposition
+        // True only for a two-pages-per-sheet type with driver-managed imposition; any other imposition
         // mode turns the toggle off, even for such a type.
         this.TwoUpShrinkCompensationToggleEnabled = this
             .WhenAnyValue(vm => vm.PrintType, vm => vm.ImpositionMode)
             .Select(items =>
-                items.Item1.IsTwoPagesPerSheet() &&
-                items.Item2 == ImpositionMode.Normal
+                items.Property1.IsTwoPagesPerSheet() &&
+                items.Property2 == ImpositionMode.DriverManaged
             );
         // Uses the same rule as the shrink-compensation toggle, so both controls enable and
         // disable together.
         this.PrintableAreaCompensationModeToggleEnabled = this
             .WhenAnyValue(vm => vm.PrintType, vm => vm.ImpositionMode)
             .Select(items =>
-                items.Item1.IsTwoPagesPerSheet() &&
-                items.Item2 == ImpositionMode.Normal
+                items.Property1.IsTwoPagesPerSheet() &&
+                items.Property2 == ImpositionMode.DriverManaged
             );
     }
 

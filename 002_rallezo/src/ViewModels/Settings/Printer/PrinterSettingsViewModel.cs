@@ -8,6 +8,7 @@
  * lists and the single-printer choice that new setups inherit.
  */
 using rallezo.Domain.Entities;
+using rallezo.Services;
 using rallezo.Services.Exceptions;
 using rallezo.Services.Pdf;
 using rallezo.Services.Printing;
@@ -267,17 +268,17 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
     {
         if (paper.Single)
         {
-            yield return PrintType.Single;
+            yield return PrintType.SingleSided;
         }
 
         if (paper.DoubleLong)
         {
-            yield return PrintType.DoubleLong;
+            yield return PrintType.DoubleSidedLongEdge;
         }
 
         if (paper.DoubleShort)
         {
-            yield return PrintType.DoubleShort;
+            yield return PrintType.DoubleSidedShortEdge;
         }
 
         if (paper.Booklet)
@@ -291,14 +292,21 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         }
     }
 
+    /// <summary>
+    /// The print types the paper can still be given, in the same order as GetEnabledPrintTypes.
+    /// </summary>
+    private IEnumerable<PrintType> GetAvailablePrintTypesForPaper(PaperUseModel paper) =>
+        new[] { PrintType.SingleSided, PrintType.DoubleSidedLongEdge, PrintType.DoubleSidedShortEdge, PrintType.Booklet, PrintType.TwoUp }
+            .Where(printType => !IsConfigurationEnabled(paper, printType));
+
     private bool IsConfigurationEnabled(PaperUseModel paper, PrintType printType)
     {
         // Unknown print types count as disabled, so they never appear in a group.
         return printType switch
         {
-            PrintType.Single => paper.Single,
-            PrintType.DoubleLong => paper.DoubleLong,
-            PrintType.DoubleShort => paper.DoubleShort,
+            PrintType.SingleSided => paper.Single,
+            PrintType.DoubleSidedLongEdge => paper.DoubleLong,
+            PrintType.DoubleSidedShortEdge => paper.DoubleShort,
             PrintType.Booklet => paper.Booklet,
             PrintType.TwoUp => paper.TwoUp,
             _ => false,
@@ -310,13 +318,13 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         // Unknown print types are ignored and the paper is left unchanged.
         switch (printType)
         {
-            case PrintType.Single:
+            case PrintType.SingleSided:
                 paper.Single = enabled;
                 break;
-            case PrintType.DoubleLong:
+            case PrintType.DoubleSidedLongEdge:
                 paper.DoubleLong = enabled;
                 break;
-            case PrintType.DoubleShort:
+            case PrintType.DoubleSidedShortEdge:
                 paper.DoubleShort = enabled;
                 break;
             case PrintType.Booklet:
@@ -348,8 +356,8 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         {
             Id = Guid.NewGuid(),
             PrintType = printType,
-            ScaleMode = PrintScaleMode.None,
-            Alignment = PrintAlignment.None,
+            ScaleMode = PrintScaleMode.ActualSize,
+            Alignment = PrintAlignment.TopLeft,
         };
 
         PrintConfigurations.Add(created);
@@ -366,9 +374,9 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         // Unknown types get 999 so they sort after all known ones.
         return printType switch
         {
-            PrintType.Single => 0,
-            PrintType.DoubleLong => 1,
-            PrintType.DoubleShort => 2,
+            PrintType.SingleSided => 0,
+            PrintType.DoubleSidedLongEdge => 1,
+            PrintType.DoubleSidedShortEdge => 2,
             PrintType.Booklet => 3,
             PrintType.TwoUp => 4,
             _ => 999,
@@ -416,7 +424,8 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
             _translationSource,
             editing ? _translationSource["EditPaper"] : _translationSource["AddPaper"],
             viewModel,
-            primaryButton: true,
+            isPrimaryButtonEnabled: true,
+            isSecondaryButtonEnabled: true,
             primaryButtonText: _translationSource["Save"],
             secondaryButtonText: _translationSource["Cancel"]);
 
@@ -487,7 +496,8 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
             _translationSource,
             _translationSource["AddPrintConfiguration"],
             viewModel,
-            primaryButton: true,
+            isPrimaryButtonEnabled: true,
+            isSecondaryButtonEnabled: true,
             primaryButtonText: _translationSource["Add"],
             secondaryButtonText: _translationSource["Cancel"]);
 
@@ -569,9 +579,9 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         {
             // File.Exists returns false for null, so nothing is deleted when the PDF was never
             // created.
-            if (File.Exists(tempPath))
+            if (System.IO.File.Exists(tempPath))
             {
-                File.Delete(tempPath);
+                System.IO.File.Delete(tempPath);
             }
         }
 

@@ -64,7 +64,7 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
         // Fallback order: the section's own name in the culture, then the display name keyed by
         // the culture's two-letter code (for example "de" for de-DE), then any display name, then
         // an empty string.
-        _name = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        _name = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => _section?.GetName(c).Name
                          ?? sectionPrintModel.DisplayNames.GetValueOrDefault(c.TwoLetterISOLanguageName)
                          ?? sectionPrintModel.DisplayNames.Values.FirstOrDefault()
@@ -97,7 +97,7 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
         AddOverrideCommand = ReactiveCommand.Create(() =>
         {
             // Overrides.Count is the index the new row takes at the end of the list.
-            AddOverride(new PartPrintOverrideModel(Guid.NewGuid(), Overrides.Count));
+            AddOverride(new PartPrintOverrideModel(Guid.NewGuid(), Overrides.Count, null, null, null));
         });
         // Enabled only while CanAddBumper is true; the instrument Id is null when OwnInstrument
         // did not resolve.
@@ -174,16 +174,16 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
 
     /// <summary>Alternate rows shade like a DataGrid; set by the parent list, not here.</summary>
     public bool IsStriped { get => _isStriped; internal set => this.RaiseAndSetIfChanged(ref _isStriped, value); }
-    public ReactiveCommand<System.Reactive.Unit, bool> ToggleCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> AddOverrideCommand { get; }
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> AddBumperCommand { get; }
+    public ReactiveCommand<Unit, bool> ToggleCommand { get; }
+    public ReactiveCommand<Unit, Unit> AddOverrideCommand { get; }
+    public ReactiveCommand<Unit, Unit> AddBumperCommand { get; }
 
     /// <summary>A bumper is offered for woodwind and brass sections only.</summary>
     public bool OffersBumper =>
         SectionPrintModel.Family?.Id is { } f
             && (f == Families.WoodwindFamilyId || f == Families.BrassFamilyId);
 
-    public ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> AddScoreCommand { get; }
+    public ReactiveCommand<Unit, Unit> AddScoreCommand { get; }
 
     /// <summary>A score override is offered for percussion sections only.</summary>
     public bool OffersScore => SectionPrintModel.Family?.Id == Families.PercussionFamilyId;

@@ -84,17 +84,17 @@ public class EditSectionViewModel : NavigationViewModelBase
         // and RemoveName can always find a fallback default. Watching Names.Count as well as Names
         // makes the check rerun on every add or remove.
         RemoveEnglishNameCommand = ReactiveCommand.Create<Guid>(RemoveEnglishName, this.WhenAnyValue(vm => vm.Names, vm => vm.Names.Count)
-            .Select(items => items.Item1.Count(n => n.Culture == "en") > 1));
+            .Select(items => items.Property1.Count(n => n.Culture == "en") > 1));
         // Same guard for the current language. With names en, en, de and culture de, this is
         // false, so the only German name can't be removed.
         RemoveCurrentCultureNameCommand = ReactiveCommand.Create<Guid>(RemoveCurrentCultureName, this.WhenAnyValue(vm => vm.Names, vm => vm.Names.Count, vm => vm.Culture)
-            .Select(items => items.Item1.Count(n => n.Culture == items.Item3.TwoLetterISOLanguageName) > 1));
+            .Select(items => items.Property1.Count(n => n.Culture == items.Property3.TwoLetterISOLanguageName) > 1));
 
         AddAbbreviationCommand = ReactiveCommand.Create<string>(AddAbbreviation);
         RemoveEnglishAbbreviationCommand = ReactiveCommand.Create<Guid>(RemoveEnglishAbbreviation, this.WhenAnyValue(vm => vm.Abbreviations, vm => vm.Abbreviations.Count)
-            .Select(items => items.Item1.Count(n => n.Culture == "en") > 1));
+            .Select(items => items.Property1.Count(n => n.Culture == "en") > 1));
         RemoveCurrentCultureAbbreviationCommand = ReactiveCommand.Create<Guid>(RemoveCurrentCultureAbbreviation, this.WhenAnyValue(vm => vm.Abbreviations, vm => vm.Abbreviations.Count, vm => vm.Culture)
-            .Select(items => items.Item1.Count(n => n.Culture == items.Item3.TwoLetterISOLanguageName) > 1));
+            .Select(items => items.Property1.Count(n => n.Culture == items.Property3.TwoLetterISOLanguageName) > 1));
 
         AddInstrumentCommand = ReactiveCommand.Create<SectionInstrumentViewModel>(AddInstrument);
         RemoveInstrumentCommand = ReactiveCommand.Create<SectionInstrumentViewModel>(RemoveInstrument);
@@ -152,7 +152,7 @@ public class EditSectionViewModel : NavigationViewModelBase
 
         // False when the UI language is English, because the English lists already show those
         // entries and a second current-language list would duplicate them.
-        DisplayCurrentCulture = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
+        DisplayCurrentCulture = _translationSource.WhenAnyValue(t => t.CurrentCulture)
             .Select(c => c.TwoLetterISOLanguageName != "en");
 
         // Wraps each FamilyModel in a FamilyViewModel. DisposeMany disposes a wrapper when its
@@ -331,7 +331,7 @@ public class EditSectionViewModel : NavigationViewModelBase
             });
     }
 
-    private System.Globalization.CultureInfo Culture
+    internal System.Globalization.CultureInfo Culture
     {
         get => _culture;
         set => this.RaiseAndSetIfChanged(ref _culture, value);

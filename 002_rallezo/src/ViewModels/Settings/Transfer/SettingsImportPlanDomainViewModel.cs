@@ -156,16 +156,16 @@ public sealed class SettingsImportPlanDomainViewModel : ReactiveObject
     }
 
     /// <summary>
-    /// Each known domain maps to a translation key, and Profiles uses the PaginationSettings key.
+    /// Each known domain maps to a translation key, and Integrations uses the ApisSettings key.
     /// Any other value falls back to the untranslated enum name.
     /// </summary>
     private static string GetDomainName(TranslationSource translationSource, SettingsPackageContentType domain) =>
         domain switch
         {
-            SettingsPackageContentType.General => translationSource["FileSettings"],
+            SettingsPackageContentType.FileNaming => translationSource["FileSettings"],
             SettingsPackageContentType.Instrumentation => translationSource["InstrumentationSettings"],
-            SettingsPackageContentType.Apis => translationSource["ApisSettings"],
-            SettingsPackageContentType.Profiles => translationSource["PaginationSettings"],
+            SettingsPackageContentType.Integrations => translationSource["ApisSettings"],
+            SettingsPackageContentType.Pagination => translationSource["PaginationSettings"],
             SettingsPackageContentType.InstrumentsAndSections => translationSource[
                 "SettingsImportDomainInstrumentsAndSections"],
             SettingsPackageContentType.Printing => translationSource["SettingsImportDomainPrinting"],

@@ -130,7 +130,7 @@ public sealed class SettingsImportPreviewViewModel : ViewModelBase
 
     /// <summary>
     /// Keeps non-printer warnings that have no UnlessSelected area, or whose area has no selected
-    /// row; a warning tied to Usb vanishes while the Usb row is selected and returns when it is
+    /// row; a warning tied to Integrations vanishes while the Integrations row is selected and returns when it is
     /// cleared, and one tied to an area with no row is always shown.
     /// </summary>
     private IReadOnlyList<SettingsImportIssue> ShownWarnings()
@@ -163,19 +163,19 @@ public sealed class SettingsImportPreviewViewModel : ViewModelBase
     private static int GetDomainSortOrder(SettingsPackageContentType domain)
         => domain switch
         {
-            SettingsPackageContentType.Application  => 0,
-            SettingsPackageContentType.UiState      => 1,
-            SettingsPackageContentType.Usb          => 2,
-            SettingsPackageContentType.US           => 3,
-            SettingsPackageContentType.AutoSequence => 4,
-            SettingsPackageContentType.Preferences  => 5,
-            SettingsPackageContentType.QuickPanel   => 6,
+            SettingsPackageContentType.FileNaming   => 0,
+            SettingsPackageContentType.Instrumentation => 1,
+            SettingsPackageContentType.Integrations => 2,
+            SettingsPackageContentType.Pagination   => 3,
+            SettingsPackageContentType.InstrumentsAndSections => 4,
+            SettingsPackageContentType.Printing     => 5,
+            SettingsPackageContentType.PageTemplates => 6,
             _                                       => 999
         };
 
     /// <summary>
-    /// Credentials go through only when the Usb domain is selected and the box is checked, and
-    /// printer driver settings only with Preferences selected: ImportCredentials true with Usb
+    /// Credentials go through only when the Integrations domain is selected and the box is checked, and
+    /// printer driver settings only with Printing selected: ImportCredentials true with Integrations
     /// unselected yields false.
     /// </summary>
     public SettingsImportOptions ToImportOptions()
@@ -187,9 +187,9 @@ public sealed class SettingsImportPreviewViewModel : ViewModelBase
         return new SettingsImportOptions
         {
             SelectedDomains = selectedDomains,
-            ImportCredentials = selectedDomains.Contains(SettingsPackageContentType.Usb)
+            ImportCredentials = selectedDomains.Contains(SettingsPackageContentType.Integrations)
                                 && ImportCredentials,
-            ImportPrinterDriverSettings = selectedDomains.Contains(SettingsPackageContentType.Preferences)
+            ImportPrinterDriverSettings = selectedDomains.Contains(SettingsPackageContentType.Printing)
                                            && ImportPrinterDriverSettings
         };
     }

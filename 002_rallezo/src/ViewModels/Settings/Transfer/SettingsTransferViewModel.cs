@@ -46,7 +46,7 @@ rallezo.Lang.TranslationSource translationSource)
         ImportSettingsCommand = ReactiveUI.ReactiveCommand.CreateFromTask(ImportSettingsAsync);
     }
 
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ExportSettingsCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> ExportSettingsCommand { get; }
 
     /// <summary>
     /// Nothing needs loading, because the tab shows no stored values.
@@ -125,7 +125,7 @@ rallezo.Lang.TranslationSource translationSource)
             _translationSource["ExportSettings"]));
     }
 
-    public ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit> ImportSettingsCommand { get; }
+    public ReactiveUI.ReactiveCommand<Unit, Unit> ImportSettingsCommand { get; }
 
     private async Task ImportSettingsAsync()
     {
@@ -186,8 +186,7 @@ rallezo.Lang.TranslationSource translationSource)
         _ = await Interactions.Interactions.ShowLoadingDialog.Handle(new LoadingDialogParamsModel(
             _translationSource,
             validatingDialogContentVm,
-            _translationSource["PreparingSettingsImport"],
-            showProgressBar: true));
+            _translationSource["PreparingSettingsImport"]));
 
         // Covers three cases: the action never ran or threw, the service reported failure, or it
         // reported success without data.
@@ -214,9 +213,8 @@ rallezo.Lang.TranslationSource translationSource)
                 false,
                 FAContentDialogButton.Primary,
                 primaryButtonText: _translationSource["Import"],
-                cancelButtonText: _translationSource["Cancel"],
-                minWidth: 1000,
-                minHeight: 1200,
+                closeButtonText: _translationSource["Cancel"],
+                preferredWidth: 1000,
                 maxHeight: 820));
 
         // Going on needs both the primary button and at least one selected domain, so an empty

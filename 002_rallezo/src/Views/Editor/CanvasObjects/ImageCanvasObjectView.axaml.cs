@@ -16,16 +16,4 @@ public partial class ImageCanvasObjectView : ReactiveUserControl<ImageCanvasObje
   {
     this.InitializeComponent();
   }
-
-  /// <summary>
-  /// Passing false skips loading, leaving the control without its markup.
-  /// </summary>
-  [ExcludeFromCodeCoverage]
-  public void InitializeComponent(bool loadXaml = true)
-  {
-    if (loadXaml)
-    {
-      AvaloniaXamlLoader.Load(this);
-    }
-  }
 }

@@ -7,21 +7,10 @@ using rallezo.ViewModels.Editor.CanvasObjects;
 
 namespace rallezo.Views.Editor.CanvasObjects;
 
-public class LineCanvasObjectView : ReactiveUserControl<LineCanvasObject>
+public partial class LineCanvasObjectView : ReactiveUserControl<LineCanvasObject>
 {
     public LineCanvasObjectView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// With false, no markup is loaded and the control stays empty.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

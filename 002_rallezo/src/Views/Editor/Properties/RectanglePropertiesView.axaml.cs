@@ -13,20 +13,10 @@ using rallezo.ViewModels.Editor.CanvasObjects;
 
 namespace rallezo.Views.Editor.Properties;
 
-public class RectanglePropertiesView : ReactiveUserControl<ShapeCanvasObject>
+public partial class RectanglePropertiesView : ReactiveUserControl<ShapeCanvasObject>
 {
     public RectanglePropertiesView()
     {
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// With loadXaml false nothing loads, leaving the control empty.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-
     }
 }

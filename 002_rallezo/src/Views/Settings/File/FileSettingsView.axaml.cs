@@ -24,6 +24,13 @@ namespace rallezo.Views.Settings.File;
 
 public partial class FileSettingsView : ReactiveUserControl<FileSettingsViewModel>
 {
+	private static readonly KeyModifiers CommandKey;
+	private static readonly string CommandKeyName;
+	// Room the title row keeps beside the title for its own margins.
+	private const double SuffixMargins = 32;
+
+	private readonly List<ICommandBarElement> _templateCommands;
+
 	static FileSettingsView()
 	{
 		CommandKey = OperatingSystem.IsMacOS() ? KeyModifiers.Meta : KeyModifiers.Control;
@@ -45,7 +52,7 @@ public partial class FileSettingsView : ReactiveUserControl<FileSettingsViewMode
 		foreach (var (button, number) in InsertButtons.Select((b, i) => (b, i + 1)))
 		{
 			// Tooltips follow label changes, and numbering is one-based.
-			button.GetObservable(CommandBarButton.LabelProperty).Subscribe(label => ToolTip.SetTip(button, $"{label} ({CommandKeyName}+{number})"));
+			button.GetObservable(CommandBarButton.LabelProperty).Subscribe(label => Avalonia.Controls.ToolTip.SetTip(button, $"{label} ({CommandKeyName}+{number})"));
 		}
 	}
 

@@ -9,19 +9,10 @@ using Avalonia.Interactivity;
 using ReactiveUI.Avalonia;
 using rallezo.ViewModels.Settings.Instrumentation;
 
-public class QuickInstrumentationSettingsEditView : ReactiveUserControl<QuickInstrumentationSettingsEditViewModel>
+public partial class QuickInstrumentationSettingsEditView : ReactiveUserControl<QuickInstrumentationSettingsEditViewModel>
 {
     public QuickInstrumentationSettingsEditView()
     {
         InitializeComponent();
-    }
-
-    [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
     }
 }

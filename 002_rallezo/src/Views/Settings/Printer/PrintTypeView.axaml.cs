@@ -8,7 +8,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using rallezo.Lang;
 using rallezo.ViewModels.Settings.Printer;
-using rallezo.Views.Settings.Printer.Abstractions;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using System;
@@ -28,9 +27,9 @@ public partial class PrintTypeView : ReactiveUserControl<PrintTypeViewModel>
 	{
 		this.InitializeComponent();
 
-		TranslationSourceService.Instance.WhenAnyValue(s => s.CurrentCultureInfo).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
+		App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
 
-		this.WhenActivated(disposables =>
+		this.WhenActivated((Action<IDisposable> disposables) =>
 		{
 		});
 	}

@@ -7,7 +7,7 @@ using Avalonia.Media;
 using FluentAvalonia.UI.Controls;
 using rallezo.Lang;
 using rallezo.ViewModels.Settings.Section;
-using rallezo.Views.Settings.Instrument.Abstractions;
+using Avalonia.Threading;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 
@@ -22,7 +22,6 @@ using System;
 
 using DynamicData;
 
-using DynamicData.Binding;
 
 namespace rallezo.Views.Settings.Section;
 
@@ -35,15 +34,14 @@ public partial class EditSectionView : ReactiveUserControl<EditSectionViewModel>
 	{
 		this.InitializeComponent();
 
-		TranslationSourceService.Instance.WhenAnyValue(s => s.CurrentCultureInfo).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
+		App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
 
 		this.WhenActivated(disposables =>
 		{
-			// The scroll is run through DispatcherService on the UI thread, and any exception from
+			// The scroll is posted to the UI thread, and any exception from
 			// ScrollIntoView is swallowed so a failed scroll is ignored.
-			this.ViewModel.InstrumentMatches.ObserveCollectionChanges()
-				.Subscribe(_ => DispatcherService.OnUI(() => { try { InstrumentMatches.ScrollIntoView(0); } catch { } }))
-				.DisposeWith(disposables);
+			disposables(this.ViewModel.InstrumentMatches.ObserveCollectionChanges()
+				.Subscribe(_ => Dispatcher.UIThread.Post(() => { try { InstrumentMatches.ScrollIntoView(0); } catch { } })));
 		});
 	}
 }

@@ -29,7 +29,7 @@ public partial class SettingsTransferView : ReactiveUserControl<SettingsTransfer
         // view is active.
         this.WhenActivated(disposables =>
         {
-            Interactions.Interactions.ShowSaveSettingsPackageDialog
+            disposables(Interactions.Interactions.ShowSaveSettingsPackageDialog
                 .RegisterHandler(async interaction =>
                 {
                     var topLevel = TopLevel.GetTopLevel(this);
@@ -57,7 +57,7 @@ public partial class SettingsTransferView : ReactiveUserControl<SettingsTransfer
                     });
 
                     interaction.SetOutput(file);
-                }).DisposeWith(disposables);
+                }));
         });
 
         Interactions.Interactions.ShowSettingsImportPreviewDialog.RegisterHandler(async interaction =>
@@ -81,7 +81,7 @@ public partial class SettingsTransferView : ReactiveUserControl<SettingsTransfer
             var previewViewModel = interaction.Input.Content.DataContext as SettingsImportPreviewViewModel;
             // WhenAnyValue emits the current CanImport at once and then each change. The using
             // disposes the subscription once the dialog has closed.
-            using var canImportSubscription = previewViewModel?
+            using var canImportSubscription = previewViewModel is null ? null : previewViewModel
                 .WhenAnyValue(preview => preview.CanImport)
                 .Subscribe(enabled => dialog.IsPrimaryButtonEnabled = enabled);
 

@@ -1,0 +1,8 @@
+namespace rallezo.Controls;
+
+/// <summary>
+/// Marks a control the user can select on a canvas.
+/// </summary>
+public interface ISelectableElement
+{
+}

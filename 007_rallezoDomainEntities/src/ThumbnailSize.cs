@@ -1,0 +1,12 @@
+namespace rallezo.Domain.Entities;
+
+/// <summary>
+/// How large page thumbnails and the page preview are shown.
+/// </summary>
+public enum ThumbnailSize
+{
+    Small,
+    Medium,
+    Large,
+    ExtraLarge
+}
