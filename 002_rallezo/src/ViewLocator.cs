@@ -9,6 +9,7 @@ using System.Linq;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using rallezo.ViewModels;
 
 namespace rallezo;
@@ -17,7 +18,7 @@ namespace rallezo;
 /// Resolves each view by naming convention: <c>SomeViewModel</c> is rendered
 /// by <c>SomeView</c> in the corresponding <c>Views</c> namespace.
 /// </summary>
-public sealed class ViewLocator
+public sealed class ViewLocator : IDataTemplate
 {
     public bool SupportsRecycling => false;
 

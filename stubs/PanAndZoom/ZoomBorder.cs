@@ -2,6 +2,7 @@
 // The mouse wheel with ZoomKeyModifiers held zooms by ZoomSpeed about the pointer; dragging with a
 // PanButton pans (the left button only while Space is held, when UseSpaceAsLeftButtonPanKeyModifier
 // is set). ZoomX and ZoomY follow the matrix; setting either zooms both ways about the centre.
+// ZoomChanged tells of every change of the matrix.
 // Zoom stays between the Min and Max values; Stretch and EnableConstrains are kept for the markup,
 // and no stretch or pan limits are applied.
 using Avalonia;
@@ -96,6 +97,11 @@ public class ZoomBorder : Border
     /// </summary>
     public Matrix Matrix => _matrix;
 
+    /// <summary>
+    /// Raised after every change of the transform: a zoom or a pan.
+    /// </summary>
+    public event EventHandler? ZoomChanged;
+
     public ZoomBorder()
     {
         AddHandler(PointerWheelChangedEvent, OnWheel, RoutingStrategies.Bubble);
@@ -183,6 +189,8 @@ public class ZoomBorder : Border
         {
             _updatingZoom = false;
         }
+
+        ZoomChanged?.Invoke(this, EventArgs.Empty);
     }
 
     private void OnWheel(object? sender, PointerWheelEventArgs e)

@@ -42,6 +42,12 @@ public class Card : ContentControl {
         AvaloniaProperty.Register<Card, string>(nameof(CommandParameter), null, false, Avalonia.Data.BindingMode.OneWay);
 
     /// <summary>
+    /// Defines the <see cref="ClearToolTip"/> property.
+    /// </summary>
+    public static readonly StyledProperty<string?> ClearToolTipProperty =
+        AvaloniaProperty.Register<Card, string?>(nameof(ClearToolTip));
+
+    /// <summary>
     /// Defines the <see cref="HeaderPadding"/> property.
     /// </summary>
     public static readonly StyledProperty<Thickness> HeaderPaddingProperty =
@@ -94,6 +100,14 @@ public class Card : ContentControl {
     public string? CommandParameter {
         get => GetValue(CommandParameterProperty);
         set => SetValue(CommandParameterProperty, value);
+    }
+
+    /// <summary>
+    /// The tooltip of the header's button, which runs <see cref="Command"/> to clear the card.
+    /// </summary>
+    public string? ClearToolTip {
+        get => GetValue(ClearToolTipProperty);
+        set => SetValue(ClearToolTipProperty, value);
     }
 
     public Thickness HeaderPadding {

@@ -166,21 +166,22 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
         // object ids. After the throttle it waits for ShownPagesDrawing.Drawn, or goes on at once
         // if there is none, and Switch keeps only the latest change. DrawAhead checks the state
         // again because it can change during the wait.
-        _drawAhead = this.WhenAnyValue(vm => vm.FilesContext.SelectedFile,
+        _drawAhead = Observable.Switch(this.WhenAnyValue(vm => vm.FilesContext.SelectedFile,
                 vm => vm.FilesContext.PageIndex, vm => vm.FilesContext.SelectedPage,
                 vm => vm.FilesContext.SelectedPage.Version, vm => vm.FilesContext.SelectedFile.IsSelected,
                 vm => vm.FilesContext.CanvasContext.RecoveredObjectIds)
             .Where(_ => DrawsAhead)
             .Throttle(ShownPagesDrawing.DrawAheadAfter)
-            .Select(_ => ShownPagesDrawing?.Drawn ?? Observable.Return(Unit.Default))
-            .Switch()
+            .Select(_ => ShownPagesDrawing?.Drawn ?? Observable.Return(Unit.Default)))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(_ => DrawAhead());
 
         // On each activation, tries to keep the page drawn or drawing while hidden, then
         // subscribes to selection changes and marks the screen shown.
-        this.WhenActivated(disposables =>
+        this.WhenActivated((Action<IDisposable> deactivation) =>
         {
+            var disposables = new CompositeDisposable();
+            deactivation(disposables);
             _shownSinceSignIn = true;
             
             // A page kept from earlier may be reused, but only for the first selection emission
@@ -221,8 +222,8 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
                     vm => vm.FilesContext.SelectedPage.Version, vm => vm.FilesContext.SelectedFile.IsSelected)
                 .Throttle(TimeSpan.FromMilliseconds(50))
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
-                .Where(f => f.Item1 is not null && f.Item2 < f.Item1.NumPages &&
-                            f.Item1 is PDFFileModel && f.Item3 is not null)
+                .Where(f => f.Property1 is not null && f.Property2 < f.Property1.NumPages &&
+                            f.Property1 is PDFFileModel && f.Property3 is not null)
                 .Subscribe(fileAndPage =>
                 {
                     var (file, pageIndex, page, version, _) = fileAndPage;
@@ -279,9 +280,8 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
 
         // Follows the current page's LoadImageCommand.IsExecuting, or false when there is no page.
         // Switch drops the previous page's stream, and the 50 ms throttle smooths brief flips.
-        IsRendering = this.WhenAnyValue(vm => vm.CurrentPage)
-            .Select(page => page?.LoadImageCommand.IsExecuting ?? Observable.Return(false))
-            .Switch()
+        IsRendering = Observable.Switch(this.WhenAnyValue(vm => vm.CurrentPage)
+            .Select(page => page?.LoadImageCommand.IsExecuting ?? Observable.Return(false)))
             .Throttle(TimeSpan.FromMilliseconds(50))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .DistinctUntilChanged();
@@ -874,7 +874,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             return Unit.Default;
         }
 
-        if (PagesType == Domain.Entities.Pages.Page && !await CheckAllSelectedFilesHavePageNumber("Rotate"))
+        if (PagesType == Domain.Entities.Pages.CurrentPage && !await CheckAllSelectedFilesHavePageNumber("Rotate"))
         {
             return Unit.Default;
         }
@@ -900,7 +900,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             return Unit.Default;
         }
 
-        if (PagesType == Domain.Entities.Pages.Page && !await CheckAllSelectedFilesHavePageNumber("Rotate"))
+        if (PagesType == Domain.Entities.Pages.CurrentPage && !await CheckAllSelectedFilesHavePageNumber("Rotate"))
         {
             return Unit.Default;
         }
@@ -936,11 +936,11 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             // Both passes share one scale. With 3 ticked files the maximum is 6, and the second
             // pass starts at 3.
             var progressMax = FilesContext.Files.Count(f => f.IsSelected) * 2;
-            await _cropAndRotateService.Rotate(progress, FilesContext.Files, Domain.Entities.Pages.Odd,
+            await _cropAndRotateService.Rotate(progress, FilesContext.Files, Domain.Entities.Pages.OddPages,
                 FilesContext.PageIndex, clockWise, progressMax);
-            await _cropAndRotateService.Rotate(progress, FilesContext.Files, Domain.Entities.Pages.Even,
+            await _cropAndRotateService.Rotate(progress, FilesContext.Files, Domain.Entities.Pages.EvenPages,
                 FilesContext.PageIndex, !clockWise, progressMax, progressMax / 2);
-        }, Domain.Entities.Pages.All);
+        }, Domain.Entities.Pages.AllPages);
 
         return Unit.Default;
     }
@@ -959,7 +959,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             return Unit.Default;
         }
 
-        if (PagesType == Domain.Entities.Pages.Page && !await CheckAllSelectedFilesHavePageNumber("Crop"))
+        if (PagesType == Domain.Entities.Pages.CurrentPage && !await CheckAllSelectedFilesHavePageNumber("Crop"))
         {
             return Unit.Default;
         }
@@ -988,7 +988,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             return Unit.Default;
         }
 
-        if (PagesType == Domain.Entities.Pages.Page && !await CheckAllSelectedFilesHavePageNumber("Uncrop"))
+        if (PagesType == Domain.Entities.Pages.CurrentPage && !await CheckAllSelectedFilesHavePageNumber("Uncrop"))
         {
             return Unit.Default;
         }
@@ -1013,7 +1013,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             return Unit.Default;
         }
 
-        if (PagesType == Domain.Entities.Pages.Page && !await CheckAllSelectedFilesHavePageNumber("Deskew"))
+        if (PagesType == Domain.Entities.Pages.CurrentPage && !await CheckAllSelectedFilesHavePageNumber("Deskew"))
         {
             return Unit.Default;
         }

@@ -70,7 +70,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
         TranslationSource translationSource,
         ProtectedFileGate protectedFileGate,
         MissingFileNotifier missingFileNotifier)
-        : base(filesContext, logger, translationSource, protectedFileGate, toolbarText: "Editing", toolTip: "EditingToolTip")
+        : base(filesContext, logger, translationSource, protectedFileGate, "Editing", "EditingToolTip")
     {
         _pdfService = pdfService;
         _fileDetailsService = fileDetailsService;
@@ -90,11 +90,10 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
 
         // Follows whichever file is selected; Switch drops the previous file's IsSelected stream
         // when the selection moves, and with no selected file it gives false.
-        var anUntickedFile = this.WhenAnyValue(vm => vm.FilesContext.SelectedFile)
+        var anUntickedFile = Observable.Switch(this.WhenAnyValue(vm => vm.FilesContext.SelectedFile)
             .Select(file => file != null
                 ? file.WhenAnyValue(f => f.IsSelected).Select(ticked => !ticked)
-                : Observable.Return(false))
-            .Switch();
+                : Observable.Return(false)));
 
         // The note shows only when there are files, the selected file is unticked and the editor
         // has objects hidden by ticks.
@@ -135,7 +134,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
         var progress = new ProgressReportModel();
         progress.ProgressMax = 100;
         progress.ProgressIncrement = 100;
-        Progress.Report(progress);
+        ((IProgress<ProgressReportModel>)Progress).Report(progress);
 
         // Watch for files being removed from the files manager, which will alert that we should remove their canvas objects
         MessageBus.Current.Listen<List<string>>("FilesRemoved").Subscribe(EditorViewModel.OnRemoveFiles);
@@ -222,8 +221,8 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
 
     /// <summary>
     /// Returns at once for an empty list. Failures are logged and swallowed so the subscriptions
-    /// that call this keep running. Errors are flagged only until the editor has read saved objects
-    /// once.
+    /// that call this keep running. Objects that every file saved for its foldouts are merged only
+    /// until the editor has read saved objects once.
     /// </summary>
     private async Task RecoverSavedObjectsAsync(IReadOnlyList<IFile> files)
     {
@@ -232,7 +231,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
 
         try
         {
-            await EditorViewModel.RecoverSavedObjectsAsync(files, flagErrors: !EditorViewModel.HasReadSavedObjects);
+            await EditorViewModel.RecoverSavedObjectsAsync(files, merge: !EditorViewModel.HasReadSavedObjects);
         }
         catch (Exception exception)
         {
@@ -278,7 +277,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
     {
         try
         {
-            if (exception is IOException occupied && occupied.IsHeld())
+            if (exception is IOException occupied && FileProblems.IsHeld(occupied))
                 await Notifier.NotifyWarning(_translationSource,
                     _translationSource.GetStringWithLiteralArguments("FileDetailsInUse", Path.GetFileName(file.FullFileName)));
             else
@@ -287,7 +286,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
                     ? new FileMissingServiceException(file.FullFileName, exception)
                     : exception;
 
-                if (!await _missingFileNotifier.HandleAsync(file, asService, offerRelocate: true))
+                if (!await _missingFileNotifier.HandleAsync(file, asService))
                     await HandleExecutionException(exception);
             }
         }
@@ -302,8 +301,8 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
     /// </summary>
     public FileDetailsViewModel FileDetailsFor(IFile file)
         => new FileDetailsViewModel(_fileDetailsService, file, FilesContext.Files.ToList(), PrepareProtectedFilesAsync,
-            requestRender: EditorViewModel.RefreshFileDetailsText,
-            saveAsStep: async save =>
+            saved: EditorViewModel.RefreshFileDetailsText,
+            asStep: async save =>
             {
                 // A file's details join the history as a step.
                 await History.WaitTillIdleAsync();
@@ -440,8 +439,8 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
         var drawn = new Dictionary<IFile, Drawn>(ReferenceEqualityComparer.Instance);
         // Taken before drawing, so the messages report the hidden ids as they were before the
         // save.
-        var hiddenBefore = FilesContext.Files.ToDictionary(
-            file => (IFile)file, file => FilesContext.CanvasContext.HiddenObjectIdsFor(file),
+        var hiddenBefore = FilesContext.Files.ToDictionary<FileModel, IFile, IReadOnlyCollection<Guid>>(
+            file => file, file => FilesContext.CanvasContext.HiddenObjectIdsFor(file),
             ReferenceEqualityComparer.Instance);
 
         try
@@ -472,7 +471,7 @@ public class EditingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, I
 
             if (!keptAll)
             {
-                EditorViewModel.DeleteCanvasObjects(removeSaved: false);
+                EditorViewModel.DeleteCanvasObjects();
                 EditorViewModel.ForgetRecoveredObjects();
             }
 

@@ -18,8 +18,6 @@ using rallezo.Controls;
 using rallezo.ViewModels;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
-using ReactiveUI.Primitives.Disposables;
 
 namespace rallezo.Views;
 
@@ -31,8 +29,10 @@ public partial class CroppingView : ReactiveUserControl<CroppingViewModel>
 
         Zoom.FitRequested += Fit;
 
-        this.WhenActivated((MultipleDisposable disposable) =>
+        this.WhenActivated((Action<IDisposable> deactivation) =>
         {
+            var disposable = new CompositeDisposable();
+            deactivation(disposable);
             // Any change to one of the four properties emits a new rect. ObserveOn moves the ruler
             // update onto the UI thread, and DisposeWith ends the subscription when the view
             // deactivates.

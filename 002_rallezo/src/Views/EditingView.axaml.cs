@@ -40,7 +40,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
     public EditingView()
     {
         InitializeComponent();
-        this.WhenActivated(disposable => { });
+        this.WhenActivated((Action<IDisposable> disposable) => { });
         // Tunnel routing runs this handler before the focused child gets the key, so shortcuts
         // work wherever focus is; the handler must therefore step aside on purpose for
         // text-editing keys.
@@ -95,7 +95,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
 
         if (ViewModel is not null)
         {
-            Visual? focus = GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Visual;
+            Visual? focus = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Visual;
             if (focus is null
                 || !Files.IsVisualAncestorOf(focus)
                 || !IsListBoxField(focus))
@@ -173,7 +173,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         if (e.KeyModifiers == modifiers
             && e.Key == Key.S)
         {
-            if (viewModel.SaveCommand is {} saveCommand && saveCommand.CanExecute(null))
+            if (viewModel.SaveCommand is ICommand saveCommand && saveCommand.CanExecute(null))
             {
                 saveCommand.Execute(null);
             }
@@ -268,7 +268,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
     /// </summary>
     public async void CopyButton_Click(object? sender, RoutedEventArgs e)
     {
-        var topLevel = GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         if (topLevel is null) return;
 #pragma warning disable CA1416 // This call site is reachable on all platforms. TopLevel has multiple variants for different platforms (WindowTopLevel, EmbeddableTopLevel, …)
         var focus = topLevel.FocusManager;
@@ -310,7 +310,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
                 RegionCapture.CapturedArea(rect),
                 ViewModel.FilesContext.PageNumber,
                 ViewModel.FilesContext.SelectedFile.FullFileName, 
-                clipboardMethod: ClipboardMethod.Copy
+                creationMethod: ClipboardMethod.Copy
             );
             e.Handled = true;
         }
@@ -322,7 +322,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
     /// </summary>
     public async void CutButton_Click(object? sender, RoutedEventArgs e)
     {
-        var topLevel = GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         if (topLevel is null) return;
 #pragma warning disable CA1416 // This call site is reachable on all platforms. TopLevel has multiple variants for different platforms (WindowTopLevel, EmbeddableTopLevel, …)
         var focus = topLevel.FocusManager;
@@ -375,7 +375,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
     /// </summary>
     public async void PasteButton_Click(object? sender, RoutedEventArgs e)
     {
-        var topLevel = GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
+        var topLevel = TopLevel.GetTopLevel((Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow);
         if (topLevel is null) return;
         
         var clipboard = topLevel.Clipboard;
@@ -431,10 +431,10 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         
         if (editor.SelectionMode == SelectionMode.RegionSelect && editor.SelectedRegionWidth > 0 && editor.SelectedRegionHeight > 0)
         {
-            await editor.DeleteRegionAsync(
+            await editor.AddAreaCoverForTextCanvasObject(
                 pageNumber: ViewModel.FilesContext.PageNumber,
-                pageCount: ViewModel.FilesContext.SelectedFile.NumPages,
-                sourceFile: ViewModel.FilesContext.SelectedFile.FullFileName
+                specifiedFullFileName: ViewModel.FilesContext.SelectedFile.FullFileName,
+                numPages: ViewModel.FilesContext.SelectedFile.NumPages
             );
             e.Handled = true;
         }

@@ -340,9 +340,8 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 
 	private async Task DoShowSendDiagnosticsDialogAsync(IInteractionContext<ContentDialogParamsModel<SendDiagnosticsDialogView>, FAContentDialogResult?> interaction)
 	{
-		// A new view is created for every request, and the Content passed in the input is not
-		// used.
-		var dialogView = new SendDiagnosticsDialogView();
+		// The view passed in the input already holds the view model the caller saves from.
+		var dialogView = interaction.Input.Content;
 
 		var dialog = new FAContentDialog
 		{

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Threading.Tasks;
 using rallezo.Context.History;
 using rallezo.Services.Editor.Models;
@@ -18,7 +19,7 @@ using rallezo.ViewModels.Editor.CanvasObjects;
 
 namespace rallezo.Context.Canvas;
 
-public interface ICanvasContext
+public interface ICanvasContext : INotifyPropertyChanged
 {
     /// <summary>
     /// Getter only: in CanvasContext the collection instance is never replaced, so callers change

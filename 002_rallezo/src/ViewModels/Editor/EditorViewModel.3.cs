@@ -427,7 +427,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         else
             cut.SetEnds(cut.StartPageIndex, cut.StartPoint, pageIndex, at);
 
-        RxSchedulers.MainThreadScheduler.Schedule(EndCanvasObjectTransform);
+        Avalonia.Threading.Dispatcher.UIThread.Post(EndCanvasObjectTransform);
 
         RefreshPageShown(file.FullFileName, false);
         SelectCanvasObject(cut);

@@ -73,9 +73,9 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         // 204).
         freeformLine.SetPagePath(
             FreeformLineGeometry
-                .ToBox(line.Points, line.Width, line.Height)
+                .ToBox(line.Path, line.Width, line.Height)
                 .Select(point =>
-                    new LinePoint(point.X + line.PositionX, point.Y + line.PositionY))
+                    new LinePoint(point.X + line.X, point.Y + line.Y))
                 .ToList());
 
         // The history step goes in before the object is added, the same order every change in this
@@ -179,9 +179,9 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             RelativeXPdfUnits = captured.Left,
             RelativeYPdfUnits = captured.Top,
             PositionAnchor = PageLocation.TopLeft,
-            PagesToAddTo = PagesToAddTo.Specified,
+            PagesToAddTo = PagesToAddTo.CurrentPage,
             SpecifiedPageRange = PageRangeHelper.GetPageRangeStringFromPageNumbers([pageNumber]),
-            FileScope = FileScope.Specified,
+            FileScope = FileScope.SingleFile,
             SpecifiedFullFileName = specifiedFullFileName,
             ImageData = imageData,
             ImageFileName = "",
@@ -217,7 +217,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         // copy has finished.
         await CopyRegionAsync(imageData, captured, pageNumber, specifiedFullFileName, ClipboardMethod.Cut);
 
-        await DeleteRegionAsync(pageNumber, numPages, specifiedFullFileName);
+        await AddAreaCoverForTextCanvasObject(pageNumber, specifiedFullFileName, numPages);
     }
 
     public async Task PasteObjectAsync(
@@ -253,10 +253,10 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 
         // A first-page or last-page object pasted elsewhere turns into a specified-pages object.
         if (model.PagesToAddTo == PagesToAddTo.FirstPage && !isFirstPage)
-            model.PagesToAddTo = PagesToAddTo.Specified;
+            model.PagesToAddTo = PagesToAddTo.CurrentPage;
 
         if (model.PagesToAddTo == PagesToAddTo.LastPage && !isLastPage)
-            model.PagesToAddTo = PagesToAddTo.Specified;
+            model.PagesToAddTo = PagesToAddTo.CurrentPage;
 
         // Odd and even swap to match the page pasted on: OddPages pasted on page 4 becomes
         // EvenPages, and the following check leaves it so because 4 is even.

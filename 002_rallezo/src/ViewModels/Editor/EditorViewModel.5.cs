@@ -89,7 +89,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 		// Only ticked PDF files count. An "all files" object makes every such file count, while a
 		// file-level object counts only when its stored path equals the file's path exactly.
 		if (file.IsSelected && file is PDFFileModel &&
-		    CanvasContext.CanvasObjects.Any(canvasObject => canvasObject.FileScope == FileScope.All || canvasObject.SpecifiedFullFileName == file.FullFileName))
+		    CanvasContext.CanvasObjects.Any(canvasObject => canvasObject.FileScope == FileScope.MultipleFiles || canvasObject.SpecifiedFullFileName == file.FullFileName))
 			HasUnsavedChanges = true;
 	}
 
@@ -214,7 +214,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 			// Only file-level objects of the closed files are deleted; "all files" objects remain
 			// for the other files.
 			foreach (ICanvasObject canvasObject in CanvasContext.CanvasObjects)
-				if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.Specified)
+				if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.SingleFile)
 					canvasObjects.Add(canvasObject);
 		}
 
@@ -275,12 +275,12 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 			List<int> specifiedPageIndices = PageRangeHelper.GetPageNumbersFromPageRangeString(canvasObject.SpecifiedPageRange).ToList();
 			foreach (int pageToRemove in pageNumbersToRemove)
 			{
-				if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.Specified &&
-				    canvasObject.PagesToAddTo == PagesToAddTo.Specified && specifiedPageIndices.Contains(pageToRemove))
+				if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.SingleFile &&
+				    canvasObject.PagesToAddTo == PagesToAddTo.CurrentPage && specifiedPageIndices.Contains(pageToRemove))
 					canvasObjects.Add(canvasObject);
 			}
-			if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.Specified &&
-			    canvasObject.PagesToAddTo == PagesToAddTo.Specified)
+			if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.SingleFile &&
+			    canvasObject.PagesToAddTo == PagesToAddTo.CurrentPage)
 			{
 				// Each remaining page number drops by the count of removed pages before it. For
 				// example, pages {2, 5, 7} with pages {3, 4} removed become {2, 3, 5}.
@@ -309,8 +309,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 	private static bool IsForFileShown(ICanvasObject canvasObject, bool isFileTicked, string? fullFileName)
 	{
 		return isFileTicked &&
-		       (canvasObject.FileScope == FileScope.All ||
-		        (canvasObject.FileScope == FileScope.Specified && canvasObject.SpecifiedFullFileName == fullFileName));
+		       (canvasObject.FileScope == FileScope.MultipleFiles ||
+		        (canvasObject.FileScope == FileScope.SingleFile && canvasObject.SpecifiedFullFileName == fullFileName));
 	}
 
 	private void ShowOnPage(ICanvasObject canvasObject, bool isFileTicked, string? fullFileName, int pageNumber, int numPages)
@@ -377,8 +377,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 			}
 
 			IEnumerable<int> specifiedPageIndices = PageRangeHelper.GetPageIndicesFromPageRangeString(canvasObject.SpecifiedPageRange);
-			if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.Specified &&
-			    canvasObject.PagesToAddTo == PagesToAddTo.Specified)
+			if (canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.SingleFile &&
+			    canvasObject.PagesToAddTo == PagesToAddTo.CurrentPage)
 			{
 				IEnumerable<int> newPageIndices =
 					specifiedPageIndices.Select(pn => pn >= insertionIndex ? pn + numPagesToInsert : pn);
@@ -409,8 +409,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 			// lies before the insertion point, the shift above did not move it, and the Contains
 			// test still finds the objects on the original page.
 			if (canvasObject is not MarkedRangeCanvasObject
-			   && canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.Specified &&
-			    canvasObject.PagesToAddTo == PagesToAddTo.Specified &&
+			   && canvasObject.SpecifiedFullFileName == fullFileName && canvasObject.FileScope == FileScope.SingleFile &&
+			    canvasObject.PagesToAddTo == PagesToAddTo.CurrentPage &&
 			    specifiedPageIndices.Contains(pageToDuplicateIndex))
 			{
 				// An independent copy that is drawn on the duplicated page instead of the original one.
@@ -457,8 +457,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 				continue;
 			}
 
-			if (canvasObject.SpecifiedFullFileName != fullFileName || canvasObject.FileScope != FileScope.Specified ||
-			    canvasObject.PagesToAddTo != PagesToAddTo.Specified)
+			if (canvasObject.SpecifiedFullFileName != fullFileName || canvasObject.FileScope != FileScope.SingleFile ||
+			    canvasObject.PagesToAddTo != PagesToAddTo.CurrentPage)
 				continue;
 			IOrderedEnumerable<int> newOrderOfSpecifiedPages = PageRangeHelper.GetPageIndicesFromPageRangeString(canvasObject.SpecifiedPageRange)
 				.Select(pi => Array.IndexOf(newPageIndices, pi)).Order();

@@ -32,6 +32,7 @@ using Path = System.IO.Path;
 using rallezo.Domain.Entities;
 using Avalonia.Media;
 using ReactiveUI;
+using rallezo.Services.FileNaming;
 using System;
 using System.Linq;
 using System.Reactive;
@@ -163,44 +164,40 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 vm => vm.PagesVersion)
             .Throttle(TimeSpan.FromMilliseconds(50))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Where(f => f.Item1 is not null
-                && f.Item2 < f.Item1.NumPages
-                && f.Item1 is PDFFileModel)
-            .Subscribe(async f =>
+            .Where(f => f.Property1 is not null
+                && f.Property2 < f.Property1.NumPages
+                && f.Property1 is PDFFileModel)
+            .Subscribe(_ =>
             {
                 // The throttle keeps only the last of a burst of changes. For example, file and
                 // index changing together cause a single seating run.
-                FileModel file = f.Item1;
-                // Waits until the file has been read. The returned page count is compared below to
-                // detect a file that changed meanwhile.
-                int? signInNumPages = await _filesContext.WhenReadAsync(file);
-                // Re-checked after the await because the selection can change while waiting. A
-                // null count never equals NumPages, so an unread file is skipped.
-                if (file is not PDFFileModel pdfFile
-                    || !IsSameAs(file, _filesContext.SelectedFile)
-                    || pdfFile.NumPages != signInNumPages)
+                if (PageNow() is not var (pdfFile, pageIndex, pageModel, request, drawnFrom))
                 {
                     return;
                 }
-                await ShowPageAsync(file);
-                // After the awaits the view may have been deactivated, leaving _isShown false. In
-                // that case the page is drawn once for ShowPage export, IsDrawn is set only when
-                // drawing succeeds, and the kept page is released either way.
-                if (_releaseWhenHidden && !_isShown
-                    && file.ExportType == ExportType.ShowPage
-                    && file.IsSelected && !file.IsDrawn)
+                // The flag is read and then cleared before any early return, so a file whose
+                // saved objects are still pending also consumes the first-emission skip.
+                bool wasShownAgain = isShownAgain;
+                isShownAgain = false;
+                // While the file's saved object ids are still unread, the read starts without
+                // being awaited and this emission draws nothing; its end bumps
+                // RecoveredObjectsVersion, which seats the page again.
+                if (IsAwaitingSavedObjects(pdfFile))
                 {
-                    await _filesContext.EnableLicensedResources(async () =>
-                    {
-                        var ok = await DrawFilePageAsync(file.Export(),
-                            pdfFile, new PageDrawOptions(ExportType.ShowPage));
-                        if (ok)
-                        {
-                            file.IsDrawn = true;
-                        }
-                    });
-                    LetGoOfKeptPage();
+                    _awaitingSavedObjectsOf = pdfFile;
+                    IsAwaitingSavedObjectsRead = true;
+                    ReadSavedObjectIdsAheadAsync(pdfFile);
+                    return;
                 }
+                _awaitingSavedObjectsOf = null;
+                IsAwaitingSavedObjectsRead = false;
+                // A redundant draw is skipped only on the first emission after activation, when
+                // the same source is already drawn or still drawing.
+                if (wasShownAgain && (IsDrawnFrom(drawnFrom) || IsBeingDrawnFrom(drawnFrom)))
+                {
+                    return;
+                }
+                Draw(pdfFile, pageIndex, pageModel, request, drawnFrom);
             })
             .DisposeWith(disposables);
 
@@ -236,15 +233,115 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 vm => vm._filesContext.SelectedFile.PartNumberOverride,
                 vm => vm._filesContext.SelectedFile.IsSelected)
             .Throttle(TimeSpan.FromMilliseconds(50))
-            .Where(vm => vm.Item1?.FileModel is not null)
+            .Where(vm => vm.Property1?.FileModel is not null)
             .Select(f => new
             {
-                PageNumber = f.Item1!.PageIndex + 1,
-                NumPages = f.Item1.FileModel!.NumPages,
-                FullFileName = f.Item1.FileModel.FullFileName
+                PageNumber = f.Property1!.PageIndex + 1,
+                NumPages = f.Property1.FileModel!.NumPages,
+                FullFileName = f.Property1.FileModel.FullFileName
             })
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Subscribe(_ => { })
+            .Subscribe(async file =>
+            {
+                // Replacing the serial disposable drops the previous refresh's
+                // subscriptions, so their closures over an older file stop changing
+                // visibility.
+                CompositeDisposable pageWatches = new();
+                shownWatches.Disposable = pageWatches;
+                // False only when ShowsTickedFilesOnly is on and the selected file is
+                // missing or not ticked.
+                bool showsSelectedFile = !ShowsTickedFilesOnly
+                                         || _filesContext.SelectedFile is { IsSelected: true };
+                if (!showsSelectedFile && CanvasContext.SelectedCanvasObject != null)
+                {
+                    SelectCanvasObject(null);
+                }
+
+                // Set when the tick filter hides the selected file even though at least
+                // one object would be visible on its current page.
+                HasObjectsHiddenByTick = !showsSelectedFile
+                && file != null
+                && CanvasContext.CanvasObjects.Any(o =>
+                    CanvasVisibility.IsVisibleOn(o.FileScope, o.SpecifiedFullFileName, o.PagesToAddTo, o.SpecifiedPageRange,
+                        file.FullFileName, file.PageNumber,
+                        file.NumPages, true));
+
+                foreach (ICanvasObject canvasObject in CanvasContext.CanvasObjects)
+                {
+                    bool isVisibleForFile = IsForFileShown(canvasObject, showsSelectedFile, file?.FullFileName);
+                    ShowOnPage(canvasObject, showsSelectedFile,
+                        file?.FullFileName, file?.PageNumber ?? 0, file?.NumPages ?? 0);
+                    // WhenAnyValue emits the current value at once, so IsVisible is set
+                    // immediately and again on every later PagesToAddTo change.
+                    // Page-number objects keep what ShowOnPage set.
+                    canvasObject.WhenAnyValue(co => co.PagesToAddTo).Where(_ => canvasObject is not PageNumbersCanvasObject)
+                        .Subscribe(pagesToAddTo =>
+                        {
+                            canvasObject.IsVisible = isVisibleForFile
+                                                     && pagesToAddTo.IsVisibleOnPage(canvasObject.SpecifiedPageRange, file?.PageNumber ?? 0, file?.NumPages ?? 0);
+                        }).DisposeWith(pageWatches);
+
+                    if (canvasObject is PartNumbersCanvasObject { IsDeskNumber: true } deskNumbers)
+                    {
+                        deskNumbers.ShowPreview();
+                    }
+                    else if (canvasObject is PartNumbersCanvasObject { } pnCanvasObject && _filesContext.SelectedFile != null)
+                    {
+                        // The part number comes from the file's list position unless
+                        // overridden. For example, index 2 in a list of 5 files gives part
+                        // 3 of 5. A file that is not in the list leaves the text
+                        // unchanged.
+                        int m = _filesContext.Files.IndexOf(_filesContext.SelectedFile);
+                        if (m != -1)
+                        {
+                            int partNumber = _filesContext.SelectedFile.OverrideNumbering ? _filesContext.SelectedFile.PartNumberOverride : m + 1;
+                            int totalNumParts = _filesContext.Files.Count;
+                            pnCanvasObject.SetText(partNumber, totalNumParts, pnCanvasObject.FractionBarDisplayType, "");
+                            // partNumber and totalNumParts are captured here, so style
+                            // changes re-render with the same numbers and the newly chosen
+                            // fraction bar type.
+                            pnCanvasObject.WhenAnyValue(co => co.TotalStyle, co => co.FractionBarDisplayType)
+                                .Subscribe(items =>
+                                {
+                                    pnCanvasObject.SetText(partNumber, totalNumParts, items.Property2, "");
+                                }).DisposeWith(pageWatches);
+                        }
+                    }
+                    if (canvasObject is PageNumbersCanvasObject pageNumbersCanvasObject && file != null && _filesContext.SelectedFile != null)
+                    {
+                        FileModel selectedFile = _filesContext.SelectedFile;
+                        // Skip(1) ignores the current value, so foldouts are recomputed
+                        // only when FoldoutPagesString is edited later.
+                        selectedFile.WhenAnyValue(f => f.FoldoutPagesString).Skip(1).Subscribe(_ =>
+                        {
+                            pageNumbersCanvasObject.SetFoldouts(FoldoutLayout.GetFoldouts(selectedFile));
+                        }).DisposeWith(pageWatches);
+                    }
+
+                    if (canvasObject is PartInstrumentsCanvasObject picoTxt && _filesContext.SelectedFile != null)
+                    {
+                        // Awaiting inside the loop means the remaining objects are handled
+                        // only after this read completes. A null result falls back to the
+                        // translated not-found text.
+                        string? partInstrumentVal = await _fileService.GetPartInstrumentsFromFileAsync(_filesContext.SelectedFile);
+                        picoTxt.SetText(partInstrumentVal ?? _translationSource["PartInstrumentNotFound"]);
+                    }
+                    if (canvasObject is WorkDetailsCanvasObject wdCanvasObject)
+                    {
+                        // Work-detail text is set only when the selected file has details.
+                        // The subscription re-reads SelectedFile each time TextTemplate
+                        // changes.
+                        if (_filesContext.SelectedFile?.WorkDetails is { })
+                        {
+                            wdCanvasObject.SetText(_filesContext.SelectedFile.WorkDetails);
+                            wdCanvasObject.WhenAnyValue(wdco => wdco.TextTemplate).Subscribe(_ =>
+                            {
+                                wdCanvasObject.SetText(_filesContext.SelectedFile.WorkDetails);
+                            }).DisposeWith(pageWatches);
+                        }
+                    }
+                }
+            })
             .DisposeWith(disposables);
     }
 

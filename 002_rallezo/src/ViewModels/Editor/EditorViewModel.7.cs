@@ -92,7 +92,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         }
     }
     
-    async Task AddAreaCoverForTextCanvasObject(int pageNumber, string specifiedFullFileName, int numPages)
+    public async Task AddAreaCoverForTextCanvasObject(int pageNumber, string specifiedFullFileName, int numPages)
     {
         // Does nothing while editing is not allowed, so neither history nor a shape is added.
         if (!CanEditNow)
@@ -119,12 +119,12 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         model.HeightPdfUnits = SelectedRegionHeight;
         model.RelativeXPdfUnits = SelectedRegionLeft;
         model.RelativeYPdfUnits = SelectedRegionTop;
-        model.PositionAnchor = Domain.Entities.PageLocation.C;
-        model.PagesToAddTo = Domain.Entities.PagesToAddTo.PageRange;
+        model.PositionAnchor = Domain.Entities.PageLocation.TopLeft;
+        model.PagesToAddTo = Domain.Entities.PagesToAddTo.CurrentPage;
         // The cover is limited to a single page through a one-element page range, and to one file
-        // through FileScope.CurrentFile and the given full file name.
+        // through FileScope.SingleFile and the given full file name.
         model.SpecifiedPageRange = PageRangeHelper.GetPageRangeStringFromPageNumbers(new[] {pageNumber});
-        model.FileScope = Domain.Entities.FileScope.CurrentFile;
+        model.FileScope = Domain.Entities.FileScope.SingleFile;
         model.SpecifiedFullFileName = specifiedFullFileName;
         // Fill and stroke are both white with zero stroke width, so the shape has no visible edge.
         // IsSelectable false keeps the user from selecting it afterwards.
@@ -145,7 +145,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         AddCanvasObject(canvasObject);
     }
 
-    private async Task CopyCanvasObjectModel(CanvasObjectModel model, ClipboardMethod creationMethod)
+    private async Task CopyCanvasObjectModelAsync(CanvasObjectModel model, ClipboardMethod creationMethod)
     {
         // Stores the canvas size that the model's coordinates belong to, together with the
         // creation method.

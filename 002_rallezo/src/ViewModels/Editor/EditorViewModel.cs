@@ -1,12 +1,11 @@
 /*
  * Keeps the editor's page drawing, selection state, command availability and undo history in step
  * with the shared files context through reactive pipelines set up in the constructor. Changes to
- * the file, page, page version or recovered objects feed a throttled draw-ahead pass, and the
- * _recovering semaphore runs these passes one at a time. History events cancel stale drawings on
- * other pages and re-key recovered object ids when files move. Those recovered ids live in
- * _recoveredFromMoved, which history also tracks, so undo and redo restore it along with the
- * files. The add, undo and redo commands stay disabled while no files are loaded or history is
- * restoring.
+ * the file, page, page version or recovered objects feed a throttled draw-ahead pass. History
+ * events mark the files unsaved, refresh the objects shown and re-key recovered object ids when
+ * files move. Those recovered ids live in _recoveredFromMoved, which history also tracks, so undo
+ * and redo restore it along with the files. The add, undo and redo commands stay disabled while no
+ * files are loaded or history is restoring.
  */
 using System.Collections.Immutable;
 using System.Collections.Specialized;
@@ -15,6 +14,7 @@ using System.Reactive.Disposables.Fluent;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using DynamicData;
+using DynamicData.Binding;
 using rallezo.Context;
 using rallezo.Context.Canvas;
 using rallezo.Context.History;
@@ -107,13 +107,13 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 "avares://rallezo/Assets/Icons/right-panel-open.svg"
         );
 
-        // WhenAnyValue also emits the current value on subscription, so the region is calculated
-        // once at construction and again on every canvas resize.
+        // WhenAnyValue also emits the current value on subscription, so every object takes the
+        // canvas size at construction and again on every canvas resize.
         this.WhenAnyValue(vm => vm.CanvasWidth)
-            .Subscribe(_ => CalculateSelectedRegionByLinePoints());
+            .Subscribe(ApplyCanvasWidth);
 
         this.WhenAnyValue(vm => vm.CanvasHeight)
-            .Subscribe(_ => CalculateSelectedRegionByLinePoints());
+            .Subscribe(ApplyCanvasHeight);
 
         // Kept as a field so the Files collection-changed handler can be detached when this
         // subscription is disposed.
@@ -124,13 +124,13 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             >(
             h => _filesContext.Files.CollectionChanged += h,
             h => _filesContext.Files.CollectionChanged -= h)
-            .Subscribe(_ => OnFilesChanged());
+            .Subscribe(OnFilesChanged);
 
         // Any of these eight values changing starts a draw-ahead pass, but only while the selected
-        // file is selected. Throttle waits for a quiet spell of DrawAheadAfter, so rapid page
-        // flips collapse into one pass. Switch follows only the newest pass. The empty Subscribe
-        // exists only to start the pipeline.
-        _drawAhead = this.WhenAnyValue(
+        // file is selected and the editor draws ahead. Throttle waits for a quiet spell of
+        // DrawAheadAfter, so rapid page flips collapse into one pass, which then waits for the
+        // shown pages to be drawn. Switch follows only the newest pass.
+        _drawAhead = Observable.Switch(this.WhenAnyValue(
                 vm => vm._filesContext.SelectedFile,
                 vm => vm._filesContext.PageIndex,
                 vm => vm._filesContext.SelectedPage,
@@ -141,52 +141,17 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 vm => vm._filesContext.CanvasContext.RecoveredObjectIds,
                 (_, _, _, _, _, _, _, _) => Unit.Default
             ).Where(_ => _filesContext.SelectedFile.IsSelected)
-        .Throttle(ShownPagesDrawing.DrawAheadAfter).Select(_ =>
-            Observable.FromAsync(async () =>
-            {
-                // Waiting here keeps two throttled passes from interleaving Expire and DrawAhead.
-                // The release in finally stops a failed pass from blocking every later one.
-                await _recovering.WaitAsync();
-                try
-                {
-                    // Initialisation must finish before expiring, and stale drawings are expired
-                    // before new ones are drawn ahead.
-                    await ShownPagesDrawing.WhenInitialisedAsync();
-                    ShownPagesDrawing.Expire();
-                    ShownPagesDrawing.DrawAhead();
-                }
-                finally
-                {
-                    _ = _recovering.Release();
-                }
-            })
-        )
-        .Switch()
+            .Where(DrawsAheadNow)
+            .Throttle(ShownPagesDrawing.DrawAheadAfter)
+            .Select(PageDrawnNotice))
         .ObserveOn(RxSchedulers.MainThreadScheduler)
-        .Subscribe(_ => { });
+        .Subscribe(DrawAheadOnNotice);
 
-        this.WhenActivated((disposables) =>
+        this.WhenActivated((Action<IDisposable> deactivation) =>
         {
-            // The rulers and the initial scroll start without being awaited. In the continuation,
-            // Handle marks TaskCanceledException as handled and rethrows any other exception
-            // inside the continuation.
-            _ = AddOrGetRulersAsync().ContinueWith(t =>
-            {
-                if (t.IsFaulted)
-                    _ = t.Exception!.Handle(ex =>
-                    {
-                        return ex is TaskCanceledException;
-                    });
-            });
-
-            _ = ScrollToCoords(.5, .5).ContinueWith(t =>
-            {
-                if (t.IsFaulted)
-                    _ = t.Exception!.Handle(ex =>
-                    {
-                        return ex is TaskCanceledException;
-                    });
-            });
+            var disposables = new CompositeDisposable();
+            deactivation(disposables);
+            OnActivated(disposables);
         });
 
         HasSelectedCanvasObject = this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject)
@@ -224,13 +189,14 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 return selectionMode != SelectionMode.ObjectSelect || isDrawingFreeform || isPlacingObject;
             });
 
-        // Follows the current page's Loaded or Loading flag, switching to each new page and
-        // emitting false when there is no page. The 50 ms throttle absorbs brief flips between the
-        // two states, and DistinctUntilChanged drops repeats.
-        var pageLoadedOrLoading = this
+        // Follows whether the current page has its image or is loading it, switching to each new
+        // page and emitting false when there is no page. The 50 ms throttle absorbs brief flips
+        // between the two states, and DistinctUntilChanged drops repeats.
+        var pageLoadedOrLoading = Observable.Switch(this
             .WhenAnyValue(vm => vm.CurrentPage)
-            .Select(p => p != null ? p.WhenAnyValue(p => p.Loaded, p => p.Loading, (l, ing) => l || ing) : Observable.Return(false))
-            .Switch()
+            .Select(p => p != null
+                ? p.WhenAnyValue(page => page.Image).CombineLatest(p.LoadImageCommand.IsExecuting, (image, loading) => image != null || loading)
+                : Observable.Return(false)))
             .Throttle(TimeSpan.FromMilliseconds(50))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
             .DistinctUntilChanged();
@@ -243,74 +209,31 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             (hasFiles, loading, restoring) => !restoring && hasFiles)
             .DistinctUntilChanged();
 
-        HistoryContext.Edited.Subscribe(_ =>
-        {
-            // Any page-recovered canvas data beyond the active page is now stale (an Undo/Redo restored the
-            // edit into the actual files). Cancel the drawings so they don't show as ghost copies on other pages.
-            foreach (var page in _filesContext.SelectedFile.Pages.Where(p => p.Index != _filesContext.PageIndex))
-            {
-                page.CancelDrawing();
-            }
-        });
+        // Edited objects leave the files unsaved; an undo or redo that swaps the canvas objects
+        // recomputes which of them show on the page.
+        HistoryContext.Edited.Subscribe(MarkUnsaved);
 
-        HistoryContext.CanvasRestored.Subscribe(_ =>
-        {
-            _filesContext.SelectedFile.EvictForModelRestore();
-        });
+        HistoryContext.CanvasRestored.Subscribe(RefreshSelectedPage);
 
-        // Moves made while the canvas applies history are skipped. Otherwise ids recovered under
-        // the old path are also stored under the new path, while the old key stays. SetItem
-        // returns a new dictionary rather than changing the one history may have captured.
-        HistoryContext.FilesMoved.Where(_ => !CanvasContext.UpdatingFromHistory).Subscribe(pair =>
-        {
-            if (_recoveredFromMoved.TryGetValue(pair.oldPath, out var q))
-                _recoveredFromMoved = _recoveredFromMoved.SetItem(pair.newPath, q);
-        });
+        // Objects and recovered ids drawn into a moved file follow it to its new path.
+        HistoryContext.FilesMoved.Subscribe(OnFileMovedNotice);
 
         // Capture hands history the immutable dictionary itself, so later SetItem calls cannot
         // change a captured snapshot. Two states are equal when they are the same reference, or
         // when they have the same count and every key maps to id sequences that match in order.
         HistoryContext.Track(new HistoryState<ImmutableDictionary<string, IReadOnlySet<System.Guid>>>(
-            capture: () => _recoveredFromMoved,
-            restore: recovered =>
-            {
-                _recoveredFromMoved = recovered;
-                return Task.CompletedTask;
-            },
-            equals: (a, b) => ReferenceEquals(a, b) || (a.Count == b.Count && !a.Any(kv => !b.TryGetValue(kv.Key, out var v) || !kv.Value.SequenceEqual(v)))));
+            GetRecoveredFromMoved,
+            SetRecoveredFromMovedAsync,
+            (a, b) => ReferenceEquals(a, b) || (a.Count == b.Count && !a.Any(kv => !b.TryGetValue(kv.Key, out var v) || !kv.Value.SequenceEqual(v)))));
 
         // Each added file first takes over any ids recovered from its moved path, then is marked
-        // unsaved if it was drawn into. SubscribeMany gives each file its own IsSaved
-        // subscriptions, which are disposed when the file leaves the collection.
+        // unsaved if it was drawn into. SubscribeMany gives each file its own tick watch, which is
+        // disposed when the file leaves the collection.
         _filesContext.Files
             .ToObservableChangeSet()
             .OnItemAdded(TakeRecoveredFromMovedFile)
             .OnItemAdded(MarkUnsavedIfDrawnInto)
-            .SubscribeMany(file =>
-            {
-                var disposables = new CompositeDisposable();
-
-                // PropertyChanging fires before the new value is stored, so IsSaved being true
-                // here means a saved file is about to become unsaved. Its saved ids are read ahead
-                // first.
-                file.PropertyChanging.Where(x => x.PropertyName == nameof(FileModel.IsSaved) && file.IsSaved).Subscribe(_ =>
-                {
-                    _ = TakeSavedIdsAheadOf(file);
-                }).DisposeWith(disposables);
-
-                // Here the file has just become saved. Its ids are read ahead only when the canvas
-                // holds no part mark and no part number for it.
-                file.PropertyChanged.Where(x => x.PropertyName == nameof(FileModel.IsSaved) && file.IsSaved).Subscribe(_ =>
-                {
-                    if (CanvasContext.TryGetPartMark(file.Id) == null
-                        && !CanvasContext.PartNumbers.ContainsKey(file.Id))
-                    {
-                        _ = TakeSavedIdsAheadOf(file);
-                    }
-                }).DisposeWith(disposables);
-
-                return disposables;
-            })
+            .SubscribeMany(WatchFileSelection)
         .Subscribe();
 
         // True when either a region is showing or a canvas object is selected.
@@ -331,26 +254,21 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
         AddPageNumbersCommand = ReactiveCommand.CreateFromTask<bool>(AddPageNumbers, CommandsEnabled);
         AddPartInstrumentsCommand = ReactiveCommand.CreateFromTask<bool>(AddPartInstruments, CommandsEnabled);
         AddWorkDetailsCommand = ReactiveCommand.CreateFromTask<bool>(AddWorkDetails, CommandsEnabled);
-        AddImageCommand = ReactiveCommand.CreateFromTask<bool>(AddImage, CommandsEnabled);
-        AddTextCommand = ReactiveCommand.CreateFromTask<bool>(AddText, CommandsEnabled);
-        AddRectangleCommand = ReactiveCommand.CreateFromTask<bool>(AddRectangle, CommandsEnabled);
-        AddOvalCommand = ReactiveCommand.CreateFromTask<bool>(AddOval, CommandsEnabled);
-        AddCircleCommand = ReactiveCommand.CreateFromTask<bool>(AddCircle, CommandsEnabled);
-        AddLineCommand = ReactiveCommand.CreateFromTask<bool>(AddLine, CommandsEnabled);
-        AddArrowCommand = ReactiveCommand.CreateFromTask<bool>(AddArrow, CommandsEnabled);
-        AddCutCommand = ReactiveCommand.CreateFromTask<bool>(AddCut, CommandsEnabled);
-        AddExcerptCommand = ReactiveCommand.CreateFromTask<bool>(AddExcerpt, CommandsEnabled);
+        AddImageCommand = ReactiveCommand.CreateFromTask<bool>(AddImageCanvasObjectAsync, CommandsEnabled);
+        AddTextCommand = ReactiveCommand.CreateFromTask<bool>(ToggleTextPlacingAsync, CommandsEnabled);
+        AddRectangleCommand = ReactiveCommand.CreateFromTask<bool>(ToggleRectanglePlacingAsync, CommandsEnabled);
+        AddOvalCommand = ReactiveCommand.CreateFromTask<bool>(ToggleOvalPlacingAsync, CommandsEnabled);
+        AddCircleCommand = ReactiveCommand.CreateFromTask<bool>(ToggleCirclePlacingAsync, CommandsEnabled);
+        AddLineCommand = ReactiveCommand.CreateFromTask<bool>(ToggleLinePlacingAsync, CommandsEnabled);
+        AddArrowCommand = ReactiveCommand.CreateFromTask<bool>(ToggleArrowPlacingAsync, CommandsEnabled);
+        AddCutCommand = ReactiveCommand.CreateFromTask<bool>(ToggleCutPlacingAsync, CommandsEnabled);
+        AddExcerptCommand = ReactiveCommand.CreateFromTask<bool>(ToggleExcerptPlacingAsync, CommandsEnabled);
 
-        // While a marked-range object is selected, each change to its Ends moves the selection to
-        // that end, with null mapped to the default LineEnd. Switch drops the previous object's
-        // subscription when the selection changes.
-        this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject)
-            .Select(x => x is MarkedRangeCanvasObject mrObj ? mrObj.WhenAnyValue(x => x.Ends).Select(x => (mrObj, x ?? default)) : Observable.Empty<(MarkedRangeCanvasObject, LineEnd)>())
-            .Switch()
-            .Subscribe(x =>
-            {
-                ChangeSelectionToLineEnd(x.Item1, x.Item2);
-            });
+        // While a marked-range object is selected, each end it asks to move arms placing for that
+        // end. Switch drops the previous object's subscription when the selection changes.
+        Observable.Switch(this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject)
+            .Select(x => x is MarkedRangeCanvasObject mrObj ? mrObj.MoveEndRequests.Select(end => (mrObj, end)) : Observable.Empty<(MarkedRangeCanvasObject, LineEnd)>()))
+            .Subscribe(OnMovingCutEndRequested);
 
         this.WhenAnyValue(vm => vm._filesContext.PageIndex).Subscribe(_ =>
         {
@@ -360,32 +278,22 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 SelectCanvasObject(null);
             }
         });
-        // Skip(1) ignores the value present at construction, so page management closes only on an
-        // actual switch to a PDF file.
+        // A pending cut start shows only on its own page.
+        this.WhenAnyValue(vm => vm._filesContext.PageIndex).Subscribe(OnPendingCutChanged);
+        // Skip(1) ignores the value present at construction, so only an actual switch to another
+        // file cancels a cut being placed.
         this.WhenAnyValue(vm => vm._filesContext.SelectedFile)
             .Skip(1)
-            .Where(f => f is EditorUtils.PDF.FileModelPDF)
-            .Subscribe(_ => PageManagementOpened = false);
+            .Where(HasCutInProgress)
+            .Subscribe(CancelPlacingFor);
 
         // Each freeform command cancels any placing first, so placing and freeform drawing are
         // never active together.
         AddFreeformCommand = ReactiveCommand.Create<bool>(StartFreeformDrawing, CommandsEnabled);
 
-        AddFreeformLineCommand = ReactiveCommand.Create<bool>(_ =>
-        {
-            CancelPlacing();
-            IsFreeformInPageTemplate = false;
-            IsDrawingFreeform = true;
-            _freeformTool = FreeformTool.Line;
-        }, CommandsEnabled);
+        AddFreeformLineCommand = ReactiveCommand.Create<bool>(StartFreeformLineDrawingDefault, CommandsEnabled);
 
-        AddFreeformArrowCommand = ReactiveCommand.Create<bool>(_ =>
-        {
-            CancelPlacing();
-            IsFreeformInPageTemplate = false;
-            IsDrawingFreeform = true;
-            _freeformTool = FreeformTool.Arrow;
-        }, CommandsEnabled);
+        AddFreeformArrowCommand = ReactiveCommand.Create<bool>(StartFreeformLineDrawingAlternate, CommandsEnabled);
 
         // StartWith(false) gives CombineLatest a page-ready value before the throttled page stream
         // first emits. Undo therefore starts disabled until a page is loaded or loading and

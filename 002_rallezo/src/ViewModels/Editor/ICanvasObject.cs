@@ -6,13 +6,14 @@
 using rallezo.Domain.Entities;
 using rallezo.Services.Editor.Models;
 using System;
+using System.ComponentModel;
 
 namespace rallezo.ViewModels.Editor;
 
 /// <summary>
 /// Represents an object that can be added to a canvas.
 /// </summary>
-public interface ICanvasObject
+public interface ICanvasObject : INotifyPropertyChanged
 {
     Guid Id { get; set; }
     double X { get; set; }

@@ -42,7 +42,7 @@ namespace rallezo.ViewModels.Printing
         /// </summary>
         public static string Summary(TranslationSource translations, CopyNumberingSettings? numbering, string? prefix)
         {
-            var style = translations[(numbering ?? new CopyNumberingSettings()).Style.ToString()];
+            var style = translations[numbering?.Style == CopyNumberStyle.CopyNumberPart ? "Part" : "Straight"];
             return string.IsNullOrWhiteSpace(prefix) ? style : $"{style} ({prefix.Trim()})";
         }
 

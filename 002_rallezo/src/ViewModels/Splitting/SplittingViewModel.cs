@@ -92,7 +92,7 @@ public partial class SplittingViewModel : ContainsFilesTabViewModelBase, IContai
         
         this.WhenActivated(disposables =>
         {
-            this.WhenAnyValue(vm => vm.FilesContext.SelectedFile)
+            disposables.Add(this.WhenAnyValue(vm => vm.FilesContext.SelectedFile)
                 .Subscribe(selectedFile =>
                 {
                     // Matched by full path rather than by reference.
@@ -110,8 +110,7 @@ public partial class SplittingViewModel : ContainsFilesTabViewModelBase, IContai
                     SelectedFileViewModel = fileVm;
                     // Nothing renders when no file is selected.
                     fileVm?.StartImagesRender();
-                })
-                .DisposeWith(disposables);
+                }));
         });
         
         // Splitting is only possible once there are files and every page thumbnail has finished loading.

@@ -33,8 +33,6 @@ using rallezo.ViewModels.Editor.CanvasObjects;
 using PanAndZoom;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
-using ReactiveUI.Primitives;
-using ReactiveUI.Primitives.Disposables;
 using SelectionMode = rallezo.Domain.Entities.SelectionMode;
 
 namespace rallezo.Views.Editor;
@@ -45,8 +43,10 @@ public partial class EditorView : ReactiveUserControl<EditorViewModel>
     {
         InitializeComponent();
 
-        this.WhenActivated((MultipleDisposable d) =>
+        this.WhenActivated((Action<IDisposable> deactivation) =>
         {
+            var d = new CompositeDisposable();
+            deactivation(d);
             // Tying the handler to the activation disposable means copy requests reach the
             // clipboard only while this view is active.
             Interactions.Interactions.CopyCanvasObjectModel.RegisterHandler(CopyCanvasObjectModelAsync).DisposeWith(d);

@@ -116,7 +116,7 @@ public partial class TemplateChipsView : ReactiveUserControl<TemplateEditorViewM
                 return;
             }
 
-            ViewModel.CopyTemplateText.RegisterHandler(async interaction =>
+            disposables.Add(ViewModel.CopyTemplateText.RegisterHandler(async interaction =>
             {
                 // With no clipboard, copying does nothing, but the output is still set so the
                 // interaction completes.
@@ -128,15 +128,15 @@ public partial class TemplateChipsView : ReactiveUserControl<TemplateEditorViewM
                 }
 
                 interaction.SetOutput(Unit.Default);
-            }).DisposeWith(disposables);
+            }));
 
-            ViewModel.PasteTemplateText.RegisterHandler(async interaction =>
+            disposables.Add(ViewModel.PasteTemplateText.RegisterHandler(async interaction =>
             {
                 var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
                 // Answers null when there is no clipboard, otherwise whatever TryGetTextAsync
                 // yields.
                 interaction.SetOutput(clipboard is null ? null : await clipboard.TryGetTextAsync());
-            }).DisposeWith(disposables);
+            }));
         });
     }
 

@@ -9,7 +9,7 @@ using ReactiveUI.Avalonia;
 
 namespace rallezo.Views.Settings.Transfer
 {
-    public partial class SettingsImportPreviewView : ReactiveUserControl<SettingsImportPlanItemViewModel>
+    public partial class SettingsImportPreviewView : ReactiveUserControl<SettingsImportPreviewViewModel>
     {
         public SettingsImportPreviewView()
         {
