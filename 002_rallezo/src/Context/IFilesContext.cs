@@ -9,7 +9,7 @@ namespace rallezo.Context;
 /// Shared state for a set of files: the selected file and page, plus canvas and history contexts
 /// tied to it.
 /// </summary>
-public interface IFilesContext
+public interface IFilesContext : System.ComponentModel.INotifyPropertyChanged
 {
     ICanvasContext CanvasContext { get; }
     IHistoryContext HistoryContext { get; }

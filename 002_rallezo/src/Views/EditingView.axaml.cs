@@ -24,7 +24,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Windows.Input;
+using rallezo.Services.FileNaming.Models;
 using rallezo.Utilities;
 using rallezo.Views.Editor;
 using UnitsNet;
@@ -82,6 +84,21 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         Key.L => viewModel.EditorViewModel.AddFreeformLineCommand,
         _ => null
     };
+
+    /// <summary>
+    /// Each opening shows the details of the row's file afresh; saving or cancelling them closes
+    /// the flyout. While they are open, deleting the selected file is switched off.
+    /// </summary>
+    private void OnFileDetailsOpening(object? sender, EventArgs e)
+    {
+        if (sender is Flyout { Target.DataContext: IFile file } flyout
+            && ViewModel?.TryFileDetailsFor(file) is { } details)
+        {
+            ViewModel.CanDeleteSelectedFile = false;
+            details.Closed.Take(1).Subscribe(_ => flyout.Hide());
+            flyout.Content = new FileDetailsView { DataContext = details };
+        }
+    }
 
     /// <summary>
     /// Clearing the flyout content detaches the details view once the flyout closes. Deletion is

@@ -576,7 +576,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
             return;
         }
 
-        // The selection tool is switched off while drawing.
+        // Drawing leaves region selection for object selection.
         if (SelectionMode != SelectionMode.ObjectSelect)
             SelectionMode = SelectionMode.ObjectSelect;
 

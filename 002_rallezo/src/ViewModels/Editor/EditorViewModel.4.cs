@@ -88,8 +88,8 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     }
 
     /// <summary>
-    /// Besides adding, it resets SelectionMode to None, so adding always ends any selection mode in
-    /// progress.
+    /// Besides adding, it sets SelectionMode to object selection, so adding always ends a region
+    /// selection in progress and keeps the added object selected.
     /// </summary>
     public void AddCanvasObject(ICanvasObject canvasObject)
     {

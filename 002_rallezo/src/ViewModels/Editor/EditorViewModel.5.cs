@@ -495,7 +495,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     // from the editor view.
 	public bool NudgeSelectedObject(double dx, double dy)
 	{
-        // Nudging works only in full selection mode and never moves a marked range. The false
+        // Nudging works only in object selection mode and never moves a marked range. The false
         // result tells the caller that nothing moved.
         if (!CanEditNow || SelectionMode != SelectionMode.ObjectSelect || CanvasContext.SelectedCanvasObject is not { } canvasObject || canvasObject is MarkedRangeCanvasObject)
             return false;

@@ -2,7 +2,8 @@
  * Keeps the editor's shown page in step with the selected PDF file and page while the view is
  * active, and releases it when the view goes away or its file leaves the file list. OnActivated
  * sets up the subscriptions. Each one is disposed with the activation, and _isShown records
- * whether the view is currently visible. Small adapters take Unit, tuples or ignored arguments so
+ * whether the view is currently visible, and the page it tracks refreshes which canvas objects show
+ * and their file texts. Small adapters take Unit, tuples or ignored arguments so
  * they can plug directly into observables and commands. The placing, cut and freeform helpers pass
  * fixed tools or flags into shared methods. Duplication goes through the same JSON paste path as
  * the clipboard.

@@ -96,6 +96,11 @@ namespace rallezo.ViewModels.FileNaming
         public bool OffersScore => _section.Family?.Id == Services.Settings.Families.PercussionFamilyId;
 
         /// <summary>
+        /// Whether the section is the score, which takes no players of its own.
+        /// </summary>
+        public bool IsScore => _section.Family?.Id == Services.Settings.Families.ScoreFamilyId;
+
+        /// <summary>
         /// Starts true, so Add score is enabled before the first Refresh has checked the section.
         /// </summary>
         private bool _canAddScore = true;

@@ -743,6 +743,22 @@ public partial class TemplateChipsView : ReactiveUserControl<TemplateEditorViewM
         }
     }
 
+    // Typing on a selected text chip starts editing it with what was typed.
+    private void OnChipsTextInput(object? sender, TextInputEventArgs e)
+    {
+        if (_dragging || string.IsNullOrEmpty(e.Text) || ViewModel?.SelectedTemplateItem is not { IsEditableText: true } edit)
+        {
+            return;
+        }
+
+        // Begun before the text changes, so a cancel returns to the text from before typing.
+        edit.BeginEdit();
+        edit.StartedByTyping = true;
+        edit.Text = e.Text;
+        OpenEditor(TemplateChips.ContainerFromItem(edit));
+        e.Handled = true;
+    }
+
     private void OnEditButtonLoaded(object? sender, RoutedEventArgs e)
     {
         if (sender is Button { DataContext: FileNameTemplateItemViewModel { IsEditing: true }, Flyout: { } flyout })

@@ -835,8 +835,8 @@ namespace rallezo.ViewModels.Settings.File
         }
 
         /// <summary>
-        /// Considers only sections without a role, lowest display index first, and needs an exact match with
-        /// the constant. The lookup runs once for each candidate until one matches.
+        /// Considers only sections without a role, lowest display index first, and needs an exact
+        /// match with the constant. The lookup runs once for each candidate until one matches.
         /// </summary>
         public static SectionModel? ClarinetSection(
             IEnumerable<SectionModel> ensembleSections,

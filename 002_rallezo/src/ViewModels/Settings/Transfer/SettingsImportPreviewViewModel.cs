@@ -130,8 +130,8 @@ public sealed class SettingsImportPreviewViewModel : ViewModelBase
 
     /// <summary>
     /// Keeps non-printer warnings that have no UnlessSelected area, or whose area has no selected
-    /// row; a warning tied to Integrations vanishes while the Integrations row is selected and returns when it is
-    /// cleared, and one tied to an area with no row is always shown.
+    /// row; a warning tied to Integrations vanishes while the Integrations row is selected and
+    /// returns when it is cleared, and one tied to an area with no row is always shown.
     /// </summary>
     private IReadOnlyList<SettingsImportIssue> ShownWarnings()
         => _plan.Warnings.Where(issue => issue.Category != SettingsImportIssueCategory.PrinterCompatibility
@@ -174,9 +174,9 @@ public sealed class SettingsImportPreviewViewModel : ViewModelBase
         };
 
     /// <summary>
-    /// Credentials go through only when the Integrations domain is selected and the box is checked, and
-    /// printer driver settings only with Printing selected: ImportCredentials true with Integrations
-    /// unselected yields false.
+    /// Credentials go through only when the Integrations domain is selected and the box is
+    /// checked, and printer driver settings only with Printing selected: ImportCredentials true
+    /// with Integrations unselected yields false.
     /// </summary>
     public SettingsImportOptions ToImportOptions()
     {

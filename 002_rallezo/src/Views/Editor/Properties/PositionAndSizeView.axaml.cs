@@ -5,11 +5,11 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using ReactiveUI.Avalonia;
-using rallezo.Domain.Entities.Canvas;
+using rallezo.ViewModels.Editor;
 
 namespace rallezo.Views.Editor.Properties;
 
-public partial class PositionAndSizeView : ReactiveUserControl<RectangularCanvasObject>
+public partial class PositionAndSizeView : ReactiveUserControl<RectangleSelectingCanvasObject>
 {
     public PositionAndSizeView()
     {
