@@ -6,7 +6,7 @@ namespace rallezo.Context.History;
 /// <summary>
 /// Undo and redo over canvas snapshots; CanUndo and CanRedo drive command availability.
 /// </summary>
-public interface IHistoryContext
+public interface IHistoryContext : System.ComponentModel.INotifyPropertyChanged
 {
     IObservable<bool> CanUndo { get; }
     IObservable<bool> CanRedo { get; }
