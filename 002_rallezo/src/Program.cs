@@ -1,11 +1,12 @@
 /*
  * Starts the desktop app. Main sets up proxy credentials, Velopack, AppKit and Sentry, then builds
  * the Avalonia app with ReactiveUI over Microsoft DI. It captures the container ReactiveUI creates
- * and hands it to App. AppMain then starts an async startup sequence and blocks in the UI loop.
- * That sequence warms the EF model, PDF workers, fonts and preference stores in parallel while a
- * splash window shows. It then migrates the database, may install an update and restart, and
- * closes the splash. Failures are written to the crash log and sent to Sentry, and the container
- * and NLog are shut down when Main returns.
+ * and hands it to App. AppMain then installs the global error handler, starts an async startup
+ * sequence and blocks in the UI loop. That sequence warms the EF model, PDF workers and fonts
+ * while a splash window shows. It then migrates the database, loads the preference stores, may
+ * install an update and restart, shows the main window in place of the splash and runs its
+ * sign-in and licence routing. Failures are written to the crash log and sent to Sentry, and the
+ * container and NLog are shut down when Main returns.
  */
 using System;
 using System.Globalization;
@@ -71,7 +72,7 @@ internal class Program
     /// The application-wide Microsoft DI service provider, handed over by
     /// ReactiveUI once it has built the Microsoft dependency resolver.
     /// </summary>
-    private static IServiceProvider? ServiceProvider { get; set; }
+    internal static IServiceProvider? ServiceProvider { get; private set; }
 
 
     /// <summary>
@@ -227,6 +228,9 @@ internal class Program
         // Cancelled when the main window closes, which ends the UI loop below.
         var stop = new CancellationTokenSource();
 
+        // Errors that nothing else handled are logged and told to the user until the app exits.
+        using var errorHandler = app.Container.GetRequiredService<GlobalErrorHandler>().Install();
+
         // Runs synchronously up to its first incomplete await, which comes after the splash is
         // shown, and then returns. The rest of startup continues while app.Run pumps the loop.
         RunAppLifecycle();
@@ -242,70 +246,7 @@ internal class Program
         {
             try
             {
-                // Optimise EF queries by pre-building the model.
-                var modelPrebuild = Task.Run(() =>
-                {
-                    // Reading Model makes EF Core build the model now, and later contexts of the
-                    // same type reuse the cached model instead of building it on first query.
-                    using (var dbContext = app.Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContext())
-                        _ = dbContext.Model;
-                });
-
-                // Prebuild the background PDF renderer workers now, while the
-                // splash screen is on display, so that the delay does not land on
-                // the main window's first paint.
-                var pdfWorkerPool = Task.Run(() => app.Container.GetRequiredService<IPdfWorkerPoolService>());
-
-                // These three stores load alongside the rest of startup and are awaited only just
-                // before the splash closes.
-                var themeSwitcherInit = Task.Run(() => app.Container.GetRequiredService<ThemeSwitcher>().InitialiseAsync());
-
-                var thumbnailPrefsInit = Task.Run(() => app.Container.GetRequiredService<ThumbnailPreferences>().InitialiseAsync());
-
-                var rulerPrefsInit = Task.Run(() => app.Container.GetRequiredService<RulerPreferences>().InitialiseAsync());
-
-                var splashWindowViewModel = app.Container.GetRequiredService<SplashWindowViewModel>();
-
-                var splash = app.Container.GetRequiredService<SplashWindow>();
-                splash.DataContext = splashWindowViewModel;
-
-                // The splash runs before Avalonia has loaded any translations,
-                // so its text must come from the resource managers directly.
-                var firstLanguage = CultureInfo.CurrentUICulture;
-                // A missing key shows the key itself instead of null.
-                var say = (string key) => Resources.ResourceManager.GetString(key, firstLanguage) ?? key;
-
-                splash.Show();
-
-                var fontService = app.Container.GetRequiredService<IFontService>();
-                // Reading Fonts on the thread pool keeps any work in that getter off the UI thread
-                // while the splash is up.
-                await Task.Run(() => fontService.Fonts);
-
-                // The prebuilt model is awaited first and the database is migrated next. Only then
-                // may an update restart the app, so a restart never interrupts migration.
-                await modelPrebuild;
-                await app.MigrateDatabaseAsync();
-
-                // Check for a Velopack update (only when running a Velopack install).
-                var logger = app.Container.GetRequiredService<ILogger<Program>>();
-                await UpdateVelopack(splashWindowViewModel,say,logger,() => SplashShownAsync(splash));
-
-                LogProxy(app);
-
-                await themeSwitcherInit;
-                await thumbnailPrefsInit;
-                await rulerPrefsInit;
-                await pdfWorkerPool;
-
-                // The stop token is tied to the main window only if the lifetime already has one
-                // at this point. That window's Closed event then ends app.Run.
-                if (app.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: { } mainWindow })
-                {
-                    mainWindow.Closed += (_, _) => stop.Cancel();
-                }
-
-                splash.Close();
+                await StartAsync(app, stop);
             }
             catch (Exception ex)
             {
@@ -315,6 +256,96 @@ internal class Program
                 SentrySdk.CaptureException(ex);
             }
         }
+    }
+
+    /// <summary>
+    /// The startup sequence, from the splash to the main window and its sign-in and licence
+    /// routing. The main window it returns is the lifetime's main window; closing it cancels
+    /// <paramref name="stop"/>.
+    /// </summary>
+    internal static async Task<MainWindow> StartAsync(App app, CancellationTokenSource stop)
+    {
+        // Optimise EF queries by pre-building the model.
+        var modelPrebuild = Task.Run(() =>
+        {
+            // Reading Model makes EF Core build the model now, and later contexts of the
+            // same type reuse the cached model instead of building it on first query.
+            using (var dbContext = app.Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContext())
+                _ = dbContext.Model;
+        });
+
+        // Prebuild the background PDF renderer workers now, while the
+        // splash screen is on display, so that the delay does not land on
+        // the main window's first paint.
+        var pdfWorkerPool = Task.Run(() => app.Container.GetRequiredService<IPdfWorkerPoolService>());
+
+        // These three stores read what the migration writes, so they load only once it is
+        // done (StartupSteps), and on this thread, since they apply what they read to the
+        // application.
+        var themeSwitcher = app.Container.GetRequiredService<ThemeSwitcher>();
+        var thumbnailPreferences = app.Container.GetRequiredService<ThumbnailPreferences>();
+        var rulerPreferences = app.Container.GetRequiredService<RulerPreferences>();
+
+        var splashWindowViewModel = app.Container.GetRequiredService<SplashWindowViewModel>();
+
+        var splash = app.Container.GetRequiredService<SplashWindow>();
+        splash.DataContext = splashWindowViewModel;
+
+        // The splash runs before Avalonia has loaded any translations,
+        // so its text must come from the resource managers directly.
+        var firstLanguage = SplashWindowViewModel.FirstLanguage(CultureInfo.CurrentUICulture);
+        // A missing key shows the key itself instead of null.
+        var say = (string key) => Resources.ResourceManager.GetString(key, firstLanguage) ?? key;
+        splashWindowViewModel.SayFirst(firstLanguage, ApplicationVersionHelper.GetVersionNumber());
+
+        splash.Show();
+
+        var fontService = app.Container.GetRequiredService<IFontService>();
+        // Reading Fonts on the thread pool keeps any work in that getter off the UI thread
+        // while the splash is up.
+        await Task.Run(() => fontService.Fonts);
+
+        // The prebuilt model is awaited first and the database is migrated next. Only then
+        // may an update restart the app, so a restart never interrupts migration.
+        await modelPrebuild;
+        await StartupSteps.MigrateThenReadAsync(app.MigrateDatabaseAsync,
+            [themeSwitcher.InitialiseAsync, thumbnailPreferences.InitialiseAsync, rulerPreferences.InitialiseAsync]);
+
+        // Check for a Velopack update (only when running a Velopack install).
+        var logger = app.Container.GetRequiredService<ILogger<Program>>();
+        await UpdateVelopack(splashWindowViewModel,say,logger,() => SplashShownAsync(splash));
+
+        LogProxy(app);
+
+        var pool = await pdfWorkerPool;
+
+        var mainWindowViewModel = app.Container.GetRequiredService<MainWindowViewModel>();
+        var mainWindow = new MainWindow(app.Container)
+        {
+            DataContext = mainWindowViewModel,
+        };
+
+        if (app.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            desktop.MainWindow = mainWindow;
+        }
+
+        // The stop token is tied to the main window, whose Closed event then ends app.Run.
+        mainWindow.Closed += (_, _) => stop.Cancel();
+        mainWindow.Show();
+        mainWindow.Activate();
+
+        // From here on, a pool that gives up its workers is told, and the app closes.
+        new PdfWorkersGaveUpHandler(pool, app.Container.GetRequiredService<TranslationSource>(),
+            app.Container.GetRequiredService<ILogger<PdfWorkersGaveUpHandler>>(), mainWindow.Close).Install();
+
+        // The splash closes only after the main window is shown.
+        splash.Close();
+
+        // Sign-in and licence routing run once the window is visible.
+        await mainWindowViewModel.Initialize();
+
+        return mainWindow;
     }
 
     // Wait for the splash to actually be drawn before a multi-second startup

@@ -22,7 +22,7 @@ namespace rallezo.ViewModels.Printing
                 // taken for the current culture; a null section or one with no names falls back to
                 // the generic option text.
                 var sectionName = section?.Names is { Count: > 0 } ? section.GetName(translations.CurrentCulture).Name : null;
-                // Section and LastNumber have named variants that include the section name; every
+                // ByType and PartNumberOnly have named variants that include the section name; every
                 // other case, or a missing name, looks up the enum member's name as the
                 // translation key.
                 return total switch
