@@ -22,8 +22,8 @@ public sealed class PdfWorkerProcess : IDisposable
 
     public PdfWorkerProcess()
     {
-        // The build puts the worker's executable beside the tests, as the worker project is referenced.
-        var executable = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "rallezoPdfWorker.exe" : "rallezoPdfWorker");
+        // The app's build puts the worker's executable in rallezoPdfWorker/ beside the tests, as the app is referenced.
+        var executable = Path.Combine(AppContext.BaseDirectory, "rallezoPdfWorker", OperatingSystem.IsWindows() ? "rallezoPdfWorker.exe" : "rallezoPdfWorker");
         var info = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
         using var parent = Process.GetCurrentProcess();
         info.ArgumentList.Add(PipeName);

@@ -1,0 +1,91 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Avalonia;
+using Avalonia.Headless;
+using rallezo.Views;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(rallezo.Tests.App.ProgramUnderTest))]
+
+namespace rallezo.Tests.App;
+
+/// <summary>
+/// The program as Program.Main builds it - its own builder, container and start sequence - on the headless
+/// platform, over an app-data folder of its own and the account server stand-in on a free loopback port.
+/// </summary>
+public static class ProgramUnderTest
+{
+    /// <summary>Where the program keeps its database, logs, licence and sign-in files for this run.</summary>
+    public static string AppData { get; } = Directory.CreateTempSubdirectory("rallezo-app-").FullName;
+
+    public static string AccountServerUrl { get; } = $"http://127.0.0.1:{FreePort()}";
+
+    private static Task<MainWindow>? _started;
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        // Read as the container is built: the app's Paths (ApplicationData is XDG_CONFIG_HOME here) and its API base.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
+        Environment.SetEnvironmentVariable("RALLEZO_AppSettings__ApiBaseUrl", AccountServerUrl);
+
+        // As Main does after setting up: the app is handed the container ReactiveUI built.
+        return Program.BuildAvaloniaApp()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .AfterSetup(builder => ((rallezo.App)builder.Instance!).SetServiceProvider(Program.ServiceProvider!));
+    }
+
+    public static rallezo.App Current => (rallezo.App)Application.Current!;
+
+    /// <summary>The program's start sequence, run once on the UI thread, to its main window.</summary>
+    public static Task<MainWindow> StartedAsync() => _started ??= Program.StartAsync(Current, new CancellationTokenSource());
+
+    /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/>.</summary>
+    public static async Task<Process> StartAccountServerAsync()
+    {
+        var assembly = typeof(ProgramUnderTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "AccountServer").Value!;
+        var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.ArgumentList.Add(assembly);
+        info.ArgumentList.Add("--urls");
+        info.ArgumentList.Add(AccountServerUrl);
+        var server = Process.Start(info)!;
+        server.OutputDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
+
+        using var http = new HttpClient();
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                await http.GetAsync($"{AccountServerUrl}/api/.well-known/jwks.json");
+                return server;
+            }
+            catch (HttpRequestException) when (tries < 150 && !server.HasExited)
+            {
+                await Task.Delay(200);
+            }
+        }
+    }
+
+    /// <summary>Waits, letting the UI thread run, until <paramref name="done"/> holds.</summary>
+    public static async Task WaitUntil(Func<bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddMinutes(1);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(50);
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
