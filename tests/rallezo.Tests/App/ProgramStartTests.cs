@@ -3,6 +3,7 @@ using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using rallezo.Domain;
+using rallezo.Services.Auth;
 using rallezo.Services.Ensembles;
 using rallezo.Services.Exceptions;
 using rallezo.Services.Pdf;
@@ -23,20 +24,6 @@ namespace rallezo.Tests.App;
 public sealed class ProgramStartTests
 {
     private static IServiceProvider Container => ProgramUnderTest.Current.Container;
-
-    [AvaloniaFact]
-    public void The_programs_container_makes_the_main_window_and_shows_it()
-    {
-        var window = Assert.IsType<MainWindow>(Container.GetRequiredService<IViewFor<MainWindowViewModel>>());
-        window.DataContext = Container.GetRequiredService<MainWindowViewModel>();
-
-        window.Show();
-        window.UpdateLayout();
-
-        Assert.True(window.IsVisible);
-        Assert.Single(window.GetVisualDescendants().OfType<MainNavigationHostView>());
-        window.Close();
-    }
 
     [AvaloniaFact]
     public async Task The_program_starts_to_its_sign_in_over_a_migrated_database_with_a_pdf_worker()
@@ -61,13 +48,13 @@ public sealed class ProgramStartTests
     }
 
     [AvaloniaFact]
-    public async Task Signing_in_with_the_licence_refused_leads_through_the_profile_to_purchasing()
+    public async Task Signing_in_with_the_licence_refused_leads_through_the_profile_to_purchasing_and_signing_out_home()
     {
-        await ProgramUnderTest.StartedAsync();
+        var window = await ProgramUnderTest.StartedAsync();
         using var server = await ProgramUnderTest.StartAccountServerAsync();
         try
         {
-            var host = Container.GetRequiredService<MainNavigationHostViewModel>();
+            var host = (MainNavigationHostViewModel)((MainWindowViewModel)window.DataContext!).ContentViewModel!;
 
             await host.HomeViewModel.LoginWithMicrosoftCommand.Execute();
             // A first sign-in has no profile yet at the account server.
@@ -79,6 +66,11 @@ public sealed class ProgramStartTests
 
             await ProgramUnderTest.WaitUntil(() => host.ContentViewModel is PurchasingViewModel);
             Assert.NotEmpty(((PurchasingViewModel)host.ContentViewModel).SubscriptionProducts);
+
+            // Signing out forgets the account and goes back to the sign-in page.
+            ((MainWindowViewModel)window.DataContext!).SignOutCommand.Execute(null);
+            await ProgramUnderTest.WaitUntil(() => host.ContentViewModel is HomeViewModel);
+            Assert.True((await Container.GetRequiredService<IAuthService>().GetAccessTokenWithMicrosoftSilentAsync()).IsFailure);
         }
         finally
         {
