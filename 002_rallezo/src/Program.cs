@@ -308,8 +308,21 @@ internal class Program
         // The prebuilt model is awaited first and the database is migrated next. Only then
         // may an update restart the app, so a restart never interrupts migration.
         await modelPrebuild;
-        await StartupSteps.MigrateThenReadAsync(app.MigrateDatabaseAsync,
-            [themeSwitcher.InitialiseAsync, thumbnailPreferences.InitialiseAsync, rulerPreferences.InitialiseAsync]);
+        try
+        {
+            splashWindowViewModel.SayDatabaseStep(firstLanguage, File.Exists(Paths.Database),
+                await app.Container.GetRequiredService<DatabaseStartupService>().HasPendingMigrationsAsync());
+            await StartupSteps.MigrateThenReadAsync(app.MigrateDatabaseAsync,
+                [themeSwitcher.InitialiseAsync, thumbnailPreferences.InitialiseAsync, rulerPreferences.InitialiseAsync]);
+        }
+        catch
+        {
+            // The splash tells the user the database couldn't start; the app closes when they close it.
+            splashWindowViewModel.SayDatabaseFailed(firstLanguage);
+            await splashWindowViewModel.CloseRequested;
+            stop.Cancel();
+            throw;
+        }
 
         // Check for a Velopack update (only when running a Velopack install).
         var logger = app.Container.GetRequiredService<ILogger<Program>>();

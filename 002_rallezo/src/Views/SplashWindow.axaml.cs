@@ -1,6 +1,6 @@
 /*
  * Loads the splash window's markup, then calls the view model's RequestClose once the window
- * opens.
+ * closes.
  */
 using Avalonia.Controls;
 using rallezo.ViewModels;
@@ -14,6 +14,6 @@ public partial class SplashWindow : ReactiveWindow<SplashWindowViewModel>
     {
         InitializeComponent();
         // Skipped silently if DataContext is null or not a SplashWindowViewModel.
-        Opened += (_, _) => (DataContext as SplashWindowViewModel)?.RequestClose();
+        Closed += (_, _) => (DataContext as SplashWindowViewModel)?.RequestClose();
     }
 }
