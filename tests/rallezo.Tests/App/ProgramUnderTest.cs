@@ -8,6 +8,8 @@ using rallezo.Views;
 using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(rallezo.Tests.App.ProgramUnderTest))]
+// One program, started once, on one UI thread for every test: ReactiveUI's main-thread scheduler is bound to the first dispatcher.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace rallezo.Tests.App;
 
