@@ -17,35 +17,7 @@ public static class PageRangeHelper
 			return false;
 		}
 
-		foreach (var item in pageRange.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-		{
-			var dash = item.IndexOf('-');
-			if (dash < 0)
-			{
-				if (int.TryParse(item, out var single) && single == pageNumber)
-				{
-					return true;
-				}
-
-				continue;
-			}
-
-			var fromText = item[..dash].Trim();
-			var toText = item[(dash + 1)..].Trim();
-			int from = 1, to = numPages;
-			if ((fromText.Length > 0 && !int.TryParse(fromText, out from)) ||
-				(toText.Length > 0 && !int.TryParse(toText, out to)))
-			{
-				continue;
-			}
-
-			if (pageNumber >= from && pageNumber <= to)
-			{
-				return true;
-			}
-		}
-
-		return false;
+		return Items(pageRange, numPages).Any(item => pageNumber >= item.From && pageNumber <= item.To);
 	}
 
 	/// <summary>
@@ -101,33 +73,9 @@ public static class PageRangeHelper
 		}
 
 		var numbers = new SortedSet<int>();
-		foreach (var item in pageRange.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		foreach (var (from, givenTo, openEnd) in Items(pageRange, numPages))
 		{
-			var dash = item.IndexOf('-');
-			if (dash < 0)
-			{
-				if (int.TryParse(item, out var single))
-				{
-					numbers.Add(single);
-				}
-
-				continue;
-			}
-
-			var fromText = item[..dash].Trim();
-			var toText = item[(dash + 1)..].Trim();
-			int from = 1, to = numPages;
-			if ((fromText.Length > 0 && !int.TryParse(fromText, out from)) ||
-				(toText.Length > 0 && !int.TryParse(toText, out to)))
-			{
-				continue;
-			}
-
-			if (toText.Length == 0 && numPages <= 0)
-			{
-				to = from;
-			}
-
+			var to = openEnd && numPages <= 0 ? from : givenTo;
 			var last = numPages > 0 ? Math.Min(Math.Max(from, to), numPages) : Math.Max(from, to);
 			for (var number = Math.Max(Math.Min(from, to), 1); number <= last; number++)
 			{
@@ -144,4 +92,37 @@ public static class PageRangeHelper
 	/// </summary>
 	public static IEnumerable<int> GetPageIndicesFromPageRangeString(string? pageRange, int numPages = 0, bool allPagesWhenEmpty = false) =>
 		GetPageNumbersFromPageRangeString(pageRange, numPages, allPagesWhenEmpty).Select(number => number - 1).ToList();
+
+	/// <summary>
+	/// Each item's first and last page and whether its end was left open: a page ("5") is 5 to 5, a
+	/// span without a start begins at 1 and one without an end runs to <paramref name="numPages"/>.
+	/// Items that are not numbers are skipped.
+	/// </summary>
+	private static IEnumerable<(int From, int To, bool OpenEnd)> Items(string pageRange, int numPages)
+	{
+		foreach (var item in pageRange.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		{
+			var dash = item.IndexOf('-');
+			if (dash < 0)
+			{
+				if (int.TryParse(item, out var single))
+				{
+					yield return (single, single, false);
+				}
+
+				continue;
+			}
+
+			var fromText = item[..dash].Trim();
+			var toText = item[(dash + 1)..].Trim();
+			int from = 1, to = numPages;
+			if ((fromText.Length > 0 && !int.TryParse(fromText, out from)) ||
+				(toText.Length > 0 && !int.TryParse(toText, out to)))
+			{
+				continue;
+			}
+
+			yield return (from, to, toText.Length == 0);
+		}
+	}
 }

@@ -14,30 +14,9 @@ public sealed class SignInTokens(byte[] key)
 {
     public const string Issuer = "rallezo-local-signin";
 
-    /// <summary>
-    /// The key is the text of the setting RALLEZO_SIGNIN_KEY, or else of the file signin.key in the
-    /// app's data folder, which whichever side starts first creates.
-    /// </summary>
-    public static SignInTokens FromConfiguration(IConfiguration configuration)
-    {
-        var text = configuration["RALLEZO_SIGNIN_KEY"];
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            var folder = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "rallezo");
-            var path = Path.Join(folder, "signin.key");
-            Directory.CreateDirectory(folder);
-            try
-            {
-                using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
-                stream.Write(Encoding.UTF8.GetBytes(Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
-            }
-            catch (IOException) when (File.Exists(path))
-            {
-            }
-            text = File.ReadAllText(path);
-        }
-        return new SignInTokens(Encoding.UTF8.GetBytes(text.Trim()));
-    }
+    /// <summary>The key the sign-in stand-in signs with: the setting RALLEZO_SIGNIN_KEY, or else the shared signin.key file.</summary>
+    public static SignInTokens FromConfiguration(IConfiguration configuration) =>
+        new(Microsoft.Identity.Client.SignInKey.Read(configuration["RALLEZO_SIGNIN_KEY"]));
 
     /// <summary>
     /// Null unless the header is "Bearer " and an HS256 token with this key's signature, this

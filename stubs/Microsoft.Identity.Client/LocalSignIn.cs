@@ -48,32 +48,7 @@ internal static class LocalSignIn
         };
         var unsigned = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { alg = "HS256", typ = "JWT" }))
             + "." + Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims));
-        var signature = HMACSHA256.HashData(Key(), Encoding.ASCII.GetBytes(unsigned));
+        var signature = HMACSHA256.HashData(SignInKey.Read(Environment.GetEnvironmentVariable("RALLEZO_SIGNIN_KEY")), Encoding.ASCII.GetBytes(unsigned));
         return (unsigned + "." + Base64Url.EncodeToString(signature), expiresOn);
-    }
-
-    /// <summary>
-    /// The text of RALLEZO_SIGNIN_KEY, or else of the file signin.key in the app's data folder,
-    /// which whichever side starts first creates.
-    /// </summary>
-    private static byte[] Key()
-    {
-        var text = Environment.GetEnvironmentVariable("RALLEZO_SIGNIN_KEY");
-        if (string.IsNullOrWhiteSpace(text))
-        {
-            var folder = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "rallezo");
-            var path = Path.Join(folder, "signin.key");
-            Directory.CreateDirectory(folder);
-            try
-            {
-                using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
-                stream.Write(Encoding.UTF8.GetBytes(Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
-            }
-            catch (IOException) when (File.Exists(path))
-            {
-            }
-            text = File.ReadAllText(path);
-        }
-        return Encoding.UTF8.GetBytes(text.Trim());
     }
 }
