@@ -131,13 +131,8 @@ public sealed class FontService : IFontService
         using var stream = tf.OpenStream(out var faceIndex);
         if (stream == null) return null;
 
-        using var ms = new MemoryStream();
-        var buffer = new byte[16 * 1024];
-        int read;
-        while ((read = stream.Read(buffer, buffer.Length)) > 0)
-            ms.Write(buffer, 0, read);
-
-        return ms.Length > 0 ? new FontFile(ms.ToArray(), faceIndex) : null;
+        using var data = SKData.Create(stream);
+        return data is { Size: > 0 } ? new FontFile(data.ToArray(), faceIndex) : null;
     }
 
     private IEnumerable<FontFamilyModel> LoadFonts()
