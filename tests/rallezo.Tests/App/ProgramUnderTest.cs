@@ -4,6 +4,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Headless;
+using rallezo.ViewModels;
+using rallezo.ViewModels.Navigation;
 using rallezo.Views;
 using Xunit;
 
@@ -42,6 +44,20 @@ public static class ProgramUnderTest
 
     /// <summary>The program's start sequence, run once on the UI thread, to its main window.</summary>
     public static Task<MainWindow> StartedAsync() => _started ??= Program.StartAsync(Current, new CancellationTokenSource());
+
+    /// <summary>
+    /// Shows the tools in the program's own window as the licensed route shows them (the main navigation initialised,
+    /// then made the host's content); the licence check itself is not passed.
+    /// </summary>
+    public static async Task<MainNavigationViewModel> ShowToolsAsync()
+    {
+        var window = await StartedAsync();
+        var host = (MainNavigationHostViewModel)((MainWindowViewModel)window.DataContext!).ContentViewModel!;
+        await host.MainNavigationViewModel.Initialize();
+        host.ContentViewModel = host.MainNavigationViewModel;
+        window.UpdateLayout();
+        return host.MainNavigationViewModel;
+    }
 
     /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/>.</summary>
     public static async Task<Process> StartAccountServerAsync()
