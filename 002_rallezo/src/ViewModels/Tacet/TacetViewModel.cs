@@ -294,12 +294,14 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
             .RefCount();
         // A work-detail edit or a change in the filtered players invalidates the preview, and
         // after 150 ms of quiet the file names are rebuilt. EnableValidation is excluded because
-        // the NewFiles subscription below sets it, which would otherwise start another build.
+        // the NewFiles subscription below sets it, which would otherwise start another build; so
+        // is HasErrors, which the validation that setting re-runs raises.
         Observable.Merge(
                 _workViewModel
                     .Changed
                     .Where(change => change.PropertyName != nameof(Instrumentation)
-                                     && change.PropertyName != nameof(WorkViewModel.EnableValidation))
+                                     && change.PropertyName != nameof(WorkViewModel.EnableValidation)
+                                     && change.PropertyName != nameof(WorkViewModel.HasErrors))
                     .Select(_ => Unit.Default),
                 filteredPlayersChanged)
             .ObserveOn(RxSchedulers.MainThreadScheduler)
