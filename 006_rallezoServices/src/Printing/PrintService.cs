@@ -290,7 +290,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
                 CopyNumbering = s.CopyNumbering,
                 PartOverrides = s.PartOverrides
                     .OrderBy(o => o.DisplayIndex)
-                    .Select(ToModel)
+                    .Select(o => ToModel(o))
                     .ToList()
             })
             .ToArrayAsync();
@@ -402,7 +402,7 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
                 CopyNumbering = s.CopyNumbering,
                 PartOverrides = s.PartOverrides
                     .OrderBy(o => o.DisplayIndex)
-                    .Select(ToModel)
+                    .Select(o => ToModel(o))
                     .ToList()
             })
             .ToArrayAsync();
