@@ -217,7 +217,8 @@ public class MetadataService: IMetadataService
         }
         try
         {
-            using var document = PdfReader.Open(file.FullFileName);
+            // A protected file is read with the password it was opened with.
+            using var document = PdfReader.Open(file.FullFileName, file.Password, PdfDocumentOpenMode.ReadOnly);
             var metadataModel = new FileMetadataModel
             {
                 ComposerFirstName = ReadMetadataProperty<string?>(document, "rallezo:composer_first_name"),
