@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using rallezo.Domain.Entities;
 using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
+using rallezo.Services.Helpers;
 using rallezo.Services.Metadata.Models;
 using PdfSharp.Pdf.IO;
 using System.Text.Json;
@@ -303,8 +304,12 @@ public class MetadataService: IMetadataService
             WriteMetadataProperty<string?>(document, "rallezo:series", metadataModel.Series);
 
 
-            document.Save(file.FullFileName);
+            // Saved the way the program writes its files, so an open history step keeps the file
+            // as it was before.
+            var temp = FileAccessRetry.TempPathFor(file.FullFileName);
+            FileAccessRetry.WriteTempFile(temp, stream => document.Save(stream));
             document.Close();
+            FileAccessRetry.ReplaceFile(temp, file.FullFileName);
             return true;
         }
         catch (Exception ex)
