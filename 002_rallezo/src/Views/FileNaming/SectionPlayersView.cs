@@ -4,7 +4,8 @@
  * builder takes an IServiceProvider because static and dynamic resources and translated tooltips
  * are resolved through it when the control is built. The bindings name paths with no source, so
  * they resolve against whatever DataContext the built control inherits. The header binds label
- * paths, while each chip binds Main, IsSelected, Title, SelectCommand and DeleteCommand.
+ * paths of a player row, while each chip binds an instrument's IsMain, IsSelected, Label, SelectCommand and
+ * RemoveCommand.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -19,7 +20,7 @@ using System;
 
 namespace rallezo.Views.FileNaming;
 
-public class SectionPlayersView : UserControl
+public partial class SectionPlayersView : UserControl
 {
     private static class Templates
     {
@@ -36,13 +37,13 @@ public class SectionPlayersView : UserControl
             panel.Children.Add(title);
             // The emphasis class is added while IncludeLabel is true and removed when it turns
             // false, so the styling follows the value without rebuilding the text block.
-            title.BindClass("emphasis", new Binding("IncludeLabel"), null);
-            title.Bind(TextBlock.TextProperty, new Binding("PlayersLabel"));
+            title.BindClass("emphasis", new Binding("HasCustomName"), null);
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
             var subTitle = new TextBlock();
             panel.Children.Add(subTitle);
             subTitle.Classes.Add("secondary");
-            subTitle.Bind(TextBlock.TextProperty, new Binding("SubTitleLabel"));
+            subTitle.Bind(TextBlock.TextProperty, new Binding("FileNumber"));
 
             return panel;
         }
@@ -64,7 +65,7 @@ public class SectionPlayersView : UserControl
             chip.Classes.Add("chip");
             // These classes track Main and IsSelected, so styles keyed on chip.main and
             // chip.selected can colour the border for each state.
-            chip.BindClass("main", new Binding("Main"), null);
+            chip.BindClass("main", new Binding("IsMain"), null);
             chip.BindClass("selected", new Binding("IsSelected"), null);
 
             // A plain Panel places all its children in the same cell, so the outline added last is
@@ -94,14 +95,14 @@ public class SectionPlayersView : UserControl
             var title = new TextBlock();
             selectButton.Content = title;
             title.FontSize = 12d;
-            title.BindClass("emphasis", new Binding("Main"), null);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.BindClass("emphasis", new Binding("IsMain"), null);
+            title.Bind(TextBlock.TextProperty, new Binding("Label"));
 
             var deleteButton = new Button();
             buttons.Children.Add(deleteButton);
             deleteButton.Padding = new Thickness(4d, 2d, 7d, 2d);
             deleteButton.VerticalAlignment = VerticalAlignment.Stretch;
-            deleteButton.Bind(Button.CommandProperty, new Binding("DeleteCommand"));
+            deleteButton.Bind(Button.CommandProperty, new Binding("RemoveCommand"));
             deleteButton.CornerRadius = new CornerRadius(0d, 10d, 10d, 0d);
             deleteButton.Theme = (ControlTheme)new StaticResourceExtension("ChipButton").ProvideValue(serviceProvider);
             SetTip(deleteButton, new Translation("RemoveInstrument").ProvideValue(serviceProvider));
