@@ -28,7 +28,9 @@ public sealed class PartDesignationWords
             .DistinctBy(w => w.Text.ToLowerInvariant())
             .OrderByDescending(w => w.Text.Length)
             .ToArray();
-        _written = written;
+        _written = written
+            .Where(w => w.Key != PartDesignation.None && !string.IsNullOrWhiteSpace(w.Value))
+            .ToDictionary(w => w.Key, w => w.Value);
     }
 
     public bool IsEmpty => _words.Length == 0;
