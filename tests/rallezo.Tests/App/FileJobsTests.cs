@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Xaml.Interactivity;
 using FluentAvalonia.UI.Controls;
@@ -46,7 +47,7 @@ public sealed class FileJobsTests
         });
         try
         {
-            var list = DropTarget(window);
+            var list = DropTarget(window, splitting);
             await DropAsync(window, list, twoPages, locked, foldOut);
             await ProgramUnderTest.WaitUntil(() => files.Count == 3);
 
@@ -88,6 +89,140 @@ public sealed class FileJobsTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Parts_are_named_from_the_instrumentation_and_players_and_the_files_renamed_with_their_details_and_back()
+    {
+        var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
+        var naming = navigation.FileNamingViewModel;
+        var folder = NewFolder();
+        var scans = new[] { MakePdf(folder, "scan c.pdf", 1), MakePdf(folder, "scan a.pdf", 1), MakePdf(folder, "scan b.pdf", 2) };
+        try
+        {
+            await DropAsync(window, DropTarget(window, naming), scans);
+            await ProgramUnderTest.WaitUntil(() => naming.Files.Count == 3);
+            Assert.Equal(["scan a.pdf", "scan b.pdf", "scan c.pdf"], naming.Files.Select(f => f.FileNameExtension));
+
+            // A quick instrumentation sets the text and the sections it stands for.
+            var brass = naming.QuickInstrumentations.Single(q => q.CurrentCultureDisplayNameWithEnglishFallback == "Brass");
+            naming.InsertQuickInstrumentationCommand.Execute(brass);
+            await ProgramUnderTest.WaitUntil(() => naming.Instrumentation == brass.Instrumentation && naming.Players.Count == 11);
+
+            // Typed instrumentation is read with the ensemble's scheme.
+            naming.Instrumentation = "2 1 0 0 - 0 0 0 0";
+            await naming.UpdateSectionsCommand.Execute(naming.Instrumentation);
+            naming.WorkViewModel.ComposerFirstName = "Johannes";
+            naming.WorkViewModel.ComposerLastName = "Brahms";
+            naming.WorkViewModel.Title = "Serenade/1";
+            naming.WorkViewModel.Edition = "Urtext";
+            await ProgramUnderTest.WaitUntil(() => naming.NewFiles.Count == 3 && !naming.IsBuildingFileNames);
+            // A title that can't be part of a file name stops the renaming.
+            Assert.False(naming.WorkViewModel.ValidationContext.IsValid);
+            Assert.False(naming.RenameFilesCommand.CanExecute(null));
+            naming.WorkViewModel.Title = "Serenade No 1";
+
+            // The flutes' players show on the screen; one more is added, one taken away, and the last renumbered.
+            var flutes = naming.SectionViewModels.Single(s => s.SectionModel.NumberOfPlayersInSection == 2);
+            var sections = Reveal(window, window.GetLogicalDescendants().OfType<ListBox>().Single(l => l.Name == "Instrumentation"));
+            await ProgramUnderTest.WaitUntil(() => sections.GetVisualDescendants().OfType<Button>().Any(b => b.Flyout is not null && b.DataContext == flutes));
+            var playersButton = sections.GetVisualDescendants().OfType<Button>().First(b => b.Flyout is not null && b.DataContext == flutes);
+            playersButton.Flyout!.ShowAt(playersButton);
+            var players = (Control)((Flyout)playersButton.Flyout).Content!;
+            await ProgramUnderTest.WaitUntil(() => ChipTexts(players).Count == 2);
+            Assert.Equal(["Flute 1", "Flute 2"], ChipTexts(players));
+            await flutes.Players.AddPlayerCommand.Execute();
+            await ProgramUnderTest.WaitUntil(() => ChipTexts(players).Count == 3);
+            Assert.StartsWith("3[1.2.3] 1 ", naming.Instrumentation);
+            await flutes.Players.Rows[1].RemoveCommand.Execute();
+            await flutes.Players.Rows[1].IncrementFileNumberCommand.Execute();
+            await ProgramUnderTest.WaitUntil(() => ChipTexts(players).Count == 2);
+            playersButton.Flyout.Hide();
+            string[] names =
+            [
+                "01_Brahms, Johannes_Serenade No 1_Urtext_Flute 1",
+                "03_Brahms, Johannes_Serenade No 1_Urtext_Flute 2",
+                "04_Brahms, Johannes_Serenade No 1_Urtext_Oboe",
+            ];
+            await ProgramUnderTest.WaitUntil(() => !naming.IsBuildingFileNames && naming.NewFiles.Select(f => f.FileName).SequenceEqual(names));
+            Assert.True(naming.RenameFilesCommand.CanExecute(null));
+
+            // Renamed in list order, with the work and the part written into each file; the form is cleared.
+            naming.RenameFilesCommand.Execute(null);
+            await ProgramUnderTest.WaitUntil(() => naming.Files.Count == 0);
+            Assert.Equal(names.Select(n => n + ".pdf").Order(), Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+            using (var renamed = PdfReader.Open(Path.Join(folder, names[1] + ".pdf"), PdfDocumentOpenMode.ReadOnly))
+            {
+                Assert.Equal("Serenade No 1", renamed.Info.Elements.GetString("/rallezo:title"));
+                Assert.Equal("Flute 2", renamed.Info.Elements.GetString("/rallezo:part_instruments"));
+            }
+
+            // Undone: the files have their names and contents back, and the form what it held.
+            await navigation.EditingViewModel.FilesContext.HistoryContext.WaitTillIdleAsync();
+            await navigation.UndoRedo.UndoCommand.Execute();
+            await ProgramUnderTest.WaitUntil(() => naming.Files.Count == 3);
+            Assert.Equal(scans.Order(), Directory.GetFiles(folder).Order());
+            using (var restored = PdfReader.Open(scans[2], PdfDocumentOpenMode.ReadOnly))
+                Assert.False(restored.Info.Elements.ContainsKey("/rallezo:title"));
+            Assert.Equal("Serenade No 1", naming.WorkViewModel.Title);
+            Assert.StartsWith("2[1._.2] 1 ", naming.Instrumentation);
+        }
+        finally
+        {
+            await ClearNamingAsync(navigation);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Renaming_with_a_file_gone_from_its_folder_says_so_and_renames_nothing()
+    {
+        var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
+        var naming = navigation.FileNamingViewModel;
+        var folder = NewFolder();
+        var kept = MakePdf(folder, "scan a.pdf", 1);
+        var gone = MakePdf(folder, "scan b.pdf", 1);
+        var shown = new List<string>();
+        using var told = Dialogs.ShowContentDialog.RegisterHandler(c =>
+        {
+            shown.Add(c.Input.Content);
+            c.SetOutput(FAContentDialogResult.None);
+        });
+        try
+        {
+            await DropAsync(window, DropTarget(window, naming), kept, gone);
+            await ProgramUnderTest.WaitUntil(() => naming.Files.Count == 2);
+            naming.Instrumentation = "2 0 0 0 - 0 0 0 0";
+            await naming.UpdateSectionsCommand.Execute(naming.Instrumentation);
+            naming.WorkViewModel.ComposerFirstName = "Johannes";
+            naming.WorkViewModel.ComposerLastName = "Brahms";
+            naming.WorkViewModel.Title = "Serenade No 1";
+            naming.WorkViewModel.Edition = "Urtext";
+            await ProgramUnderTest.WaitUntil(() => naming.RenameFilesCommand.CanExecute(null));
+
+            File.Delete(gone);
+            naming.RenameFilesCommand.Execute(null);
+            await ProgramUnderTest.WaitUntil(() => shown.Count > 0);
+            Assert.Contains(gone, Assert.Single(shown));
+            Assert.Equal([kept], Directory.GetFiles(folder));
+            Assert.Equal(2, naming.Files.Count);
+        }
+        finally
+        {
+            await ClearNamingAsync(navigation);
+        }
+    }
+
+    /// <summary>The instruments of the players shown in <paramref name="players"/>, as their chips read.</summary>
+    private static List<string?> ChipTexts(Control players) =>
+        players.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("chipSelect"))
+            .Select(b => (b.Content as TextBlock)?.Text).ToList();
+
+    /// <summary>Leaves File naming empty - files, work and instrumentation - with no history.</summary>
+    private static async Task ClearNamingAsync(MainNavigationViewModel navigation)
+    {
+        await navigation.EditingViewModel.FilesContext.HistoryContext.WaitTillIdleAsync();
+        await navigation.FileNamingViewModel.ClearAllCommand.Execute();
+        await navigation.ForgetHistoryAsync();
+    }
+
     /// <summary>The program's window showing the tools, with the tab <paramref name="tab"/> picks.</summary>
     private static async Task<(MainWindow Window, MainNavigationViewModel Navigation)> ShowAsync(
         Func<MainNavigationViewModel, rallezo.ViewModels.TabViewModelBase> tab)
@@ -101,10 +236,25 @@ public sealed class FileJobsTests
         return (window, navigation);
     }
 
-    /// <summary>The list on the shown tab that files are dropped on.</summary>
-    private static ListBox DropTarget(Window window) =>
-        window.GetVisualDescendants().OfType<ListBox>()
-            .Single(l => l.IsEffectivelyVisible && Interaction.GetBehaviors(l).OfType<ContextDropBehavior>().Any());
+    /// <summary>The list on <paramref name="tab"/>'s screen that files are dropped on.</summary>
+    private static ListBox DropTarget(Window window, object tab) =>
+        Reveal(window, window.GetLogicalDescendants().OfType<ListBox>()
+            .Single(l => l.DataContext == tab && Interaction.GetBehaviors(l).OfType<ContextDropBehavior>().Any()));
+
+    /// <summary>
+    /// Switches to the card that holds <paramref name="control"/>, as the card's switch button does when the window is
+    /// too narrow for every card.
+    /// </summary>
+    private static T Reveal<T>(Window window, T control) where T : Control
+    {
+        var panes = control.FindLogicalAncestorOfType<rallezo.Controls.AdaptivePanePanel>();
+        for (var i = 0; i < 3 && !control.IsEffectivelyVisible && panes is not null; i++)
+        {
+            panes.TogglePaneCommand.Execute().Subscribe();
+            window.UpdateLayout();
+        }
+        return control;
+    }
 
     private static async Task<DragDropEffects> DropAsync(Window window, Control target, params string[] paths)
     {
