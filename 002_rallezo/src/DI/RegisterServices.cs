@@ -121,6 +121,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using NLog;
 using NLog.Config;
+using NLog.Extensions.Logging;
 using LogLevel = NLog.LogLevel;
 using rallezo.Services.History;
 
@@ -231,7 +232,8 @@ public static class RegisterServices
         // through NLog while the container is still being set up.
         ConfigureNLog();
 
-        services.AddLogging(logging => logging.AddSentry(options =>
+        // NLog's provider hands every ILogger entry to the file targets ConfigureNLog set up.
+        services.AddLogging(logging => logging.AddNLog().AddSentry(options =>
         {
             // The provider does not start the Sentry SDK itself; it only forwards entries to the
             // SDK that Program has already initialised.
