@@ -279,12 +279,13 @@ internal class Program
         // the main window's first paint.
         var pdfWorkerPool = Task.Run(() => app.Container.GetRequiredService<IPdfWorkerPoolService>());
 
-        // These three stores read what the migration writes, so they load only once it is
+        // These stores and the language read what the migration writes, so they load only once it is
         // done (StartupSteps), and on this thread, since they apply what they read to the
         // application.
         var themeSwitcher = app.Container.GetRequiredService<ThemeSwitcher>();
         var thumbnailPreferences = app.Container.GetRequiredService<ThumbnailPreferences>();
         var rulerPreferences = app.Container.GetRequiredService<RulerPreferences>();
+        var translationSource = app.Container.GetRequiredService<TranslationSource>();
 
         var splashWindowViewModel = app.Container.GetRequiredService<SplashWindowViewModel>();
 
@@ -313,7 +314,8 @@ internal class Program
             splashWindowViewModel.SayDatabaseStep(firstLanguage, File.Exists(Paths.Database),
                 await app.Container.GetRequiredService<DatabaseStartupService>().HasPendingMigrationsAsync());
             await StartupSteps.MigrateThenReadAsync(app.MigrateDatabaseAsync,
-                [themeSwitcher.InitialiseAsync, thumbnailPreferences.InitialiseAsync, rulerPreferences.InitialiseAsync]);
+                [themeSwitcher.InitialiseAsync, thumbnailPreferences.InitialiseAsync, rulerPreferences.InitialiseAsync,
+                 translationSource.InitialiseAsync]);
         }
         catch
         {
