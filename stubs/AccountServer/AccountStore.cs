@@ -11,6 +11,8 @@ public sealed class AccountStore
     private readonly Dictionary<Guid, UserModel> _users = [];
     private readonly Dictionary<Guid, List<UserDeviceModel>> _devices = [];
     private readonly HashSet<string> _transactions = [];
+    /// <summary>The entitlement a caller's checkout of a product opened; it stays unpaid.</summary>
+    private readonly Dictionary<(Guid User, Guid Product), Guid> _entitlements = [];
 
     /// <summary>A caller seen for the first time gets a profile from the token, not yet submitted.</summary>
     public UserModel GetUser(Caller caller)
@@ -88,13 +90,39 @@ public sealed class AccountStore
         }
     }
 
-    public string AddTransaction()
+    /// <summary>A checkout opens the caller's entitlement to the product, if it has none yet, awaiting payment.</summary>
+    public string AddTransaction(Caller caller, Guid productId)
     {
         lock (_gate)
         {
             var id = "txn_" + Guid.NewGuid().ToString("N");
             _transactions.Add(id);
+            _entitlements.TryAdd((caller.Id, productId), Guid.NewGuid());
             return id;
+        }
+    }
+
+    public Guid? EntitlementOf(Caller caller, Guid productId)
+    {
+        lock (_gate)
+        {
+            return _entitlements.TryGetValue((caller.Id, productId), out var id) ? id : null;
+        }
+    }
+
+    public bool HasEntitlement(Caller caller, Guid entitlementId)
+    {
+        lock (_gate)
+        {
+            return _entitlements.Any(e => e.Key.User == caller.Id && e.Value == entitlementId);
+        }
+    }
+
+    public bool HasEntitlement(Guid entitlementId)
+    {
+        lock (_gate)
+        {
+            return _entitlements.ContainsValue(entitlementId);
         }
     }
 

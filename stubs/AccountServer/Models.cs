@@ -63,6 +63,8 @@ public sealed record CreatePaddleTransactionModel(string TransactionId, string C
 
 public sealed record ManageBillingLinkRequest(Guid? EntitlementId);
 
+public sealed record ManageBillingLinkModel(string Url);
+
 public sealed record PurchaseKeyTicketModel(string ServiceTicket, DateTime ExpiresUtc);
 
 public sealed record LinkSubscriptionsRequest(string? B2BKey);

@@ -56,8 +56,9 @@ api.MapPost("/user/devices/{deviceId:guid}/unrevoke", (HttpContext http, Guid de
         ? Results.Ok(device)
         : Refuse(HttpStatusCode.NotFound, "DeviceNotFound"));
 
-// The one plan, priced in the currency asked for; no caller ever holds it.
-api.MapGet("/products", (string? currencyCode) =>
+// The one plan, priced in the currency asked for; no caller ever holds it, though a checkout
+// leaves the caller an entitlement to it that awaits payment.
+api.MapGet("/products", (HttpContext http, AccountStore store, string? currencyCode) =>
     string.IsNullOrWhiteSpace(currencyCode)
         ? Refuse(HttpStatusCode.BadRequest, "CurrencyCodeRequired")
         : Results.Ok(new[]
@@ -67,7 +68,7 @@ api.MapGet("/products", (string? currencyCode) =>
                 TrialPeriodQuantity: 0, TrialPeriodUnit: "",
                 BillingPeriodQuantity: 1, BillingPeriodUnit: plan["BillingPeriodUnit"] ?? "Month",
                 Price: $"{plan["Price"] ?? "0"} {currencyCode.Trim().ToUpperInvariant()}",
-                CurrentEntitlementId: null),
+                CurrentEntitlementId: store.EntitlementOf(CallerOf(http), planId)),
         }));
 
 // The device is recorded, then refused: a revoked device as revoked, any other for want of payment.
@@ -76,14 +77,25 @@ api.MapPost("/license/refresh", (HttpContext http, LicenseRefreshRequest request
         ? Refuse(HttpStatusCode.Forbidden, "DevicePermissionRevoked")
         : Refuse(HttpStatusCode.PaymentRequired, "PaymentRequired"));
 
-api.MapPost("/billing_management/link", (ManageBillingLinkRequest request) =>
-    Refuse(HttpStatusCode.NotFound, "SubscriptionNotFound"));
+api.MapPost("/billing_management/link", (HttpContext http, ManageBillingLinkRequest request, AccountStore store) =>
+    request.EntitlementId is { } id && store.HasEntitlement(CallerOf(http), id)
+        ? Results.Ok(new ManageBillingLinkModel($"{http.Request.Scheme}://{http.Request.Host}/billing/{id}"))
+        : Refuse(HttpStatusCode.NotFound, "SubscriptionNotFound"));
+
+// The billing page the link opens: nothing has been paid, so there is nothing to manage.
+app.MapGet("/billing/{id:guid}", (Guid id, AccountStore store) =>
+    store.HasEntitlement(id)
+        ? Results.Content(
+            $"<!doctype html><html><body><h1>Billing {id}</h1>"
+            + "<p>No payment has been taken for this plan on this server, so there are no invoices or payment details to manage.</p></body></html>",
+            "text/html; charset=utf-8")
+        : Results.NotFound());
 
 api.MapPost("/paddle/transactions", (HttpContext http, CreatePaddleTransactionRequest request, AccountStore store) =>
 {
     if (request.ProductId != planId)
         return Refuse(HttpStatusCode.NotFound, "ProductNotFound");
-    var id = store.AddTransaction();
+    var id = store.AddTransaction(CallerOf(http), request.ProductId);
     return Results.Ok(new CreatePaddleTransactionModel(id, $"{http.Request.Scheme}://{http.Request.Host}/checkout/{id}"));
 });
 
