@@ -59,15 +59,16 @@ public static class ProgramUnderTest
         return host.MainNavigationViewModel;
     }
 
-    /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/>.</summary>
-    public static async Task<Process> StartAccountServerAsync()
+    /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/> or <paramref name="url"/>.</summary>
+    public static async Task<Process> StartAccountServerAsync(string? url = null)
     {
+        url ??= AccountServerUrl;
         var assembly = typeof(ProgramUnderTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "AccountServer").Value!;
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         info.ArgumentList.Add(assembly);
         info.ArgumentList.Add("--urls");
-        info.ArgumentList.Add(AccountServerUrl);
+        info.ArgumentList.Add(url);
         var server = Process.Start(info)!;
         server.OutputDataReceived += (_, _) => { };
         server.BeginOutputReadLine();
@@ -77,7 +78,7 @@ public static class ProgramUnderTest
         {
             try
             {
-                await http.GetAsync($"{AccountServerUrl}/api/.well-known/jwks.json");
+                await http.GetAsync($"{url}/api/.well-known/jwks.json");
                 return server;
             }
             catch (HttpRequestException) when (tries < 150 && !server.HasExited)
@@ -98,7 +99,7 @@ public static class ProgramUnderTest
         }
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
