@@ -355,6 +355,16 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
 			FlowDirection = App.IsLanguageRightToLeft() ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
 		};
 
+		// Null when the content's DataContext is another type; the primary button then keeps its
+		// initial state.
+		var viewModel = dialogView.DataContext as SendDiagnosticsDialogViewModel;
+
+		// The subscription is never disposed and lives as long as CanSave's source keeps it.
+		viewModel?.CanSave.Subscribe(canSave =>
+		{
+			dialog.IsPrimaryButtonEnabled = canSave;
+		});
+
 		FAContentDialogResult? result = null;
 		try
 		{
