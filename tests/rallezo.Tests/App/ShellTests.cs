@@ -11,6 +11,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -75,7 +76,9 @@ public sealed class ShellTests
         var sending = signedIn.Window.SendDiagnostics();
         var form = await OpenDialogAsync<SendDiagnosticsDialogView>(window);
         var details = ((SendDiagnosticsDialogView)form.Content!).ViewModel!;
+        Assert.False(form.IsPrimaryButtonEnabled);
         (details.FirstName, details.LastName, details.Email, details.Description) = ("Ada", "Player", "ada@localhost", "It broke");
+        Assert.True(form.IsPrimaryButtonEnabled);
         form.Hide(FAContentDialogResult.Primary);
 
         // The loading dialog stays with its outcome until it is closed.
@@ -115,10 +118,12 @@ public sealed class ShellTests
             // No text of its own: the neutral text stands.
             Assert.Equal("Loading...", translation["Loading"]);
 
-            vm.SetThemeCommand.Execute(AppTheme.Dark);
+            // As the title bar's theme menu asks for it.
+            var dark = window.GetLogicalDescendants().OfType<MenuItem>().Single(i => AppTheme.Dark.Equals(i.CommandParameter));
+            dark.Command!.Execute(dark.CommandParameter);
             await SettingIsAsync("AppearanceSettings.Theme", AppTheme.Dark);
             Assert.Equal(ThemeVariant.Dark, Application.Current!.ActualThemeVariant);
-            Assert.True(vm.IsDarkTheme);
+            Assert.True(dark.IsChecked);
 
             vm.SetEnsembleCommand.Execute(nextEnsemble);
             await ProgramUnderTest.WaitUntil(() => vm.CurrentEnsemble?.Id == nextEnsemble.Id);
