@@ -667,8 +667,8 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
             return new PrintValidationErrorResult(isConfigurationError: false, "NoPageSizeSelectedForFile", file.FileName);
         }
 
-        // Booklet, Book and Simple layouts reject any foldout pages.
-        if ((file.SelectedPrintType == PrintType.Booklet || file.SelectedPrintType == PrintType.Booklet || file.SelectedPrintType == PrintType.SingleSided) && file.FoldoutPages.Count > 0)
+        // Accordion and single-sided layouts reject any foldout pages.
+        if ((file.SelectedPrintType == PrintType.Accordion || file.SelectedPrintType == PrintType.SingleSided) && file.FoldoutPages.Count > 0)
         {
             return new PrintValidationErrorResult(isConfigurationError: false, "FoldoutsCannotPrintWithFormat", file.SelectedPrintType.ToTranslationKey());
         }
@@ -692,9 +692,9 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
 
     private static PrintType GetMainRequiredPrintType(PrintType selectedPrintType)
     {
-        // A booklet is printed with the Book configuration on the same paper, so Booklet maps to
-        // Book and every other type maps to itself.
-        return selectedPrintType == PrintType.Booklet ? PrintType.Booklet : selectedPrintType;
+        // An accordion's page pairs are printed with the two-up configuration on the same paper, so
+        // Accordion maps to TwoUp and every other type maps to itself.
+        return selectedPrintType == PrintType.Accordion ? PrintType.TwoUp : selectedPrintType;
     }
 
     private bool HasUseablePrintConfiguration(IEnumerable<PrintTypeModel> printConfigurations, PrintType requiredPrintType, Guid paperId, bool singlePrinterMode)
@@ -712,10 +712,10 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
         // rejected files lacking either value.
         if (file.PrintedPageSize == null || file.SelectedPrintType == null) return;
 
-        // A booklet also needs a Simple configuration on the half-size paper; a booklet on 297 x
-        // 420 needs Simple on 210 x 297. A missing half-size paper and a missing configuration
-        // give different errors.
-        if (file.SelectedPrintType == PrintType.Booklet)
+        // An accordion also needs a single-sided configuration on the half-size paper for its odd
+        // page; an accordion on 297 x 420 needs it on 210 x 297. A missing half-size paper and a
+        // missing configuration give different errors.
+        if (file.SelectedPrintType == PrintType.Accordion)
         {
             var halfSizePaper = await GetHalfSizePaper(file.PrintedPageSize.Id);
             if (halfSizePaper == null)

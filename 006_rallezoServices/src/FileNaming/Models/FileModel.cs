@@ -89,12 +89,12 @@ namespace rallezo.Services.FileNaming.Models
                 .Select(x => x.Property1 && x.Property2)
                 .ToProperty(this, x => x.OverrideNumberingEnabled);
 
-            // Emits true only for the three print types that allow fold-outs, and false for every
+            // Emits true only for the four print types that allow fold-outs, and false for every
             // other value including null. WhenAnyValue emits the current value on subscription, so
             // a subscriber sees the state straight away. The SelectedPrintType setter clears
-            // fold-outs for the complementary three types but rebuilds them for null.
+            // fold-outs for the other two types but rebuilds them for null.
             FoldOutPagesEnabledObservable = this.WhenAnyValue(x => x.SelectedPrintType)
-                .Select(x => x is PrintType.DoubleSidedShortEdge or PrintType.Accordion or PrintType.TwoUp);
+                .Select(x => x is PrintType.DoubleSidedLongEdge or PrintType.DoubleSidedShortEdge or PrintType.Booklet or PrintType.TwoUp);
 
             // AutoRefresh re-emits the change set when any page's FoldOutPageType changes, not
             // just on add or remove, so toggling a fold-out on one page rebuilds
@@ -330,11 +330,11 @@ namespace rallezo.Services.FileNaming.Models
             {
                 // Runs the fold-out logic after storing the value, even when the value did not
                 // change. Clearing only empties the string, and each page keeps its
-                // FoldOutPageType. Switching back to DoubleSidedShortEdge, Accordion, TwoUp or null
+                // FoldOutPageType. Switching back to a double-sided, booklet or two-up type or null
                 // therefore rebuilds the same list from the pages.
                 this.RaiseAndSetIfChanged(ref _selectedPrintType, value);
                 // Reset the fold out pages if not applicable.
-                if (value is PrintType.SingleSided or PrintType.Booklet or PrintType.DoubleSidedLongEdge)
+                if (value is PrintType.SingleSided or PrintType.Accordion)
                 {
                     FoldoutPagesString = string.Empty;
                 }
