@@ -1,0 +1,267 @@
+using Avalonia.Headless.XUnit;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf.IO;
+using rallezo.Domain;
+using rallezo.Domain.Entities;
+using rallezo.Interactions;
+using rallezo.Models;
+using rallezo.Services.FileNaming;
+using rallezo.Services.FileNaming.Models;
+using rallezo.Services.Mac.Printing;
+using rallezo.Services.Pdf;
+using rallezo.ViewModels;
+using rallezo.ViewModels.Navigation;
+using ReactiveUI;
+using SkiaSharp;
+using System.Reactive.Linq;
+using Xunit;
+using FluentAvalonia.UI.Controls;
+
+namespace rallezo.Tests.App;
+
+/// <summary>
+/// Printing through the program's print chain to the Apple stand-in's spooling printer. Each test starts from print
+/// configurations as macOS saves them (printer name and the preset archived by the stand-in's print panel), written
+/// into the program's database, and removes them, its files and its spooled jobs again.
+/// </summary>
+public sealed class PrintingTests : IAsyncLifetime
+{
+    private const string Printer = "Spool Printer";
+    private static readonly Guid A4 = new("C8C0E08E-B2E8-40DD-8E3F-5B3E185AAFD4");
+    private static readonly Guid A5 = new("26E75E4A-22C2-4C96-A8B0-1EAB437899C0");
+
+    private static IServiceProvider Container => ProgramUnderTest.Current.Container;
+
+    private readonly string _folder = Directory.CreateDirectory(Path.Join(ProgramUnderTest.AppData, "print-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+    private string Spool => Path.Join(_folder, "spool", Printer);
+    private readonly List<string> _messages = [];
+    private readonly List<Guid> _added = [];
+    private IDisposable? _dialogs;
+    private MainNavigationViewModel _nav = null!;
+
+    public async ValueTask InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", Printer);
+        Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", Path.Join(_folder, "spool"));
+        _nav = await ToolsAsync(); // TEMP until issue 9's views open
+        // The program's messages are read here instead of waiting for someone to close them.
+        _dialogs = Interactions.Interactions.ShowContentDialog.RegisterHandler(context =>
+        {
+            _messages.Add(context.Input.Content);
+            context.SetOutput(FAContentDialogResult.Primary);
+        });
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _dialogs?.Dispose();
+        // Cleared as the screen's Clear button does, which also resets the screen's choices for all files.
+        var printing = _nav.PrintingViewModel;
+        printing.SelectAllCommand.Execute(true);
+        printing.ClearFilesCommand.Execute(null);
+        await ProgramUnderTest.WaitUntil(() => printing.FilesContext.Files.Count == 0);
+        await using var db = await Db();
+        await db.PrintConfigurations.Where(c => _added.Contains(c.Id)).ExecuteDeleteAsync();
+        await db.PrintConfigurations.ExecuteUpdateAsync(c => c
+            .SetProperty(x => x.MacArchivedPrintInfo, (byte[]?)null)
+            .SetProperty(x => x.ImpositionMode, ImpositionMode.DriverManaged));
+        Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", null);
+        Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", null);
+    }
+
+    [AvaloniaFact]
+    public async Task Single_sided_prints_each_ticked_file_as_its_own_job_of_its_pages()
+    {
+        await ConfigureAsync(A4, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("one", 2), MakePdf("two", 2));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal(["one.pdf - Copy 1.pdf", "two.pdf - Copy 1.pdf"], Jobs());
+        foreach (var job in Jobs())
+            Assert.Equal([[1], [2]], Bars(job, 1, portrait: true));
+        Assert.Equal(100, printing.ProgressBarValue);
+    }
+
+    [AvaloniaFact]
+    public async Task Double_sided_prints_the_pages_in_one_job_and_the_foldouts_single_sided()
+    {
+        await ConfigureAsync(A4, PrintType.DoubleSidedLongEdge);
+        await ConfigureAsync(A4, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.DoubleSidedLongEdge, MakePdf("part", 4));
+        printing.FilesContext.Files[0].FoldoutPagesString = "3";
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal(["part.pdf - Copy 1 (2).pdf", "part.pdf - Copy 1.pdf"], Jobs());
+        Assert.Equal([[1], [2], [4]], Bars(Jobs()[1], 1, portrait: true));
+        Assert.Equal([[3]], Bars(Jobs()[0], 1, portrait: true));
+    }
+
+    [AvaloniaFact]
+    public async Task A_booklet_the_program_imposes_prints_folded_sheet_sides_in_booklet_order()
+    {
+        await ConfigureAsync(A4, PrintType.Booklet, ImpositionMode.ApplicationManaged);
+        await ConfigureAsync(A5, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.Booklet, MakePdf("booklet", 6));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        // Six pages and two blanks on two sheets: front 8|1, back 2|7, front 6|3, back 4|5.
+        Assert.Equal([[0, 1], [2, 0], [6, 3], [4, 5]], Bars(Single(Jobs()), 2, portrait: false));
+    }
+
+    [AvaloniaFact]
+    public async Task A_booklet_the_driver_imposes_gets_its_pages_in_reading_order()
+    {
+        await ConfigureAsync(A4, PrintType.Booklet);
+        await ConfigureAsync(A5, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.Booklet, MakePdf("booklet", 4));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal([[1], [2], [3], [4]], Bars(Single(Jobs()), 1, portrait: true));
+    }
+
+    [AvaloniaFact]
+    public async Task Two_up_the_program_imposes_puts_two_pages_a_landscape_side()
+    {
+        await ConfigureAsync(A4, PrintType.TwoUp, ImpositionMode.ApplicationManaged);
+        var printing = await PrintingWithAsync(A4, PrintType.TwoUp, MakePdf("twoup", 3));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal([[1, 2], [3, 0]], Bars(Single(Jobs()), 2, portrait: false));
+    }
+
+    [AvaloniaFact]
+    public async Task Accordion_prints_page_pairs_two_up_and_the_odd_page_single_on_half_size_paper()
+    {
+        await ConfigureAsync(A4, PrintType.TwoUp);
+        await ConfigureAsync(A5, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.Accordion, MakePdf("accordion", 5));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal(["accordion.pdf - Copy 1 (2).pdf", "accordion.pdf - Copy 1.pdf"], Jobs());
+        Assert.Equal([[1], [2], [3], [4]], Bars(Jobs()[1], 1, portrait: true));
+        Assert.Equal([[5]], Bars(Jobs()[0], 1, portrait: true));
+    }
+
+    private static async Task<MainNavigationViewModel> ToolsAsync()
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        return ((rallezo.ViewModels.Navigation.MainNavigationHostViewModel)((rallezo.ViewModels.MainWindowViewModel)window.DataContext!).ContentViewModel!).MainNavigationViewModel;
+    }
+
+    private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
+    {
+        var printing = _nav.PrintingViewModel;
+        await AddAsync(printing, paths);
+        await ProgramUnderTest.WaitUntil(() => printing.PaperModels.Count > 0);
+        printing.SelectedPaperModel = printing.PaperModels.Single(p => p.Id == paper);
+        printing.SelectedPrintType = type;
+        printing.AllCopies = 1;
+        return printing;
+    }
+
+    /// <summary>The names of the jobs in the printer's spool folder.</summary>
+    private string[] Jobs() => Directory.Exists(Spool) ? Directory.GetFiles(Spool).Select(Path.GetFileName).Order().ToArray()! : [];
+
+    private static string Single(string[] jobs) => Assert.Single(jobs);
+
+    /// <summary>
+    /// Which test page each part of each printed page shows (the tenths its black bar covers, 0 for blank), with the
+    /// page cut into <paramref name="parts"/> from the left; each printed page must be A4 the given way up.
+    /// </summary>
+    private int[][] Bars(string job, int parts, bool portrait)
+    {
+        job = Path.Join(Spool, job);
+        using (var pdf = PdfReader.Open(job, PdfDocumentOpenMode.Import))
+            foreach (var page in pdf.Pages)
+            {
+                Assert.Equal(portrait ? 595 : 842, page.Width.Point, 0);
+                Assert.Equal(portrait ? 842 : 595, page.Height.Point, 0);
+            }
+        using var document = new PdfiumLight.PdfDocument(job);
+        return Enumerable.Range(0, document.PageCount()).Select(index =>
+        {
+            using var page = document.GetPage(index);
+            using var bitmap = page.RenderSkia(36, PdfiumLight.PdfRenderFlags.CorrectFromDpi);
+            return Enumerable.Range(0, parts).Select(part =>
+            {
+                int from = bitmap.Width * part / parts, to = bitmap.Width * (part + 1) / parts, dark = 0, all = 0;
+                for (var x = from; x < to; x++)
+                    for (var y = 0; y < bitmap.Height; y++, all++)
+                        if (bitmap.GetPixel(x, y).Red < 128) dark++;
+                return (int)Math.Round(10.0 * dark / all);
+            }).ToArray();
+        }).ToArray();
+    }
+
+    private static async Task<ApplicationDbContext> Db() =>
+        await Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
+
+    /// <summary>
+    /// A print configuration as the Mac program saves it: the printer's print info, archived by the stand-in's print
+    /// panel, on the paper's configuration for the print type (the program seeds one for each paper's use flags).
+    /// </summary>
+    private async Task ConfigureAsync(Guid paper, PrintType type, ImpositionMode imposition = ImpositionMode.DriverManaged)
+    {
+        var model = new PrintTypeModel { SelectedPrinter = Printer, PrintType = type };
+        Assert.True(await Container.GetRequiredService<IMacPrintInteropService>().OpenPrintSettingsAsync(model));
+        await using var db = await Db();
+        var configuration = await db.PrintConfigurations.SingleOrDefaultAsync(c => c.PaperId == paper && c.PrintType == type);
+        if (configuration is null)
+        {
+            configuration = new PrintConfiguration { Id = Guid.NewGuid(), PaperId = paper, PrintType = type };
+            db.PrintConfigurations.Add(configuration);
+            _added.Add(configuration.Id);
+        }
+        configuration.ImpositionMode = imposition;
+        configuration.MultiPrinterModePrinterName = model.SelectedPrinter;
+        configuration.SinglePrinterModePrinterName = model.MacPrintPreset!.PrinterName;
+        configuration.MacArchivedPrintInfo = model.MacPrintPreset.ArchivedPrintInfo;
+        await db.SaveChangesAsync();
+    }
+
+    /// <summary>Adds the files to the tools' list as dropping them does, ticked.</summary>
+    private static async Task AddAsync(PrintingViewModel printing, params string[] paths)
+    {
+        var pages = Container.GetRequiredService<IPdfInitialisationService>();
+        var files = Container.GetRequiredService<IFileService>();
+        foreach (var path in paths)
+        {
+            var file = new PDFFileModel(path);
+            await Task.Run(() => pages.InitialisePages(file));
+            file.IsSelected = true;
+            printing.FilesContext.Files.Add(file);
+            await Task.Run(() => files.PopulatePropertiesAndSetPrintDefaultsAsync(file));
+        }
+    }
+
+    /// <summary>An A4 PDF whose page n has a black bar across its top n tenths.</summary>
+    private string MakePdf(string name, int pages, double width = 595, double height = 842)
+    {
+        using var document = new PdfSharp.Pdf.PdfDocument();
+        for (var n = 1; n <= pages; n++)
+        {
+            var page = document.AddPage();
+            page.Width = XUnit.FromPoint(width);
+            page.Height = XUnit.FromPoint(height);
+            using var gfx = XGraphics.FromPdfPage(page);
+            gfx.DrawRectangle(XBrushes.Black, 0, 0, width, height * n / 10);
+        }
+        var path = Path.Join(_folder, name + ".pdf");
+        document.Save(path);
+        return path;
+    }
+}
