@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PdfSharp.Drawing;
@@ -10,7 +11,10 @@ using rallezo.Models;
 using rallezo.Services.FileNaming;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Mac.Printing;
+using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
+using rallezo.Services.Settings;
+using ReactiveUI.Primitives;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
 using ReactiveUI;
@@ -30,6 +34,7 @@ public sealed class PrintingTests : IAsyncLifetime
 {
     private const string Printer = "Spool Printer";
     private static readonly Guid A4 = new("C8C0E08E-B2E8-40DD-8E3F-5B3E185AAFD4");
+    private static readonly Guid A3 = new("CF2C289A-9D94-4DFA-87E3-B57F30EF4D1F");
     private static readonly Guid A5 = new("26E75E4A-22C2-4C96-A8B0-1EAB437899C0");
 
     private static IServiceProvider Container => ProgramUnderTest.Current.Container;
@@ -46,7 +51,9 @@ public sealed class PrintingTests : IAsyncLifetime
         Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", Printer);
         Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", Path.Join(_folder, "spool"));
         _nav = await ToolsAsync(); // TEMP until issue 9's views open
-        // The program's messages are read here instead of waiting for someone to close them.
+        // The program's messages are read here instead of waiting for someone to close them: the window's own handler,
+        // registered once it is loaded, is passed over for this newer one.
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
         _dialogs = Interactions.Interactions.ShowContentDialog.RegisterHandler(context =>
         {
             _messages.Add(context.Input.Content);
@@ -57,11 +64,7 @@ public sealed class PrintingTests : IAsyncLifetime
     public async ValueTask DisposeAsync()
     {
         _dialogs?.Dispose();
-        // Cleared as the screen's Clear button does, which also resets the screen's choices for all files.
-        var printing = _nav.PrintingViewModel;
-        printing.SelectAllCommand.Execute(true);
-        printing.ClearFilesCommand.Execute(null);
-        await ProgramUnderTest.WaitUntil(() => printing.FilesContext.Files.Count == 0);
+        await ClearAsync(_nav.PrintingViewModel);
         await using var db = await Db();
         await db.PrintConfigurations.Where(c => _added.Contains(c.Id)).ExecuteDeleteAsync();
         await db.PrintConfigurations.ExecuteUpdateAsync(c => c
@@ -75,15 +78,21 @@ public sealed class PrintingTests : IAsyncLifetime
     public async Task Single_sided_prints_each_ticked_file_as_its_own_job_of_its_pages()
     {
         await ConfigureAsync(A4, PrintType.SingleSided);
+        var settings = Container.GetRequiredService<ISettingsService>();
+        await settings.UpdateSettingAsync("PrintSettings.SaveToMetadataOnPrint", true);
         var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("one", 2), MakePdf("two", 2));
 
         await printing.PrintCommand.Execute();
+        await settings.UpdateSettingAsync("PrintSettings.SaveToMetadataOnPrint", false);
 
         Assert.Empty(_messages);
         Assert.Equal(["one.pdf - Copy 1.pdf", "two.pdf - Copy 1.pdf"], Jobs());
         foreach (var job in Jobs())
             Assert.Equal([[1], [2]], Bars(job, 1, portrait: true));
         Assert.Equal(100, printing.ProgressBarValue);
+        // The settings printed with were saved into the files.
+        var metadata = Container.GetRequiredService<IMetadataService>();
+        Assert.All(printing.FilesContext.Files, file => Assert.Equal(PrintType.SingleSided, metadata.ReadMetadataProperties(file)!.PrintType));
     }
 
     [AvaloniaFact]
@@ -98,6 +107,8 @@ public sealed class PrintingTests : IAsyncLifetime
 
         Assert.Empty(_messages);
         Assert.Equal(["part.pdf - Copy 1 (2).pdf", "part.pdf - Copy 1.pdf"], Jobs());
+        // The double-sided queue prints before the single-sided one.
+        Assert.True(File.GetLastWriteTimeUtc(Path.Join(Spool, Jobs()[1])) <= File.GetLastWriteTimeUtc(Path.Join(Spool, Jobs()[0])));
         Assert.Equal([[1], [2], [4]], Bars(Jobs()[1], 1, portrait: true));
         Assert.Equal([[3]], Bars(Jobs()[0], 1, portrait: true));
     }
@@ -162,6 +173,58 @@ public sealed class PrintingTests : IAsyncLifetime
         return ((rallezo.ViewModels.Navigation.MainNavigationHostViewModel)((rallezo.ViewModels.MainWindowViewModel)window.DataContext!).ContentViewModel!).MainNavigationViewModel;
     }
 
+    [AvaloniaFact]
+    public async Task Without_a_configuration_for_the_paper_and_type_print_names_what_to_configure_and_prints_nothing()
+    {
+        // The configurations as the program seeds them here: a printer name but no preset from the print panel.
+        var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("one", 2), MakePdf("two", 2));
+
+        await printing.PrintCommand.Execute();
+
+        var message = Assert.Single(_messages);
+        Assert.Contains("Print type on paper: Single sided, A4", message);
+        Assert.Empty(Jobs());
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_too_large_to_draw_ends_the_print_with_a_message_naming_file_and_page()
+    {
+        await ConfigureAsync(A4, PrintType.SingleSided);
+        var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("huge", 2, width: 3000, height: 3000));
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Equal(["Page 1 of huge.pdf is too large to print."], _messages);
+        Assert.Empty(Jobs());
+    }
+
+    [AvaloniaFact]
+    public async Task Saved_print_settings_are_read_back_from_the_file_when_it_is_opened_again()
+    {
+        var settings = Container.GetRequiredService<ISettingsService>();
+        await settings.UpdateSettingAsync("PrintSettings.PreferMetadata", true);
+        try
+        {
+            var path = MakePdf("part", 4);
+            var printing = await PrintingWithAsync(A3, PrintType.Booklet, path);
+            var file = printing.FilesContext.Files[0];
+            file.NumCopies = 3;
+            file.PagesToPrintString = "2-4";
+
+            await ((ReactiveCommand<RxVoid, RxVoid>)printing.SaveMetadataCommand).Execute();
+            await ClearAsync(printing);
+            await AddAsync(printing, path);
+
+            Assert.Empty(_messages);
+            file = printing.FilesContext.Files[0];
+            Assert.Equal((3, PrintType.Booklet, A3, "2-4"), (file.NumCopies, file.SelectedPrintType, file.PrintedPageSize!.Id, file.PagesToPrintString));
+        }
+        finally
+        {
+            await settings.UpdateSettingAsync("PrintSettings.PreferMetadata", false);
+        }
+    }
+
     private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
     {
         var printing = _nav.PrintingViewModel;
@@ -205,6 +268,14 @@ public sealed class PrintingTests : IAsyncLifetime
                 return (int)Math.Round(10.0 * dark / all);
             }).ToArray();
         }).ToArray();
+    }
+
+    /// <summary>Clears the list as the screen's Clear button does, which also resets the screen's choices for all files.</summary>
+    private static async Task ClearAsync(PrintingViewModel printing)
+    {
+        printing.SelectAllCommand.Execute(true);
+        printing.ClearFilesCommand.Execute(null);
+        await ProgramUnderTest.WaitUntil(() => printing.FilesContext.Files.Count == 0);
     }
 
     private static async Task<ApplicationDbContext> Db() =>
