@@ -171,8 +171,8 @@ public partial class EditorService : IEditorService
         {
             Id = objectId,
             PositionAnchor = PageLocation.LeftCenter,
-            PagesToAddTo = PagesToAddTo.None,
-            FileScope = FileScope.SingleFile,
+            PagesToAddTo = PagesToAddTo.FirstPage,
+            FileScope = FileScope.MultipleFiles,
             RelativeXMm = 0,
             RelativeYMm = 0,
             WidthMm = 40,
