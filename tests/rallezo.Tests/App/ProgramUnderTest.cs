@@ -34,9 +34,10 @@ public static class ProgramUnderTest
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         Environment.SetEnvironmentVariable("RALLEZO_AppSettings__ApiBaseUrl", AccountServerUrl);
 
-        // As Main does after setting up: the app is handed the container ReactiveUI built.
+        // As Main does after setting up: the app is handed the container ReactiveUI built. Drawing and fonts stay the
+        // program's own (Skia, the system's fonts), so text is laid out and printed as the program does it.
         return Program.BuildAvaloniaApp()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .AfterSetup(builder => ((rallezo.App)builder.Instance!).SetServiceProvider(Program.ServiceProvider!));
     }
 
