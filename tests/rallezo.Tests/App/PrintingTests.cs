@@ -6,6 +6,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
 using rallezo.Domain;
 using rallezo.Domain.Entities;
+using rallezo.Domain.Entities.Canvas;
 using rallezo.Interactions;
 using rallezo.Models;
 using rallezo.Services.FileNaming;
@@ -43,6 +44,7 @@ public sealed class PrintingTests : IAsyncLifetime
     private string Spool => Path.Join(_folder, "spool", Printer);
     private readonly List<string> _messages = [];
     private readonly List<Guid> _added = [];
+    private bool _restoreFont;
     private IDisposable? _dialogs;
     private MainNavigationViewModel _nav = null!;
 
@@ -70,6 +72,8 @@ public sealed class PrintingTests : IAsyncLifetime
         await db.PrintConfigurations.ExecuteUpdateAsync(c => c
             .SetProperty(x => x.MacArchivedPrintInfo, (byte[]?)null)
             .SetProperty(x => x.ImpositionMode, ImpositionMode.DriverManaged));
+        if (_restoreFont)
+            await DeskNumbers(db).ExecuteUpdateAsync(o => o.SetProperty(x => x.Font, "Arial"));
         Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", null);
         Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", null);
     }
@@ -225,6 +229,64 @@ public sealed class PrintingTests : IAsyncLifetime
         }
     }
 
+    [AvaloniaFact]
+    public async Task Copy_labels_are_previewed_for_numbered_files_edited_for_one_file_with_its_preview_and_set_for_all()
+    {
+        await UseInstalledFontForCopyLabelsAsync();
+        var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("one", 1, bars: false), MakePdf("two", 1, bars: false));
+        printing.AllCopies = 2;
+        printing.NumberAllCommand.Execute(true);
+        FileModel one = printing.FilesContext.Files[0], two = printing.FilesContext.Files[1];
+        await ProgramUnderTest.WaitUntil(() => one.CopyLabelsSummary == "1/2 – 2/2" && two.CopyLabelsSummary == "1/2 – 2/2");
+
+        using (var editor = printing.CopyNumbersFor(one)!)
+        {
+            await ProgramUnderTest.WaitUntil(() => editor.Preview is not null);
+            editor.Prefix = "A";
+            await ProgramUnderTest.WaitUntil(() => one.CopyLabelsSummary == "A1/2 – A2/2");
+            await editor.NextPreviewCommand.Execute();
+            Assert.Equal(("A2/2", "Copy 2 of 2"), (editor.PreviewLabel, editor.PreviewPosition));
+            Assert.False(editor.IsPreviewUnavailable);
+        }
+        Assert.Equal("1/2 – 2/2", two.CopyLabelsSummary);
+
+        var all = printing.SetAllCopyNumbers();
+        all.Prefix = "Vn ";
+        await all.ApplyCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => one.CopyLabelsSummary == "Vn 1/2 – Vn 2/2" && two.CopyLabelsSummary == "Vn 1/2 – Vn 2/2");
+    }
+
+    [AvaloniaFact]
+    public async Task Copy_labels_are_drawn_on_the_first_page_of_each_printed_copy()
+    {
+        await ConfigureAsync(A4, PrintType.SingleSided);
+        await UseInstalledFontForCopyLabelsAsync();
+        var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("part", 2, bars: false));
+        printing.AllCopies = 2;
+        printing.NumberAllCommand.Execute(true);
+        await ProgramUnderTest.WaitUntil(() => printing.FilesContext.Files[0].CopyLabelsSummary == "1/2 – 2/2");
+
+        await printing.PrintCommand.Execute();
+
+        Assert.Empty(_messages);
+        Assert.Equal(["part.pdf - Copy 1.pdf", "part.pdf - Copy 2.pdf"], Jobs());
+        var labels = Jobs().Select(job =>
+        {
+            using var document = new PdfiumLight.PdfDocument(Path.Join(Spool, job));
+            using (var second = document.GetPage(1))
+            using (var blank = second.RenderSkia(36, PdfiumLight.PdfRenderFlags.CorrectFromDpi))
+                Assert.Empty(Dark(blank, new SKRectI(0, 0, blank.Width, blank.Height)));
+            using var first = document.GetPage(0);
+            using var bitmap = first.RenderSkia(36, PdfiumLight.PdfRenderFlags.CorrectFromDpi);
+            // The label box, 40 by 15 mm, sits at the middle of the page's left edge.
+            var box = new SKRectI(0, bitmap.Height / 2 - 11, 57, bitmap.Height / 2 + 11);
+            Assert.Equal(Dark(bitmap, new SKRectI(0, 0, bitmap.Width, bitmap.Height)), Dark(bitmap, box));
+            return Dark(bitmap, box);
+        }).ToArray();
+        Assert.NotEmpty(labels[0]);
+        Assert.NotEqual(labels[0], labels[1]);
+    }
+
     private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
     {
         var printing = _nav.PrintingViewModel;
@@ -278,6 +340,25 @@ public sealed class PrintingTests : IAsyncLifetime
         await ProgramUnderTest.WaitUntil(() => printing.FilesContext.Files.Count == 0);
     }
 
+    /// <summary>The dark pixels of the bitmap inside the box.</summary>
+    private static List<(int X, int Y)> Dark(SKBitmap bitmap, SKRectI box) =>
+        [.. from x in Enumerable.Range(box.Left, box.Width) from y in Enumerable.Range(box.Top, box.Height)
+            where bitmap.GetPixel(x, y).Red < 128 select (x, y)];
+
+    /// <summary>
+    /// The copy-label template names Arial, which this machine lacks: it is set to an installed font, as a user would
+    /// in the page templates, until the test ends.
+    /// </summary>
+    private async Task UseInstalledFontForCopyLabelsAsync()
+    {
+        await using var db = await Db();
+        await DeskNumbers(db).ExecuteUpdateAsync(o => o.SetProperty(x => x.Font, "DejaVu Sans"));
+        _restoreFont = true;
+    }
+
+    private static IQueryable<TextFormattingCanvasObject> DeskNumbers(ApplicationDbContext db) =>
+        db.TextFormattingCanvasObjects.Where(o => o.Id == DefaultCanvasObjectSettings.DeskNumbersCanvasObjectId);
+
     private static async Task<ApplicationDbContext> Db() =>
         await Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
 
@@ -320,7 +401,7 @@ public sealed class PrintingTests : IAsyncLifetime
     }
 
     /// <summary>An A4 PDF whose page n has a black bar across its top n tenths.</summary>
-    private string MakePdf(string name, int pages, double width = 595, double height = 842)
+    private string MakePdf(string name, int pages, double width = 595, double height = 842, bool bars = true)
     {
         using var document = new PdfSharp.Pdf.PdfDocument();
         for (var n = 1; n <= pages; n++)
@@ -329,7 +410,7 @@ public sealed class PrintingTests : IAsyncLifetime
             page.Width = XUnit.FromPoint(width);
             page.Height = XUnit.FromPoint(height);
             using var gfx = XGraphics.FromPdfPage(page);
-            gfx.DrawRectangle(XBrushes.Black, 0, 0, width, height * n / 10);
+            if (bars) gfx.DrawRectangle(XBrushes.Black, 0, 0, width, height * n / 10);
         }
         var path = Path.Join(_folder, name + ".pdf");
         document.Save(path);
