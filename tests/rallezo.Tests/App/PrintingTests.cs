@@ -1,5 +1,7 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
+using rallezo.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PdfSharp.Drawing;
@@ -52,7 +54,10 @@ public sealed class PrintingTests : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", Printer);
         Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", Path.Join(_folder, "spool"));
-        _nav = await ToolsAsync(); // TEMP until issue 9's views open
+        _nav = await ProgramUnderTest.ShowToolsAsync();
+        // The Printing screen, shown as choosing its tab shows it.
+        _nav.SelectedTabViewModel = _nav.PrintingViewModel;
+        (await ProgramUnderTest.StartedAsync()).UpdateLayout();
         // The program's messages are read here instead of waiting for someone to close them: the window's own handler,
         // registered once it is loaded, is passed over for this newer one.
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
@@ -67,6 +72,7 @@ public sealed class PrintingTests : IAsyncLifetime
     {
         _dialogs?.Dispose();
         await ClearAsync(_nav.PrintingViewModel);
+        _nav.SelectedTabViewModel = _nav.FileNamingViewModel;
         await using var db = await Db();
         await db.PrintConfigurations.Where(c => _added.Contains(c.Id)).ExecuteDeleteAsync();
         await db.PrintConfigurations.ExecuteUpdateAsync(c => c
@@ -85,6 +91,8 @@ public sealed class PrintingTests : IAsyncLifetime
         var settings = Container.GetRequiredService<ISettingsService>();
         await settings.UpdateSettingAsync("PrintSettings.SaveToMetadataOnPrint", true);
         var printing = await PrintingWithAsync(A4, PrintType.SingleSided, MakePdf("one", 2), MakePdf("two", 2));
+        var view = Assert.Single((await ProgramUnderTest.StartedAsync()).GetVisualDescendants().OfType<PrintingView>());
+        Assert.Same(printing, view.DataContext);
 
         await printing.PrintCommand.Execute();
         await settings.UpdateSettingAsync("PrintSettings.SaveToMetadataOnPrint", false);
@@ -171,11 +179,6 @@ public sealed class PrintingTests : IAsyncLifetime
         Assert.Equal([[5]], Bars(Jobs()[0], 1, portrait: true));
     }
 
-    private static async Task<MainNavigationViewModel> ToolsAsync()
-    {
-        var window = await ProgramUnderTest.StartedAsync();
-        return ((rallezo.ViewModels.Navigation.MainNavigationHostViewModel)((rallezo.ViewModels.MainWindowViewModel)window.DataContext!).ContentViewModel!).MainNavigationViewModel;
-    }
 
     [AvaloniaFact]
     public async Task Without_a_configuration_for_the_paper_and_type_print_names_what_to_configure_and_prints_nothing()
