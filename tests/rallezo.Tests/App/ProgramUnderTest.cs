@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
@@ -36,9 +37,15 @@ public static class ProgramUnderTest
 
         // As Main does after setting up: the app is handed the container ReactiveUI built. Drawing and fonts stay the
         // program's own (Skia, the system's fonts), so text is laid out and printed as the program does it.
-        return Program.BuildAvaloniaApp()
+        var builder = Program.BuildAvaloniaApp()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .AfterSetup(builder => ((rallezo.App)builder.Instance!).SetServiceProvider(Program.ServiceProvider!));
+
+        // Main sets the app up with a classic desktop lifetime, whose main window the program's dialogs show over; the
+        // headless session sets the app up itself, so the lifetime is handed over as SetupWithLifetime hands it.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
     }
 
     public static rallezo.App Current => (rallezo.App)Application.Current!;
