@@ -162,6 +162,11 @@ public class PrintTypeViewModel : ReactiveValidationObject
     /// </summary>
     public bool IsCurrentlyValid => _isCurrentlyValid.Value;
     public string ToolTipTextValue => _toolTipTextValue.Value;
+    /// <summary>
+    /// The installed printers the configuration can be given: the printer settings' own list.
+    /// </summary>
+    public IReadOnlyList<string> Printers { get; init; } = [];
+
     public Guid Id
     {
         get => _id;

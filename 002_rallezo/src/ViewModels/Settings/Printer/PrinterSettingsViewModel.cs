@@ -158,7 +158,7 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         InUsePapers.AddRange(availablePapers);
 
         IEnumerable<PrintTypeViewModel> printConfigurations = (await _printService.LoadPrintConfigurationsAsync())
-            .Select(ptm => new PrintTypeViewModel(_printService, _translationSource, ptm));
+            .Select(ptm => new PrintTypeViewModel(_printService, _translationSource, ptm) { Printers = Printers });
         // The old view models are disposed before the list is cleared, so a repeated
         // initialisation does not leave them alive.
         DisposeConfigurations(PrintConfigurations);
@@ -358,6 +358,7 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
             PrintType = printType,
             ScaleMode = PrintScaleMode.ActualSize,
             Alignment = PrintAlignment.TopLeft,
+            Printers = Printers,
         };
 
         PrintConfigurations.Add(created);
