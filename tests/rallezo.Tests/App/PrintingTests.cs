@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using rallezo.Views;
@@ -17,9 +19,12 @@ using rallezo.Services.Mac.Printing;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
 using rallezo.Services.Settings;
-using ReactiveUI.Primitives;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
+using rallezo.ViewModels.Settings.Printer;
+using rallezo.Views.Settings.Printer;
+using System.Reactive.Threading.Tasks;
 using ReactiveUI;
 using SkiaSharp;
 using System.Reactive.Linq;
@@ -49,11 +54,16 @@ public sealed class PrintingTests : IAsyncLifetime
     private bool _restoreFont;
     private IDisposable? _dialogs;
     private MainNavigationViewModel _nav = null!;
+    private MainNavigationHostViewModel _host = null!;
+    private INavigationViewModelBase _shownBefore = null!;
 
     public async ValueTask InitializeAsync()
     {
         Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", Printer);
         Environment.SetEnvironmentVariable("RALLEZO_PRINT_SPOOL", Path.Join(_folder, "spool"));
+        var window = await ProgramUnderTest.StartedAsync();
+        _host = (MainNavigationHostViewModel)((MainWindowViewModel)window.DataContext!).ContentViewModel!;
+        _shownBefore = _host.ContentViewModel;
         _nav = await ProgramUnderTest.ShowToolsAsync();
         // The Printing screen, shown as choosing its tab shows it.
         _nav.SelectedTabViewModel = _nav.PrintingViewModel;
@@ -71,10 +81,15 @@ public sealed class PrintingTests : IAsyncLifetime
     public async ValueTask DisposeAsync()
     {
         _dialogs?.Dispose();
+        var main = (MainWindowViewModel)(await ProgramUnderTest.StartedAsync()).DataContext!;
+        if (main.ContentViewModel is SettingsNavigationHostViewModel settings)
+            await settings.SettingsNavigationViewModel.CancelCommand.Execute();
         await ClearAsync(_nav.PrintingViewModel);
         _nav.SelectedTabViewModel = _nav.FileNamingViewModel;
+        _host.ContentViewModel = _shownBefore;
         await using var db = await Db();
-        await db.PrintConfigurations.Where(c => _added.Contains(c.Id)).ExecuteDeleteAsync();
+        await db.PrintConfigurations.Where(c => _added.Contains(c.Id) || c.Paper!.Name == "Part sheets").ExecuteDeleteAsync();
+        await db.Papers.Where(p => p.Name == "Part sheets").ExecuteDeleteAsync();
         await db.PrintConfigurations.ExecuteUpdateAsync(c => c
             .SetProperty(x => x.MacArchivedPrintInfo, (byte[]?)null)
             .SetProperty(x => x.ImpositionMode, ImpositionMode.DriverManaged));
@@ -290,6 +305,54 @@ public sealed class PrintingTests : IAsyncLifetime
         Assert.NotEqual(labels[0], labels[1]);
     }
 
+    [AvaloniaFact]
+    public async Task Printer_settings_edit_papers_and_configurations_through_their_dialogs_test_print_and_save()
+    {
+        const string second = "Second Printer";
+        Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", $"{Printer};{second}");
+        var (settings, printer) = await OpenPrinterSettingsAsync();
+        Assert.Equal([second, Printer], printer.Printers);
+        Assert.Equal(Printer, printer.SinglePrinterModeSelectedPrinter);
+
+        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
+            paper => (paper.Name, paper.WidthMillimeters, paper.HeightMillimeters) = ("Parts", 230, 310));
+        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
+            paper => (paper.Name, paper.WidthMillimeters, paper.HeightMillimeters) = ("Scrap", 100, 100));
+        await printer.RemoveCustomPaperCommand.Execute(printer.InUsePapers.Single(p => p.Name == "Scrap"));
+        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(printer.InUsePapers.Single(p => p.Name == "Parts")),
+            paper => paper.Name = "Part sheets");
+        var group = printer.PaperConfigurationGroups.Single(g => g.Paper.Name == "Part sheets");
+        foreach (var type in new[] { PrintType.SingleSided, PrintType.DoubleSidedLongEdge })
+            await InDialogAsync<AddPrintConfigurationDialogViewModel>(printer.AddConfigurationForPaperCommand.Execute(group),
+                dialog => dialog.SelectedPrintType = dialog.AvailablePrintTypes.Single(option => option.Value == type));
+        var configurations = printer.PrintConfigurations.Where(c => c.PaperModel.Name == "Part sheets").ToList();
+        await printer.RemovePrintConfigurationCommand.Execute(configurations.Single(c => c.PrintType == PrintType.DoubleSidedLongEdge));
+        var configuration = configurations.Single(c => c.PrintType == PrintType.SingleSided);
+        await ProgramUnderTest.WaitUntil(() => !configuration.IsCurrentlyValid);
+
+        // The driver's print settings, from the stand-in's print panel, make the configuration valid for its printer.
+        configuration.SelectedPrinter = second;
+        await printer.OpenPrintSettingsCommand.Execute(configuration);
+        await ProgramUnderTest.WaitUntil(() => configuration.IsCurrentlyValid);
+        Assert.Equal(second, configuration.MacPrintPreset!.PrinterName);
+
+        await printer.PrintTestPrintCommand.Execute(configuration);
+        Assert.Empty(_messages);
+        var job = Assert.Single(Directory.GetFiles(Path.Join(_folder, "spool", second)));
+        using (var pdf = PdfReader.Open(job, PdfDocumentOpenMode.Import))
+            Assert.Equal(8, pdf.PageCount);
+
+        await settings.SettingsNavigationViewModel.SaveSettingsCommand.Execute();
+        var main = (MainWindowViewModel)(await ProgramUnderTest.StartedAsync()).DataContext!;
+        // Saved, Settings closes back to the tools, or names the tabs it couldn't save.
+        await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is MainNavigationHostViewModel { ContentViewModel: MainNavigationViewModel } || _messages.Count > 0);
+        Assert.DoesNotContain(_messages, message => message.Contains(printer.Header!));
+        await using var db = await Db();
+        var saved = await db.Papers.SingleAsync(p => p.Name == "Part sheets");
+        Assert.Equal((230, 310, true, false, false), (saved.WidthMm, saved.HeightMm, saved.Single, saved.DoubleLong, await db.Papers.AnyAsync(p => p.Name == "Scrap")));
+        Assert.Equal(second, (await db.PrintConfigurations.SingleAsync(c => c.PaperId == saved.Id && c.PrintType == PrintType.SingleSided)).MultiPrinterModePrinterName);
+    }
+
     private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
     {
         var printing = _nav.PrintingViewModel;
@@ -333,6 +396,38 @@ public sealed class PrintingTests : IAsyncLifetime
                 return (int)Math.Round(10.0 * dark / all);
             }).ToArray();
         }).ToArray();
+    }
+
+    /// <summary>Opens Settings on the printer settings, as the settings button does.</summary>
+    private static async Task<(SettingsNavigationHostViewModel, PrinterSettingsViewModel)> OpenPrinterSettingsAsync()
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        var main = (MainWindowViewModel)window.DataContext!;
+        await (await ProgramUnderTest.ShowToolsAsync()).OpenSettingsCommand.Execute("PrinterSettings");
+        await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is SettingsNavigationHostViewModel);
+        var settings = (SettingsNavigationHostViewModel)main.ContentViewModel;
+        var printer = Assert.IsType<PrinterSettingsViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+        await ProgramUnderTest.WaitUntil(() => printer.PaperConfigurationGroups.Count > 0);
+        window.UpdateLayout();
+        // Loaded, the view answers its dialogs.
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
+        Assert.Single(window.GetVisualDescendants().OfType<PrinterSettingsView>());
+        return (settings, printer);
+    }
+
+    /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
+    private static async Task InDialogAsync<TDialog>(IObservable<RxVoid> command, Action<TDialog> fill)
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        var done = command.ToTask();
+        await ProgramUnderTest.WaitUntil(() => window.GetVisualDescendants().OfType<FAContentDialog>().Any());
+        var dialog = window.GetVisualDescendants().OfType<FAContentDialog>().Single();
+        fill((TDialog)((Control)dialog.Content!).DataContext!);
+        window.UpdateLayout();
+        var primary = dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
+        Assert.True(primary.IsEffectivelyEnabled);
+        primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await done;
     }
 
     /// <summary>Clears the list as the screen's Clear button does, which also resets the screen's choices for all files.</summary>
