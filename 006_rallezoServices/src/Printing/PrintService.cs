@@ -267,12 +267,14 @@ public abstract class PrintService(IDbContextFactory<ApplicationDbContext> conte
     {
         await using var context = _contextFactory.CreateDbContext();
         // Everything the defaults screen shows and saves back is mapped, so a save keeps the desk
-        // prefix, copy numbering and overrides.
+        // prefix, copy numbering and overrides; the section's ensemble decides which table shows it.
         var sections = await context.SectionPrintDefaults
             .Select(s => new SectionPrintModel
             {
                 Id = s.Id,
                 SectionId = s.SectionId,
+                EnsembleId = s.Section!.EnsembleId,
+                DisplayNames = s.DisplayNames ?? new Dictionary<string, string>(),
                 NumCopies = s.DefaultNumCopies,
                 PrintedPageSize = new PaperModel
                 {
