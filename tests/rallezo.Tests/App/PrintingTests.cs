@@ -353,6 +353,63 @@ public sealed class PrintingTests : IAsyncLifetime
         Assert.Equal(second, (await db.PrintConfigurations.SingleAsync(c => c.PaperId == saved.Id && c.PrintType == PrintType.SingleSided)).MultiPrinterModePrinterName);
     }
 
+    [AvaloniaFact]
+    public async Task Print_defaults_per_section_and_part_are_saved_and_applied_to_named_files_and_their_print()
+    {
+        var flute = new Guid("33bc2982-02af-475d-a655-dedc40d1a6c3");
+        SectionPrintDefault before;
+        await using (var db = await Db())
+            before = await db.SectionPrintDefaults.AsNoTracking().SingleAsync(d => d.SectionId == flute);
+        try
+        {
+            var (settings, defaults) = await OpenSettingsAsync<PrintDefaultSettingsViewModel>("PrintDefaultSettings");
+            await ProgramUnderTest.WaitUntil(() => defaults.Rows.Count > 0);
+            Assert.Single((await ProgramUnderTest.StartedAsync()).GetVisualDescendants().OfType<PrintDefaultSettingsView>());
+            var section = defaults.Rows.OfType<SectionPrintViewModel>().Single(row => row.SectionPrintModel.SectionId == flute);
+            section.SectionPrintModel.NumCopies = 2;
+            section.SectionPrintModel.SelectedPrintType = PrintType.DoubleSidedLongEdge;
+            section.SectionPrintModel.PrintedPageSize = defaults.PaperModels.Single(p => p.Id == A4);
+            await section.AddBumperCommand.Execute();
+            section.LastAdded!.Copies = 3;
+            await section.AddOverrideCommand.Execute();
+            (section.LastAdded!.PartNumber, section.LastAdded.Copies) = (2, 1);
+            await section.AddScoreCommand.Execute();
+            Assert.False(section.HasDuplicates);
+
+            await settings.SettingsNavigationViewModel.SaveSettingsCommand.Execute();
+            var main = (MainWindowViewModel)(await ProgramUnderTest.StartedAsync()).DataContext!;
+            await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is MainNavigationHostViewModel { ContentViewModel: MainNavigationViewModel } || _messages.Count > 0);
+            Assert.DoesNotContain(_messages, message => message.Contains(defaults.Header!));
+            await using (var db = await Db())
+                Assert.Equal(3, await db.PartPrintOverrides.CountAsync(o => o.SectionPrintDefault.SectionId == flute));
+            if (main.ContentViewModel is SettingsNavigationHostViewModel open)
+                await open.SettingsNavigationViewModel.CancelCommand.Execute();
+            _messages.Clear();
+
+            // Files named as the flute parts take their section's defaults, part by part.
+            await ConfigureAsync(A4, PrintType.DoubleSidedLongEdge);
+            var printing = _nav.PrintingViewModel;
+            await AddAsync(printing, MakePdf("05_Beethoven, Ludwig_Symphony 5_Breitkopf_Flute 1", 2), MakePdf("06_Beethoven, Ludwig_Symphony 5_Breitkopf_Flute 2", 2));
+            Assert.Equal([(3, PrintType.DoubleSidedLongEdge, A4), (1, PrintType.DoubleSidedLongEdge, A4)],
+                printing.FilesContext.Files.Select(f => (f.NumCopies, f.SelectedPrintType!.Value, f.PrintedPageSize!.Id)));
+
+            await printing.PrintCommand.Execute();
+
+            Assert.Empty(_messages);
+            Assert.Equal(4, Jobs().Length);
+            Assert.Equal(3, Jobs().Count(job => job.Contains("Flute 1")));
+        }
+        finally
+        {
+            await using var db = await Db();
+            await db.PartPrintOverrides.Where(o => o.SectionPrintDefault.SectionId == flute).ExecuteDeleteAsync();
+            await db.SectionPrintDefaults.Where(d => d.Id == before.Id).ExecuteUpdateAsync(d => d
+                .SetProperty(x => x.DefaultNumCopies, before.DefaultNumCopies)
+                .SetProperty(x => x.DefaultPrintType, before.DefaultPrintType)
+                .SetProperty(x => x.PaperId, before.PaperId));
+        }
+    }
+
     private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
     {
         var printing = _nav.PrintingViewModel;
@@ -401,18 +458,25 @@ public sealed class PrintingTests : IAsyncLifetime
     /// <summary>Opens Settings on the printer settings, as the settings button does.</summary>
     private static async Task<(SettingsNavigationHostViewModel, PrinterSettingsViewModel)> OpenPrinterSettingsAsync()
     {
+        var (settings, printer) = await OpenSettingsAsync<PrinterSettingsViewModel>("PrinterSettings");
+        await ProgramUnderTest.WaitUntil(() => printer.PaperConfigurationGroups.Count > 0);
+        Assert.Single((await ProgramUnderTest.StartedAsync()).GetVisualDescendants().OfType<PrinterSettingsView>());
+        return (settings, printer);
+    }
+
+    /// <summary>Opens Settings on a tab, as the settings button does, with the tab's view loaded.</summary>
+    private static async Task<(SettingsNavigationHostViewModel, TTab)> OpenSettingsAsync<TTab>(string tab)
+    {
         var window = await ProgramUnderTest.StartedAsync();
         var main = (MainWindowViewModel)window.DataContext!;
-        await (await ProgramUnderTest.ShowToolsAsync()).OpenSettingsCommand.Execute("PrinterSettings");
+        await (await ProgramUnderTest.ShowToolsAsync()).OpenSettingsCommand.Execute(tab);
         await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is SettingsNavigationHostViewModel);
         var settings = (SettingsNavigationHostViewModel)main.ContentViewModel;
-        var printer = Assert.IsType<PrinterSettingsViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
-        await ProgramUnderTest.WaitUntil(() => printer.PaperConfigurationGroups.Count > 0);
+        var shown = Assert.IsType<TTab>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
         window.UpdateLayout();
         // Loaded, the view answers its dialogs.
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
-        Assert.Single(window.GetVisualDescendants().OfType<PrinterSettingsView>());
-        return (settings, printer);
+        return (settings, shown);
     }
 
     /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
