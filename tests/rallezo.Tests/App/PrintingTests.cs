@@ -19,6 +19,8 @@ using rallezo.Services.Mac.Printing;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
 using rallezo.Services.Settings;
+using rallezo.Services.SettingsExchange;
+using rallezo.Services.SettingsExchange.Models;
 using RxVoid = ReactiveUI.Primitives.RxVoid;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
@@ -410,6 +412,33 @@ public sealed class PrintingTests : IAsyncLifetime
         }
     }
 
+    [AvaloniaFact]
+    public async Task Importing_settings_checks_each_print_configuration_s_printer_and_preset_on_this_machine()
+    {
+        const string gone = "Old Printer";
+        Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", $"{Printer};{gone}");
+        await ConfigureAsync(A4, PrintType.SingleSided);
+        await ConfigureAsync(A4, PrintType.DoubleSidedLongEdge, printer: gone);
+        await ConfigureAsync(A3, PrintType.Booklet);
+        await using (var db = await Db())
+            await db.PrintConfigurations.Where(c => c.PaperId == A3 && c.PrintType == PrintType.Booklet)
+                .ExecuteUpdateAsync(c => c.SetProperty(x => x.MacArchivedPrintInfo, "not an archive"u8.ToArray()));
+        using var package = new MemoryStream();
+        await Container.GetRequiredService<ISettingsExportService>().ExportAsync(package, new SettingsExportOptions { IncludePrinting = true });
+
+        // On a machine without the old printer:
+        Environment.SetEnvironmentVariable("RALLEZO_PRINTERS", Printer);
+        package.Position = 0;
+        var plan = await Container.GetRequiredService<ISettingsImportService>().BuildPlanAsync(package);
+
+        var warnings = plan.Data!.Warnings.Where(w => w.Category == SettingsImportIssueCategory.PrinterCompatibility)
+            .ToDictionary(w => (w.MessageParameters[0], w.MessageParameters[1]), w => (w.MessageKey, w.MessageParameters[2]));
+        Assert.Equal(("SettingsImportPrinterNotInstalled", gone), warnings[("A4", nameof(PrintType.DoubleSidedLongEdge))]);
+        Assert.Equal(("SettingsImportPrinterPayloadInvalid", Printer), warnings[("A3", nameof(PrintType.Booklet))]);
+        Assert.Equal("SettingsImportMacPrinterSettingsMissing", warnings[("A3", nameof(PrintType.SingleSided))].MessageKey);
+        Assert.DoesNotContain(("A4", nameof(PrintType.SingleSided)), warnings.Keys);
+    }
+
     private async Task<PrintingViewModel> PrintingWithAsync(Guid paper, PrintType type, params string[] paths)
     {
         var printing = _nav.PrintingViewModel;
@@ -528,9 +557,9 @@ public sealed class PrintingTests : IAsyncLifetime
     /// A print configuration as the Mac program saves it: the printer's print info, archived by the stand-in's print
     /// panel, on the paper's configuration for the print type (the program seeds one for each paper's use flags).
     /// </summary>
-    private async Task ConfigureAsync(Guid paper, PrintType type, ImpositionMode imposition = ImpositionMode.DriverManaged)
+    private async Task ConfigureAsync(Guid paper, PrintType type, ImpositionMode imposition = ImpositionMode.DriverManaged, string printer = Printer)
     {
-        var model = new PrintTypeModel { SelectedPrinter = Printer, PrintType = type };
+        var model = new PrintTypeModel { SelectedPrinter = printer, PrintType = type };
         Assert.True(await Container.GetRequiredService<IMacPrintInteropService>().OpenPrintSettingsAsync(model));
         await using var db = await Db();
         var configuration = await db.PrintConfigurations.SingleOrDefaultAsync(c => c.PaperId == paper && c.PrintType == type);
