@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -132,7 +134,13 @@ public sealed class PrintingTests : IAsyncLifetime
         var printing = await PrintingWithAsync(A4, PrintType.DoubleSidedLongEdge, MakePdf("part", 4));
         printing.FilesContext.Files[0].FoldoutPagesString = "3";
 
-        await printing.PrintCommand.Execute();
+        // Printed with the screen's shortcut, from within the screen.
+        var window = await ProgramUnderTest.StartedAsync();
+        window.GetVisualDescendants().OfType<PrintingView>().Single().GetVisualDescendants().OfType<Button>().First(b => b.IsEffectivelyEnabled).Focus();
+        window.KeyPress(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        window.KeyRelease(Key.Enter, RawInputModifiers.Control, PhysicalKey.Enter, null);
+        await ProgramUnderTest.WaitUntil(() => Jobs().Length == 2);
+        await ProgramUnderTest.WaitUntil(() => !printing.PrintCommand.IsExecuting.FirstAsync().Wait());
 
         Assert.Empty(_messages);
         Assert.Equal(["part.pdf - Copy 1 (2).pdf", "part.pdf - Copy 1.pdf"], Jobs());
