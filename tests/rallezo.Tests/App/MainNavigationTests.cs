@@ -1,6 +1,8 @@
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
+using rallezo.ViewModels;
+using rallezo.ViewModels.Navigation;
 using rallezo.Views.FileNaming;
 using Xunit;
 
@@ -12,6 +14,8 @@ public sealed class MainNavigationTests
     public async Task The_main_navigation_shows_its_tabs_and_the_file_naming_screen()
     {
         var window = await ProgramUnderTest.StartedAsync();
+        var host = (MainNavigationHostViewModel)((MainWindowViewModel)window.DataContext!).ContentViewModel!;
+        var shownBefore = host.ContentViewModel;
         var navigation = await ProgramUnderTest.ShowToolsAsync();
         navigation.SelectedTabViewModel = navigation.FileNamingViewModel;
         window.UpdateLayout();
@@ -21,5 +25,6 @@ public sealed class MainNavigationTests
         var fileNaming = Assert.Single(window.GetVisualDescendants().OfType<FileNamingView>());
         Assert.True(fileNaming.IsEffectivelyVisible && fileNaming.Bounds.Height > 0);
         Assert.Single(fileNaming.GetVisualDescendants().OfType<DatabaseSearchView>());
+        host.ContentViewModel = shownBefore;
     }
 }
