@@ -38,7 +38,6 @@ public class Icon : Control
     private static readonly global::Avalonia.Animation.Animation SpinAnimation = new()
     {
         Duration = TimeSpan.FromSeconds(1),
-        IterationCount = IterationCount.Infinite,
         Children =
         {
             new KeyFrame { Cue = new Cue(0d), Setters = { new Setter(RotateTransform.AngleProperty, 0d) } },
@@ -153,7 +152,18 @@ public class Icon : Control
             return;
         }
 
+        // Avalonia runs no looping animation by hand, so one turn is run after another.
         _spin = new CancellationTokenSource();
-        _ = SpinAnimation.RunAsync(this, _spin.Token);
+        _ = SpinAsync(_spin.Token);
+    }
+
+    private async Task SpinAsync(CancellationToken token)
+    {
+        var rotation = new RotateTransform();
+        RenderTransform = rotation;
+        while (!token.IsCancellationRequested)
+        {
+            await SpinAnimation.RunAsync(rotation, token);
+        }
     }
 }
