@@ -2,9 +2,9 @@ using Microsoft.Extensions.Logging;
 using rallezo.Domain.Entities;
 using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
-using rallezo.Services.Helpers;
 using rallezo.Services.Metadata.Models;
 using PdfSharp.Pdf.IO;
+using rallezo.Services.Helpers;
 using System.Text.Json;
 
 
@@ -133,7 +133,7 @@ public class MetadataService: IMetadataService
             var document = PdfReader.Open(path);
             WriteMetadataProperty<T>(document, key, value);
             // The document is saved over the same path it was opened from.
-            document.Save(path);
+            Save(document, file, path);
             document.Close();
             return true;
         }
@@ -143,6 +143,23 @@ public class MetadataService: IMetadataService
             DetailsNotSavedOperation.Add(file, ex);
             return false;
         }
+    }
+
+    /// <summary>
+    /// A file's own path is replaced through a temporary file, as every other write of the file is,
+    /// so the open history step keeps the version it replaces; any other path (a temporary file
+    /// being written) is saved over directly.
+    /// </summary>
+    private static void Save(PdfSharp.Pdf.PdfDocument document, IFile file, string path)
+    {
+        if (!string.Equals(path, file.FullFileName, StringComparison.OrdinalIgnoreCase))
+        {
+            document.Save(path);
+            return;
+        }
+        var temp = FileAccessRetry.TempPathFor(path);
+        FileAccessRetry.WriteTempFile(temp, stream => document.Save(stream));
+        FileAccessRetry.ReplaceFile(temp, path);
     }
 
     private void WriteMetadataProperty<T>(PdfSharp.Pdf.PdfDocument document, string key, T value)
@@ -196,7 +213,7 @@ public class MetadataService: IMetadataService
             {
                 elements.Remove("/" + key);
             }
-            document.Save(file.FullFileName);
+            Save(document, file, file.FullFileName);
             document.Close();
         }
         catch (Exception ex)
@@ -304,12 +321,8 @@ public class MetadataService: IMetadataService
             WriteMetadataProperty<string?>(document, "rallezo:series", metadataModel.Series);
 
 
-            // Saved the way the program writes its files, so an open history step keeps the file
-            // as it was before.
-            var temp = FileAccessRetry.TempPathFor(file.FullFileName);
-            FileAccessRetry.WriteTempFile(temp, stream => document.Save(stream));
+            Save(document, file, file.FullFileName);
             document.Close();
-            FileAccessRetry.ReplaceFile(temp, file.FullFileName);
             return true;
         }
         catch (Exception ex)
