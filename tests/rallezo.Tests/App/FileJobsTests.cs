@@ -17,8 +17,12 @@ using rallezo.Behaviors;
 using rallezo.Services.FileNaming.Models;
 using rallezo.ViewModels.Navigation;
 using rallezo.Views;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using rallezo.Domain;
+using rallezo.Services.Settings;
 using Xunit;
-using Dialogs = rallezo.Interactions.Interactions;
+using Asks = rallezo.Interactions.Interactions;
 
 namespace rallezo.Tests.App;
 
@@ -39,8 +43,8 @@ public sealed class FileJobsTests
         var foldOut = MakePdf(folder, "Part 9.pdf", 1, info: ("/rallezo:foldouts", """[{"PageIndex":0,"PageType":2}]"""));
         var locked = MakePdf(folder, "Part 11.pdf", 1, password: "secret");
         var shown = new List<string>();
-        using var asked = Dialogs.ShowPdfPasswordDialog.RegisterHandler(c => c.SetOutput("secret"));
-        using var told = Dialogs.ShowContentDialog.RegisterHandler(c =>
+        using var asked = Asks.ShowPdfPasswordDialog.RegisterHandler(c => c.SetOutput("secret"));
+        using var told = Asks.ShowContentDialog.RegisterHandler(c =>
         {
             shown.Add(c.Input.Content);
             c.SetOutput(FAContentDialogResult.None);
@@ -180,7 +184,7 @@ public sealed class FileJobsTests
         var kept = MakePdf(folder, "scan a.pdf", 1);
         var gone = MakePdf(folder, "scan b.pdf", 1);
         var shown = new List<string>();
-        using var told = Dialogs.ShowContentDialog.RegisterHandler(c =>
+        using var told = Asks.ShowContentDialog.RegisterHandler(c =>
         {
             shown.Add(c.Input.Content);
             c.SetOutput(FAContentDialogResult.None);
@@ -208,6 +212,79 @@ public sealed class FileJobsTests
         {
             await ClearNamingAsync(navigation);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Tacet_sheets_are_made_for_the_parts_no_file_is_loaded_for()
+    {
+        var (window, navigation) = await ShowAsync(n => n.TacetViewModel);
+        var tacet = navigation.TacetViewModel;
+        var folder = NewFolder();
+        var flute = MakePdf(folder, "01_Brahms, Johannes_Serenade No 1_Urtext_Flute 1.pdf", 2);
+        var shown = new List<string>();
+        using var told = Asks.ShowContentDialog.RegisterHandler(c =>
+        {
+            shown.Add(c.Input.Content);
+            c.SetOutput(FAContentDialogResult.None);
+        });
+        Dictionary<Guid, string>? fonts = null;
+        try
+        {
+            await ProgramUnderTest.WaitUntil(() => tacet.IsInitialised);
+            fonts = await SetTacetSheetFontsAsync(_ => "DejaVu Sans");
+            await DropAsync(window, DropTarget(window, tacet), flute);
+            // The work is read from the loaded part's name.
+            await ProgramUnderTest.WaitUntil(() => tacet.WorkViewModel.Title == "Serenade No 1");
+            tacet.Instrumentation = "2 1 0 0 - 0 0 0 0";
+            await tacet.UpdateSectionsCommand.Execute(tacet.Instrumentation);
+            // The parts no loaded file is for are the tacet ones, named like the rest.
+            await ProgramUnderTest.WaitUntil(() => !tacet.IsBuildingFileNames && tacet.TacetFiles.Count == 2);
+            string[] sheets =
+            [
+                "02_Brahms, Johannes_Serenade No 1_Urtext_Flute 2 - TACET",
+                "03_Brahms, Johannes_Serenade No 1_Urtext_Oboe - TACET",
+            ];
+            Assert.Equal(sheets, tacet.TacetFiles.Select(f => f.FileName));
+
+            await tacet.History.WaitTillIdleAsync();
+            await tacet.GenerateTacetSheetsCommand.Execute();
+            await ProgramUnderTest.WaitUntil(() => tacet.FilesContext.Files.Count == 3);
+            Assert.Empty(shown);
+            Assert.Equal([Path.GetFileName(flute), .. sheets.Select(n => n + ".pdf")],
+                tacet.FilesContext.Files.Select(f => f.FileNameExtension));
+            using var oboe = PdfReader.Open(Path.Join(folder, sheets[1] + ".pdf"), PdfDocumentOpenMode.ReadOnly);
+            Assert.Equal(1, oboe.PageCount);
+            Assert.Equal("Oboe", oboe.Info.Elements.GetString("/rallezo:part_instruments"));
+            Assert.Equal("Serenade No 1", oboe.Info.Elements.GetString("/rallezo:title"));
+            // The sheet is the loaded part's size, with the template's text drawn on it.
+            Assert.Equal((595, 842), ((int)oboe.Pages[0].Width.Point, (int)oboe.Pages[0].Height.Point));
+            Assert.NotEmpty(oboe.Pages[0].Contents.Elements);
+        }
+        finally
+        {
+            if (fonts is not null)
+                await SetTacetSheetFontsAsync(id => fonts[id]);
+            tacet.FilesContext.Files.Clear();
+            await tacet.ClearWorkAndInstrumentationCommand.Execute();
+            await navigation.ForgetHistoryAsync();
+        }
+    }
+
+    /// <summary>
+    /// The tacet sheet's template writes in Arial, which this machine lacks: its texts are set to an installed font, as
+    /// a user would in the page templates, until the test ends. Gives each text's font before.
+    /// </summary>
+    private static async Task<Dictionary<Guid, string>> SetTacetSheetFontsAsync(Func<Guid, string> font)
+    {
+        await using var db = await ProgramUnderTest.Current.Container
+            .GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
+        var texts = await db.TextFormattingCanvasObjects
+            .Where(o => o.TemplateId == DefaultCanvasTemplateSettings.TacetSheetCanvasTemplateId).ToListAsync();
+        var before = texts.ToDictionary(o => o.Id, o => o.Font);
+        foreach (var text in texts)
+            text.Font = font(text.Id);
+        await db.SaveChangesAsync();
+        return before;
     }
 
     /// <summary>The instruments of the players shown in <paramref name="players"/>, as their chips read.</summary>
