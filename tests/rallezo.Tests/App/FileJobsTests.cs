@@ -270,6 +270,37 @@ public sealed class FileJobsTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_score_split_at_chosen_first_pages_lands_as_part_files_on_File_naming()
+    {
+        var (window, navigation) = await ShowAsync(n => n.SplittingViewModel);
+        var splitting = navigation.SplittingViewModel;
+        var naming = navigation.FileNamingViewModel;
+        var folder = NewFolder();
+        var score = MakePdf(folder, "parts.pdf", 5);
+        try
+        {
+            await DropAsync(window, DropTarget(window, splitting), score);
+            await ProgramUnderTest.WaitUntil(() => splitting.SelectedFileViewModel?.Pages.Count == 5);
+            var pages = splitting.SelectedFileViewModel!.Pages;
+            pages[2].IsFirstPageOfFile = true;
+            pages[3].IsFirstPageOfFile = true;
+            await ProgramUnderTest.WaitUntil(() => splitting.SplitFilesCommand.CanExecute(null));
+
+            splitting.SplitFilesCommand.Execute(null);
+            await ProgramUnderTest.WaitUntil(() => naming.Files.Count == 3);
+            Assert.Empty(splitting.FilesContext.Files);
+            Assert.Equal([2, 1, 2], naming.Files.Select(f => f.PageModels.Count));
+            Assert.All(naming.Files, f => Assert.True(File.Exists(f.FullFileName)));
+            Assert.Equal(["parts-Part-1.pdf", "parts-Part-2.pdf", "parts-Part-3.pdf"], naming.Files.Select(f => f.FileNameExtension));
+        }
+        finally
+        {
+            splitting.FilesContext.Files.Clear();
+            await ClearNamingAsync(navigation);
+        }
+    }
+
     /// <summary>
     /// The tacet sheet's template writes in Arial, which this machine lacks: its texts are set to an installed font, as
     /// a user would in the page templates, until the test ends. Gives each text's font before.
