@@ -301,6 +301,69 @@ public sealed class FileJobsTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Files_are_exported_to_a_chosen_folder_protected_as_chosen_asking_before_replacing()
+    {
+        var (window, navigation) = await ShowAsync(n => n.ExportViewModel);
+        var export = navigation.ExportViewModel;
+        var folder = NewFolder();
+        var parts = new[] { MakePdf(folder, "Flute.pdf", 2), MakePdf(folder, "Oboe.pdf", 1) };
+        var output = NewFolder();
+        File.WriteAllText(Path.Join(output, "Oboe.pdf"), "kept");
+        var asked = new List<string>();
+        var told = new List<string>();
+        using var picker = Asks.ShowFolderPicker.RegisterHandler(async c =>
+            c.SetOutput([(await window.StorageProvider.TryGetFolderFromPathAsync(new Uri(output)))!]));
+        using var dialogs = Asks.ShowContentDialog.RegisterHandler(c =>
+        {
+            // The question whether to replace is answered no; the summary is read.
+            (c.Input.IsPrimaryButtonEnabled ? asked : told).Add(c.Input.Content);
+            c.SetOutput(FAContentDialogResult.None);
+        });
+        try
+        {
+            await DropAsync(window, DropTarget(window, export), parts);
+            await ProgramUnderTest.WaitUntil(() => export.FilesContext.Files.Count == 2);
+            await export.ChooseFolderCommand.Execute();
+            Assert.Equal(output, export.ExportFolder);
+
+            // Protection to open needs the password twice, the same.
+            export.UsePassword = true;
+            export.Password = "open sesame";
+            export.ConfirmPassword = "open sesam";
+            Assert.True(export.ShowPasswordMismatch);
+            Assert.False(await export.ExportCommand.CanExecute.FirstAsync());
+            export.ConfirmPassword = "open sesame";
+            export.Restrict = true;
+            export.OwnerPassword = "owner";
+            export.PermitPrint = false;
+            export.PermitCopy = false;
+            export.PermitAnnotate = true;
+            Assert.True(await export.ExportCommand.CanExecute.FirstAsync());
+
+            await export.ExportCommand.Execute();
+            // The file already there is asked about, and kept; the other is written protected.
+            Assert.Contains("Oboe.pdf", Assert.Single(asked));
+            Assert.Contains("Oboe.pdf", Assert.Single(told));
+            Assert.Equal("kept", File.ReadAllText(Path.Join(output, "Oboe.pdf")));
+            var exported = Path.Join(output, "Flute.pdf");
+            Assert.ThrowsAny<Exception>(() => PdfReader.Open(exported, PdfDocumentOpenMode.ReadOnly).Dispose());
+            using (var opened = PdfReader.Open(exported, "open sesame", PdfDocumentOpenMode.ReadOnly))
+                Assert.Equal(2, opened.PageCount);
+            // AES-256, with printing and copying not permitted and annotating permitted (bits 3, 5 and 6 of /P).
+            var encryption = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(exported));
+            Assert.Contains("/AESV3", encryption);
+            var permissions = int.Parse(System.Text.RegularExpressions.Regex.Match(encryption, @"/P\s*(-?\d+)").Groups[1].Value);
+            Assert.Equal(0, permissions & (4 | 16));
+            Assert.NotEqual(0, permissions & 32);
+        }
+        finally
+        {
+            export.FilesContext.Files.Clear();
+            await navigation.ForgetHistoryAsync();
+        }
+    }
+
     /// <summary>
     /// The tacet sheet's template writes in Arial, which this machine lacks: its texts are set to an installed font, as
     /// a user would in the page templates, until the test ends. Gives each text's font before.
