@@ -4,6 +4,7 @@ using rallezo.Services.Exceptions;
 using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Metadata.Models;
 using PdfSharp.Pdf.IO;
+using rallezo.Services.Helpers;
 using System.Text.Json;
 
 
@@ -132,7 +133,7 @@ public class MetadataService: IMetadataService
             var document = PdfReader.Open(path);
             WriteMetadataProperty<T>(document, key, value);
             // The document is saved over the same path it was opened from.
-            document.Save(path);
+            Save(document, file, path);
             document.Close();
             return true;
         }
@@ -142,6 +143,23 @@ public class MetadataService: IMetadataService
             DetailsNotSavedOperation.Add(file, ex);
             return false;
         }
+    }
+
+    /// <summary>
+    /// A file's own path is replaced through a temporary file, as every other write of the file is,
+    /// so the open history step keeps the version it replaces; any other path (a temporary file
+    /// being written) is saved over directly.
+    /// </summary>
+    private static void Save(PdfSharp.Pdf.PdfDocument document, IFile file, string path)
+    {
+        if (!string.Equals(path, file.FullFileName, StringComparison.OrdinalIgnoreCase))
+        {
+            document.Save(path);
+            return;
+        }
+        var temp = FileAccessRetry.TempPathFor(path);
+        FileAccessRetry.WriteTempFile(temp, stream => document.Save(stream));
+        FileAccessRetry.ReplaceFile(temp, path);
     }
 
     private void WriteMetadataProperty<T>(PdfSharp.Pdf.PdfDocument document, string key, T value)
@@ -195,7 +213,7 @@ public class MetadataService: IMetadataService
             {
                 elements.Remove("/" + key);
             }
-            document.Save(file.FullFileName);
+            Save(document, file, file.FullFileName);
             document.Close();
         }
         catch (Exception ex)
@@ -302,7 +320,7 @@ public class MetadataService: IMetadataService
             WriteMetadataProperty<string?>(document, "rallezo:series", metadataModel.Series);
 
 
-            document.Save(file.FullFileName);
+            Save(document, file, file.FullFileName);
             document.Close();
             return true;
         }
