@@ -354,12 +354,15 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
         _filesContext.Files.CollectionChanged += OnFilesChanged;
 
         // Each file's Changing stream is filtered to print setting names and moved to the main
-        // thread. SubscribeMany drops a file's subscription when it leaves the list.
+        // thread. Changes made by a swap or a bracketed step are left out as they happen, since
+        // both may be over by the time the main thread gets to them. SubscribeMany drops a file's
+        // subscription when it leaves the list.
         _printSettingsTracking = _filesContext.Files
             .ToObservableChangeSet()
             .SubscribeMany(file => file.Changing
                 .Where(args => args.PropertyName != null &&
-                               PrintSettings.Properties.Contains(args.PropertyName))
+                               PrintSettings.Properties.Contains(args.PropertyName) &&
+                               !_isRestoringFromHistory && _open == null)
                 .ObserveOn(RxSchedulers.MainThreadScheduler)
                 .Subscribe(_ => OnPrintSettingChanging()))
             .Subscribe();
