@@ -359,11 +359,10 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
         // subscription when it leaves the list.
         _printSettingsTracking = _filesContext.Files
             .ToObservableChangeSet()
-            .SubscribeMany(file => file.Changing
+            .SubscribeMany(file => OnUiThread(file.Changing
                 .Where(args => args.PropertyName != null &&
                                PrintSettings.Properties.Contains(args.PropertyName) &&
-                               !_isRestoringFromHistory && _open == null)
-                .ObserveOn(RxSchedulers.MainThreadScheduler)
+                               !_isRestoringFromHistory && _open == null))
                 .Subscribe(_ => OnPrintSettingChanging()))
             .Subscribe();
     }
@@ -1005,13 +1004,23 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
 
         // Changing fires before the value is set, so the snapshot pushed by the handler holds the
         // old value.
-        var subscription = reactive.Changing
-            .Where(args => ShouldTrackProperty(args.PropertyName, args.Sender))
-            .ObserveOn(RxSchedulers.MainThreadScheduler)
+        var subscription = OnUiThread(reactive.Changing
+                .Where(args => ShouldTrackProperty(args.PropertyName, args.Sender)))
             .Subscribe(_ => OnCanvasObjectPropertyChanging());
 
         _objectSubscriptions[obj] = subscription;
     }
+
+    /// <summary>
+    /// Hands a Changing notification on at once when it is raised on the UI thread, while the
+    /// property still holds its old value, and posts it to the UI thread otherwise.
+    /// </summary>
+    private static IObservable<T> OnUiThread<T>(IObservable<T> changing) =>
+        Observable.Create<T>(observer => changing.Subscribe(value =>
+        {
+            if (Dispatcher.UIThread.CheckAccess()) observer.OnNext(value);
+            else Dispatcher.UIThread.Post(() => observer.OnNext(value));
+        }));
 
     private void UntrackCanvasObject(ICanvasObject obj)
     {

@@ -140,7 +140,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                 vm => vm.PagesVersion,
                 vm => vm._filesContext.CanvasContext.RecoveredObjectIds,
                 (_, _, _, _, _, _, _, _) => Unit.Default
-            ).Where(_ => _filesContext.SelectedFile.IsSelected)
+            ).Where(_ => _filesContext.SelectedFile?.IsSelected == true)
             .Where(DrawsAheadNow)
             .Throttle(ShownPagesDrawing.DrawAheadAfter)
             .Select(PageDrawnNotice))

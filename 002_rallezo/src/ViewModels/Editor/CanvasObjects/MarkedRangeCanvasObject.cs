@@ -187,7 +187,7 @@ public abstract class MarkedRangeCanvasObject(
     }
 
     /// <summary>Installed font families, for the Property Grid.</summary>
-    public ObservableCollection<FontFamilyModel> Fonts { get; }
+    public ObservableCollection<FontFamilyModel> Fonts { get; } = [];
 
     /// <summary>The font to draw labels in. No labels are drawn while it is null.</summary>
     public FontFamilyModel? LabelFont
