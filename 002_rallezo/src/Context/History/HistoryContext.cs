@@ -354,13 +354,15 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
         _filesContext.Files.CollectionChanged += OnFilesChanged;
 
         // Each file's Changing stream is filtered to print setting names and moved to the main
-        // thread. SubscribeMany drops a file's subscription when it leaves the list.
+        // thread. Changes made by a swap or a bracketed step are left out as they happen, since
+        // both may be over by the time the main thread gets to them. SubscribeMany drops a file's
+        // subscription when it leaves the list.
         _printSettingsTracking = _filesContext.Files
             .ToObservableChangeSet()
-            .SubscribeMany(file => file.Changing
+            .SubscribeMany(file => OnUiThread(file.Changing
                 .Where(args => args.PropertyName != null &&
-                               PrintSettings.Properties.Contains(args.PropertyName))
-                .ObserveOn(RxSchedulers.MainThreadScheduler)
+                               PrintSettings.Properties.Contains(args.PropertyName) &&
+                               !_isRestoringFromHistory && _open == null))
                 .Subscribe(_ => OnPrintSettingChanging()))
             .Subscribe();
     }
@@ -1002,13 +1004,23 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
 
         // Changing fires before the value is set, so the snapshot pushed by the handler holds the
         // old value.
-        var subscription = reactive.Changing
-            .Where(args => ShouldTrackProperty(args.PropertyName, args.Sender))
-            .ObserveOn(RxSchedulers.MainThreadScheduler)
+        var subscription = OnUiThread(reactive.Changing
+                .Where(args => ShouldTrackProperty(args.PropertyName, args.Sender)))
             .Subscribe(_ => OnCanvasObjectPropertyChanging());
 
         _objectSubscriptions[obj] = subscription;
     }
+
+    /// <summary>
+    /// Hands a Changing notification on at once when it is raised on the UI thread, while the
+    /// property still holds its old value, and posts it to the UI thread otherwise.
+    /// </summary>
+    private static IObservable<T> OnUiThread<T>(IObservable<T> changing) =>
+        Observable.Create<T>(observer => changing.Subscribe(value =>
+        {
+            if (Dispatcher.UIThread.CheckAccess()) observer.OnNext(value);
+            else Dispatcher.UIThread.Post(() => observer.OnNext(value));
+        }));
 
     private void UntrackCanvasObject(ICanvasObject obj)
     {
