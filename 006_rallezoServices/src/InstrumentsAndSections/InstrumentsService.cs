@@ -53,6 +53,12 @@ public class InstrumentsService : IInstrumentsService
             {
                 Id = i.Id,
                 UIC = i.UIC,
+                Family = new FamilyModel
+                {
+                    Id = i.FamilyId,
+                    Names = i.Family!.Names.Select(n => new FamilyNameModel(n.Id, n.Name, n.Culture, n.IsDefault, n.IsPlural))
+                        .ToList().ToObservableCollection(),
+                },
                 Names = i.Names.Select(n => new InstrumentNameModel
                 {
                     Id = n.Id,
