@@ -21,8 +21,8 @@ public class IconPicker : SelectingItemsControl
             nameof(SelectedIcon),
             defaultBindingMode: BindingMode.TwoWay);
 
-    public static readonly StyledProperty<ObservableCollection<string>> IconListProperty =
-        AvaloniaProperty.Register<IconPicker, ObservableCollection<string>>(
+    public static readonly StyledProperty<IReadOnlyList<string>> IconListProperty =
+        AvaloniaProperty.Register<IconPicker, IReadOnlyList<string>>(
             nameof(IconList),
             defaultBindingMode: BindingMode.TwoWay);
 
@@ -59,7 +59,7 @@ public class IconPicker : SelectingItemsControl
         set => SetValue(SelectedIconProperty, value);
     }
 
-    public ObservableCollection<string> IconList
+    public IReadOnlyList<string> IconList
     {
         get => GetValue(IconListProperty);
         set => SetValue(IconListProperty, value);
