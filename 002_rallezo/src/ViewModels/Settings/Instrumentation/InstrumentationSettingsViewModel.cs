@@ -114,7 +114,7 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
 
         // Width 0 hides the column; for example, culture "de" gives 150 and "en" gives 0.
         CurrentCultureColumnWidth = _translationSource.WhenAnyValue(t => t.CurrentCulture)
-            .Select(c => c.TwoLetterISOLanguageName == "en" ? 0 : 150);
+            .Select(c => new Avalonia.Controls.GridLength(c.TwoLetterISOLanguageName == "en" ? 0 : 150));
 
         // WhenAnyValue emits the current culture at once, so this runs once here while the list is
         // still empty. The subscription is kept so that Dispose can end it.
@@ -355,7 +355,7 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
 
     public IObservable<string> EnglishColumnName { get; }
 
-    public IObservable<int> CurrentCultureColumnWidth { get; }
+    public IObservable<Avalonia.Controls.GridLength> CurrentCultureColumnWidth { get; }
 
     public ObservableCollection<QuickInstrumentationViewModel> QuickInstrumentations
     {
