@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
@@ -34,10 +35,17 @@ public static class ProgramUnderTest
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         Environment.SetEnvironmentVariable("RALLEZO_AppSettings__ApiBaseUrl", AccountServerUrl);
 
-        // As Main does after setting up: the app is handed the container ReactiveUI built.
-        return Program.BuildAvaloniaApp()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        // As Main does after setting up: the app is handed the container ReactiveUI built. Drawing and fonts stay the
+        // program's own (Skia, the system's fonts), so text is laid out and printed as the program does it.
+        var builder = Program.BuildAvaloniaApp()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .AfterSetup(builder => ((rallezo.App)builder.Instance!).SetServiceProvider(Program.ServiceProvider!));
+
+        // Main sets the app up with a classic desktop lifetime, whose main window the program's dialogs show over; the
+        // headless session sets the app up itself, so the lifetime is handed over as SetupWithLifetime hands it.
+        typeof(AppBuilder).GetField("_lifetime", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(builder, new ClassicDesktopStyleApplicationLifetime());
+        return builder;
     }
 
     public static rallezo.App Current => (rallezo.App)Application.Current!;
@@ -59,15 +67,16 @@ public static class ProgramUnderTest
         return host.MainNavigationViewModel;
     }
 
-    /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/>.</summary>
-    public static async Task<Process> StartAccountServerAsync()
+    /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/> or <paramref name="url"/>.</summary>
+    public static async Task<Process> StartAccountServerAsync(string? url = null)
     {
+        url ??= AccountServerUrl;
         var assembly = typeof(ProgramUnderTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "AccountServer").Value!;
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         info.ArgumentList.Add(assembly);
         info.ArgumentList.Add("--urls");
-        info.ArgumentList.Add(AccountServerUrl);
+        info.ArgumentList.Add(url);
         var server = Process.Start(info)!;
         server.OutputDataReceived += (_, _) => { };
         server.BeginOutputReadLine();
@@ -77,7 +86,7 @@ public static class ProgramUnderTest
         {
             try
             {
-                await http.GetAsync($"{AccountServerUrl}/api/.well-known/jwks.json");
+                await http.GetAsync($"{url}/api/.well-known/jwks.json");
                 return server;
             }
             catch (HttpRequestException) when (tries < 150 && !server.HasExited)
@@ -98,7 +107,7 @@ public static class ProgramUnderTest
         }
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
