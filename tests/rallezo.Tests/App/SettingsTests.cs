@@ -1,0 +1,287 @@
+using Avalonia.Headless.XUnit;
+using FluentAvalonia.UI.Controls;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using rallezo.Domain;
+using rallezo.Domain.Entities;
+using rallezo.Interactions;
+using rallezo.ViewModels;
+using rallezo.ViewModels.Navigation;
+using rallezo.ViewModels.Settings.Ensemble;
+using rallezo.ViewModels.Settings.Instrument;
+using rallezo.ViewModels.Settings.Section;
+using ReactiveUI;
+using System.Reactive.Linq;
+using Xunit;
+
+namespace rallezo.Tests.App;
+
+/// <summary>
+/// Each settings job from its tab, opened from the main navigation's footer as the program does, through the
+/// footer Save into the database.
+/// </summary>
+public sealed class SettingsTests
+{
+    private static IServiceProvider Container => ProgramUnderTest.Current.Container;
+
+    private static async Task<ApplicationDbContext> DbAsync() =>
+        await Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();
+
+    private static async Task<MainWindowViewModel> MainAsync() =>
+        (MainWindowViewModel)(await ProgramUnderTest.StartedAsync()).DataContext!;
+
+    /// <summary>Opens settings on a tab from the footer, as the main navigation does, once the tools show.</summary>
+    private static async Task<SettingsNavigationHostViewModel> OpenSettingsAsync(string tab)
+    {
+        var nav = await ProgramUnderTest.ShowToolsAsync();
+        var main = await MainAsync();
+        nav.OpenSettingsCommand.Execute(tab).Subscribe();
+        await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is SettingsNavigationHostViewModel);
+        (await ProgramUnderTest.StartedAsync()).UpdateLayout();
+        return (SettingsNavigationHostViewModel)main.ContentViewModel;
+    }
+
+    /// <summary>The footer Save; waits until the settings have closed back to the tools.</summary>
+    private static async Task SaveAsync(SettingsNavigationHostViewModel settings)
+    {
+        var main = await MainAsync();
+        Assert.True(await settings.SettingsNavigationViewModel.SaveSettingsCommand.Execute());
+        await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is MainNavigationHostViewModel
+            { ContentViewModel: MainNavigationViewModel });
+    }
+
+    /// <summary>The footer Cancel; waits until the settings have closed back to the tools.</summary>
+    private static async Task CancelAsync(SettingsNavigationHostViewModel settings)
+    {
+        var main = await MainAsync();
+        await settings.SettingsNavigationViewModel.CancelCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is MainNavigationHostViewModel
+            { ContentViewModel: MainNavigationViewModel });
+    }
+
+    /// <summary>
+    /// Answers the program's message dialogs as the user would, keeping what they said. Made once the program has
+    /// started, so it comes before the main window's own handler.
+    /// </summary>
+    private sealed class Dialogs : IDisposable
+    {
+        private readonly IDisposable _handler;
+        public List<ContentDialogParamsModel<string>> Shown { get; } = [];
+
+        public Dialogs(FAContentDialogResult answer = FAContentDialogResult.Primary) =>
+            _handler = Interactions.Interactions.ShowContentDialog.RegisterHandler(context =>
+            {
+                Shown.Add(context.Input);
+                context.SetOutput(answer);
+            });
+
+        public void Dispose() => _handler.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Ensembles_are_added_duplicated_edited_made_default_and_deleted_through_save()
+    {
+        var ensembles = Container.GetRequiredService<rallezo.Services.Ensembles.IEnsembleService>();
+        var settings = await OpenSettingsAsync("EnsembleSettings");
+        using var dialogs = new Dialogs();
+        var tab = settings.SettingsNavigationViewModel.EnsembleSettingsViewModel;
+
+        await settings.AddOrEditEnsembleCommand.Execute(null);
+        var editor = Assert.IsType<EnsembleSettingsEditViewModel>(settings.ContentViewModel);
+        editor.EnglishName = "Test Band";
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        // Nothing is stored before Save.
+        await using (var db = await DbAsync())
+            Assert.False(await db.EnsembleNames.AnyAsync(n => n.Name == "Test Band"));
+        await SaveAsync(settings);
+
+        Guid band;
+        await using (var db = await DbAsync())
+        {
+            band = (await db.EnsembleNames.SingleAsync(n => n.Name == "Test Band")).EnsembleId;
+            Assert.True(await db.FileNamingProfiles.AnyAsync(p => p.EnsembleId == band));
+        }
+
+        // A duplicate is stored at once, after the confirmation, with the source's sections.
+        settings = await OpenSettingsAsync("EnsembleSettings");
+        tab = settings.SettingsNavigationViewModel.EnsembleSettingsViewModel;
+        await tab.DuplicateCommand.Execute(tab.Ensembles.Single(e => e.Id == BuiltInEnsembles.SymphonyOrchestraId));
+        Assert.Contains(dialogs.Shown, d => d.Content.Contains("Symphony Orchestra"));
+        Guid copy;
+        await using (var db = await DbAsync())
+        {
+            copy = (await db.EnsembleNames.SingleAsync(n => n.Name == "Symphony Orchestra (copy)")).EnsembleId;
+            Assert.True(await db.Sections.AnyAsync(s => s.EnsembleId == copy));
+        }
+        Assert.Equal(copy, tab.SelectedEnsemble?.Id);
+
+        // The copy renamed, with a catalogue shorthand: matches suggested, one changed by hand and reset, a try
+        // read; then made the default.
+        var row = tab.Ensembles.Single(e => e.Id == copy);
+        await settings.AddOrEditEnsembleCommand.Execute(row);
+        editor = Assert.IsType<EnsembleSettingsEditViewModel>(settings.ContentViewModel);
+        await ProgramUnderTest.WaitUntil(() => editor.Shorthand.Choices.Count > 1);
+        editor.EnglishName = "Test Orchestra";
+        var choice = editor.Shorthand.Choices.First(c => c.Key != null && c.Example.Length > 0);
+        editor.Shorthand.SelectedChoice = choice;
+        await ProgramUnderTest.WaitUntil(() => editor.Shorthand.Slots.Count > 0 && editor.Shorthand.IsChanged);
+        var slot = editor.Shorthand.Slots.First(s => s.Section != editor.Shorthand.NotUsed);
+        var suggested = slot.Section;
+        slot.Section = editor.Shorthand.NotUsed;
+        await editor.Shorthand.ResetMatchesCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => editor.Shorthand.Slots.Any(s => s.Section == suggested));
+        editor.Shorthand.TryText = choice.Example;
+        await ProgramUnderTest.WaitUntil(() => editor.Shorthand.TryLines.Count > 0);
+        var matches = editor.Shorthand.Change!.Matches;
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        row.IsDefault = true;
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            Assert.Equal("Test Orchestra", (await db.EnsembleNames.SingleAsync(n => n.EnsembleId == copy && n.Culture == "en")).Name);
+            var stored = await db.Ensembles.SingleAsync(e => e.Id == copy);
+            Assert.Equal(choice.Key, stored.ShorthandKey);
+        }
+        Assert.Equal(matches, (await Container.GetRequiredService<rallezo.Services.InstrumentationParsing.Shorthand.IShorthandService>()
+            .GetForEnsembleAsync(copy)).Matches);
+        Assert.Equal(copy, await ensembles.GetDefaultEnsembleIdAsync());
+
+        // Deleting the default hands it back to the symphony orchestra.
+        settings = await OpenSettingsAsync("EnsembleSettings");
+        tab = settings.SettingsNavigationViewModel.EnsembleSettingsViewModel;
+        foreach (var ensemble in tab.Ensembles.Where(e => e.Id == band || e.Id == copy).ToList())
+            await ensemble.DeleteCommand.Execute();
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+            Assert.False(await db.Ensembles.AnyAsync(e => e.Id == band || e.Id == copy));
+        Assert.Equal(BuiltInEnsembles.SymphonyOrchestraId, await ensembles.GetDefaultEnsembleIdAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task An_instrument_is_added_with_its_family_and_section_edited_and_deleted_and_a_blank_name_is_refused()
+    {
+        var settings = await OpenSettingsAsync("InstrumentSettings");
+        var tab = settings.SettingsNavigationViewModel.InstrumentSettingsViewModel;
+
+        await settings.AddOrEditInstrumentCommand.Execute(null);
+        var editor = Assert.IsType<InstrumentSettingsEditViewModel>(settings.ContentViewModel);
+        // The blank English name the editor starts with is refused, with its message.
+        Assert.False(await editor.OKCommand.CanExecute.FirstAsync());
+        Assert.Contains("Invalid name", editor.ValidationContext.Text);
+        editor.EnglishNames[0].Name = "Test Horn";
+        editor.AddNameCommand.Execute("en").Subscribe();
+        editor.EnglishNames[1].Name = "Test Horns";
+        editor.EnglishNames[1].IsPlural = true;
+        editor.EnglishAbbreviations[0].Name = "T.Hn.";
+        var family = editor.FamilyViewModels.Last();
+        editor.Family = family;
+        var row = editor.Memberships.Single(r => r.Ensemble.Id == BuiltInEnsembles.SymphonyOrchestraId);
+        var section = row.Choices.Last(c => c.Section is not null).Section!;
+        row.SelectedChoice = row.Choices.Last(c => c.Section is not null);
+        Assert.True(await editor.OKCommand.CanExecute.FirstAsync());
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        Guid id;
+        await using (var db = await DbAsync())
+        {
+            var instrument = await db.Instruments.Include(i => i.Names).Include(i => i.Abbreviations).Include(i => i.Memberships)
+                .SingleAsync(i => i.Names.Any(n => n.Name == "Test Horn"));
+            id = instrument.Id;
+            Assert.Equal(family.FamilyModel.Id, instrument.FamilyId);
+            Assert.Contains(instrument.Names, n => n.Name == "Test Horns" && n.IsPlural);
+            Assert.Equal("T.Hn.", Assert.Single(instrument.Abbreviations).Name);
+            Assert.Equal(section.Id, Assert.Single(instrument.Memberships).SectionId);
+        }
+
+        // Edited: the plural name removed, renamed, another family, out of the section.
+        settings = await OpenSettingsAsync("InstrumentSettings");
+        tab = settings.SettingsNavigationViewModel.InstrumentSettingsViewModel;
+        await settings.AddOrEditInstrumentCommand.Execute(tab.Instruments.Single(i => i.Id == id));
+        editor = Assert.IsType<InstrumentSettingsEditViewModel>(settings.ContentViewModel);
+        editor.RemoveEnglishNameCommand.Execute(editor.EnglishNames.Single(n => n.Name == "Test Horns").Id).Subscribe();
+        editor.EnglishNames.Single().Name = "Test Cor";
+        var otherFamily = editor.FamilyViewModels.First(f => f != editor.Family);
+        editor.Family = otherFamily;
+        row = editor.Memberships.Single(r => r.Ensemble.Id == BuiltInEnsembles.SymphonyOrchestraId);
+        row.SelectedChoice = row.Choices.First(c => c.Section is null);
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            var instrument = await db.Instruments.Include(i => i.Names).Include(i => i.Memberships).SingleAsync(i => i.Id == id);
+            Assert.Equal("Test Cor", Assert.Single(instrument.Names).Name);
+            Assert.Equal(otherFamily.FamilyModel.Id, instrument.FamilyId);
+            Assert.Empty(instrument.Memberships);
+        }
+
+        settings = await OpenSettingsAsync("InstrumentSettings");
+        tab = settings.SettingsNavigationViewModel.InstrumentSettingsViewModel;
+        await tab.RemoveInstrumentCommand.Execute(tab.Instruments.Single(i => i.Id == id));
+        await SaveAsync(settings);
+        await using (var db = await DbAsync())
+            Assert.False(await db.Instruments.AnyAsync(i => i.Id == id));
+    }
+
+    [AvaloniaFact]
+    public async Task A_section_is_added_with_an_instrument_edited_and_deleted_through_save()
+    {
+        var settings = await OpenSettingsAsync("SectionSettings");
+        var tab = settings.SettingsNavigationViewModel.SectionSettingsViewModel;
+        Assert.Equal(BuiltInEnsembles.SymphonyOrchestraId, tab.SelectedEnsemble?.Id);
+
+        await settings.AddOrEditSectionCommand.Execute(null);
+        var editor = Assert.IsType<EditSectionViewModel>(settings.ContentViewModel);
+        editor.EnglishNames.Single().Name = "Test Plucked";
+        editor.EnglishAbbreviations.Single().Name = "T.Pl.";
+        editor.InstrumentSearchText = "Pipa";
+        await editor.AddInstrumentCommand.Execute(editor.InstrumentMatches.Single());
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        Guid id, pipa;
+        await using (var db = await DbAsync())
+        {
+            var section = await db.Sections.Include(s => s.Names).Include(s => s.Abbreviations)
+                .SingleAsync(s => s.Names.Any(n => n.Name == "Test Plucked"));
+            id = section.Id;
+            Assert.Equal(BuiltInEnsembles.SymphonyOrchestraId, section.EnsembleId);
+            Assert.Equal("T.Pl.", Assert.Single(section.Abbreviations).Name);
+            pipa = (await db.InstrumentNames.SingleAsync(n => n.Name == "Pipa")).InstrumentId;
+            Assert.Equal(pipa, Assert.Single(await db.SectionInstruments.Where(m => m.SectionId == id).ToListAsync()).InstrumentId);
+        }
+
+        settings = await OpenSettingsAsync("SectionSettings");
+        tab = settings.SettingsNavigationViewModel.SectionSettingsViewModel;
+        await settings.AddOrEditSectionCommand.Execute(tab.Sections.Single(s => s.Id == id));
+        editor = Assert.IsType<EditSectionViewModel>(settings.ContentViewModel);
+        editor.EnglishNames.Single().Name = "Test Plucked Strings";
+        await editor.RemoveInstrumentCommand.Execute(editor.SectionInstruments.Single());
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            Assert.Equal("Test Plucked Strings", (await db.SectionNames.SingleAsync(n => n.SectionId == id)).Name);
+            Assert.False(await db.SectionInstruments.AnyAsync(m => m.SectionId == id));
+            // The pipa keeps its place in the Chinese orchestra.
+            Assert.True(await db.SectionInstruments.AnyAsync(m => m.InstrumentId == pipa));
+        }
+
+        settings = await OpenSettingsAsync("SectionSettings");
+        tab = settings.SettingsNavigationViewModel.SectionSettingsViewModel;
+        await tab.RemoveSectionCommand.Execute(tab.Sections.Single(s => s.Id == id));
+        await SaveAsync(settings);
+        await using (var db = await DbAsync())
+            Assert.False(await db.Sections.AnyAsync(s => s.Id == id));
+    }
+}
