@@ -10,6 +10,17 @@ using rallezo.ViewModels.Navigation;
 using rallezo.ViewModels.Settings.Ensemble;
 using rallezo.ViewModels.Settings.Instrument;
 using rallezo.ViewModels.Settings.Section;
+using rallezo.ViewModels.Settings.Instrumentation;
+using rallezo.Services.Settings;
+using rallezo.Services.QuickInstrumentations;
+using rallezo.Services.InstrumentationParsing;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Avalonia.Threading;
+using System.Reactive.Threading.Tasks;
+using rallezo.Services.InstrumentationParsing.Model;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 using ReactiveUI;
 using System.Reactive.Linq;
 using Xunit;
@@ -38,6 +49,8 @@ public sealed class SettingsTests
         nav.OpenSettingsCommand.Execute(tab).Subscribe();
         await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is SettingsNavigationHostViewModel);
         (await ProgramUnderTest.StartedAsync()).UpdateLayout();
+        // Loaded, the tab's view answers its dialogs.
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
         return (SettingsNavigationHostViewModel)main.ContentViewModel;
     }
 
@@ -283,5 +296,90 @@ public sealed class SettingsTests
         await SaveAsync(settings);
         await using (var db = await DbAsync())
             Assert.False(await db.Sections.AnyAsync(s => s.Id == id));
+    }
+
+    [AvaloniaFact]
+    public async Task Quick_instrumentations_are_parsed_from_their_text_with_the_saved_punctuation_edited_and_deleted()
+    {
+        var settingsService = Container.GetRequiredService<ISettingsService>();
+        var settings = await OpenSettingsAsync("InstrumentationSettings");
+        var tab = settings.SettingsNavigationViewModel.InstrumentationSettingsViewModel;
+
+        // Punctuation from its dialog: a bracket pair is refused as a left bracket, " ; " is taken as a group separator.
+        await InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.LeftBrackets), dialog =>
+        {
+            dialog.Separator = "()";
+            Assert.False(dialog.CanSave.FirstAsync().Wait());
+            dialog.Separator = "〈";
+        });
+        await InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.PrimaryInstrumentationSeparators),
+            dialog => dialog.Separator = " ; ");
+        await tab.RemoveSeparatorCommand.Execute([tab.DoublingSymbols, "="]);
+
+        await settings.AddOrEditQuickInstrumentationCommand.Execute(null);
+        var editor = Assert.IsType<QuickInstrumentationSettingsEditViewModel>(settings.ContentViewModel);
+        editor.EnglishName = "Test Classical";
+        editor.Editor!.Instrumentation = "2 2 2 2 - 2 2 - timp";
+        await editor.Editor.UpdateSectionsCommand.Execute();
+        Assert.Equal(13, editor.Editor.ToStructure().Sections.Sum(a => a.PlayerCount));
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        Assert.Contains(" ; ", await settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.PrimaryInstrumentationSeparators"));
+        Assert.Contains("〈", await settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.LeftBrackets"));
+        Assert.DoesNotContain("=", await settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.DoublingSymbols"));
+        Guid id;
+        await using (var db = await DbAsync())
+        {
+            var stored = (await db.QuickInstrumentations.ToListAsync()).Single(q => q.DisplayNames?.GetValueOrDefault("en") == "Test Classical");
+            id = stored.Id;
+            Assert.Equal(BuiltInEnsembles.SymphonyOrchestraId, stored.EnsembleId);
+            Assert.NotNull(stored.Structure);
+        }
+
+        // Edited with the saved separator in its text, then the preset and the punctuation taken back out.
+        settings = await OpenSettingsAsync("InstrumentationSettings");
+        tab = settings.SettingsNavigationViewModel.InstrumentationSettingsViewModel;
+        await settings.AddOrEditQuickInstrumentationCommand.Execute(tab.QuickInstrumentations.Single(q => q.Id == id));
+        editor = Assert.IsType<QuickInstrumentationSettingsEditViewModel>(settings.ContentViewModel);
+        editor.Editor!.Instrumentation = "2 2 2 2 ; 4 3 3 1";
+        await editor.Editor.UpdateSectionsCommand.Execute();
+        var structure = editor.Editor.ToStructure();
+        Assert.Equal(19, structure.Sections.Sum(a => a.PlayerCount));
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        var saved = (await Container.GetRequiredService<IQuickInstrumentationService>()
+            .GetQuickInstrumentationsAsync(false, BuiltInEnsembles.SymphonyOrchestraId, PartDesignationWords.None)).Single(q => q.Id == id);
+        Assert.Equal(structure.Sections.Select(a => (a.SectionId, a.PlayerCount)), saved.Structure!.Sections.Select(a => (a.SectionId, a.PlayerCount)));
+
+        settings = await OpenSettingsAsync("InstrumentationSettings");
+        tab = settings.SettingsNavigationViewModel.InstrumentationSettingsViewModel;
+        tab.RemoveQuickInstrumentationCommand.Execute(tab.QuickInstrumentations.Single(q => q.Id == id));
+        await tab.RemoveSeparatorCommand.Execute([tab.PrimaryInstrumentationSeparators, " ; "]);
+        await tab.RemoveSeparatorCommand.Execute([tab.LeftBrackets, "〈"]);
+        tab.DoublingSymbols.Add("=");
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+            Assert.False(await db.QuickInstrumentations.AnyAsync(q => q.Id == id));
+        Assert.DoesNotContain(" ; ", await settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.PrimaryInstrumentationSeparators"));
+    }
+
+    /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
+    private static async Task InDialogAsync<TDialog>(IObservable<RxVoid> command, Action<TDialog> fill)
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        var done = command.ToTask();
+        await ProgramUnderTest.WaitUntil(() => window.GetVisualDescendants().OfType<FAContentDialog>().Any());
+        var dialog = window.GetVisualDescendants().OfType<FAContentDialog>().Single();
+        fill((TDialog)((Control)dialog.Content!).DataContext!);
+        window.UpdateLayout();
+        var primary = dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
+        Assert.True(primary.IsEffectivelyEnabled);
+        primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await done;
     }
 }
