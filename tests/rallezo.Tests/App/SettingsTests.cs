@@ -10,6 +10,7 @@ using rallezo.ViewModels.Navigation;
 using rallezo.ViewModels.Settings.Ensemble;
 using rallezo.ViewModels.Settings.Instrument;
 using rallezo.ViewModels.Settings.Section;
+using rallezo.ViewModels.Settings.PageTemplate;
 using rallezo.ViewModels.Settings.Instrumentation;
 using rallezo.Services.Settings;
 using rallezo.Services.QuickInstrumentations;
@@ -366,6 +367,82 @@ public sealed class SettingsTests
         await using (var db = await DbAsync())
             Assert.False(await db.QuickInstrumentations.AnyAsync(q => q.Id == id));
         Assert.DoesNotContain(" ; ", await settingsService.ReadSettingAsync<string[]>("InstrumentationSettings.PrimaryInstrumentationSeparators"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_template_is_made_in_the_template_editor_edited_reset_to_its_factory_default_and_deleted()
+    {
+        var settings = await OpenSettingsAsync("PageTemplateSettings");
+        var tab = settings.SettingsNavigationViewModel.PageTemplateSettingsViewModel;
+
+        await settings.AddOrEditPageTemplateCommand.Execute(null);
+        var editor = Assert.IsType<PageTemplateSettingsEditViewModel>(settings.ContentViewModel);
+        (await ProgramUnderTest.StartedAsync()).UpdateLayout();
+        editor.DisplayName = "Test Cover";
+        editor.TemplateType = editor.TemplateTypes.Last();
+        await ((ReactiveCommand<bool, RxVoid>)editor.EditorViewModel.AddWorkDetailsCommand).Execute(true);
+        await ((ReactiveCommand<bool, RxVoid>)editor.EditorViewModel.AddPartNumbersCommand).Execute(true);
+        Assert.Equal(2, editor.EditorViewModel.CanvasObjectModels.Count());
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        Guid id;
+        await using (var db = await DbAsync())
+        {
+            var template = await db.CanvasTemplates.SingleAsync(t => t.DisplayName == "Test Cover");
+            id = template.Id;
+            Assert.Equal(editor.TemplateType.Id, template.TemplateTypeId);
+            Assert.True(await db.WorkDetailsCanvasObjects.AnyAsync(o => o.TemplateId == id));
+            Assert.True(await db.PartNumbersCanvasObjects.AnyAsync(o => o.TemplateId == id));
+        }
+
+        // Edited: its objects shown again in the editor, one taken away, renamed.
+        settings = await OpenSettingsAsync("PageTemplateSettings");
+        tab = settings.SettingsNavigationViewModel.PageTemplateSettingsViewModel;
+        await settings.AddOrEditPageTemplateCommand.Execute(tab.CanvasTemplates.Single(t => t.Id == id));
+        editor = Assert.IsType<PageTemplateSettingsEditViewModel>(settings.ContentViewModel);
+        Assert.Equal(2, editor.EditorViewModel.CanvasContext.CanvasObjects.Count);
+        editor.EditorViewModel.DeleteCanvasObjects([editor.EditorViewModel.CanvasContext.CanvasObjects
+            .Single(o => o is rallezo.ViewModels.Editor.CanvasObjects.PartNumbersCanvasObject)]);
+        editor.DisplayName = "Test Back Cover";
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+
+        // A built-in template changed, then reset to its factory default in the editor.
+        var workDetails = tab.CanvasTemplates.Single(t => t.Id == DefaultCanvasTemplateSettings.WorkDetailsCanvasTemplateId);
+        var factoryName = workDetails.DisplayName;
+        await settings.AddOrEditPageTemplateCommand.Execute(workDetails);
+        editor = Assert.IsType<PageTemplateSettingsEditViewModel>(settings.ContentViewModel);
+        var factoryObjects = editor.EditorViewModel.CanvasContext.CanvasObjects.Count;
+        editor.DisplayName = "Test Changed";
+        editor.EditorViewModel.DeleteCanvasObjects(true);
+        Assert.Empty(editor.EditorViewModel.CanvasContext.CanvasObjects);
+        editor.ResetToFactoryDefaultCommand.Execute(null);
+        Assert.Equal(factoryName, editor.DisplayName);
+        Assert.Equal(factoryObjects, editor.EditorViewModel.CanvasContext.CanvasObjects.Count);
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            Assert.Equal("Test Back Cover", (await db.CanvasTemplates.SingleAsync(t => t.Id == id)).DisplayName);
+            Assert.True(await db.WorkDetailsCanvasObjects.AnyAsync(o => o.TemplateId == id));
+            Assert.False(await db.PartNumbersCanvasObjects.AnyAsync(o => o.TemplateId == id));
+            Assert.Equal(factoryName, (await db.CanvasTemplates.SingleAsync(t => t.Id == DefaultCanvasTemplateSettings.WorkDetailsCanvasTemplateId)).DisplayName);
+            Assert.Equal(factoryObjects, await db.CanvasObjects.CountAsync(o => o.TemplateId == DefaultCanvasTemplateSettings.WorkDetailsCanvasTemplateId));
+        }
+
+        settings = await OpenSettingsAsync("PageTemplateSettings");
+        tab = settings.SettingsNavigationViewModel.PageTemplateSettingsViewModel;
+        tab.RemovePageTemplateCommand.Execute(tab.CanvasTemplates.Single(t => t.Id == id));
+        await SaveAsync(settings);
+        await using (var db = await DbAsync())
+        {
+            Assert.False(await db.CanvasTemplates.AnyAsync(t => t.Id == id));
+            Assert.False(await db.CanvasObjects.AnyAsync(o => o.TemplateId == id));
+        }
     }
 
     /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
