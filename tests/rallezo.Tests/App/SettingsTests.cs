@@ -10,6 +10,8 @@ using rallezo.ViewModels.Navigation;
 using rallezo.ViewModels.Settings.Ensemble;
 using rallezo.ViewModels.Settings.Instrument;
 using rallezo.ViewModels.Settings.Section;
+using rallezo.ViewModels.Settings.File;
+using rallezo.Services.Ensembles.BuiltIn;
 using rallezo.ViewModels.Settings.PageTemplate;
 using rallezo.ViewModels.Settings.Instrumentation;
 using rallezo.Services.Settings;
@@ -442,6 +444,88 @@ public sealed class SettingsTests
         {
             Assert.False(await db.CanvasTemplates.AnyAsync(t => t.Id == id));
             Assert.False(await db.CanvasObjects.AnyAsync(o => o.TemplateId == id));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task File_naming_templates_are_edited_per_ensemble_with_their_preview_and_section_naming_groups_kept()
+    {
+        var settings = await OpenSettingsAsync("FileSettings");
+        using var dialogs = new Dialogs();
+        var file = settings.SettingsNavigationViewModel.SettingsTabViewModels.OfType<FileSettingsViewModel>().Single();
+        await ProgramUnderTest.WaitUntil(() => file.SelectedEnsemble?.Id == BuiltInEnsembles.SymphonyOrchestraId && file.ExampleText.Length > 0);
+        var symphonyTemplate = file.Editor.Template.ToText();
+
+        // The template edited, the live preview following it.
+        var before = file.ExampleText;
+        file.Editor.Template.Selected = file.Editor.Template.Items.Last();
+        await file.Editor.InsertSeparatorCommand.Execute("_");
+        await file.Editor.InsertTokenCommand.Execute("Season");
+        Assert.EndsWith("<Season>", file.Editor.Template.ToText());
+        await ProgramUnderTest.WaitUntil(() => file.ExampleText != before);
+        Assert.Contains("2025 Season", file.ExampleText);
+
+        // Another ensemble's template edited too; coming back shows the first edit still pending.
+        file.SelectedEnsemble = file.EnsembleChoices.Single(e => e.Id == ChineseOrchestra.EnsembleId);
+        await ProgramUnderTest.WaitUntil(() => file.SectionNamingGroups.EnsembleId == ChineseOrchestra.EnsembleId && !file.SectionNamingGroups.IsBusy);
+        var chineseTemplate = file.Editor.Template.ToText();
+        file.Editor.Template.Selected = file.Editor.Template.Items.Last();
+        await file.Editor.InsertTokenCommand.Execute("WorkNumber");
+        file.SelectedEnsemble = file.EnsembleChoices.Single(e => e.Id == BuiltInEnsembles.SymphonyOrchestraId);
+        await ProgramUnderTest.WaitUntil(() => file.Editor.Template.ToText() == symphonyTemplate + "_<Season>");
+
+        // A section naming group added, renamed and given a section, through their dialogs.
+        var groups = file.SectionNamingGroups;
+        await InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.AddGroupCommand.Execute(), dialog => dialog.Name = "Test Group");
+        var group = groups.Groups.Single(g => g.Name == "Test Group");
+        await InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.EditGroupCommand.Execute(group), dialog => dialog.Name = "Test Soloists");
+        var assignment = groups.Assignments.First();
+        var formerGroup = assignment.GroupId;
+        await InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
+        {
+            var row = dialog.Families.SelectMany(f => f.Rows).Single(r => r.SectionId == assignment.SectionId);
+            row.SelectedGroup = row.Groups.Single(g => g.Id == group.Id);
+        });
+        Assert.Equal(group.Id, assignment.GroupId);
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            Assert.Equal(symphonyTemplate + "_<Season>",
+                (await db.FileNamingProfiles.SingleAsync(p => p.EnsembleId == BuiltInEnsembles.SymphonyOrchestraId)).FileNameTemplate);
+            Assert.Equal(chineseTemplate + "<WorkNumber>",
+                (await db.FileNamingProfiles.SingleAsync(p => p.EnsembleId == ChineseOrchestra.EnsembleId)).FileNameTemplate);
+            var stored = await db.SectionNamingGroups.SingleAsync(g => g.Id == group.Id);
+            Assert.Equal("Test Soloists", stored.Name);
+            Assert.Equal(group.Id, (await db.Sections.SingleAsync(s => s.Id == assignment.SectionId)).SectionNamingGroupId);
+        }
+
+        // Put back: the templates, the section in its former group, the group deleted.
+        settings = await OpenSettingsAsync("FileSettings");
+        file = settings.SettingsNavigationViewModel.SettingsTabViewModels.OfType<FileSettingsViewModel>().Single();
+        await ProgramUnderTest.WaitUntil(() => file.SelectedEnsemble?.Id == BuiltInEnsembles.SymphonyOrchestraId && file.SectionNamingGroups.IsLoaded);
+        file.Editor.Template.Load(symphonyTemplate);
+        groups = file.SectionNamingGroups;
+        await InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
+        {
+            var row = dialog.Families.SelectMany(f => f.Rows).Single(r => r.SectionId == assignment.SectionId);
+            row.SelectedGroup = row.Groups.Single(g => g.Id == formerGroup);
+        });
+        await groups.DeleteGroupCommand.Execute(groups.Groups.Single(g => g.Id == group.Id));
+        Assert.Contains(dialogs.Shown, d => d.Content.Contains("Test Soloists"));
+        file.SelectedEnsemble = file.EnsembleChoices.Single(e => e.Id == ChineseOrchestra.EnsembleId);
+        await ProgramUnderTest.WaitUntil(() => file.Editor.Template.ToText() == chineseTemplate + "<WorkNumber>");
+        file.Editor.Template.Load(chineseTemplate);
+        await SaveAsync(settings);
+
+        await using (var db = await DbAsync())
+        {
+            Assert.False(await db.SectionNamingGroups.AnyAsync(g => g.Id == group.Id));
+            Assert.Equal(formerGroup, (await db.Sections.SingleAsync(s => s.Id == assignment.SectionId)).SectionNamingGroupId);
+            Assert.Equal(symphonyTemplate,
+                (await db.FileNamingProfiles.SingleAsync(p => p.EnsembleId == BuiltInEnsembles.SymphonyOrchestraId)).FileNameTemplate);
+            Assert.Equal(chineseTemplate,
+                (await db.FileNamingProfiles.SingleAsync(p => p.EnsembleId == ChineseOrchestra.EnsembleId)).FileNameTemplate);
         }
     }
 
