@@ -1,0 +1,268 @@
+using System.Reactive.Linq;
+using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using FluentAvalonia.UI.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using PdfSharp.Drawing;
+using rallezo.Context.History;
+using rallezo.Domain.Entities;
+using rallezo.Services.Canvas;
+using rallezo.Services.Editor.Models;
+using rallezo.Services.Editor.SavedObjects;
+using rallezo.Services.FileNaming;
+using rallezo.Services.FileNaming.Models;
+using rallezo.Services.Pdf;
+using rallezo.Services.Settings;
+using rallezo.Services.TextAndNumbering;
+using rallezo.ViewModels;
+using rallezo.ViewModels.Editor;
+using rallezo.ViewModels.Editor.CanvasObjects;
+using rallezo.ViewModels.Navigation;
+using rallezo.ViewModels.Pagination;
+using rallezo.ViewModels.Pagination.PageSpreads;
+using rallezo.Views;
+using rallezo.Views.Pagination.PageSpreads;
+using ReactiveUI;
+using Xunit;
+using Asks = rallezo.Interactions.Interactions;
+using SelectionMode = rallezo.Domain.Entities.SelectionMode;
+using PdfReader = PdfSharp.Pdf.IO.PdfReader;
+
+namespace rallezo.Tests.App;
+
+/// <summary>
+/// The pagination, editing and cropping tabs at work on PDFs the tests make, added to the tools as dropping them adds
+/// them, with the program's questions answered as a user answers them.
+/// </summary>
+public sealed class PagesAndEditorTests : IAsyncLifetime
+{
+    private static IServiceProvider Container => ProgramUnderTest.Current.Container;
+
+    private readonly string _folder = Directory.CreateTempSubdirectory("rallezo-pages-").FullName;
+    private readonly List<string> _told = [];
+    private Window _window = null!;
+    private MainNavigationViewModel _tools = null!;
+    private IDisposable _answers = null!;
+
+    public async ValueTask InitializeAsync()
+    {
+        _window = await ProgramUnderTest.StartedAsync();
+        _tools = await ProgramUnderTest.ShowToolsAsync();
+        // The window registers its dialogs once it is loaded; answers registered after it come first.
+        await ProgramUnderTest.WaitUntil(() => _window.IsLoaded);
+        _answers = Asks.ShowContentDialog.RegisterHandler(context =>
+        {
+            _told.Add(context.Input.Content);
+            context.SetOutput(FAContentDialogResult.Primary);
+        });
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        var files = _tools.PaginationViewModel;
+        foreach (var file in files.FilesContext.Files) file.IsSelected = true;
+        if (files.FilesContext.Files.Count > 0) files.ClearFilesCommand.Execute(null);
+        await ProgramUnderTest.WaitUntil(() => files.FilesContext.Files.Count == 0);
+        await _tools.ForgetHistoryAsync();
+        _answers.Dispose();
+        _tools.SelectedTabViewModel = _tools.FileNamingViewModel;
+        _window.UpdateLayout();
+    }
+
+    [AvaloniaFact]
+    public async Task Pages_are_cropped_uncropped_rotated_counter_rotated_and_deskewed()
+    {
+        var cropping = await ShowAsync(_tools.TabViewModels.OfType<CroppingViewModel>().Single());
+        var path = MakePdf("Score.pdf", 595, 595, 595);
+        // The third page is scanned askew.
+        using (var document = PdfReader.Open(path))
+        {
+            using (var graphics = XGraphics.FromPdfPage(document.Pages[2], XGraphicsPdfPageOptions.Replace))
+            {
+                graphics.RotateAtTransform(4, new XPoint(300, 420));
+                for (var bar = 0; bar < 20; bar++) graphics.DrawRectangle(XBrushes.Black, 80, 100 + 30 * bar, 440, 8);
+            }
+            document.Save(path);
+        }
+        var file = await AddAsync(cropping, path);
+        await ProgramUnderTest.WaitUntil(() => cropping.CurrentPage?.Image != null);
+
+        (cropping.X, cropping.Y, cropping.Width, cropping.Height) = (50, 60, cropping.ImageWidth / 2, cropping.ImageHeight / 2);
+        await RunAsync(cropping, cropping.CropCommand);
+        Assert.All(Pages(path), page => Assert.Equal((50, 361, 347.5, 782), (page.CropBox.X1, page.CropBox.Y1, page.CropBox.X2, page.CropBox.Y2)));
+        Assert.Equal(297.5, file.PageModels[0].Width, 1);
+        await RunAsync(cropping, cropping.UnCropCommand);
+        Assert.All(Pages(path), page => Assert.Equal(842, page.CropBox.Y2));
+
+        await RunAsync(cropping, cropping.RotateClockwiseCommand);
+        Assert.All(Pages(path), page => Assert.Equal(90, page.Elements.GetInteger("/Rotate")));
+        await RunAsync(cropping, cropping.RotateAntiClockwiseCommand);
+        await RunAsync(cropping, cropping.CounterRotateClockwiseCommand);
+        Assert.Equal([90, 270, 90], Pages(path).Select(page => page.Elements.GetInteger("/Rotate")));
+
+        cropping.PagesType = rallezo.Domain.Entities.Pages.CurrentPage;
+        cropping.FilesContext.PageIndex = 2;
+        var before = Content(path, 2);
+        await RunAsync(cropping, cropping.DeskewCommand);
+        Assert.NotEqual(before, Content(path, 2));
+        Assert.Equal(Content(path, 1), Content(path, 1));
+        Assert.Empty(_told);
+        cropping.PagesType = rallezo.Domain.Entities.Pages.AllPages;
+    }
+
+    [AvaloniaFact]
+    public async Task Page_canvas_and_crop_steps_are_undone_and_redone_from_the_title_bar_and_the_keys()
+    {
+        var pagination = await ShowAsync(_tools.PaginationViewModel);
+        var file = await AddAsync(pagination, MakePdf("Score.pdf", 400, 410, 420));
+        var undoRedo = _tools.UndoRedo;
+        await RunAsync(pagination, pagination.DuplicatePageCommand, 0);
+        await RunAsync(pagination, pagination.AddLeftFoldoutCommand, 1);
+        await RunAsync(pagination, pagination.RemovePageFoldoutCommand, 1);
+
+        // A fold-out written into the file comes back with its page, and the step after it can still be redone.
+        await undoRedo.UndoCommand.Execute();
+        Assert.Equal(FoldOutPageType.Left, file.PageModels[1].FoldOutPageType);
+        await undoRedo.UndoCommand.Execute();
+        await undoRedo.UndoCommand.Execute();
+        Assert.Equal([400, 410, 420], Widths(file));
+        Assert.True(await undoRedo.RedoCommand.CanExecute.FirstAsync());
+        await undoRedo.RedoCommand.Execute();
+        Assert.Equal([400, 400, 410, 420], Widths(file));
+
+        var cropping = await ShowAsync(_tools.TabViewModels.OfType<CroppingViewModel>().Single());
+        await ProgramUnderTest.WaitUntil(() => cropping.CurrentPage?.Image != null);
+        await RunAsync(cropping, cropping.RotateClockwiseCommand);
+        await undoRedo.UndoCommand.Execute();
+        Assert.All(Pages(file.FullFileName), page => Assert.Equal(0, page.Elements.GetInteger("/Rotate")));
+
+        // An edited property comes back to what it was before the edit, by the editing screen's keys.
+        var editing = await ShowAsync(_tools.EditingViewModel);
+        var editor = editing.EditorViewModel;
+        await ProgramUnderTest.WaitUntil(() => editor.BackgroundImage != null);
+        editor.AddRectangleCommand.Execute(false);
+        await ProgramUnderTest.WaitUntil(() => editor.IsPlacing);
+        var rectangle = (RectangleCanvasObject)(await editor.PlaceAsync(new(100, 100), new(200, 150), false))!;
+        await Task.Delay(HistoryContext.PropertyEditBurstTimeout * 2);
+        rectangle.StrokeWidth = 7;
+        await Task.Delay(HistoryContext.PropertyEditBurstTimeout * 2);
+        var view = _window.GetVisualDescendants().OfType<EditingView>().Single();
+        view.Focus();
+        _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Single().StrokeWidth != 7);
+        _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 0);
+        _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 1);
+    }
+
+    private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase
+    {
+        _tools.SelectedTabViewModel = tab;
+        _window.UpdateLayout();
+        await Task.Yield();
+        return tab;
+    }
+
+    /// <summary>Adds the file to the tools' list as dropping it does: one step of history, read, listed, ticked and shown.</summary>
+    private static async Task<FileModel> AddAsync(ContainsFilesTabViewModelBase tab, string path)
+    {
+        await tab.History.WaitTillIdleAsync();
+        var step = tab.History.BeginStep(HistoryDescription.AddFiles);
+        var file = new PDFFileModel(path);
+        try
+        {
+            await Task.Run(() => Container.GetRequiredService<IPdfInitialisationService>().InitialisePages(file));
+            file.IsSelected = true;
+            tab.FilesContext.Files.Add(file);
+            tab.FilesContext.SelectedFile = file;
+            await Task.Run(() => Container.GetRequiredService<IFileService>().PopulatePropertiesAndSetPrintDefaultsAsync(file));
+        }
+        finally
+        {
+            if (step != null) await step.DisposeAsync();
+        }
+        return file;
+    }
+
+    /// <summary>Runs a page command once the tab lets it, to the end of its history step.</summary>
+    private static async Task RunAsync(PaginationViewModel pagination, ICommand command, object? parameter)
+    {
+        await ProgramUnderTest.WaitUntil(() => Now(pagination.CommandsEnabledObservable) && command.CanExecute(parameter));
+        var command2 = (IReactiveCommand)command;
+        command.Execute(parameter);
+        await Task.Delay(50);
+        await ProgramUnderTest.WaitUntil(() => !Now(command2.IsExecuting));
+        await pagination.History.WaitTillIdleAsync();
+    }
+
+    private static async Task RunAsync(CroppingViewModel cropping, ReactiveCommand<IProgress<rallezo.Services.Progress.Models.ProgressReportModel>, ReactiveUI.Primitives.RxVoid> command)
+    {
+        await ProgramUnderTest.WaitUntil(() => Now(command.CanExecute));
+        await command.Execute(cropping.Progress);
+        await cropping.History.WaitTillIdleAsync();
+    }
+
+    private static bool Now(IObservable<bool> values)
+    {
+        var now = false;
+        using (values.Subscribe(value => now = value)) { }
+        return now;
+    }
+
+    /// <summary>The content dialog the program shows, with the view model its view is bound to.</summary>
+    private async Task<(FAContentDialog Dialog, T ViewModel)> DialogAsync<T>()
+    {
+        FAContentDialog? dialog = null;
+        await ProgramUnderTest.WaitUntil(() =>
+        {
+            dialog = OverlayLayer.GetOverlayLayer(_window)?.GetVisualDescendants().OfType<FAContentDialog>()
+                .FirstOrDefault(d => d.Content is Control { DataContext: T });
+            return dialog != null;
+        });
+        return (dialog!, (T)((Control)dialog!.Content!).DataContext!);
+    }
+
+    private static string Text(string key) => Container.GetRequiredService<rallezo.Lang.TranslationSource>()[key];
+
+    /// <summary>A PDF of one page for each width, each page with a bar whose place tells it apart.</summary>
+    private string MakePdf(string name, params double[] widths)
+    {
+        using var document = new PdfSharp.Pdf.PdfDocument();
+        foreach (var width in widths)
+        {
+            var page = document.AddPage();
+            page.Width = XUnit.FromPoint(width);
+            using var graphics = XGraphics.FromPdfPage(page);
+            graphics.DrawRectangle(XBrushes.Black, 60, 60, width / 2, 20);
+        }
+        var path = Path.Join(_folder, name);
+        document.Save(path);
+        return path;
+    }
+
+    private static List<PdfSharp.Pdf.PdfPage> Pages(string path)
+    {
+        using var document = PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        return document.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToList();
+    }
+
+    private static List<double> Widths(IFile file) => Pages(file.FullFileName).Select(page => Math.Round(page.Width.Point)).ToList();
+
+    private static string Content(string path, int page) =>
+        Convert.ToHexString(Pages(path)[page].Contents.CreateSingleContent().Stream.Value);
+
+    /// <summary>The fold-outs of the file's pages as opening it again reads them.</summary>
+    private static List<FoldOutPageType> FoldOutsReadAgain(IFile file)
+    {
+        var again = new PDFFileModel(file.FullFileName);
+        Container.GetRequiredService<IPdfInitialisationService>().InitialisePages(again);
+        return again.PageModels.Select(page => page.FoldOutPageType).ToList();
+    }
+}
