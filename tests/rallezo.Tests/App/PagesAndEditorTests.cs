@@ -76,6 +76,123 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public async Task Pages_are_inserted_from_an_image_another_pdf_and_the_page_templates()
+    {
+        var pagination = await ShowAsync(_tools.PaginationViewModel);
+        var file = await AddAsync(pagination, MakePdf("Score.pdf", 400, 410, 420));
+        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel!.Pages.Count == 3 && pagination.PagesViewModel.Pages.All(p => p.Thumbnail != null));
+
+        var image = Path.Join(_folder, "logo.png");
+        using (var bitmap = new SkiaSharp.SKBitmap(200, 100))
+        using (var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90))
+            File.WriteAllBytes(image, data.ToArray());
+        var other = MakePdf("Other.pdf", 500, 510);
+        using var picked = Asks.ShowFilePicker.RegisterHandler(async context =>
+            context.SetOutput([(await _window.StorageProvider.TryGetFileFromPathAsync(new Uri(context.Input.Title == Text("ChooseImage") ? image : other)))!]));
+        using var sized = Asks.ShowChooseImagePageSizeDialog.RegisterHandler(context => context.SetOutput(context.Input.Content.PageSize));
+
+        await RunAsync(pagination, pagination.InsertPageFromImageCommand, 0);
+        Assert.Equal([400, 400, 410, 420], Widths(file));
+
+        // The pages of the other PDF are chosen in the program's own dialog.
+        var inserting = RunAsync(pagination, pagination.InsertPagesFromPdfCommand, 3);
+        var chooser = await DialogAsync<ChoosePdfPagesViewModel>();
+        chooser.ViewModel.Pages[1].PageModel.IsSelected = true;
+        await ProgramUnderTest.WaitUntil(() => chooser.Dialog.IsPrimaryButtonEnabled);
+        chooser.Dialog.Hide(FAContentDialogResult.Primary);
+        await inserting;
+        Assert.Equal([400, 400, 410, 420, 510], Widths(file));
+
+        // The templates name Arial, which this machine lacks: they are set to an installed font as the settings would.
+        var editorService = Container.GetRequiredService<IEditorService>();
+        var templates = new[] { DefaultCanvasTemplateSettings.BlankPageForTurnCanvasTemplateId, DefaultCanvasTemplateSettings.FrontCoverCanvasTemplateId };
+        var kept = new List<CanvasTemplateModel>();
+        foreach (var id in templates) kept.Add(await editorService.GetCanvasTemplateAsync(id));
+        try
+        {
+            var changed = new List<CanvasTemplateModel>();
+            foreach (var id in templates)
+            {
+                var template = await editorService.GetCanvasTemplateAsync(id);
+                foreach (var text in template.CanvasObjects.OfType<TextFormattingCanvasObjectModel>())
+                    text.Font = "DejaVu Sans";
+                changed.Add(template);
+            }
+            await editorService.SaveCanvasTemplatesAsync(changed);
+
+            await RunAsync(pagination, pagination.InsertBlankPageForTurnCommand, 1);
+            Assert.Equal([400, 400, 400, 410, 420, 510], Widths(file));
+
+            // The front cover asks for the work details it shows and the file has none.
+            var covering = RunAsync(pagination, pagination.InsertFrontCoverCommand, null);
+            var details = await DialogAsync<MissingWorkDetailsViewModel>();
+            Assert.True(details.ViewModel.TitleMissing && details.ViewModel.ComposerLastNameMissing);
+            details.ViewModel.Title = "Symphony No. 1";
+            details.ViewModel.ComposerFirstName = "Johannes";
+            details.ViewModel.ComposerLastName = "Brahms";
+            details.ViewModel.Edition = "Urtext";
+            await ProgramUnderTest.WaitUntil(() => details.Dialog.IsPrimaryButtonEnabled);
+            details.Dialog.Hide(FAContentDialogResult.Primary);
+            await covering;
+        }
+        finally
+        {
+            await editorService.SaveCanvasTemplatesAsync(kept);
+        }
+
+        Assert.Empty(_told);
+        Assert.Equal(7, file.NumPages);
+        Assert.Equal("Brahms", file.WorkDetails?.ComposerLastName);
+        // Both template pages were drawn into the file, their objects kept with it.
+        var saved = SavedCanvasObjects.Read(file)!.Objects;
+        Assert.Contains(saved, o => o is TextCanvasObjectModel { Text: var text } && text.Contains("blank"));
+        Assert.Contains(saved, o => o is WorkDetailsCanvasObjectModel);
+    }
+
+    [AvaloniaFact]
+    public async Task Pages_are_duplicated_deleted_moved_gone_to_and_given_fold_outs_shown_in_spreads()
+    {
+        var pagination = await ShowAsync(_tools.PaginationViewModel);
+        var file = await AddAsync(pagination, MakePdf("Score.pdf", 400, 410, 420, 430));
+        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel!.Pages.Count == 4 && pagination.PagesViewModel.Pages.All(p => p.Thumbnail != null));
+
+        await RunAsync(pagination, pagination.DuplicatePageCommand, 1);
+        Assert.Equal([400, 410, 410, 420, 430], Widths(file));
+        await RunAsync(pagination, pagination.DeletePageCommand, 0);
+        Assert.Equal([410, 410, 420, 430], Widths(file));
+        Assert.Single(_told);
+        await RunAsync(pagination, pagination.MovePageLaterCommand, 2);
+        Assert.Equal([410, 410, 430, 420], Widths(file));
+
+        // Selected pages move together, by command and as a drag drops them.
+        pagination.PagesViewModel!.Pages[3].PageModel.IsSelected = true;
+        await RunAsync(pagination, pagination.MovePagesBackwardCommand, null);
+        Assert.Equal([410, 410, 420, 430], Widths(file));
+        await pagination.MovePagesToAsync([2, 3], 0);
+        Assert.Equal([420, 430, 410, 410], Widths(file));
+
+        await RunAsync(pagination, pagination.GoToPageCommand, 2);
+        Assert.Equal(2, pagination.FilesContext.PageIndex);
+
+        // A fold-out is kept in the PDF's metadata and the booklet shows it in its spread.
+        await RunAsync(pagination, pagination.AddLeftFoldoutCommand, 1);
+        Assert.Equal(FoldOutPageType.Left, file.PageModels[1].FoldOutPageType);
+        Assert.Equal(FoldOutPageType.Left, FoldOutsReadAgain(file)[1]);
+        pagination.CurrentDisplayMode = PaginationDisplayMode.Booklet;
+        await ProgramUnderTest.WaitUntil(() =>
+        {
+            _window.UpdateLayout();
+            return _window.GetVisualDescendants().OfType<TwoPageSpreadWithLeftFoldOutView>().Any();
+        });
+        Assert.IsType<BookletPagesViewModel>(pagination.PagesViewModel);
+
+        await RunAsync(pagination, pagination.RemovePageFoldoutCommand, 1);
+        Assert.All(file.PageModels, page => Assert.Equal(FoldOutPageType.None, page.FoldOutPageType));
+        Assert.All(FoldOutsReadAgain(file), type => Assert.Equal(FoldOutPageType.None, type));
+        pagination.CurrentDisplayMode = PaginationDisplayMode.Single;
+    }
+
+    [AvaloniaFact]
     public async Task Pages_are_cropped_uncropped_rotated_counter_rotated_and_deskewed()
     {
         var cropping = await ShowAsync(_tools.TabViewModels.OfType<CroppingViewModel>().Single());
@@ -195,10 +312,13 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     private static async Task RunAsync(PaginationViewModel pagination, ICommand command, object? parameter)
     {
         await ProgramUnderTest.WaitUntil(() => Now(pagination.CommandsEnabledObservable) && command.CanExecute(parameter));
-        var command2 = (IReactiveCommand)command;
-        command.Execute(parameter);
-        await Task.Delay(50);
-        await ProgramUnderTest.WaitUntil(() => !Now(command2.IsExecuting));
+        // A command that waits on a dialog is seen running only once it has started, so its end is watched from the start.
+        var (started, ended) = (false, false);
+        using (((IReactiveCommand)command).IsExecuting.Subscribe(executing => (started, ended) = (started || executing, started && !executing)))
+        {
+            command.Execute(parameter);
+            await ProgramUnderTest.WaitUntil(() => ended);
+        }
         await pagination.History.WaitTillIdleAsync();
     }
 
