@@ -193,6 +193,107 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public async Task Canvas_objects_are_placed_edited_copied_and_saved_into_the_pdf_where_they_come_back_editable()
+    {
+        var editing = await ShowAsync(_tools.EditingViewModel);
+        var editor = editing.EditorViewModel;
+        var file = await AddAsync(editing, MakePdf("Score.pdf", 595, 595));
+        await ProgramUnderTest.WaitUntil(() => editor.BackgroundImage != null);
+        Assert.NotEmpty(_window.GetVisualDescendants().OfType<rallezo.Controls.ZoomControl>());
+
+        async Task<ICanvasObject?> PlaceAsync(ICommand tool, double x1, double y1, double x2, double y2)
+        {
+            tool.Execute(false);
+            await ProgramUnderTest.WaitUntil(() => editor.IsPlacing || editor.IsDrawingFreeform);
+            if (editor.IsDrawingFreeform)
+                return await editor.FinishDrawingAsync([new(x1, y1), new(x2, y1), new(x2, y2), new(x1, y2)]);
+            var placed = await editor.PlaceAsync(new(x1, y1), new(x2, y2), false);
+            // A cut or an excerpt is placed end by end.
+            return editor.IsPlacing ? await editor.PlaceAsync(new(x2, y2), new(x2, y2), false) : placed;
+        }
+
+        var text = Assert.IsType<TextCanvasObject>(await PlaceAsync(editor.AddTextCommand, 100, 100, 300, 140));
+        var rectangle = Assert.IsType<RectangleCanvasObject>(await PlaceAsync(editor.AddRectangleCommand, 100, 200, 200, 260));
+        Assert.IsType<OvalCanvasObject>(await PlaceAsync(editor.AddOvalCommand, 250, 200, 350, 260));
+        Assert.True(Assert.IsType<OvalCanvasObject>(await PlaceAsync(editor.AddCircleCommand, 400, 200, 450, 260)).IsCircle);
+        Assert.IsType<LineCanvasObject>(await PlaceAsync(editor.AddLineCommand, 100, 300, 300, 300));
+        Assert.IsType<LineCanvasObject>(await PlaceAsync(editor.AddArrowCommand, 100, 350, 300, 380));
+        Assert.IsType<CutCanvasObject>(await PlaceAsync(editor.AddCutCommand, 100, 400, 100, 500));
+        Assert.IsType<ExcerptCanvasObject>(await PlaceAsync(editor.AddExcerptCommand, 200, 400, 200, 500));
+        Assert.IsType<FreeformCanvasObject>(await PlaceAsync(editor.AddFreeformCommand, 300, 500, 400, 560));
+        Assert.IsType<FreeformLineCanvasObject>(await PlaceAsync(editor.AddFreeformLineCommand, 300, 600, 400, 650));
+        Assert.IsType<FreeformLineCanvasObject>(await PlaceAsync(editor.AddFreeformArrowCommand, 300, 680, 400, 720));
+        var image = Path.Join(_folder, "logo.png");
+        using (var bitmap = new SkiaSharp.SKBitmap(200, 100))
+        using (var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 90))
+            File.WriteAllBytes(image, data.ToArray());
+        using (Asks.ShowFilePicker.RegisterHandler(async context =>
+                   context.SetOutput([(await _window.StorageProvider.TryGetFileFromPathAsync(new Uri(image)))!])))
+            await ((ReactiveCommand<bool, ReactiveUI.Primitives.RxVoid>)editor.AddImageCommand).Execute(false);
+        await ((ReactiveCommand<bool, ReactiveUI.Primitives.RxVoid>)editor.AddPageNumbersCommand).Execute(false);
+        await ((ReactiveCommand<bool, ReactiveUI.Primitives.RxVoid>)editor.AddPartNumbersCommand).Execute(false);
+        await ((ReactiveCommand<bool, ReactiveUI.Primitives.RxVoid>)editor.AddWorkDetailsCommand).Execute(false);
+        Assert.Equal(15, editor.CanvasContext.CanvasObjects.Count);
+        // Each object is drawn on the page once the editor has shown it there.
+        var canvas = _window.GetVisualDescendants().OfType<ItemsControl>().Single(items => items.Name == "CanvasItemsControl");
+        await ProgramUnderTest.WaitUntil(() =>
+        {
+            _window.UpdateLayout();
+            return canvas.GetRealizedContainers().Count(shown => shown.IsEffectivelyVisible && shown.Bounds.Width + shown.Bounds.Height > 0) == 15;
+        });
+
+        // Selected, moved, nudged, duplicated, deleted; its properties edited.
+        editor.SelectCanvasObject(rectangle);
+        editor.BeginCanvasObjectTransform();
+        rectangle.X += 20;
+        rectangle.Width += 10;
+        editor.EndCanvasObjectTransform();
+        Assert.True(editor.NudgeSelectedObject(0, 5));
+        Assert.Equal((120, 205, 110), (rectangle.X, rectangle.Y, rectangle.Width));
+        Assert.True(await editor.DuplicateSelectedObjectAsync());
+        Assert.Equal(2, editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count());
+        editor.DeleteSelectedCanvasObject();
+        text.Text = "Solo";
+        text.IsBold = true;
+
+        // Objects and regions go through the clipboard as the editing screen's buttons send them.
+        var view = _window.GetVisualDescendants().OfType<EditingView>().Single();
+        editor.SelectCanvasObject(rectangle);
+        view.CopyButton_Click(null, new RoutedEventArgs());
+        view.PasteButton_Click(null, new RoutedEventArgs());
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 2);
+        editor.SelectionMode = SelectionMode.RegionSelect;
+        (editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight) = (50, 50, 250, 100);
+        view.CopyButton_Click(null, new RoutedEventArgs());
+        editor.SelectionMode = SelectionMode.ObjectSelect;
+        view.PasteButton_Click(null, new RoutedEventArgs());
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<ImageCanvasObject>().Count() == 2);
+        editor.SelectionMode = SelectionMode.RegionSelect;
+        (editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight) = (400, 400, 100, 100);
+        view.DeleteButton_Click(null, new RoutedEventArgs());
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 3);
+        editor.SelectionMode = SelectionMode.ObjectSelect;
+        var placed = editor.CanvasContext.CanvasObjects.Count;
+
+        await editing.SaveCommand.Execute(editing.Progress);
+        await editing.History.WaitTillIdleAsync();
+        Assert.Empty(_told);
+        Assert.Equal(placed, SavedCanvasObjects.Read(file)!.Objects.Count);
+
+        // The saved objects come back as objects to edit when the file is added again.
+        editing.DeleteFileCommand.Execute(file);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 0);
+        await AddAsync(editing, file.FullFileName);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == placed);
+        Assert.Contains(editor.CanvasContext.CanvasObjects.OfType<TextCanvasObject>(), again => again is { Text: "Solo", IsBold: true });
+
+        // The pages' thumbnails show the objects over the pages.
+        var pagination = await ShowAsync(_tools.PaginationViewModel);
+        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel?.Pages.Count == 2 && pagination.PagesViewModel.Pages[0].OverlayCanvasObjects.Count > 0);
+        Assert.Contains(pagination.PagesViewModel!.Pages[0].OverlayCanvasObjects, shown => shown is TextCanvasObject { Text: "Solo" });
+    }
+
+    [AvaloniaFact]
     public async Task Pages_are_cropped_uncropped_rotated_counter_rotated_and_deskewed()
     {
         var cropping = await ShowAsync(_tools.TabViewModels.OfType<CroppingViewModel>().Single());
