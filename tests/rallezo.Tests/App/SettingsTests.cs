@@ -10,8 +10,10 @@ using rallezo.ViewModels.Navigation;
 using rallezo.ViewModels.Settings.Ensemble;
 using rallezo.ViewModels.Settings.Instrument;
 using rallezo.ViewModels.Settings.Section;
+using rallezo.ViewModels.Settings.Integrations;
 using rallezo.ViewModels.Settings.File;
 using rallezo.Services.Ensembles.BuiltIn;
+using rallezo.Services.Integrations;
 using rallezo.ViewModels.Settings.PageTemplate;
 using rallezo.ViewModels.Settings.Instrumentation;
 using rallezo.Services.Settings;
@@ -527,6 +529,92 @@ public sealed class SettingsTests
             Assert.Equal(chineseTemplate,
                 (await db.FileNamingProfiles.SingleAsync(p => p.EnsembleId == ChineseOrchestra.EnsembleId)).FileNameTemplate);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Catalogue_keys_and_choices_are_saved_and_a_catalogue_turned_on_needs_its_keys()
+    {
+        var settingsService = Container.GetRequiredService<ISettingsService>();
+        var settings = await OpenSettingsAsync("ApisSettings");
+        var apis = Assert.IsType<ApisSettingsViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+
+        var (layout, provider) = (apis.SearchLayout, apis.DefaultSearchProvider);
+        apis.HasDaniels = true;
+        Assert.Contains("API ID required", apis.Problems);
+        Assert.Contains("API token required", apis.Problems);
+        apis.DanielsApiId = " test-id ";
+        apis.DanielsApiToken = "test-token";
+        apis.HasAv = true;
+        apis.AvApiKey = "test-key";
+        apis.AvEpicId = "test-epic";
+        apis.AvBaseUrl = "https://example.com";
+        Assert.Contains("Base URL invalid", apis.Problems);
+        apis.AvBaseUrl = "https://test.artsvision.net";
+        await InDialogAsync<AddSeparatorDialogViewModel>(apis.AddSeparatorCommand.Execute(apis.AvDetailSeparators), dialog => dialog.Separator = ";");
+        apis.DefaultSearchProvider = LibraryDatabaseType.Daniels;
+        apis.SearchLayout = layout == SearchLayout.List ? SearchLayout.Card : SearchLayout.List;
+        Assert.False(apis.HasErrors);
+        await SaveAsync(settings);
+
+        Assert.True(await settingsService.ReadSettingAsync<bool>("ApisSettings.HasDaniels"));
+        Assert.Equal("test-id", await settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiId"));
+        Assert.Equal("test-token", await settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiToken"));
+        Assert.Equal("https://test.artsvision.net", await settingsService.ReadSettingAsync<string>("ApisSettings.AvBaseUrl"));
+        Assert.Contains(";", await settingsService.ReadSettingAsync<string[]>("ApisSettings.AvDetailSeparators"));
+        Assert.Equal(LibraryDatabaseType.Daniels, await settingsService.ReadSettingAsync<LibraryDatabaseType>("ApisSettings.DefaultSearchProvider"));
+        Assert.Equal(apis.SearchLayout, await settingsService.ReadSettingAsync<SearchLayout>("ApisSettings.SearchLayout"));
+
+        // Back off, as the program starts.
+        settings = await OpenSettingsAsync("ApisSettings");
+        apis = Assert.IsType<ApisSettingsViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+        Assert.Equal("test-key", apis.AvApiKey);
+        apis.HasDaniels = apis.HasAv = false;
+        apis.DanielsApiId = apis.DanielsApiToken = apis.AvApiKey = apis.AvEpicId = "";
+        await apis.RemoveSeparatorCommand.Execute([apis.AvDetailSeparators, ";"]);
+        apis.SearchLayout = layout;
+        apis.DefaultSearchProvider = provider;
+        await SaveAsync(settings);
+        Assert.False(await settingsService.ReadSettingAsync<bool>("ApisSettings.HasDaniels"));
+        Assert.Equal(provider, await settingsService.ReadSettingAsync<LibraryDatabaseType>("ApisSettings.DefaultSearchProvider"));
+    }
+
+    [AvaloniaFact]
+    public async Task Save_refuses_while_a_tab_has_errors_naming_them_Cancel_keeps_the_database_and_Save_reinitialises_the_tools()
+    {
+        var settingsService = Container.GetRequiredService<ISettingsService>();
+        var main = await MainAsync();
+        var settings = await OpenSettingsAsync("ApisSettings");
+        using var dialogs = new Dialogs();
+        var apis = Assert.IsType<ApisSettingsViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+        apis.HasDaniels = true;
+
+        Assert.False(await settings.SettingsNavigationViewModel.SaveSettingsCommand.Execute());
+        var message = Assert.Single(dialogs.Shown).Content;
+        Assert.Contains(apis.Header + ": API ID required", message);
+        Assert.Contains(apis.Header + ": API token required", message);
+        Assert.Same(settings, main.ContentViewModel);
+        await CancelAsync(settings);
+        Assert.False(await settingsService.ReadSettingAsync<bool>("ApisSettings.HasDaniels"));
+
+        // A quick instrumentation saved shows in the file naming tool, which Save initialised again.
+        var nav = await ProgramUnderTest.ShowToolsAsync();
+        settings = await OpenSettingsAsync("InstrumentationSettings");
+        await settings.AddOrEditQuickInstrumentationCommand.Execute(null);
+        var editor = Assert.IsType<QuickInstrumentationSettingsEditViewModel>(settings.ContentViewModel);
+        editor.EnglishName = "Test Tools Again";
+        editor.Editor!.Instrumentation = "1 1 1 1";
+        await editor.Editor.UpdateSectionsCommand.Execute();
+        await editor.OKCommand.Execute();
+        await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        Assert.DoesNotContain(nav.FileNamingViewModel.QuickInstrumentations, q => q.EnglishDisplayName == "Test Tools Again");
+        await SaveAsync(settings);
+        var shown = Assert.Single(nav.FileNamingViewModel.QuickInstrumentations, q => q.EnglishDisplayName == "Test Tools Again");
+
+        settings = await OpenSettingsAsync("InstrumentationSettings");
+        var tab = settings.SettingsNavigationViewModel.InstrumentationSettingsViewModel;
+        tab.RemoveQuickInstrumentationCommand.Execute(tab.QuickInstrumentations.Single(q => q.Id == shown.Id));
+        await SaveAsync(settings);
+        Assert.DoesNotContain(nav.FileNamingViewModel.QuickInstrumentations, q => q.EnglishDisplayName == "Test Tools Again");
     }
 
     /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
