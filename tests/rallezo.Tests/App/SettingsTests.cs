@@ -16,6 +16,12 @@ using rallezo.Services.Ensembles.BuiltIn;
 using rallezo.Services.Integrations;
 using rallezo.ViewModels.Settings.PageTemplate;
 using rallezo.ViewModels.Settings.Instrumentation;
+using rallezo.ViewModels.Settings.Transfer;
+using rallezo.ViewModels.Dialogs;
+using rallezo.Services.SettingsExchange.Models;
+using rallezo.Lang;
+using System.IO.Compression;
+using System.Text.Json;
 using rallezo.Services.Settings;
 using rallezo.Services.QuickInstrumentations;
 using rallezo.Services.InstrumentationParsing;
@@ -615,6 +621,167 @@ public sealed class SettingsTests
         tab.RemoveQuickInstrumentationCommand.Execute(tab.QuickInstrumentations.Single(q => q.Id == shown.Id));
         await SaveAsync(settings);
         Assert.DoesNotContain(nav.FileNamingViewModel.QuickInstrumentations, q => q.EnglishDisplayName == "Test Tools Again");
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_are_exported_to_a_package_and_the_chosen_areas_imported_back_reinitialising_the_tools()
+    {
+        var settingsService = Container.GetRequiredService<ISettingsService>();
+        var window = await ProgramUnderTest.StartedAsync();
+        var main = await MainAsync();
+        var search = (await ProgramUnderTest.ShowToolsAsync()).FileNamingViewModel.DatabaseSearchViewModel;
+        var layout = await settingsService.ReadSettingAsync<SearchLayout>(ApisSettings.SearchLayout);
+        var twoUp = await settingsService.ReadSettingAsync<bool>(PaginationSettings.DisplayTwoPagePartsAsTwoUp);
+        var exported = layout == SearchLayout.List ? SearchLayout.Card : SearchLayout.List;
+        var package = Path.Join(Directory.CreateTempSubdirectory("rallezo-settings-").FullName, "mine.oltksettings");
+        await File.WriteAllBytesAsync(package, []);
+        await ProgramUnderTest.WaitUntil(() => search.SearchLayout == layout);
+        try
+        {
+            // Exported to the file chosen in the save picker.
+            await settingsService.UpdateSettingAsync(ApisSettings.SearchLayout, exported);
+            var settings = await OpenSettingsAsync("SettingsTransfer");
+            var transfer = Assert.IsType<SettingsTransferViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+            using (Interactions.Interactions.ShowSaveSettingsPackageDialog.RegisterHandler(async c =>
+                       c.SetOutput(await window.StorageProvider.TryGetFileFromPathAsync(new Uri(package)))))
+            {
+                await InLoadingDialogAsync(transfer.ExportSettingsCommand.Execute(), "SettingsExportComplete");
+            }
+            using (var zip = ZipFile.OpenRead(package))
+            {
+                Assert.Equal(["manifest.json", "settings.json"], zip.Entries.Select(e => e.FullName).Order());
+                using var manifest = JsonDocument.Parse(zip.GetEntry("manifest.json")!.Open());
+                Assert.Equal(2, manifest.RootElement.GetProperty("formatVersion").GetInt32());
+                Assert.Equal(7, manifest.RootElement.GetProperty("contents").GetArrayLength());
+            }
+
+            // Changed since: the layout, in the area taken back, and a pagination setting, in an area left out.
+            await settingsService.UpdateSettingAsync(ApisSettings.SearchLayout, layout);
+            await settingsService.UpdateSettingAsync(PaginationSettings.DisplayTwoPagePartsAsTwoUp, !twoUp);
+            Assert.Equal(layout, search.SearchLayout);
+
+            using var picker = Interactions.Interactions.ShowFilePicker.RegisterHandler(async c =>
+                c.SetOutput([(await window.StorageProvider.TryGetFileFromPathAsync(new Uri(package)))!]));
+            var import = transfer.ImportSettingsCommand.Execute().ToTask();
+            await CloseLoadingDialogAsync("SettingsImportPackageValidated");
+            var (dialog, preview) = await DialogAsync<SettingsImportPreviewViewModel>();
+            Assert.Equal("mine.oltksettings", preview.FileName);
+            Assert.Equal(7, preview.DomainPlans.Count);
+            Assert.True(preview.CanImportCredentials && preview.ImportCredentials);
+            // Read against the database it was made from, only what changed since is planned as a change (the
+            // quick instrumentations' seeded display order, with its gaps, is always renumbered).
+            Assert.Equal(1, preview.DomainPlans.Single(d => d.Domain == SettingsPackageContentType.Integrations).UpdatedCount);
+            Assert.All(preview.DomainPlans.Where(d => d.Domain is not (SettingsPackageContentType.Integrations
+                    or SettingsPackageContentType.Pagination or SettingsPackageContentType.Instrumentation)),
+                d => Assert.False(d.HasChanges, d.Name));
+            preview.ToggleAllDomainsCommand.Execute().Subscribe();
+            Assert.False(preview.CanImport);
+            preview.DomainPlans.Single(d => d.Domain == SettingsPackageContentType.Integrations).IsSelected = true;
+            await PressAsync(dialog, "PrimaryButton");
+            await CloseLoadingDialogAsync("SettingsImportComplete");
+            await import;
+
+            // The chosen area written, the other kept, and the tools initialised again from the database.
+            await ProgramUnderTest.WaitUntil(() => main.ContentViewModel is MainNavigationHostViewModel
+                { ContentViewModel: MainNavigationViewModel });
+            Assert.Equal(exported, await settingsService.ReadSettingAsync<SearchLayout>(ApisSettings.SearchLayout));
+            Assert.Equal(!twoUp, await settingsService.ReadSettingAsync<bool>(PaginationSettings.DisplayTwoPagePartsAsTwoUp));
+            Assert.Equal(exported, search.SearchLayout);
+        }
+        finally
+        {
+            await settingsService.UpdateSettingAsync(ApisSettings.SearchLayout, layout);
+            await settingsService.UpdateSettingAsync(PaginationSettings.DisplayTwoPagePartsAsTwoUp, twoUp);
+            if (main.ContentViewModel is SettingsNavigationHostViewModel open)
+                await CancelAsync(open);
+            await SaveAsync(await OpenSettingsAsync("SettingsTransfer"));
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_package_from_a_newer_version_or_not_a_package_is_refused_with_its_message()
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        var main = await MainAsync();
+        var folder = Directory.CreateTempSubdirectory("rallezo-settings-").FullName;
+        var newer = Path.Join(folder, "newer.oltksettings");
+        using (var zip = ZipFile.Open(newer, ZipArchiveMode.Create))
+        {
+            await using (var manifest = zip.CreateEntry("manifest.json").Open())
+                await JsonSerializer.SerializeAsync(manifest, new
+                {
+                    format = "rallezo.settings", formatVersion = 3, packageId = Guid.NewGuid(), createdUtc = DateTimeOffset.UtcNow,
+                    applicationVersion = "9.0.0", platform = "MacOS", contents = new[] { SettingsPackageContentType.Pagination },
+                    containsCredentials = false, containsPrinterDriverSettings = false
+                });
+            await using (var contents = zip.CreateEntry("settings.json").Open())
+                await contents.WriteAsync("{}"u8.ToArray());
+        }
+        var broken = Path.Join(folder, "broken.oltksettings");
+        await File.WriteAllTextAsync(broken, "not a package");
+
+        var settings = await OpenSettingsAsync("SettingsTransfer");
+        var transfer = Assert.IsType<SettingsTransferViewModel>(settings.SettingsNavigationViewModel.SelectedTabViewModel);
+        var translation = Container.GetRequiredService<TranslationSource>();
+        foreach (var (file, reason) in new[]
+                 {
+                     (newer, "This settings package was created by a newer version of RALLEZO."),
+                     (broken, "The selected file is not a valid RALLEZO settings package.")
+                 })
+        {
+            using var picker = Interactions.Interactions.ShowFilePicker.RegisterHandler(async c =>
+                c.SetOutput([(await window.StorageProvider.TryGetFileFromPathAsync(new Uri(file)))!]));
+            var message = await InLoadingDialogAsync(transfer.ImportSettingsCommand.Execute(), null);
+            Assert.Equal(translation.GetString("SettingsImportPackageReadFailed", reason), message);
+            // No preview came up, and settings stay open.
+            Assert.DoesNotContain(window.GetVisualDescendants().OfType<FAContentDialog>(), _ => true);
+            Assert.Same(settings, main.ContentViewModel);
+        }
+        await CancelAsync(settings);
+    }
+
+    /// <summary>The content dialog on screen whose content works for a <typeparamref name="TContent"/>, once one is.</summary>
+    private static async Task<(FAContentDialog, TContent)> DialogAsync<TContent>()
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        FAContentDialog? Find() => window.GetVisualDescendants().OfType<FAContentDialog>()
+            .SingleOrDefault(d => (d.Content as Control)?.DataContext is TContent);
+        await ProgramUnderTest.WaitUntil(() => Find() is not null);
+        var dialog = Find()!;
+        return (dialog, (TContent)((Control)dialog.Content!).DataContext!);
+    }
+
+    private static async Task PressAsync(FAContentDialog dialog, string button)
+    {
+        (await ProgramUnderTest.StartedAsync()).UpdateLayout();
+        var pressed = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == button);
+        Assert.True(pressed.IsEffectivelyEnabled);
+        pressed.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    /// <summary>
+    /// Waits for the loading dialog to finish its work, checks it ended with the given message key (any
+    /// message when null) and closes it, as the user does; gives back the message it showed.
+    /// </summary>
+    private static async Task<string> CloseLoadingDialogAsync(string? messageKey)
+    {
+        var (dialog, loading) = await DialogAsync<LoadingDialogContentViewModel>();
+        await ProgramUnderTest.WaitUntil(() => !loading.IsLoading);
+        if (messageKey is not null)
+            Assert.Equal(Container.GetRequiredService<TranslationSource>()[messageKey], loading.Message);
+        var message = loading.Message;
+        await PressAsync(dialog, "CloseButton");
+        var window = await ProgramUnderTest.StartedAsync();
+        await ProgramUnderTest.WaitUntil(() => !window.GetVisualDescendants().Contains(dialog));
+        return message;
+    }
+
+    private static async Task<string> InLoadingDialogAsync(IObservable<RxVoid> command, string? messageKey)
+    {
+        var done = command.ToTask();
+        var message = await CloseLoadingDialogAsync(messageKey);
+        await done;
+        return message;
     }
 
     /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>

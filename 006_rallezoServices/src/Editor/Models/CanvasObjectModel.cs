@@ -79,6 +79,7 @@ public class CanvasObjectModel
                 TextAlignment = partNumbersCanvasObject.TextAlignment,
 
                 TotalStyle = partNumbersCanvasObject.TotalStyle,
+                IsDeskNumber = partNumbersCanvasObject.IsDeskNumber,
                 FractionBarDisplayType = partNumbersCanvasObject.FractionBarDisplayType,
             },
             PageNumbersCanvasObject pageNumbersCanvasObject => new PageNumbersCanvasObjectModel()
