@@ -13,6 +13,8 @@ using Xunit;
 [assembly: AvaloniaTestApplication(typeof(rallezo.Tests.App.ProgramUnderTest))]
 // One program, started once, on one UI thread for every test: ReactiveUI's main-thread scheduler is bound to the first dispatcher.
 [assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
+// Tests of different classes would otherwise take turns on that one UI thread at each await, sharing its window.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace rallezo.Tests.App;
 
