@@ -357,6 +357,11 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     public bool IsRegionSelectionAdornerVisible => _isRegionSelectionAdornerVisible.Value;
     public bool IsRegionSelectMode => _isRegionSelectMode.Value;
     /// <summary>
+    /// The colour of the region's dashed outline; the region canvas is filled with a see-through brush of it so that
+    /// presses anywhere on the page reach it while a region is being selected.
+    /// </summary>
+    public Avalonia.Media.Color OutlineColor => Avalonia.Media.Colors.Black;
+    /// <summary>
     /// The setter always turns freeform drawing off and cancels placing, even when the mode is
     /// unchanged. It raises the derived mode flags, clears the region when leaving Region mode, and
     /// deselects the canvas object when leaving Object mode.
