@@ -69,6 +69,10 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         foreach (var file in files.FilesContext.Files) file.IsSelected = true;
         if (files.FilesContext.Files.Count > 0) files.ClearFilesCommand.Execute(null);
         await ProgramUnderTest.WaitUntil(() => files.FilesContext.Files.Count == 0);
+        // Objects for every file outlive the files: the editor is left as empty as it was found.
+        var editor = _tools.EditingViewModel.EditorViewModel;
+        await files.History.WaitTillIdleAsync();
+        editor.DeleteCanvasObjects([.. editor.CanvasContext.CanvasObjects]);
         await _tools.ForgetHistoryAsync();
         _answers.Dispose();
         _tools.SelectedTabViewModel = _tools.FileNamingViewModel;
@@ -242,8 +246,11 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
             return canvas.GetRealizedContainers().Count(shown => shown.IsEffectivelyVisible && shown.Bounds.Width + shown.Bounds.Height > 0) == 15;
         });
 
-        // Selected, moved, nudged, duplicated, deleted; its properties edited.
-        editor.SelectCanvasObject(rectangle);
+        // Selected by a click on the page, moved, nudged, duplicated, deleted; its properties edited.
+        Avalonia.Point OnPage(double x, double y) => Avalonia.VisualExtensions.TranslatePoint(canvas, new(x, y), _window)!.Value;
+        _window.MouseDown(OnPage(150, 230), MouseButton.Left);
+        _window.MouseUp(OnPage(150, 230), MouseButton.Left);
+        Assert.Same(rectangle, editor.CanvasContext.SelectedCanvasObject);
         editor.BeginCanvasObjectTransform();
         rectangle.X += 20;
         rectangle.Width += 10;
@@ -262,16 +269,32 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         view.CopyButton_Click(null, new RoutedEventArgs());
         view.PasteButton_Click(null, new RoutedEventArgs());
         await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 2);
-        editor.SelectionMode = SelectionMode.RegionSelect;
-        (editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight) = (50, 50, 250, 100);
+        // A region dragged out over the page is copied and comes back as an image; one is cut, one blanked.
+        editor.IsRectangleRegionSelectMode = true;
+        _window.UpdateLayout();
+        _window.MouseDown(OnPage(50, 50), MouseButton.Left);
+        _window.MouseMove(OnPage(150, 100), RawInputModifiers.LeftMouseButton);
+        _window.MouseMove(OnPage(300, 150), RawInputModifiers.LeftMouseButton);
+        _window.MouseUp(OnPage(300, 150), MouseButton.Left);
+        Assert.Equal((50, 50, 250, 100), (Math.Round(editor.SelectedRegionLeft), Math.Round(editor.SelectedRegionTop), Math.Round(editor.SelectedRegionWidth), Math.Round(editor.SelectedRegionHeight)));
+        _window.UpdateLayout();
+        Assert.True(_window.GetVisualDescendants().OfType<Canvas>().Single(shown => shown.Name == "SelectionAdornerCanvas")
+            .GetVisualDescendants().OfType<RelativePanel>().Single().IsEffectivelyVisible);
         view.CopyButton_Click(null, new RoutedEventArgs());
         editor.SelectionMode = SelectionMode.ObjectSelect;
         view.PasteButton_Click(null, new RoutedEventArgs());
         await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<ImageCanvasObject>().Count() == 2);
-        editor.SelectionMode = SelectionMode.RegionSelect;
+        editor.IsRectangleRegionSelectMode = true;
+        (editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight) = (50, 400, 100, 100);
+        view.CutButton_Click(null, new RoutedEventArgs());
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 3);
+        editor.SelectionMode = SelectionMode.ObjectSelect;
+        view.PasteButton_Click(null, new RoutedEventArgs());
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<ImageCanvasObject>().Count() == 3);
+        editor.IsRectangleRegionSelectMode = true;
         (editor.SelectedRegionLeft, editor.SelectedRegionTop, editor.SelectedRegionWidth, editor.SelectedRegionHeight) = (400, 400, 100, 100);
         view.DeleteButton_Click(null, new RoutedEventArgs());
-        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 3);
+        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count() == 4);
         editor.SelectionMode = SelectionMode.ObjectSelect;
         var placed = editor.CanvasContext.CanvasObjects.Count;
 
@@ -287,9 +310,10 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == placed);
         Assert.Contains(editor.CanvasContext.CanvasObjects.OfType<TextCanvasObject>(), again => again is { Text: "Solo", IsBold: true });
 
-        // The pages' thumbnails show the objects over the pages.
+        // The pages' thumbnails, drawn again after a page step, show the objects over the pages.
         var pagination = await ShowAsync(_tools.PaginationViewModel);
-        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel?.Pages.Count == 2 && pagination.PagesViewModel.Pages[0].OverlayCanvasObjects.Count > 0);
+        await RunAsync(pagination, pagination.DuplicatePageCommand, 1);
+        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel?.Pages.Count == 3 && pagination.PagesViewModel.Pages[0].OverlayCanvasObjects.Count > 0);
         Assert.Contains(pagination.PagesViewModel!.Pages[0].OverlayCanvasObjects, shown => shown is TextCanvasObject { Text: "Solo" });
     }
 
