@@ -110,18 +110,14 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         // The templates name Arial, which this machine lacks: they are set to an installed font as the settings would.
         var editorService = Container.GetRequiredService<IEditorService>();
         var templates = new[] { DefaultCanvasTemplateSettings.BlankPageForTurnCanvasTemplateId, DefaultCanvasTemplateSettings.FrontCoverCanvasTemplateId };
-        var kept = new List<CanvasTemplateModel>();
-        foreach (var id in templates) kept.Add(await editorService.GetCanvasTemplateAsync(id));
+        // The templates are saved as a whole set (a template left out of it is deleted), and put back as they were.
+        var kept = (await editorService.GetCanvasTemplatesAsync()).ToList();
         try
         {
-            var changed = new List<CanvasTemplateModel>();
-            foreach (var id in templates)
-            {
-                var template = await editorService.GetCanvasTemplateAsync(id);
+            var changed = (await editorService.GetCanvasTemplatesAsync()).ToList();
+            foreach (var template in changed.Where(template => templates.Contains(template.Id)))
                 foreach (var text in template.CanvasObjects.OfType<TextFormattingCanvasObjectModel>())
                     text.Font = "DejaVu Sans";
-                changed.Add(template);
-            }
             await editorService.SaveCanvasTemplatesAsync(changed);
 
             await RunAsync(pagination, pagination.InsertBlankPageForTurnCommand, 1);
