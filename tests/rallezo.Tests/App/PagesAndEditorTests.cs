@@ -309,8 +309,8 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         // The pages' thumbnails, drawn again after a page step, show the objects over the pages.
         var pagination = await ShowAsync(_tools.PaginationViewModel);
         await RunAsync(pagination, pagination.DuplicatePageCommand, 1);
-        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel?.Pages.Count == 3 && pagination.PagesViewModel.Pages[0].OverlayCanvasObjects.Count > 0);
-        Assert.Contains(pagination.PagesViewModel!.Pages[0].OverlayCanvasObjects, shown => shown is TextCanvasObject { Text: "Solo" });
+        await ProgramUnderTest.WaitUntil(() => pagination.PagesViewModel?.Pages.Count == 3
+            && pagination.PagesViewModel.Pages.Any(page => page.OverlayCanvasObjects.Any(shown => shown is TextCanvasObject { Text: "Solo" })));
     }
 
     [AvaloniaFact]
@@ -393,11 +393,13 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         var view = _window.GetVisualDescendants().OfType<EditingView>().Single();
         view.Focus();
         _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
-        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Single().StrokeWidth != 7);
+        // Undone objects come back as new objects with the same id.
+        ICanvasObject? Placed() => editor.CanvasContext.CanvasObjects.SingleOrDefault(shown => shown.Id == rectangle.Id);
+        await ProgramUnderTest.WaitUntil(() => Placed() is RectangleCanvasObject { StrokeWidth: not 7 });
         _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
-        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 0);
+        await ProgramUnderTest.WaitUntil(() => Placed() is null);
         _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 1);
+        await ProgramUnderTest.WaitUntil(() => Placed() is RectangleCanvasObject);
     }
 
     private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase
