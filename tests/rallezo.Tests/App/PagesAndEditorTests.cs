@@ -106,8 +106,7 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         // The templates name Arial, which this machine lacks: they are set to an installed font as the settings would.
         var editorService = Container.GetRequiredService<IEditorService>();
         var templates = new[] { DefaultCanvasTemplateSettings.BlankPageForTurnCanvasTemplateId, DefaultCanvasTemplateSettings.FrontCoverCanvasTemplateId };
-        var kept = new List<CanvasTemplateModel>();
-        foreach (var id in templates) kept.Add(await editorService.GetCanvasTemplateAsync(id));
+        var kept = (await editorService.GetCanvasTemplatesAsync()).ToList();
         try
         {
             var changed = new List<CanvasTemplateModel>();
@@ -118,7 +117,7 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
                     text.Font = "DejaVu Sans";
                 changed.Add(template);
             }
-            await editorService.SaveCanvasTemplatesAsync(changed);
+            await editorService.SaveCanvasTemplatesAsync(kept.Where(t => !templates.Contains(t.Id)).Concat(changed).ToList());
 
             await RunAsync(pagination, pagination.InsertBlankPageForTurnCommand, 1);
             Assert.Equal([400, 400, 400, 410, 420, 510], Widths(file));
