@@ -20,7 +20,9 @@ using rallezo.Views;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using rallezo.Domain;
+using rallezo.Domain.Entities;
 using rallezo.Services.Settings;
+using rallezo.Services.Ensembles;
 using Xunit;
 using Asks = rallezo.Interactions.Interactions;
 
@@ -30,8 +32,19 @@ namespace rallezo.Tests.App;
 /// The file jobs - adding PDFs, naming parts, tacet sheets, splitting, export, library search - run from their
 /// screens in the program's own window, on PDFs made here.
 /// </summary>
-public sealed class FileJobsTests
+public sealed class FileJobsTests : IAsyncDisposable
 {
+    private MainNavigationHostViewModel? _host;
+    private INavigationViewModelBase? _shownBefore;
+
+    /// <summary>The host shows again what it showed before the test showed the tools.</summary>
+    public ValueTask DisposeAsync()
+    {
+        if (_host is not null)
+            _host.ContentViewModel = _shownBefore;
+        return ValueTask.CompletedTask;
+    }
+
     [AvaloniaFact]
     public async Task PDFs_dropped_on_a_tool_are_opened_in_name_order_as_one_undoable_step_and_others_are_refused()
     {
@@ -98,6 +111,10 @@ public sealed class FileJobsTests
     {
         var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
         var naming = navigation.FileNamingViewModel;
+        // The quick instrumentation and scheme are the symphony orchestra's: it is chosen, and File naming waits
+        // until it has loaded it (after any reload a settings change or another choice started).
+        await ProgramUnderTest.Current.Container.GetRequiredService<ICurrentEnsemble>().SetAsync(BuiltInEnsembles.SymphonyOrchestraId);
+        await naming.InitialiseAsync();
         var folder = NewFolder();
         var scans = new[] { MakePdf(folder, "scan c.pdf", 1), MakePdf(folder, "scan a.pdf", 1), MakePdf(folder, "scan b.pdf", 2) };
         try
@@ -395,10 +412,12 @@ public sealed class FileJobsTests
     }
 
     /// <summary>The program's window showing the tools, with the tab <paramref name="tab"/> picks.</summary>
-    private static async Task<(MainWindow Window, MainNavigationViewModel Navigation)> ShowAsync(
+    private async Task<(MainWindow Window, MainNavigationViewModel Navigation)> ShowAsync(
         Func<MainNavigationViewModel, rallezo.ViewModels.TabViewModelBase> tab)
     {
         var window = await ProgramUnderTest.StartedAsync();
+        _host = (MainNavigationHostViewModel)((rallezo.ViewModels.MainWindowViewModel)window.DataContext!).ContentViewModel!;
+        _shownBefore = _host.ContentViewModel;
         var navigation = await ProgramUnderTest.ShowToolsAsync();
         // The window takes the program's dialogs once it has loaded; handlers a test adds after that come first.
         await ProgramUnderTest.WaitUntil(() => window.IsLoaded);
