@@ -150,9 +150,18 @@ api.MapPost("/send_diagnostics", async (HttpContext http) =>
     return Results.Ok(new { id = Path.GetFileName(folder) });
 });
 
-// No catalogue is held here, so a search, or a look-up by work id, finds no work.
-api.MapGet("/search_zinfonia", (HttpContext http, string? json) =>
+// The search is handed on to Zinfonia where the ZinfoniaUrl setting names it (the library catalogues' stand-in);
+// without one no catalogue is held here, so a search, or a look-up by work id, finds no work.
+var zinfoniaUrl = app.Configuration["ZinfoniaUrl"];
+api.MapGet("/search_zinfonia", async (HttpContext http, string? json) =>
 {
+    if (!string.IsNullOrEmpty(zinfoniaUrl))
+    {
+        using var zinfonia = new HttpClient();
+        var answer = await zinfonia.GetAsync($"{zinfoniaUrl}?json={Uri.EscapeDataString(json ?? "")}");
+        return Results.Content(await answer.Content.ReadAsStringAsync(), "application/json", statusCode: (int)answer.StatusCode);
+    }
+
     ZinfoniaWorkSearch? search = null;
     try
     {

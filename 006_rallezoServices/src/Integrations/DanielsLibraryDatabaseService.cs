@@ -62,7 +62,8 @@ namespace rallezo.Services.Integrations
         private async Task<DanielsWork[]> FetchSearchResultsAsync(string composer, string title)
         {
             // URL of the remote JSON data
-            string url = "https://api.daniels-orchestral.com/v3/search";
+            string baseUrl = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsBaseUrl");
+            string url = $"{baseUrl?.TrimEnd('/')}/v3/search";
             
             // Define the authorization
             string apiId = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiId");
@@ -161,7 +162,8 @@ namespace rallezo.Services.Integrations
         public async Task<DanielsWorkDetail> FetchWorkDetail(string id)
         {
             // URL of the remote JSON data
-            string url = "https://api.daniels-orchestral.com/v3/fetch";
+            string baseUrl = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsBaseUrl");
+            string url = $"{baseUrl?.TrimEnd('/')}/v3/fetch";
             
             // Define the authorization
             string apiId = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiId");

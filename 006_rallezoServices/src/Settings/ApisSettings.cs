@@ -20,6 +20,7 @@ public static class ApisSettings
     public const string HasDaniels                              = "ApisSettings.HasDaniels";
     public const string DanielsApiId                            = "ApisSettings.DanielsApiId";
     public const string DanielsApiToken                         = "ApisSettings.DanielsApiToken";
+    public const string DanielsBaseUrl                          = "ApisSettings.DanielsBaseUrl";
     public const string HasZinfonia                             = "ApisSettings.HasZinfonia";
     public const string ZinfoniaKey                             = "ApisSettings.ZinfoniaKey";
     public const string SearchLayout                            = "ApisSettings.SearchLayout";

@@ -300,6 +300,7 @@ public class SeedService
         await _settingsService.CreateSettingIfNotInDatabaseAsync<bool>("ApisSettings.HasDaniels", false);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.DanielsApiId", "");
         await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.DanielsApiToken", "");
+        await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.DanielsBaseUrl", "https://api.daniels-orchestral.com");
         await _settingsService.CreateSettingIfNotInDatabaseAsync<bool>("ApisSettings.HasZinfonia", true);
         await _settingsService.CreateSettingIfNotInDatabaseAsync("ApisSettings.ZinfoniaKey", "YOUR_ZINFONIA_KEY");
 

@@ -22,6 +22,9 @@ using Microsoft.Extensions.DependencyInjection;
 using rallezo.Domain;
 using rallezo.Domain.Entities;
 using rallezo.Services.Settings;
+using rallezo.Services.Integrations;
+using rallezo.Services.Auth;
+using System.Reflection;
 using rallezo.Services.Ensembles;
 using Xunit;
 using Asks = rallezo.Interactions.Interactions;
@@ -380,6 +383,118 @@ public sealed class FileJobsTests : IAsyncDisposable
             await navigation.ForgetHistoryAsync();
         }
     }
+
+    [AvaloniaFact]
+    public async Task Each_library_catalogue_finds_the_work_typed_and_applying_it_fills_the_work_and_sections()
+    {
+        var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
+        var naming = navigation.FileNamingViewModel;
+        var search = naming.DatabaseSearchViewModel;
+        var settings = ProgramUnderTest.Current.Container.GetRequiredService<ISettingsService>();
+        var catalogues = $"http://127.0.0.1:{FreePort()}";
+        using var catalogueServer = await StartLibraryCataloguesAsync(catalogues);
+        // Zinfonia is asked through the vendor's API, which hands the search on.
+        Environment.SetEnvironmentVariable("ZinfoniaUrl", $"{catalogues}/zinfonia/search");
+        using var accountServer = await ProgramUnderTest.StartAccountServerAsync();
+        Environment.SetEnvironmentVariable("ZinfoniaUrl", null);
+        (string Key, object Value)[] pointedHere =
+        [
+            ("ApisSettings.HasAv", true), ("ApisSettings.AvBaseUrl", $"{catalogues}/artsvision"),
+            ("ApisSettings.HasDaniels", true), ("ApisSettings.DanielsBaseUrl", $"{catalogues}/daniels"),
+            ("ApisSettings.HasZinfonia", true),
+        ];
+        var before = new List<(string, object)>();
+        var hadOrchestrator = naming.WorkViewModel.HasOrchestrator;
+        foreach (var (key, value) in pointedHere)
+        {
+            before.Add((key, value is bool ? await settings.ReadSettingAsync<bool>(key) : await settings.ReadSettingAsync<string>(key)));
+            await Save(key, value);
+        }
+        Task Save(string key, object value) => value is bool flag
+            ? settings.UpdateSettingAsync(key, flag)
+            : settings.UpdateSettingAsync(key, (string)value);
+        try
+        {
+            await search.Initialise();
+            var composer = window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "SearchComposer");
+            var title = window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "SearchTitle");
+            foreach (var catalogue in new[] { LibraryDatabaseType.ArtsVision, LibraryDatabaseType.Daniels })
+            {
+                search.SelectedSearchChoice = search.SearchChoices.Single(c => c.LibraryDatabaseType == catalogue);
+                composer.Text = "mussorgsky";
+                title.Text = "pictures";
+                await ProgramUnderTest.WaitUntil(() => !search.IsBusy && search.SearchResults.Count == 1);
+                Assert.Equal("Pictures at an Exhibition", search.SelectedSearchResult.Title);
+
+                await search.ApplySearchResultCommand.Execute(search.SelectedSearchResult);
+                await ProgramUnderTest.WaitUntil(() => naming.WorkViewModel.Title == "Pictures at an Exhibition"
+                                                       && !naming.IsBuildingFileNames && naming.NewFiles.Count > 0);
+                Assert.Equal(("Mussorgsky", "Modest"), (naming.WorkViewModel.ComposerLastName, naming.WorkViewModel.ComposerFirstName));
+                Assert.Equal(Orchestrator.Yes, naming.WorkViewModel.HasOrchestrator);
+                Assert.Contains("Ravel", naming.WorkViewModel.OrchestratorFullNameReverse);
+                // The catalogue's parts fill the sections: three of each woodwind, four horns, the strings.
+                var filled = naming.Sections.Where(s => s.NumberOfPlayersInSection > 0).ToList();
+                Assert.StartsWith("3 3 3 3 - 4 3 3 1 -", naming.Instrumentation);
+                Assert.Equal(16, filled.Count);
+
+                composer.Text = "";
+                title.Text = "";
+                await ClearNamingAsync(navigation);
+            }
+        }
+        finally
+        {
+            foreach (var (key, value) in before)
+                await Save(key, value);
+            await search.Initialise();
+            await ProgramUnderTest.Current.Container.GetRequiredService<IAuthService>().SignOutAsync();
+            await ClearNamingAsync(navigation);
+            naming.WorkViewModel.HasOrchestrator = hadOrchestrator;
+            foreach (var server in new[] { catalogueServer, accountServer })
+            {
+                server.Kill(true);
+                await server.WaitForExitAsync();
+            }
+        }
+    }
+
+
+    /// <summary>Starts the library catalogues' stand-in, built beside the tests' project, on <paramref name="url"/>.</summary>
+    private static async Task<System.Diagnostics.Process> StartLibraryCataloguesAsync(string url)
+    {
+        var assembly = typeof(FileJobsTests).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
+            .Single(a => a.Key == "LibraryCatalogues").Value!;
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.ArgumentList.Add(assembly);
+        info.ArgumentList.Add("--urls");
+        info.ArgumentList.Add(url);
+        var server = System.Diagnostics.Process.Start(info)!;
+        server.OutputDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
+        using var http = new HttpClient();
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                await http.GetAsync($"{url}/artsvision/api/getdata/");
+                return server;
+            }
+            catch (HttpRequestException) when (tries < 150 && !server.HasExited)
+            {
+                await Task.Delay(200);
+            }
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
 
     /// <summary>
     /// The tacet sheet's template writes in Arial, which this machine lacks: its texts are set to an installed font, as
