@@ -250,7 +250,9 @@ public sealed class FileJobsTests : IAsyncDisposable
         Dictionary<Guid, string>? fonts = null;
         try
         {
-            await ProgramUnderTest.WaitUntil(() => tacet.IsInitialised);
+            // The parts are the symphony orchestra's: it is chosen, and Tacet waits until it has loaded it.
+            await ProgramUnderTest.Current.Container.GetRequiredService<ICurrentEnsemble>().SetAsync(BuiltInEnsembles.SymphonyOrchestraId);
+            await tacet.InitialiseAsync();
             fonts = await SetTacetSheetFontsAsync(_ => "DejaVu Sans");
             await DropAsync(window, DropTarget(window, tacet), flute);
             // The work is read from the loaded part's name.
