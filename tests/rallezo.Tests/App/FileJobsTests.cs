@@ -393,8 +393,8 @@ public sealed class FileJobsTests : IAsyncDisposable
         var naming = navigation.FileNamingViewModel;
         var search = naming.DatabaseSearchViewModel;
         var settings = ProgramUnderTest.Current.Container.GetRequiredService<ISettingsService>();
-        var catalogues = $"http://127.0.0.1:{FreePort()}";
-        using var catalogueServer = await StartLibraryCataloguesAsync(catalogues);
+        var catalogues = $"http://127.0.0.1:{ProgramUnderTest.FreePort()}";
+        using var catalogueServer = await ProgramUnderTest.StartStandInAsync("LibraryCatalogues", catalogues);
         // Zinfonia is asked through the vendor's API, which hands the search on.
         Environment.SetEnvironmentVariable("ZinfoniaUrl", $"{catalogues}/zinfonia/search");
         using var accountServer = await ProgramUnderTest.StartAccountServerAsync();
@@ -459,44 +459,6 @@ public sealed class FileJobsTests : IAsyncDisposable
             }
         }
     }
-
-
-    /// <summary>Starts the library catalogues' stand-in, built beside the tests' project, on <paramref name="url"/>.</summary>
-    private static async Task<System.Diagnostics.Process> StartLibraryCataloguesAsync(string url)
-    {
-        var assembly = typeof(FileJobsTests).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>()
-            .Single(a => a.Key == "LibraryCatalogues").Value!;
-        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-        info.ArgumentList.Add(assembly);
-        info.ArgumentList.Add("--urls");
-        info.ArgumentList.Add(url);
-        var server = System.Diagnostics.Process.Start(info)!;
-        server.OutputDataReceived += (_, _) => { };
-        server.BeginOutputReadLine();
-        using var http = new HttpClient();
-        for (var tries = 0; ; tries++)
-        {
-            try
-            {
-                await http.GetAsync($"{url}/artsvision/api/getdata/");
-                return server;
-            }
-            catch (HttpRequestException) when (tries < 150 && !server.HasExited)
-            {
-                await Task.Delay(200);
-            }
-        }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
 
     /// <summary>
     /// The tacet sheet's template writes in Arial, which this machine lacks: its texts are set to an installed font, as

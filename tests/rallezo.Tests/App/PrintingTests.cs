@@ -204,7 +204,6 @@ public sealed class PrintingTests : IAsyncLifetime
         Assert.Equal([[5]], Bars(Jobs()[0], 1, portrait: true));
     }
 
-
     [AvaloniaFact]
     public async Task Without_a_configuration_for_the_paper_and_type_print_names_what_to_configure_and_prints_nothing()
     {
@@ -324,16 +323,16 @@ public sealed class PrintingTests : IAsyncLifetime
         Assert.Equal([second, Printer], printer.Printers);
         Assert.Equal(Printer, printer.SinglePrinterModeSelectedPrinter);
 
-        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
+        await ProgramUnderTest.InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
             paper => (paper.Name, paper.WidthMillimeters, paper.HeightMillimeters) = ("Parts", 230, 310));
-        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
+        await ProgramUnderTest.InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(null),
             paper => (paper.Name, paper.WidthMillimeters, paper.HeightMillimeters) = ("Scrap", 100, 100));
         await printer.RemoveCustomPaperCommand.Execute(printer.InUsePapers.Single(p => p.Name == "Scrap"));
-        await InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(printer.InUsePapers.Single(p => p.Name == "Parts")),
+        await ProgramUnderTest.InDialogAsync<AddOrEditPaperDialogViewModel>(printer.AddOrEditCustomPaperCommand.Execute(printer.InUsePapers.Single(p => p.Name == "Parts")),
             paper => paper.Name = "Part sheets");
         var group = printer.PaperConfigurationGroups.Single(g => g.Paper.Name == "Part sheets");
         foreach (var type in new[] { PrintType.SingleSided, PrintType.DoubleSidedLongEdge })
-            await InDialogAsync<AddPrintConfigurationDialogViewModel>(printer.AddConfigurationForPaperCommand.Execute(group),
+            await ProgramUnderTest.InDialogAsync<AddPrintConfigurationDialogViewModel>(printer.AddConfigurationForPaperCommand.Execute(group),
                 dialog => dialog.SelectedPrintType = dialog.AvailablePrintTypes.Single(option => option.Value == type));
         var configurations = printer.PrintConfigurations.Where(c => c.PaperModel.Name == "Part sheets").ToList();
         await printer.RemovePrintConfigurationCommand.Execute(configurations.Single(c => c.PrintType == PrintType.DoubleSidedLongEdge));
@@ -514,21 +513,6 @@ public sealed class PrintingTests : IAsyncLifetime
         // Loaded, the view answers its dialogs.
         await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
         return (settings, shown);
-    }
-
-    /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
-    private static async Task InDialogAsync<TDialog>(IObservable<RxVoid> command, Action<TDialog> fill)
-    {
-        var window = await ProgramUnderTest.StartedAsync();
-        var done = command.ToTask();
-        await ProgramUnderTest.WaitUntil(() => window.GetVisualDescendants().OfType<FAContentDialog>().Any());
-        var dialog = window.GetVisualDescendants().OfType<FAContentDialog>().Single();
-        fill((TDialog)((Control)dialog.Content!).DataContext!);
-        window.UpdateLayout();
-        var primary = dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
-        Assert.True(primary.IsEffectivelyEnabled);
-        primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await done;
     }
 
     /// <summary>Clears the list as the screen's Clear button does, which also resets the screen's choices for all files.</summary>

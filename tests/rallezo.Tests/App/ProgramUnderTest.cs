@@ -2,13 +2,19 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Reactive.Threading.Tasks;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using FluentAvalonia.UI.Controls;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Navigation;
 using rallezo.Views;
 using Xunit;
+using RxVoid = ReactiveUI.Primitives.RxVoid;
 
 [assembly: AvaloniaTestApplication(typeof(rallezo.Tests.App.ProgramUnderTest))]
 // One program, started once, on one UI thread for every test: ReactiveUI's main-thread scheduler is bound to the first dispatcher.
@@ -70,11 +76,13 @@ public static class ProgramUnderTest
     }
 
     /// <summary>Starts the account server stand-in, built beside the tests' project, on <see cref="AccountServerUrl"/> or <paramref name="url"/>.</summary>
-    public static async Task<Process> StartAccountServerAsync(string? url = null)
+    public static Task<Process> StartAccountServerAsync(string? url = null) => StartStandInAsync("AccountServer", url ?? AccountServerUrl);
+
+    /// <summary>Starts the stand-in server named <paramref name="name"/>, built beside the tests' project, on <paramref name="url"/>, once it answers there.</summary>
+    public static async Task<Process> StartStandInAsync(string name, string url)
     {
-        url ??= AccountServerUrl;
         var assembly = typeof(ProgramUnderTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .Single(a => a.Key == "AccountServer").Value!;
+            .Single(a => a.Key == name).Value!;
         var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         info.ArgumentList.Add(assembly);
         info.ArgumentList.Add("--urls");
@@ -83,12 +91,13 @@ public static class ProgramUnderTest
         server.OutputDataReceived += (_, _) => { };
         server.BeginOutputReadLine();
 
+        // Any answer, even "not found", says that the server listens.
         using var http = new HttpClient();
         for (var tries = 0; ; tries++)
         {
             try
             {
-                await http.GetAsync($"{url}/api/.well-known/jwks.json");
+                await http.GetAsync(url);
                 return server;
             }
             catch (HttpRequestException) when (tries < 150 && !server.HasExited)
@@ -96,6 +105,21 @@ public static class ProgramUnderTest
                 await Task.Delay(200);
             }
         }
+    }
+
+    /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
+    public static async Task InDialogAsync<TDialog>(IObservable<RxVoid> command, Action<TDialog> fill)
+    {
+        var window = await ProgramUnderTest.StartedAsync();
+        var done = command.ToTask();
+        await ProgramUnderTest.WaitUntil(() => window.GetVisualDescendants().OfType<FAContentDialog>().Any());
+        var dialog = window.GetVisualDescendants().OfType<FAContentDialog>().Single();
+        fill((TDialog)((Control)dialog.Content!).DataContext!);
+        window.UpdateLayout();
+        var primary = dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
+        Assert.True(primary.IsEffectivelyEnabled);
+        primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await done;
     }
 
     /// <summary>Waits, letting the UI thread run, until <paramref name="done"/> holds.</summary>

@@ -83,25 +83,6 @@ public sealed class SettingsTests
             { ContentViewModel: MainNavigationViewModel });
     }
 
-    /// <summary>
-    /// Answers the program's message dialogs as the user would, keeping what they said. Made once the program has
-    /// started, so it comes before the main window's own handler.
-    /// </summary>
-    private sealed class Dialogs : IDisposable
-    {
-        private readonly IDisposable _handler;
-        public List<ContentDialogParamsModel<string>> Shown { get; } = [];
-
-        public Dialogs(FAContentDialogResult answer = FAContentDialogResult.Primary) =>
-            _handler = Interactions.Interactions.ShowContentDialog.RegisterHandler(context =>
-            {
-                Shown.Add(context.Input);
-                context.SetOutput(answer);
-            });
-
-        public void Dispose() => _handler.Dispose();
-    }
-
     [AvaloniaFact]
     public async Task Ensembles_are_added_duplicated_edited_made_default_and_deleted_through_save()
     {
@@ -317,13 +298,13 @@ public sealed class SettingsTests
         var tab = settings.SettingsNavigationViewModel.InstrumentationSettingsViewModel;
 
         // Punctuation from its dialog: a bracket pair is refused as a left bracket, " ; " is taken as a group separator.
-        await InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.LeftBrackets), dialog =>
+        await ProgramUnderTest.InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.LeftBrackets), dialog =>
         {
             dialog.Separator = "()";
             Assert.False(dialog.CanSave.FirstAsync().Wait());
             dialog.Separator = "〈";
         });
-        await InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.PrimaryInstrumentationSeparators),
+        await ProgramUnderTest.InDialogAsync<AddSeparatorDialogViewModel>(tab.AddSeparatorCommand.Execute(tab.PrimaryInstrumentationSeparators),
             dialog => dialog.Separator = " ; ");
         await tab.RemoveSeparatorCommand.Execute([tab.DoublingSymbols, "="]);
 
@@ -484,12 +465,12 @@ public sealed class SettingsTests
 
         // A section naming group added, renamed and given a section, through their dialogs.
         var groups = file.SectionNamingGroups;
-        await InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.AddGroupCommand.Execute(), dialog => dialog.Name = "Test Group");
+        await ProgramUnderTest.InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.AddGroupCommand.Execute(), dialog => dialog.Name = "Test Group");
         var group = groups.Groups.Single(g => g.Name == "Test Group");
-        await InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.EditGroupCommand.Execute(group), dialog => dialog.Name = "Test Soloists");
+        await ProgramUnderTest.InDialogAsync<EditSectionNamingGroupDialogViewModel>(groups.EditGroupCommand.Execute(group), dialog => dialog.Name = "Test Soloists");
         var assignment = groups.Assignments.First();
         var formerGroup = assignment.GroupId;
-        await InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
+        await ProgramUnderTest.InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
         {
             var row = dialog.Families.SelectMany(f => f.Rows).Single(r => r.SectionId == assignment.SectionId);
             row.SelectedGroup = row.Groups.Single(g => g.Id == group.Id);
@@ -514,7 +495,7 @@ public sealed class SettingsTests
         await ProgramUnderTest.WaitUntil(() => file.SelectedEnsemble?.Id == BuiltInEnsembles.SymphonyOrchestraId && file.SectionNamingGroups.IsLoaded);
         file.Editor.Template.Load(symphonyTemplate);
         groups = file.SectionNamingGroups;
-        await InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
+        await ProgramUnderTest.InDialogAsync<AssignSectionNamingGroupsDialogViewModel>(groups.AssignSectionsCommand.Execute(), dialog =>
         {
             var row = dialog.Families.SelectMany(f => f.Rows).Single(r => r.SectionId == assignment.SectionId);
             row.SelectedGroup = row.Groups.Single(g => g.Id == formerGroup);
@@ -556,7 +537,7 @@ public sealed class SettingsTests
         apis.AvBaseUrl = "https://example.com";
         Assert.Contains("Base URL invalid", apis.Problems);
         apis.AvBaseUrl = "https://test.artsvision.net";
-        await InDialogAsync<AddSeparatorDialogViewModel>(apis.AddSeparatorCommand.Execute(apis.AvDetailSeparators), dialog => dialog.Separator = ";");
+        await ProgramUnderTest.InDialogAsync<AddSeparatorDialogViewModel>(apis.AddSeparatorCommand.Execute(apis.AvDetailSeparators), dialog => dialog.Separator = ";");
         apis.DefaultSearchProvider = LibraryDatabaseType.Daniels;
         apis.SearchLayout = layout == SearchLayout.List ? SearchLayout.Card : SearchLayout.List;
         Assert.False(apis.HasErrors);
@@ -782,20 +763,5 @@ public sealed class SettingsTests
         var message = await CloseLoadingDialogAsync(messageKey);
         await done;
         return message;
-    }
-
-    /// <summary>Runs a command that asks for a dialog, fills the dialog in and presses its primary button.</summary>
-    private static async Task InDialogAsync<TDialog>(IObservable<RxVoid> command, Action<TDialog> fill)
-    {
-        var window = await ProgramUnderTest.StartedAsync();
-        var done = command.ToTask();
-        await ProgramUnderTest.WaitUntil(() => window.GetVisualDescendants().OfType<FAContentDialog>().Any());
-        var dialog = window.GetVisualDescendants().OfType<FAContentDialog>().Single();
-        fill((TDialog)((Control)dialog.Content!).DataContext!);
-        window.UpdateLayout();
-        var primary = dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryButton");
-        Assert.True(primary.IsEffectivelyEnabled);
-        primary.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await done;
     }
 }
