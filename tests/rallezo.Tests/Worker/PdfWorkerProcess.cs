@@ -38,7 +38,25 @@ public sealed class PdfWorkerProcess : IDisposable
         _process.BeginOutputReadLine();
     }
 
+    /// <summary>
+    /// Asks up to three times, as the app's pool does: a connection made while the worker is replacing the pipe
+    /// instance it has just served can be reset.
+    /// </summary>
     public async Task<PDFResponse> SendAsync(PDFRequest request)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await SendOnceAsync(request);
+            }
+            catch (IOException) when (attempt < 3)
+            {
+            }
+        }
+    }
+
+    private async Task<PDFResponse> SendOnceAsync(PDFRequest request)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         await using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
