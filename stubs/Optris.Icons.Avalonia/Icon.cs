@@ -159,11 +159,11 @@ public class Icon : Control
 
     private async Task SpinAsync(CancellationToken token)
     {
-        var rotation = new RotateTransform();
-        RenderTransform = rotation;
+        // The animation runs on this control, whose RotateTransform Avalonia's transform animator turns.
+        RenderTransform = new RotateTransform();
         while (!token.IsCancellationRequested)
         {
-            await SpinAnimation.RunAsync(rotation, token);
+            await SpinAnimation.RunAsync(this, token);
         }
     }
 }
