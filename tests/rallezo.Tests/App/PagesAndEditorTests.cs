@@ -257,6 +257,8 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         Assert.Equal(2, editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count());
         editor.DeleteSelectedCanvasObject();
         text.Text = "Solo";
+        // Bold is kept only in a font that has a bold face; the first font listed may have none.
+        text.Font = text.Fonts.First(font => font.HasBoldStyle);
         text.IsBold = true;
 
         // Objects and regions go through the clipboard as the editing screen's buttons send them.
