@@ -305,6 +305,9 @@ public sealed class FileJobsTests : IAsyncDisposable
             await DropAsync(window, DropTarget(window, splitting), score);
             await ProgramUnderTest.WaitUntil(() => splitting.SelectedFileViewModel?.Pages.Count == 5);
             var pages = splitting.SelectedFileViewModel!.Pages;
+            // The split is asked for once the pages are drawn, as a user sees them: the worker reads the file while
+            // it draws, and on Linux a file held for reading is not waited for.
+            await ProgramUnderTest.WaitUntil(() => pages.All(page => !page.ShowsLoading));
             pages[2].IsFirstPageOfFile = true;
             pages[3].IsFirstPageOfFile = true;
             await ProgramUnderTest.WaitUntil(() => splitting.SplitFilesCommand.CanExecute(null));
