@@ -151,6 +151,16 @@ public class PdfWorkerClient : IPdfWorker, IDisposable {
     /// Sends a request to the worker and awaits the response.
     /// </summary>
     public async Task<PDFResponse> SendCommandAsync(PDFRequest request) {
+        try {
+            return await SendOnceAsync(request);
+        } catch(IOException) {
+            // The worker is still running: the connection was reset as it replaced the pipe instance it had just
+            // served. This client is the worker's alone for the request, so the new instance takes it.
+            return await SendOnceAsync(request);
+        }
+    }
+
+    private async Task<PDFResponse> SendOnceAsync(PDFRequest request) {
         // This is recorded before connecting, so it names the request even when the connection or
         // the reply fails.
         LastRequest = request;
