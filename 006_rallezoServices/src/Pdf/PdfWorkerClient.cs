@@ -5,7 +5,8 @@
  * failure checks. This keeps it known after the Process can no longer be queried. When no reply
  * comes, whether from a timeout, a closed pipe or an IO error, the client waits briefly for the
  * worker's exit and reports a stopped-worker exception with its exit code rather than the raw
- * error. On a timeout it also kills the worker first. Replies pass through Interpret, which turns
+ * error. A connection reset by a worker that is still running is asked once more. On a timeout
+ * it also kills the worker first. Replies pass through Interpret, which turns
  * error responses into service exceptions.
  */
 using System.ComponentModel;
