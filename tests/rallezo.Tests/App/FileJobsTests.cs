@@ -286,7 +286,11 @@ public sealed class FileJobsTests : IAsyncDisposable
         {
             if (fonts is not null)
                 await SetTacetSheetFontsAsync(id => fonts[id]);
+            // The sheets' objects, read back once they are listed, outlive the files: the editor is left as empty as it was found.
+            await tacet.History.WaitTillIdleAsync();
             tacet.FilesContext.Files.Clear();
+            var editor = navigation.EditingViewModel.EditorViewModel;
+            editor.DeleteCanvasObjects([.. editor.CanvasContext.CanvasObjects]);
             await tacet.ClearWorkAndInstrumentationCommand.Execute();
             await navigation.ForgetHistoryAsync();
         }

@@ -1023,7 +1023,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         var pageHeight = firstFile.PageModels.FirstOrDefault()?.Height ?? 0d;
         var updatedFiles = await _pdfDocumentService.GenerateTacetSheetsAsync(
             FilesContext.Files,
-            NewFiles,
+            NewFiles.ToList(),
             fullFileName,
             pageWidth,
             pageHeight,
