@@ -48,11 +48,15 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     private readonly List<string> _told = [];
     private Window _window = null!;
     private MainNavigationViewModel _tools = null!;
+    private MainNavigationHostViewModel _host = null!;
+    private INavigationViewModelBase? _shownBefore;
     private IDisposable _answers = null!;
 
     public async ValueTask InitializeAsync()
     {
         _window = await ProgramUnderTest.StartedAsync();
+        _host = (MainNavigationHostViewModel)((MainWindowViewModel)_window.DataContext!).ContentViewModel!;
+        _shownBefore = _host.ContentViewModel;
         _tools = await ProgramUnderTest.ShowToolsAsync();
         // The window registers its dialogs once it is loaded; answers registered after it come first.
         await ProgramUnderTest.WaitUntil(() => _window.IsLoaded);
@@ -76,6 +80,7 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         await _tools.ForgetHistoryAsync();
         _answers.Dispose();
         _tools.SelectedTabViewModel = _tools.FileNamingViewModel;
+        _host.ContentViewModel = _shownBefore;
         _window.UpdateLayout();
     }
 

@@ -42,9 +42,25 @@ namespace rallezo.Tests.App;
 /// Each settings job from its tab, opened from the main navigation's footer as the program does, through the
 /// footer Save into the database.
 /// </summary>
-public sealed class SettingsTests
+public sealed class SettingsTests : IAsyncLifetime
 {
     private static IServiceProvider Container => ProgramUnderTest.Current.Container;
+
+    private MainNavigationHostViewModel _host = null!;
+    private INavigationViewModelBase? _shownBefore;
+
+    public async ValueTask InitializeAsync()
+    {
+        _host = (MainNavigationHostViewModel)(await MainAsync()).ContentViewModel!;
+        _shownBefore = _host.ContentViewModel;
+    }
+
+    /// <summary>The host shows again what it showed before the test opened the tools and their settings.</summary>
+    public ValueTask DisposeAsync()
+    {
+        _host.ContentViewModel = _shownBefore;
+        return ValueTask.CompletedTask;
+    }
 
     private static async Task<ApplicationDbContext> DbAsync() =>
         await Container.GetRequiredService<IDbContextFactory<ApplicationDbContext>>().CreateDbContextAsync();

@@ -142,6 +142,8 @@ public sealed class ShellTests
     public async Task Undo_and_redo_keys_in_the_window_go_to_the_current_tool()
     {
         var window = await ProgramUnderTest.StartedAsync();
+        var host = (MainNavigationHostViewModel)((MainWindowViewModel)window.DataContext!).ContentViewModel!;
+        var shownBefore = host.ContentViewModel;
         var tools = await ProgramUnderTest.ShowToolsAsync();
         var work = tools.FileNamingViewModel.WorkViewModel;
         var before = work.Title;
@@ -157,6 +159,7 @@ public sealed class ShellTests
         {
             work.Title = before;
             await tools.ForgetHistoryAsync();
+            host.ContentViewModel = shownBefore;
         }
     }
 
