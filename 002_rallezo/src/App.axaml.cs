@@ -3,8 +3,8 @@
  * it through the current Avalonia application. Program sets the container once through
  * SetServiceProvider, which also logs unobserved task exceptions and binds the native menu's first
  * item to a translation. Database startup then runs through MigrateDatabaseAsync. Only after that
- * finishes does Avalonia's base framework-initialization step run, at most once, guarded by a
- * flag. Resolving services before the container is set throws, except through TryGetService, which
+ * finishes and Program has given the lifetime its main window does Avalonia's base
+ * framework-initialization step run, at most once, guarded by a flag. Resolving services before the container is set throws, except through TryGetService, which
  * returns null.
  */
 using System;
@@ -33,8 +33,8 @@ namespace rallezo;
 public class App : Application
 {
     /// <summary>
-    /// Set by CompleteFrameworkInitialization so the base step runs at most once, even if
-    /// MigrateDatabaseAsync is called again.
+    /// Set by CompleteFrameworkInitialization so the base step runs at most once, even if it is
+    /// called again.
     /// </summary>
     private bool _frameworkInitializationCompleted;
 
@@ -148,13 +148,8 @@ public class App : Application
 
         var startup = Container.GetRequiredService<DatabaseStartupService>();
         // The startup service runs on the thread pool, off the calling thread. Its exceptions
-        // surface through this await, and CompleteFrameworkInitialization is then skipped.
+        // surface through this await.
         await Task.Run(() => startup.RunAsync());
-
-        // Application lifetime creates the main window after this method completes.
-        // Raising Avalonia's framework-initialization event here can then resolve
-        // MainWindow before ClassicDesktopStyleApplicationLifetime has assigned it.
-        CompleteFrameworkInitialization();
     }
 
     public Task MigrateDatabase(IServiceProvider serviceProvider)
@@ -186,7 +181,7 @@ public class App : Application
 
     #endregion
 
-    private void CompleteFrameworkInitialization()
+    internal void CompleteFrameworkInitialization()
     {
         if (_frameworkInitializationCompleted)
         {

@@ -345,6 +345,9 @@ internal class Program
             desktop.MainWindow = mainWindow;
         }
 
+        // Avalonia's framework-initialization step runs once the lifetime has its main window.
+        app.CompleteFrameworkInitialization();
+
         // The stop token is tied to the main window, whose Closed event then ends app.Run.
         mainWindow.Closed += (_, _) => stop.Cancel();
         mainWindow.Show();
