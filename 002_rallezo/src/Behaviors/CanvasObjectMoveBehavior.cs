@@ -135,6 +135,11 @@ public class CanvasObjectMoveBehavior : Behavior<Control>
         AssociatedObject.IsTabStop = false;
         AssociatedObject.Focus(NavigationMethod.Pointer, e.KeyModifiers);
 
+        // A drag still running from an earlier press is ended first, so its subscriptions and
+        // transform are not doubled. EndDrag clears the canvas, so it is stored again.
+        EndDrag();
+        _canvas = canvas;
+
         // Every path after this point must reach EndCanvasObjectTransform, either in the branch
         // below that misses every point or through EndDrag.
         viewModel.BeginCanvasObjectTransform();
