@@ -373,11 +373,11 @@ public class CanvasRegionSelectBehavior : Behavior<Control>
         // Clamp right/bottom inside the edge
         if (left + width > canvasWidth)
         {
-            width = Math.Max(MinSize, canvasWidth - left);
+            width = Math.Max(0, canvasWidth - left);
         }
         if (top + height > canvasHeight)
         {
-            height = Math.Max(MinSize, canvasHeight - top);
+            height = Math.Max(0, canvasHeight - top);
         }
 
         // All four values are written on every move, so view model bindings always see the clamped
