@@ -312,10 +312,11 @@ public abstract class ContextDragBehaviorBase : StyledElementBehavior<Control>
 
                 // An explicit Context takes priority over the associated control's DataContext.
                 var context = Context ?? AssociatedObject?.DataContext;
+                var triggerEvent = _triggerEvent;
 
-                OnBeforeDragDrop(sender, _triggerEvent, context);
-                await DoDragDrop(_triggerEvent, context);
-                OnAfterDragDrop(sender, _triggerEvent, context);
+                OnBeforeDragDrop(sender, triggerEvent, context);
+                await DoDragDrop(triggerEvent, context);
+                OnAfterDragDrop(sender, triggerEvent, context);
                 // Clearing the press event after the drag ends means further moves with the button
                 // still down do nothing until a new press.
                 _triggerEvent = null;
