@@ -56,6 +56,12 @@ public class CropRectangleBehavior : Behavior<Control>
 
     protected override void OnDetachedFromVisualTree()
     {
+        if (_canvas != null)
+        {
+            _canvas.PointerMoved -= Canvas_PointerMoved;
+            _canvas.PointerReleased -= Canvas_PointerReleased;
+        }
+
         _canvas = null;
 
         if (AssociatedObject == null) return;
@@ -96,10 +102,14 @@ public class CropRectangleBehavior : Behavior<Control>
             return;
         }
 
-        // A press inside the rectangle but off every handle leaves _handleType as it was.
+        // A press inside the rectangle but off every handle clears _handleType.
         if (IsClickInsideSelectionHandle(clickedPosition.X, clickedPosition.Y))
         {
             _handleType = GetClickedSelectionHandleType(clickedPosition.X, clickedPosition.Y);
+        }
+        else
+        {
+            _handleType = null;
         }
 
         _previous = e.GetPosition(_canvas);
@@ -211,7 +221,7 @@ public class CropRectangleBehavior : Behavior<Control>
     /// </summary>
     private void ResizeTopLeft(Point mousePosition, CroppingViewModel croppingViewModel)
     {
-        var horizontalMovement = mousePosition.X - _previous.X;
+        var horizontalMovement = Math.Min(mousePosition.X - _previous.X, croppingViewModel.Width);
         var verticalMovement = mousePosition.Y - _previous.Y;
 
         croppingViewModel.Width -= horizontalMovement;
@@ -279,8 +289,9 @@ public class CropRectangleBehavior : Behavior<Control>
     /// </summary>
     private void ResizeLeftSide(Point mousePosition, CroppingViewModel croppingViewModel)
     {
-        croppingViewModel.X += mousePosition.X - _previous.X;
-        croppingViewModel.Width -= mousePosition.X - _previous.X;
+        var horizontalMovement = Math.Min(mousePosition.X - _previous.X, croppingViewModel.Width);
+        croppingViewModel.X += horizontalMovement;
+        croppingViewModel.Width -= horizontalMovement;
     }
 
     private void Canvas_PointerReleased(object? sender, PointerReleasedEventArgs e)
