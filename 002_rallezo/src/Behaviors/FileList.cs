@@ -48,8 +48,8 @@ public abstract class FileList
         private readonly ListBox _list;
 
         /// <summary>
-        /// Row data under the last pointer press, used once by the next selection change so that a
-        /// click wins over focus.
+        /// Row data under the last pointer press, used once by a selection change before the
+        /// release so that a click wins over focus.
         /// </summary>
         private object? _clicked;
 
@@ -65,6 +65,8 @@ public abstract class FileList
             // Tunnels and includes handled events, so the press is recorded before the ListBoxItem
             // handles it and changes the selection.
             list.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Tunnel, true);
+            // Bubbles and includes handled events, so the row has handled the release first.
+            list.AddHandler(InputElement.PointerReleasedEvent, (_, _) => _clicked = null, RoutingStrategies.Bubble, true);
             list.SelectionChanged += OnSelectionChanged;
         }
 
