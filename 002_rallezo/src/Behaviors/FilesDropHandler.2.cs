@@ -132,7 +132,8 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
                 paths = paths.OrderByAlphaNumeric(x => x).ToList();
 
                 bool firstFile = true;
-                for (int x = 0; x < paths.Count; x++)
+                bool loadFailed = false;
+                for (int x = 0; x < paths.Count && !loadFailed; x++)
                 {
                     // Could be either a file or a directory
 
@@ -161,9 +162,10 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
                             if (ex is not null)
                             {
                                 await Interactions.Notifier.NotifyGenericErrors(trans, ex, "Could not load " + newFile.FullFileName);
-                                // Returning here stops processing the remaining paths. Items
+                                // Breaking here stops processing the remaining paths. Items
                                 // already inserted before the failure stay in the list.
-                                return false;
+                                loadFailed = true;
+                                break;
                             }
 
                             ex = null;
@@ -204,7 +206,8 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
                         if (ex is not null)
                         {
                             await Interactions.Notifier.NotifyGenericErrors(trans, ex, "Could not load " + newFile.FullFileName);
-                            return false;
+                            loadFailed = true;
+                            break;
                         }
 
                         ex = null;
@@ -221,7 +224,8 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
                 }
 
                 // Properties are populated in a second pass, after every file is in the list. A
-                // failure here is reported but does not stop the loop or change the true result.
+                // failure here is reported but does not stop the loop or change the result.
+                ex = null;
                 foreach (var file in filesToInitialise)
                 {
                     try
@@ -240,6 +244,9 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
 
                     ex = null;
                 }
+
+                if (loadFailed)
+                    return false;
             }
 
             return true;
@@ -267,10 +274,11 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
             if (bExecute & (_targetIndex >= 0))
             {
                 var clone = new FileModel(sourceModel.FullFileName + "_copy");
+                int targetIndex = _targetIndex;
 
                 await Task.Run(() => pdfInitialisationService.InitialisePages(clone));
                 // The copy is placed directly after the target row.
-                InsertItem(vm.FilesContext.Files, clone, _targetIndex + 1);
+                InsertItem(vm.FilesContext.Files, clone, targetIndex + 1);
             }
             return true;
         }
@@ -382,11 +390,12 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
 
     private void Released()
     {
-        if (_enableDrag)
+        // Resets whatever Started set up; the selection only changes when Validate enabled the drag.
+        if (_enableDrag || _listBox is not null)
         {
             RemoveTransforms(_listBox);
 
-            if (_listBox is not null)
+            if (_enableDrag && _listBox is not null)
             {
                 // Selects the row where the item landed. A value of -1 clears the selection.
                 _listBox.SelectedIndex = _targetIndex;
@@ -574,7 +583,7 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
                     {
                         // _offsetY is kept by hand, in SmallChange steps, so that Moved can
                         // compensate the drag offset for scrolling.
-                        _offsetY -= _scrollViewer.SmallChange.Height;
+                        _offsetY = Math.Max(0, _offsetY.Value - _scrollViewer.SmallChange.Height);
                         _scrollViewer.LineUp();
                     }
                 }
@@ -615,18 +624,20 @@ public class FilesDropHandler<U> : IDropHandler, IDragHandler where U : IContain
 
     public async void Drop(object sender, DragEventArgs e, object? sourceContext, object? targetContext)
     {
-        if (!await Execute(sender, e, sourceContext, targetContext, null))
+        // The check pass completes before the drop event returns, so the effects reach the drag
+        // source; Execute then inserts the files.
+        if (!await Validate(sender, e, sourceContext, targetContext, null))
         {
             e.DragEffects = DragDropEffects.None;
             e.Handled = true;
+            return;
         }
-        else
-        {
-            e.DragEffects |= (DragDropEffects.Copy |
-                              DragDropEffects.Move | 
-                              DragDropEffects.Link);
-            e.Handled = true;
-        }
+
+        e.DragEffects |= (DragDropEffects.Copy |
+                          DragDropEffects.Move | 
+                          DragDropEffects.Link);
+        e.Handled = true;
+        await Execute(sender, e, sourceContext, targetContext, null);
     }
 
     bool IDropHandler.Execute(object? sender, DragEventArgs e, object? sourceContext, object? targetContext, object? state)
