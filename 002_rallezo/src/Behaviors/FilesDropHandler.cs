@@ -149,7 +149,8 @@ namespace rallezo.Behaviors
                         // user selected them; folder contents come in name order from FolderFiles.
                         paths = paths.OrderByAlphaNumeric(x => x).ToList();
                         bool firstFile = true;
-                        for (int i = 0; i < paths.Count; i++)
+                        bool loadFailed = false;
+                        for (int i = 0; i < paths.Count && !loadFailed; i++)
                         {
                             if (Directory.Exists(paths[i]))
                             {
@@ -173,7 +174,8 @@ namespace rallezo.Behaviors
                                     {
                                         await Notifier.NotifyGenericErrors(translationSource, ex,
                                             translationSource.GetStringWithLiteralArguments("CouldNotLoadFile", file.FullFileName));
-                                        return false;
+                                        loadFailed = true;
+                                        break;
                                     }
 
                                     filesToInitialise.Add(file);
@@ -213,7 +215,8 @@ namespace rallezo.Behaviors
                                 {
                                     await Notifier.NotifyGenericErrors(translationSource, ex,
                                         translationSource.GetStringWithLiteralArguments("CouldNotLoadFile", file.FullFileName));
-                                    return false;
+                                    loadFailed = true;
+                                    break;
                                 }
                                 filesToInitialise.Add(file);
                                 file.IsSelected = true;
@@ -247,6 +250,10 @@ namespace rallezo.Behaviors
                                 await Notifier.NotifyGenericErrors(translationSource, ex,
                                     translationSource.GetStringWithLiteralArguments("FileDetailsCouldNotBeRead", file.FullFileName));
                             }
+                        }
+                        if (loadFailed)
+                        {
+                            return false;
                         }
                     }
                     finally
@@ -284,10 +291,11 @@ namespace rallezo.Behaviors
                 {
                     IPdfInitialisationService pdfInitialisationService = (_pdfInitialisationService ?? App.GetService<IPdfInitialisationService>())!;
                     var clone = new FileModel(sourceModel.FullFileName + "_copy");
+                    int targetIndex = _targetIndex;
 
                     await Task.Run(() => pdfInitialisationService.InitialisePages(clone));
                     // The copy is placed directly after the target row.
-                    InsertItem(vm.FilesContext.Files, clone, _targetIndex + 1);
+                    InsertItem(vm.FilesContext.Files, clone, targetIndex + 1);
                 }
                 return true;
             }
@@ -474,13 +482,13 @@ namespace rallezo.Behaviors
 
 
         /// <summary>
-        /// Uses Execute, so the files are actually inserted before the drag effects are set.
+        /// Sets the drag effects from Validate, then uses Execute so the files are actually inserted.
         /// </summary>
         public async void Drop(object sender, DragEventArgs e, object? sourceContext, object? targetContext)
         {
             try
             {
-                var ok = await Execute(sender, e, sourceContext, targetContext, state: null);
+                var ok = await Validate(sender, e, sourceContext, targetContext, state: null);
             if (!ok)
             {
                 e.DragEffects = DragDropEffects.None;
@@ -493,6 +501,7 @@ namespace rallezo.Behaviors
                  | DragDropEffects.Link;
 
             e.Handled = true;
+            await Execute(sender, e, sourceContext, targetContext, state: null);
         }
         catch (Exception ex)
         {
@@ -579,11 +588,12 @@ namespace rallezo.Behaviors
 
         private void Released()
         {
-            if (_enableDrag)
+            // Resets whatever Started set up; the selection only changes when Validate enabled the drag.
+            if (_enableDrag || _listBox is not null)
             {
                 RemoveTransforms(_listBox);
 
-                if (_listBox is not null)
+                if (_enableDrag && _listBox is not null)
                 {
                     // Selects the row where the item landed. A value of -1 clears the selection.
                     _listBox.SelectedIndex = _targetIndex;
