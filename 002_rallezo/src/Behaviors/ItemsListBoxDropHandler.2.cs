@@ -231,14 +231,24 @@ namespace rallezo.Behaviors
       {
         if (bExecute && _targetIndex >= 0)
         {
+          int targetIndex = _targetIndex;
           FileModel clone = new FileModel(eSourceContext.FileModel.FullFileName + "_copy");
 
-          await Task.Run(() =>
+          try
           {
-            pdfInitialisationService.InitialisePages(clone);
-          });
+            await Task.Run(() =>
+            {
+              pdfInitialisationService.InitialisePages(clone);
+            });
+          }
+          catch (Exception ex)
+          {
+            exception = ex;
+            await Notifier.NotifyGenericErrors(translationSource, exception, "Could not load " + clone.FullFileName);
+            return false;
+          }
 
-          InsertItem<FileModel>(((FileNamingViewModel)targetContext).Files, clone, _targetIndex + 1);
+          InsertItem<FileModel>(((FileNamingViewModel)targetContext).Files, clone, targetIndex + 1);
         }
 
         return true;
@@ -340,32 +350,28 @@ namespace rallezo.Behaviors
     }
 
     /// <summary>
-    /// Resets only after a drag that passed validation; selects the row at the target index, which
-    /// is -1 when nothing was crossed.
+    /// Resets the drag state; after a drag that passed validation it also selects the row at the
+    /// target index, which is -1 when nothing was crossed.
     /// </summary>
     void Released()
     {
-      if (_enableDrag)
+      RemoveTransforms(_listBox);
+
+      if (_enableDrag && _listBox != null)
       {
-
-        RemoveTransforms(_listBox);
-
-        if (_listBox != null)
-        {
-          _listBox.SelectedIndex = _targetIndex;
-        }
-
-        if (_draggedContainer != null)
-        {
-          _draggedContainer.Classes.Remove("dragging");
-        }
-
-        _draggedIndex = -1;
-        _targetIndex = -1;
-        _enableDrag = false;
-        _listBox = null;
-        _draggedContainer = null;
+        _listBox.SelectedIndex = _targetIndex;
       }
+
+      if (_draggedContainer != null)
+      {
+        _draggedContainer.Classes.Remove("dragging");
+      }
+
+      _draggedIndex = -1;
+      _targetIndex = -1;
+      _enableDrag = false;
+      _listBox = null;
+      _draggedContainer = null;
     }
 
     void AddTransforms(ItemsControl? itemsControl)
@@ -497,11 +503,11 @@ namespace rallezo.Behaviors
             var pos = e.GetPosition(scrollViewer);
             // Scrolls one line while the pointer is within the tolerance, 20 units, above or below
             // the top or bottom edge of the scroll viewer.
-            if (pos.Y < scrollViewer.Bounds.Top + _tolerance && pos.Y > scrollViewer.Bounds.Top - _tolerance)
+            if (pos.Y < _tolerance && pos.Y > -_tolerance)
             {
               scrollViewer.LineUp();
             }
-            else if (pos.Y < scrollViewer.Bounds.Bottom + _tolerance && pos.Y > scrollViewer.Bounds.Bottom - _tolerance)
+            else if (pos.Y < scrollViewer.Bounds.Height + _tolerance && pos.Y > scrollViewer.Bounds.Height - _tolerance)
             {
               scrollViewer.LineDown();
             }
@@ -526,17 +532,18 @@ namespace rallezo.Behaviors
 
     public async void Drop(object? sender, DragEventArgs e, object? sourceContext, object? targetContext)
     {
-
-      if (!await Execute(sender, e, sourceContext, targetContext, null))
+      // The check pass completes before the drop event returns, so the effects reach the drag
+      // source; Execute then changes the list.
+      if (!await Validate(sender, e, sourceContext, targetContext, null))
       {
         e.DragEffects = DragDropEffects.None;
         e.Handled = true;
+        return;
       }
-      else
-      {
-        e.DragEffects |= DragDropEffects.Move | DragDropEffects.Link | DragDropEffects.Copy;
-        e.Handled = true;
-      }
+
+      e.DragEffects |= DragDropEffects.Move | DragDropEffects.Link | DragDropEffects.Copy;
+      e.Handled = true;
+      await Execute(sender, e, sourceContext, targetContext, null);
     }
 
     public void Leave(object? sender, RoutedEventArgs e)
