@@ -291,14 +291,14 @@ public class ItemsListBoxDropHandler : IDropHandler
                 {
                     var position = e.GetPosition(scrollviewer);
 
-                    // With Bounds.Top 0 and tolerance 20, a pointer Y strictly between -20 and 20
-                    // scrolls one line up. The bottom edge is checked only when the top band
-                    // misses.
-                    if ((position.Y < (scrollviewer.Bounds.Top + _tolerance)) && (position.Y > (scrollviewer.Bounds.Top - _tolerance)))
+                    // The position is the scroll viewer's own, so its top is 0 and its bottom its
+                    // height: with tolerance 20, a pointer Y strictly between -20 and 20 scrolls one
+                    // line up. The bottom edge is checked only when the top band misses.
+                    if ((position.Y < _tolerance) && (position.Y > -_tolerance))
                     {
                         scrollviewer.LineUp();
                     }
-                    else if ((position.Y < (scrollviewer.Bounds.Bottom + _tolerance)) && (position.Y > (scrollviewer.Bounds.Bottom - _tolerance)))
+                    else if ((position.Y < (scrollviewer.Bounds.Height + _tolerance)) && (position.Y > (scrollviewer.Bounds.Height - _tolerance)))
                     {
                         scrollviewer.LineDown();
                     }
@@ -334,8 +334,13 @@ public class ItemsListBoxDropHandler : IDropHandler
     {
         try
         {
-            // Loading finishes inside Execute, so the drag effects are set only after all files
-            // are inserted or a failure is reported.
+            // The check pass completes without awaiting, so the drag effects are set before the
+            // drop event returns. Loading then finishes inside Execute.
+            var accepted = Validate(sender, e, sourceContext, targetContext, null).GetAwaiter().GetResult();
+            e.DragEffects = accepted
+                ? e.DragEffects | (DragDropEffects.Copy | DragDropEffects.Move | DragDropEffects.Link)
+                : DragDropEffects.None;
+            e.Handled = true;
             var result = await Execute(sender, e, sourceContext, targetContext, null);
             if (!result)
             {
