@@ -547,9 +547,10 @@ public static class PageSelectionBehavior
 			return;
 		}
 
-		// Without a repeater, the list position is compared with the control's PageIndex, so only
-		// presented thumbnails can be scrolled to.
-		if (grid.GetVisualDescendants().OfType<Controls.Page>().FirstOrDefault(p => p.PageIndex == index) is { } page)
+		// Without a repeater, the PageIndex at that list position is compared with the control's
+		// PageIndex, so only presented thumbnails can be scrolled to.
+		if (GetPages(grid)?.ElementAtOrDefault(index) is { } target
+			&& grid.GetVisualDescendants().OfType<Controls.Page>().FirstOrDefault(p => p.PageIndex == target.PageIndex) is { } page)
 			page.BringIntoView();
 	}
 
