@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Avalonia;
@@ -99,8 +100,8 @@ public class QuickInstrumentationsListBoxDropHandler : DropHandlerBase, IDragHan
             return false;
         }
 
-        // Set on the first valid Over, so Moved and Released do nothing for a drag that never got
-        // this far.
+        // Set on the first valid Over, so Moved does nothing and Released changes no selection for
+        // a drag that never got this far.
         _enableDrag = true;
 
         // Only a pure Move is accepted; any other combination of effects leaves the list
@@ -214,12 +215,12 @@ public class QuickInstrumentationsListBoxDropHandler : DropHandlerBase, IDragHan
 
     void Released()
     {
-        // Drags that never passed Validate leave all state untouched here, so a later Started
-        // still sees the old container.
-        if (_enableDrag)
+        // Drags that never passed Validate change no selection, but their state is still cleared
+        // so a later Started sets up a new container.
+        if (_enableDrag || _listBox is not null)
         {
             RemoveTransforms(_listBox);
-            if (_listBox is not null)
+            if (_enableDrag && _listBox is not null)
             {
                 // Selects the item at its drop index; when no neighbour was passed this is the
                 // source index that Execute stored.
@@ -402,9 +403,9 @@ public class QuickInstrumentationsListBoxDropHandler : DropHandlerBase, IDragHan
                 return;
             }
 
-            // The tracked offset changes by one small step together with LineUp, so Moved can make
-            // up for the scroll.
-            _offsetY = _offsetY - _scrollViewer.SmallChange.Height;
+            // The tracked offset changes by one small step, stopping at the top, together with
+            // LineUp, so Moved can make up for the scroll.
+            _offsetY = Math.Max(0, _offsetY.Value - _scrollViewer.SmallChange.Height);
 
             _scrollViewer.LineUp();
             return;
