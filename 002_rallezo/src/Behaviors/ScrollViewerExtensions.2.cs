@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 
 namespace rallezo.Behaviors;
 
@@ -16,7 +17,7 @@ public static class ScrollViewerExtensions
 
         static ScrollViewerExtensions()
         {
-            // Each time the value changes on a ScrollViewer, another wheel handler is added.
+            // Each time the value changes on a ScrollViewer, its wheel handler is attached once.
             ScrollSpeedProperty.Changed.AddClassHandler<Interactive>(HandleScrollSpeedChanged);
         }
 
@@ -28,8 +29,9 @@ public static class ScrollViewerExtensions
             {
                 // handledEventsToo and the Tunnel route let this handler run even when the
                 // ScrollViewer has already handled the wheel.
+                sv.RemoveHandler(InputElement.PointerWheelChangedEvent, OnPointerWheelChanged);
                 sv.AddHandler(InputElement.PointerWheelChangedEvent,
-                    OnPointerWheelChanged, RoutingStrategies.Tunnel | RoutingStrategies.Bubble,
+                    OnPointerWheelChanged, RoutingStrategies.Tunnel,
                     handledEventsToo: true);
             }
         }
@@ -48,6 +50,8 @@ public static class ScrollViewerExtensions
         {
             if (sender is ScrollViewer scrollViewer)
             {
+                if (e.Source is Visual source && source.FindAncestorOfType<ScrollViewer>(true) != scrollViewer)
+                    return;
                 double scrollSpeed = GetScrollSpeed(scrollViewer);
                 double wheelDelta = e.Delta.Y;
 
