@@ -28,6 +28,7 @@ public static class ScrollViewerExtensions
             // Passing true makes this handler run even when an earlier handler has already marked
             // the event handled. The hook is only made when the value is set, because the default
             // of 3.0 raises no change, so a viewer left at the default keeps its normal scrolling.
+            sv.RemoveHandler(InputElement.PointerWheelChangedEvent, OnPointerWheelChanged);
             sv.AddHandler(
                 InputElement.PointerWheelChangedEvent,
                 OnPointerWheelChanged,
