@@ -196,11 +196,11 @@ public class SectionSettingsListBoxDropHandler : DropHandlerBase, IDragHandler
 
     void Released()
     {
-        // Nothing is reset unless Validate enabled the drag.
-        if (_enableDrag)
+        // Resets whatever Started set up; the selection only changes when Validate enabled the drag.
+        if (_enableDrag || _listBox is not null)
         {
             RemoveTransforms(_listBox);
-            if (_listBox is not null)
+            if (_enableDrag && _listBox is not null)
             {
                 _listBox.SelectedIndex = _targetIndex;
             }
@@ -354,11 +354,11 @@ public class SectionSettingsListBoxDropHandler : DropHandlerBase, IDragHandler
             return;
         }
 
-        // Position relative to the scroll viewer itself, but compared against its Bounds, which
-        // are in its parent's coordinates.
+        // Position relative to the scroll viewer itself, compared against its own top (0) and
+        // its height.
         Point dragPositionInScrollViewer = e.GetPosition(_scrollViewer);
-        if (dragPositionInScrollViewer.Y < (_scrollViewer.Bounds.Top + _tolerance)
-            && dragPositionInScrollViewer.Y > (_scrollViewer.Bounds.Top - _tolerance)
+        if (dragPositionInScrollViewer.Y < (0 + _tolerance)
+            && dragPositionInScrollViewer.Y > (0 - _tolerance)
             && _offsetY.HasValue)
         {
             // The offset cannot go below zero.
@@ -367,13 +367,13 @@ public class SectionSettingsListBoxDropHandler : DropHandlerBase, IDragHandler
                 return;
             }
 
-            _offsetY = _offsetY - _scrollViewer.SmallChange.Height;
+            _offsetY = Math.Max(0, _offsetY.Value - _scrollViewer.SmallChange.Height);
 
             _scrollViewer.LineUp();
             return;
         }
-        if (dragPositionInScrollViewer.Y < (_scrollViewer.Bounds.Bottom + _tolerance)
-            && dragPositionInScrollViewer.Y > (_scrollViewer.Bounds.Bottom - _tolerance)
+        if (dragPositionInScrollViewer.Y < (_scrollViewer.Bounds.Height + _tolerance)
+            && dragPositionInScrollViewer.Y > (_scrollViewer.Bounds.Height - _tolerance)
             && _offsetY.HasValue)
         {
             // Stops at the scroll maximum read when the drag started.
