@@ -77,9 +77,12 @@ public static class ThemedImage
             // The link must be an absolute URI; a relative or malformed one makes this constructor
             // throw.
             var uri = new Uri(link);
-            image = AssetLoader.Exists(uri)
-                ? new Bitmap(AssetLoader.Open(uri))
-                : null;
+            image = null;
+            if (AssetLoader.Exists(uri))
+            {
+                using var stream = AssetLoader.Open(uri);
+                image = new Bitmap(stream);
+            }
             Loaded[link] = image;
         }
         return image;
