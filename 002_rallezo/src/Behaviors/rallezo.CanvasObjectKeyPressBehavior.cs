@@ -14,6 +14,8 @@ namespace rallezo.Behaviors
     /// </summary>
     public class CanvasObjectKeyPressBehavior : Behavior<Control>
     {
+        private MainWindow? _window;
+
         protected override void OnAttachedToVisualTree()
         {
             // Only objects sitting on a Canvas inside an EditorView subscribe. This leaves out
@@ -27,22 +29,18 @@ namespace rallezo.Behaviors
                 return;
 
             window.KeyDown += MainWindow_KeyDown;
+            _window = window;
         }
 
         protected override void OnDetachedFromVisualTree()
         {
-            // The same checks as on attach, so only a handler that was actually added gets
-            // removed. If the DataContext or visual tree changed in between, the handler stays
-            // subscribed.
-            if (AssociatedObject is null || AssociatedObject.DataContext is not ICanvasObject || AssociatedObject.FindAncestorOfType<Canvas>() is null ||
-                AssociatedObject.FindAncestorOfType<EditorView>() is null)
+            // Only a handler that was actually added gets removed, from the window it was
+            // added to.
+            if (_window is null)
                 return;
 
-            var window = TopLevel.GetTopLevel(AssociatedObject) as MainWindow;
-            if (window is null)
-                return;
-
-            window.KeyDown -= MainWindow_KeyDown;
+            _window.KeyDown -= MainWindow_KeyDown;
+            _window = null;
         }
 
         private void MainWindow_KeyDown(object? sender, KeyEventArgs e)
