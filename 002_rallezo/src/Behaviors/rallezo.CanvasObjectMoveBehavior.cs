@@ -309,18 +309,17 @@ namespace rallezo.Behaviors
 
         private void Canvas_PointerReleased(object? sender, PointerReleasedEventArgs e)
         {
-            // Returns without unsubscribing when the object has lost its data context. The canvas
-            // handlers then stay attached.
-            if (_canvas == null || AssociatedObject == null || AssociatedObject.DataContext is not ICanvasObject)
+            // The drag ends even when the object has lost its data context, so the canvas
+            // handlers never stay attached.
+            if (_canvas == null)
                 return;
 
-            var editorView = AssociatedObject.FindAncestorOfType<EditorView>();
-            if (editorView == null || editorView.DataContext is not EditorViewModel editorViewModel)
-                return;
+            var editorView = _editorView ?? AssociatedObject?.FindAncestorOfType<EditorView>();
 
             // Ends the transform started on pointer press, then detaches the drag handlers and
             // resets the resize state for the next press.
-            editorViewModel.EndCanvasObjectTransform();
+            if (editorView?.DataContext is EditorViewModel editorViewModel)
+                editorViewModel.EndCanvasObjectTransform();
 
             _canvas.PointerMoved -= Canvas_PointerMoved;
             _canvas.PointerReleased -= Canvas_PointerReleased;
