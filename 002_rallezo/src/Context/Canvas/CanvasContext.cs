@@ -118,6 +118,7 @@ public class CanvasContext : ReactiveObject, ICanvasContext
             // but never selected or on top
             canvasObjectToSelect.IsSelected = false;
             canvasObjectToSelect.ZIndex = 0;
+            SelectedCanvasObject = null;
             return;
         }
         if (canvasObjectToSelect is not null)
