@@ -45,6 +45,7 @@ namespace rallezo.Context.History
         private bool _isInTransformSession;
         private bool _isInPropertyEditBurst;
         private IDisposable? _propertyEditBurstReset;
+        private IDisposable? _canvasObjectsTracking;
 
         /// <summary>
         /// Selection, visibility, stacking and layout values change on selection or rendering
@@ -77,7 +78,7 @@ namespace rallezo.Context.History
 
             // Keeps one Changing subscription per live canvas object, so edits to objects added
             // later are also recorded.
-            _canvasContext.CanvasObjects.ToObservableChangeSet()
+            _canvasObjectsTracking = _canvasContext.CanvasObjects.ToObservableChangeSet()
                 .Subscribe(changes =>
                 {
                     foreach (var change in changes)
@@ -284,7 +285,7 @@ namespace rallezo.Context.History
             // holds the old value.
             var subscription = reactive.Changing
                 .Where(args => ShouldTrackProperty(args.PropertyName, args.Sender))
-                .ObserveOn(RxApp.MainThreadScheduler)
+                .ObserveOn(Scheduler.Immediate)
                 .Subscribe(_ => OnCanvasObjectPropertyChanging());
 
             _objectSubscriptions[obj] = subscription;
@@ -335,6 +336,7 @@ namespace rallezo.Context.History
 
         public void Dispose()
         {
+            _canvasObjectsTracking?.Dispose();
             foreach (var subscription in _objectSubscriptions.Values)
                 subscription.Dispose();
             _objectSubscriptions.Clear();
