@@ -95,6 +95,7 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
     /// </summary>
     private HistoryStepScope? _open;
     private IDisposable? _printSettingsTracking;
+    private IDisposable? _canvasObjectsTracking;
     /// <summary>
     /// Change of the current print settings burst. Push compares against it so the burst's own step
     /// does not end the burst.
@@ -149,7 +150,7 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
 
         // Keeps a Changing subscription on every object in the canvas list, so property edits on
         // any of them can open a burst.
-        _canvasContext.CanvasObjects
+        _canvasObjectsTracking = _canvasContext.CanvasObjects
             .ToObservableChangeSet()
             .Subscribe(changes =>
             {
@@ -1101,6 +1102,7 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
     public void Dispose()
     {
         // Disposes every object subscription and timer this instance started.
+        _canvasObjectsTracking?.Dispose();
         foreach (var subscription in _objectSubscriptions.Values)
             subscription.Dispose();
         _objectSubscriptions.Clear();
