@@ -33,6 +33,8 @@ public class CanvasObjectSelectionAdorner : Control
     private IDisposable? _canvasPropertySubscription;
     private IDisposable? _transformInternalSubscription;
     private IDisposable? _transformSubscription;
+    private IDisposable? _childSubscription;
+    private ItemsControl? _observedItemsControl;
 
     public ICanvasObject? CanvasObject
     {
@@ -46,12 +48,16 @@ public class CanvasObjectSelectionAdorner : Control
         set => SetValue(CanvasItemsControlProperty, value);
     }
 
+    static CanvasObjectSelectionAdorner()
+    {
+        // Class handlers are registered once for the type and run for the instance whose property
+        // changed.
+        CanvasObjectProperty.Changed.AddClassHandler<CanvasObjectSelectionAdorner>((sender, e) => sender.OnCanvasObjectChanged(sender, e));
+        CanvasItemsControlProperty.Changed.AddClassHandler<CanvasObjectSelectionAdorner>((sender, e) => sender.OnCanvasItemsControlChanged());
+    }
+
     public CanvasObjectSelectionAdorner()
     {
-        // Class handlers registered here run for every adorner instance, so each new instance adds
-        // another handler for the same property change.
-        CanvasObjectProperty.Changed.AddClassHandler<CanvasObjectSelectionAdorner>((sender, e) => OnCanvasObjectChanged(sender, e));
-        CanvasItemsControlProperty.Changed.AddClassHandler<CanvasObjectSelectionAdorner>((sender, e) => OnCanvasItemsControlChanged());
     }
 
     private void OnCanvasObjectChanged(CanvasObjectSelectionAdorner sender, AvaloniaPropertyChangedEventArgs e)
@@ -61,6 +67,7 @@ public class CanvasObjectSelectionAdorner : Control
         _canvasPropertySubscription?.Dispose();
         _transformSubscription?.Dispose();
         _transformInternalSubscription?.Dispose();
+        _childSubscription?.Dispose();
 
         // Listen for property changes on the canvas object to trigger re-rendering
         if (CanvasObject is RectangleSelectingCanvasObject rectangleObject)
@@ -79,12 +86,13 @@ public class CanvasObjectSelectionAdorner : Control
         {
             // The presenter's Child can be set after the object is assigned, so the child is
             // watched instead of read once.
-            containerPresenter.GetObservable(ContentPresenter.ChildProperty).Subscribe(control =>
+            _childSubscription = containerPresenter.GetObservable(ContentPresenter.ChildProperty).Subscribe(control =>
             {
                 if (control != null)
                 {
                     // Replacing RenderTransform swaps which transform's X and Y are watched, then
                     // redraws.
+                    _transformSubscription?.Dispose();
                     _transformSubscription = control.GetObservable(Visual.RenderTransformProperty)
                         .Subscribe(renderTransform =>
                         {
@@ -122,6 +130,11 @@ public class CanvasObjectSelectionAdorner : Control
     private void OnCanvasItemsControlChanged()
     {
         var items = CanvasItemsControl;
+        if (_observedItemsControl != null)
+        {
+            _observedItemsControl.ContainerPrepared -= ItemsControlContainerPrepared;
+        }
+        _observedItemsControl = items;
         if (items != null)
         {
             // Listen for container preparation to detect RenderTransform changes
@@ -140,10 +153,12 @@ public class CanvasObjectSelectionAdorner : Control
         // Update subscription when container is prepared (or recycled)
         if (containerPresenter != null)
         {
-            containerPresenter.GetObservable(ContentPresenter.ChildProperty).Subscribe(control =>
+            _childSubscription?.Dispose();
+            _childSubscription = containerPresenter.GetObservable(ContentPresenter.ChildProperty).Subscribe(control =>
             {
                 if (control != null)
                 {
+                    _transformSubscription?.Dispose();
                     _transformSubscription = control.GetObservable(Visual.RenderTransformProperty)
                         .Subscribe(renderTransform =>
                         {
