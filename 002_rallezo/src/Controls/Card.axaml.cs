@@ -107,7 +107,7 @@ public class Card : ContentControl
     {
         base.OnPointerReleased(e);
 
-        if (Command is null || !IsEnabled) return;
+        if (Command is null || !IsEnabled || !Command.CanExecute(DataContext)) return;
 
         Command.Execute(DataContext);
     }
