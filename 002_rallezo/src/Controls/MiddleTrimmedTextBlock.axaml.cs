@@ -1,7 +1,7 @@
 /*
  * Shows FullText in the inherited Text property, shortened around a middle ellipsis when it is
  * wider than the control's laid-out width plus KeepFromEnd. Changes to FullText, Bounds or
- * KeepFromEnd, and every arrange pass, rerun UpdateDisplayText, which hands the string and width
+ * KeepFromEnd, and arrange passes at a new width, rerun UpdateDisplayText, which hands the string and width
  * budget to SetMaxDisplayWidth. That method writes candidate strings into Text and measures each
  * one through MeasureOverride until it finds the longest one that fits. Text is therefore
  * overwritten by the control itself.
@@ -70,12 +70,18 @@ namespace rallezo.Controls
             return result;
         }
 
+        private double _lastArrangeWidth = double.NaN;
+
         protected override Size ArrangeOverride(Size finalSize)
         {
             var result = base.ArrangeOverride(finalSize);
-            // Recomputes on every arrange pass, not only when one of the watched properties
-            // changes.
-            UpdateDisplayText();
+            // Recomputes on arrange passes whose width differs from the previous one, in addition
+            // to changes of the watched properties.
+            if (finalSize.Width != _lastArrangeWidth)
+            {
+                _lastArrangeWidth = finalSize.Width;
+                UpdateDisplayText();
+            }
             return result;
         }
 
@@ -108,7 +114,7 @@ namespace rallezo.Controls
         {
             // If full text fits, use it
             Text = fullText;
-            var sz = MeasureOverride(new Size(20, 20));
+            var sz = MeasureOverride(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Strings of two characters or fewer are never trimmed, even when they are too wide.
             if (sz.Width <= maxWidth || fullText.Length <= 2)
                 return;
@@ -116,9 +122,9 @@ namespace rallezo.Controls
             // Binary search for the largest number of visible characters
             // that fit when trimmed from the middle
             int lo = 0;
-            // Upper bound for visible characters is half the length rounded up: 11 characters give
-            // hi = 6.
-            int hi = fullText.Length / 2 + fullText.Length % 2;
+            // Upper bound for visible characters is one less than the length, since the full text
+            // did not fit: 11 characters give hi = 10.
+            int hi = fullText.Length - 1;
 
             while (lo < hi)
             {
@@ -128,7 +134,7 @@ namespace rallezo.Controls
                 int mid = (lo + hi + 1) / 2;
                 var candidate = TrimMiddle(fullText, mid);
                 Text = candidate;
-                sz = MeasureOverride(new Size(20, 20));
+                sz = MeasureOverride(new Size(double.PositiveInfinity, double.PositiveInfinity));
 
                 if (sz.Width <= maxWidth)
                     lo = mid;
