@@ -88,11 +88,13 @@ public class PathSelectControl : Button
 
     private void OnClearButtonClick(object? sender, RoutedEventArgs e)
     {
+        e.Handled = true;
         ClearPath();
     }
 
     private async void OnClick(object? sender, RoutedEventArgs e)
     {
+        e.Handled = true;
         await SelectPath();
     }
 
