@@ -22,7 +22,7 @@ public class ReactiveAppWindow<TViewModel> : AppWindow, IViewFor<TViewModel> whe
     /// The view model dependency property.
     /// </summary>
     public static readonly StyledProperty<TViewModel> ViewModelProperty =
-        AvaloniaProperty.Register<ReactiveWindow<TViewModel>, TViewModel>(
+        AvaloniaProperty.Register<ReactiveAppWindow<TViewModel>, TViewModel>(
             nameof(ViewModel),
             default(TViewModel));
 
