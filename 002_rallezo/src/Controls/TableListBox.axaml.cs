@@ -39,7 +39,11 @@ public class TableListBox : ListBox
         var isLast = index == count - 1;
 
         if (isLast)
+        {
             container.Classes.Add("last");
+            if (index > 0)
+                ContainerFromIndex(index - 1)?.Classes.Remove("last");
+        }
         else
             container.Classes.Remove("last");
     }
