@@ -11,24 +11,20 @@ namespace rallezo.Controls;
 /// </summary>
 public class TableListBox : ListBox
 {
-    /// <summary>
-    /// These properties are registered with Card or ContentControl as the owner type, not with
-    /// TableListBox.
-    /// </summary>
     public static readonly StyledProperty<object?> HeaderContentProperty =
-        AvaloniaProperty.Register<Card, object?>(nameof(HeaderContent));
+        AvaloniaProperty.Register<TableListBox, object?>(nameof(HeaderContent));
 
     public static readonly StyledProperty<IDataTemplate> HeaderContentTemplateProperty =
-        AvaloniaProperty.Register<ContentControl, IDataTemplate>(nameof(HeaderContentTemplate));
+        AvaloniaProperty.Register<TableListBox, IDataTemplate>(nameof(HeaderContentTemplate));
 
     public static readonly StyledProperty<object?> PlaceholderContentProperty =
-        AvaloniaProperty.Register<Card, object?>(nameof(PlaceholderContent));
+        AvaloniaProperty.Register<TableListBox, object?>(nameof(PlaceholderContent));
 
     public static readonly StyledProperty<IDataTemplate> PlaceholderContentTemplateProperty =
-        AvaloniaProperty.Register<ContentControl, IDataTemplate>(nameof(PlaceholderContentTemplate));
+        AvaloniaProperty.Register<TableListBox, IDataTemplate>(nameof(PlaceholderContentTemplate));
 
     public static readonly StyledProperty<ICommand> DeleteCommandProperty =
-        AvaloniaProperty.Register<Card, ICommand>(nameof(DeleteCommand));
+        AvaloniaProperty.Register<TableListBox, ICommand>(nameof(DeleteCommand));
 
     public object? HeaderContent
     {
