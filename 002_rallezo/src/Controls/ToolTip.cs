@@ -6,12 +6,12 @@ namespace rallezo.Controls;
 
 /// <summary>
 /// Templated tooltip showing Message, which defaults to an empty string; the property is registered
-/// with Card as owner.
+/// with ToolTip as owner.
 /// </summary>
 public class ToolTip : TemplatedControl
 {
     public static readonly StyledProperty<string?> MessageProperty =
-        AvaloniaProperty.Register<Card, string?>(nameof(Message),
+        AvaloniaProperty.Register<ToolTip, string?>(nameof(Message),
             "");
 
     public string? Message
