@@ -5,12 +5,12 @@ namespace rallezo.Controls;
 
 /// <summary>
 /// Content control with an InsideClipping flag, true by default; the property is registered with
-/// Card as owner.
+/// Toolbar as owner.
 /// </summary>
 public class Toolbar : ContentControl
 {
     public static readonly StyledProperty<bool> InsideClippingProperty =
-        AvaloniaProperty.Register<Card, bool>(nameof(InsideClipping), true);
+        AvaloniaProperty.Register<Toolbar, bool>(nameof(InsideClipping), true);
 
     public bool InsideClipping
     {
