@@ -36,7 +36,7 @@ public class BitmapAssetValueConverter : IValueConverter
 				uri = new Uri($"avares://{assemblyName}/{rawUri}");
 			}
 
-			var asset = AssetLoader.Open(uri);
+			using var asset = AssetLoader.Open(uri);
 
 			return new Bitmap(asset);
 		}
