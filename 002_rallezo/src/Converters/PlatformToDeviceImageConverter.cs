@@ -40,7 +40,7 @@ namespace rallezo.Converters
 
             // A new Bitmap is created on every conversion, so each binding update reloads the
             // asset.
-            var stream = AssetLoader.Open(uri);
+            using var stream = AssetLoader.Open(uri);
             return new Bitmap(stream);
         }
 
