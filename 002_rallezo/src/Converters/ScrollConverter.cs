@@ -12,7 +12,7 @@ namespace rallezo.Converters
         /// case-sensitive.
         /// </summary>
         private string _vertical = "vertical";
-        private string _horizontal = "hotizontal";
+        private string _horizontal = "horizontal";
 
         public object Convert(object value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
         {
