@@ -558,9 +558,9 @@ public static class RegisterServices
     /// </summary>
     private static void RegisterApplicationShell(IServiceCollection services)
     {
-        // Transient, and the IScreen registration below forwards to this type, so every IScreen
-        // request builds a new MainWindowViewModel.
-        services.AddTransient<MainWindowViewModel>();
+        // A singleton, and the IScreen registration below forwards to this type, so every IScreen
+        // request gets the same MainWindowViewModel.
+        services.AddSingleton<MainWindowViewModel>();
 
         // Main screen
         services.AddTransient<IScreen>(provider => provider.GetRequiredService<MainWindowViewModel>());
