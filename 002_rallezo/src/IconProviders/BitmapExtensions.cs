@@ -8,5 +8,8 @@ public class BitmapExtensions : Bitmap
 	/// Opens the asset stream at construction, so a missing asset fails here.
 	/// </summary>
 	public BitmapExtensions(Uri uri)
-		: base(Avalonia.Platform.AssetLoader.Open(uri)) { }
+		: this(Avalonia.Platform.AssetLoader.Open(uri)) { }
+
+	private BitmapExtensions(System.IO.Stream stream)
+		: base(stream) { stream.Dispose(); }
 }
