@@ -44,6 +44,10 @@ public sealed class EnumTranslations : MarkupExtension {
         // A new provider is created for each use; with no translation source it never refreshes
         // and shows English texts.
         var source = new EnumTranslationsProvider(TryGetTranslationSource(), EnumType);
+        if (serviceProvider.GetService<IProvideValueTarget>()?.TargetObject is Visual visual) {
+            visual.AttachedToVisualTree += (_, _) => source.Attach();
+            visual.DetachedFromVisualTree += (_, _) => source.Detach();
+        }
 
         // A binding is returned rather than a plain list so the target reads Items again when the
         // provider raises a change notification for it.
@@ -75,6 +79,7 @@ public sealed class EnumTranslations : MarkupExtension {
 internal sealed class EnumTranslationsProvider : ReactiveObject {
     private readonly TranslationSource? _source;
     private readonly Type _enumType;
+    private IDisposable? _subscription;
 
     /// <summary>
     /// Computed on every read, so the notification raised on a culture change makes bindings pick
@@ -87,13 +92,22 @@ internal sealed class EnumTranslationsProvider : ReactiveObject {
         _enumType = enumType;
 
         // Subscribe to culture changes
-        if (_source != null) {
+        Attach();
+    }
+
+    public void Attach() {
+        if (_source != null && _subscription == null) {
             // WhenAnyValue emits the current culture at once and then each change; every emission
             // tells bindings that Items is stale.
-            _source
+            _subscription = _source
                 .WhenAnyValue(source => source.CurrentCulture)
                 .Subscribe(_ => this.RaisePropertyChanged(nameof(Items)));
         }
+    }
+
+    public void Detach() {
+        _subscription?.Dispose();
+        _subscription = null;
     }
 
     private IReadOnlyList<EnumTranslationItem> GetEnumTranslationItems() {
