@@ -250,10 +250,11 @@ internal class Program
             }
             catch (Exception ex)
             {
-                // Startup failures after the first await are recorded here; the splash stays open
-                // because Close is skipped.
+                // Startup failures after the first await are recorded here, and the stop token is
+                // cancelled so the UI loop ends.
                 LogException(ex);
                 SentrySdk.CaptureException(ex);
+                stop.Cancel();
             }
         }
     }
