@@ -11,7 +11,7 @@ public static class ImageHelper
 {
     public static Bitmap? LoadFromResource(Uri resourceUri)
     {
-        var stream = AssetLoader.Open(resourceUri);
+        using var stream = AssetLoader.Open(resourceUri);
         return new Bitmap(stream);
     }
 
