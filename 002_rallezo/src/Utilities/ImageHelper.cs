@@ -21,7 +21,8 @@ public static class ImageHelper
     {
         // AssetLoader.Open throws when the URI names no asset, and that exception reaches the
         // caller.
-        return new Bitmap(AssetLoader.Open(resourceUri));
+        using var stream = AssetLoader.Open(resourceUri);
+        return new Bitmap(stream);
     }
 
     /// <summary>
