@@ -29,6 +29,6 @@ public class RegexAttribute : ValidationAttribute
 
         return regex.IsMatch(stringValue) ?
             ValidationResult.Success :
-            new ValidationResult(ErrorMessageString ?? "The field is not a valid URL format.");
+            new ValidationResult(ErrorMessage is null && ErrorMessageResourceName is null ? "The field is not a valid URL format." : FormatErrorMessage(validationContext.DisplayName));
     }
 }
