@@ -106,7 +106,10 @@ public sealed class UserDevicesViewModel : TabViewModelBase
         }
 
         // The list is only replaced after a successful fetch; newest activity comes first.
+        var oldDevices = Devices.ToList();
         Devices.Clear();
+        foreach (var old in oldDevices)
+            (old as IDisposable)?.Dispose();
         foreach (var d in result1.Data.OrderByDescending(x => x.LastSeenUtc))
         {
             Devices.Add(new UserDeviceItemViewModel(
