@@ -70,7 +70,7 @@ public class ContainsFilesTabViewModelBase : TabViewModelBase, IContainsFiles
 
     protected virtual void ClearFiles()
     {
-        List<string> fileNames = FilesContext.Files.Select(f => f.FullFileName).ToList();
+        List<string> fileNames = FilesContext.Files.Where(f => f.IsSelected).Select(f => f.FullFileName).ToList();
         FilesContext.Files.RemoveAll(f => f.IsSelected);
         ReactiveUI.MessageBus.Current.SendMessage(fileNames, "FilesRemoved");
     }
