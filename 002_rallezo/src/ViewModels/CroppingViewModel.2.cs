@@ -495,7 +495,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
     /// <summary>
     /// Completes only after IsRendering goes true and then false again, so a caller waits for a
     /// render that starts after this call rather than returning on the idle value already present.
-    /// The subscription is never disposed and the task never completes if rendering does not start.
+    /// The subscription is disposed once the render completes; the task never completes if rendering does not start.
     /// </summary>
     private Task WaitForImageRenderAsync()
     {
@@ -505,12 +505,16 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
 
         // IsRendering is throttled by 50 ms and observed on the main thread, so a render shorter
         // than the throttle window may never surface as true.
-        IsRendering.Subscribe(isExec =>
+        var subscription = new SingleAssignmentDisposable();
+        subscription.Disposable = IsRendering.Subscribe(isExec =>
         {
             if (isExec)
                 seenTrue = true;
             else if (seenTrue)
+            {
                 tcs.TrySetResult(null);
+                subscription.Dispose();
+            }
         });
 
         return tcs.Task;
@@ -551,6 +555,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
                 vm => vm.FilesContext.SelectedPage,
                 vm => vm.FilesContext.SelectedPage.Version)
             .Throttle(TimeSpan.FromMilliseconds(50))
+            .ObserveOn(RxApp.MainThreadScheduler)
             .Where(f => f.Item1 != null
                         && f.Item2 < (f.Item1?.NumPages ?? 0)
                         && f.Item1 is PDFFileModel
@@ -576,9 +581,11 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
 
                 // The crop box is applied from the page model size only after the image has
                 // loaded. The reset mode is consumed once, then returns to clamping mode.
-                CurrentPage.LoadImageCommand.Execute(_renderScale).Subscribe(_ =>
+                var page = CurrentPage;
+                page.LoadImageCommand.Execute(_renderScale).Subscribe(_ =>
                 {
-                    var size = new Services.Pdf.Size(CurrentPage.PageModel.Width, CurrentPage.PageModel.Height);
+                    if (!ReferenceEquals(page, CurrentPage)) return;
+                    var size = new Services.Pdf.Size(page.PageModel.Width, page.PageModel.Height);
                     if (_nextCropBoxUpdateMode == CropBoxUpdateMode.Reset)
                         ResetCropBoxSize(size);
                     else
