@@ -74,6 +74,12 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
     public ObservableCollection<ICanvasObject> OverlayCanvasObjects { get; } = new();
 
     /// <summary>
+    /// Canvas object copy passed to the latest overlay load. Only that load may replace the
+    /// overlays; it is cleared when the page is replaced or let go.
+    /// </summary>
+    private IReadOnlyList<ICanvasObject>? _overlaysLoading;
+
+    /// <summary>
     /// Page model and its version, recorded by TriggerUpdate when an operation touched the shown
     /// page. TakeCropBoxReset consumes it so that a later render of that page, at that version or
     /// above, resets the crop box to the full page instead of clamping the old box.
@@ -452,6 +458,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
 
         // A new draw replaces the page, so any pending release no longer applies.
         _releaseWhenHidden = false;
+        _overlaysLoading = null;
         var hold = new SerialDisposable();
         // Renders started while hidden are marked as drawn ahead, while on-screen renders take a
         // drawing hold instead.
@@ -575,6 +582,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
         _drawn = null;
         _drawing = null;
         _releaseWhenHidden = false;
+        _overlaysLoading = null;
         OverlayCanvasObjects.Clear();
     }
 
@@ -595,7 +603,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
     {
         // The canvas objects are copied before the background task starts, so later changes to the
         // list do not affect this load.
-        var canvasObjects = FilesContext.CanvasContext.CanvasObjects.ToArray();
+        var canvasObjects = new List<ICanvasObject>(FilesContext.CanvasContext.CanvasObjects);
         if (CurrentPage is not {FileModel: PDFFileModel pdfFile} page)
         {
             return;
@@ -611,6 +619,7 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             pdfFile.NumPages, page.PageModel);
         // Runs in the background without being awaited. LoadOverlaysAsync logs any failure instead
         // of throwing.
+        _overlaysLoading = canvasObjects;
         _ = Task.Run(() => LoadOverlaysAsync(canvasObjects, ctx));
     }
 
@@ -634,6 +643,10 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
         // The result replaces the overlay list on the UI thread.
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
+            if (!ReferenceEquals(canvasObjects, _overlaysLoading))
+            {
+                return;
+            }
             OverlayCanvasObjects.Clear();
             OverlayCanvasObjects.AddRange(overlays);
         });
