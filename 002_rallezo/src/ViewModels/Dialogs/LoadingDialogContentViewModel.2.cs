@@ -38,10 +38,11 @@ namespace rallezo.ViewModels.Dialogs
         {
             IsLoading = true;
 
-            // With no action, this returns before the try block. IsLoading then stays true,
-            // because the finally block never runs.
+            // With no action, this returns before the try block. The finally block never runs,
+            // so IsLoading is cleared here.
             if(ActionAsync is null)
             {
+                IsLoading = false;
                 Message = _translationSource["NothingToLoadFailed"];
                 return LoadingResult.Error;
             }
