@@ -55,7 +55,14 @@ public class ImageCanvasObject : RectangleSelectingCanvasObject
         var imageStream = contentType == "image/tiff" ? SkBitmapHelpers.GetBitmapStreamFromTiffStream(stream) : stream;
         if (imageStream is null) throw new InvalidOperationException("Error");
 
-        Image = new Bitmap(imageStream);
+        try
+        {
+            Image = new Bitmap(imageStream);
+        }
+        finally
+        {
+            if (!ReferenceEquals(imageStream, stream)) imageStream.Dispose();
+        }
         ImageContentType = contentType;
         ImageFileName = fileName;
         PositionAnchor = image.PositionAnchor;
