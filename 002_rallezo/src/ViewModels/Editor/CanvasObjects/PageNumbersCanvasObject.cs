@@ -293,6 +293,7 @@ public class PageNumbersCanvasObject : TextCanvasObject
         }
 
         RaiseSectionsDisplayChanged();
+        UpdateText();
     }
 
     /// <summary>
