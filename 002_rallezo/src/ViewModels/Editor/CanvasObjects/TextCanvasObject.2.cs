@@ -19,7 +19,7 @@ namespace rallezo.ViewModels.Editor.CanvasObjects
     /// Text box on the canvas whose font colour, italic and bold settings are also exposed as
     /// brush, style and weight streams for the view to bind to.
     /// </summary>
-    public class TextCanvasObject : RectangleSelectingCanvasObject
+    public partial class TextCanvasObject : RectangleSelectingCanvasObject
     {
         private bool _isEditing;
         private string _text = string.Empty;
