@@ -85,36 +85,40 @@ public class EditorViewModel : ViewModelBase
             x => x.CanvasContext.SelectedCanvasObject.RelativeXMillimeters,
             x => x.CanvasContext.SelectedCanvasObject.WidthMillimeters,
             x => x.CanvasContext.SelectedCanvasObject.CanvasWidth,
-            (x, w, canvasW) => new { x, w, canvasW })
+            x => x.CanvasWidth,
+            (x, w, canvasW, viewW) => new { x, w, canvasW, viewW })
             .Where(v => v.canvasW > 0)
-            .Select(v => (v.x / v.canvasW) * CanvasWidth)
+            .Select(v => (v.x / v.canvasW) * v.viewW)
             .BindTo(this, vm => vm.SelectedRegionLeft);
 
         this.WhenAnyValue(
             x => x.CanvasContext.SelectedCanvasObject.RelativeYMillimeters,
             x => x.CanvasContext.SelectedCanvasObject.HeightMillimeters,
             x => x.CanvasContext.SelectedCanvasObject.CanvasHeight,
-            (y, h, canvasH) => new { y, h, canvasH })
+            x => x.CanvasHeight,
+            (y, h, canvasH, viewH) => new { y, h, canvasH, viewH })
             .Where(v => v.canvasH > 0)
-            .Select(v => (v.y / v.canvasH) * CanvasHeight)
+            .Select(v => (v.y / v.canvasH) * v.viewH)
             .BindTo(this, vm => vm.SelectedRegionTop);
 
-        // The width passed to the result is computed only from the object's width and canvas
-        // width; a zero canvas width is filtered out as for left.
+        // The width is the object's width scaled from its canvas width to the view's; a zero
+        // object canvas width is filtered out as for left.
         Observable.CombineLatest(
             this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject.WidthMillimeters),
             this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject.CanvasWidth),
-            (width, canvasWidth) => new { width, canvasWidth }
+            this.WhenAnyValue(x => x.CanvasWidth),
+            (width, canvasWidth, viewWidth) => new { width, canvasWidth, viewWidth }
         ).Where(v => v.canvasWidth > 0)
-        .Select(v => (v.width / v.canvasWidth) * CanvasWidth)
+        .Select(v => (v.width / v.canvasWidth) * v.viewWidth)
         .BindTo(this, vm => vm.SelectedRegionWidth);
 
         Observable.CombineLatest(
             this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject.HeightMillimeters),
             this.WhenAnyValue(x => x.CanvasContext.SelectedCanvasObject.CanvasHeight),
-            (height, canvasHeight) => new { height, canvasHeight }
+            this.WhenAnyValue(x => x.CanvasHeight),
+            (height, canvasHeight, viewHeight) => new { height, canvasHeight, viewHeight }
         ).Where(v => v.canvasHeight > 0)
-        .Select(v => (v.height / v.canvasHeight) * CanvasHeight)
+        .Select(v => (v.height / v.canvasHeight) * v.viewHeight)
         .BindTo(this, vm => vm.SelectedRegionHeight);
 
         // The adornment is shown only for a positive width and height, a left and top above -9999,
