@@ -507,7 +507,8 @@ namespace rallezo.ViewModels.Editor
         private void Draw(IFile fileModel, int pageIndex, PageModel pageModel, PageImageRequest request, PageDrawnFrom drawnFrom)
         {
             // The old page stays current on screen until the new image arrives, and is disposed
-            // only then.
+            // then. A drawing that ends without an image shown disposes it only when its image is
+            // not the one on screen.
             var oldPage = CurrentPage;
             //  Kept until this image, if any, has been replaced and this page stops drawing with it.
             var oldEditorBackgroundImage = BackgroundImage;
@@ -551,6 +552,7 @@ namespace rallezo.ViewModels.Editor
                             // matches whatever is current at that moment.
                             Draw(rePdf, rePageIndex, rePageModel, reRequest, reDrawnFrom);
                         }
+                        if (!ReferenceEquals(oldPage, _drawn?.Item1)) oldPage?.Dispose();
                         return;
                     }
                     // Everything recorded here belongs to the new page: the image, the _drawn
@@ -563,7 +565,11 @@ namespace rallezo.ViewModels.Editor
                     // at the new image.
                     oldPage?.Dispose();
                     BitmapRelease.Later(oldEditorBackgroundImage);
-                }, _ => EndDrawing(page));
+                }, _ =>
+                {
+                    EndDrawing(page);
+                    if (!ReferenceEquals(oldPage, _drawn?.Item1)) oldPage?.Dispose();
+                });
         }
 
         /// <summary>
