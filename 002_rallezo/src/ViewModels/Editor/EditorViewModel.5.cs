@@ -418,9 +418,9 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 				// The copy needs a fresh id, or it would collide with the original in history and
 				// in the recovered bookkeeping.
 				model.Id = Guid.NewGuid();
-				// Only the duplicated index moves to its copy: a range {2, 3} duplicating index 2
-				// becomes {2, 4} after the shift, and the copy gets {3, 4}.
-				IEnumerable<int> newIndices = model.SpecifiedPageIndices.Select(pi => pi == pageToDuplicateIndex ? pi + 1 : pi);
+				// The copy is drawn only on the new page: a range {2, 3} duplicating index 2
+				// becomes {2, 4} after the shift, and the copy gets {3}.
+				IEnumerable<int> newIndices = new[] { pageToDuplicateIndex + 1 };
 				model.SpecifiedPageRange = PageRangeHelper.GetPageRangeFromPageIndices(newIndices);
 				ICanvasObject copy = CanvasObject.FromModel(model, _serviceProvider, CanvasWidth, CanvasHeight,
 					currentPageNumber, numPages, false);
