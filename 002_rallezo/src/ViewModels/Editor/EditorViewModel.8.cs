@@ -108,6 +108,7 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                     vm => vm._filesContext.SelectedPage,
                     vm => vm._filesContext.SelectedPage.Version)
                 .Throttle(TimeSpan.FromMilliseconds(50))
+                .ObserveOn(RxApp.MainThreadScheduler)
                 .Where(f => f is { Item1: PDFFileModel, Item2: var pageIndex } && pageIndex < f.Item1.NumPages )
                 .Subscribe(fileAndPage =>
                 {
@@ -122,12 +123,19 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
 
                     // The page is rendered at _renderScale (4x). CanvasWidth and CanvasHeight come
                     // from the page model, not from the bitmap.
-                    CurrentPage.LoadImageCommand.Execute(_renderScale)
+                    var page = CurrentPage;
+                    page.LoadImageCommand.Execute(_renderScale)
                         .Subscribe(image =>
                         {
+                            // A page replaced or let go meanwhile is not shown.
+                            if (!ReferenceEquals(page, CurrentPage))
+                            {
+                                image?.Dispose();
+                                return;
+                            }
                             BackgroundImage = image;
-                            CanvasWidth = CurrentPage.PageModel.Width;
-                            CanvasHeight = CurrentPage.PageModel.Height;
+                            CanvasWidth = page.PageModel.Width;
+                            CanvasHeight = page.PageModel.Height;
                             
                             // dispose of any data not disposed of in the rendering process
                             oldPage?.Dispose();
@@ -152,6 +160,8 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                 .Subscribe(isExecuting => IsLoading = isExecuting)
                 .DisposeWith(disposables);
 
+            var pageSubscriptions = new SerialDisposable().DisposeWith(disposables);
+
             this
                 .WhenAnyValue(
                     vm => vm.CurrentPage, 
@@ -169,7 +179,9 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(async file =>
                 {
-                    foreach (var canvasObject in CanvasContext.CanvasObjects)
+                    var runSubscriptions = new CompositeDisposable();
+                    pageSubscriptions.Disposable = runSubscriptions;
+                    foreach (var canvasObject in CanvasContext.CanvasObjects.ToList())
                     {
                         // Application-scoped items show on every file. File-scoped items show only
                         // when their stored file name equals the current one. Page rules then
@@ -187,7 +199,7 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                                 canvasObject.IsVisible = isVisibleForFile && canvasObject.PagesToAddTo
                                     .IsVisibleOnPage(canvasObject.SpecifiedPageRange, file.pageNumber, file.numPages);
                             })
-                            .DisposeWith(disposables);
+                            .DisposeWith(runSubscriptions);
 
                         // update the part numbers with live changes
                         if (canvasObject is PartNumbersCanvasObject pnCanvasObject
@@ -211,7 +223,7 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                                 pnCanvasObject
                                     .WhenAnyValue(co => co.TotalStyle, co => co.FractionBarDisplayType)
                                     .Subscribe(items => pnCanvasObject.SetText(partNumber, totalNumParts, items.Item2))
-                                    .DisposeWith(disposables);
+                                    .DisposeWith(runSubscriptions);
                             }
                         }
 
@@ -222,6 +234,10 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                             // updated only after the file lookup finishes. A null result shows the
                             // translated "not found" text.
                             var workDetails = await _fileService.GetPartInstrumentsFromFileAsync(_filesContext.SelectedFile);
+                            if (runSubscriptions.IsDisposed)
+                            {
+                                return;
+                            }
                             instrumentsCanvasObject.SetText(workDetails ?? _translationSource["PartInstrumentNotFound"]);
                         }
                         
@@ -239,7 +255,7 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                                         // was made.
                                         wdCanvasObject.SetText(_filesContext.SelectedFile.WorkDetails);
                                     })
-                                    .DisposeWith(disposables);
+                                    .DisposeWith(runSubscriptions);
                             }
                         }
                     }
@@ -806,15 +822,15 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
             model.PagesToAddTo = PagesToAddTo.Selected;
         }
 
-        // The parity rule is flipped when the target page matches it. Even runs first, so an Even
-        // rule pasted on an even page becomes Odd, and the Odd check then sees an even page and
+        // The parity rule is flipped when the target page does not match it. Even runs first, so an
+        // Even rule pasted on an odd page becomes Odd, and the Odd check then sees an odd page and
         // leaves it alone.
-        if (model.PagesToAddTo == PagesToAddTo.EvenNumbered && pageNumber.IsEven())
+        if (model.PagesToAddTo == PagesToAddTo.EvenNumbered && pageNumber.IsOdd())
         {
             model.PagesToAddTo = PagesToAddTo.OddNumbered;
         }
         
-        if (model.PagesToAddTo == PagesToAddTo.OddNumbered && pageNumber.IsOdd())
+        if (model.PagesToAddTo == PagesToAddTo.OddNumbered && pageNumber.IsEven())
         {
             model.PagesToAddTo = PagesToAddTo.EvenNumbered;
         }
@@ -886,8 +902,7 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
     public void OnRemovePages(string fullFileName, string pageRangeToRemove)
     { 
         var pageNumbersToRemove = PageRangeHelper.GetPageNumbersFromPageRangeString(pageRangeToRemove).ToList();
-        // The list is reversed so that First() below is the reference page for the shift. Only its
-        // order matters; the count stays the same.
+        // The list is reversed. Only its order changes; the count stays the same.
         pageNumbersToRemove.Reverse();
             
         int numPagesToRemove = pageNumbersToRemove.Count();
@@ -914,14 +929,14 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                 }
             }
             
-            // Pages above the first entry of the reversed removal list move down by the number of
-            // pages removed. For example, if that entry is 4 and two pages are removed, page 6
-            // becomes page 4 and page 2 stays as it is.
+            // Each page moves down by the number of removed pages below it. For example, if pages
+            // 2 and 4 are removed, page 6 becomes page 4, page 3 becomes page 2 and page 1 stays
+            // as it is.
             if (canvasObject.SpecifiedFullFileName == fullFileName 
                 && canvasObject.FileScope == FileScope.File
                 && canvasObject.PagesToAddTo == PagesToAddTo.Selected)
             {
-                var modifiedPageNumbers = pageNumbers.Select(pn => pn > pageNumbersToRemove.First() ? pn - numPagesToRemove : pn);
+                var modifiedPageNumbers = pageNumbers.Select(pn => pn - pageNumbersToRemove.Count(r => r < pn));
                 
                 canvasObject.SpecifiedPageRange = PageRangeHelper.GetPageRangeStringFromPageNumbers(modifiedPageNumbers);
             }
@@ -978,10 +993,10 @@ public class EditorViewModel : ViewModelBase, IActivatableViewModel
                 // from.
                 model.Id = Guid.NewGuid();
 
-                // The copy takes the new slot at source+1, and the original stays on the source
+                // The copy takes only the new slot at source+1, and the original stays on the source
                 // page. For example, duplicating index 3 gives the copy index 4, while the old
                 // index 4 has already moved to 5.
-                var modifiedPageIndices = model.SpecifiedPageIndices.Select(pi => pi == pageToDuplicateIndex ? pi + 1 : pi);
+                var modifiedPageIndices = model.SpecifiedPageIndices.Where(pi => pi == pageToDuplicateIndex).Select(pi => pi + 1);
                 
                 model.SpecifiedPageRange = PageRangeHelper.GetPageRangeFromPageIndices(modifiedPageIndices);
 
