@@ -28,6 +28,8 @@ public class DatabaseSearchViewModel : ViewModelBase
     
     private SearchLayout _searchLayout;
     private bool _enabled;
+    private int _searchId;
+    private LibraryDatabaseType _resultsDatabaseType;
 
     public DatabaseSearchViewModel(LibraryDatabaseServiceFactory libraryDatabaseServiceFactory, ISettingsService settingsService,
         TranslationSource translationSource)
@@ -184,6 +186,8 @@ public class DatabaseSearchViewModel : ViewModelBase
     private async void DoSearch((string composer, string title) input)
     {
         if (SelectedSearchChoice == null) return;
+        var searchId = ++_searchId;
+        var databaseType = SelectedSearchChoice.LibraryDatabaseType;
         Message = _translationSource.GetString("SearchingDatabase", SelectedSearchChoice?.DatabaseName ?? "");
         IsBusy = true;
         FlyoutOpen = true;
@@ -196,7 +200,9 @@ public class DatabaseSearchViewModel : ViewModelBase
         {
             // Uses the choice selected when the search starts. A later change of choice does not
             // restart a search that is already running.
-            var results = await _libraryDatabaseServiceFactory(SelectedSearchChoice!.LibraryDatabaseType).SearchLibrary(input.composer, input.title);
+            var results = await _libraryDatabaseServiceFactory(databaseType).SearchLibrary(input.composer, input.title);
+            if (searchId != _searchId) return;
+            _resultsDatabaseType = databaseType;
             SearchResults.AddRange(results);
             // Picks the first result by default, so the apply command is enabled at once.
             if (SearchResults.Count>0)
@@ -213,13 +219,15 @@ public class DatabaseSearchViewModel : ViewModelBase
         {
             // Any failure is reported as either no internet or the catalogue being unreachable;
             // the exception itself is not kept.
-            if (await InternetConnection.IsConnectedToInternet())
+            var connected = await InternetConnection.IsConnectedToInternet();
+            if (searchId != _searchId) return;
+            if (connected)
                 Message = _translationSource.GetString("CouldNotConnectToDatabase", SelectedSearchChoice?.DatabaseName ?? "");
             else
                 Message = _translationSource["NoInternetConnectionDetected"];
         }
         
-        IsBusy = false;
+        if (searchId == _searchId) IsBusy = false;
         
     }
     public ReactiveUI.ReactiveCommand<SearchResultModel, FoundWorkModel?> ApplySearchResultCommand { get; }
@@ -234,7 +242,7 @@ public class DatabaseSearchViewModel : ViewModelBase
         {
             try
             {
-                selectedSearchResult.FoundWorkModel = await _libraryDatabaseServiceFactory(SelectedSearchChoice!.LibraryDatabaseType).GetWork(selectedSearchResult.Id);
+                selectedSearchResult.FoundWorkModel = await _libraryDatabaseServiceFactory(_resultsDatabaseType).GetWork(selectedSearchResult.Id);
             }
             catch (Exception)
             {
