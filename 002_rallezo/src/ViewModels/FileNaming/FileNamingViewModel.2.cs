@@ -9,6 +9,7 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using rallezo.Domain.Entities;
 using rallezo.Infrastructure.Extensions;
 using rallezo.Infrastructure.Sorting;
@@ -352,7 +353,7 @@ public class FileNamingViewModel : TabViewModelBase
 
         // InitialiseAsync is started without awaiting, so the constructor returns before sections,
         // settings and quick instrumentations are loaded.
-        Task.Run(InitialiseAsync);
+        Dispatcher.UIThread.InvokeAsync(() => InitialiseAsync());
         ((IProgress<ProgressReportModel>)Progress).Report(new ProgressReportModel { ProgressMax = 100, ProgressIncrement = 100 });
     }
     
@@ -481,9 +482,9 @@ public class FileNamingViewModel : TabViewModelBase
         set
         {
             this.RaiseAndSetIfChanged(ref _playerWithinOrchestraNumberStartNumber, value);
-            // Changing the start number renumbers every player. The rebuild runs on a background
-            // task and is not awaited.
-            Task.Run(() => BuildPlayers());
+            // Changing the start number renumbers every player. The rebuild runs on the UI
+            // thread and is not awaited.
+            Dispatcher.UIThread.InvokeAsync(() => BuildPlayers());
         }
     }
 
