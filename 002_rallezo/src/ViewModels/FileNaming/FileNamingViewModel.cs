@@ -178,18 +178,7 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
         // The event may be raised from any thread, so the check runs on the UI thread. It skips
         // the change while initialisation has not finished or has failed, and when the id matches
         // the ensemble already loaded.
-        _currentEnsemble.Changed += (_, id) =>
-        {
-            Dispatcher.UIThread.Post(() =>
-            {
-                if (_fileNamingReady && id != _ensembleId)
-                {
-                    // Runs through the command, so the instrumentation is cleared and the sections
-                    // reset before reinitialising.
-                    ChangeEnsembleCommand.Execute().Subscribe();
-                }
-            });
-        };
+        _currentEnsemble.Changed += OnCurrentEnsembleChanged;
         _icon = "cus-name-files";
         _databaseSearchViewModel = databaseSearchViewModel;
         // Built lazily on each search, so searches always see the ensemble and doubling style that
@@ -460,7 +449,7 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
             // Keeps each current section's player count, players and overdub flag by Id, so they
             // carry over to the freshly loaded sections. A section with no matching Id keeps its
             // loaded values.
-            var currentSectionState = Sections.ToDictionary(
+            var currentSectionState = Sections.DistinctBy(section => section.Id).ToDictionary(
                 section => section.Id,
                 section => new { section.NumberOfPlayersInSection, section.Players, section.IncludeOverdubParts });
             await _databaseSearchViewModel.Initialise();
@@ -714,6 +703,19 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
         Instrumentation = "";
         ResetSections();
         await InitialiseAsync();
+    }
+
+    private void OnCurrentEnsembleChanged(object? sender, Guid id)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (_fileNamingReady && id != _ensembleId)
+            {
+                // Runs through the command, so the instrumentation is cleared and the sections
+                // reset before reinitialising.
+                ChangeEnsembleCommand.Execute().Subscribe();
+            }
+        });
     }
 
     public ReactiveCommand<string, Unit> UpdateSectionsCommand { get; set; }
@@ -1346,6 +1348,7 @@ public class FileNamingViewModel : TabViewModelBase, IReorderableItems
         {
             // Ends the section pipeline, which disposes the remaining section view models, and
             // disposes the quick-instrumentation view models before the base class cleans up.
+            _currentEnsemble.Changed -= OnCurrentEnsembleChanged;
             _sectionsListed.Dispose();
             foreach (var quickInstrumentation in _quickInstrumentations)
             {
