@@ -66,7 +66,7 @@ public class FileViewModel : ReactiveObject
     public void StartImageRender()
     {
         // Subscribing is what starts the command; without it Execute would do nothing.
-        LoadThumbnailCommand.Execute().Subscribe();
+        LoadThumbnailCommand.Execute().Subscribe(_ => { }, _ => { });
     }
 
     public IFile FileModel => _fileModel;
