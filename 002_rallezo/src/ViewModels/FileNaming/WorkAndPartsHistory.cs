@@ -182,7 +182,7 @@ public sealed class WorkAndPartsHistory : IDisposable
             _work.WorkNumber,
             _work.Season,
             _work.Series),
-        _sections.Select(s => new SectionParts(s.Id, s.NumberOfPlayersInSection, s.Players, s.IncludeOverdubParts))
+        _sections.Select(s => new SectionParts(s.Id, s.NumberOfPlayersInSection, s.Players, s.InstrumentDoublings, s.IncludeOverdubParts))
             .ToList(),
         _instrumentation(),
         _startNumber());
@@ -222,6 +222,7 @@ public sealed class WorkAndPartsHistory : IDisposable
                 // notifications.
                 if (!SamePlayers(section.Players, s.Players)) section.Players = s.Players;
                 if (section.NumberOfPlayersInSection != s.Count) section.NumberOfPlayersInSection = s.Count;
+                if (section.InstrumentDoublings != s.InstrumentDoublings) section.InstrumentDoublings = s.InstrumentDoublings;
                 if (section.IncludeOverdubParts != s.IncludeOverdubParts) section.IncludeOverdubParts = s.IncludeOverdubParts;
             }
 
@@ -269,6 +270,7 @@ public sealed class WorkAndPartsHistory : IDisposable
         Guid Id,
         int Count,
         IReadOnlyList<PlayerSpec>? Players,
+        string InstrumentDoublings,
         bool IncludeOverdubParts);
 
     private sealed record Snapshot(
