@@ -34,7 +34,14 @@ public class HomeViewModel : NavigationViewModelBase
         // Set before the request is awaited, so the view can show progress while the token is
         // fetched.
         IsLoading = true;
-        return await _authService.GetAccessTokenWithMicrosoftAsync();
+        try
+        {
+            return await _authService.GetAccessTokenWithMicrosoftAsync();
+        }
+        finally
+        {
+            IsLoading = false;
+        }
     }
 
     public bool IsLoading
