@@ -286,8 +286,8 @@ public class MainWindowViewModel : ViewModelBase, IScreen
         
         var result = await Interactions.Interactions.ShowSendDiagnosticsDialog.Handle(dialogParams);
         
-        // Closing or cancelling the dialog gives None, and nothing is saved or sent.
-        if (result == FluentAvalonia.UI.Controls.ContentDialogResult.None)
+        // Only the Send button continues. Closing or cancelling the dialog saves and sends nothing.
+        if (result != FluentAvalonia.UI.Controls.ContentDialogResult.Primary)
             return;
         
         await sdvm.SaveAsync();
