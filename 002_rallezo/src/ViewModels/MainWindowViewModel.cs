@@ -305,7 +305,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     /// <summary>
     /// Shows a loading screen inside the main host and runs the settings initialisation on the
     /// thread pool. If another open or a sign-out replaced the session field during that await,
-    /// this session is dropped without being wired or shown.
+    /// this session is disposed without being wired or shown.
     /// </summary>
     private async Task OpenSettingsAsync(string input)
     {
@@ -319,6 +319,8 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 
         if (!ReferenceEquals(_settingsNavigationHostViewModel, settings))
         {
+            settings.SettingsNavigationViewModel.Dispose();
+            settings.Dispose();
             return;
         }
 
@@ -469,8 +471,9 @@ public class MainWindowViewModel : ViewModelBase, IScreen
     }
 
     /// <summary>
-    /// Unlike settings, nothing is checked after the await. The close handler restores the
-    /// navigation view, clears the field and disposes the inner view model.
+    /// If a sign-out or another open replaced the session field during the await, the page is not
+    /// shown. The close handler restores the navigation view, clears the field and disposes the
+    /// inner view model.
     /// </summary>
     private async Task OpenAccountsAsync(string input)
     {
@@ -481,6 +484,11 @@ public class MainWindowViewModel : ViewModelBase, IScreen
 
         account.AccountNavigationViewModel.SetSelectedTab(input);
         await Task.Run(account.AccountNavigationViewModel.InitialiseAsync);
+
+        if (!ReferenceEquals(_accountNavigationHostViewModel, account))
+        {
+            return;
+        }
 
         account.AccountNavigationViewModel.CloseCommand.Take(1).ObserveOn(RxSchedulers.MainThreadScheduler)
             .Subscribe(_ =>
