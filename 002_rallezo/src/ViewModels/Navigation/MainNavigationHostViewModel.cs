@@ -173,6 +173,12 @@ public class MainNavigationHostViewModel : NavigationHostViewModelBase, IDisposa
             var ctx = await EvaluateOnlineRouteFromAccessTokenAsync(accessToken);
             await ShowRouteAsync(ctx, RouteInvocation.UserInitiatedLogin);
         }
+        catch (Exception ex)
+        {
+            // Return to Home when the evaluation or navigation threw.
+            ContentViewModel = _homeViewModel;
+            await Notifier.NotifyGenericErrors(_translationSource, new ErrorResult("ErrorOccurredWithMessage", ex.Message));
+        }
         finally
         {
             _homeViewModel.IsLoading = false;
@@ -511,8 +517,19 @@ public class MainNavigationHostViewModel : NavigationHostViewModelBase, IDisposa
 
                     // The same access token from the original context is reused for the
                     // re-evaluation, so no new sign-in is needed.
-                    var nextContext = await EvaluateOnlineRouteFromAccessTokenAsync(ctx.AccessToken!);
-                    await ShowRouteAsync(nextContext, RouteInvocation.UserSubmittedDetails);
+                    try
+                    {
+                        var nextContext = await EvaluateOnlineRouteFromAccessTokenAsync(ctx.AccessToken!);
+                        await ShowRouteAsync(nextContext, RouteInvocation.UserSubmittedDetails);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Return to this page when the re-evaluation threw, unless it was superseded.
+                        if (ReferenceEquals(_routePage, wrappedViewModel))
+                            ContentViewModel = wrappedViewModel;
+
+                        await Notifier.NotifyGenericErrors(_translationSource, new ErrorResult("ErrorOccurredWithMessage", ex.Message));
+                    }
                 });
 
                 ShowRoutePage(wrappedViewModel, profileSub);
