@@ -296,7 +296,7 @@ public class SettingsNavigationHostViewModel : NavigationHostViewModelBase
             var placement = _settingsNavigationViewModel.SectionSettingsViewModel.NewSectionPlace();
             // If NewSectionPlace returns null, the method returns before subscribing or opening,
             // so no editor page is shown.
-            if (placement is not { } place) return;
+            if (placement is not { } place) { editSectionViewModel.Dispose(); return; }
             editSectionViewModel.Create(place.EnsembleId, place.DisplayIndex, place.OrchestraIndex);
         }
 
