@@ -95,7 +95,7 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
         Pages
             .ToObservableChangeSet()
             .AutoRefresh(page => page.PageModel.FoldOutVersion)
-            .Throttle(TimeSpan.FromMilliseconds(50))
+            .Throttle(TimeSpan.FromMilliseconds(50), RxApp.MainThreadScheduler)
             .Select(_ => CreatePageSpreads(Pages))
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(spreads =>
@@ -174,7 +174,8 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
                 .AutoRefresh(p => p.PageModel.IsSelected)
                 .QueryWhenChanged(q => q.Any() && q.All(p => p.PageModel.IsSelected))
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .ToProperty(this, nameof(AllPagesChecked));
+                .ToProperty(this, nameof(AllPagesChecked))
+                .DisposeWith(_disposables);
     }
 
     public IFile SelectedFile
