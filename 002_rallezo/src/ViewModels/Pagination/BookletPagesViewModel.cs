@@ -133,8 +133,8 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
             .ToObservableChangeSet()
             .AutoRefresh(page => page.PageModel.FoldOutVersion)
             .Throttle(TimeSpan.FromMilliseconds(50))
-            .Select(_ => CreatePageSpreads(this.Pages))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
+            .Select(_ => CreatePageSpreads(this.Pages))
             .Subscribe(UpdatePageSpreads)
             .DisposeWith(_disposables);
 
@@ -195,7 +195,8 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
             .AutoRefresh(p => p.PageModel.IsSelected)
             .QueryWhenChanged(q => q.Any() && q.All(p => p.PageModel.IsSelected))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .ToProperty(this, nameof(AllPagesChecked));
+            .ToProperty(this, nameof(AllPagesChecked))
+            .DisposeWith(_disposables);
     }
 
     public IFile? SelectedFile
