@@ -39,7 +39,13 @@ public class PageThumbnailViewModel : ReactiveObject, IDisposable
         // The command result goes to Thumbnail, and failures are logged and reported rather than
         // thrown to the caller.
         LoadThumbnailCommand = ReactiveCommand.CreateFromTask(LoadThumbnailAsync);
-        LoadThumbnailCommand.Subscribe(thumbnail => Thumbnail = thumbnail);
+        LoadThumbnailCommand.Subscribe(thumbnail =>
+        {
+            var previous = Thumbnail;
+            Thumbnail = thumbnail;
+            if (!ReferenceEquals(previous, thumbnail))
+                previous?.Dispose();
+        });
         LoadThumbnailCommand.ThrownExceptions.Subscribe(async ex =>
         {
             _logger.LogError(ex, "An error occurred while loading a page.");
@@ -90,7 +96,7 @@ public class PageThumbnailViewModel : ReactiveObject, IDisposable
     }
 
     /// <summary>
-    /// Disposes only the current bitmap; a bitmap replaced by a later load is not disposed here.
+    /// Disposes the current bitmap; a bitmap replaced by a later load was disposed on replacement.
     /// </summary>
     public virtual void Dispose()
     {
