@@ -132,6 +132,7 @@ public class PageThumbnailViewModel : ReactiveObject, IDisposable
                 this.RaisePropertyChanged(nameof(CanMoveLater));
                 this.RaisePropertyChanged(nameof(CanDelete));
                 this.RaisePropertyChanged(nameof(IsFoldout));
+                this.RaisePropertyChanged(nameof(AccessibleName));
             });
     }
 
