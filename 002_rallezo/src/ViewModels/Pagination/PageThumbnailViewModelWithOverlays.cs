@@ -35,6 +35,7 @@ public class PageThumbnailViewModelWithOverlays : PageThumbnailViewModel
     private readonly ILogger<PageThumbnailViewModel> _overlayLogger;
     private readonly IDisposable _pagesChanged;
     private readonly IDisposable _tickedChanged;
+    private Task _overlayLoad = Task.CompletedTask;
 
     public PageThumbnailViewModelWithOverlays(
         IPdfRenderingService renderingService, ILogger<PageThumbnailViewModel> logger, IFile fileModel,
@@ -104,7 +105,10 @@ public class PageThumbnailViewModelWithOverlays : PageThumbnailViewModel
         var numPages = FileModel.NumPages;
 
         // Nothing awaits this task, so LoadOverlaysAsync must catch its own errors.
-        Task.Run(() => LoadOverlaysAsync(canvasObjects, (fileIndex, filesCount, pageIndex, numPages)));
+        // Each load starts after the previous one has finished, so results are applied in order.
+        _overlayLoad = _overlayLoad.ContinueWith(
+            _ => LoadOverlaysAsync(canvasObjects, (fileIndex, filesCount, pageIndex, numPages)),
+            TaskScheduler.Default).Unwrap();
     }
 
     private async Task LoadOverlaysAsync(IReadOnlyList<ICanvasObject> canvasObjects, (int file, int filesTotal, int page, int pagesTotal) place)
