@@ -370,9 +370,9 @@ public class PaginationViewModel : ContainsFilesTabViewModelBase, IContainsFiles
     private async Task AddNewPageFromImageImpl(IFile selectedFile, IStorageFile imageFile,
         ImagePageSize pageSize, int pageIndex)
     {
-        // The extension check is case-sensitive, so a name ending in ".TIF" is not treated as
+        // The extension check ignores case, so a name ending in ".TIF" is also treated as
         // TIFF.
-        var isTiff = imageFile.Name.EndsWith(".tif") || imageFile.Name.EndsWith(".tiff");
+        var isTiff = imageFile.Name.EndsWith(".tif", StringComparison.OrdinalIgnoreCase) || imageFile.Name.EndsWith(".tiff", StringComparison.OrdinalIgnoreCase);
         
         await using (var stream = await imageFile.OpenReadAsync())
         {
