@@ -72,7 +72,9 @@ public class PrintingViewModel : ContainsFilesTabViewModelBase, IContainsFiles
         _printController = printController;
         // Paper list loads in the background; PaperModels stays empty until LoadPapersAsync
         // finishes and is then replaced as a whole collection.
-        Task.Run(InitialiseAsync);
+        Task.Run(InitialiseAsync).ContinueWith(
+            t => _logger.LogError(t.Exception, "An error occurred while loading papers"),
+            TaskContinuationOptions.OnlyOnFaulted);
         // Seeds the bar with a full report (max 100, increment 100) so the screen shows a
         // completed state before any print run.
         Progress.Report(new PrintingProgressReportModel { ProgressMax = 100, ProgressIncrement = 100 });
