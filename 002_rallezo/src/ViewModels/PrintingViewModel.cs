@@ -16,6 +16,7 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Avalonia.Threading;
 using DynamicData;
 using DynamicData.Binding;
 using Microsoft.Extensions.Configuration;
@@ -104,11 +105,24 @@ public class PrintingViewModel : ContainsFilesTabViewModelBase, IContainsFiles
                 .Select(_ => Unit.Default))
             .Throttle(TimeSpan.FromMilliseconds(200))
             .ObserveOn(RxSchedulers.MainThreadScheduler)
-            .Subscribe(async _ => await RefreshCopyLabelsAsync());
+            .Select(_ => Observable.FromAsync(async () =>
+            {
+                try
+                {
+                    await Dispatcher.UIThread.InvokeAsync(RefreshCopyLabelsAsync);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "An error occurred while previewing copy labels");
+                }
+            }))
+            .Concat()
+            .Subscribe();
 
         // Not awaited, so PaperModels is replaced whenever the load finishes, possibly after the
         // view has bound to the empty collection.
-        Task.Run(InitialiseAsync);
+        InitialiseAsync().ContinueWith(t => _logger.LogError(t.Exception, "An error occurred while loading paper models"),
+            TaskContinuationOptions.OnlyOnFaulted);
         
         // Goes through the same Progress as a print run, so OnProgressChanged sets the bar and
         // stage text. Because the handler is posted, it may run after the constructor returns.
