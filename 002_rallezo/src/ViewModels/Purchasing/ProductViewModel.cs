@@ -122,10 +122,10 @@ namespace rallezo.ViewModels.Purchasing
         public ObservableCollection<string> Tags { get; } = new ObservableCollection<string>();
 
         /// <summary>
-        /// Each character is parsed as a single digit, and the price counts as free only when no
+        /// Each digit character is parsed as a single digit, and the price counts as free only when no
         /// digit is above zero; for example "0" or "000" is free, while "5" is not.
         /// </summary>
-        private static bool IsFree(string value) => !value.Select(num => int.Parse(num.ToString())).Any(num => num > 0);
+        private static bool IsFree(string value) => !value.Where(num => num >= '0' && num <= '9').Select(num => int.Parse(num.ToString())).Any(num => num > 0);
 
         /// <summary>
         /// Disposing the two helpers and the subscription stops them reacting to culture changes on
