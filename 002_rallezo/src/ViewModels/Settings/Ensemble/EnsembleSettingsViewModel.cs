@@ -245,7 +245,11 @@ public partial class EnsembleSettingsViewModel : SettingsTabViewModelBase
       existing.PendingShorthand = shorthand;
     }
     else
-      Ensembles.Add(new EnsembleViewModel(this, _translationSource, details, isNew: true, isDefault: false));
+    {
+      EnsembleViewModel added = new EnsembleViewModel(this, _translationSource, details, isNew: true, isDefault: false);
+      added.PendingShorthand = shorthand;
+      Ensembles.Add(added);
+    }
   }
 
   internal void MakeDefault(EnsembleViewModel ensemble)
