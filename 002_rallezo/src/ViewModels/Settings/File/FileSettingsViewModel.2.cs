@@ -161,20 +161,20 @@ public partial class FileSettingsViewModel : SettingsTabViewModelBase
         // Nothing emits until all three groups have a value; every later change in any group
         // recomputes all four previews.
         _exampleText =
-            all.Select(x =>
+            all.Select(x => Observable.FromAsync(async () =>
                        {
-                           // The returned task is not awaited, so the player may still hold old
-                           // values when ReplaceComponents runs on this pass. This refreshes the
-                           // player's part abbreviations with the current doubling text, separator
-                           // and Roman setting.
-                           InitialiseExamplePlayer();
+                           // The refresh is awaited, one pass at a time, before ReplaceComponents
+                           // runs. This refreshes the player's part abbreviations with the current
+                           // doubling text, separator and Roman setting.
+                           await InitialiseExamplePlayer();
                            return _fileService.ReplaceComponents(ExampleComponent, ExampleWork,
                                                                  ExamplePlayer,
                                                                  ArrText, OrchText,
                                                                  SectionNumberStyle,
                                                                  PlayerWithinOrchestraNumberStyle,
                                                                  PlayerWithinSectionNumberStyle);
-                       })
+                       }))
+                .Concat()
                 .ToProperty(this, x => x.ExampleText);
 
         _exampleNoArrText =
@@ -419,9 +419,10 @@ public partial class FileSettingsViewModel : SettingsTabViewModelBase
             InUseFileNameComponents.Insert(index + 1, componentToAdd.FileNameComponentModel);
         }
 
-        // Selects the dragged-in view model, which is a different object from the one the binding
-        // made, so a later IndexOf on it returns -1 and disables the move buttons.
-        SelectedInUseFileNameComponentViewModel = componentToAdd;
+        // Selects the view model the binding made for the added model, so a later IndexOf on it
+        // finds its position.
+        SelectedInUseFileNameComponentViewModel = InUseFileNameComponentViewModels.First(
+            vm => ReferenceEquals(vm.FileNameComponentModel, componentToAdd.FileNameComponentModel));
 
         NotInUseFileNameComponents.Remove(componentToAdd.FileNameComponentModel);
     }
@@ -470,7 +471,8 @@ public partial class FileSettingsViewModel : SettingsTabViewModelBase
             InUseFileNameComponents.Insert(index + 1, cloneComponent.FileNameComponentModel);
         }
 
-        SelectedInUseFileNameComponentViewModel = cloneComponent;
+        SelectedInUseFileNameComponentViewModel = InUseFileNameComponentViewModels.First(
+            vm => ReferenceEquals(vm.FileNameComponentModel, cloneComponent.FileNameComponentModel));
     }
 
     #endregion
