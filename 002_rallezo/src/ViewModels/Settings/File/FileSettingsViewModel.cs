@@ -73,6 +73,7 @@ namespace rallezo.ViewModels.Settings.File
         /// Created on first use by the ShowEnsembleCommand property.
         /// </summary>
         private ReactiveCommand<Guid, Unit>? _showEnsembleCommand;
+        private IDisposable? _ensemblesSubscription;
 
         public FileSettingsViewModel(
             ISettingsService settingsService,
@@ -212,7 +213,8 @@ namespace rallezo.ViewModels.Settings.File
         /// </summary>
         public void UseEnsembles(ObservableCollection<EnsembleViewModel> ensembles)
         {
-            ensembles.ToObservableChangeSet()
+            _ensemblesSubscription?.Dispose();
+            _ensemblesSubscription = ensembles.ToObservableChangeSet()
                 .AutoRefresh(e => e.Name)
                 .Filter(e => !e.IsNew)
                 .Bind(out _ensembleChoices)
@@ -870,6 +872,7 @@ namespace rallezo.ViewModels.Settings.File
                 _exampleNoOrchText.Dispose();
                 _exampleNoArrOrchText.Dispose();
                 SectionNamingGroups.Dispose();
+                _ensemblesSubscription?.Dispose();
             }
             base.Dispose(disposing);
         }
