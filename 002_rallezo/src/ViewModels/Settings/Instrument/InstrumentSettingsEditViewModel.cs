@@ -172,6 +172,9 @@ public class InstrumentSettingsEditViewModel : NavigationViewModelBase
         if (initialChoiceRow is not null)
             initialChoiceRow.SelectedChoice = initialChoiceRow.Choices.Skip(1).FirstOrDefault(c => c.Section.Family.Id == Family.FamilyModel.Id) ?? initialChoiceRow.Choices[1];
 
+        Names.Clear();
+        Abbreviations.Clear();
+
         var translationSourceCurrentCultureTwoLetterIso = _translationSource.CurrentCulture.TwoLetterISOLanguageName;
         if (translationSourceCurrentCultureTwoLetterIso != "en")
         {
