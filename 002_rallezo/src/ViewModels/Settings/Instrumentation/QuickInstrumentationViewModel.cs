@@ -155,6 +155,7 @@ public class QuickInstrumentationViewModel : ReactiveUI.Validation.Helpers.React
             // notice.
             _displayNames["en"] = value;
             this.RaisePropertyChanged(nameof(EnglishDisplayName));
+            this.RaisePropertyChanged(nameof(CurrentCultureDisplayNameWithEnglishFallback));
         }
     }
     
@@ -167,6 +168,7 @@ public class QuickInstrumentationViewModel : ReactiveUI.Validation.Helpers.React
         {
             _displayNames[_translationSource.CurrentCulture.TwoLetterISOLanguageName] = value;
             this.RaisePropertyChanged(nameof(CurrentCultureDisplayName));
+            this.RaisePropertyChanged(nameof(CurrentCultureDisplayNameWithEnglishFallback));
         }
     }
     
