@@ -50,6 +50,7 @@ public sealed class PaperPrintConfigurationGroupViewModel : ReactiveObject, IDis
         // Sorts by the fixed print-type rank rather than by insertion order. For example, items
         // added as TwoUp and then SingleSided display as SingleSided (0) and then TwoUp (4).
         _configurationsSource.Connect()
+            .AutoRefresh(x => x.PrintType)
             .Sort(SortExpressionComparer<PrintTypeViewModel>.Ascending(x => GetPrintTypeSortOrder(x.PrintType)))
             .Bind(out _configurations)
             .Subscribe()
