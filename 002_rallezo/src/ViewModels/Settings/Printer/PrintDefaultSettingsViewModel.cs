@@ -367,7 +367,7 @@ public class PrintDefaultSettingsViewModel : SettingsTabViewModelBase
             // WhenAnyValue fires at once and on each change; the flag is recomputed over all
             // sections, so clearing one section's duplicates doesn't hide another's.
             sectionRow.WhenAnyValue(r => r.HasDuplicates).Subscribe(_ =>
-                HasDuplicateOverrides = _sectionViewModels.Any(s => s.HasDuplicates));
+                HasDuplicateOverrides = sectionRow.HasDuplicates || _sectionViewModels.Any(s => s.HasDuplicates));
 
             // A single table's numbering toggle updates the All numbered box.
             section.WhenAnyValue(s => s.AddNumbering).Subscribe(_ => RefreshAllNumbered());
