@@ -266,14 +266,15 @@ public class PrintTypeViewModel : ReactiveValidationObject
     };
 
     /// <summary>
-    /// Disposing the tooltip helper ends its subscription before the base object releases its own
-    /// resources.
+    /// Disposing the tooltip and validity helpers ends their subscriptions before the base object
+    /// releases its own resources.
     /// </summary>
     protected override void Dispose(bool disposing)
     {
         if (disposing)
         {
             _toolTipTextValue.Dispose();
+            _isCurrentlyValid.Dispose();
         }
         base.Dispose(disposing);
     }
