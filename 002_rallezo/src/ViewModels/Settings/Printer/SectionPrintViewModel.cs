@@ -39,6 +39,7 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
     /// </summary>
     private readonly Action _rowsChanged;
     private readonly ObservableAsPropertyHelper<string> _name;
+    private readonly IDisposable _modelSubscription;
     bool _hasOverrideProblems;
     bool _isExpanded;
     bool _isStriped;
@@ -88,7 +89,7 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
             });
 
         // The summary reads both values, so a change to either must refresh it.
-        sectionPrintModel.WhenAnyValue(s => s.CopyNumbering, s => s.DeskNumberPrefix)
+        _modelSubscription = sectionPrintModel.WhenAnyValue(s => s.CopyNumbering, s => s.DeskNumberPrefix)
             .Subscribe(_ => this.RaisePropertyChanged(nameof(CopyNumbersSummary)));
 
         // Returns the new expansion state; the IsExpanded setter then updates the note and
@@ -265,8 +266,9 @@ public class SectionPrintViewModel : ReactiveObject, IDisposable
 
     public void Dispose()
     {
-        // Each row is disposed along with the name subscription.
+        // Each row is disposed along with the name and model subscriptions.
         _name.Dispose();
+        _modelSubscription.Dispose();
         foreach (var o in Overrides)
             o.Dispose();
     }
