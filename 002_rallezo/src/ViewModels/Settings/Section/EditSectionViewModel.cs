@@ -221,7 +221,7 @@ public class EditSectionViewModel : NavigationViewModelBase
     /// Loads an existing section for editing. UseInstruments should already have been called, or
     /// the section will show no instruments.
     /// </summary>
-    public async void Edit(SectionModel section)
+    public void Edit(SectionModel section)
     {
         FollowLanguage("SettingsEditSection", "EditSection");
 
