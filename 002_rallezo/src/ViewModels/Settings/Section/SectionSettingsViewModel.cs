@@ -65,6 +65,7 @@ public class SectionSettingsViewModel : SettingsTabViewModelBase, IReorderableIt
     private ObservableCollection<EnsembleViewModel> _ensembles = [];
     private EnsembleViewModel? _selectedEnsemble;
     private ReadOnlyObservableCollection<SectionViewModel>? _sectionViewModels;
+    private NotifyCollectionChangedEventHandler? _ensemblesChanged;
 
     public SectionSettingsViewModel(ISectionsService sectionsService,
         TranslationSource translationSource,
@@ -121,9 +122,10 @@ public class SectionSettingsViewModel : SettingsTabViewModelBase, IReorderableIt
     /// </summary>
     public void UseEnsembles(ObservableCollection<EnsembleViewModel> ensembles)
     {
+        _ensembles.CollectionChanged -= _ensemblesChanged;
         Ensembles = ensembles;
 
-        ensembles.CollectionChanged += (_,
+        ensembles.CollectionChanged += _ensemblesChanged = (_,
                                         e) =>
                                        {
                                            // NewItems is null for Remove and Reset, so the loop
@@ -151,6 +153,12 @@ public class SectionSettingsViewModel : SettingsTabViewModelBase, IReorderableIt
                                                // removed ensemble.
                                                _selectedEnsemble = null;
                                                SelectDefaultEnsemble();
+                                               if (_selectedEnsemble is null)
+                                               {
+                                                   this.RaisePropertyChanged(nameof(SelectedEnsemble));
+                                                   this.RaisePropertyChanged(nameof(CanAddSection));
+                                                   Sections.Clear();
+                                               }
                                            }
                                        };
     }
@@ -340,7 +348,11 @@ public class SectionSettingsViewModel : SettingsTabViewModelBase, IReorderableIt
     {
         // Ending the subscription also lets DisposeMany dispose the section view models it
         // created.
-        if (disposing) _sectionsListed.Dispose();
+        if (disposing)
+        {
+            _sectionsListed.Dispose();
+            _ensembles.CollectionChanged -= _ensemblesChanged;
+        }
         base.Dispose(disposing);
     }
 }
