@@ -51,6 +51,8 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
     private ReadOnlyObservableCollection<FileNameAndMetadataModel> _tacetFiles;
     private bool _isPlayerWithinOrchestraNumberInUse;
     private double _progressBarValue;
+    private readonly SemaphoreSlim _buildPlayersSemaphore = new(1, 1);
+    private readonly SemaphoreSlim _buildNewFileNamesSemaphore = new(1, 1);
 
     #endregion
 
@@ -360,6 +362,9 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
             return;
         }
 
+        await _buildPlayersSemaphore.WaitAsync();
+        using var release = Disposable.Create(() => _buildPlayersSemaphore.Release());
+
         var doublingText = await _settingsService.ReadSettingAsync<string>("FileSettings.DoublingText");
         var instrumentAndNumberSeparator = await _settingsService.ReadSettingAsync<string>("FileSettings.InstrumentAndNumberSeparator");
         var useRomanPartNumbers = await _settingsService.ReadSettingAsync<bool>("FileSettings.UseRomanPartNumbers");
@@ -510,6 +515,8 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
 
     private async Task BuildNewFileNamesAsync()
     {
+        await _buildNewFileNamesSemaphore.WaitAsync();
+        using var release = Disposable.Create(() => _buildNewFileNamesSemaphore.Release());
         var work = _workViewModel.GetWork();
         var newFiles = await _fileService.GetNewFiles(FilteredPlayers, work);
         var tacetModels = _filesContext.Files.Select(f => new FileNameAndMetadataModel
