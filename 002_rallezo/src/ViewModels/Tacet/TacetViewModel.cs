@@ -163,16 +163,7 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         // first initialisation and only for a different ensemble, because before that
         // InitialiseAsync reads the current ensemble itself.
         ChangeEnsembleCommand = ReactiveCommand.CreateFromTask(ChangeEnsembleAsync);
-        _currentEnsemble.Changed += (_, id) =>
-        {
-            Dispatcher.UIThread.Post(() =>
-            {
-                if (IsInitialised && id != _ensembleId)
-                {
-                    ChangeEnsembleCommand.Execute().Subscribe();
-                }
-            });
-        };
+        _currentEnsemble.Changed += OnCurrentEnsembleChanged;
         _fileService = fileService;
         _instrumentationParsingService = instrumentationParsingService;
         _instrumentsService = instrumentsService;
@@ -382,6 +373,17 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         Dispatcher.UIThread.Post(async () =>
         {
             await ExecuteUiFunctionWithErrorHandling(InitialiseAsync);
+        });
+    }
+
+    private void OnCurrentEnsembleChanged(object? sender, Guid id)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (IsInitialised && id != _ensembleId)
+            {
+                ChangeEnsembleCommand.Execute().Subscribe();
+            }
         });
     }
 
@@ -1051,6 +1053,8 @@ public class TacetViewModel : ContainsFilesTabViewModelBase, IContainsFiles, IAc
         if (disposing)
         {
             _sectionsListed.Dispose();
+            _sourceWorkSubscription?.Dispose();
+            _currentEnsemble.Changed -= OnCurrentEnsembleChanged;
             foreach (var quickInstrumentation in _quickInstrumentations)
                 quickInstrumentation.Dispose();
         }
