@@ -213,6 +213,7 @@ public partial class CroppingView : ReactiveUserControl<CroppingViewModel>
         var previewCard = new Card { Name = "PreviewCard" };
         nameScope.Register("PreviewCard", previewCard);
         Translate(previewCard, Card.TitleProperty, "Preview");
+        Grid.SetColumn(previewCard, 2);
         previewCard.MinWidth = 100;
         previewCard.Padding = new Thickness(16, 8, 16, 8);
         DockPanel.SetDock(previewCard, Dock.Left);
