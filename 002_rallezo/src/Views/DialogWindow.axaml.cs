@@ -27,10 +27,8 @@ public partial class DialogWindow : ReactiveWindow<DialogWindowViewModel>, IClos
 
     this.WhenActivated((Action<IDisposable> disposable) =>
     {
-      this.Activated += (_, _) => 
-      {
-        this.Close();
-      };
+      disposable(ViewModel!.SaveCommand.Subscribe(Close));
+      disposable(ViewModel!.CancelCommand.Subscribe(Close));
     });
   }
 
