@@ -318,6 +318,9 @@ public partial class EditingView : ReactiveUserControl<EditingViewModel>
 
         if (IsCommand(hk.Paste))
         {
+            // Handled is set before the paste handler awaits the clipboard, while routing is
+            // still synchronous.
+            e.Handled = true;
             PasteButton_Click(sender, e);
             return;
         }
