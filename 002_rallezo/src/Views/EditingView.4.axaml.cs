@@ -123,7 +123,7 @@ public partial class EditingView : ReactiveUserControl<EditingViewModel>
                 await viewModel.EditorViewModel!.RedoAsync();
                 e.Handled = true;
             }
-            else if (e.Key == Key.Delete || e.Key == Key.Back)
+            else if ((e.Key == Key.Delete || e.Key == Key.Back) && e.Source is not TextBox)
             {
                 DeleteButton_Click(sender, e);
             }
@@ -234,7 +234,8 @@ public partial class EditingView : ReactiveUserControl<EditingViewModel>
         if (formats.Contains(DataFormat.Text))
         {
             if (topLevel.FocusManager is not IFocusManager focusManager) return;
-            if (focusManager.GetFocusedElement() is TextBox focusedTb && focusedTb!.CanPaste)
+            // A paste key reaches the focused TextBox itself, which pastes the text on its own.
+            if (e is not KeyEventArgs && focusManager.GetFocusedElement() is TextBox focusedTb && focusedTb!.CanPaste)
             {
                 focusedTb.Paste();
                 e.Handled = true;
