@@ -100,12 +100,11 @@ public partial class SectionPlayersView : UserControl
                         List<InputElement> focusables = Focusables(editor);
                         if (focusables.Count > 0)
                         {
-                            // Focus goes to the second focusable when the editor already holds
-                            // focus. It also goes there when the control's place is unknown and
-                            // either the keyboard was used or the pointer is not over the first
-                            // focusable.
-                            if (opened
-                                || index < 0
+                            // Focus goes to the second focusable when the editor does not yet
+                            // hold focus, the control's place is unknown and either the keyboard
+                            // was used or the pointer is not over the first focusable.
+                            if (!opened
+                                && index < 0
                                     && focusables.Count >= 2
                                     && (method == NavigationMethod.Tab
                                         || !focusables[0].IsPointerOver))
