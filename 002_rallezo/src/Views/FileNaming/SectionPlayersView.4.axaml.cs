@@ -18,7 +18,7 @@ using rallezo.ViewModels.FileNaming;
 
 namespace rallezo.Views.FileNaming;
 
-public partial class SectionPlayersView : UserControl
+public partial class SectionPlayersView
 {
   public SectionPlayersView()
   {
