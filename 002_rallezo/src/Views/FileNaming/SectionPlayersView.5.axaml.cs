@@ -18,7 +18,7 @@ using Avalonia.Styling;
 
 namespace rallezo.Views.FileNaming;
 
-public class SectionPlayersView : UserControl
+public partial class SectionPlayersView : UserControl
 {
     /// <summary>
     /// Holds only static builders, so it needs no instance or shared state.
