@@ -100,7 +100,7 @@ namespace rallezo.Views
 
                     var result = await topLevel.StorageProvider.OpenFolderPickerAsync(interaction.Input);
                     interaction.SetOutput(result);
-                });
+                }).DisposeWith(disposables);
             });
         }
         /// <summary>
@@ -361,9 +361,9 @@ namespace rallezo.Views
                     // type.
                     var result = await ShowConfirmDialogForSettingsAction(null, DialogType.Warning, translationSource["ConfirmDiscardChangesContent"], translationSource["No"], translationSource["Yes"], translationSource["Cancel"], FAContentDialogButton.Primary, false);
 
-                    // Any answer other than Primary leaves the settings dialog open, because its
-                    // close was already cancelled.
-                    if(result is not FAContentDialogResult.Primary)
+                    // Any answer other than Secondary (Yes) leaves the settings dialog open, because
+                    // its close was already cancelled.
+                    if(result is not FAContentDialogResult.Secondary)
                     {
                         return;
                     }
@@ -419,9 +419,8 @@ namespace rallezo.Views
                 var title = new ContentDialogTitleViewModel { Title = dialogType is DialogType.NoIcon ? "" : dialogType is DialogType.Information ? "Informace" : dialogType is DialogType.Error ? "Chyba" : dialogType is DialogType.Warning ? "Varování" : "Úspěch", Icon = icon, IconColor = color, ShowIcon = dialogType is not DialogType.NoIcon };
                 var titleView = new ContentDialogTitleView { DataContext = title };
 
-                // For Error and Warning the close button is removed, and the primary button always
-                // starts disabled.
-                var dialog = new FAContentDialog { PrimaryButtonText = primaryButtonText, SecondaryButtonText = secondaryButtonText, CloseButtonText = dialogType is DialogType.Error or DialogType.Warning ? null : closeButtonText, Title = titleView, Content = content, IsPrimaryButtonEnabled = false, DefaultButton = defaultButton, FullSizeDesired = fullSizeDesired };
+                // For Error and Warning the close button is removed.
+                var dialog = new FAContentDialog { PrimaryButtonText = primaryButtonText, SecondaryButtonText = secondaryButtonText, CloseButtonText = dialogType is DialogType.Error or DialogType.Warning ? null : closeButtonText, Title = titleView, Content = content, IsPrimaryButtonEnabled = true, DefaultButton = defaultButton, FullSizeDesired = fullSizeDesired };
 
                 // The window is passed to ShowAsync, so the prompt opens in this window.
                 var result = await dialog.ShowAsync(this);
