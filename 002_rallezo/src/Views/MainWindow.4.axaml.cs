@@ -145,9 +145,9 @@ public partial class MainWindow : ReactiveAppWindow<MainWindowViewModel>
             DataContext = titleViewModel
         };
 
-        // The input content must be a StyledElement. Its DataContext must be null or a
-        // SendDiagnosticsDialogViewModel, or the cast throws.
-        var diagnosticsViewModel = (SendDiagnosticsDialogViewModel?)((StyledElement)interaction.Input.Content).DataContext;
+        // The diagnostics view model is taken from the input content's DataContext when the content
+        // is a StyledElement bound to a SendDiagnosticsDialogViewModel. Otherwise it stays null.
+        var diagnosticsViewModel = (interaction.Input.Content as StyledElement)?.DataContext as SendDiagnosticsDialogViewModel;
 
         var dialog = new FAContentDialog
         {
