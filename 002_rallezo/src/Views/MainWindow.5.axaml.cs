@@ -84,7 +84,7 @@ public partial class MainWindow : Controls.ReactiveAppWindow<MainWindowViewModel
   {
     // Hides the centred app title when it comes within 8 units of the right buttons or the page
     // title. A Right or Left of 0 means layout has not run yet, so the title stays visible.
-    if (RightButtonsPanel.Bounds.Left + 8 <= ApplicationTitle.Bounds.Right && ApplicationTitle.Bounds.Right != 0)
+    if (RightButtonsPanel.Bounds.Left - 8 <= ApplicationTitle.Bounds.Right && ApplicationTitle.Bounds.Right != 0)
     {
       return false;
     }
@@ -284,12 +284,17 @@ public partial class MainWindow : Controls.ReactiveAppWindow<MainWindowViewModel
       FullSizeDesired = interaction.Input.FullSizeDesired
     };
 
-    // The flag is reset only after the dialog closes; if ShowAsync throws it stays set and later
-    // dialogs return None.
-    var result = await cd.ShowAsync();
-
-    // Reset flag
-    _isDisplayingContentDialog = false;
+    // The flag is reset once the dialog closes or ShowAsync throws.
+    ContentDialogResult result;
+    try
+    {
+      result = await cd.ShowAsync();
+    }
+    finally
+    {
+      // Reset flag
+      _isDisplayingContentDialog = false;
+    }
 
     interaction.SetOutput(result);
   }
