@@ -467,7 +467,7 @@ public abstract partial class PageDrag
             Arrange(heldAt + new Point(first.Bounds.Width / 2, first.Bounds.Height / 2));
         // The held items are reset to one level first, so the group keeps its own
         // stacking whatever order the scroller built them in (from #617).
-        var group = Moved.Select(PageAt).ToList();
+        var group = Moved.OrderBy(i => i != _pressedIndex).Select(PageAt).ToList();
         // Reset first because Float only raises with Math.Max, which would otherwise keep a higher
         // value from an earlier move.
         foreach (var page in group.OfType<Page>())
