@@ -15,6 +15,6 @@ namespace rallezo.Views.Pagination.PageSpreads;
 /// The generic argument gives the inherited ViewModel property the type
 /// TwoPageSpreadWithBothFoldOuts.
 /// </summary>
-public class TwoPageSpreadWithBothFoldOutsView : ReactiveUserControl<TwoPageSpreadWithBothFoldOuts>
+public partial class TwoPageSpreadWithBothFoldOutsView : ReactiveUserControl<TwoPageSpreadWithBothFoldOuts>
 {
 }
