@@ -10,6 +10,6 @@ namespace rallezo.Views.Pagination.PageSpreads;
 /// The ReactiveUserControl base gives this view a ViewModel property typed as
 /// TwoPageSpreadWithLeftFoldOut.
 /// </summary>
-public class TwoPageSpreadWithLeftFoldOutView : ReactiveUserControl<TwoPageSpreadWithLeftFoldOut>
+public partial class TwoPageSpreadWithLeftFoldOutView : ReactiveUserControl<TwoPageSpreadWithLeftFoldOut>
 {
 }
