@@ -6,6 +6,6 @@ using Avalonia.Controls;
 
 namespace rallezo.Views.Printing;
 
-public class CopyNumbersEditorView : UserControl
+public partial class CopyNumbersEditorView : UserControl
 {
 }
