@@ -6,6 +6,6 @@ using ReactiveUI.Avalonia;
 
 namespace rallezo.Views;
 
-public class PrintingView : ReactiveUserControl<PrintingViewModel>
+public partial class PrintingView : ReactiveUserControl<PrintingViewModel>
 {
 }
