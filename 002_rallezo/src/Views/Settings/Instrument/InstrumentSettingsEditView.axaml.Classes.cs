@@ -17,7 +17,7 @@ using rallezo.ViewModels.Settings.Instrument;
 
 namespace rallezo.Views.Settings.Instrument
 {
-    public class InstrumentSettingsEditView : ReactiveUserControl<InstrumentSettingsEditViewModel>
+    public partial class InstrumentSettingsEditView : ReactiveUserControl<InstrumentSettingsEditViewModel>
     {
         private class TemplateFactories
         {
