@@ -14,7 +14,7 @@ namespace rallezo.Views.Settings.Instrumentation;
 /// </summary>
 /// <remarks>This class is responsible for loading and initializing the XAML-based user interface associated with
 /// the <see cref="InstrumentationSettingsViewModel"/>. It is part of the application's settings module.</remarks>
-public class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
+public partial class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
 {
     public InstrumentationSettingsView()
     {
