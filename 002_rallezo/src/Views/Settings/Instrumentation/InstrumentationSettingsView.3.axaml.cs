@@ -17,7 +17,7 @@ using System.Reactive.Linq;
 
 namespace rallezo.Views.Settings.Instrumentation;
 
-public class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
+public partial class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
 {
     public InstrumentationSettingsView() => AvaloniaXamlLoader.Load(this);
 
