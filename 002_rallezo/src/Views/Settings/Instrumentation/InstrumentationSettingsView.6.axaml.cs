@@ -20,7 +20,7 @@ public partial class InstrumentationSettingsView : ReactiveUserControl<Instrumen
         {
             // Passing the registration to d removes the handler on deactivation, so a detached
             // view never answers the interaction.
-            d(Interactions.ShowAddSeparatorDialog.RegisterHandler(DoShowContentDialogAsync));
+            d(rallezo.Interactions.Interactions.ShowAddSeparatorDialog.RegisterHandler(DoShowContentDialogAsync));
         });
     }
 
