@@ -8,7 +8,7 @@ using rallezo.ViewModels.Settings.Instrumentation;
 
 namespace rallezo.Views.Settings.Instrumentation
 {
-    public class InstrumentationSettingsView :  ReactiveUserControl<InstrumentationSettingsViewModel> 
+    public partial class InstrumentationSettingsView :  ReactiveUserControl<InstrumentationSettingsViewModel> 
     {
         public InstrumentationSettingsView() {
             // Without this call the control has no children and no bindings.
