@@ -31,7 +31,7 @@ namespace rallezo.Views.Settings.Instrumentation;
 /// The view is tied to InstrumentationSettingsViewModel through ReactiveUserControl, and the only
 /// member shown is the nested row template.
 /// </summary>
-public class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
+public partial class InstrumentationSettingsView : ReactiveUserControl<InstrumentationSettingsViewModel>
 {
     private static class QuickInstrumentationItemTemplate
     {
