@@ -21,7 +21,7 @@ using rallezo.Views.Dialogs;
 
 namespace rallezo.Views.Settings.Printer;
 
-public class PrinterSettingsView : ReactiveUserControl<PrinterSettingsViewModel>
+public partial class PrinterSettingsView : ReactiveUserControl<PrinterSettingsViewModel>
 {
 	private async Task ShowCreatePrintDialog(IInteractionContext<DialogRequest<CreatePrintViewModel>, PrintType?> interaction)
 	{
