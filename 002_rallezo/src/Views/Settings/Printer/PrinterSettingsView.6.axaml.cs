@@ -8,7 +8,7 @@ using rallezo.ViewModels.Settings.Printer;
 
 namespace rallezo.Views.Settings.Printer;
 
-public class PrinterSettingsView : ReactiveUserControl<PrinterSettingsViewModel>
+public partial class PrinterSettingsView : ReactiveUserControl<PrinterSettingsViewModel>
 {
     public PrinterSettingsView()
     {
