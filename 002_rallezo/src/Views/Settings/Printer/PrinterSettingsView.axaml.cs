@@ -34,12 +34,13 @@ public partial class PrinterSettingsView : ReactiveUserControl<PrinterSettingsVi
 	{
 		this.InitializeComponent();
 
-		// WhenAnyValue emits the current culture at once and again on each change, so this
-		// overrides the XAML's RightToLeft before first display.
-		TranslationSourceService.Instance.WhenAnyValue(s => s.CurrentCultureInfo).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
-
 		this.WhenActivated(disposables =>
 		{
+			// WhenAnyValue emits the current culture at once and again on each change, so this
+			// overrides the XAML's RightToLeft before first display.
+			TranslationSourceService.Instance.WhenAnyValue(s => s.CurrentCultureInfo).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight)
+				.DisposeWith(disposables);
+
 			// DisposeWith drops these handlers on deactivation; without it every re-activation
 			// would add another handler and open duplicate dialogs.
 			this.ViewModel.AddPrinterTypeCommand.Subscribe(painter =>
