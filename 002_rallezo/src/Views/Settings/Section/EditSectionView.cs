@@ -21,7 +21,7 @@ using ReactiveUI.Avalonia;
 #nullable disable warnings
 
 namespace rallezo.Views.Settings.Section {
-    public class EditSectionView : ReactiveUserControl<EditSectionViewModel> {
+    public partial class EditSectionView : ReactiveUserControl<EditSectionViewModel> {
 
         private static class SectionItemTemplate {
 
