@@ -7,7 +7,7 @@ using ReactiveUI.Avalonia;
 
 namespace rallezo.Views;
 
-public class SplashWindow : ReactiveWindow<SplashWindowViewModel>
+public partial class SplashWindow : ReactiveWindow<SplashWindowViewModel>
 {
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
     internal TextBlock AppName;
@@ -15,11 +15,6 @@ public class SplashWindow : ReactiveWindow<SplashWindowViewModel>
     internal TextBlock AppVersion;
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
     internal TextBlock ProgressText;
-
-    public SplashWindow()
-    {
-        InitializeComponent();
-    }
 
     [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.10.0")]
     [ExcludeFromCodeCoverage]
