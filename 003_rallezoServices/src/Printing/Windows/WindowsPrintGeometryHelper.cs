@@ -50,9 +50,9 @@ public static class WindowsPrintGeometryHelper
         var right = widthHi - 16f;
         var bottom = heightHi - 16f;
 
-        // The third and fourth arguments are right and bottom edges, but RectangleF takes them as
-        // width and height.
-        return new RectangleF(left, top, right, bottom);
+        // The third and fourth arguments are right and bottom edges, so the rectangle is built
+        // from its edges.
+        return RectangleF.FromLTRB(left, top, right, bottom);
     }
 
     public static RectangleF GetPrintableRect(this PrintPageEventArgs e)
