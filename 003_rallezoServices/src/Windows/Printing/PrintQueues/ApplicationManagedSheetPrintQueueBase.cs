@@ -66,15 +66,23 @@ namespace rallezo.Services.Windows.Printing.PrintQueues {
 			// sideIndex is reset here rather than at declaration so that a repeated Print on the
 			// same PrintDocument would start from side zero again.
 			pd.BeginPrint += (_, __) => {
-				stream = File.Open(
-					file.FullFileName,
-					FileMode.Open,
-					FileAccess.Read,
-					FileShare.Read);
-				document = new PdfiumLight.PdfDocument(stream);
-				sideIndex = 0;
+				try {
+					stream = File.Open(
+						file.FullFileName,
+						FileMode.Open,
+						FileAccess.Read,
+						FileShare.Read);
+					document = new PdfiumLight.PdfDocument(stream);
+					sideIndex = 0;
 
-				OnBeginJob(stagedFile, printSettings);
+					OnBeginJob(stagedFile, printSettings);
+				} catch {
+					document?.Dispose();
+					stream?.Dispose();
+					document = null;
+					stream = null;
+					throw;
+				}
 			};
 
 			// If BeginPrint failed to open the document, the job ends after this side rather than
