@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
+using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using rallezo.Domain.Entities;
 using rallezo.Models;
@@ -123,7 +124,16 @@ public class BasePrintQueue : ReactiveObject, IPrintQueue
         pd.BeginPrint += (_, __) =>
         {
             _stream = File.Open(file.FullFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            _document = new PdfDocument(_stream, null);
+            try
+            {
+                _document = new PdfDocument(_stream, null);
+            }
+            catch
+            {
+                _stream.Dispose();
+                _stream = null;
+                throw;
+            }
             _pageIndexBeingPrinted = 0;
         };
 
@@ -358,7 +368,15 @@ public class BasePrintQueue : ReactiveObject, IPrintQueue
                 // This pushes the recalled page settings into the printer's DEVMODE handle so the
                 // driver picks them up.
                 var ipDevMode = ps.GetHdevmode();
-                ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+                try
+                {
+                    ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+                    ps.SetHdevmode(ipDevMode);
+                }
+                finally
+                {
+                    Marshal.FreeHGlobal(ipDevMode);
+                }
                 
                 scaleMode = printTypeModelOverride.ScaleMode;
                 alignment = printTypeModelOverride.Alignment;
