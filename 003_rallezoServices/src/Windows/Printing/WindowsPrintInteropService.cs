@@ -276,9 +276,8 @@ public class WindowsPrintInteropService(ILogger<IWindowsPrintInteropService> log
         // inside the WQL string literal.
         printerName = printerName.Replace("\\", "\\\\").Replace("'", "\\'");
 
-        // Leading % makes this a suffix match, so the first printer whose name ends with this text
-        // is used.
-        string query = $"SELECT * from Win32_PrinterConfiguration WHERE Name LIKE '%{printerName}'";
+        // Exact name match, so only the configuration of this printer is used.
+        string query = $"SELECT * from Win32_PrinterConfiguration WHERE Name = '{printerName}'";
 
 
         using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
@@ -319,7 +318,15 @@ public class WindowsPrintInteropService(ILogger<IWindowsPrintInteropService> log
                 nint ipDevMode = ps.GetHdevmode();
                 // Writes the page settings back into the DEVMODE handle so the page settings match
                 // the restored bytes.
-                ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+                try
+                {
+                    ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+                    ps.SetHdevmode(ipDevMode);
+                }
+                finally
+                {
+                    GlobalFree(ipDevMode);
+                }
             }
             catch (Exception ex)
             {
