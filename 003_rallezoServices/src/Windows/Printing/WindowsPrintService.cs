@@ -8,6 +8,7 @@ using rallezo.Services.Printing.Models;
 using rallezo.Services.Settings;
 using rallezo.Services.Windows.Printing.Models;
 using System.Drawing.Printing;
+using System.Runtime.InteropServices;
 
 namespace rallezo.Services.Windows.Printing;
 
@@ -75,7 +76,16 @@ public class WindowsPrintService(
             _printInteropService.WriteDevmodeFromByteArray(ps, printConfiguration.DevModeArray);
 
             nint ipDevMode = ps.GetHdevmode();
-            ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+            try
+            {
+                ps.DefaultPageSettings.CopyToHdevmode(ipDevMode);
+                ps.SetHdevmode(ipDevMode);
+                ps.DefaultPageSettings.SetHdevmode(ipDevMode);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ipDevMode);
+            }
         }
         else
         {
