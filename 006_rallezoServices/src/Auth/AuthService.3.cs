@@ -179,6 +179,8 @@ public sealed class AuthService(string cacheDirectory, ILogger<IAuthService> log
     {
         try
         {
+            await InitializeTokenCacheAsync();
+
             // Remove all cached accounts from this PCA
             var accounts = await _pca.GetAccountsAsync().ConfigureAwait(false);
             foreach (var acct in accounts)
