@@ -110,7 +110,7 @@ public partial class EditorService : IEditorService
     {
         using var context = _contextFactory.CreateDbContext();
 
-        return await context.PartInstrumentsCanvasObjects.Where(co => co.Id == id).Select(tco => new PartNumbersCanvasObjectModel
+        return await context.PartNumbersCanvasObjects.Where(co => co.Id == id).Select(tco => new PartNumbersCanvasObjectModel
         {
             Id = tco.Id,
 
