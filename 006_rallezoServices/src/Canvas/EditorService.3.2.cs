@@ -340,9 +340,12 @@ namespace rallezo.Services.Canvas
                     // already-linked record is left untouched.
                     var anyWithTheId = await context.CanvasTemplates.AnyAsync(tco => tco.Id == DefaultCanvasTemplateSettings.BlankPageForTurnCanvasTemplateId);
 
-                    // Unlike the other seeders, this one does not check the canvas object id. If a
-                    // TextCanvasObject with BlankPageForTurnCanvasObjectId survives without its
-                    // template, the insert will try to add a second row with that key.
+                    // Like the other seeders, this one also checks the canvas object id, so a
+                    // TextCanvasObject with BlankPageForTurnCanvasObjectId that survives without its
+                    // template counts as already seeded.
+                    if (!anyWithTheId)
+                        anyWithTheId = await context.CanvasObjects.AnyAsync(tco => tco.Id == DefaultCanvasObjectSettings.BlankPageForTurnCanvasObjectId);
+
                     if (!anyWithTheId)
                     {
                         var defaultTextCanvasTemplate = GetFactoryDefaultBlankPageForTurnCanvasTemplate();
