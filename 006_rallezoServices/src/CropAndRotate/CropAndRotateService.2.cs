@@ -84,9 +84,9 @@ public class CropAndRotateService : ICropAndRotateService
                 pdfFile.PageModels[pi].Height = size.Height;
             }
 
-            // OpenOrCreate does not truncate, so a longer temporary file left from an earlier run
-            // would keep its trailing bytes after this save.
-            using (var stream = File.Open(tempPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            // Create truncates, so a longer temporary file left from an earlier run does not keep
+            // its trailing bytes after this save.
+            using (var stream = File.Open(tempPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 document.Save(stream);
             }
@@ -186,7 +186,7 @@ public class CropAndRotateService : ICropAndRotateService
                 pdfFile.PageModels[pi].Height = size.Height;
             }
 
-            using (var stream = File.Open(tempPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (var stream = File.Open(tempPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 document.Save(stream);
             }
@@ -239,7 +239,7 @@ public class CropAndRotateService : ICropAndRotateService
                 pdfFile.PageModels[pi].Height = size.Height;
             }
 
-            using (var stream = File.Open(tempPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (var stream = File.Open(tempPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 document.Save(stream);
             }
@@ -291,12 +291,12 @@ public class CropAndRotateService : ICropAndRotateService
 
         foreach (var pi in pageIndicesToProcess)
         {
-            // Every worker task changes the shared report, and this increment is not atomic, so
-            // progress counts can drift when workers run at the same time.
+            // Every worker task changes the shared report, so each increment is taken under a lock
+            // on the report to keep progress counts right when workers run at the same time.
             deskewTasks[pi] = Task.Run(async () =>
             {
                 // The first of the three steps for this page marks that it has been queued.
-                report.ProgressIncrement++;
+                lock (report) { report.ProgressIncrement++; }
                 progress.Report(report);
                 await Task.Yield();
 
@@ -313,7 +313,7 @@ public class CropAndRotateService : ICropAndRotateService
                     throw new InvalidOperationServiceException("IncorrectResponseTypeReceivedFromWorker");
                 }
 
-                report.ProgressIncrement++;
+                lock (report) { report.ProgressIncrement++; }
                 progress.Report(report);
                 await Task.Yield();
 
@@ -336,7 +336,7 @@ public class CropAndRotateService : ICropAndRotateService
                 // usually it got skipped but if the result is null, assume there is a problem
                 if (deskewResponse == null || deskewResponse.PdfPageData == null || deskewResponse.Skip)
                 {
-                    report.ProgressIncrement++;
+                    lock (report) { report.ProgressIncrement++; }
                     progress.Report(report);
                     await Task.Yield();
                     continue;
@@ -370,12 +370,12 @@ public class CropAndRotateService : ICropAndRotateService
                 pdfFileModel.PageModels[pi].Width = size.Width;
                 pdfFileModel.PageModels[pi].Height = size.Height;
 
-                report.ProgressIncrement++;
+                lock (report) { report.ProgressIncrement++; }
                 progress.Report(report);
                 await Task.Yield();
             }
 
-            using (FileStream tempFileStream = File.Open(tempFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            using (FileStream tempFileStream = File.Open(tempFilePath, FileMode.Create, FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
             }
