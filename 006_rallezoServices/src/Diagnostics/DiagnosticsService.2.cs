@@ -75,11 +75,13 @@ public class DiagnosticsService : IDiagnosticsService
             formData.Add(new StreamContent(databaseFileStream), "data", "data.db");
         }
 
-        // The token is requested after the files are opened, so a failed token returns early and
-        // skips the finally block below, leaving the streams open and the temporary copy in place.
+        // The token is requested after the files are opened, so a failed token closes the streams
+        // and removes the temporary copy before returning early.
         var accessTokenResult = await _authService.GetAccessTokenWithMicrosoftAsync();
         if (accessTokenResult.IsFailure)
         {
+            formData.Dispose();
+            File.Delete(databaseTempPath);
             return ServiceResult<string>.Error("SendingDiagnosticFailed");
         }
 
