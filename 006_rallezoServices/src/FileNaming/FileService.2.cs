@@ -217,12 +217,12 @@ namespace rallezo.Services.FileNaming
             var punctuation = GetPunctuation();
             foreach (var p in punctuation)
             {
-                // The loop runs until no doubled token is left, so a run of three collapses as
-                // well, e.g. "---" becomes "-". Punctuation is taken in list order, so a space
-                // pair is shrunk before "-" pairs.
-                while (Input.Contains(p.Token + p.Token))
+                // The loop runs until no doubled token, or token pair split by one space, is left,
+                // so a run of three collapses as well, e.g. "---" becomes "-". Punctuation is
+                // taken in list order, so a space pair is shrunk before "-" pairs.
+                while (Input.Contains(p.Token + p.Token) || Input.Contains(p.Token + " " + p.Token))
                 {
-                    Input = Input.Replace(p.Token + p.Token, p.Token);
+                    Input = Input.Replace(p.Token + p.Token, p.Token).Replace(p.Token + " " + p.Token, p.Token);
                 }
             }
             return Input;
@@ -807,8 +807,8 @@ namespace rallezo.Services.FileNaming
             // "<Title> - <Edition>" gives "(?<Title>.*?) - (?<Edition>.*?)". Only
             // PartAbbreviations and PartInstruments are made greedy, so one of them at the end of
             // the template takes the rest of the name. The regex is not anchored, and punctuation
-            // in the template is used as regex syntax without escaping.
-            string patternString = componentString.Replace("<", "(?<").Replace(">", ">.*?)")
+            // in the template is escaped so it matches literally.
+            string patternString = Regex.Escape(componentString).Replace("<", "(?<").Replace(">", ">.*?)")
                 .Replace("(?<PartAbbreviations>.*?)", "(?<PartAbbreviations>.*)")
                 .Replace("(?<PartInstruments>.*?)", "(?<PartInstruments>.*)");
             Regex expression = new Regex(patternString);
@@ -862,9 +862,9 @@ namespace rallezo.Services.FileNaming
                 {
                     return null;
                 }
-                // This is a text containment test, so the number 1 also matches a display name
-                // containing "10" or "12". The first match in list order wins.
-                return sectionPrintSettings.FirstOrDefault(sps => sps.DisplayNames[currentCulture].Contains(number));
+                // The number must stand alone in the display name, so 1 does not match "10" or
+                // "12". The first match in list order wins.
+                return sectionPrintSettings.FirstOrDefault(sps => Regex.IsMatch(sps.DisplayNames[currentCulture], @"(?<!\d)" + number + @"(?!\d)"));
             }
 
             string partAbbreviations = fileMetadataModel.PartAbbreviations ?? match.Groups["PartAbbreviations"].Value;
@@ -879,7 +879,7 @@ namespace rallezo.Services.FileNaming
             {
                 return null;
             }
-            return sectionPrintSettings.FirstOrDefault(sps => sps.DisplayNames[currentCulture].Contains(num));
+            return sectionPrintSettings.FirstOrDefault(sps => Regex.IsMatch(sps.DisplayNames[currentCulture], @"(?<!\d)" + num + @"(?!\d)"));
         }
 
         private static readonly char[] NumberChars = ['0', '1', '2', '3', '4', '5', '6', '7', '8', '9'];
@@ -1305,8 +1305,10 @@ namespace rallezo.Services.FileNaming
             // check.
             File.Copy(fileModel.FullFileName, newFileName);
 
-            // The copy is always modelled as a PDF, whatever the source extension.
-            PDFFileModel newFileModel = new rallezo.Services.FileNaming.Models.PDFFileModel(newFileName);
+            // The copy is modelled by its extension, as in renaming.
+            FileModel newFileModel = fileModel.FileExtension.ToLower().Equals(".pdf")
+                ? new rallezo.Services.FileNaming.Models.PDFFileModel(newFileName)
+                : new rallezo.Services.FileNaming.Models.FileModel(newFileName);
             _pdfInitialisationService.InitialisePages(newFileModel);
             await PopulatePropertiesAndSetPrintDefaultsAsync(newFileModel);
 
