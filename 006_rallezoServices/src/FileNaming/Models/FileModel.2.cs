@@ -101,6 +101,11 @@ namespace rallezo.Services.FileNaming.Models
             _partNumberOverride = fileModel.PartNumberOverride;
             _deskNumberPrefix = fileModel.DeskNumberPrefix;
             _pageModels = fileModel.PageModels;
+            PageModels.ToObservableChangeSet()
+                .AutoRefresh(pm => pm.FoldOutPageType)
+                .Subscribe(
+                    _ => UpdateFoldoutPagesString()
+                );
             _firstDeskNumber = fileModel.FirstDeskNumber;
             _lastDeskNumber = fileModel.LastDeskNumber;
         }
