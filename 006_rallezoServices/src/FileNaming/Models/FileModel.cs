@@ -164,7 +164,11 @@ namespace rallezo.Services.FileNaming.Models
             _partNumberOverride = fileModel.PartNumberOverride;
             _deskNumberPrefix = fileModel.DeskNumberPrefix;
 
-            _pageModels = fileModel.PageModels;
+            foreach (var pageModel in fileModel.PageModels)
+            {
+                _pageModels.Add(pageModel);
+            }
+            _foldOutPagesString = fileModel.FoldoutPagesString;
             _firstDeskNumber = fileModel.FirstDeskNumber;
             _lastDeskNumber = fileModel.LastDeskNumber;
 
