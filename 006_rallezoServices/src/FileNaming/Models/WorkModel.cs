@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ReactiveUI;
 using ReactiveUI.Validation.Helpers;
 using System.Reactive.Disposables;
@@ -204,6 +205,7 @@ namespace rallezo.Services.FileNaming.Models
                 _composerLastName = name.Trim();
                 this.RaisePropertyChanged(nameof(ComposerLastName));
             }
+            this.RaisePropertyChanged(nameof(ComposerFullNameReverse));
         }
 
         /// <summary>
@@ -228,6 +230,7 @@ namespace rallezo.Services.FileNaming.Models
                 _arrangerLastName = name.Trim();
                 this.RaisePropertyChanged(nameof(ArrangerLastName));
             }
+            this.RaisePropertyChanged(nameof(ArrangerFullNameReverse));
 
             _hasArranger = Arranger.Yes;
             this.RaisePropertyChanged(nameof(HasArranger));
@@ -254,14 +257,15 @@ namespace rallezo.Services.FileNaming.Models
                 _orchestratorLastName = name.Trim();
                 this.RaisePropertyChanged(nameof(OrchestratorLastName));
             }
+            this.RaisePropertyChanged(nameof(OrchestratorFullNameReverse));
 
             _hasOrchestrator = Orchestrator.Yes;
             this.RaisePropertyChanged(nameof(HasOrchestrator));
         }
 
         /// <summary>
-        /// Routes one credit string to either the orchestrator or the arranger, never both, and any
-        /// occurrence of "orch" in any case selects the orchestrator. "orch." is removed before
+        /// Routes one credit string to either the orchestrator or the arranger, never both, and the
+        /// standalone word "orch" in any case selects the orchestrator. "orch." is removed before
         /// "orch" so the dot does not remain: "Orch. Last, First" becomes "Last, First" and sets
         /// last name "Last" and first name "First". Otherwise "arr." and then "arr" are removed and
         /// the rest goes to SetArranger.
@@ -270,16 +274,16 @@ namespace rallezo.Services.FileNaming.Models
         {
             if (input is null) return;
 
-            if (input.Contains("orch", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(input, @"\borch\b", RegexOptions.IgnoreCase))
             {
-                input = input.Replace("orch.", "", StringComparison.OrdinalIgnoreCase);
-                input = input.Replace("orch", "", StringComparison.OrdinalIgnoreCase).Trim();
+                input = Regex.Replace(input, @"\borch\.", "", RegexOptions.IgnoreCase);
+                input = Regex.Replace(input, @"\borch\b", "", RegexOptions.IgnoreCase).Trim();
                 SetOrchestrator(input);
             }
             else
             {
-                input = input.Replace("arr.", "", StringComparison.OrdinalIgnoreCase);
-                input = input.Replace("arr", "", StringComparison.OrdinalIgnoreCase).Trim();
+                input = Regex.Replace(input, @"\barr\.", "", RegexOptions.IgnoreCase);
+                input = Regex.Replace(input, @"\barr\b", "", RegexOptions.IgnoreCase).Trim();
                 SetArranger(input);
             }
         }
