@@ -156,11 +156,11 @@ public sealed class DanielsSlashDoublingStyle : IDoublingStyle
         PlayerSpec player = parts[index];
         if (player.SubNumber > 0) return SubNumberMark + PlayerNumbering.ToLetter(player.SubNumber);
         PlayerSpec? next = index + 1 < parts.Count ? parts[index + 1] : null;
-        // An unlettered part writes a bare '@' only when the next part shares its number as letter
-        // A without a gap and the same-part rule doesn't already explain it. Fl followed by Cl@A
-        // gives "Fl@.Cl@A", while Cl followed by Cl@A stays "Cl.Cl@A".
-        return next is { NumberWithPrevious: true, SubNumber: 1 }
-            && next.SkipNumbersBefore == 0 && !IsSamePart(player, next)
+        // An unlettered part writes a bare '@' only when the next part shares its number as a
+        // lettered part without a gap and the same-part rule for letter A doesn't already explain
+        // it. Fl followed by Cl@A gives "Fl@.Cl@A", while Cl followed by Cl@A stays "Cl.Cl@A".
+        return next is { NumberWithPrevious: true, SubNumber: > 0 }
+            && next.SkipNumbersBefore == 0 && !(next.SubNumber == 1 && IsSamePart(player, next))
                 ? SubNumberMark.ToString() : "";
     }
 
