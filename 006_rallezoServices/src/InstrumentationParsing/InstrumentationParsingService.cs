@@ -40,6 +40,7 @@ public sealed class InstrumentationParsingService : IInstrumentationParsingServi
     private readonly IInstrumentationParsingEngine _engine;
 
     private string? _overdubAbbreviation;
+    private int _loadVersion;
     /// <summary>
     /// Cached load of the parse context, null until first use or Initialise. It completes with null
     /// when the ensemble has no scheme or its scheme lacks any separator or bracket kind, and
@@ -169,28 +170,33 @@ public sealed class InstrumentationParsingService : IInstrumentationParsingServi
     {
         // The fallback applies only to the symphony orchestra. Any other ensemble without a
         // default scheme gets no text notation at all.
-        var loaded = await _schemes.GetDefaultSchemeAsync(_ensembleId);
-        if (loaded is null && _ensembleId == BuiltInEnsembles.SymphonyOrchestraId)
+        var version = ++_loadVersion;
+        var ensembleId = _ensembleId;
+        var designations = _designations;
+        var overdubAbbreviation = _overdubAbbreviation;
+        var loaded = await _schemes.GetDefaultSchemeAsync(ensembleId);
+        if (loaded is null && ensembleId == BuiltInEnsembles.SymphonyOrchestraId)
             loaded = new LoadedParsingScheme(
                 BuiltInSchemes.DanielsOrchestraScheme.Create(), false);
 
         // A scheme that can write but not read still counts as text notation, because only a
         // missing scheme turns it off.
-        _hasTextNotation = loaded is not null;
+        var current = version == _loadVersion;
+        if (current) _hasTextNotation = loaded is not null;
         if (loaded is null)
         {
-            _formatContext = null;
+            if (current) _formatContext = null;
             return null;
         }
 
         var (parseContext, formatContext) = await CreateContextsAsync(
             loaded,
-            _ensembleId,
+            ensembleId,
             _instrumentsService,
             _sectionsService,
-            _designations,
-            _overdubAbbreviation);
-        _formatContext = formatContext;
+            designations,
+            overdubAbbreviation);
+        if (version == _loadVersion) _formatContext = formatContext;
         return parseContext;
     }
 
