@@ -133,10 +133,11 @@ public sealed class StringsVectorSegment : ISegmentKind
     {
         var tokens = options.NamedTokens;
         // Each token becomes an optional group of digits, the escaped token and a literal dot
-        // (omitted after the last token), so tokens may be left out but must keep their order. The
-        // brackets are a literal "[" and "]", not the scheme's bracket sets.
+        // (which may be left out before the closing bracket, and is omitted after the last token), so
+        // tokens may be left out but must keep their order. The brackets are a literal "[" and "]",
+        // not the scheme's bracket sets.
         var groups = tokens.Select((token, i) =>
-            $"(?:(?<g{i}>[0-9]*){Regex.Escape(token)}{(i < tokens.Count - 1 ? "\\." : "")})?");
+            $"(?:(?<g{i}>[0-9]*){Regex.Escape(token)}{(i < tokens.Count - 1 ? "(?:\\.|(?=\\]))" : "")})?");
 
         return new Regex(Regex.Escape(options.Keyword) + @"\[" + string.Concat(groups) + @"\]");
     }
