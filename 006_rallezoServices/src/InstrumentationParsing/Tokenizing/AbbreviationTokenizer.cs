@@ -189,7 +189,9 @@ public sealed class AbbreviationTokenizer
         while (coreStart < text.Length && char.IsWhiteSpace(text[coreStart]))
             coreStart++;
 
-        string core = cores.FirstOrDefault(c => string.CompareOrdinal(text, coreStart, c, 0, c.Length) == 0);
+        string core = cores.FirstOrDefault(c => string.CompareOrdinal(text, coreStart, c, 0, c.Length) == 0
+            && !(char.IsLetter(c[0]) && IsLetterAt(text, coreStart - 1))
+            && !(char.IsLetter(c[c.Length - 1]) && IsLetterAt(text, coreStart + c.Length)));
         if (core == null)
             return 0;
 
