@@ -225,20 +225,24 @@ public class InstrumentsService : IInstrumentsService
 		await context.SaveChangesAsync();
 	}
 	
-	public async Task SaveInstrumentNameAsync(InstrumentNameModel instrumentNameModel)
+	public async Task SaveInstrumentNameAsync(InstrumentNameModel instrumentNameModel, Guid instrumentId)
 	{
 		using var context = _contextFactory.CreateDbContext();
 		
 		var instrumentName = context.InstrumentNames.FirstOrDefault(a => a.Id == instrumentNameModel.Id);
 			
-		// A name not found here is created but never added to the context, so SaveChangesAsync
-		// inserts nothing for it; InstrumentId is also left unset in both cases.
+		// A name not found here is created and added to the context, so SaveChangesAsync
+		// inserts it under the given instrument.
 		if (instrumentName is null)
+		{
 			instrumentName = new Domain.Entities.InstrumentName()
 			{
 				Id = instrumentNameModel.Id
 			};
+			context.InstrumentNames.Add(instrumentName);
+		}
 
+		instrumentName.InstrumentId = instrumentId;
 		instrumentName.Name = instrumentNameModel.Name;
 		instrumentName.Culture = instrumentNameModel.Culture;
 		instrumentName.IsDefault = instrumentNameModel.IsDefault;
