@@ -170,7 +170,7 @@ public class PlayerModel : ReactiveObject, IPlayer
                     // out for a single player, and a section of zero players gives an empty entry.
                     if (Section.NumberOfPlayersInSection > 1 && sectionAbbreviation != null)
                     {
-                        string partNumberString = useRomanNumbers ? numericPartNumber.ToRoman() : parts[i];
+                        string partNumberString = useRomanNumbers ? numericPartNumber.ToRoman() : parts[i].Trim();
                         parts[i] = sectionAbbreviation + instrumentAndNumberSeparator + partNumberString;
                     }
                     else if (Section.NumberOfPlayersInSection == 1 && sectionAbbreviation != null)
@@ -294,7 +294,7 @@ public class PlayerModel : ReactiveObject, IPlayer
                 {
                     if (Section.NumberOfPlayersInSection > 1)
                     {
-                        string partNumberString = useRomanNumbers ? numericPartNumber.ToRoman() : parts[i];
+                        string partNumberString = useRomanNumbers ? numericPartNumber.ToRoman() : parts[i].Trim();
                         parts[i] = instrumentName + instrumentAndNumberSeparator + partNumberString;
                     }
                     else if (Section.NumberOfPlayersInSection == 1)
