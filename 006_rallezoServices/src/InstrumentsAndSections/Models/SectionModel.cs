@@ -241,7 +241,7 @@ public class SectionModel : ReactiveObject, ISection
                 // A doubling style that writes a player's letter into the doublings takes precedence.
                 Designation = !keepDesignations || player.Designation != PartDesignation.None ? player.Designation : previous.Designation,
                 // Keep an explicit number typed into the doublings (e.g., "vac. 4").
-                DisplayNumber = keepDesignations || player.Designation == PartDesignation.None ? (player.DisplayNumber ?? previous.DisplayNumber) : player.DisplayNumber,
+                DisplayNumber = keepDesignations && player.Designation == PartDesignation.None ? (player.DisplayNumber ?? previous.DisplayNumber) : player.DisplayNumber,
                 // Keep the chair and part a player was written with ("1c", "1 in C") where the player is unchanged.
                 SubNumber = keepNumbering && !player.HasNumbering ? previous.SubNumber : player.SubNumber,
                 NumberWithPrevious = keepNumbering && !player.HasNumbering ? previous.NumberWithPrevious : player.NumberWithPrevious,
