@@ -1082,7 +1082,9 @@ public static class SectionPlayerEditing
                 sequence.CountsOn[index] = false;
                 // For example, setting part 5 on the second of parts 1, 2, 3 shows 5, and the
                 // third, which counted on, becomes 6.
-                players[index] = WithPart(players[index], part) with { DisplayNumber = part };
+                players[index] = (players[index].SectionPartIndex >= 0
+                    ? WithPart(players[index], part)
+                    : players[index]) with { DisplayNumber = part };
                 // Recount carries the new part through the rest of the list.
                 Recount(players, sequence);
                 // Stored without Renumber.
