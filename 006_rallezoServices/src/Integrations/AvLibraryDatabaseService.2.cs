@@ -166,9 +166,9 @@ public class AvLibraryDatabaseService : ILibraryDatabaseService
             }
             else
             {
-                // The detail text is appended directly, with no separator between it and any
-                // earlier doublings.
-                section.InstrumentDoublings += instrumentation.Detail ?? string.Empty;
+                // The detail text is appended with the separator when earlier doublings exist.
+                var detailText = instrumentation.Detail ?? string.Empty;
+                section.InstrumentDoublings = section.InstrumentDoublings.Length > 0 && detailText.Length > 0 ? section.InstrumentDoublings + separator + detailText : section.InstrumentDoublings + detailText;
                 section.NumberOfPlayersInSection += PopulateNumberOfPlayers(instrumentation, section, sectionNumberFromSectionName);
             }
         }
