@@ -84,10 +84,11 @@ namespace rallezo.Services.Integrations
 
             // Send the request and get the response
             var response = await client.SendAsync(request);
+            response.EnsureSuccessStatusCode();
 
             // Deserialize the JSON response to C# objects
             var works = await response.Content.ReadFromJsonAsync<DanielsWork[]>(new JsonSerializerOptions{PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower});
-            // May be null when the response body is JSON null; the status code is never checked
+            // May be null when the response body is JSON null; the status code is checked
             // before reading.
             return works;
         }
@@ -183,6 +184,7 @@ namespace rallezo.Services.Integrations
 
             // Send the request and get the response
             var response = await client.SendAsync(request);
+            response.EnsureSuccessStatusCode();
 
             // Deserialize the JSON response to C# objects
             var work = await response.Content.ReadFromJsonAsync<DanielsWorkDetail>(new JsonSerializerOptions{PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower});
