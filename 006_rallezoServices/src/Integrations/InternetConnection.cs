@@ -47,8 +47,8 @@ public static class InternetConnection
 
     public static async Task<int> CanReachHost(string host)
     {
-        // Ping is never disposed here.
-        var p = new Ping();
+        // Ping is disposed when the method returns.
+        using var p = new Ping();
 
         try
         {
