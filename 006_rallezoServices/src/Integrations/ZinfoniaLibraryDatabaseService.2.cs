@@ -113,9 +113,10 @@ public class ZinfoniaLibraryDatabaseService : ILibraryDatabaseService
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessTokenResult.Data);
     
         var response = await client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
         var responseString = await response.Content.ReadAsStringAsync();
-        // The body is deserialized without checking the status code. A non-JSON error body makes
-        // this call throw.
+        // An error status throws before the body is read. A non-JSON body still makes this call
+        // throw.
         var works = await response.Content.ReadFromJsonAsync<ZinfoniaWorks>(_options);
         return works?.Works;
     }
@@ -126,11 +127,11 @@ public class ZinfoniaLibraryDatabaseService : ILibraryDatabaseService
         {
             return null;
         }
-        // Only the first two space-separated words are used. "Anna Maria Smith" gives first name
-        // Anna and last name Maria, and a single word gives an empty last name.
+        // The first word is the first name and the rest the last name. "Anna Maria Smith" gives
+        // first name Anna and last name Maria Smith, and a single word gives an empty last name.
         var editorSplit = editor.Split(" ");
         var firstName = editorSplit[0];
-        var lastName = editorSplit.Length > 1 ? editorSplit[1] : "";
+        var lastName = editorSplit.Length > 1 ? string.Join(" ", editorSplit.Skip(1)) : "";
         // editorType is treated as a flags value, so a single editor can be both arranger and
         // orchestrator. int.Parse throws when the value is not numeric.
         var editorTypeInt = (EditorTypes)int.Parse(editorType);
