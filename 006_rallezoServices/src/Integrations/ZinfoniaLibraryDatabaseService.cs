@@ -64,6 +64,7 @@ public class ZinfoniaLibraryDatabaseService(ISettingsService settingsService, IS
             return null;
 
         using var response = await Client.SendAsync(request, cancellationToken);
+        response.EnsureSuccessStatusCode();
         // The body is read with the shared options, so property names must match the JSON exactly.
         var works = await response.Content.ReadFromJsonAsync<ZinfoniaWorks?>(_options, cancellationToken);
         return works?.Works;
@@ -84,7 +85,7 @@ public class ZinfoniaLibraryDatabaseService(ISettingsService settingsService, IS
 
         var name = editor.Split(" ");
         string firstName = name[0];
-        string lastName = name.Length > 1 ? name[1] : "";
+        string lastName = name.Length > 1 ? string.Join(" ", name.Skip(1)) : "";
         return new(firstName, lastName);
     }
 
