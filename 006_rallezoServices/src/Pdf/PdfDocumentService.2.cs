@@ -72,7 +72,7 @@ public class PdfDocumentService : IPdfDocumentService
 
             // Every edit writes to the temp file and then moves it over the original, so the
             // source PDF is not overwritten while it is still open.
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -105,7 +105,7 @@ public class PdfDocumentService : IPdfDocumentService
 
             _pdfDrawingService.DrawPageCanvasObjectsToPdfDocument(document, pageTextCanvasObjects);
 
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -133,7 +133,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             AddPageToDocumentFromImage(document, imageStream, imagePageSize, newPageIndex, isTiff);
             
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -235,7 +235,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             document.DuplicatePage(pageIndex);
 
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -265,7 +265,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             document.DeletePages(pageIndices);
 
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -289,7 +289,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             document.MovePages(pageIndices, targetPageIndex);
 
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 document.Save(tempFileStream);
@@ -309,7 +309,7 @@ public class PdfDocumentService : IPdfDocumentService
     {
         if (sourceFileModel is not PDFFileModel sourcePdfFileModel)
         {
-            throw new ArgumentServiceException("FileMustBePdff", "sourceFileModel");
+            throw new ArgumentServiceException("FileMustBePdf", "sourceFileModel");
         }
 
         if (targetFileModel is not PDFFileModel targetPdfFileModel)
@@ -327,7 +327,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             targetDocument.InsertPagesFromPdf(sourceDocument._document, pageRange!, targetPageIndex);
 
-            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.OpenOrCreate,
+            using (var tempFileStream = System.IO.File.Open(tempFilePath, System.IO.FileMode.Create,
                        System.IO.FileAccess.ReadWrite))
             {
                 targetDocument.Save(tempFileStream);
@@ -349,7 +349,7 @@ public class PdfDocumentService : IPdfDocumentService
 
     /// <summary>
     /// Writes each range to its own "-Part-n" file next to the source, numbered from 1, then
-    /// deletes the source file. An existing part file is written over through OpenOrCreate.
+    /// deletes the source file. An existing part file is truncated and written over through Create.
     /// </summary>
     public List<string> SplitFile(IFile sourceFileModel, IEnumerable<int> startPageIndices)
     {
@@ -370,7 +370,7 @@ public class PdfDocumentService : IPdfDocumentService
                 {
                     targetDocument.InsertPagesFromPdf(sourceDocument._document, range, 0);
 
-                    using (var tempFileStream = System.IO.File.Open(partFilePath, System.IO.FileMode.OpenOrCreate,
+                    using (var tempFileStream = System.IO.File.Open(partFilePath, System.IO.FileMode.Create,
                                System.IO.FileAccess.ReadWrite))
                     {
                         targetDocument.Save(tempFileStream);
@@ -547,7 +547,7 @@ public class PdfDocumentService : IPdfDocumentService
         {
             using (var page = document.NewPage(0, width, height))
             {
-                using (var tempFileStream = System.IO.File.Open(path, System.IO.FileMode.OpenOrCreate,
+                using (var tempFileStream = System.IO.File.Open(path, System.IO.FileMode.Create,
                            System.IO.FileAccess.ReadWrite))
                 {
                     document.Save(tempFileStream);
