@@ -608,13 +608,14 @@ public class PdfDrawingService : IPdfDrawingService {
 
                     int glyphInfoIndex = 0;
                     foreach (char character in glyphRun.Characters.Span) {
-                        GlyphInfo nextGlyphInfo = glyphRun.GlyphInfos[glyphInfoIndex];
+                        bool hasNextGlyph = glyphInfoIndex < glyphRun.GlyphInfos.Count;
+                        GlyphInfo nextGlyphInfo = hasNextGlyph ? glyphRun.GlyphInfos[glyphInfoIndex] : default;
 
                         // A character starts a new glyph only when the next glyph's cluster equals
                         // its source index. Otherwise it belongs to the glyph before it, for
                         // example the second half of a surrogate pair, and is appended to that
                         // glyph's string.
-                        if (nextGlyphInfo.GlyphCluster == lastSourceIndex) {
+                        if (hasNextGlyph && nextGlyphInfo.GlyphCluster == lastSourceIndex) {
                             currentTextRunCharacters.Add(glyphMatcher, character.ToString());
                             currentTextRunAdvances.Add(glyphMatcher, nextGlyphInfo.GlyphAdvance);
                             glyphMatcher += 1;
@@ -838,7 +839,7 @@ public class PdfDrawingService : IPdfDrawingService {
             DrawPageCanvasObjectsToPdfDocument(document, pageCanvasOjects);
 
             using (FileStream outputStream =
-                   File.Open(tempFullFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite)) {
+                   File.Open(tempFullFileName, FileMode.Create, FileAccess.ReadWrite)) {
                 document.Save(outputStream);
             }
         }
