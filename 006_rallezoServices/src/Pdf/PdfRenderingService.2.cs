@@ -55,15 +55,15 @@ namespace rallezo.Services.Pdf
                 stream.Position = 0;
                 return stream;
             }
-            using (PdfDocument document = new PdfDocument(pdfFileModel.FullFileName))
-            using (PdfPage page = document.GetPage(pageIndex.Value))
+            using (PdfiumLight.PdfDocument document = new PdfiumLight.PdfDocument(pdfFileModel.FullFileName))
+            using (PdfiumLight.PdfPage page = document.GetPage(pageIndex.Value))
             {
                 // The pixel size is the page size times the scale, rounded. For example, a 612x792
                 // page at scale 1.5 renders at 918x1188.
                 int targetWidth = (int)Math.Round((double)page.Width * (double)scale);
                 int targetHeight = (int)Math.Round((double)page.Height * (double)scale);
                 
-                using (SKBitmap bitmap = page.RenderSkia(targetWidth, targetHeight, PdfRenderFlags.LcdText))
+                using (SKBitmap bitmap = page.RenderSkia(targetWidth, targetHeight, renderAnnotations ? PdfRenderFlags.LcdText | PdfRenderFlags.Annotations : PdfRenderFlags.LcdText))
                 {
                     using (SKImage image = SKImage.FromBitmap(bitmap))
                     {
