@@ -114,7 +114,7 @@ public class PdfRenderingService : IPdfRenderingService {
             int targetWidth = (int)Math.Round(page.Width * scale);
             int targetHeight = (int)Math.Round(page.Height * scale);
 
-            using SKBitmap bitmap = page.RenderSkia(targetWidth, targetHeight, PdfRenderFlags.LcdText);
+            using SKBitmap bitmap = page.RenderSkia(targetWidth, targetHeight, renderAnnotations ? PdfRenderFlags.LcdText | PdfRenderFlags.Annotations : PdfRenderFlags.LcdText);
             using SKImage image = SKImage.FromBitmap(bitmap);
             using SKData data = image.Encode(SKEncodedImageFormat.Png, 100);
             MemoryStream renderedStream = new MemoryStream();
