@@ -601,8 +601,8 @@ public partial class CanvasRegionSelectBehavior : Behavior<Control>
             top = 0;
         }
 
-        if (left + width > pageWidth) width = Math.Max(4d, pageWidth - left);
-        if (top + height > pageHeight) height = Math.Max(4d, pageHeight - top);
+        if (left + width > pageWidth) width = Math.Max(0, pageWidth - left);
+        if (top + height > pageHeight) height = Math.Max(0, pageHeight - top);
 
         _editorViewModel.SelectedRegionLeft = left;
         _editorViewModel.SelectedRegionTop = top;
