@@ -267,7 +267,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                         file.FullFileName, file.PageNumber,
                         file.NumPages, true));
 
-                foreach (ICanvasObject canvasObject in CanvasContext.CanvasObjects)
+                foreach (ICanvasObject canvasObject in CanvasContext.CanvasObjects.ToList())
                 {
                     bool isVisibleForFile = IsForFileShown(canvasObject, showsSelectedFile, file?.FullFileName);
                     ShowOnPage(canvasObject, showsSelectedFile,
@@ -325,6 +325,10 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
                         // only after this read completes. A null result falls back to the
                         // translated not-found text.
                         string? partInstrumentVal = await _fileService.GetPartInstrumentsFromFileAsync(_filesContext.SelectedFile);
+                        if (pageWatches.IsDisposed)
+                        {
+                            return;
+                        }
                         picoTxt.SetText(partInstrumentVal ?? _translationSource["PartInstrumentNotFound"]);
                     }
                     if (canvasObject is WorkDetailsCanvasObject wdCanvasObject)
