@@ -183,8 +183,8 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         // The ancestor check also catches keys raised by parts inside a TextBox's template, not
         // only by the TextBox itself.
         bool textBoxInFocus = e.Source is TextBox || ((e.Source as Visual)?.FindAncestorOfType<TextBox>() is not null);
-        // Used only for the Delete and Backspace case: those keys act on a region only when the
-        // editor holds focus.
+        // Delete and Backspace act on a region only when the editor holds focus, and only there
+        // is paste marked handled before it awaits the clipboard.
         bool editorInFocus = e.Source is Visual visual && (visual == EditorView || EditorView.IsVisualAncestorOf(visual));
         
         if (e.KeyModifiers == modifiers
@@ -260,6 +260,7 @@ public partial class EditingView: ReactiveUserControl<EditingViewModel>
         }
         else if (IsHotkeyMatch(hotkeys.Paste))
         {
+            if (editorInFocus) e.Handled = true;
             PasteButton_Click(sender, e);
         }
         else if (isRedo)
