@@ -1,7 +1,7 @@
 /*
- * Code-behind for one print configuration row: it only loads its XAML and forces left-to-right
- * flow on each culture change. Its commands bind through the parent PrinterSettingsView's view
- * model, so the activation block holds nothing.
+ * Code-behind for one print configuration row: it only loads its XAML and, while active, forces
+ * left-to-right flow on each culture change. Its commands bind through the parent
+ * PrinterSettingsView's view model.
  */
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
@@ -27,10 +27,9 @@ public partial class PrintTypeView : ReactiveUserControl<PrintTypeViewModel>
 	{
 		this.InitializeComponent();
 
-		App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
-
 		this.WhenActivated((Action<IDisposable> disposables) =>
 		{
+			disposables(App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight));
 		});
 	}
 }
