@@ -1,6 +1,6 @@
 /*
- * Code-behind for the section editor: it loads its XAML and keeps the flow left-to-right on
- * culture changes. While active, it scrolls the instrument search results back to their first
+ * Code-behind for the section editor: it loads its XAML. While active, it keeps the flow
+ * left-to-right on culture changes and scrolls the instrument search results back to their first
  * entry whenever that collection changes.
  */
 using Avalonia.Media;
@@ -34,10 +34,10 @@ public partial class EditSectionView : ReactiveUserControl<EditSectionViewModel>
 	{
 		this.InitializeComponent();
 
-		App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight);
-
 		this.WhenActivated(disposables =>
 		{
+			disposables(App.GetService<TranslationSource>().WhenAnyValue(s => s.CurrentCulture).Subscribe(x => this.FlowDirection = FlowDirection.LeftToRight));
+
 			// The scroll is posted to the UI thread, and any exception from
 			// ScrollIntoView is swallowed so a failed scroll is ignored.
 			disposables(this.ViewModel.InstrumentMatches.ObserveCollectionChanges()
