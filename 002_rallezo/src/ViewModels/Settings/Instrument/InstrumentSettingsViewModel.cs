@@ -52,6 +52,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
     public ObservableCollection<InstrumentModel> Instruments => _instruments;
 
     private ObservableCollection<EnsembleViewModel> _ensembles = [];
+    private System.Collections.Specialized.NotifyCollectionChangedEventHandler? _ensemblesChanged;
     /// <summary>
     /// Resolves a membership's SectionId to its SectionModel; the null-conditional calls below
     /// return nothing while it is unset.
@@ -183,12 +184,13 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
 
     public void UseEnsembles(ObservableCollection<EnsembleViewModel> ensembles, SectionSettingsViewModel sections)
     {
+        _ensembles.CollectionChanged -= _ensemblesChanged;
         _ensembles = ensembles;
         _sections = sections;
 
         // Each add, remove or replace of ensembles rebuilds the ensemble filters and, through
         // them, the section filters.
-        ensembles.CollectionChanged += (_, _) => RefreshFilters();
+        ensembles.CollectionChanged += _ensemblesChanged = (_, _) => RefreshFilters();
     }
 
     public override async Task InitialiseAsync()
@@ -439,6 +441,7 @@ public class InstrumentSettingsViewModel : SettingsTabViewModelBase
         {
             // Ends the row pipeline; its DisposeMany step then disposes the row view models.
             _rowsListed.Dispose();
+            _ensembles.CollectionChanged -= _ensemblesChanged;
             foreach (var filter in EnsembleFilters)
             {
                 filter.Dispose();
