@@ -56,6 +56,7 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
     private readonly Dictionary<Guid, QuickInstrumentationEnsemble> _ensembleDetails = new();
     private EnsembleViewModel? _selectedEnsemble;
     private ObservableCollection<EnsembleViewModel> _ensembles = [];
+    private NotifyCollectionChangedEventHandler? _ensemblesChanged;
     private readonly ICurrentEnsemble? _currentEnsemble;
     /// <summary>
     /// Stays null when no ICurrentEnsemble was given; otherwise it is preferred when the default
@@ -124,9 +125,10 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
     
     public void UseEnsembles(ObservableCollection<EnsembleViewModel> ensembles)
     {
+        _ensembles.CollectionChanged -= _ensemblesChanged;
         Ensembles = ensembles;
         // ShowEnsembleSelector depends on the count, so it is re-raised on every kind of change.
-        ensembles.CollectionChanged += (_, e1) =>
+        ensembles.CollectionChanged += _ensemblesChanged = (_, e1) =>
         {
             this.RaisePropertyChanged(nameof(ShowEnsembleSelector));
             // When the shown ensemble is gone, select another one.
@@ -557,6 +559,7 @@ public class InstrumentationSettingsViewModel : SettingsTabViewModelBase, ISetti
         if (disposing)
         {
             _summariesFollowing.Dispose();
+            _ensembles.CollectionChanged -= _ensemblesChanged;
             DisposeQuickInstrumentations();
         }
 
