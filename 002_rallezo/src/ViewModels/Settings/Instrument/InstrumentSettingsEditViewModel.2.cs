@@ -244,6 +244,9 @@ namespace rallezo.ViewModels.Settings.Instrument
             Family = FamilyViewModels.First();
             SetSections(Family.FamilyModel.Id);
 
+            Names.Clear();
+            Abbreviations.Clear();
+
             var currentCulture = _translationSource.CurrentCulture.TwoLetterISOLanguageName;
 
             // When the interface language is not English, a blank name and a blank abbreviation
