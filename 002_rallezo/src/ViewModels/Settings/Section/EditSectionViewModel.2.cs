@@ -222,7 +222,7 @@ namespace rallezo.ViewModels.Settings.Section
         /// Loads a section into the dialog. Families must be loaded before Family is set, because
         /// the family is looked up in FamilyViewModels.
         /// </summary>
-        public async void Edit(SectionModel section)
+        public void Edit(SectionModel section)
         {
             // The titles are refreshed on every interface-language change, not just once.
             this.WhenAnyValue(vm => vm._translationSource.CurrentCulture)
