@@ -73,6 +73,7 @@ public sealed class PaperPrintConfigurationGroupViewModel : ReactiveObject, IDis
 		// Initialize collection
 		_configurationsSource
 			.Connect()
+			.AutoRefresh(x => x.PrintType)
 			.Sort(SortExpressionComparer<PrintTypeViewModel>.Ascending(x => GetPrintTypeSortOrder(x.PrintType)))
 			.Bind(out _configurations)
 			.Subscribe()
