@@ -36,6 +36,7 @@ public class DatabaseSearchViewModel : ViewModelBase
     private CancellationTokenSource _searchCancellation;
     private ObservableCollection<LibraryDatabaseSelectionViewModel> _searchChoices = new();
     private LibraryDatabaseSelectionViewModel _selectedSearchChoice;
+    private LibraryDatabaseType _resultsDatabaseType;
     private SearchLayout _searchLayout;
     private bool _enabled;
     private bool _flyoutOpen;
@@ -280,7 +281,8 @@ public class DatabaseSearchViewModel : ViewModelBase
         {
             // The service is created for the catalogue selected at this moment. When no
             // SearchContext callback is set, the default context is used.
-            var results = await _libraryDatabaseServiceFactory(SelectedSearchChoice.LibraryDatabaseType)
+            var databaseType = SelectedSearchChoice.LibraryDatabaseType;
+            var results = await _libraryDatabaseServiceFactory(databaseType)
                 .SearchLibrary(input.composerName, input.workTitle, SearchContext?.Invoke() ?? LibrarySearchContext.Default,
                     cancellationToken);
 
@@ -292,6 +294,7 @@ public class DatabaseSearchViewModel : ViewModelBase
                 return;
             }
 
+            _resultsDatabaseType = databaseType;
             SearchResults.AddRange(results);
 
             if (SearchResults.Count > 0)
@@ -377,10 +380,10 @@ public class DatabaseSearchViewModel : ViewModelBase
         {
             try
             {
-                // Uses the currently selected catalogue, which is assumed to be the one that
-                // produced this result.
+                // Uses the catalogue that produced the results, even if another has been chosen
+                // since.
                 selectedSearchResult.FoundWorkModel = await _libraryDatabaseServiceFactory(
-                        SelectedSearchChoice.LibraryDatabaseType)
+                        _resultsDatabaseType)
                     .GetWork(selectedSearchResult.Id, SearchContext?.Invoke() ?? LibrarySearchContext.Default);
             }
             catch (Exception)
