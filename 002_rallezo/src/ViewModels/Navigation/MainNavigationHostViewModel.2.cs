@@ -117,6 +117,12 @@ namespace rallezo.ViewModels.Navigation
                 var routeContext = await EvaluateOnlineRouteFromAccessTokenAsync(accessToken);
                 await ShowRouteAsync(routeContext, RouteInvocation.UserInitiatedLogin);
             }
+            catch (Exception ex)
+            {
+                // Return to Home when the evaluation or navigation threw.
+                ContentViewModel = _homeViewModel;
+                await Notifier.NotifyGenericErrors(_translationSource, new ErrorResult("ErrorOccurredWithMessage", ex.Message));
+            }
             finally
             {
                 // Clears Home's busy state on every path, including the early return and
@@ -363,10 +369,19 @@ namespace rallezo.ViewModels.Navigation
                         }
 
                         // Profile saved successfully — continue to license check
-                        var newCtx = await EvaluateOnlineRouteFromAccessTokenAsync(accessToken);
-                        // UserSubmittedDetails makes a ProfileIncomplete result show its error,
-                        // telling the user the submission was not accepted.
-                        await ShowRouteAsync(newCtx, RouteInvocation.UserSubmittedDetails);
+                        try
+                        {
+                            var newCtx = await EvaluateOnlineRouteFromAccessTokenAsync(accessToken);
+                            // UserSubmittedDetails makes a ProfileIncomplete result show its error,
+                            // telling the user the submission was not accepted.
+                            await ShowRouteAsync(newCtx, RouteInvocation.UserSubmittedDetails);
+                        }
+                        catch (Exception ex)
+                        {
+                            // Return to this page when the re-evaluation threw.
+                            ContentViewModel = wrappedViewModel;
+                            await Notifier.NotifyGenericErrors(_translationSource, new ErrorResult("ErrorOccurredWithMessage", ex.Message));
+                        }
                     });
                     ContentViewModel = wrappedViewModel;
                     break;
