@@ -27,13 +27,20 @@ public class HomeViewModel : NavigationViewModelBase
     public ReactiveUI.ReactiveCommand<System.Reactive.Unit, ServiceResult<string>> LoginWithMicrosoftCommand { get; }
     
     /// <summary>
-    /// Sets IsLoading and never clears it, even when the call fails or returns a result that is not
-    /// a success.
+    /// Sets IsLoading while the token is fetched and clears it when the call ends, whether it
+    /// succeeds, fails or throws.
     /// </summary>
     public async Task<ServiceResult<string>> LoginWithMicrosoftAsync()
     {
         IsLoading = true;
-        return await _authService.GetAccessTokenWithMicrosoftAsync();
+        try
+        {
+            return await _authService.GetAccessTokenWithMicrosoftAsync();
+        }
+        finally
+        {
+            IsLoading = false;
+        }
     }
     
     public bool IsLoading
