@@ -157,6 +157,8 @@ namespace rallezo.Services.Auth
         {
             try
             {
+                await InitializeTokenCacheAsync();
+
                 var accounts = await _pca.GetAccountsAsync().ConfigureAwait(false);
 
                 // Removes all accounts, not only the first one the token methods use.
