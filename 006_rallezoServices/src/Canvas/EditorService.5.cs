@@ -335,8 +335,8 @@ public partial class EditorService : IEditorService
     }
 
     /// <summary>
-    /// Unlike the other seeders, it checks only the template id and not the object id, and it may
-    /// update an existing row instead of inserting a new one.
+    /// Like the other seeders, it checks the template id and the object id, and it may update an
+    /// existing row instead of inserting a new one.
     /// </summary>
     async Task CreateDefaultBlankPageForTurnCanvasObjectIfRequired()
     {
@@ -367,8 +367,11 @@ public partial class EditorService : IEditorService
             if (await context.CanvasTemplates.AnyAsync(tco => tco.Id == DefaultCanvasTemplateSettings.BlankPageForTurnCanvasTemplateId))
                 return;
 
-            // Reached only when no template with this id exists, so the new one is inserted with
-            // its type id already set.
+            if (await context.CanvasObjects.AnyAsync(tco => tco.Id == DefaultCanvasObjectSettings.BlankPageForTurnCanvasObjectId))
+                return;
+
+            // Reached only when no template or object with these ids exists, so the new one is
+            // inserted with its type id already set.
             CanvasTemplate canvasTemplate = GetFactoryDefaultBlankPageForTurnCanvasTemplate();
             context.CanvasTemplates.Add(canvasTemplate);
             await context.SaveChangesAsync();
