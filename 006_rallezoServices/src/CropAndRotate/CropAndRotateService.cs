@@ -354,7 +354,7 @@ public class CropAndRotateService : ICropAndRotateService
             // finally, two of the three steps counted per page.
             deskewTasks[pageIndexToProcess] = Task.Run(async () =>
             {
-                report.ProgressIncrement++;
+                lock (report) { report.ProgressIncrement++; }
                 progress.Report(report);
                 await Task.Yield();
 
@@ -390,7 +390,7 @@ public class CropAndRotateService : ICropAndRotateService
                 }
                 finally
                 {
-                    report.ProgressIncrement++;
+                    lock (report) { report.ProgressIncrement++; }
                     progress.Report(report);
                 }
             });
