@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Linq;
+using System.Text.RegularExpressions;
 using rallezo.Domain.Entities;
 using ReactiveUI;
 using ReactiveUI.Validation.Extensions;
@@ -314,22 +315,22 @@ public class WorkModel : ReactiveValidationObject
     public void SetArrangerAndOrchestrator(string? input)
     {
         if (input is null) return;
-        // Any text containing "orch" in any case is taken as an orchestrator credit. All other
-        // text, including text with neither marker, goes to the arranger.
-        if (input.Contains("orch", StringComparison.OrdinalIgnoreCase))
+        // Text with the standalone word "orch" in any case is taken as an orchestrator credit. All
+        // other text, including text with neither marker, goes to the arranger.
+        if (Regex.IsMatch(input, @"\borch\b", RegexOptions.IgnoreCase))
         {
             // "orch." is removed before "orch" so the trailing dot goes too. "orch. Smith, John"
             // becomes "Smith, John".
-            input = input.Replace("orch.", "", StringComparison.OrdinalIgnoreCase);
-            input = input.Replace("orch", "", StringComparison.OrdinalIgnoreCase).Trim();
+            input = Regex.Replace(input, @"\borch\.", "", RegexOptions.IgnoreCase);
+            input = Regex.Replace(input, @"\borch\b", "", RegexOptions.IgnoreCase).Trim();
             SetOrchestrator(input);
         }
         else
         {
-            // "arr." is removed before "arr" so no dot is left behind. Every "arr" in the name is
-            // also removed, so "arr. Barry" becomes "By".
-            input = input.Replace("arr.","", StringComparison.OrdinalIgnoreCase);
-            input = input.Replace("arr", "", StringComparison.OrdinalIgnoreCase).Trim();
+            // "arr." is removed before "arr" so no dot is left behind. Only the standalone word
+            // is removed, so "arr. Barry" becomes "Barry".
+            input = Regex.Replace(input, @"\barr\.", "", RegexOptions.IgnoreCase);
+            input = Regex.Replace(input, @"\barr\b", "", RegexOptions.IgnoreCase).Trim();
             SetArranger(input);
         }
     }
