@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using rallezo.Interactions;
+using rallezo.Services.Helpers;
 using rallezo.Services.License;
 using rallezo.Services.User;
 using rallezo.ViewModels;
@@ -204,6 +205,27 @@ public sealed class AccountTests
         outage.LicenceDown = false;
         await failed.RetryCommand.Execute();
         Assert.IsType<PurchasingViewModel>(host.ContentViewModel);
+    }
+
+    [AvaloniaFact]
+    public async Task A_plan_under_one_unit_of_currency_is_shown_at_its_price_per_billing_period_not_as_free()
+    {
+        // The stand-in lists its plan at the price its settings give, read when it starts.
+        Environment.SetEnvironmentVariable("Plan__Price", "0.99");
+        SignedIn started;
+        try
+        {
+            started = await SignedIn.StartAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Plan__Price", null);
+        }
+        await using var signedIn = started;
+
+        var plan = Assert.Single(((PurchasingViewModel)signedIn.Host.ContentViewModel).SubscriptionProducts);
+        var (_, currency) = LocaleHelper.GetCountryAndCurrency();
+        Assert.Equal($"Subscription price: 0.99 {currency}, Month", plan.Price);
     }
 
     [AvaloniaFact]
