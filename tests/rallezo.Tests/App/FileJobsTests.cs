@@ -196,6 +196,28 @@ public sealed class FileJobsTests : IAsyncDisposable
     }
 
     [AvaloniaFact]
+    public async Task A_typed_strings_vector_with_named_parts_gives_each_named_section_its_players()
+    {
+        var (_, navigation) = await ShowAsync(n => n.FileNamingViewModel);
+        var naming = navigation.FileNamingViewModel;
+        await ProgramUnderTest.Current.Container.GetRequiredService<ICurrentEnsemble>().SetAsync(BuiltInEnsembles.SymphonyOrchestraId);
+        await naming.InitialiseAsync();
+        try
+        {
+            // Violins and violas are named, the cellos and basses left out: the last named part has no dot after it.
+            naming.Instrumentation = "2 1 0 0 - 0 0 0 0 - str[8vn.6va]";
+            await naming.UpdateSectionsCommand.Execute(naming.Instrumentation);
+            int Players(Guid section) => naming.Sections.Single(s => s.Id == section).NumberOfPlayersInSection;
+            Assert.Equal((8, 6, 0, 0), (Players(Sections.ViolinSectionId), Players(Sections.ViolaSectionId),
+                Players(Sections.CelloSectionId), Players(Sections.BassSectionId)));
+        }
+        finally
+        {
+            await ClearNamingAsync(navigation);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Renaming_with_a_file_gone_from_its_folder_says_so_and_renames_nothing()
     {
         var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
