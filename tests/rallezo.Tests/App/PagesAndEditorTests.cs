@@ -198,6 +198,27 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public async Task A_duplicated_page_gets_its_own_copy_of_an_object_on_a_page_range_and_no_page_shows_it_twice()
+    {
+        var editing = await ShowAsync(_tools.EditingViewModel);
+        var editor = editing.EditorViewModel;
+        await AddAsync(editing, MakePdf("Score.pdf", 400, 410, 420));
+        await ProgramUnderTest.WaitUntil(() => editor.BackgroundImage != null);
+        editor.AddRectangleCommand.Execute(false);
+        await ProgramUnderTest.WaitUntil(() => editor.IsPlacing);
+        var rectangle = (RectangleCanvasObject)(await editor.PlaceAsync(new(100, 100), new(200, 150), false))!;
+        // Drawn in this file only, on pages 2 and 3.
+        (rectangle.FileScope, rectangle.PagesToAddTo, rectangle.SpecifiedPageRange) = (FileScope.SingleFile, PagesToAddTo.CurrentPage, "2-3");
+
+        var pagination = await ShowAsync(_tools.PaginationViewModel);
+        await RunAsync(pagination, pagination.DuplicatePageCommand, 1);
+        var rectangles = editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>();
+        await ProgramUnderTest.WaitUntil(() => rectangles.Count() == 2);
+        // The original keeps pages 2 and 4 after the shift; the copy is drawn on the new page 3 only.
+        Assert.Equal(["2,4", "3"], rectangles.Select(shown => shown.SpecifiedPageRange));
+    }
+
+    [AvaloniaFact]
     public async Task Canvas_objects_are_placed_edited_copied_and_saved_into_the_pdf_where_they_come_back_editable()
     {
         var editing = await ShowAsync(_tools.EditingViewModel);
