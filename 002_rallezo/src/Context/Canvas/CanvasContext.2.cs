@@ -62,9 +62,8 @@ namespace rallezo.Context.Canvas
         }
 
         /// <summary>
-        /// Every object is first reset to unselected and ZIndex 0; a non-selectable target returns
-        /// before SelectedCanvasObject is set, so the previous selection reference stays while
-        /// nothing is marked selected.
+        /// Every object is first reset to unselected and ZIndex 0; a non-selectable target clears
+        /// SelectedCanvasObject, since nothing is marked selected.
         /// </summary>
         public void SelectCanvasObject(ICanvasObject? canvasObjectToSelect)
         {
@@ -77,7 +76,10 @@ namespace rallezo.Context.Canvas
             if (canvasObjectToSelect != null)
             {
                 if (!canvasObjectToSelect.IsSelectable)
+                {
+                    SelectedCanvasObject = null;
                     return;
+                }
 
                 canvasObjectToSelect.IsSelected = true;
                 canvasObjectToSelect.ZIndex = 1;
