@@ -63,7 +63,7 @@ public class Card : ContentControl {
     /// Defines the <see cref="SwitchViewContentTemplate"/> property.
     /// </summary>
     public static readonly StyledProperty<IDataTemplate> SwitchViewContentTemplateProperty =
-        AvaloniaProperty.Register<ContentControl, IDataTemplate>(nameof(SwitchViewContentTemplate), null, false, Avalonia.Data.BindingMode.OneWay);
+        AvaloniaProperty.Register<Card, IDataTemplate>(nameof(SwitchViewContentTemplate), null, false, Avalonia.Data.BindingMode.OneWay);
 
     /// <summary>
     /// Defines the <see cref="TitleSuffixContent"/> property.
@@ -75,7 +75,7 @@ public class Card : ContentControl {
     /// Defines the <see cref="TitleSuffixContentTemplate"/> property.
     /// </summary>
     public static readonly StyledProperty<IDataTemplate> TitleSuffixContentTemplateProperty =
-        AvaloniaProperty.Register<ContentControl, IDataTemplate>(nameof(TitleSuffixContentTemplate), null, false, Avalonia.Data.BindingMode.OneWay);
+        AvaloniaProperty.Register<Card, IDataTemplate>(nameof(TitleSuffixContentTemplate), null, false, Avalonia.Data.BindingMode.OneWay);
 
     public bool InsideClipping {
         get => GetValue(InsideClippingProperty);
