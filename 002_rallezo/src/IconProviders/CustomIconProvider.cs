@@ -18,13 +18,18 @@ using Optris.Icons.Avalonia.Models;
 namespace rallezo.IconProviders
 {
     /// <summary>
-    /// Opens the avares asset through AssetLoader and passes the stream to the Bitmap base
-    /// constructor.
+    /// Opens the avares asset through AssetLoader, passes the stream to the Bitmap base
+    /// constructor and disposes it once the bitmap is decoded.
     /// </summary>
     public class BitmapExtensions : Bitmap
     {
-        public BitmapExtensions(Uri uri) : base(AssetLoader.Open(uri))
+        public BitmapExtensions(Uri uri) : this(AssetLoader.Open(uri))
         { }
+
+        private BitmapExtensions(Stream stream) : base(stream)
+        {
+            stream.Dispose();
+        }
     }
 
     public class CustomIconProvider : IIconProvider, IIconReader
