@@ -508,10 +508,8 @@ public class App : Application
         services.AddSingleton<AccordionPrintRouter>();
 
         // View models
-        services.AddTransient<MainWindowViewModel>();
-        // IScreen is transient, so each resolution builds a new MainWindowViewModel rather than
-        // returning the one the window uses. Consumers that need the live router must get it
-        // another way.
+        services.AddSingleton<MainWindowViewModel>();
+        // IScreen forwards to the one MainWindowViewModel, so consumers get the live router.
         services.AddTransient<IScreen>(sp => sp.GetRequiredService<MainWindowViewModel>());
         services.AddTransient<IViewFor<MainWindowViewModel>, MainWindow>();
 
