@@ -101,6 +101,16 @@ public sealed class FileJobsTests : IAsyncDisposable
             await ProgramUnderTest.WaitUntil(() => shown.Count > 0);
             Assert.Contains(gone, Assert.Single(shown));
             Assert.Empty(files);
+
+            // A part dropped with a file that won't load after it stays, its instruments read from its name.
+            var flute = MakePdf(folder, "01_Brahms, Johannes_Serenade No 1_Urtext_Flute 1.pdf", 1);
+            var broken = Path.Join(folder, "02_Brahms, Johannes_Serenade No 1_Urtext_Oboe.pdf");
+            File.WriteAllText(broken, "not a score");
+            await DropAsync(window, list, flute, broken);
+            await ProgramUnderTest.WaitUntil(() => shown.Count > 1);
+            await splitting.History.WaitTillIdleAsync();
+            Assert.Contains(broken, shown[1]);
+            Assert.Equal("Flute 1", Assert.Single(files).PartInstruments);
         }
         finally
         {
