@@ -135,6 +135,7 @@ namespace rallezo.Services.Pdf
                     if (worker.Process.HasExited)
                     {
                         _logger.LogWarning("Replacing a dead worker with a new instance.");
+                        worker.Dispose();
                         CreateAndAddWorker();
                     }
                     else
@@ -158,6 +159,7 @@ namespace rallezo.Services.Pdf
                 {
                     worker.Process.Kill();
                 }
+                worker.Dispose();
             }
         }
     }
