@@ -97,9 +97,17 @@ public class PdfWorkerPoolService : IPdfWorkerPoolService, IDisposable
 
         // Starts happen synchronously here, outside FillPool, so a failing Start throws out of the
         // constructor instead of counting toward _failedStarts.
-        for (var i = 0; i < _workerFactory.PoolSize; i++)
+        try
         {
-            CreateAndAddWorker();
+            for (var i = 0; i < _workerFactory.PoolSize; i++)
+            {
+                CreateAndAddWorker();
+            }
+        }
+        catch
+        {
+            Dispose();
+            throw;
         }
     }
 
