@@ -430,8 +430,7 @@ public abstract class PrintService : IPrintService
         // Load print configurations to check if they exist for selected files
         IEnumerable<PrintTypeModel> printConfigurations = await LoadPrintConfigurationsAsync();
 
-        // Stored default printer for single-printer mode, used when a configuration names no
-        // printer of its own.
+        // Stored default printer for single-printer mode.
         string? defaultSinglePrinterModePrinterName = await _settingsService.ReadSettingAsync<string?>("PrintSettings.SinglePrinterModePrinterName");
         foreach (FileModel file in selectedFiles)
         {
@@ -533,7 +532,7 @@ public abstract class PrintService : IPrintService
         return printConfigurations.Any(pc =>
             pc.PrintType == requiredPrintType
             && pc.PaperModel.Id == paperId
-            && IsPrintConfigurationUsable(pc, singlePrinterMode, pc.SelectedPrinter ?? defaultSinglePrinterModePrinterName));
+            && IsPrintConfigurationUsable(pc, singlePrinterMode, defaultSinglePrinterModePrinterName));
     }
 
     private async Task ValidateDependentConfigurationsAsync(
