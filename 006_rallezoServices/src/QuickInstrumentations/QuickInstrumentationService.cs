@@ -280,7 +280,16 @@ public class QuickInstrumentationService(IDbContextFactory<ApplicationDbContext>
     {
         UseParsingFor(preset.Structure.EnsembleId ?? BuiltInEnsembles.SymphonyOrchestraId);
 
-        InstrumentationParsing.Model.Instrumentation? parsed = await parsingService.ParseAsync(text);
+        InstrumentationParsing.Model.Instrumentation? parsed;
+        try
+        {
+            parsed = await parsingService.ParseAsync(text);
+        }
+        catch (Exception e)
+        {
+            logger.LogWarning(e, "Could not parse quick instrumentation '{Instrumentation}'.", text);
+            return false;
+        }
 
         return parsed != null && await parsingService.FormatAsync(parsed) == await parsingService.FormatAsync(preset.Structure);
     }
