@@ -542,6 +542,7 @@ public class SeedService
 
         Guid[] validFamilyIds = await dbContext.Families.Select(f => f.Id).ToArrayAsync();
         Guid[] validSectionIds = await dbContext.Sections.Select(s => s.Id).ToArrayAsync();
+        _instrumentDisplayIndex = (await dbContext.Instruments.Select(i => (int?)i.DisplayIndex).MaxAsync() ?? -1) + 1;
 
         foreach (var instrumentElement in instrumentElements)
         {
