@@ -122,7 +122,7 @@ public class SettingsService : ISettingsService
 					int x => x.ToString(),
 					double x => x.ToString(),
 					float x => x.ToString(),
-					bool x => x.ToString(),
+					bool x when typeof(T) == typeof(bool) => x.ToString(),
 					Color x => x.ToString(),
 					_ => JsonSerializer.Serialize(data)
 				};
@@ -158,7 +158,7 @@ public class SettingsService : ISettingsService
 					int x => x.ToString(),
 					double x => x.ToString(),
 					float x => x.ToString(),
-					bool x => x.ToString(),
+					bool x when typeof(T) == typeof(bool) => x.ToString(),
 					Color x => x.ToString(),
 					_ => JsonSerializer.Serialize(data)
 				};
@@ -228,9 +228,10 @@ public class SettingsService : ISettingsService
 			throw new ArgumentException(nameof(valueMapper));
 		
 		// The new setting is created before the old one is deleted, so an interruption never loses
-		// the value. Because create failures are only logged, the old setting can still be deleted
-		// when the create did not succeed.
+		// the value. Because create failures are only logged, the old setting is deleted only
+		// once the new one is found in the database.
 		await CreateSettingAsync(newName, newValue);
-		await DeleteSettingAsync(oldName);
+		if (await HasSettingAsync(newName))
+			await DeleteSettingAsync(oldName);
 	}
 }
