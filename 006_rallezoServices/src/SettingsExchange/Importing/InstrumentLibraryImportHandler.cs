@@ -1056,13 +1056,13 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
 
     /// <summary>
     /// Lists the differences for an existing section, comparing against the placed position rather
-    /// than the package indexes. IsEnabled is compared for orchestral sections only, as ApplyAsync
-    /// applies it only to them.
+    /// than the package indexes. IsEnabled, family, names and abbreviations are compared for
+    /// orchestral sections only, as ApplyAsync applies them only to them.
     /// </summary>
     private static IReadOnlyList<SettingsImportFieldChange> GetSectionFieldChanges(Section local, SectionDto imported, (int DisplayIndex, int Number) placedAt, IEnumerable<Family> localFamilies, IEnumerable<FamilyDto> importedFamilies)
     {
         var changes = new List<SettingsImportFieldChange>();
-        if (local.FamilyId != imported.FamilyId)
+        if (local.Role == SectionRole.None && local.FamilyId != imported.FamilyId)
         {
             changes.Add(new SettingsImportFieldChange { LabelKey = "Family", OldValue = GetFamilyDisplayName(local.FamilyId, localFamilies, importedFamilies, false), NewValue = GetFamilyDisplayName(imported.FamilyId, localFamilies, importedFamilies, true) });
         }
@@ -1081,6 +1081,11 @@ public sealed class InstrumentLibraryImportHandler : ISettingsImportHandler
         if (local.Role == SectionRole.None && local.IsEnabled != imported.IsEnabled)
         {
             changes.Add(new SettingsImportFieldChange { LabelKey = "SectionEnabled", OldValue = local.IsEnabled ? "Yes" : "No", NewValue = imported.IsEnabled ? "Yes" : "No", TranslateValues = true });
+        }
+
+        if (local.Role != SectionRole.None)
+        {
+            return changes;
         }
 
         AddSectionNameChanges(changes, local.Names, imported.Names);
