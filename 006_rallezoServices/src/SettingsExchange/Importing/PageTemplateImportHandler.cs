@@ -636,10 +636,10 @@ public sealed class PageTemplateImportHandler : ISettingsImportHandler
     {
         AddRectangularChanges(changes, local, imported);
         AddChange(changes, "Font", local.Font, imported.Font, value => value);
-        // Existing local values may be outside the supported range. Compare the sizes that
-        // applying the import will actually persist, otherwise the preview reports no
+        // Existing local values may be outside the supported range. Compare the stored value
+        // with the size that applying the import will actually persist, otherwise the preview reports no
         // difference even though the imported value replaces the local one.
-        AddChange(changes, "FontSize", FontSizes.Clamp(local.FontSize), imported.FontSize,
+        AddChange(changes, "FontSize", local.FontSize, imported.FontSize,
             FormatNumber, isPreformatted: true);
         AddChange(changes, "FontColor", local.FontHexColor, imported.HexColor, value => value);
         AddChange(changes, "Bold", local.IsBold, imported.IsBold, FormatBoolean, translateValues: true);
