@@ -52,12 +52,13 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
         var localPaperById = localPapers.ToDictionary(paper => paper.Id);
         var targetPaperIdByImportedId = new Dictionary<Guid, Guid>();
         var matchedLocalPaperIds = new HashSet<Guid>();
+        var plannedPapers = new List<PaperUse>();
 
         foreach (var importedPaper in imported.Papers)
         {
             // Planning resolves papers the same way ApplyAsync does, so each preview row
             // corresponds to what apply will do.
-            var localPaper = ResolvePaper(localPapers, importedPaper);
+            var localPaper = ResolvePaper(localPapers.Concat(plannedPapers), importedPaper);
 
             if (localPaper is null)
             {
@@ -76,6 +77,9 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
                 }
 
                 targetPaperIdByImportedId[importedPaper.Id] = importedPaper.Id;
+                var plannedPaper = new PaperUse { Id = importedPaper.Id, BuiltInKey = null, IsCustom = true };
+                ApplyPaper(plannedPaper, importedPaper);
+                plannedPapers.Add(plannedPaper);
                 AddPlanItem(items, SettingsImportAction.Create, "SettingsImportPlanPaperWillBeAdded", importedPaper.Name);
                 continue;
             }
