@@ -1213,8 +1213,8 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
         // A custom paper never keeps a built-in key, so it can't later match by key.
         local.BuiltInKey = null;
         local.Name = imported.Name;
-        local.WidthMm = imported.WidthMillimeters;
-        local.HeightMm = imported.HeightMillimeters;
+        local.WidthMm = LengthPrecision.Round(imported.WidthMillimeters);
+        local.HeightMm = LengthPrecision.Round(imported.HeightMillimeters);
         local.PaperKind = imported.PaperKind;
     }
 
