@@ -2,8 +2,8 @@
  * Writes and reads a settings package as a ZIP archive with two fixed entries, a manifest and the
  * settings contents, each stored as JSON using one shared set of options. WriteAsync creates both
  * entries, one after the other, on a stream the caller owns. ReadAsync requires both entries,
- * deserializes each, and pairs them into a SettingsPackage. Any failure while reading is reported
- * as InvalidDataException, so callers need to catch only that type.
+ * deserializes each, and pairs them into a SettingsPackage. Any failure while reading, other than
+ * cancellation, is reported as InvalidDataException, so callers need to catch only that type.
  */
 using System.IO.Compression;
 using System.Text.Json;
@@ -115,7 +115,7 @@ public sealed class SettingsPackageFileStore : ISettingsPackageFileStore
             // Malformed JSON, or values that do not bind to the model types, end up here.
             throw new InvalidDataException("The settings package contains invalid JSON.", exception);
         }
-        catch (Exception exception)
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             throw new InvalidDataException("The selected file is not a valid RALLEZO settings package.", exception);
         }
