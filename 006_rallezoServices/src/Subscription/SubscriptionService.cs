@@ -115,7 +115,7 @@ public class SubscriptionService : ISubscriptionService
         {
             transactionResponse = await _paddleCheckoutApi.CreateTransactionAsync(
                 $"Bearer {token}",
-                new CreatePaddleTransactionRequest(productId, currency, country),
+                new CreatePaddleTransactionRequest(productId, currency, country, null!),
                 cancellationToken);
         }
         catch (Exception ex)

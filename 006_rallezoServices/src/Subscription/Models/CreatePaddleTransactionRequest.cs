@@ -10,5 +10,5 @@ namespace rallezo.Services.Subscription.Models
        Guid ProductId,
        string CurrencyCode,
        string CountryCode,
-       string? PostalCode = null);
+       string PostalCode);
 }
