@@ -229,7 +229,7 @@ public sealed class FontService : IFontService
         var s = typeface.FontStyle;
 
         // Reject “fake italic” (no italic/oblique available)
-        if (wantedSlant == SKFontStyleSlant.Italic && s.Slant != SKFontStyleSlant.Italic)
+        if (wantedSlant == SKFontStyleSlant.Italic && s.Slant == SKFontStyleSlant.Upright)
         {
             typeface.Dispose();
             typeface = null;
@@ -239,7 +239,7 @@ public sealed class FontService : IFontService
         // Reject “fake bold” (no bold available)
         var boldWanted = (wanted == SKFontStyleWeight.Bold);
         // Bold counts only at exactly weight 700, so a 600 or 800 face returned for a Bold request
-        // is rejected, just as a non-italic slant is rejected for an Italic request.
+        // is rejected, just as an upright slant is rejected for an Italic request.
         var gotBold = (s.Weight == (int)SKFontStyleWeight.Bold);
         if (boldWanted && !gotBold)
         {
