@@ -43,11 +43,14 @@ public class FontFamilyModel : ReactiveObject
         get { return _fontFamily; }
         set
         {
-            // Setting the family also overwrites Name with the family's name and announces the
+            // Setting a non-null family also overwrites Name with the family's name and announces the
             // change, so a name set earlier is replaced.
             this.RaiseAndSetIfChanged(ref _fontFamily, value);
-            _name = _fontFamily.Name;
-            this.RaisePropertyChanged(nameof(Name));
+            if (_fontFamily != null)
+            {
+                _name = _fontFamily.Name;
+                this.RaisePropertyChanged(nameof(Name));
+            }
         }
     }
 
