@@ -78,11 +78,11 @@ public sealed class UserSessionManager : IUserSessionManager
         }
 
         var token = await _authService.GetAccessTokenWithMicrosoftSilentAsync();
-        // A successful result with a blank token is treated as a failure too; Errors.First()
-        // assumes the failed result carries at least one error.
+        // A successful result with a blank token is treated as a failure too; it carries no
+        // error of its own, so the default error code is reported.
         if (token.IsFailure || string.IsNullOrWhiteSpace(token.Data))
         {
-            return ServiceResult<UserModel>.Error(token.Errors.First());
+            return ServiceResult<UserModel>.Error(AuthErrors.Of(token));
         }
 
         return await RefreshUserAsync(token.Data!);
@@ -110,7 +110,7 @@ public sealed class UserSessionManager : IUserSessionManager
         var token = await _authService.GetAccessTokenWithMicrosoftSilentAsync();
         if (token.IsFailure || string.IsNullOrWhiteSpace(token.Data))
         {
-            return ServiceResult<UserModel>.Error(token.Errors.First());
+            return ServiceResult<UserModel>.Error(AuthErrors.Of(token));
         }
 
         return await UpdateProfileAsync(token.Data!, request);
