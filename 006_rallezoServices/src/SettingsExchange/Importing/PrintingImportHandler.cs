@@ -78,9 +78,12 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
         // Local paper ids claimed by some imported paper, used below to find unclaimed custom
         // papers.
         var matchedLocalPaperIds = new HashSet<Guid>();
+        // Custom papers planned as new, which later imported papers resolve to as they do in
+        // ApplyAsync.
+        var plannedPapers = new List<PaperUse>();
         foreach (PaperUseDto importedPaper in imported.Papers)
         {
-            PaperUse? localPaper = ResolvePaper(localPapers, importedPaper);
+            PaperUse? localPaper = ResolvePaper(localPapers.Concat(plannedPapers), importedPaper);
             if (localPaper == null)
             {
                 // A built-in paper that matches nothing locally can't be created, so it becomes an
@@ -99,6 +102,9 @@ public sealed class PrintingImportHandler : ISettingsImportHandler
                 // A custom paper keeps its own id as target, which matches the new PaperUse that
                 // ApplyAsync adds with Id = importedPaper.Id.
                 targetPaperIdByImportedId[importedPaper.Id] = importedPaper.Id;
+                var plannedPaper = new PaperUse { Id = importedPaper.Id, BuiltInKey = null, IsCustom = true };
+                ApplyPaper(plannedPaper, importedPaper);
+                plannedPapers.Add(plannedPaper);
                 AddPlanItem(items, SettingsImportAction.Create, "SettingsImportPlanPaperWillBeAdded", importedPaper.Name);
                 continue;
             }
