@@ -283,9 +283,10 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         Assert.Equal(2, editor.CanvasContext.CanvasObjects.OfType<RectangleCanvasObject>().Count());
         editor.DeleteSelectedCanvasObject();
         text.Text = "Solo";
-        // Bold is kept only in a font that has a bold face; the first font listed may have none.
-        text.Font = text.Fonts.First(font => font.HasBoldStyle);
+        // Bold and italic are kept only in a font that has such faces; DejaVu Sans slants by its oblique faces.
+        text.Font = text.Fonts.Single(font => font.Name == "DejaVu Sans");
         text.IsBold = true;
+        text.IsItalic = true;
 
         // Objects and regions go through the clipboard as the editing screen's buttons send them.
         var view = _window.GetVisualDescendants().OfType<EditingView>().Single();
@@ -332,7 +333,7 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == 0);
         await AddAsync(editing, file.FullFileName);
         await ProgramUnderTest.WaitUntil(() => editor.CanvasContext.CanvasObjects.Count == placed);
-        Assert.Contains(editor.CanvasContext.CanvasObjects.OfType<TextCanvasObject>(), again => again is { Text: "Solo", IsBold: true });
+        Assert.Contains(editor.CanvasContext.CanvasObjects.OfType<TextCanvasObject>(), again => again is { Text: "Solo", IsBold: true, IsItalic: true });
 
         // The pages' thumbnails, drawn again after a page step, show the objects over the pages.
         var pagination = await ShowAsync(_tools.PaginationViewModel);
