@@ -2,7 +2,7 @@
  * Code-behind that only loads the panel's markup-defined icon and hint.
  */
 using Avalonia.Controls;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 
 namespace rallezo.Controls;
 

@@ -7,7 +7,7 @@ using System.Globalization;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 using FluentAvalonia.UI.Controls;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia.Models;
 
 namespace rallezo.Converters;
 

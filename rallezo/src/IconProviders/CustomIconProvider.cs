@@ -12,8 +12,8 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Optris.Icons.Avalonia;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia;
+using Projektanker.Icons.Avalonia.Models;
 
 namespace rallezo.IconProviders
 {

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia.Models;
 
 namespace rallezo.ViewModels;
 

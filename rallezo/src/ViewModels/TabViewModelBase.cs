@@ -6,8 +6,8 @@
  */
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using Optris.Icons.Avalonia;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia;
+using Projektanker.Icons.Avalonia.Models;
 using rallezo.Lang;
 using ReactiveUI;
 

@@ -19,7 +19,7 @@ using rallezo.Controls;
 using rallezo.Interactions;
 using rallezo.ViewModels;
 using rallezo.ViewModels.Dialogs;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 using Size = System.Drawing.Size;
 

@@ -19,7 +19,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using rallezo.Controls;
 using rallezo.Domain.Entities;
 using rallezo.Lang;

@@ -15,7 +15,7 @@ using FluentAvalonia.UI.Controls;
 using GridExtra.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Optris.Icons.Avalonia.FontAwesome;
+using Projektanker.Icons.Avalonia.FontAwesome;
 using rallezo.Context;
 using rallezo.Context.Canvas;
 using rallezo.Context.History;

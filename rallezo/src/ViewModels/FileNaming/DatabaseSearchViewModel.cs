@@ -19,7 +19,7 @@ using rallezo.Lang;
 using rallezo.Services.Integrations;
 using rallezo.Services.Integrations.Models;
 using rallezo.Services.Settings;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 
 namespace rallezo.ViewModels.FileNaming;

@@ -22,7 +22,7 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using rallezo.Behaviors;
 using rallezo.Controls;
 using rallezo.Domain.Entities;

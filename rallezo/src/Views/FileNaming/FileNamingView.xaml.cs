@@ -21,7 +21,7 @@ using rallezo.Extensions;
 using rallezo.Lang;
 using rallezo.Version2.Models.FileNaming;
 using rallezo.ViewModels.FileNaming;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 using Splat;
 

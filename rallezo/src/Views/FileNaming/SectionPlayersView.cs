@@ -15,7 +15,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using rallezo.Lang;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using System;
 
 namespace rallezo.Views.FileNaming;

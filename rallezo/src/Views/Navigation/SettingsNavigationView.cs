@@ -17,7 +17,7 @@ using System;
 using System.Reactive;
 using rallezo.ViewModels.Navigation;
 using rallezo.Converters;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using rallezo.Lang;
 
 namespace rallezo.Views.Navigation;

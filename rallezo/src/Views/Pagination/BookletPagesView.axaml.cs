@@ -12,7 +12,7 @@ using rallezo.Converters;
 using rallezo.Lang;
 using rallezo.ViewModels.Pagination;
 using ReactiveUI.Avalonia;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 
 namespace rallezo.Views.Pagination;
 

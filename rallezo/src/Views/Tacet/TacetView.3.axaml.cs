@@ -19,7 +19,7 @@ using rallezo.Behaviors;
 using rallezo.Converters;
 using rallezo.Lang;
 using rallezo.Views.FileNaming;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI.Avalonia;
 
 namespace rallezo.Views.Tacet;

@@ -21,7 +21,7 @@ using rallezo.Services.InstrumentsAndSections;
 using rallezo.Services.InstrumentsAndSections.Models;
 using rallezo.ViewModels.Navigation;
 using rallezo.ViewModels.Settings.Instrument;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using DynamicData;
 using DynamicData.Binding;
 using ReactiveUI;

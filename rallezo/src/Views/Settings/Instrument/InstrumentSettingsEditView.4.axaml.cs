@@ -12,7 +12,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Styling;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI.Avalonia;
 using rallezo.Lang;
 using rallezo.ViewModels.Settings.Instrument;

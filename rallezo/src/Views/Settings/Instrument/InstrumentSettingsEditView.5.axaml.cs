@@ -11,7 +11,7 @@ using Avalonia.Interactivity;
 using Avalonia.Styling;
 using rallezo.Lang;
 using rallezo.ViewModels.Settings.Instrument;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI;
 using ReactiveUI.Avalonia;
 using ReactiveUI.Validation.Extensions;

@@ -11,7 +11,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Styling;
 using rallezo.Lang;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 
 namespace rallezo.Views.Settings.Instrument;
 

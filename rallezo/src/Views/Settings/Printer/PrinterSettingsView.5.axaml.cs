@@ -15,7 +15,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI.Avalonia;
 using rallezo.Helpers;
 using rallezo.Lang;

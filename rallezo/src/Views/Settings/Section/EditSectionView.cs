@@ -14,7 +14,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Styling;
 using rallezo.Lang;
 using rallezo.ViewModels.Settings.Section;
-using Optris.Icons.Avalonia;
+using Projektanker.Icons.Avalonia;
 using ReactiveUI.Avalonia;
 
 #nullable enable annotations

@@ -1,6 +1,6 @@
-// Stand-in for Optris.Icons.Avalonia's ready-made Material icons (Material{Kind}Icon), which the
+// Stand-in for Projektanker.Icons.Avalonia's ready-made Material icons (Material{Kind}Icon), which the
 // print-defaults view places with a Size.
-namespace Optris.Icons.Avalonia;
+namespace Projektanker.Icons.Avalonia;
 
 public abstract class MaterialKindIcon : Icon
 {

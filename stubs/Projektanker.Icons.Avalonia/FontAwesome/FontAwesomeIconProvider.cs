@@ -1,9 +1,9 @@
-// Stand-in for Optris.Icons.Avalonia.FontAwesome: the "fa" icon set. No served package carries
+// Stand-in for Projektanker.Icons.Avalonia.FontAwesome: the "fa" icon set. No served package carries
 // the FontAwesome glyph outlines, so every "fa-…" name gives a blank placeholder: an icon with an
 // empty path, which takes its place in the layout and draws nothing.
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia.Models;
 
-namespace Optris.Icons.Avalonia.FontAwesome;
+namespace Projektanker.Icons.Avalonia.FontAwesome;
 
 public class FontAwesomeIconProvider : IIconProvider, IIconReader
 {

@@ -1,9 +1,9 @@
-// Stand-in for Optris.Icons.Avalonia's Attached.Icon: puts an Icon showing the named icon into a
+// Stand-in for Projektanker.Icons.Avalonia's Attached.Icon: puts an Icon showing the named icon into a
 // button's (or any content control's) content.
 using Avalonia;
 using Avalonia.Controls;
 
-namespace Optris.Icons.Avalonia;
+namespace Projektanker.Icons.Avalonia;
 
 public static class Attached
 {

@@ -1,10 +1,10 @@
-// Stand-in for Optris.Icons.Avalonia.MaterialDesign: serves "mdi-" icons from the Material Design
+// Stand-in for Projektanker.Icons.Avalonia.MaterialDesign: serves "mdi-" icons from the Material Design
 // Icons set of Material.Icons (Material.Icons.Avalonia's data), e.g. "mdi-file-move" is
 // MaterialIconKind.FileMove.
 using Material.Icons;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia.Models;
 
-namespace Optris.Icons.Avalonia.MaterialDesign;
+namespace Projektanker.Icons.Avalonia.MaterialDesign;
 
 public class MaterialDesignIconProvider : IIconProvider, IIconReader
 {

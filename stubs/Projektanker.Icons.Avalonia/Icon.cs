@@ -1,4 +1,4 @@
-// Stand-in for Optris.Icons.Avalonia's Icon control: draws the vector icon that the registered
+// Stand-in for Projektanker.Icons.Avalonia's Icon control: draws the vector icon that the registered
 // provider hands out for Value, FontSize wide and high, in the Foreground brush.
 using Avalonia;
 using Avalonia.Animation;
@@ -6,9 +6,9 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Optris.Icons.Avalonia.Models;
+using Projektanker.Icons.Avalonia.Models;
 
-namespace Optris.Icons.Avalonia;
+namespace Projektanker.Icons.Avalonia;
 
 public enum IconAnimation
 {

@@ -1,7 +1,7 @@
-// Stand-in for Optris.Icons.Avalonia: the icon providers and the process-wide provider container.
-using Optris.Icons.Avalonia.Models;
+// Stand-in for Projektanker.Icons.Avalonia: the icon providers and the process-wide provider container.
+using Projektanker.Icons.Avalonia.Models;
 
-namespace Optris.Icons.Avalonia;
+namespace Projektanker.Icons.Avalonia;
 
 /// <summary>An icon set, chosen by the part of an icon name before its first '-' or ' ' ("mdi" in "mdi-close").</summary>
 public interface IIconProvider

@@ -1,5 +1,5 @@
-// Stand-in for Optris.Icons.Avalonia.Models: the vector icon a provider hands out.
-namespace Optris.Icons.Avalonia.Models;
+// Stand-in for Projektanker.Icons.Avalonia.Models: the vector icon a provider hands out.
+namespace Projektanker.Icons.Avalonia.Models;
 
 /// <summary>An icon as SVG path data drawn inside its view box.</summary>
 public record IconModel(ViewBoxModel ViewBox, PathModel Path);
