@@ -61,6 +61,6 @@ public class NSPrintInfo : NSObject, INSCoding
     {
         encoder.Encode(Printer.Name, "printer");
         encoder.Encode((long)Orientation, "orientation");
-        encoder.Encode((double)ScalingFactor, "scalingFactor");
+        encoder.Encode(ScalingFactor, "scalingFactor");
     }
 }
