@@ -45,9 +45,9 @@ namespace rallezo.Tests.App;
 public sealed class PrintingTests : IAsyncLifetime
 {
     private const string Printer = "Spool Printer";
-    private static readonly Guid A4 = new("C8C0E08E-B2E8-40DD-8E3F-5B3E185AAFD4");
-    private static readonly Guid A3 = new("CF2C289A-9D94-4DFA-87E3-B57F30EF4D1F");
-    private static readonly Guid A5 = new("26E75E4A-22C2-4C96-A8B0-1EAB437899C0");
+    private static readonly Guid A4 = BuiltInPapers.A4.Id;
+    private static readonly Guid A3 = BuiltInPapers.A3.Id;
+    private static readonly Guid A5 = BuiltInPapers.A5.Id;
 
     private static IServiceProvider Container => ProgramUnderTest.Current.Container;
 
@@ -365,7 +365,7 @@ public sealed class PrintingTests : IAsyncLifetime
     [AvaloniaFact]
     public async Task Print_defaults_per_section_and_part_are_saved_and_applied_to_named_files_and_their_print()
     {
-        var flute = new Guid("33bc2982-02af-475d-a655-dedc40d1a6c3");
+        var flute = Sections.FluteSectionId;
         SectionPrintDefault before;
         await using (var db = await Db())
             before = await db.SectionPrintDefaults.AsNoTracking().SingleAsync(d => d.SectionId == flute);
