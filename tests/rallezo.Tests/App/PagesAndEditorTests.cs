@@ -375,10 +375,10 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
 
         cropping.PagesType = rallezo.Domain.Entities.Pages.CurrentPage;
         cropping.FilesContext.PageIndex = 2;
-        var before = Content(path, 2);
+        var (before, otherPage) = (Content(path, 2), Content(path, 1));
         await RunAsync(cropping, cropping.DeskewCommand);
         Assert.NotEqual(before, Content(path, 2));
-        Assert.Equal(Content(path, 1), Content(path, 1));
+        Assert.Equal(otherPage, Content(path, 1));
         Assert.Empty(_told);
         cropping.PagesType = rallezo.Domain.Entities.Pages.AllPages;
     }
