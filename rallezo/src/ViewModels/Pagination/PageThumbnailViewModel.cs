@@ -279,7 +279,7 @@ public class PageThumbnailViewModel : ReactiveObject, IDisposable
 
     /// <summary>
     /// Reloads what lies over the image, if the image is <i>not</i> drawn again: a page coming back to
-    /// the screen (issue #426).
+    /// the screen.
     /// </summary>
     public virtual void ReloadOverlays()
     {
@@ -324,7 +324,7 @@ public class PageThumbnailViewModel : ReactiveObject, IDisposable
 
     /// <summary>
     /// Lets go of the image of the page, to be taken again upon seeing it once more: a thumbnail
-    /// leaving the strip gives back its unmanaged image (issue #426).
+    /// leaving the strip gives back its unmanaged image.
     /// </summary>
     public void UnloadThumbnail()
     {

@@ -21,7 +21,7 @@ namespace rallezo.ViewModels.Pagination;
 /// <summary>
 /// The page thumbnail models of one open document: one per page, kept for the document's whole
 /// life, so that spreads survive being scrolled out of the virtualized strip and their images are paid
-/// for only when they are shown (issue #426).
+/// for only when they are shown.
 /// </summary>
 /// <remarks>
 /// Each page's image is rendered by its model: when the page's <see cref="PageModel.Version"/>
@@ -74,8 +74,7 @@ public sealed partial class PageThumbnails : IDisposable
     private bool _disposed;
 
     /// <summary>
-    /// The file (and when it was last written) that the images being shown are drawn from (issue
-    /// #399).
+    /// The file (and when it was last written) that the images being shown are drawn from.
     /// </summary>
     private string? _drawnFile;
 
@@ -89,7 +88,7 @@ public sealed partial class PageThumbnails : IDisposable
 
     /// <summary>
     /// Called with a piece of work to do after the next frame, so building pages is let stop between
-    /// batches, and never starves what is shown (issue #426).
+    /// batches, and never starves what is shown.
     /// </summary>
     public Action<Action>? AfterNextFrame { get; set; }
 
