@@ -302,7 +302,7 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
 
         // A click that has not moved anywhere is not a drag: a line or shape pressed-and-released
         // in place would be zero-sized and invisible, so it keeps its default size at the press instead.
-        var dragged = Math.Abs(distanceX) >= 4 || Math.Abs(distanceY) >= 4;
+        var dragged = Math.Abs(distanceX) >= MinimumDrag || Math.Abs(distanceY) >= MinimumDrag;
 
         switch (placed)
         {

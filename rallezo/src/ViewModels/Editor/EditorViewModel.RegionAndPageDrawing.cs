@@ -447,7 +447,7 @@ namespace rallezo.ViewModels.Editor
             // PageDrawnFrom.Now together with the file, page model and index. Drawn and
             // in-progress pages are later compared against that value with IsSameAs.
             var hiddenObjectIds = HiddenObjectIdsFor(pdfFile);
-            var request = new PageImageRequest(4, hiddenObjectIds);
+            var request = new PageImageRequest(_renderScale, hiddenObjectIds);
             return (pdfFile, pageIndex, pageModel, request, PageDrawnFrom.Now(pdfFile, pageModel, pageIndex, request));
         }
         /// <summary>

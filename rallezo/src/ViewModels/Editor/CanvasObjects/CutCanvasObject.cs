@@ -505,7 +505,7 @@ public class CutCanvasObject : MarkedRangeCanvasObject
         for (var i = 0; i < CurveHandles.Count; i++)
         {
             var handle = CurveHandles[i];
-            if (Math.Abs(clickX - handle.X) <= 6 && Math.Abs(clickY - handle.Y) <= 6)
+            if (Math.Abs(clickX - handle.X) <= HandleReach && Math.Abs(clickY - handle.Y) <= HandleReach)
             {
                 return i;
             }
