@@ -90,7 +90,7 @@ namespace rallezo.IconProviders
             // A double space yields an empty entry, which float.Parse rejects.
             var viewboxValues = viewboxString.Split(' ');
 
-            var iconModel = new IconModel(
+            return new IconModel(
                 new ViewBoxModel(
                     (int)float.Parse(viewboxValues[0], CultureInfo.InvariantCulture),
                     (int)float.Parse(viewboxValues[1], CultureInfo.InvariantCulture),
@@ -99,8 +99,6 @@ namespace rallezo.IconProviders
                 ),
                 new PathModel(pathString)
             );
-
-            return iconModel;
         }
 
         /// <summary>
@@ -216,7 +214,7 @@ namespace rallezo.IconProviders
             var pathString = _pathRegex.Match(content).Groups[1].Value;
             var viewboxValues = viewboxString.Split(' ');
 
-            var iconModel = new IconModel(
+            return new IconModel(
                 new ViewBoxModel(
                     (int)float.Parse(viewboxValues[0], CultureInfo.InvariantCulture),
                     (int)float.Parse(viewboxValues[1], CultureInfo.InvariantCulture),
@@ -225,8 +223,6 @@ namespace rallezo.IconProviders
                 ),
                 new PathModel(pathString)
             );
-
-            return iconModel;
         }
 
         private static Stream GetIconResourceStream(string value)

@@ -629,8 +629,7 @@ public class MainWindowViewModel : ViewModelBase, IScreen
             user is null ? null : _currentLicense.Details,
             DateTime.Today);
 
-        var aboutDialog = new AboutDialogViewModel(_translationSource, aboutFacts);
-        return aboutDialog;
+        return new AboutDialogViewModel(_translationSource, aboutFacts);
     }
 
     private async Task ShowAboutAsync()

@@ -197,11 +197,8 @@ public class CanvasContext : ReactiveObject, ICanvasContext
         // Lazy: these objects are built only when AddCanvasObjects enumerates them, after the old
         // list is cleared. No template flag, file name or page range is passed on.
         var canvasObjects = memento.CanvasObjectModels.Select(com =>
-        {
-            ICanvasObject canvasObject = CanvasObject.FromModel(com, _serviceProvider, canvasWidth, canvasHeight,
-                pageNumber, numPages, false, null, null);
-            return canvasObject;
-        });
+            CanvasObject.FromModel(com, _serviceProvider, canvasWidth, canvasHeight,
+                pageNumber, numPages, false, null, null));
 
         // The order matters: clear the old objects, add the new ones (selecting the first), then
         // restore the saved selection by id. If that id is not found, the selection is cleared.

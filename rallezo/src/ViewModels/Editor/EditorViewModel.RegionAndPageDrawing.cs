@@ -687,13 +687,12 @@ namespace rallezo.ViewModels.Editor
             {
                 // The read and recovery run on the thread pool, and only the ids recovered for
                 // this file are kept.
-                var recovered = await Task.Run(() =>
+                ids = await Task.Run(() =>
                     SavedCanvasObjectsRecovery.Recover([ReadSavedObjects(file, null)], false, new HashSet<Guid>(), null)
                         .RecoveredIds.GetValueOrDefault(file)
                     //  Returned even when there was nothing, so that a completed read can be told apart from
                     //  one not done yet.
                     ?? new HashSet<Guid>());
-                ids = recovered;
             }
             catch (Exception)
             {

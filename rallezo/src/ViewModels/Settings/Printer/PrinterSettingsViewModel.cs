@@ -174,8 +174,7 @@ public partial class PrinterSettingsViewModel : SettingsTabViewModelBase
         }
         else
         {
-            string defaultPrinter = await _printService.GetDefaultPrinter();
-            SinglePrinterModeSelectedPrinter = defaultPrinter;
+            SinglePrinterModeSelectedPrinter = await _printService.GetDefaultPrinter();
         }
         SingleFirstPageAccordion = await _settingsService.ReadSettingAsync<bool>("PrintSettings.SingleFirstPageAccordion");
         PreferMetadata = await _settingsService.ReadSettingAsync<bool>("PrintSettings.PreferMetadata");
