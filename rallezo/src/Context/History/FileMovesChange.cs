@@ -59,7 +59,7 @@ public sealed class FileMovesChange : IHistoryChange
                 var sitsThere = batch.TryGetValue(current, out var still) ? still : FileFingerprint.Matches(current, moved);
                 // A move onto its own path, such as a case-only rename, counts as free.
                 var free = comparer.Equals(current, target) ||
-                           (batch.TryGetValue(target, out var moved2) ? !moved2 : !File.Exists(target));
+                           (batch.TryGetValue(target, out var leavesFile) ? !leavesFile : !File.Exists(target));
                 if (!sitsThere || !free) changed.Add(current);
                 batch[current] = false;
                 batch[target] = true;
@@ -67,19 +67,19 @@ public sealed class FileMovesChange : IHistoryChange
             // This throws before any file is moved, so a failed check leaves the disk untouched.
             if (changed.Count > 0) throw new HistoryFilesChangedException(changed);
 
-            var moved3 = new List<(string Current, string Target, FileMove File)>();
+            var movesDone = new List<(string Current, string Target, FileMove File)>();
             try
             {
                 foreach (var (current, target, _, file) in moves)
                 {
                     FileAccessRetry.MoveFile(current, target);
-                    moved3.Add((current, target, file));
+                    movesDone.Add((current, target, file));
                 }
             }
             catch (Exception e)
             {
                 var left = new List<FileLeftBehind>();
-                foreach (var (current, target, file) in moved3.AsEnumerable().Reverse())
+                foreach (var (current, target, file) in movesDone.AsEnumerable().Reverse())
                 {
                     try
                     {

@@ -837,9 +837,9 @@ public class HistoryContext : ReactiveObject, IHistoryContext, IDisposable
                     {
                         await change.SwapAsync(swap);
                     }
-                    catch (HistoryFilesChangedException changed2)
+                    catch (HistoryFilesChangedException retryChanged)
                     {
-                        changedFiles.AddRange(changed2.FullFileNames);
+                        changedFiles.AddRange(retryChanged.FullFileNames);
                         leftBehind.AddRange(change.LeftBehind);
                     }
                     catch (Exception retryError) when (retryError is IOException or UnauthorizedAccessException)

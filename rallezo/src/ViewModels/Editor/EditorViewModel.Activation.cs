@@ -69,9 +69,9 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     /// </summary>
     private void ApplyCanvasWidth(double cw)
     {
-        foreach (var sco in CanvasContext.CanvasObjects)
+        foreach (var canvasObject in CanvasContext.CanvasObjects)
         {
-            sco.CanvasWidth = cw;
+            canvasObject.CanvasWidth = cw;
         }
     }
 
@@ -80,9 +80,9 @@ public partial class EditorViewModel : ViewModelBase, IActivatableViewModel
     /// </summary>
     private void ApplyCanvasHeight(double ch)
     {
-        foreach (var sco in CanvasContext.CanvasObjects)
+        foreach (var canvasObject in CanvasContext.CanvasObjects)
         {
-            sco.CanvasHeight = ch;
+            canvasObject.CanvasHeight = ch;
         }
     }
 

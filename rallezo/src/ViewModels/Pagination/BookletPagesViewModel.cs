@@ -229,31 +229,31 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
             return pageSpreads;
         }
 
-        var quque = new Queue<PageThumbnailViewModelWithOverlays>(pages);
+        var queue = new Queue<PageThumbnailViewModelWithOverlays>(pages);
 
         // If there are 2 pages left and we need to display two page parts as two up, we need to create a two page spread
-        if (quque.Count == 2 && _displayTwoPagePartsAsTwoUp)
+        if (queue.Count == 2 && _displayTwoPagePartsAsTwoUp)
         {
             // Only a booklet of exactly two pages takes this path; a two-page remainder later in
             // the loop is paired normally.
-            var first = quque.Dequeue();
-            var second = quque.Dequeue();
+            var first = queue.Dequeue();
+            var second = queue.Dequeue();
             pageSpreads.Add(new TwoPageSpread(first, second) { IsLastSpread = true });
             return pageSpreads;
         }
 
-        pageSpreads.Add(new SinglePageSpread(quque.Dequeue()));
+        pageSpreads.Add(new SinglePageSpread(queue.Dequeue()));
 
-        while (quque.Any<PageThumbnailViewModelWithOverlays>())
+        while (queue.Any<PageThumbnailViewModelWithOverlays>())
         {
 
             PageThumbnailViewModelWithOverlays? leftFoldOut = null;
             PageThumbnailViewModelWithOverlays? rightFoldOut = null;
 
             // A lone leftover page closes the booklet as a single spread.
-            if (quque.Count() == 1)
+            if (queue.Count() == 1)
             {
-                var page = quque.Dequeue();
+                var page = queue.Dequeue();
                 pageSpreads.Add(new SinglePageSpread(page));
                 continue;
             }
@@ -261,32 +261,32 @@ public class BookletPagesViewModel : ReactiveObject, IPagesViewModel, IDisposabl
             // A left fold-out is taken only when more than two pages remain, so two are still left
             // for the pair; with exactly two left, a left fold-out page becomes an ordinary left
             // page.
-            var firstPage = quque.Peek();
+            var firstPage = queue.Peek();
             if (firstPage is not null &&
                 firstPage.PageModel.FoldOutPageType == FoldOutPageType.Left &&
-                quque.Count() > 2)
+                queue.Count() > 2)
             {
-                leftFoldOut = quque.Dequeue();
+                leftFoldOut = queue.Dequeue();
             }
 
-            var firstPageSpreadPage = quque.Dequeue();
-            var secondPageSpreadPage = quque.Dequeue();
+            var firstPageSpreadPage = queue.Dequeue();
+            var secondPageSpreadPage = queue.Dequeue();
 
             // A right fold-out is the page directly after the pair, if one is left.
-            if (quque.Any<PageThumbnailViewModelWithOverlays>())
+            if (queue.Any<PageThumbnailViewModelWithOverlays>())
             {
-                var lastPage = quque.Peek();
+                var lastPage = queue.Peek();
                 if (lastPage is not null &&
                     lastPage.PageModel.FoldOutPageType == FoldOutPageType.Right
                 )
                 {
-                    rightFoldOut = quque.Dequeue();
+                    rightFoldOut = queue.Dequeue();
                 }
             }
 
             // Computed after any right fold-out is taken, so a spread is last only when nothing
             // follows its fold-outs.
-            var containsMorePages = quque.Count() != 0;
+            var containsMorePages = queue.Count() != 0;
 
             // Both fold-outs take precedence over one, and one over none; each branch continues to
             // the next spread.
