@@ -20,10 +20,10 @@ public static class MacPrintLayoutCalculator
         // The margins are not checked here, so large values can give a rectangle with zero or
         // negative size. Callers test for that.
         return new SKRect(
-            rect.Left + (float)margins.Left,
-            rect.Top + (float)margins.Top,
-            rect.Right - (float)margins.Right,
-            rect.Bottom - (float)margins.Bottom);
+            rect.Left + margins.Left,
+            rect.Top + margins.Top,
+            rect.Right - margins.Right,
+            rect.Bottom - margins.Bottom);
     }
 
     public static SKRect CalculateDestinationRect(
@@ -60,8 +60,8 @@ public static class MacPrintLayoutCalculator
         // When compensated, the reference content is half the sheet height wide and the full sheet
         // width tall. On a 792x612 sheet that gives paperScaleX = 792/306 ≈ 2.59 and paperScaleY =
         // 612/792 ≈ 0.77. The smaller value, 0.77, becomes paperScale.
-        float scaleablContentWidth = isTwoUpRaw ? pageBounds.Height / 2 : (float)pageBounds.Width;
-        float scaleableContentHeigt = isTwoUpRaw ? (float)pageBounds.Width : pageBounds.Height;
+        float scaleablContentWidth = isTwoUpRaw ? pageBounds.Height / 2 : pageBounds.Width;
+        float scaleableContentHeigt = isTwoUpRaw ? pageBounds.Width : pageBounds.Height;
 
         float paperScaleX = pageBounds.Width / scaleablContentWidth;
         float paperScaleY = pageBounds.Height / scaleableContentHeigt;

@@ -285,7 +285,7 @@ public static class PDFRenderer
             for (int x = 0; x < bitmap.Width; x++)
             {
                 // Channel order does not matter because the three values are simply averaged.
-                int grey = (int)((*pixel + pixel[1] + pixel[2]) / 3);
+                int grey = (*pixel + pixel[1] + pixel[2]) / 3;
 
                 pixel += 4;
 

@@ -111,7 +111,7 @@ public class ApplicationManagedBookletPrintQueue : ApplicationManagedSheetPrintQ
         // A folded booklet needs a multiple of 4 pages; 5 pages pad to 8 with 3 blank entries at
         // the end.
         while (list.Count % 4 != 0)
-            list.Add((RenderablePageModel)null!);
+            list.Add(null!);
         return list;
     }
 
