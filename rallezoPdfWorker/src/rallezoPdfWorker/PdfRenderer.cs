@@ -43,7 +43,7 @@ public static class PDFRenderer
 
             // Flattening merges annotations into the page content, so the page is fetched again
             // below to render the flattened result.
-            int flattenResult = page.FlattenPage(flattenFlags);
+            page.FlattenPage(flattenFlags);
 
             using var flattenedPage = document.GetPage(pageIndex);
 
@@ -134,9 +134,7 @@ public static class PDFRenderer
 
         using var magick = new MagickImage(analysisBytes);
         magick.ColorType = ColorType.Grayscale;
-        double deskewAngle = magick.Deskew(new Percentage(40));
-
-        return deskewAngle;
+        return magick.Deskew(new Percentage(40));
     }
 
     /// <summary>

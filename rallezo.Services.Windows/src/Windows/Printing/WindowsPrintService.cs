@@ -96,7 +96,7 @@ public class WindowsPrintService(
                 printType.ToString());
         }
 
-        var windowsSettings = new WindowsPrintSettingsModel(
+        return new WindowsPrintSettingsModel(
             ps,
             printConfiguration.ScaleMode,
             printConfiguration.Alignment,
@@ -104,8 +104,6 @@ public class WindowsPrintService(
             printConfiguration.ImpositionMode,
             printConfiguration.PrintableAreaCompensationMode,
             printConfiguration.PrintableAreaMode);
-
-        return windowsSettings;
     }
 
     protected override bool IsSinglePrinterConfigurationUsable(rallezo.Models.PrintTypeModel printConfiguration, string singlePrinterModePrinterName)
