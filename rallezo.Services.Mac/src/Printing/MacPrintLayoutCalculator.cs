@@ -52,7 +52,7 @@ public static class MacPrintLayoutCalculator
         // Compensation applies only to the two-up print type, and only when
         // EnableTwoUpShrinkCompensation is set. For every other type the paper scale works out to
         // 1.
-        bool isTwoUpRaw =
+        bool useTwoUpCompensation =
             printType == PrintType.TwoUp
                 ? printSettings.EnableTwoUpShrinkCompensation
                 : false;
@@ -60,8 +60,8 @@ public static class MacPrintLayoutCalculator
         // When compensated, the reference content is half the sheet height wide and the full sheet
         // width tall. On a 792x612 sheet that gives paperScaleX = 792/306 ≈ 2.59 and paperScaleY =
         // 612/792 ≈ 0.77. The smaller value, 0.77, becomes paperScale.
-        float scaleablContentWidth = isTwoUpRaw ? pageBounds.Height / 2 : pageBounds.Width;
-        float scaleableContentHeigt = isTwoUpRaw ? pageBounds.Width : pageBounds.Height;
+        float scaleablContentWidth = useTwoUpCompensation ? pageBounds.Height / 2 : pageBounds.Width;
+        float scaleableContentHeigt = useTwoUpCompensation ? pageBounds.Width : pageBounds.Height;
 
         float paperScaleX = pageBounds.Width / scaleablContentWidth;
         float paperScaleY = pageBounds.Height / scaleableContentHeigt;

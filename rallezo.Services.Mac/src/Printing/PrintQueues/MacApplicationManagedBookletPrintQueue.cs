@@ -71,8 +71,8 @@ public class MacApplicationManagedBookletPrintQueue( ISettingsService settingsSe
         int n = this._signaturePages.Count;
 
         // Outer and inner page indices for sheet k: n - 1 - 2k and 2k
-        int idxNP = n - 1 - ( sheetIndex * 2 );
-        int idxNPlus2k = sheetIndex * 2;
+        int laterPageIndex = n - 1 - ( sheetIndex * 2 );
+        int earlierPageIndex = sheetIndex * 2;
 
         RenderablePageModel page1;
         RenderablePageModel page2;
@@ -81,15 +81,15 @@ public class MacApplicationManagedBookletPrintQueue( ISettingsService settingsSe
 
         if ( isFront )
         {
-            page1 = this._signaturePages[ idxNP ];
-            page2 = this._signaturePages[ idxNPlus2k ];
+            page1 = this._signaturePages[ laterPageIndex ];
+            page2 = this._signaturePages[ earlierPageIndex ];
             orientation1 = "FrontLeft";
             orientation2 = "FrontRight";
         }
         else
         {
-            page1 = this._signaturePages[ idxNPlus2k + 1 ];
-            page2 = this._signaturePages[ idxNP - 1 ];
+            page1 = this._signaturePages[ earlierPageIndex + 1 ];
+            page2 = this._signaturePages[ laterPageIndex - 1 ];
             orientation1 = "BackLeft";
             orientation2 = "BackRight";
         }
