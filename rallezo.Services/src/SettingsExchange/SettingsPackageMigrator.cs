@@ -33,7 +33,7 @@ public sealed class SettingsPackageMigrator : ISettingsPackageMigrator
         }
 
         // Newer packages are refused before any migration, so they are never partly interpreted.
-        if (package.Manifest.FormatVersion > 2)
+        if (package.Manifest.FormatVersion > SettingsPackageBuilder.CurrentFormatVersion)
         {
             throw new InvalidDataException(
                 "This settings package was created by a newer version of RALLEZO.");
@@ -46,7 +46,7 @@ public sealed class SettingsPackageMigrator : ISettingsPackageMigrator
 
         // Version 1 has already become 2 by this point. A version such as 0 skipped both checks
         // above and is rejected here.
-        return package.Manifest.FormatVersion == 2
+        return package.Manifest.FormatVersion == SettingsPackageBuilder.CurrentFormatVersion
             ? package
             : throw new InvalidDataException(
                 $"Settings package version '{package.Manifest.FormatVersion}' " +

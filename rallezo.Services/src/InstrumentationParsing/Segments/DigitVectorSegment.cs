@@ -223,7 +223,7 @@ public sealed class DigitVectorSegment : ISegmentKind
             // The section's whole tally, this count included, must stay at or below 999. A read
             // that would pass that limit is dropped whole rather than clipped, so 995 plus 5 adds
             // nothing.
-            if (_counts.Where(c => c.Key.SectionId == slot.SectionId).Sum(c => c.Value) + count <= 999)
+            if (_counts.Where(c => c.Key.SectionId == slot.SectionId).Sum(c => c.Value) + count <= ShorthandCount.Max)
                 Add(slot, count);
         }
 

@@ -117,7 +117,7 @@ public sealed class StringsVectorSegment : ISegmentKind
     private static IReadOnlyList<SectionAllocation> SumLong(IReadOnlyList<Guid> longTargets, string[] pieces) =>
         longTargets.Select((target, i) => (Target: target, Count: ShorthandCount.Read(pieces[i])))
             .GroupBy(p => p.Target)
-            .Where(g => g.All(p => p.Count.HasValue) && g.Sum(p => p.Count!.Value) <= 999)
+            .Where(g => g.All(p => p.Count.HasValue) && g.Sum(p => p.Count!.Value) <= ShorthandCount.Max)
             .Select(g => new SectionAllocation(g.Key, g.Sum(p => p.Count!.Value), null))
             .ToArray();
 
