@@ -187,8 +187,7 @@ namespace rallezo.Services.Integrations
             response.EnsureSuccessStatusCode();
 
             // Deserialize the JSON response to C# objects
-            var work = await response.Content.ReadFromJsonAsync<DanielsWorkDetail>(new JsonSerializerOptions{PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower});
-            return work;
+            return await response.Content.ReadFromJsonAsync<DanielsWorkDetail>(new JsonSerializerOptions{PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower});
         }
     }
 }

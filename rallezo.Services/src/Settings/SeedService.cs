@@ -429,12 +429,10 @@ public class SeedService
             var papers = await context.Papers.ToArrayAsync();
             foreach (var paperUse in papers)
             {
-                // Cast to object and then GetType, so reflection sees the runtime type. A property
-                // counts when its name is in PaperUseModel.PrintTypeNames and its type is bool.
-                // Its value is never read, so every listed flag yields a configuration whether it
-                // is true or false.
-                var paper = (object)paperUse;
-                foreach (var prop in paper.GetType().GetProperties().Where(p => PaperUseModel.PrintTypeNames.Contains(p.Name) && p.PropertyType == typeof(bool)))
+                // A property counts when its name is in PaperUseModel.PrintTypeNames and its type
+                // is bool. Its value is never read, so every listed flag yields a configuration
+                // whether it is true or false.
+                foreach (var prop in paperUse.GetType().GetProperties().Where(p => PaperUseModel.PrintTypeNames.Contains(p.Name) && p.PropertyType == typeof(bool)))
                 {
                     // PrintTypeLookUp turns the property name into the PrintType stored on the
                     // configuration.
@@ -707,8 +705,7 @@ public class SeedService
     public Stream? GetResourceTextFile(string filename)
     {
         var assembly = this.GetType().Assembly;
-        var s = assembly.GetManifestResourceStream("rallezo.Services.EmbeddedResources." + filename);
-        return s;
+        return assembly.GetManifestResourceStream("rallezo.Services.EmbeddedResources." + filename);
     }
 
 
