@@ -112,7 +112,7 @@ public sealed partial class LibraryInstrumentationMapper
         // Every ensemble has an Extra section, so unmatched entries always have one to go to.
         var extra = _sections.FirstOrDefault(s => s.Role == SectionRole.Extra)
                   ?? throw new InvalidOperationException(
-                      "Every ensemble has an Extra section (#117).");
+                      "Every ensemble has an Extra section.");
 
         // Players the model listed itself, with their entries, in file order.
         var given = new List<(LibraryEntry Entry, PlayerSpec Player)>();
