@@ -1906,9 +1906,7 @@ public class PdfDrawingService : IPdfDrawingService
         using var pdfPage = document.GetPage(pageNumber - 1);
 
         // The caller owns the returned bitmap and must dispose it.
-        var bitmap = pdfPage.RenderSkia(100, 100, 600, 600, PdfRotation.Rotate0, PdfRenderFlags.Annotations | PdfRenderFlags.Printing);
-
-        return bitmap;
+        return pdfPage.RenderSkia(100, 100, 600, 600, PdfRotation.Rotate0, PdfRenderFlags.Annotations | PdfRenderFlags.Printing);
     }
     #endregion IPdfDrawingService
 

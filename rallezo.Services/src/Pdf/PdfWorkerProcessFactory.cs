@@ -80,9 +80,7 @@ public class PdfWorkerProcessFactory : IPdfWorkerFactory
             var exeName = $"rallezoPdfWorker.exe";
             // A null directory becomes an empty string, which leaves the path relative to the
             // working directory.
-            var finalPath = Path.Combine(installDir??"", "rallezoPdfWorker", exeName);
-
-            return finalPath;
+            return Path.Combine(installDir??"", "rallezoPdfWorker", exeName);
         }
         // For Windows non-packaged app, the worker is in a subdirectory of the main executable directory
         if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && !_crossPlatformService.IsPackagedWindowsApp())
@@ -91,9 +89,7 @@ public class PdfWorkerProcessFactory : IPdfWorkerFactory
             var path = assembly.Location;
             var appDir = Path.GetDirectoryName(path);
             var exeName = $"rallezoPdfWorker.exe";
-            var finalPath = Path.Combine(appDir??"", "rallezoPdfWorker", exeName);
-
-            return finalPath;
+            return Path.Combine(appDir??"", "rallezoPdfWorker", exeName);
         }
         
         // Otherwise, run the worker from this same publish folder.
