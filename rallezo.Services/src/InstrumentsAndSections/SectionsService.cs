@@ -391,14 +391,13 @@ public class SectionsService : ISectionsService
 
         using (var context = _contextFactory.CreateDbContext())
         {
-            string[] abbreviations = await context.SectionAbbreviations
+            return await context.SectionAbbreviations
                 .Where(sa => sa.SectionId == sectionId && (
                     sa.Culture == culture || sa.Culture == "en"
                 ))
                 .Select(sa => sa.Name)
                 .OrderByDescending(a => a.Length)
                 .ToArrayAsync();
-            return abbreviations;
         }
     }
 }

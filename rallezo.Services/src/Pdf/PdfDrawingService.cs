@@ -1758,10 +1758,8 @@ public class PdfDrawingService : IPdfDrawingService
             deskNumberCanvasObject.FractionBarDisplayType,
             file.DeskNumberPrefix ?? "");
 
-        var pageTextCanvasObjects = GetPageTextCanvasObjectModelsForFileForPrinting(file, deskNumberCanvasObject,
+        return GetPageTextCanvasObjectModelsForFileForPrinting(file, deskNumberCanvasObject,
             deskNumberText);
-
-        return pageTextCanvasObjects;
     }
 
     /// <summary>
