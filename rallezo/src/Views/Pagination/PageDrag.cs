@@ -38,7 +38,7 @@ namespace rallezo.Views.Pagination;
 /// Dragging pages apart or back together — the reordering and the append that
 /// both start by grabbing a page. The page is never outside the scroller's tree, so the
 /// pointer keeps working without exception; the other pages move only to preview what
-/// will happen on release (#617).
+/// will happen on release.
 /// </summary>
 public abstract partial class PageDrag
 {
@@ -87,11 +87,11 @@ public abstract partial class PageDrag
     /// <summary>
     /// Within this distance of the scroller's top or bottom edge the view scrolls so the
     /// move can reach pages otherwise hidden — bigger for a faster scroll, tapering to
-    /// nothing at the edge (from #672).
+    /// nothing at the edge.
     /// </summary>
     private const double AutoScrollEdge = 48;
 
-    /// <summary>Most the view scrolls per tick — a fast but steerable speed (from #672).</summary>
+    /// <summary>Most the view scrolls per tick — a fast but steerable speed.</summary>
     private const double AutoScrollMaxStep = 24;
 
     /// <summary>Each further held page is dragged along this far to the right and down.</summary>
@@ -301,7 +301,7 @@ public abstract partial class PageDrag
         }
         // Hold the drag's visual state until the built pages arrive — clearing it now
         // reverts a page that is only a placeholder until the next build, and lifting
-        // the hover suppression reveals stale actions over it (from #672).
+        // the hover suppression reveals stale actions over it.
         var shownAgain = ShownAgain();
         await paginations.MovePagesToAsync(moved, gap);
         await shownAgain;
@@ -309,7 +309,7 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// Clears the drag once the scroller has shown the pages again, or after a timeout,
-    /// unless a later drag has begun since (from #672).
+    /// unless a later drag has begun since.
     /// </summary>
     private Task ShownAgain()
     {
@@ -336,7 +336,7 @@ public abstract partial class PageDrag
         void Shown(object? sender, EventArgs args) => Released();
         if (pages is not null) pages.PagesShown += Shown;
         // A move the scroller does not report would otherwise hold the drag forever,
-        // so it is released after a timeout as well (from #672).
+        // so it is released after a timeout as well.
         timeout = new DispatcherTimer(ShownAgainTimeout, DispatcherPriority.Background,
             (_, _) => Released());
         // The first tick calls Released, which stops the timer.
@@ -358,7 +358,7 @@ public abstract partial class PageDrag
     {
         var all = Pages;
         // Selection is not touched — dragging a selected page carries the selected
-        // pages, still selected, to their new place (from #617).
+        // pages, still selected, to their new place.
         Moved = all.Where(p => p.PageModel.IsSelected).Select(p => p.PageIndex).Order().ToList();
         if (!Moved.Contains(pressed)) Moved = [pressed];
         // Moving every page leaves no other page to reorder around, so no drag starts.
@@ -373,7 +373,7 @@ public abstract partial class PageDrag
         Unclip();
         Gap = PageMoves.BlockStartForGap(Moved, Moved[0]);
         // Where the pointer holds the page — it stays on the page it touched, whatever
-        // stack is drawn beneath it (from #672).
+        // stack is drawn beneath it.
         _grabOffset = _pressedAt - LayoutPosition(held);
         // Captured on the panel so moves and the release still arrive after the pointer leaves the
         // page.
@@ -418,8 +418,8 @@ public abstract partial class PageDrag
         foreach (var page in AllPages()) Slide(page, new Vector());
         var slide = _slides;
         // Released only after the slide: chrome that came back early sat over the other
-        // pages while they were still moving back (from #649). A later drag is left
-        // alone (from #672).
+        // pages while they were still moving back. A later drag is left
+        // alone.
         DragSlides.AfterSlide(() =>
         {
             // Skipped if another drag has begun, since that drag now owns the visuals.
@@ -429,7 +429,7 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// Scrolls the view while the drag is held at either edge, placing the held pages
-    /// at the pointer again as the view moves under it (from #672).
+    /// at the pointer again as the view moves under it.
     /// </summary>
     private void AutoScroll()
     {
@@ -453,20 +453,20 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// The held pages at the pointer, the others opening and closing the gap around
-    /// them (#617).
+    /// them.
     /// </summary>
     private void Update(Point position)
     {
         HideChrome();
         // The page sits where the pointer put it, kept at the grab point, and the stack
-        // is drawn below it (from #672).
+        // is drawn below it.
         var heldAt = position - _grabOffset;
         // When the first held page is not laid out, Arrange is skipped for this move, but the
         // pages still float.
         if (PageAt(Moved[0]) is { } first)
             Arrange(heldAt + new Point(first.Bounds.Width / 2, first.Bounds.Height / 2));
         // The held items are reset to one level first, so the group keeps its own
-        // stacking whatever order the scroller built them in (from #617).
+        // stacking whatever order the scroller built them in.
         var group = Moved.OrderBy(i => i != _pressedIndex).Select(PageAt).ToList();
         // Reset first because Float only raises with Math.Max, which would otherwise keep a higher
         // value from an earlier move.
@@ -494,7 +494,7 @@ public abstract partial class PageDrag
             item.ZIndex = Math.Max(item.ZIndex, 100 - depth);
         }
         // Raised on the way up: a page laid out on an earlier level would otherwise
-        // hide behind the later ones (from #617).
+        // hide behind the later ones.
         var ancestor = page.GetVisualParent();
         while (ancestor is Control raised && raised != item)
         {
@@ -515,7 +515,7 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// Held pages move as a group, so the scroller's hover chrome — which presumes a
-    /// still pointer — and the page captions are not drawn while floating (from #617).
+    /// still pointer — and the page captions are not drawn while floating.
     /// </summary>
     private void HideChrome()
     {
@@ -561,7 +561,7 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// Keeps the preview of the page under the pointer paused after a drop while the
-    /// other pages preview again; leaving that page resumes every preview (#617).
+    /// other pages preview again; leaving that page resumes every preview.
     /// </summary>
     private void PausePreviewsOver(Page? page)
     {
@@ -579,8 +579,7 @@ public abstract partial class PageDrag
     }
 
     /// <summary>
-    /// Stops the pages reacting to hover after a drop, until the pointer moves again
-    /// (#617).
+    /// Stops the pages reacting to hover after a drop, until the pointer moves again.
     /// </summary>
     private void SuspendHover()
     {
@@ -625,7 +624,7 @@ public abstract partial class PageDrag
 
     /// <summary>
     /// Lets every page draw outside the ancestors that clip it, remembering them so
-    /// <see cref="ReleaseAll"/> clips them again (#617).
+    /// <see cref="ReleaseAll"/> clips them again.
     /// </summary>
     private void Unclip()
     {
@@ -649,7 +648,7 @@ public abstract partial class PageDrag
     protected static void Release(Control item)
     {
         // The chrome HideChrome stepped aside comes back, and the captions are put back
-        // without waiting for the scroller's next build (from #617).
+        // without waiting for the scroller's next build.
         item.Transitions = null;
         item.RenderTransform = null;
         item.ZIndex = 0;
