@@ -66,8 +66,7 @@ namespace rallezo.Controls
 
         protected override Size MeasureOverride(Size availableSize)
         {
-            var result = base.MeasureOverride(availableSize);
-            return result;
+            return base.MeasureOverride(availableSize);
         }
 
         private double _lastArrangeWidth = double.NaN;

@@ -42,8 +42,7 @@ public class LinearValueConverter : IValueConverter
 		var b = double.TryParse(functionParameters[1], out double yI) ? yI : 0;
 
 		// With "2s1", an input of 3 gives 7.
-		var y = a * d + b;
-		return y;
+		return a * d + b;
 	}
 
 	public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
