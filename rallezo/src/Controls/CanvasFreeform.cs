@@ -155,7 +155,7 @@ public class CanvasFreeform : Control
     /// How far the strokes and handles reach past the path, which the widget
     /// is grown by on every side, so the box stays on the mark.
     /// </summary>
-    public double Pad => StrokeThickness + 4 + 4;
+    public double Pad => StrokeThickness + HandleSize + 4;
 
     protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
     {
