@@ -31,7 +31,7 @@ public class ReactiveAppWindow<TModel> : FAAppWindow, IViewFor<TModel>
   object? IViewFor.ViewModel { get => ViewModel; set => ViewModel = (TModel?)value; }
 
   public static readonly DirectProperty<ReactiveAppWindow<TModel>, TModel?> ViewModelProperty =
-      AvaloniaProperty.RegisterDirect<ReactiveAppWindow<TModel>, TModel?>(nameof(ViewModel), x => (TModel?)x.ViewModel, (x, v) => x.ViewModel = v);
+      AvaloniaProperty.RegisterDirect<ReactiveAppWindow<TModel>, TModel?>(nameof(ViewModel), x => x.ViewModel, (x, v) => x.ViewModel = v);
 
   private readonly CompositeDisposable _waiter = new();
 
