@@ -35,7 +35,7 @@ public partial class SectionPlayersView : UserControl
 
             var title = new TextBlock();
             panel.Children.Add(title);
-            // The emphasis class is added while IncludeLabel is true and removed when it turns
+            // The emphasis class is added while HasCustomName is true and removed when it turns
             // false, so the styling follows the value without rebuilding the text block.
             title.BindClass("emphasis", new Binding("HasCustomName"), null);
             title.Bind(TextBlock.TextProperty, new Binding("Name"));

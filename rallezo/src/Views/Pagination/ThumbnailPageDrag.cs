@@ -18,7 +18,7 @@ using rallezo.ViewModels.Pagination;
 namespace rallezo.Views.Pagination;
 
 /// <summary>
-/// Reorders pages in a <see cref="ThumbnailPagesView"/>: the drag itself and
+/// Reorders pages in a <see cref="SinglePagesView"/>: the drag itself and
 /// the arranging around it.
 /// </summary>
 public sealed class ThumbnailPageDrag : PageDrag
