@@ -63,7 +63,7 @@ public partial class SectionPlayersView : UserControl
         {
             var chip = new Border();
             chip.Classes.Add("chip");
-            // These classes track Main and IsSelected, so styles keyed on chip.main and
+            // These classes track IsMain and IsSelected, so styles keyed on chip.main and
             // chip.selected can colour the border for each state.
             chip.BindClass("main", new Binding("IsMain"), null);
             chip.BindClass("selected", new Binding("IsSelected"), null);
