@@ -871,31 +871,31 @@ public static class SectionPlayerEditing
         }
         // Indices of the parts, which are the players that are not combined. Brackets and letters
         // are worked out over these alone.
-        var players0 = Enumerable.Range(0, players.Count).Where(i => !players[i].CombinedWithPrevious).ToArray();
+        var partIndices = Enumerable.Range(0, players.Count).Where(i => !players[i].CombinedWithPrevious).ToArray();
         // Second pass, over parts only.
-        for (var k = 0; k < players0.Length; k++)
+        for (var k = 0; k < partIndices.Length; k++)
         {
-            var player = players[players0[k]];
+            var player = players[partIndices[k]];
             // The first part has no part before it to share a number with.
             if (player.NumberWithPrevious && k == 0)
             {
                 // Nothing for the player to take its number from.
-                players[players0[k]] = player with { NumberWithPrevious = false };
+                players[partIndices[k]] = player with { NumberWithPrevious = false };
             }
         }
         // Third pass: each run of a start followed by bracketed parts is lettered.
         var k0 = 0;
         // k0 steps one part at a time. Bracketed parts fail the test below, because their run is
         // handled from its start.
-        while (k0 < players0.Length)
+        while (k0 < partIndices.Length)
         {
             // Only a part with its own number starts a run.
-            if (!players[players0[k0]].NumberWithPrevious)
+            if (!players[partIndices[k0]].NumberWithPrevious)
             {
                 // `end` becomes the first part after the run.
                 var end = k0 + 1;
                 // Bracketed parts directly after the start belong to its run.
-                while (end < players0.Length && players[players0[end]].NumberWithPrevious)
+                while (end < partIndices.Length && players[partIndices[end]].NumberWithPrevious)
                 {
                     // One more bracketed part joins the run.
                     end++;
@@ -904,24 +904,24 @@ public static class SectionPlayerEditing
                 if (end == k0 + 1)
                 {
                     // A player on its own just plays at its own number.
-                    players[players0[k0]] = players[players0[k0]] with { SubNumber = 0, SkipLettersBefore = 0 };
+                    players[partIndices[k0]] = players[partIndices[k0]] with { SubNumber = 0, SkipLettersBefore = 0 };
                 }
                 else
                 {
                     // The start of a bracketed run.
-                    var anchor = players[players0[k0]];
+                    var anchor = players[partIndices[k0]];
                     // A start with a letter counts from 1 plus its skipped letters, and one
                     // without counts from 0. For example, SubNumber 1 with 2 skipped letters gives
                     // 3.
                     var count = anchor.SubNumber > 0 ? 1 + Math.Max(0, anchor.SkipLettersBefore) : 0;
                     // The start's letter and skip are rewritten to agree with the count.
-                    players[players0[k0]] = anchor with
+                    players[partIndices[k0]] = anchor with
                         { SubNumber = count, SkipLettersBefore = count > 0 ? count - 1 : 0 };
                     // Each bracketed part counts on by one plus its own skipped letters.
                     for (var k1 = k0 + 1; k1 < end; k1++)
                     {
                         // Read as stored before this pass.
-                        var repeat = players[players0[k1]];
+                        var repeat = players[partIndices[k1]];
                         // Negative skips are read as 0.
                         var letters = Math.Max(0, repeat.SkipLettersBefore);
                         // Continuing the example above, a repeat with no skips gets 4, and the
@@ -929,7 +929,7 @@ public static class SectionPlayerEditing
                         count += 1 + letters;
                         // A letter keeps what it says: a repeat told apart from the ones already
                         // named sends the reels on, and two that meet alike ask for one.
-                        players[players0[k1]] = repeat with
+                        players[partIndices[k1]] = repeat with
                             { SubNumber = count, SkipNumbersBefore = 0, SkipLettersBefore = letters };
                     }
                 }
