@@ -1,5 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.Extensions.DependencyInjection;
 using rallezo.Domain;
 using rallezo.Domain.Entities;
@@ -73,5 +75,26 @@ public sealed class DatabaseMigrationsTests : IAsyncLifetime
 
 		context.Sections.Add(new Section { Id = Guid.NewGuid(), FamilyId = familyId, LegacyName = "Second score", Role = SectionRole.Score });
 		await Assert.ThrowsAsync<DbUpdateException>(() => context.SaveChangesAsync(cancellationToken));
+	}
+
+	[Fact]
+	public async Task Rolling_back_the_last_migration_gives_each_instrument_its_section_again()
+	{
+		var cancellationToken = TestContext.Current.CancellationToken;
+		await using var context = await CreateContextAsync();
+		await context.Database.MigrateAsync(cancellationToken);
+
+		var familyId = Guid.NewGuid();
+		var sectionId = Guid.NewGuid();
+		var instrumentId = Guid.NewGuid();
+		context.Families.Add(new Family { Id = familyId, Name = "Strings" });
+		context.Sections.Add(new Section { Id = sectionId, FamilyId = familyId, LegacyName = "Violin" });
+		context.Instruments.Add(new Instrument { Id = instrumentId, FamilyId = familyId });
+		context.SectionInstruments.Add(new SectionInstrument { SectionId = sectionId, InstrumentId = instrumentId });
+		await context.SaveChangesAsync(cancellationToken);
+
+		await context.GetService<IMigrator>().MigrateAsync("20260821235827_StandardisePaperIds", cancellationToken);
+
+		Assert.Equal([sectionId], await context.Database.SqlQuery<Guid>($"SELECT SectionID AS Value FROM Instruments").ToListAsync(cancellationToken));
 	}
 }

@@ -15,6 +15,9 @@ namespace rallezo.Domain.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            // Ensembles and section naming groups are dropped while the rows that point at them
+            // stay until their tables are rebuilt, so key checks wait until then.
+            migrationBuilder.Sql("PRAGMA foreign_keys = 0;", suppressTransaction: true);
             ScaleCanvasLengths(migrationBuilder, "3.0 / 4.0");
             migrationBuilder.DropForeignKey(
                 name: "FK_QuickInstrumentations_Ensembles_EnsembleID",
@@ -39,9 +42,6 @@ namespace rallezo.Domain.Migrations
 
             migrationBuilder.DropTable(
                 name: "PartPrintOverrides");
-
-            migrationBuilder.DropTable(
-                name: "SectionInstruments");
 
             migrationBuilder.DropTable(
                 name: "SectionNamingGroups");
@@ -294,6 +294,12 @@ namespace rallezo.Domain.Migrations
                 maxLength: 50,
                 nullable: false,
                 defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
+
+            // Each instrument takes back a section it belonged to before the link table goes.
+            migrationBuilder.Sql("UPDATE Instruments SET SectionID = (SELECT SectionID FROM SectionInstruments WHERE InstrumentID = Instruments.ID) WHERE ID IN (SELECT InstrumentID FROM SectionInstruments);");
+
+            migrationBuilder.DropTable(
+                name: "SectionInstruments");
 
             migrationBuilder.CreateIndex(
                 name: "IX_Instruments_SectionID",
