@@ -350,7 +350,8 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
         await Task.Delay(10);
         
         // Must run after the service call finishes so the reloaded pages reflect the edit;
-        // WaitForImageRenderAsync then keeps the command executing until the preview has redrawn.
+        // WaitForImageRenderAsync then keeps the command executing until the preview has redrawn,
+        // or for one second when no redraw is seen.
         TriggerUpdate();
         await WaitForImageRenderAsync();
 
@@ -493,11 +494,12 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
     }
     
     /// <summary>
-    /// Completes only after IsRendering goes true and then false again, so a caller waits for a
-    /// render that starts after this call rather than returning on the idle value already present.
-    /// The subscription is disposed once the render completes; the task never completes if rendering does not start.
+    /// Completes after IsRendering goes true and then false again, so a caller waits for a render
+    /// that starts after this call rather than returning on the idle value already present. When no
+    /// such render is seen, for example when the edit left the viewed page alone, it completes after
+    /// one second. Either way the subscription is then disposed.
     /// </summary>
-    private Task WaitForImageRenderAsync()
+    private async Task WaitForImageRenderAsync()
     {
         var tcs = new TaskCompletionSource<object>();
 
@@ -517,7 +519,8 @@ public class CroppingViewModel : ContainsFilesTabViewModelBase, IContainsFiles, 
             }
         });
 
-        return tcs.Task;
+        await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromSeconds(1)));
+        subscription.Dispose();
     }
     
     /// <summary>
