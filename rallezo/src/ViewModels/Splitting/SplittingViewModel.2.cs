@@ -65,7 +65,7 @@ public class SplittingViewModel : ContainsFilesTabViewModelBase, IContainsFiles,
                     if (previousSelectedFile is not null)
                     {
                         var fileVm = FileViewModels.FirstOrDefault(fvm => fvm.FullFileName == previousSelectedFile?.FullFileName);
-                        fileVm?.Dispose();
+                        fileVm?.ReleaseImages();
                     }
 
                     if (selectedFile is null)
