@@ -67,14 +67,15 @@ public static class CopyTotals
          : InEnsemble;
 
     /// <summary>
-    /// A total that is offered comes back unchanged; otherwise the fallback depends only on the
-    /// style. For example, a non-Part style with a source other than SectionFirstVoice and a total
-    /// of OfPart is not in the offered list, so it becomes OfSet.
+    /// A total that is offered comes back unchanged; otherwise the Part style falls back to Part
+    /// and any other style to the first total its source offers. For example, a non-Part style
+    /// with a source other than SectionFirstVoice and a total of OfPart is not in the offered
+    /// list, so it becomes OfSet, while with SectionFirstVoice it becomes the section's total.
     /// </summary>
     public static CopyTotal OfferedFor(this CopyTotal total, CopyNumberStyle style, CopyPartNumberSource number)
         => Offered(style, number).Contains(total)
             ? total
-            : style == CopyNumberStyle.CopyNumberPart ? CopyTotal.Part : CopyTotal.Played;
+            : style == CopyNumberStyle.CopyNumberPart ? CopyTotal.Part : Offered(style, number)[0];
 }
 
 /// <summary>

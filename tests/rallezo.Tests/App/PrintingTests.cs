@@ -20,6 +20,7 @@ using rallezo.Services.FileNaming.Models;
 using rallezo.Services.Mac.Printing;
 using rallezo.Services.Metadata;
 using rallezo.Services.Pdf;
+using rallezo.Services.Printing;
 using rallezo.Services.Settings;
 using rallezo.Services.SettingsExchange;
 using rallezo.Services.SettingsExchange.Models;
@@ -253,6 +254,16 @@ public sealed class PrintingTests : IAsyncLifetime
         finally
         {
             await settings.UpdateSettingAsync("PrintSettings.PreferMetadata", false);
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_copy_total_the_section_s_number_does_not_offer_falls_back_to_one_it_offers()
+    {
+        foreach (var total in new CopyTotal?[] { null, CopyTotal.Played, CopyTotal.Part })
+        {
+            var numbering = new CopyNumbering(CopyNumberStyle.CopyNumberDesk, CopyPartNumberSource.CopyPartNumberInSection, Total: total);
+            Assert.Contains(numbering.EffectiveTotal, CopyTotals.Offered(numbering.Style, numbering.Number));
         }
     }
 
