@@ -26,6 +26,8 @@ using rallezo.Services.Integrations;
 using rallezo.Services.Auth;
 using System.Reflection;
 using rallezo.Services.Ensembles;
+using rallezo.Services.InstrumentationParsing.Doubling;
+using rallezo.Services.InstrumentsAndSections.Models;
 using Xunit;
 using Asks = rallezo.Interactions.Interactions;
 
@@ -224,6 +226,17 @@ public sealed class FileJobsTests : IAsyncDisposable
         finally
         {
             await ClearNamingAsync(navigation);
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_plain_list_or_roman_assignments_counts_the_players_the_text_names()
+    {
+        foreach (var (style, text) in new (IDoublingStyle, string)[]
+                 { (new PlainListDoublingStyle(), "Fl, Ob, Cl") })
+        {
+            var section = new SectionModel { DoublingStyle = style, InstrumentDoublings = text, NumberOfPlayersInSection = 3 };
+            Assert.True(section.IsDoublingOK, text);
         }
     }
 

@@ -34,6 +34,9 @@ public sealed class PlainListDoublingStyle : IDoublingStyle
             .ToArray();
     }
 
+    /// <summary>One player per entry, so "Fl, ,Cl" counts 3.</summary>
+    public int CountPlayers(string text) => Parse(text).Count;
+
     public string Format(IReadOnlyList<PlayerSpec> players) =>
         string.Join(_separator, players.Select(p => string.Join("/", p.Instruments.Select(i => i.Text))));
 }
