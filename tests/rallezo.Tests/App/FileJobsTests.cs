@@ -233,7 +233,7 @@ public sealed class FileJobsTests : IAsyncDisposable
     public void A_plain_list_or_roman_assignments_counts_the_players_the_text_names()
     {
         foreach (var (style, text) in new (IDoublingStyle, string)[]
-                 { (new PlainListDoublingStyle(), "Fl, Ob, Cl") })
+                 { (new PlainListDoublingStyle(), "Fl, Ob, Cl"), (new RomanAssignmentDoublingStyle(), "I=picc, II, III=ca") })
         {
             var section = new SectionModel { DoublingStyle = style, InstrumentDoublings = text, NumberOfPlayersInSection = 3 };
             Assert.True(section.IsDoublingOK, text);

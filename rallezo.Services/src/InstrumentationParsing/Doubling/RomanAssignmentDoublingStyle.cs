@@ -138,6 +138,9 @@ public sealed class RomanAssignmentDoublingStyle : IDoublingStyle
             .ToArray();
     }
 
+    /// <summary>The players Parse gives, so "3=ca" counts 3.</summary>
+    public int CountPlayers(string text) => Parse(text).Count;
+
     public string Format(IReadOnlyList<PlayerSpec> players)
     {
         // Group players that carry the exact same doubling set onto one line, keyed off the
