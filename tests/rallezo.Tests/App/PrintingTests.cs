@@ -258,6 +258,13 @@ public sealed class PrintingTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public void A_part_number_range_names_the_parts_to_print()
+    {
+        var file = new FileModel { PartNumbersToPrintString = "1-3, 5" };
+        Assert.Equal([1, 2, 3, 5], file.PartNumbersToPrint);
+    }
+
+    [AvaloniaFact]
     public void A_copy_total_the_section_s_number_does_not_offer_falls_back_to_one_it_offers()
     {
         foreach (var total in new CopyTotal?[] { null, CopyTotal.Played, CopyTotal.Part })

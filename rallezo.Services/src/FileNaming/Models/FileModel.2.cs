@@ -26,11 +26,11 @@ namespace rallezo.Services.FileNaming.Models
     {
         public FileModel() : base()
         {
-            // PartNumbersToPrint is recomputed whenever PartNumbersToPrintString changes; as
-            // written the projection ignores the string and always yields a new empty list.
+            // PartNumbersToPrint is recomputed whenever PartNumbersToPrintString changes, read as a
+            // range such as "1-3, 5".
             _partNumbersToPrint = this
                 .WhenAnyValue(x => x.PartNumbersToPrintString)
-                .Select(x => new List<int>())
+                .Select(x => PageRangeHelper.GetPageNumbersFromPageRangeString(x).ToList())
                 .ToProperty(this, x => x.PartNumbersToPrint);
 
             // Override numbering counts as enabled only while both AddNumbering and

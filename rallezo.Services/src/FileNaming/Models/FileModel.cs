@@ -81,7 +81,7 @@ namespace rallezo.Services.FileNaming.Models
         public FileModel()
         {
             _partNumbersToPrint = this.WhenAnyValue(x => x.PartNumbersToPrintString)
-                .Select(x => new List<int>())
+                .Select(x => PageRangeHelper.GetPageNumbersFromPageRangeString(x).ToList())
                 .ToProperty(this, x => x.PartNumbersToPrint);
 
             // Property to track when Override Numbering should be enabled.
