@@ -299,6 +299,12 @@ public sealed class PrintingTests : IAsyncLifetime
         all.Prefix = "Vn ";
         await all.ApplyCommand.Execute();
         await ProgramUnderTest.WaitUntil(() => one.CopyLabelsSummary == "Vn 1/2 – Vn 2/2" && two.CopyLabelsSummary == "Vn 1/2 – Vn 2/2");
+
+        var desks = printing.SetAllCopyNumbers();
+        desks.Style = CopyNumberStyle.CopyNumberPart;
+        desks.Number = CopyPartNumberSource.CopyPartNumberInSection;
+        desks.Style = CopyNumberStyle.CopyNumberDesk;
+        Assert.Contains(desks.Total, CopyTotals.Offered(desks.Style, desks.Number));
     }
 
     [AvaloniaFact]

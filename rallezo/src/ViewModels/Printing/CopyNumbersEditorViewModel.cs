@@ -150,10 +150,11 @@ public abstract class CopyNumbersEditorViewModel : ReactiveObject
                 nameof(HasNumberSteppers), nameof(ShowsCombinedParts), nameof(HasOwnSubNumber),
                 nameof(ShowsCopiesChoice));
             // A change of style made outside loading resets the total: Straight gets the set's
-            // total and any other style gets none. The Total setter goes through Set again, so the
-            // examples and options are refreshed a second time.
+            // total, or the section's where the source offers only that, and any other style gets
+            // none. The Total setter goes through Set again, so the examples and options are
+            // refreshed a second time.
             if (changed && !_loading)
-                Total = value == CopyNumberStyle.CopyNumberDesk ? CopyTotal.Played : CopyTotal.Off;
+                Total = value == CopyNumberStyle.CopyNumberDesk ? CopyTotal.Played.OfferedFor(value, Number) : CopyTotal.Off;
         }
     }
 
