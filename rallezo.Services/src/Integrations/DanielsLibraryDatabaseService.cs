@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
@@ -69,8 +70,9 @@ namespace rallezo.Services.Integrations
             string apiId = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiId");
             string apiToken = await _settingsService.ReadSettingAsync<string>("ApisSettings.DanielsApiToken");
             
-            // Create an HttpClient instance
-            using HttpClient client = new HttpClient();
+            // Create an HttpClient instance; header values go out as UTF-8, so a composer or title
+            // with accented letters can be sent (ASCII values are the same bytes either way).
+            using HttpClient client = new HttpClient(new SocketsHttpHandler { RequestHeaderEncodingSelector = (_, _) => Encoding.UTF8 });
 
             // Create a GET request with headers
             var request = new HttpRequestMessage(HttpMethod.Get, url);

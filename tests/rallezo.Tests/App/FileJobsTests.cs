@@ -472,9 +472,15 @@ public sealed class FileJobsTests : IAsyncDisposable
             await search.Initialise();
             var composer = window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "SearchComposer");
             var title = window.GetLogicalDescendants().OfType<TextBox>().Single(t => t.Name == "SearchTitle");
+            var noResults = ProgramUnderTest.Current.Container.GetRequiredService<rallezo.Lang.TranslationSource>()["NoResultsFound"];
             foreach (var catalogue in new[] { LibraryDatabaseType.ArtsVision, LibraryDatabaseType.Daniels })
             {
                 search.SelectedSearchChoice = search.SearchChoices.Single(c => c.LibraryDatabaseType == catalogue);
+                // A name with accented letters is asked for as typed; the catalogue holds no such work.
+                composer.Text = "Dvořák";
+                title.Text = "symphony";
+                await ProgramUnderTest.WaitUntil(() => !search.IsBusy && search.Message == noResults);
+
                 composer.Text = "mussorgsky";
                 title.Text = "pictures";
                 await ProgramUnderTest.WaitUntil(() => !search.IsBusy && search.SearchResults.Count == 1);
