@@ -196,7 +196,8 @@ public class MetadataService: IMetadataService
     }
 
     /// <summary>
-    /// Failures are logged and swallowed, so callers cannot tell whether the key was removed.
+    /// Failures are logged and, as the writes' are, recorded for the current DetailsNotSavedOperation
+    /// rather than rethrown.
     /// </summary>
     public void DeleteMetadataProperty(IFile file, string key)
     {
@@ -219,6 +220,7 @@ public class MetadataService: IMetadataService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to remove the metadata with " + key + " from the file");
+            DetailsNotSavedOperation.Add(file, ex);
         }
     }
 
