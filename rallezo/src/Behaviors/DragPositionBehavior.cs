@@ -28,7 +28,8 @@ namespace rallezo.Behaviors
         private Window _window;
         Point _previous;
 
-        private DragSurface _dragSurface;
+        // Null while the last press was away from every edge, so moves resize nothing.
+        private DragSurface? _dragSurface;
 
         /// <summary>
         /// Offset of the frame's left/top edge, stored at the size the parent had when it was first
@@ -208,7 +209,7 @@ namespace rallezo.Behaviors
                 // Choose the edge under the pointer. Bounds ignores the render transform, so the
                 // scaled offset is added to find the visible edge. Left and right are tested
                 // before top and bottom, which lets corners win. If no edge matches, _dragSurface
-                // keeps its last value.
+                // is cleared, so the drag resizes nothing.
                 _previous = e.GetPosition(_parent);
 
                 if(Math.Abs(_previous.X - AssociatedObject.Bounds.Left - _transformModifierX * _xScale) < 10)
@@ -248,6 +249,10 @@ namespace rallezo.Behaviors
                 else if (Math.Abs(_previous.Y - AssociatedObject.Bounds.Bottom - _transformModifierY * _yScale) < 10)
                 {
                     _dragSurface = DragSurface.Bottom;
+                }
+                else
+                {
+                    _dragSurface = null;
                 }
 
                 // Moves can only change the offset once a TranslateTransform exists, so one is

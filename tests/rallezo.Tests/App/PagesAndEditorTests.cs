@@ -6,10 +6,14 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.VisualTree;
+using Avalonia.Xaml.Interactivity;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
 using PdfSharp.Drawing;
+using rallezo.Behaviors;
 using rallezo.Context.History;
 using rallezo.Domain.Entities;
 using rallezo.Services.Canvas;
@@ -429,6 +433,34 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         await ProgramUnderTest.WaitUntil(() => Placed() is null);
         _window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
         await ProgramUnderTest.WaitUntil(() => Placed() is RectangleCanvasObject);
+    }
+
+    [AvaloniaFact]
+    public void A_frame_resized_at_an_edge_is_not_resized_by_a_drag_from_its_inside()
+    {
+        var frame = new Border { Width = 300, Height = 200, Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left };
+        var parent = new Panel { Width = 300, Height = 200, Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Children = { frame } };
+        var window = new Window { Width = 400, Height = 300, Content = parent };
+        window.Show();
+        Interaction.GetBehaviors(frame).Add(new DragPositionBehavior());
+        try
+        {
+            void Drag(double fromX, double toX)
+            {
+                window.MouseDown(new(fromX, 100), MouseButton.Left);
+                window.MouseMove(new(toX, 100), RawInputModifiers.LeftMouseButton);
+                window.MouseUp(new(toX, 100), MouseButton.Left);
+                window.UpdateLayout();
+            }
+            Drag(299, 249);
+            Assert.Equal(250, frame.Width);
+            Drag(100, 50);
+            Assert.Equal(250, frame.Width);
+        }
+        finally
+        {
+            window.Close();
+        }
     }
 
     private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase
