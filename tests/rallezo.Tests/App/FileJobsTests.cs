@@ -14,6 +14,7 @@ using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using rallezo.Behaviors;
+using rallezo.Controls;
 using rallezo.Services.FileNaming.Models;
 using rallezo.ViewModels.Navigation;
 using rallezo.Views;
@@ -205,6 +206,22 @@ public sealed class FileJobsTests : IAsyncDisposable
         {
             await ClearNamingAsync(navigation);
         }
+    }
+
+    [AvaloniaFact]
+    public async Task The_section_filter_button_is_checked_while_the_filters_it_is_bound_to_hold_any()
+    {
+        var (window, navigation) = await ShowAsync(n => n.FileNamingViewModel);
+        var naming = navigation.FileNamingViewModel;
+        // The button sits in the title of the card that files are dropped on.
+        Reveal(window, DropTarget(window, naming));
+        SectionFilterToggleSplitButton? button = null;
+        await ProgramUnderTest.WaitUntil(() => (button = window.GetVisualDescendants().OfType<SectionFilterToggleSplitButton>().FirstOrDefault(b => b.DataContext == naming)) != null);
+        Assert.Same(naming.SelectedFilters, button!.SelectedFilters);
+        naming.SelectedFilters.Add(Guid.NewGuid());
+        Assert.True(button.IsChecked);
+        naming.SelectedFilters.Clear();
+        Assert.False(button.IsChecked);
     }
 
     [AvaloniaFact]
