@@ -123,10 +123,11 @@ namespace rallezo.Views.Settings.Instrument
                 };
                 // FindAncestor with UserControl skips the row and finds the nearest enclosing
                 // UserControl, so the command comes from that control's data context, not from the
-                // row item.
+                // row item. The rows are the current culture's abbreviations, as the radio buttons'
+                // group says, so the button removes from that list.
                 removeButton.Bind(
                     Button.CommandProperty,
-                    new Binding("DataContext.UpdateSettingsCommand")
+                    new Binding("DataContext.RemoveCurrentCultureAbbreviationCommand")
                     {
                         RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                         {
