@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PdfSharp.Drawing;
 using rallezo.Behaviors;
 using rallezo.Context.History;
+using rallezo.Controls;
 using rallezo.Domain.Entities;
 using rallezo.Services.Canvas;
 using rallezo.Services.Editor.Models;
@@ -461,6 +462,15 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         {
             window.Close();
         }
+    }
+
+    [AvaloniaFact]
+    public void A_selected_border_takes_the_selected_pseudoclass()
+    {
+        var border = new CanvasRectangleSelectionBorder { IsSelected = true };
+        Assert.Contains(CanvasRectangleSelectionBorder.SelectedPseudoClass, border.Classes);
+        border.IsSelected = false;
+        Assert.DoesNotContain(CanvasRectangleSelectionBorder.SelectedPseudoClass, border.Classes);
     }
 
     private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase
