@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Avalonia.Xaml.Interactivity;
 using FluentAvalonia.UI.Controls;
@@ -471,6 +472,29 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
         Assert.Contains(CanvasRectangleSelectionBorder.SelectedPseudoClass, border.Classes);
         border.IsSelected = false;
         Assert.DoesNotContain(CanvasRectangleSelectionBorder.SelectedPseudoClass, border.Classes);
+    }
+
+    [AvaloniaFact]
+    public void A_content_control_put_back_with_the_same_data_context_still_rebuilds()
+    {
+        var mode = new Watched();
+        var content = new ReactiveContentControl { DataContext = mode, Content = "page" };
+        var window = new Window { Content = content };
+        window.Show();
+        window.Content = null;
+        window.Content = content;
+        var rebuilt = 0;
+        content.PropertyChanged += (_, e) => rebuilt += e.Property == ContentControl.ContentProperty ? 1 : 0;
+        mode.DisplayMode = 1;
+        Dispatcher.UIThread.RunJobs();
+        window.Close();
+        Assert.Equal(2, rebuilt);
+    }
+
+    private sealed class Watched : ReactiveObject
+    {
+        private int _displayMode;
+        public int DisplayMode { get => _displayMode; set => this.RaiseAndSetIfChanged(ref _displayMode, value); }
     }
 
     private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase
