@@ -30,6 +30,7 @@ using rallezo.ViewModels;
 using rallezo.ViewModels.Editor;
 using rallezo.ViewModels.Editor.CanvasObjects;
 using rallezo.ViewModels.Navigation;
+using rallezo.ViewModels.Pages;
 using rallezo.ViewModels.Pagination;
 using rallezo.ViewModels.Pagination.PageSpreads;
 using rallezo.Views;
@@ -495,6 +496,22 @@ public sealed class PagesAndEditorTests : IAsyncLifetime
     {
         private int _displayMode;
         public int DisplayMode { get => _displayMode; set => this.RaiseAndSetIfChanged(ref _displayMode, value); }
+    }
+
+    [AvaloniaFact]
+    public async Task A_page_drawn_again_releases_the_bitmap_it_drew_before()
+    {
+        var file = new PDFFileModel(MakePdf("Score.pdf", 400));
+        Container.GetRequiredService<IPdfInitialisationService>().InitialisePages(file);
+        using var page = ActivatorUtilities.CreateInstance<PageViewModel>(Container, file, new PageModelWithIndex(file.PageModels[0], 0));
+        page.StartImageRender(1);
+        await ProgramUnderTest.WaitUntil(() => page.Image != null);
+        var first = page.Image!;
+        page.StartImageRender(2);
+        await ProgramUnderTest.WaitUntil(() => page.Image != null && page.Image != first);
+        // The deferred release has run by now; a released bitmap has no pixels left to measure.
+        Dispatcher.UIThread.RunJobs();
+        Assert.ThrowsAny<Exception>(() => first.PixelSize);
     }
 
     private async Task<T> ShowAsync<T>(T tab) where T : TabViewModelBase

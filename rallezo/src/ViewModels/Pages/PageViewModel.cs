@@ -2,9 +2,9 @@
  * Renders one PDF page to a bitmap and publishes it for display. LoadImageCommand runs
  * LoadImageAsync, which calls the rendering service on the thread pool. Each result goes to Image
  * on the main-thread scheduler, and is also kept in _drawnImage so that Dispose can hand it to
- * deferred release. Failures during draw-ahead are swallowed and flagged. Any other failure
- * reaches ThrownExceptions, where the missing-file notifier may claim it before it is logged and
- * shown as a translated error.
+ * deferred release; a newer result hands the one it replaces to deferred release. Failures
+ * during draw-ahead are swallowed and flagged. Any other failure reaches ThrownExceptions, where
+ * the missing-file notifier may claim it before it is logged and shown as a translated error.
  */
 using Avalonia.Media.Imaging;
 using Microsoft.Extensions.Logging;
@@ -33,7 +33,7 @@ public class PageViewModel : ReactiveObject, IDisposable
     private int _pageIndex;
     private readonly ObservableAsPropertyHelper<Bitmap> _image;
     // Both are guarded by _gate: _isDisposed ensures Dispose-vs-publish atomicity, and
-    // _drawnImage is the page's own copy, released on Dispose.
+    // _drawnImage is the page's own copy, released on Dispose or when a newer render replaces it.
     private readonly object _gate = new();
     private bool _isDisposed;
     private Bitmap _drawnImage;
@@ -71,16 +71,24 @@ public class PageViewModel : ReactiveObject, IDisposable
         LoadImageCommand.Subscribe(image =>
         {
             bool disposed;
+            Bitmap? replaced = null;
             lock (_gate)
             {
                 disposed = _isDisposed;
                 if (!disposed)
+                {
+                    replaced = _drawnImage;
                     _drawnImage = image;
+                }
             }
 
             // A render that finished after Dispose must not leak its handle.
             if (disposed)
                 BitmapRelease.Later(image);
+            // Nor may the bitmap of an earlier render; the deferred release frees it only after
+            // Image has moved on to this result.
+            else if (!ReferenceEquals(replaced, image))
+                BitmapRelease.Later(replaced);
         });
         // When the missing-file notifier returns true, the error counts as handled and is neither
         // logged nor shown. Otherwise the inner exception, when there is one, supplies the error
