@@ -288,6 +288,7 @@ public sealed class SettingsTests : IAsyncLifetime
         await editor.RemoveInstrumentCommand.Execute(editor.SectionInstruments.Single());
         await editor.OKCommand.Execute();
         await ProgramUnderTest.WaitUntil(() => settings.ContentViewModel == settings.SettingsNavigationViewModel);
+        Assert.Equal("Test Plucked Strings", tab.SectionViewModels!.Single(s => s.SectionModel.Id == id).Name);
         await SaveAsync(settings);
 
         await using (var db = await DbAsync())

@@ -16,12 +16,12 @@ public class SectionViewModel : ReactiveObject
     {
         _translationSource = translationSource;
         SectionModel = sectionModel;
-        // Name follows changes to CurrentCulture, so it is looked up again whenever the display
-        // language changes.
-        _name = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Select(c => sectionModel.GetName(c).Name)
+        // Name follows changes to CurrentCulture and to the section's names, so it is looked up again
+        // whenever the display language or the names change.
+        _name = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).CombineLatest(sectionModel.WhenAnyValue(s => s.Names), (c, _) => c).Select(c => sectionModel.GetName(c).Name)
             .ToProperty(this, vm => vm.Name);
-        // Abbreviation is refreshed on each culture change in the same way as Name.
-        _abbreviation = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).Select(c => sectionModel.GetAbbreviation(c).Name)
+        // Abbreviation is refreshed on each culture or abbreviations change in the same way as Name.
+        _abbreviation = this.WhenAnyValue(vm => vm._translationSource.CurrentCulture).CombineLatest(sectionModel.WhenAnyValue(s => s.Abbreviations), (c, _) => c).Select(c => sectionModel.GetAbbreviation(c).Name)
             .ToProperty(this, vm => vm.Abbreviation);
     }
 

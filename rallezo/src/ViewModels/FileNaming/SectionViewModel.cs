@@ -1,7 +1,7 @@
 /*
  * Presents one section with a Name and an Abbreviation that follow the translation source's
- * current culture. Its players are handed to a SectionPlayersViewModel, which uses
- * SectionPlayersContext.None when no context is given.
+ * current culture and the section's names. Its players are handed to a SectionPlayersViewModel,
+ * which uses SectionPlayersContext.None when no context is given.
  */
 using System;
 using System.Reactive.Linq;
@@ -21,12 +21,14 @@ namespace rallezo.ViewModels.FileNaming
             Players = new SectionPlayersViewModel(sectionModel, translationSource, playersContext ?? SectionPlayersContext.None);
 
             // WhenAnyValue sends the current culture at once, so Name has a value from
-            // construction and updates on every later change of language.
+            // construction and updates on every later change of language or of the section's names.
             _name = _translationSource.WhenAnyValue(ts => ts.CurrentCulture)
+                .CombineLatest(sectionModel.WhenAnyValue(s => s.Names), (c, _) => c)
                 .Select(c => sectionModel.GetName(c).Name)
                 .ToProperty(this, vm => vm.Name);
 
             _abbreviation = _translationSource.WhenAnyValue(ts => ts.CurrentCulture)
+                .CombineLatest(sectionModel.WhenAnyValue(s => s.Abbreviations), (c, _) => c)
                 .Select(c => sectionModel.GetAbbreviation(c).Name)
                 .ToProperty(this, vm => vm.Abbreviation);
         }
